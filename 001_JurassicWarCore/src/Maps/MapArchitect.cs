@@ -1,0 +1,50 @@
+namespace JurassicWar.Core.Maps;
+
+/// <summary>
+/// Explicit byte values fix each kind's number; renumbering changes the kind any existing byte maps
+/// to.
+/// </summary>
+public enum PassabilityKind : byte
+{
+    Open = 0,
+    Blocked = 1,
+    Water = 2,
+    Decoration = 3,
+    OpenRock = 4
+}
+
+public enum AutoTileGround
+{
+    Grass,
+    Sand,
+    Soil,
+    Stone,
+    DryEarth,
+    Water
+}
+
+public enum SymmetryMode166
+{
+    MirrorLeftRight,
+    MirrorTopBottom,
+    MirrorFourWay,
+    RotateHalfLeftRight,
+    RotateHalfTopBottom,
+    RotateQuarter
+}
+
+public enum SymmetryTurn166
+{
+    H,
+    V,
+    R180,
+    R90,
+    R270
+}
+
+public enum InstallConflict
+{
+    Refuse,
+    Overwrite,
+    KeepBoth
+}

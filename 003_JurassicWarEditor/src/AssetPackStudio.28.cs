@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace JurassicWar.Editor;
+
+public sealed partial class AssetPackStudio : Window
+{
+}

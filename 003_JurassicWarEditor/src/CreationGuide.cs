@@ -1,0 +1,25 @@
+using System;
+using System.Windows;
+using JurassicWar.Core.Campaign;
+using JurassicWar.Core.Maps;
+
+namespace JurassicWar.Editor;
+
+/// <summary>
+/// One step of a guided creation: its goal, the action that performs it, the
+/// evidence that it is done and written instructions.
+/// </summary>
+internal sealed record CreationStep(
+    string Key, string Title, string Goal, string Action, string ActionLabel,
+    CreationEvidence Evidence, string[] Instructions);
+
+internal sealed record CreationDefinition(
+    string Id, string Title, string Description, string Icon, bool Asset,
+    string[] Visuals, CreationStep[] Steps);
+/// <summary>
+/// ToString returns Name so that list and combo controls display the target's name.
+/// </summary>
+internal sealed record CreationTarget(string Key, string Name)
+{
+    public override string ToString() => Name;
+}
