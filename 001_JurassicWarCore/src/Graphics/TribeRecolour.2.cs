@@ -53,7 +53,7 @@ public sealed class TribeRecolour
         _matcher = new PaletteMatcher(_palette, TeamColourMode.None, false);
         for (int i = 0; i < 256; i++) _lut[i] = (byte)i;
 
-        if (options.Mode == RecolourMode.ColourShift)
+        if (options.Mode == RecolourMode.HueShift)
         {
             if (IsIdentity) return;
             for (int i = 2; i < 256; i++)
@@ -90,7 +90,7 @@ public sealed class TribeRecolour
     public ReadOnlySpan<byte> Lut => _lut;
 
     /// <summary>Whether the rule leaves every colour unchanged.</summary>
-    public bool IsIdentity => _options.Mode == RecolourMode.ColourShift
+    public bool IsIdentity => _options.Mode == RecolourMode.HueShift
         ? _options is { Hue: 0, Saturation: 0, Brightness: 0 }
         : _options.SourceFrom == _options.TargetFrom && _options.SourceTo == _options.TargetTo;
 
@@ -141,7 +141,7 @@ public sealed class TribeRecolour
             int key = data[offset] << 16 | data[offset + 1] << 8 | data[offset + 2];
             if (!_hdCache.TryGetValue(key, out int colour))
             {
-                colour = _options.Mode == RecolourMode.ColourShift ? Shift(data[offset], data[offset + 1], data[offset + 2]) :
+                colour = _options.Mode == RecolourMode.HueShift ? Shift(data[offset], data[offset + 1], data[offset + 2]) :
                     RampColour(data[offset], data[offset + 1], data[offset + 2]);
                 // Past 1,048,576 entries the cache stops growing, and further colours are computed
                 // each time.

@@ -1,6 +1,5 @@
 namespace JurassicWar.Core.Graphics;
 
-public enum RecolourMode { Adjustments, Ramp }
 
 public sealed record RecolourOptions(
     RecolourMode Mode,
@@ -18,7 +17,7 @@ public sealed record RecolourOptions(
     public string? Problem()
     {
         // In Adjustments mode only the three ranges are checked, and the ramp fields are ignored.
-        if (Mode == RecolourMode.Adjustments)
+        if (Mode == RecolourMode.HueShift)
             return Hue is < -180 or > 180 || Saturation is < -100 or > 100 || Brightness is < -100 or > 100
                 ? "Use a hue shift of -180 to 180 degrees and saturation and brightness changes of -100 to 100 percent." : null;
         // The endpoints are range-checked before the ramps are built from them.
