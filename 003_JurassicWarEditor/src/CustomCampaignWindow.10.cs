@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using JurassicWar.Core.Gameplay;
 using JurassicWar.Core.Maps;
 using JurassicWar.Editor.Localization;
 using JurassicWar.Render;
@@ -296,10 +295,10 @@ internal sealed partial class CustomCampaignWindow : UserControl
         var content = new FrameworkElementFactory(typeof(StackPanel));
         // The left margin of 100 clears the 90-wide image and its 8-wide right margin.
         content.SetValue(MarginProperty, new Thickness(100, 4, 4, 4));
-        AppendText(null, "number", (Brush)Application.Current.FindResource("StudioAccent"), true);
-        AppendText("Name", null, Foreground, true);
-        AppendText(null, "objective", (Brush)Application.Current.FindResource("StudioAccent"), false);
-        AppendText(null, "player", (Brush)Application.Current.FindResource("StudioMuted"), false);
+        TextRun(content, null, "number", (Brush)Application.Current.FindResource("StudioAccent"), true);
+        TextRun(content, "Name", null, Foreground, true);
+        TextRun(content, null, "objective", (Brush)Application.Current.FindResource("StudioAccent"), false);
+        TextRun(content, null, "player", (Brush)Application.Current.FindResource("StudioMuted"), false);
         root.AppendChild(content);
         return new DataTemplate { VisualTree = root };
     }

@@ -78,7 +78,7 @@ internal sealed partial class CustomCampaignWindow : UserControl
     /// <summary>
     /// Stops background campaign and weather work when the control leaves the visual tree.
     /// </summary>
-    private void Unloaded(object? sender, RoutedEventArgs e)
+    private void OnUnloaded(object? sender, RoutedEventArgs e)
     { _campaignWork?.Cancel(); _weatherWork?.Cancel(); }
     /// <summary>
     /// The commit must pass before anything is removed. The undo snapshot is taken and the old
@@ -91,10 +91,10 @@ internal sealed partial class CustomCampaignWindow : UserControl
         if (MissionSettingsError.Length > 0) return;
         if (_selected is null) return;
         Remember();
-        var order = MissionOrder();
+        var order = MissionOrder167();
         _campaign!.Missions.Remove(_selected);
         var chain = _campaign.RebaseBranches(order);
-        _selected = null; Refresh(); MarkDirty(); ReportBranchReset(chain);
+        _selected = null; Refresh(); MarkDirty(); ReportBranchReset167(chain);
     }
     private void Up() => Move(-1);
     private void Down() => Move(+1);
@@ -145,7 +145,7 @@ internal sealed partial class CustomCampaignWindow : UserControl
     /// revision was started, the same mission object is still selected, and its source path has not
     /// changed.
     /// </summary>
-    private bool Live(CancellationToken token, long revision, CustomCampaignFile.Mission? mission, string source)
+    private bool IsCurrentDependencyWork(CustomCampaignFile.Mission? mission, string source, long revision, CancellationToken token)
     => !token.IsCancellationRequested && revision == _dependencyRevision && ReferenceEquals(_selected, mission) && source == mission.SourcePath;
 
     private sealed class Dependency
@@ -200,8 +200,4 @@ internal sealed partial class CustomCampaignWindow : UserControl
             ? new Binding { Converter = new MissionCardConverter(this, converter) } : new Binding(property));
         content.AppendChild(run);
     }
-    private sealed partial record CampaignEvaluation(CustomCampaignFile Document,
-        Dictionary<Guid, CampaignRecoveryFile.ObjectiveForm> ObjectiveForms,
-        Dictionary<Guid, string> ObjectiveErrors, string Source, int Selected, bool Dirty,
-        string DependencyPanel, string DependencyMessage);
 }

@@ -27,7 +27,17 @@ sealed partial class CustomCampaignWindow : UserControl
 	sealed record CampaignEvaluation(JurassicWar.Core.Maps.CustomCampaignFile Campaign, Dictionary<Guid, JurassicWar.Core.Maps.CampaignRecoveryFile.ObjectiveForm> ObjectiveForms, Dictionary<Guid, string> ObjectiveProblems, string SettingsError, int Selected, bool Dirty, string Path, string Key);
 
 	sealed record CampaignRepairTarget(int Tab, string Field, string Label);
-	sealed record Choice(int Id, string Name, Guid? Identity = null) { public override string ToString() => Name; }
+	sealed record Choice(int Id, string Name, Guid? Identity = null)
+	{
+		// A capture target is made from a map building and labelled by RefreshCaptureList.
+		public Choice() : this(0, "") { }
+		public string DisplayName { get; init; } = "";
+		public string Location { get; init; } = "";
+		public int Type { get; init; }
+		public int Controller { get; init; }
+		public bool IsGenerator { get; init; }
+		public override string ToString() => Name;
+	}
 	sealed record WeatherBuildingChoice(int Id, string Name) { public override string ToString() => Name; }
 	sealed class SoundAttachmentRequest { public long Revision; }
 	/// <summary>

@@ -10,8 +10,6 @@ using Microsoft.Win32;
 using System.Security.Cryptography;
 using JurassicWar.Core.Maps;
 using static JurassicWar.Core.Maps.CustomMapFile;
-using BrushColor = JurassicWar.Core.Maps.CustomCampaignFile.BrushColor;
-using Vec2 = JurassicWar.Core.Maps.CustomCampaignFile.Vec2;
 namespace JurassicWar.Editor;
 
 /// <summary>Authors a playable, ordered set of custom missions.</summary>
@@ -25,7 +23,7 @@ sealed partial class CustomCampaignWindow : UserControl
    "Keep or repair the pending weather event before testing.");
  }
 
- async Task<bool> SelectWeatherAsync(CustomCampaignFile.WeatherEvent? requested)
+ async Task<bool> SelectWeatherEventAsync(CustomCampaignFile.WeatherEvent? requested)
  {
   // The revision and the campaign and mission captured here let the checks after the await drop
   // this request once a newer selection or switch has superseded it.

@@ -1,5 +1,5 @@
 using Microsoft.Win32; using System.Windows;
-using System.Text; using System.ComponentModel; using System.Diagnostics; using System.Globalization; using System.Windows.Media.Animation; using System.IO; using System.Linq; using System.Security.Cryptography; using System.Text.Json; using SkiaSharp; using System.Threading; using System.Windows.Data; using System.Windows.Controls; using System.Windows.Documents; using Ink=System.Windows.Ink; using JurassicWar.Core.Maps; using JurassicWar.Render; using WinMedia=System.Windows.Media; using WinInput=System.Windows.Input; using JurassicWar.Core; using JurassicWar.Core.Weather; using System.Windows.Threading;
+using System.Text; using System.ComponentModel; using System.Diagnostics; using System.Globalization; using System.Windows.Media.Animation; using System.IO; using System.Linq; using System.Security.Cryptography; using System.Text.Json; using SkiaSharp; using System.Threading; using System.Windows.Data; using System.Windows.Controls; using System.Windows.Documents; using Ink=System.Windows.Ink; using JurassicWar.Core.Maps; using JurassicWar.Render; using WinMedia=System.Windows.Media; using WinInput=System.Windows.Input; using JurassicWar.Core; using System.Windows.Threading;
 using Cursors=System.Windows.Input.Cursors;
 using Brushes=System.Windows.Media.Brushes;
 using Brush=System.Windows.Media.Brush;

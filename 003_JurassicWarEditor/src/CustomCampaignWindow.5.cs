@@ -19,7 +19,6 @@ using JurassicWar.Core.Formats;
 using JurassicWar.Render;
 using JurassicWar.Core;
 using JurassicWar.Core.Maps;
-using MapInfo = JurassicWar.Core.Maps.MapInfo;
 using SkiaSharp;
 using Binding = System.Windows.Data.Binding;
 

@@ -15,7 +15,6 @@ using Forms = System.Windows.Forms;
 using Microsoft.Win32;
 using Point = System.Windows.Point;
 using JurassicWar.Core.Maps;
-using JurassicWar.Core.Simulation;
 using Drawing = System.Drawing;
 using SysMath = System.Math;
 

@@ -1,11 +1,11 @@
 using System.IO;
 using System.Runtime.CompilerServices;
+using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using Microsoft.Win32;
 using JurassicWar.Core;
-using JurassicWar.Core.Bridge;
 using JurassicWar.Core.Maps;
-using JurassicWar.Core.Simulation;
 using JurassicWar.Render;
 
 namespace JurassicWar.Editor;
@@ -489,6 +489,7 @@ internal sealed partial class CustomCampaignWindow : UserControl
             Stretch = System.Windows.Media.Stretch.Uniform
         };
         root.Children.Add(player);
+        void Play(string path) { player.Source = new Uri(path); player.Play(); }
         var hd = new Button { Content = "HD edition", Margin = new System.Windows.Thickness(0, 0, 6, 0),
             Padding = new System.Windows.Thickness(10, 4, 10, 4) };
         hd.Click += (_, _) => Play(video.SourcePath);

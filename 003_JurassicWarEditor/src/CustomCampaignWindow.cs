@@ -212,7 +212,7 @@ internal sealed partial class CustomCampaignWindow : UserControl
     private readonly TextBlock _campaignStatus;
     private readonly TextBlock _emptyCampaign;
     private readonly TextBlock _briefingPreview;
-    private readonly Dictionary<string, (string, ImageSource)> _missionThumbs;
+    private readonly Dictionary<string, (string Identity, ImageSource Image)> _missionThumbs;
     private readonly ListBox _campaignIssues;
     private void InitializeMissionSoundPreview(Panel parent)
     {
