@@ -15,7 +15,7 @@ namespace JurassicWar.Editor;
 /// <summary>The editor's shared pixel surface: zoom, a grid that only appears for magnified
 /// editing, a functional indexed palette, drawing and selection. It edits a copy and hands the
 /// changed pixels back through <see cref="Commit"/>; it owns no file access or history.</summary>
-sealed class PixelPainter
+sealed partial class PixelPainter
 {
     internal enum Tool { Pencil, Line, Rectangle, FilledRectangle, Fill, Eraser, Select, Replace, Picker, Custom }
 
