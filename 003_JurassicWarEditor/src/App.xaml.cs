@@ -95,6 +95,3 @@ public partial class App : Application
             if (!window.QuerySessionEnd()) e.Cancel = true;
     }
 }
-
-internal sealed record ArtworkImportPlan(ArtworkImportKind Kind, string[] Files,
-    int CellWidth, int CellHeight, int Ticks, bool Hd = false);

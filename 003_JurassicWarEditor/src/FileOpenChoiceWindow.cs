@@ -163,6 +163,26 @@ internal static partial class FileOpeningSetup
 
     internal static bool ShouldOffer() => ShouldOfferAt(StatePath);
 
+    /// <summary>
+    /// Offers until a dismissal of this offer version is recorded; an unreadable record offers
+    /// again rather than hiding the setup for good.
+    /// </summary>
+    internal static bool ShouldOfferAt(string path)
+    {
+        try
+        {
+            return !File.Exists(path)
+                || System.Text.Json.JsonSerializer.Deserialize<State>(File.ReadAllBytes(path)) is not { } state
+                || state.Version < OfferVersion;
+        }
+        catch (Exception exception) when (
+            exception is IOException or UnauthorizedAccessException or System.Text.Json.JsonException or
+            System.Security.SecurityException or NotSupportedException or ArgumentException)
+        {
+            return true;
+        }
+    }
+
     internal static bool RecordDismissed(out string? error) => RecordDismissedAt(StatePath, out error);
 
     internal static bool RecordDismissedAt(string path, out string? error)

@@ -35,10 +35,10 @@ internal sealed class FileOpeningSetupWindow : Window
     /// This is the production wiring. The other constructor takes every Windows, clipboard and
     /// persistence effect as a delegate.
     /// </summary>
-    internal FileOpeningSetupWindow(Window owner, bool initialPrompt)
+    internal FileOpeningSetupWindow(Window owner, bool offeredAfterInstall)
         : this(
             owner,
-            initialPrompt,
+            offeredAfterInstall,
             System.IO.Path.Combine(AppContext.BaseDirectory, "JurassicWar.Editor.exe"),
             path => FileAssociationService.Register(path),
             FileAssociationService.Inspect,

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using JurassicWar.Editor.Localization;
-using JurassicWar.Core.Entities;
 
 namespace JurassicWar.Editor;
 

@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace JurassicWar.Editor;
 
 internal static class PlaytestSnapshotCleanup

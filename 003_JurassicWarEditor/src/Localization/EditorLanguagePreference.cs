@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.Json;
 using JurassicWar.Core.Formats;
 
@@ -6,6 +7,23 @@ namespace JurassicWar.Editor.Localization;
 internal static class EditorLanguagePreference
 {
     internal sealed record Preference(string? Language);
+
+    /// <summary>
+    /// A missing, unreadable or malformed file means no saved choice, so the editor falls back to
+    /// its automatic language.
+    /// </summary>
+    internal static string? Read(string path)
+    {
+        try
+        {
+            return File.Exists(path) ? JsonSerializer.Deserialize<Preference>(File.ReadAllBytes(path))?.Language : null;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException
+            or System.Security.SecurityException or NotSupportedException or ArgumentException)
+        {
+            return null;
+        }
+    }
 
     /// <summary>
     /// Returns false with the message for I/O, permission and path failures. Any other exception

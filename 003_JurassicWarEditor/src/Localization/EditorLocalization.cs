@@ -467,6 +467,31 @@ public static partial class EditorLocalization
         return "English";
     }
 
+    /// <summary>
+    /// The pack is the files of the game's Localization\&lt;Language&gt; folder; it is intact when it
+    /// has files and the game's executable lists the SHA-256 of every one of them. A missing or
+    /// unreadable pack is not intact.
+    /// </summary>
+    internal static bool LanguagePackIntact(string gameDirectory, string language)
+    {
+        try
+        {
+            var pack = new DirectoryInfo(Path.Combine(gameDirectory, "Localization", language));
+            if (!pack.Exists)
+            {
+                return false;
+            }
+
+            var files = pack.GetFiles();
+            return files.Length > 0 && GameCatalogHas(gameDirectory, files.Select(FileSha256).ToArray());
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException
+            or ArgumentException or NotSupportedException or System.Security.SecurityException)
+        {
+            return false;
+        }
+    }
+
     internal const string LanguagePackFallbackNotice =
         "The game's language pack for the selected language failed its integrity check, so the game starts in English. "
         + "Reinstall the language-pack files to play in your language.";
