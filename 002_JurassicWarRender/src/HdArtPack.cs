@@ -108,6 +108,67 @@ public sealed class HdArtPack : IDisposable
 
     public static string PackPath(string gameDirectory) => Path.Combine(gameDirectory, "HD", "roster.jwhd");
 
+    // The roster: int32 density and entry count, then per entry int32 id, width, height, int16 x, y,
+    // int64 offset, int32 length, uint32 native crc (little-endian); the records follow anywhere in the file.
+    private const int HeaderBytes = 8;
+    private const int EntryBytes = 32;
+
+    /// <summary>Opens the folder's roster. Null with no problem when there is none (a plain install); null with the reason when it does not load.</summary>
+    public static HdArtPack? TryOpen(string? gameDirectory, out string? problem)
+    {
+        problem = null;
+        if (string.IsNullOrEmpty(gameDirectory) || !File.Exists(PackPath(gameDirectory)))
+        {
+            return null;
+        }
+
+        var path = PackPath(gameDirectory);
+        try
+        {
+            using var stream = OpenShared(path);
+            var length = stream.Length;
+            var written = File.GetLastWriteTimeUtc(path);
+            if (length > MaximumFile)
+            {
+                problem = "The HD art roster is larger than 1 GiB.";
+                return null;
+            }
+
+            using var reader = new BinaryReader(stream);
+            var density = reader.ReadInt32();
+            var count = reader.ReadInt32();
+            // Read divides by the density, and the index must fit in the file.
+            if (density < 1 || count < 0 || HeaderBytes + (long)count * EntryBytes > length)
+            {
+                problem = "The HD art roster's header is damaged.";
+                return null;
+            }
+
+            var pack = new HdArtPack(path, length, written, density);
+            for (var i = 0; i < count; i++)
+            {
+                var id = reader.ReadInt32();
+                var entry = new Entry(reader.ReadInt32(), reader.ReadInt32(), reader.ReadInt16(), reader.ReadInt16(),
+                    reader.ReadInt64(), reader.ReadInt32(), reader.ReadUInt32());
+                // Read allocates the whole record at once, so its size is bounded here.
+                if (entry.Length is < 16 or > MaximumPayload || entry.Offset < 0 || entry.Offset + entry.Length > length)
+                {
+                    problem = $"The HD art roster's entry for art {id} lies outside the file.";
+                    return null;
+                }
+
+                pack._entries.TryAdd(id, entry);
+            }
+
+            return pack;
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+        {
+            problem = $"The HD art roster could not be read: {error.Message}";
+            return null;
+        }
+    }
+
     /// <summary>The one-stat recheck behind the loader's per-entry revalidation: path, length, and mtime.</summary>
     public bool IsCurrent()
     {

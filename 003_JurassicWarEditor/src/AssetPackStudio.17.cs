@@ -19,7 +19,7 @@ using JurassicWar.Core.Graphics;
 using JurassicWar.Core.Maps;
 using JurassicWar.Editor.Combat;
 using SkSurface = SkiaSharp.SKSurface;
-using JurassicWar.Editor.Effects;
+using JurassicWar.Render;
 using Forms = System.Windows.Forms;
 
 namespace JurassicWar.Editor;

@@ -13,7 +13,6 @@ using JurassicWar.Editor.Core;
 using JurassicWar.Editor.Maps;
 using JurassicWar.Editor.Combat;
 using JurassicWar.Render;
-using JurassicWar.Render.Skia;
 using Microsoft.Win32;
 using SkiaSharp;
 

@@ -13,7 +13,6 @@ using JurassicWar.Core.Maps;
 using JurassicWar.Core.Simulation;
 using JurassicWar.Editor.Localization;
 using JurassicWar.Editor.Windows;
-using JurassicWar.Render.Skia;
 using System.Windows;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;

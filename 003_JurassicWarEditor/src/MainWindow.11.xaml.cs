@@ -20,7 +20,6 @@ using JurassicWar.Core.Common;
 using JurassicWar.Core.Maps;
 using JurassicWar.Editor.Localization;
 using JurassicWar.Editor.Services;
-using JurassicWar.Render.Composition;
 using Path = System.IO.Path;
 
 namespace JurassicWar.Editor;

@@ -8,7 +8,6 @@ using JurassicWar.Core.Common;
 using JurassicWar.Core.Firmament;
 using JurassicWar.Core.Formats;
 using JurassicWar.Core.Maps;
-using JurassicWar.Render.Rendering;
 using SkiaSharp;
 using WinForms = System.Windows.Forms;
 

@@ -15,7 +15,6 @@ using JurassicWar.Core.Maps;
 using JurassicWar.Core.Multiplayer;
 using JurassicWar.Core.SinglePlayer;
 using JurassicWar.Core.Units;
-using JurassicWar.Render.Skia;
 using JurassicWar.Render;
 using EntityTarget = JurassicWar.Core.Maps.CustomMapFile.EntityTarget;
 namespace JurassicWar.Editor

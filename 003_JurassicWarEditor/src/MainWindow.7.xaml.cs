@@ -17,7 +17,6 @@ using System.Windows.Input;
 using JurassicWar.Core.Maps;
 using JurassicWar.Core.Start;
 using JurassicWar.Render;
-using JurassicWar.Render.Skia;
 using System.Security.AccessControl;
 
 namespace JurassicWar.Editor

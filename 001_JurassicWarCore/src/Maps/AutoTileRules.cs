@@ -1,6 +1,5 @@
 using System.Buffers.Binary;
 using System.IO.Compression;
-using JurassicWar.Core.Formats.Binary;
 
 namespace JurassicWar.Core.Maps;
 
@@ -181,7 +180,7 @@ public sealed class AutoTileRules
 
                 for (var t = 15; t < 591; t++)
                 {
-                    if (joins.Contains(t)) continue;
+                    if (joins.Contains((ushort)t)) continue;
                     if (Pixels(t) is not { } plain) continue;
 
                     var agree = 0;
@@ -252,7 +251,7 @@ public sealed class AutoTileRules
     }
 
     /// <summary>The tile that stands for one corner assignment, or -1 for a combination the set has no tile for.</summary>
-    public int TileFor(ReadOnlySpan<int> corners, int variant)
+    public int TileFor(ReadOnlySpan<int> corners, int variant = 0)
     {
         // A tile shows one ground or two; three or more have no tile.
         var a = corners[0];

@@ -139,7 +139,7 @@ public sealed partial class CustomAssetPack
         a.spans.Add(((long)offset, (long)offset + length));
     }
 
-    public sealed class Definition
+    public sealed partial class Definition
     {
         /// <summary>Rendered into the map as its own unit.</summary>
         public bool Independent { get; set; }
@@ -273,7 +273,7 @@ public sealed partial class CustomAssetPack
         public List<Frame> Frames { get; set; } = new();
     }
 
-    public sealed class Frame
+    public sealed partial class Frame
     {
         public int Slot { get; set; }
 
@@ -443,7 +443,7 @@ public sealed partial class CustomAssetPack
         }
     }
 
-    public sealed class Sound
+    public sealed partial class Sound
     {
         [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public Guid? Asset { get; set; }

@@ -9,6 +9,9 @@ public enum TerrainFeature
     Grass, Sand, Soil, Stone,
     Water, Cliffs, Grassland, Mountains,
     Rivers, Lakes, Sea, Island, Beach,
+    // Appended so stored values keep their meaning; Cliff is the editor's name for Cliffs.
+    VolcanoCrater, H_Ground,
+    Cliff = Cliffs,
 }
 
 public enum Landscape
@@ -17,7 +20,9 @@ public enum Landscape
 }
 public enum LandscapeLayout
 {
+    // Auto is the default (0): the generator then picks one of the other three from the seed.
     Mixed,
+    Auto = Mixed,
     BroadRegions,
     BrokenCountry,
     LongRidges,
@@ -29,6 +34,8 @@ public enum GroundFill
 public enum StartMoveScope
 {
     StartingArmy, Player, AiBase,
+    // The editor's names for the same scopes.
+    PlayerStart = Player, TribeBase = AiBase,
 }
 public enum CliffSide
 {

@@ -256,6 +256,34 @@ public static partial class MapGenerator
                 }
         } while (rerun);
         return (ocean, reserved);
+
+        int At(int x, int y) => y * stride + x;
+
+        // Lifts the ground around a start above the water line: fully within the inner radius
+        // (and reserved), fading out to the outer one.
+        void ReserveOcean(int cx, int cy, int inner, double outer)
+        {
+            double lifted = threshold + .1;
+            for (int y = Math.Max(0, cy - (int)outer); y <= Math.Min(h, cy + (int)outer); y++)
+                for (int x = Math.Max(0, cx - (int)outer); x <= Math.Min(w, cx + (int)outer); x++)
+                {
+                    double d = Math.Sqrt((x - cx) * (x - cx) + (y - cy) * (y - cy));
+                    if (d > outer) continue;
+                    int i = At(x, y);
+                    if (d <= inner) { height[i] = Math.Max(height[i], lifted); reserved[i] = true; }
+                    else height[i] = Math.Max(height[i], height[i] + (lifted - height[i]) * (outer - d) / (outer - inner));
+                }
+        }
+
+        // Keeps a walkable land route between two starts: every corner within one step of the
+        // cheapest path is lifted above the water line and reserved.
+        void ReserveTerrainPath(MapPoint a, MapPoint b, int seed)
+        {
+            foreach (var p in TerrainPath(a, b, height, threshold, w, h, o.Seed ^ seed, cancellation))
+                for (int y = Math.Max(0, p.Y - 1); y <= Math.Min(h, p.Y + 1); y++)
+                    for (int x = Math.Max(0, p.X - 1); x <= Math.Min(w, p.X + 1); x++)
+                    { int i = At(x, y); height[i] = Math.Max(height[i], threshold + .06); reserved[i] = true; }
+        }
     }
 
     static List<MapPoint> TerrainPath(MapPoint a, MapPoint b, double[] height, double threshold, int w, int h, int seed, CancellationToken cancellation)

@@ -1,7 +1,3 @@
-using JurassicWar.Core.Data;
-using JurassicWar.Core.Rules;
-using JurassicWar.Core.Serialization;
-
 namespace JurassicWar.Core.Maps;
 
 public static partial class MapGenerator
@@ -19,6 +15,13 @@ public static partial class MapGenerator
             cancellation.ThrowIfCancellationRequested();
             bool horizontal = ((o.Seed + attempt) & 1) == 0;
             int breadth = horizontal ? height : width, length = horizontal ? width : height;
+            // Whether a start (its hut centre, shifted by (1, 2)) lies within radius of river cell
+            // (u, v); rivers keep that far from every start.
+            bool AnyPoint(int breadth, int length, int u, int v, int radius)
+            {
+                var at = At(horizontal, u, v);
+                return starts.Any(s => (s.X + 1 - at.X) * (s.X + 1 - at.X) + (s.Y + 2 - at.Y) * (s.Y + 2 - at.Y) <= radius * radius);
+            }
             int step = o.Detail >= 80 && breadth >= 96 ? 2 : 1;
             double[] cost = Enumerable.Repeat(double.PositiveInfinity, (length + 1) * breadth).ToArray();
             int[] move = new int[cost.Length];

@@ -134,7 +134,9 @@ public static partial class MapGenerator
                         }
                         if (place)
                         {
-                            grounds.Add(new(px, py, rabbits, Enumerable.Range(0, rabbits ? 5 : 4).Select(j => new MapPoint(px + 6 + j * 5, py + 28)).ToArray()));
+                            grounds.Add(new(px, py, rabbits, Enumerable.Range(0, rabbits ? 5 : 4).Select(j => new MapPoint(px + 6 + j * 5, py + 28)).ToArray())
+                                // Exactly one of the two starts reaches the ground (tested above); it is that start's.
+                                { Tribe = distances[o.HumanTribe][py * w + px + 4] >= 0 ? o.HumanTribe : o.CpuTribe });
                             // Reserving the rectangle stops later grounds, including those of
                             // other kinds, from overlapping it.
                             for (int j = 0; j < WildlifeGround.Width * height; j++) reserved[py * w + px + j % WildlifeGround.Width + j / WildlifeGround.Width * w] = true;

@@ -2,107 +2,16 @@ namespace JurassicWar.Core.Maps;
 
 public static partial class MapGenerator
 {
-    private static (int Tunnels, int Volcanoes) AddLavaFeature(PwarMap map, MapGenerationOptions options, TerrainCatalog terrain, List<MapPoint> starts, Func<bool> connected, CancellationToken cancellation, bool channel)
-    {
-        if (options.Landscape != Landscape.VolcanicMountains || options.Detail == 0 || Math.Min(map.Width, map.Height) < 64)
-        {
-            return (0, 0);
-        }
-
-        var random = new GeneratorRandom(options.Seed ^ 0x77a471);
-        var river = channel
-            ? BuildLavaRiver(terrain, options.Seed, 12 + random.Next(Math.Max(1, Math.Min(map.Width, map.Height) / 5)), cancellation)
-            : null;
-        if (channel && river is null)
-        {
-            return (0, 0);
-        }
-
-        var width = river?.GetLength(1) ?? 21;
-        var height = river?.GetLength(0) ?? 22;
-        var surround = terrain.Variants(2, GroundFill.DryEarth);
-        for (var attempt = 0; attempt < 600; attempt++)
-        {
-            cancellation.ThrowIfCancellationRequested();
-            // Keeps the stamp at least 4 tiles in from the left and top edges, leaving room for
-            // the 2-tile check ring.
-            var x = 4 + random.Next(map.Width - width - 8);
-            var y = 4 + random.Next(map.Height - height - 8);
-            var clear = true;
-            for (var yy = y - 2; yy < y + height + 2 && clear; yy++)
-            {
-                for (var xx = x - 2; xx < x + width + 2; xx++)
-                {
-                    var stamp = false;
-                    // Tests only tiles within 2 tiles of a non-zero stamp tile. The break leaves
-                    // only the dx loop; the dy condition stops the rest.
-                    for (var dy = -2; dy <= 2 && !stamp; dy++)
-                    for (var dx = -2; dx <= 2; dx++)
-                    {
-                        var rx = xx - x + dx; var ry = yy - y + dy;
-                        if (rx >= 0 && ry >= 0 && rx < width && ry < height && (river?[ry, rx] ?? LavaLake[ry * width + rx]) != 0)
-                        {
-                            stamp = true; break;
-                        }
-                    }
-                    // Uses the start point shifted by (1, 2), with a 9-tile square around it.
-                    if (stamp && (starts.Any(s => Math.Abs(s.X + 1 - xx) <= 9 && Math.Abs(s.Y + 2 - yy) <= 9) || IsWaterOrBridge(map.GetBg(xx, yy), 2)))
-                    {
-                        clear = false; break;
-                    }
-                    var ground = map.GetBg(xx, yy);
-                    if (stamp && ground >= 480 && ground < 560)
-                    {
-                        clear = false; break;
-                    }
-                }
-            }
-
-            if (!clear)
-                continue;
-
-            // Snapshot, so a placement that breaks connectivity can be undone before the next
-            // attempt.
-            var before = map.BG.ToArray();
-            var water = Enumerable.Repeat(true, (map.Width + 1) * (map.Height + 1)).ToArray();
-            var tiles = new List<(int X, int Y, ushort Tile)>();
-            for (var yy = 0; yy < height; yy++)
-            for (var xx = 0; xx < width; xx++)
-            {
-                var tile = river is null ? LavaLake[yy * width + xx] : river[yy, xx];
-                if (tile == 0)
-                    continue;
-                tiles.Add((x + xx, y + yy, tile));
-                // Each stamp tile clears a 4×4 block of lattice corners, its own four plus a ring,
-                // so transition tiles form around the lava.
-                for (var dy = -1; dy <= 2; dy++)
-                for (var dx = -1; dx <= 2; dx++)
-                    water[(y + yy + dy) * (map.Width + 1) + x + xx + dx] = false;
-            }
-
-            ResolveCorners(water, map.Width, map.Height, cancellation);
-            for (var yy = y - 2; yy < y + height + 2; yy++)
-            for (var xx = x - 2; xx < x + width + 2; xx++)
-            {
-                var mask = Mask(water, map.Width, xx, yy);
-                if (mask != 15)
-                    map.SetBg(xx, yy, mask == 0 ? surround[random.Next(surround.Length)] : EarthGrass[mask]);
-            }
-            // Lava goes last, so it replaces any edge or fill tiles laid over it.
-            foreach (var (tx, ty, tile) in tiles)
-                map.SetBg(tx, ty, tile);
-
-            // The first count is for a river, the second for a lake.
-            if (connected())
-                return channel ? (1, 0) : (0, 1);
-            before.CopyTo(map.BG, 0);
-        }
-        return (0, 0);
-    }
+    // AddLavaFeature stands once, in MapGenerator.4.cs next to its caller AddLavaFeatures.
 
     private static ushort[,]? BuildLavaRiver(TerrainCatalog terrain, int seed, int extra, CancellationToken cancellation)
     {
         var banks = new[] { new List<LavaBank>(), new List<LavaBank>() };
+        // Each distinct bank row is kept once per side.
+        void Add(int side, ushort[] tiles)
+        {
+            if (!banks[side].Any(b => b.Tiles.SequenceEqual(tiles))) banks[side].Add(new LavaBank(tiles));
+        }
         void Cap(ushort[] tiles, int period)
         {
             for (var offset = 0; offset < tiles.Length / period; offset++)
@@ -300,9 +209,9 @@ public static partial class MapGenerator
         var selected = selection.Distinct().Where(p => p.X >= 0 && p.Y >= 0 && p.X < source.Width && p.Y < source.Height).ToHashSet();
         if (selected.Count == 0)
             throw new InvalidDataException("Drag-select an area first.");
-        // Relies on enum order: every feature from VolcanoCrater on goes to the landscape
-        // generator.
-        if (feature >= TerrainFeature.VolcanoCrater)
+        // Relies on enum order: the landscape features (Grassland on, VolcanoCrater included)
+        // go to the landscape generator; H_Ground, appended after them, is painted here.
+        if (feature >= TerrainFeature.Grassland && feature != TerrainFeature.H_Ground)
         {
             return GenerateSelectedLandscape(source, terrain, selected, feature, seed, cancellationToken);
         }

@@ -1,0 +1,67 @@
+using System.Text;
+
+namespace JurassicWar.Core.Maps;
+
+/// <summary>Checks a map's entity list and item chain for what the game cannot load.</summary>
+public static class MapIntegrityValidator
+{
+    private const int SlotBytes = 96, Slots = 600, ItemBytes = 16;
+
+    public enum Severity { Warning, Error }
+
+    public sealed record Issue(Severity Severity, string Area, string Message);
+
+    public sealed record Result(IReadOnlyList<Issue> Issues, int ActiveEntities, int FreeEntities, int ActiveItems, int FreeItems, int OwnershipErrorCount)
+    {
+        public int ErrorCount => Issues.Count(i => i.Severity == Severity.Error);
+        public int WarningCount => Issues.Count(i => i.Severity == Severity.Warning);
+
+        public string Format(string title)
+        {
+            StringBuilder text = new(title);
+            text.AppendLine().Append($"{ErrorCount} error(s), {WarningCount} warning(s). Entities {ActiveEntities} placed / {FreeEntities} free; items {ActiveItems} placed / {FreeItems} free.");
+            foreach (Issue issue in Issues) text.AppendLine().Append($"{issue.Severity}: {issue.Area}: {issue.Message}");
+            return text.ToString();
+        }
+    }
+
+    /// <summary>
+    /// Why an entity's owner (byte 1) and tribe (byte 2) do not fit its class (byte 0), or null:
+    /// creatures (14-25) belong to wildlife (8), everything else to a tribe 0-7.
+    /// </summary>
+    public static string? OwnershipProblem(byte id, byte owner, byte tribe) =>
+        tribe > 8 ? "The tribe must be 1 to 8 or wildlife."
+        : id is >= 14 and <= 25 ? owner != 8 ? "Creatures belong to wildlife." : null
+        : owner >= 8 ? "Only creatures belong to wildlife; choose a tribe." : null;
+
+    public static Result Validate(PwarMap map)
+    {
+        List<Issue> issues = [];
+        int ownership = 0;
+        HashSet<int> live = CustomMapFile.LiveEntitySlots(map.GI, map.OB);
+        foreach (int slot in live.Order())
+        {
+            int o = slot * SlotBytes;
+            string area = $"OB slot {slot}";
+            byte id = map.OB[o];
+            if (id is < 1 or > 39)
+            {
+                issues.Add(new(Severity.Error, area, $"Entity class {id} does not exist."));
+                continue;
+            }
+            int x = BitConverter.ToUInt16(map.OB, o + 43) / 32, y = BitConverter.ToUInt16(map.OB, o + 45) / 32;
+            if (x >= map.Width || y >= map.Height)
+                issues.Add(new(Severity.Error, area, $"Entity stands at tile {x},{y}, outside the {map.Width}×{map.Height} map."));
+            if (OwnershipProblem(id, map.OB[o + 1], map.OB[o + 2]) is { } problem)
+            {
+                issues.Add(new(Severity.Error, area, problem));
+                ownership++;
+            }
+        }
+        int items = MapGround166.ItemOffsets(map).Count();
+        int itemSlots = Math.Max(0, map.OI.Length / ItemBytes - 1);
+        // Slot 0 is never used, so 599 entity slots can be filled.
+        return new([.. issues.OrderByDescending(i => i.Severity).ThenBy(i => i.Area, StringComparer.Ordinal)],
+            live.Count, Math.Max(0, Slots - 1 - live.Count), items, Math.Max(0, itemSlots - items), ownership);
+    }
+}

@@ -1,0 +1,169 @@
+using System.Buffers.Binary;
+using JurassicWar.Core.Maps;
+using static JurassicWar.Core.Maps.CustomMapFile;
+
+namespace JurassicWar.Tests;
+
+public sealed class DocumentsTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("jw-documents-").FullName;
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    // A 4×3 map whose entity list (GI 190) holds slot 1, a living Elf of tribe 2.
+    private static PwarMap Map(byte entityClass = 5)
+    {
+        byte[] gi = new byte[7072], ob = new byte[600 * 96];
+        BinaryPrimitives.WriteUInt16LittleEndian(gi.AsSpan(74), 4);
+        BinaryPrimitives.WriteUInt16LittleEndian(gi.AsSpan(78), 3);
+        BinaryPrimitives.WriteUInt32LittleEndian(gi.AsSpan(190), 96);
+        ob[96] = entityClass; ob[97] = 2; ob[98] = 2; ob[106] = 40;
+        BinaryPrimitives.WriteUInt16LittleEndian(ob.AsSpan(96 + 43), 32);
+        return new([1, 2, 3], gi, ob, new byte[64], [4], new byte[12], [5], new byte[2 * 176 * 4], new byte[12]);
+    }
+
+    private string Path(string name) => System.IO.Path.Combine(_dir, name);
+
+    [Fact]
+    public void SavedMapLoadsBackTheSame()
+    {
+        CustomMapFile file = FromMap(Map(), "Round");
+        TriggerBox target = new() { Name = "Target", Enabled = false };
+        file.Info.Triggers = [target, new() { Name = "Switch", Activation = "GameStart", TargetEntity = 1,
+            Events = [new() { Kind = "EventSwitch", TargetEvent = target.Id }, new() { Kind = "Message", Text = "Hi {1}", Seconds = 6 }] }];
+        file.Info.Counters = [new() { Name = "Eggs", Start = 3, Show = true }];
+        file.Save(Path("a.jwmap"));
+
+        CustomMapFile loaded = Load(Path("a.jwmap"));
+        Assert.All(Enumerable.Range(0, 9), i => Assert.Equal(file.Sections[i], loaded.Sections[i]));
+        Assert.Equal((file.Info.Id, "Round", 4, 3), (loaded.Info.Id, loaded.Info.Name, loaded.Info.Width, loaded.Info.Height));
+        // Counters need format 15, so the save raised the version and the rules with it.
+        Assert.Equal((15, RulesFor(15)), (loaded.Info.Version, loaded.Info.Rules));
+        Assert.Equal(["Target", "Switch"], loaded.Info.Triggers!.Select(t => t.Name));
+        TriggerBox row = loaded.Info.Triggers![1];
+        Assert.Equal((1, target.Id, 6, false), (row.TargetEntity, row.Events[0].TargetEvent, row.Events[1].Seconds, loaded.Info.Triggers[0].Enabled));
+        Assert.Equal(("Eggs", 3L, true), (loaded.Info.Counters![0].Name, loaded.Info.Counters[0].Start, loaded.Info.Counters[0].Show));
+        Assert.Equal(file.LastSavedSha256, loaded.LoadedSourceSha256);
+    }
+
+    [Fact]
+    public void DamagedSectionIsRefused()
+    {
+        FromMap(Map(), "Damaged").Save(Path("d.jwmap"));
+        using (var zip = System.IO.Compression.ZipFile.Open(Path("d.jwmap"), System.IO.Compression.ZipArchiveMode.Update))
+        {
+            zip.GetEntry("SI")!.Delete();
+            using var sink = zip.CreateEntry("SI").Open();
+            sink.Write([9, 9, 9]);
+        }
+        Assert.Contains("SI", Assert.Throws<InvalidDataException>(() => Load(Path("d.jwmap"))).Message);
+    }
+
+    [Fact]
+    public void FromMapCopiesTheSections()
+    {
+        PwarMap map = Map();
+        CustomMapFile file = FromMap(map, "Copy");
+        file.Sections[2][96] = 0;
+        Assert.Equal(5, map.OB[96]);
+        Assert.Equal((4, 3, "Copy"), (file.ToMap().Width, file.Info.Height, file.Info.Name));
+        Assert.Same(file.Sections[2], file.ToMap().OB);
+    }
+
+    [Fact]
+    public void FormatFollowsTheNewestFeature()
+    {
+        Manifest info = new() { Triggers = [new() { Events = [new() { Kind = "Message", Seconds = 5 }] }] };
+        Assert.True(UsesFormat14(info));
+        Assert.False(UsesFormat15(info) || UsesFormat11(info));
+        Assert.Equal(14, new CustomMapFile { Info = info }.SavedFormat());
+        info.Triggers[0].Events.Add(new() { Kind = "Message", To = "Allies" });
+        Assert.True(UsesFormat15(info));
+        Assert.True(UsesFormat11(new Manifest { Alliances = [new(1, 3)] }));
+        Assert.Equal("native-1.13A", RulesFor(4));
+        Assert.Equal((4, 8), (ActionLimit(10), ActionLimit(11)));
+    }
+
+    [Fact]
+    public void CampaignWithTwoMissionsRoundTrips()
+    {
+        FromMap(Map(), "One").Save(Path("one.jwmap"));
+        FromMap(Map(6), "Two").Save(Path("two.jwmap"));
+        CustomCampaignFile.Mission second = new() { Name = "Second", SourcePath = Path("two.jwmap"), Objective = "Survive", SurvivalSeconds = 600 };
+        CustomCampaignFile campaign = new()
+        {
+            Name = "Saga",
+            Missions = [new() { Name = "First", SourcePath = Path("one.jwmap"), NextOnWin = second.Id, StartingFood = [1, 2, 3, 4, 5, 6, 7, 8],
+                WeatherEvents = [new() { Name = "Storm", Activation = "Area", Weather = 3, X = 1, Y = 2, Width = 3, Height = 4, Message = "Rain!" }] }, second]
+        };
+        string path = Path("saga.jwcampaign");
+        campaign.Save(path, CancellationToken.None);
+
+        CustomCampaignFile loaded = CustomCampaignFile.Load(path, false);
+        Assert.Equal(["First", "Second"], loaded.Missions.Select(m => m.Name));
+        Assert.Equal((second.Id, 8u), (loaded.Missions[0].NextOnWin, loaded.Missions[0].StartingFood![7]));
+        CustomCampaignFile.WeatherEvent storm = loaded.Missions[0].WeatherEvents.Single();
+        Assert.Equal(("Storm", "Area", 3, 4, "Rain!"), (storm.Name, storm.Activation, storm.Weather, storm.Height, storm.Message));
+        // The maps were packaged by content; a packaged copy is never a map's save destination.
+        string packaged = System.IO.Path.Combine(_dir, loaded.Missions[1].Map);
+        Assert.True(IsPackagedCopy(packaged));
+        Assert.Equal("Two", Load(packaged).Info.Name);
+        Assert.Throws<InvalidDataException>(() => ValidateSaveDestination(packaged));
+        Assert.Equal(8u, BinaryPrimitives.ReadUInt32LittleEndian(CustomCampaignFile.PrepareMissionMap(loaded.Missions[0]).Sections[1].AsSpan(378 + 28)));
+    }
+
+    [Theory]
+    [InlineData("{\"Name\":\"a\",\"Name\":\"b\",\"Missions\":[]}")]
+    [InlineData("{\"Name\":\"a\",\"Missions\":[{\"Id\":")]
+    [InlineData("{\"Name\":\"a\",\"Version\":6,\"Missions\":[]}")]
+    public void MalformedDuplicateOrNewerCampaignIsRefused(string json)
+    {
+        File.WriteAllText(Path("bad.jwcampaign"), json);
+        Assert.Throws<InvalidDataException>(() => CustomCampaignFile.Load(Path("bad.jwcampaign"), false));
+    }
+
+    [Fact]
+    public void NewerCampaignLoadsWhenAllowed() =>
+        Assert.Equal(6, CustomCampaignFile.Load(WriteText("new.jwcampaign", "{\"Name\":\"a\",\"Version\":6,\"Missions\":[]}"), true).Version);
+
+    private string WriteText(string name, string text)
+    {
+        File.WriteAllText(Path(name), text);
+        return Path(name);
+    }
+
+    [Fact]
+    public void RecoveryFileRoundTrips()
+    {
+        Guid weather = Guid.NewGuid();
+        CampaignRecoveryFile recovery = new()
+        {
+            Document = new() { Name = "Draft", Missions = [new() { Name = "M" }] },
+            OriginalPath = "C:/Saga.jwcampaign", Sources = ["a.jwmap"], Selected = 1, SelectedWeather = weather,
+            FoodDraft = new() { Override = true, Balances = ["1", "", "", "", "", "", "", "9"] },
+            ObjectiveDrafts = new() { [0] = new() { Seconds = "60", Food = "x" } }
+        };
+        recovery.Save(Path("r.jwcampaign-recovery"));
+        CampaignRecoveryFile loaded = CampaignRecoveryFile.Load(Path("r.jwcampaign-recovery"));
+        Assert.Equal(("Draft", "M", "C:/Saga.jwcampaign", 1, weather), (loaded.Document.Name, loaded.Document.Missions[0].Name, loaded.OriginalPath, loaded.Selected, loaded.SelectedWeather));
+        Assert.Equal(("9", true, "60"), (loaded.FoodDraft!.Balances[7], loaded.FoodDraft.Override, loaded.ObjectiveDrafts![0].Seconds));
+    }
+
+    [Fact]
+    public void ValidatorReportsABrokenEntity()
+    {
+        Assert.Equal(0, MapIntegrityValidator.Validate(Map()).ErrorCount);
+        MapIntegrityValidator.Result result = MapIntegrityValidator.Validate(Map(entityClass: 0));
+        Assert.Equal((1, "OB slot 1"), (result.ErrorCount, result.Issues[0].Area));
+        Assert.Equal((1, 598), (result.ActiveEntities, result.FreeEntities));
+    }
+
+    [Fact]
+    public void LintWarnsWhenASwitchTargetIsMissing()
+    {
+        CustomMapFile file = FromMap(Map(), "Lint");
+        file.Info.Triggers = [new() { Name = "Sleeper", Enabled = false },
+            new() { Name = "Waker", Activation = "GameStart", Events = [new() { Kind = "EventSwitch", TargetEvent = Guid.NewGuid() }] }];
+        Assert.Contains(Fix166Events.Lint(file), w => w.StartsWith("Scripted event 1 \"Sleeper\"") && w.Contains("never fires"));
+        Assert.Single(file.EventSaveProblems<object>(null));
+    }
+}

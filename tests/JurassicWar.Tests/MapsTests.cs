@@ -1,0 +1,148 @@
+using System.Buffers.Binary;
+using JurassicWar.Core.Formats;
+using JurassicWar.Core.Graphics;
+using JurassicWar.Core.Maps;
+
+namespace JurassicWar.Tests;
+
+public class MapsTests
+{
+    const ushort Blocked = 100;
+
+    // Flags for sets 0-6: every tile walkable except open water and tile 100.
+    static TerrainCatalog Catalog()
+    {
+        var entries = Enumerable.Range(0, 7).Select(set =>
+        {
+            var flags = Enumerable.Repeat((byte)1, 2048).ToArray();
+            foreach (var f in MapGenerator.TransitionFamilies(set).Where(f => f.GroundA == "Water")) foreach (var t in f.SamplesA) flags[t] = 0;
+            flags[Blocked] = 0;
+            return new TrcArchiveWriter.TrcEntryData($"FLAGS{set}", flags, 0);
+        }).ToList();
+        return new TerrainCatalog(new TrcArchive(TrcArchiveWriter.BuildArchive(entries)));
+    }
+
+    // A w×h map of one tile; OB slots 1-20 form the free list.
+    static PwarMap Map(int w, int h, int set = 0, ushort fill = 0)
+    {
+        var gi = new byte[7072];
+        BinaryPrimitives.WriteUInt16LittleEndian(gi.AsSpan(74), (ushort)w);
+        BinaryPrimitives.WriteUInt16LittleEndian(gi.AsSpan(78), (ushort)h);
+        BinaryPrimitives.WriteUInt32LittleEndian(gi.AsSpan(7068), (uint)set);
+        BinaryPrimitives.WriteUInt32LittleEndian(gi.AsSpan(194), 96);
+        var ob = new byte[21 * 96];
+        for (int s = 1; s < 20; s++) BinaryPrimitives.WriteUInt32LittleEndian(ob.AsSpan(s * 96 + 92), (uint)(s + 1) * 96);
+        var map = new PwarMap([], gi, ob, [], [], new byte[256 * 176], [], new byte[256 * 176 * 2], new byte[256 * 176]);
+        for (int y = 0; y < h; y++) for (int x = 0; x < w; x++) map.SetBg(x, y, fill == 0 ? TerrainCatalog.GrassVariants(set)[0] : fill);
+        return map;
+    }
+
+    static byte[] Entity(byte template, byte tribe) { var r = new byte[96]; r[0] = template; r[1] = tribe; r[10] = 50; return r; }
+
+    [Fact]
+    public void GenerateSelectionIsDeterministicAndNeverBlocksAUnit()
+    {
+        var terrain = Catalog();
+        var map = Map(40, 30);
+        MapStartLocations.AddWildlife(map, terrain, new MapPoint(12, 12), Entity(1, 0));
+        var cells = Enumerable.Range(5, 15).SelectMany(y => Enumerable.Range(5, 15).Select(x => new MapPoint(x, y))).ToArray();
+        var a = MapGenerator.GenerateSelection(map, terrain, cells, TerrainFeature.Stone, 7);
+        var b = MapGenerator.GenerateSelection(map, terrain, cells, TerrainFeature.Stone, 7);
+        Assert.NotEmpty(a.Changed);
+        Assert.Equal(a.Background, b.Background);
+        Assert.Equal(a.Changed, b.Changed);
+        // Water over the unit would strand it, so the whole feature is refused.
+        Assert.Throws<InvalidDataException>(() => MapGenerator.GenerateSelection(map, terrain, cells, TerrainFeature.Water, 7));
+    }
+
+    [Fact]
+    public void AutoTileBrushPicksEdgeTilesByCornerMaskAndKeepsOccupiedGroundOpen()
+    {
+        var terrain = Catalog();
+        var map = Map(12, 12);
+        var rules = AutoTileRules.Create(0, terrain);
+        var result = AutoTileBrush.Solve(map, rules, terrain, [new MapPoint(5, 5)], AutoTileGround.Sand);
+        var family = rules.Between(AutoTileGround.Sand, AutoTileGround.Grass)!;
+        var changes = result.Changes.ToDictionary(c => new MapPoint(c.X, c.Y), c => (int)c.New);
+        Assert.Equal(9, changes.Count);
+        Assert.Contains(changes[new MapPoint(5, 5)], rules.Fill(AutoTileGround.Sand).Select(t => (int)t));
+        // The right neighbour shares its west corners (0 and 2) with the sand, so grass
+        // (family B) sits at corners 1 and 3: mask 2 + 8.
+        Assert.Equal(family.Tile(family.B == AutoTileGround.Grass ? 10 : 5), changes[new MapPoint(6, 5)]);
+        Assert.Equal(rules.TileFor([(int)AutoTileGround.Sand, (int)AutoTileGround.Grass, (int)AutoTileGround.Sand, (int)AutoTileGround.Grass], 0), changes[new MapPoint(6, 5)]);
+        var water = AutoTileBrush.Solve(map, rules, terrain, [new MapPoint(5, 5)], AutoTileGround.Water, [new MapPoint(5, 5)]);
+        Assert.Equal([new MapPoint(5, 5)], water.Blocked);
+    }
+
+    [Fact]
+    public void TransitionTilesComposeTakesGroundBWhereTheMaskCornerIsSet()
+    {
+        var a = Enumerable.Repeat((byte)1, 1024).ToArray();
+        var b = Enumerable.Repeat((byte)2, 1024).ToArray();
+        var tile = TransitionTiles.Compose(TransitionTiles.Geometric(1), a, b, [], false);
+        Assert.Equal(2, tile[0]);
+        Assert.Equal(1, tile[1023]);
+        Assert.Throws<ArgumentException>(() => TransitionTiles.Compose(TransitionTiles.Geometric(1), a[..10], b, [], false));
+    }
+
+    [Fact]
+    public void TerrainPassabilitySortsTilesAndBlocksTilesPastTheSet()
+    {
+        var terrain = Catalog();
+        var colours = Enumerable.Range(0, 256).Select(i => i == 1 ? new Rgba32(0, 0, 200, 255) : new Rgba32(120, 200, 40, 255)).ToArray();
+        var pixels = new byte[2048 * 1024];
+        var water = (ushort)MapGenerator.TransitionFamilies(0).First(f => f.GroundA == "Water").SamplesA[0];
+        pixels.AsSpan(water * 1024, 1024).Fill(1);
+        var kinds = new TerrainPassability(terrain, 0, pixels, new PwarPalette(colours));
+        ushort grass = TerrainCatalog.GrassVariants(0)[0];
+        Assert.Equal(PassabilityKind.Open, kinds.Kind(grass));
+        Assert.Equal(PassabilityKind.Water, kinds.Kind(water));
+        Assert.Equal(PassabilityKind.Blocked, kinds.Kind(Blocked));
+        Assert.Equal(PassabilityKind.Decoration, kinds.Kind((ushort)(grass | 0x0800)));
+        // The flags say walkable, but 591 and up lie past the set's usable tiles.
+        Assert.Equal(PassabilityKind.Blocked, kinds.Kind(600));
+        Assert.False(terrain.Walkable(0, 600));
+    }
+
+    [Fact]
+    public void StartsAreReadAddedAndMoved()
+    {
+        var terrain = Catalog();
+        var template = Map(20, 20);
+        MapStartLocations.AddWildlife(template, terrain, new MapPoint(4, 5), Entity(MapStartLocations.Hut, 0));
+        MapStartLocations.AddWildlife(template, terrain, new MapPoint(5, 9), Entity(3, 0));
+        var map = Map(40, 40);
+        map.SetBg(30, 30, Blocked);
+        MapStartLocations.Add(map, terrain, 2, new MapPoint(20, 10), new StartTemplates(template, template, null));
+        var start = Assert.Single(MapStartLocations.Read(map));
+        Assert.Equal((2, new MapPoint(20, 14), new MapPoint(19, 10), 2), (start.Tribe, start.Player, start.Base, start.Entities));
+        MapStartLocations.Move(map, terrain, 2, new MapPoint(25, 20), StartMoveScope.StartingArmy);
+        start = MapStartLocations.Read(map)[0];
+        Assert.Equal((new MapPoint(25, 20), new MapPoint(24, 16)), (start.Player, start.Base));
+        Assert.Throws<InvalidDataException>(() => MapStartLocations.Move(map, terrain, 2, new MapPoint(30, 30), StartMoveScope.Player));
+        Assert.Throws<InvalidDataException>(() => MapStartLocations.Add(map, terrain, 3, new MapPoint(30, 26), new StartTemplates(template, template, null)));
+    }
+
+    [Fact]
+    public void TilesetConversionMovesTilesByRoleAndKeepsUpperBits()
+    {
+        var terrain = Catalog();
+        var map = Map(4, 4);
+        map.SetBg(1, 1, (ushort)(TerrainCatalog.GrassVariants(0)[1] | 0x1000));
+        map.SetBg(2, 2, 1500);
+        var bg = new PwarMap(map.SI, map.GI, map.OB, map.OI, map.OM, map.BI, map.EV, new TerrainTilesetConversion(terrain).ConvertBackground(map, 2), map.MO);
+        Assert.Equal(TerrainCatalog.GrassVariants(2)[0], bg.GetBg(0, 0));
+        Assert.Equal(TerrainCatalog.GrassVariants(2)[1] | 0x1000, bg.GetBg(1, 1));
+        Assert.Equal(1500, bg.GetBg(2, 2));
+        Assert.Throws<InvalidDataException>(() => new TerrainTilesetConversion(terrain).ConvertTile(1500, 0, 2));
+    }
+
+    [Fact]
+    public void MapLargerThan256By176IsRefused()
+    {
+        var gi = new byte[80];
+        BinaryPrimitives.WriteUInt16LittleEndian(gi.AsSpan(74), 257);
+        BinaryPrimitives.WriteUInt16LittleEndian(gi.AsSpan(78), 100);
+        Assert.Throws<InvalidDataException>(() => new PwarMap([], gi, [], [], [], [], [], [], []));
+    }
+}
