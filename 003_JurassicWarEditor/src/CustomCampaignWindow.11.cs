@@ -165,7 +165,7 @@ internal sealed partial class CustomCampaignWindow : UserControl
     /// Creates the creation guide if it is absent. The path is stored fully resolved, so a relative
     /// path is fixed against the current directory at this moment.
     /// </summary>
-    private static void RecordPreview(CustomCampaignFile document, ref (Guid revision, string path, string kind) output)
+    private static void RecordPreview(CustomCampaignFile document, ref (string revision, string path, string kind) output)
     {
         var guide = document.CreationGuide ??= new();
         guide.DeliveryRevision = output.revision;
@@ -176,7 +176,7 @@ internal sealed partial class CustomCampaignWindow : UserControl
     /// Rewrites the snapshot's JSON so the undo history carries the same delivery record. All other
     /// snapshot fields are kept as they are.
     /// </summary>
-    private static State RecordPreview(State history, ref (Guid revision, string path, string kind) output)
+    private static State RecordPreview(State history, ref (string revision, string path, string kind) output)
     {
         var document = JsonSerializer.Deserialize<CustomCampaignFile>(history.Json)!;
         RecordPreview(document, ref output);

@@ -12,7 +12,6 @@ using JurassicWar.Core.Graphics;
 using JurassicWar.Core.Maps;
 using JurassicWar.Editor.Combat;
 using JurassicWar.Editor.Localization;
-using JurassicWar.Editor.Validation;
 using Application = System.Windows.Application;
 using MediaColor = System.Windows.Media.Color;
 using MediaPoint = System.Windows.Point;
