@@ -31,19 +31,19 @@ public sealed partial class AssetPackStudio:Window
         {
             // Payload arrays are keyed by reference identity, not content. This lets the running
             // total be adjusted per state as entries are dropped, instead of being recomputed.
-            var budget=new Budget{counts=new Dictionary<byte[],int>(ReferenceEqualityComparer.Instance)};
+            var budget=new PayloadAggregate{counts=new Dictionary<byte[],int>(ReferenceEqualityComparer.Instance)};
             // The current state is counted too, so its bytes count against the cap even though it
             // is never removed.
-            foreach(var state in _assetUndo.Concat(_assetRedo).Append(_assetHistoryCurrent!).Where(s=>s!=null))AddPayloads(state,1,ref budget);
+            foreach(var state in _assetUndo.Concat(_assetRedo).Append(_assetHistoryCurrent!).Where(s=>s!=null))AccumulatePayloads(state,1,ref budget);
             // Oldest entries are at index 0 and go first. The Count>0 test ends the loop once the
             // stack is empty, even if the current state alone still exceeds the cap.
             while(_assetUndo.Count>HistoryLimit||(_assetUndo.Count>0&&budget.total>historyCap))
             {
-                AddPayloads(_assetUndo[0],-1,ref budget);_assetUndo.RemoveAt(0);
+                AccumulatePayloads(_assetUndo[0],-1,ref budget);_assetUndo.RemoveAt(0);
             }
             while(_assetRedo.Count>HistoryLimit||(_assetRedo.Count>0&&budget.total>historyCap))
             {
-                AddPayloads(_assetRedo[0],-1,ref budget);_assetRedo.RemoveAt(0);
+                AccumulatePayloads(_assetRedo[0],-1,ref budget);_assetRedo.RemoveAt(0);
             }
             return;
         }

@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using JurassicWar.Core.Assets;
 using JurassicWar.Core.Formats;
 using JurassicWar.Core.Graphics;
 using JurassicWar.Core.Maps;

@@ -10,7 +10,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using JurassicWar.Core.Assets;
 using JurassicWar.Core.Formats;
 using JurassicWar.Core.Graphics;
 using JurassicWar.Core.Maps;

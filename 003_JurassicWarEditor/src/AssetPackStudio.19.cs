@@ -181,9 +181,9 @@ public sealed partial class AssetPackStudio : Window
             var dialog = new Microsoft.Win32.SaveFileDialog { Filter = "Jurassic creation|*.jwassets;*.zip", FileName = "asset-pack.jwassets" };
             // Cancelling returns before LockWorkflow, so there is nothing to unlock.
             if (dialog.ShowDialog(this) != true) return;
-            LockWorkflow(); ApplyPropertyError.Clear();
-            // ExportCopy takes _packPath as its source, so the pack is saved first.
-            try { await SaveAsync(); await Task.Run(() => AssetPackAuthoring.ExportCopy(_packPath, dialog.FileName)); _status.Text = "Saved a separate copy of the current pack."; }
+            LockWorkflow(); _workflowProblem.Text = "";
+            // ExportCopy takes _path as its source, so the pack is saved first.
+            try { await SaveAsync(); await Task.Run(() => AssetPackAuthoring.ExportCopy(_path, dialog.FileName)); _status.Text = "Saved a separate copy of the current pack."; }
             catch (Exception error) when (AssetStorageError(error)) { _workflowProblem.Text = RecoveryInstructions($"Could not save the separate copy: {error.Message}"); _status.Text = "Could not save the separate copy."; if (Selected is { } currentAfterFailure) SelectAsset(currentAfterFailure); }
             finally { UnlockWorkflow(); if (before is not null) SelectAsset(before); }
         }) });

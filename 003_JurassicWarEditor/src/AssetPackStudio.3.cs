@@ -185,7 +185,7 @@ public sealed partial class AssetPackStudio : Window {
             }
         };
         _artworkViewport.SizeChanged += (_, _) => ShowFrame(false);
-        _loopScrub.ValueChanged += LoopScrubValueChanged;
+        _loopScrub.ValueChanged += LoopScrubChanged;
         // Focusing an offset field stops playback, so the frame being edited stays on screen.
         foreach (var field in new[] { _pivotX, _pivotY, _flipX, _flipY }) field.PreviewGotKeyboardFocus += (_, _) => _play.IsChecked = false;
         BindArtworkWorkflow();
@@ -227,7 +227,7 @@ public sealed partial class AssetPackStudio : Window {
             // Elapsed milliseconds become whole 55 ms ticks, the same unit as the ticks-per-frame
             // field.
             _previewTicks = PhasedPreviewTicks((int)(_previewClock.ElapsedMilliseconds / 55), _posePreviewTicks);
-            ShowFrame(preserveScrub: false);
+            ShowFrame(false);
             return;
         }
         for (int s = 0; s < steps; s++) {
@@ -238,7 +238,7 @@ public sealed partial class AssetPackStudio : Window {
                 if (s == steps - 1) {
                     if (Fix166Assets.Pack166 && SelectedClip is { Once: true } clip)
                         _previewTicks = Math.Min(_previewTicks, Math.Max(1, clip.Frames.Sum(f => f.Ticks)) - 1);
-                    ShowFrame(preserveScrub: false);
+                    ShowFrame(false);
                 }
             } else if (_previewTicks % 3 == 0) {
                 _frames.SelectedIndex = (_frames.SelectedIndex + 1) % _frames.Items.Count;
@@ -261,7 +261,7 @@ public sealed partial class AssetPackStudio : Window {
         }
         _artworkTimingDirty = true;
         CommitArtworkDraft();
-        ShowFrame(preserveScrub: false);
+        ShowFrame(false);
     }
 
     void AlignArtworkFeet() {

@@ -570,3 +570,13 @@ public sealed partial class AssetPackStudio : Window
     private static string RecoveryInstructions(string message) =>
         $"{message} Your edits are still open here, and a recovery draft is kept in {AssetRecoveryDirectory}; choose Pack → Recover local draft… to reopen it.";
 }
+
+public sealed partial class AssetPackStudio
+{
+    /// <summary>History payloads counted by reference: each array's bytes count once in total.</summary>
+    private struct PayloadAggregate
+    {
+        internal Dictionary<byte[], int> counts;
+        internal long total;
+    }
+}
