@@ -1,0 +1,97 @@
+using JurassicWar.Editor;
+using JurassicWar.Editor.Combat;
+using JurassicWar.Editor.Localization;
+
+namespace JurassicWar.Tests;
+
+// Editor classes that use no WPF, compiled into the tests by link.
+public class EditorTests
+{
+    static string TempFolder()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "jw-editor-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        return folder;
+    }
+
+    [Fact]
+    public void GameNamesLabelKnownAndUnknownIds()
+    {
+        Assert.Equal("Velociraptor", GameNames.GetUnitLabel(9));
+        Assert.Equal("Building 2A", GameNames.GetBuildingLabelHex(42));
+        Assert.Equal("Tribe 9", GameNames.GetTribeLabel(9));
+    }
+
+    [Fact]
+    public void EveryCreationGuideEndsWithCheckSaveAndTest()
+    {
+        foreach (var guide in CreationCatalog.All)
+        {
+            var keys = guide.Steps.Select(s => s.Key).ToArray();
+            Assert.Equal("check", keys[^(guide.Asset ? 4 : 3)]);
+            Assert.Equal(CreationEvidence.Automatic, guide.Steps.Single(s => s.Key == "save").Evidence);
+            Assert.Equal("test", keys[^1]);
+        }
+        Assert.Equal("attach", CreationCatalog.Get("units").Steps[^2].Key);
+        Assert.Throws<InvalidOperationException>(() => CreationCatalog.Get("nope"));
+    }
+
+    [Fact]
+    public void LanguagePreferenceRoundTripsAndIgnoresBrokenFiles()
+    {
+        var path = Path.Combine(TempFolder(), "editor-language.json");
+        Assert.True(EditorLanguagePreference.TryWrite(path, "German", out _));
+        Assert.Equal("German", EditorLanguagePreference.Read(path));
+        File.WriteAllText(path, "{not json");
+        Assert.Null(EditorLanguagePreference.Read(path));
+    }
+
+    [Fact]
+    public async Task RetiredPlaytestProfileIsRemovedWithoutReceipt()
+    {
+        var game = TempFolder();
+        var id = Guid.NewGuid().ToString("N");
+        Assert.False(await PlaytestSnapshotCleanup.RemoveProfileAsync(game, id));
+        var profiles = Directory.CreateDirectory(Path.Combine(game, "Profiles")).FullName;
+        File.WriteAllText(Path.Combine(profiles, id + ".jwstudio"), "profile");
+        Assert.True(await PlaytestSnapshotCleanup.RemoveProfileAsync(game, id));
+        Assert.Empty(Directory.GetFiles(profiles));
+    }
+
+    [Fact]
+    public void VictoryConditionsAreReadFromTheLeDataObject()
+    {
+        // A minimal LE image: one object based at 0x36000 whose page starts at file offset 0x100,
+        // so the victory table (0x36A60) sits at 0xB60.
+        var exe = new byte[0xC00];
+        exe[0] = (byte)'M'; exe[1] = (byte)'Z';
+        BitConverter.TryWriteBytes(exe.AsSpan(0x3C), 0x40);
+        exe[0x40] = (byte)'L'; exe[0x41] = (byte)'E';
+        BitConverter.TryWriteBytes(exe.AsSpan(0x40 + 0x28), 0x1000);
+        BitConverter.TryWriteBytes(exe.AsSpan(0x40 + 0x40), 0x90);
+        BitConverter.TryWriteBytes(exe.AsSpan(0x40 + 0x44), 1);
+        BitConverter.TryWriteBytes(exe.AsSpan(0x40 + 0x80), 0x100);
+        foreach (var (offset, value) in new[] { (0, 0x1000), (4, 0x36000), (12, 1), (16, 1) })
+            BitConverter.TryWriteBytes(exe.AsSpan(0xD0 + offset), value);
+        BitConverter.TryWriteBytes(exe.AsSpan(0xB60), 0x7B42);
+        BitConverter.TryWriteBytes(exe.AsSpan(0xB64), 0x17989);
+        var path = Path.Combine(TempFolder(), "PWAR.EXE");
+        File.WriteAllBytes(path, exe);
+
+        Assert.True(PwarExeVictoryConditions.TryReadVictoryConditions(path, 2, out var conditions, out _));
+        Assert.Equal("Eliminate Kanoose (no units)", conditions[0].Label);
+        Assert.StartsWith("Food victory", conditions[1].Label);
+        File.WriteAllBytes(path, new byte[0x100]);
+        Assert.False(PwarExeVictoryConditions.TryReadVictoryConditions(path, 2, out conditions, out var error));
+        Assert.Empty(conditions);
+        Assert.Contains("not an LE executable", error);
+    }
+
+    [Fact]
+    public void CombatCatalogRefusesAnUnverifiedExecutable()
+    {
+        var path = Path.Combine(TempFolder(), "PWAR.EXE");
+        File.WriteAllBytes(path, [1, 2, 3]);
+        Assert.Throws<InvalidDataException>(() => new CombatCatalog(path));
+    }
+}
