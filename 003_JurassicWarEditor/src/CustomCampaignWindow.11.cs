@@ -1,5 +1,6 @@
 using JurassicWar.Core;
 using JurassicWar.Core.Maps;
+using System.IO;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
@@ -139,7 +140,7 @@ internal sealed partial class CustomCampaignWindow : UserControl
     /// The resource number is padded to three digits, e.g. 7 gives "007 · Name · Scope".
     /// </summary>
     private sealed record MissionSoundRow(int Resource, string Name, string Scope, CustomAssetPack.Sound Sound)
-    { public override string ToString() => $"{Resource:000} · {Name} · {Scope}"; }
+    { public string Text => ToString(); public override string ToString() => $"{Resource:000} · {Name} · {Scope}"; }
     /// <summary>
     /// A background result may be applied only if it was not cancelled, no newer dependency
     /// revision was started, the same mission object is still selected, and its source path has not

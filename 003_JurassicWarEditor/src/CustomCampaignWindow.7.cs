@@ -44,7 +44,7 @@ internal sealed partial class CustomCampaignWindow : UserControl
         // For "balances", focus the first tribe box whose text is not a whole number from 0 to
         // 65535. If every box is valid, fall back to the player's box; Math.Max keeps index -1 (no
         // tribe chosen) at box 0.
-        FrameworkElement field=r.Field switch{"overview"=>_name,"briefing"=>_briefing,"title"=>_title,"capture"=>_captureTarget,"player"=>_tribe,"sound"=>_missionSounds,"food"=>_foodTarget,"seconds"=>_seconds,"enemy"=>_targetTribe,"item"=>_requiredItem,"construction"=>_constructionGoal,"difficulty"=>_difficulty,"balances"=>_foodBalances.FirstOrDefault(b=>!uint.TryParse(b.Text,out uint v)||v>65535)??_foodBalances[Math.Max(0,_tribe.SelectedIndex)],"weatherRegion"=>_weatherRegion,"weatherSeconds"=>_weatherSeconds,"weather"=>_weatherName,"map"=>_repairMapButton??_dependencyChip,_=>_objective};
+        FrameworkElement field=r.Field switch{"overview"=>_name,"briefing"=>_briefing,"title"=>_title,"capture"=>_captureTarget,"player"=>_tribe,"sound"=>_missionSounds,"food"=>_foodTarget,"seconds"=>_seconds,"enemy"=>_targetTribe,"item"=>_requiredItem,"construction"=>_constructionGoal,"difficulty"=>_difficulty,"balances"=>_foodBalances.FirstOrDefault(b=>!uint.TryParse(b.Text,out uint v)||v>65535)??_foodBalances[Math.Max(0,_tribe.SelectedIndex)],"weatherRegion"=>_weatherRegion,"weatherSeconds"=>_weatherSeconds,"weather"=>_weatherName,"map"=>(FrameworkElement?)_repairMapButton??_dependencyChip,_=>_objective};
         // If the chosen balance card is hidden as inactive, show inactive cards so the focused box
         // is actually on screen.
         if(r.Field=="balances"&&field is TextBox balance) { int i=Array.IndexOf(_foodBalances,balance); if(i>=0&&!_foodCardList.Children.Contains(_foodCards[i])) _showInactiveFood.IsChecked=true; }
@@ -133,7 +133,7 @@ internal sealed partial class CustomCampaignWindow : UserControl
     /// The first living tribe is treated as the player, and the result is the first other living
     /// tribe. Examples: [2,5] gives 5; [1] gives 0; an empty list gives player 0 and result 1.
     /// </summary>
-    internal static int DefaultTargetTribe(IReadOnlyList<int> living) { int player=living.Count>0?living[0]:0; return living.Where(t=>t!=player).Cast<int?>().FirstOrDefault()??(player==1?0:1); }
+    internal static int DefaultTargetTribe(IEnumerable<int> living) { int player=living.FirstOrDefault(); return living.Where(t=>t!=player).Cast<int?>().FirstOrDefault()??(player==1?0:1); }
     private void BindCaptureChoices() => RefreshDependency();
     private void BindCaptureChoicesFromMap(CustomMapFile? map)
     {

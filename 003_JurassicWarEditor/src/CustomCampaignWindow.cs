@@ -145,7 +145,7 @@ internal sealed partial class CustomCampaignWindow : UserControl
     private string? _guideMapTool;
     // Guide decoding may run on a background thread. Each cache hit is one immutable value containing the
     // map's source snapshot (modified time, size, selected-folder fingerprint) and the decoded result.
-    private readonly ConcurrentDictionary<string, (long Modified, long Size, string DependencyFingerprint, CampaignGuideMission State)> _guideMapCache = new(StringComparer.OrdinalIgnoreCase);
+    private readonly ConcurrentDictionary<string, (long Modified, long Length, string DependencyFingerprint, CampaignGuideMission Mission)> _guideMapCache = new(StringComparer.OrdinalIgnoreCase);
     private long _campaignIssueNavigation;
     private readonly Dictionary<CustomCampaignFile.Mission, CampaignRecoveryFile.ObjectiveForm> _objectiveDrafts = [];
     private readonly TextBox _foodTarget;
