@@ -94,4 +94,25 @@ public class EditorTests
         File.WriteAllBytes(path, [1, 2, 3]);
         Assert.Throws<InvalidDataException>(() => new CombatCatalog(path));
     }
+
+    [Fact]
+    public void CommandLineNamesAtMostOneDocument()
+    {
+        var request = DocumentShell.ParseArguments(["--language", "de", "world.jwmap"]);
+        Assert.Equal(Path.GetFullPath("world.jwmap"), request!.Path);
+        Assert.False(request.OpenEditor);
+        Assert.True(DocumentShell.ParseArguments(["--open-editor", "a.jwcampaign"])!.OpenEditor);
+        Assert.Null(DocumentShell.ParseArguments(["--game", "x.jwmap"]));
+        Assert.Throws<InvalidDataException>(() => DocumentShell.ParseArguments(["a.jwmap", "b.jwrules"]));
+        Assert.Throws<InvalidDataException>(() => DocumentShell.ParseArguments(["--content", "notes.txt"]));
+    }
+
+    [Fact]
+    public void ReinforcementTemplateSpawnsCrittersForWildlife()
+    {
+        var trigger = EventWorkflowModel.Template(1, 2, 10, 12, 4, 4, 15);
+        Assert.Equal("Timer", trigger.Activation);
+        Assert.StartsWith("Spawn Brachiosaurus for Wildlife at 10, 12", EventWorkflowModel.ActionSummary(trigger.Events[0]));
+        Assert.Equal(2, EventWorkflowModel.Template(1, 2, 10, 12, 4, 4, 9).Events[0].SpawnOwner);
+    }
 }
