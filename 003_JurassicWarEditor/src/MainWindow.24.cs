@@ -18,7 +18,7 @@ namespace JurassicWar.Editor;
 
 public partial class MainWindow
 {
-    private sealed partial class aaq
+    private sealed partial class EventEditor
     {
         internal bool ApplyDraft(bool refresh = true)
         {
@@ -28,21 +28,21 @@ public partial class MainWindow
             {
                 return true;
             }
-            // A pending action edit is written into the draft before the draft is checked. If idm
+            // A pending action edit is written into the draft before the draft is checked. If BuildAction
             // gives null, nothing is applied and the draft stays dirty.
             if (actionDirty && editingAction >= 0 && editingAction < draft.Events.Count)
             {
-                CustomMapFile.TriggerEvent action = idm(false);
+                CustomMapFile.TriggerEvent action = BuildAction(false);
                 if (action == null)
                 {
                     return false;
                 }
-                icy(editingAction, action);
+                ReplaceActionItem(editingAction, action);
                 actionDirty = false;
             }
             // Fields for conditions other than the chosen one are reset to their defaults before
-            // ife checks the draft.
-            string condition = ibk();
+            // CommitDraft checks the draft.
+            string condition = SelectedCondition();
             if (condition != "Area")
             {
                 units.Text = "0";
@@ -57,7 +57,7 @@ public partial class MainWindow
                 buildingType.Text = "27";
                 requiredCount.Text = "1";
             }
-            if (!ife(draft))
+            if (!CommitDraft(draft))
             {
                 // The most specific message wins: a missing map target, a missing source event,
                 // then a missing custom unit. After that comes the detailed DraftProblem text when
@@ -67,7 +67,7 @@ public partial class MainWindow
             }
             // The draft replaces the trigger with the same Id. If that trigger is no longer in the
             // map, nothing is applied.
-            int index = iaa._customMapInfo.Triggers.FindIndex((CustomMapFile.TriggerBox t) => t.Id == draft.Id);
+            int index = host._customMapInfo.Triggers.FindIndex((CustomMapFile.TriggerBox t) => t.Id == draft.Id);
             if (index < 0)
             {
                 return false;
@@ -75,21 +75,21 @@ public partial class MainWindow
             CustomMapFile.TriggerBox applied = WorldRules.Copy(draft);
             // The undo snapshot is taken before the trigger is replaced, so map Undo restores the
             // previous event.
-            iaa.RecordUndoSnapshot(iaa._currentMapKey);
-            iaa._customMapInfo.Triggers[index] = applied;
+            host.RecordUndoSnapshot(host._currentMapKey);
+            host._customMapInfo.Triggers[index] = applied;
             // The version never goes down. It takes the newest format the map uses. Without one,
             // it is 8 if any action is a RevealFog with RevealSeconds above zero, otherwise 5.
-            iaa._customMapInfo.Version = Math.Max(iaa._customMapInfo.Version, CustomMapFile.UsesFormat16(iaa._customMapInfo) ? OiEntrySize : CustomMapFile.UsesFormat15(iaa._customMapInfo) ? ScreenTilesHigh166 : CustomMapFile.UsesFormat14(iaa._customMapInfo) ? 14 : CustomMapFile.UsesFormat13(iaa._customMapInfo) ? 13 : CustomMapFile.UsesFormat12(iaa._customMapInfo) ? 12 : CustomMapFile.UsesFormat11(iaa._customMapInfo) ? 11 : draft.Events.Any((CustomMapFile.TriggerEvent e) => e.Kind == "RevealFog" && e.RevealSeconds > 0) ? 8 : 5);
+            host._customMapInfo.Version = Math.Max(host._customMapInfo.Version, CustomMapFile.UsesFormat16(host._customMapInfo) ? OiEntrySize : CustomMapFile.UsesFormat15(host._customMapInfo) ? ScreenTilesHigh166 : CustomMapFile.UsesFormat14(host._customMapInfo) ? 14 : CustomMapFile.UsesFormat13(host._customMapInfo) ? 13 : CustomMapFile.UsesFormat12(host._customMapInfo) ? 12 : CustomMapFile.UsesFormat11(host._customMapInfo) ? 11 : draft.Events.Any((CustomMapFile.TriggerEvent e) => e.Kind == "RevealFog" && e.RevealSeconds > 0) ? 8 : 5);
             // Rules always follow the version just chosen, so this must stay after the version
             // update.
-            iaa._customMapInfo.Rules = CustomMapFile.RulesFor(iaa._customMapInfo.Version);
-            string message = "Event applied · map Undo restores the previous event." + (CustomMapFile.UsesFormat16(iaa._customMapInfo) ? "\n" + AnimatedPortraits.Native170Notice : CustomMapFile.UsesFormat15(iaa._customMapInfo) ? "\n" + Fix166Events.Native166Notice : CustomMapFile.UsesFormat14(iaa._customMapInfo) ? "\n" + Format14Notice : CustomMapFile.UsesFormat13(iaa._customMapInfo) ? "\n" + Format13Notice : CustomMapFile.UsesFormat12(iaa._customMapInfo) ? "\n" + Format12Notice : CustomMapFile.UsesFormat11(iaa._customMapInfo) ? "\nThis map uses scripted-event features of map format 11: it needs game 1.12.140 or newer." : "");
+            host._customMapInfo.Rules = CustomMapFile.RulesFor(host._customMapInfo.Version);
+            string message = "Event applied · map Undo restores the previous event." + (CustomMapFile.UsesFormat16(host._customMapInfo) ? "\n" + AnimatedPortraits.Native170Notice : CustomMapFile.UsesFormat15(host._customMapInfo) ? "\n" + Fix166Events.Native166Notice : CustomMapFile.UsesFormat14(host._customMapInfo) ? "\n" + Format14Notice : CustomMapFile.UsesFormat13(host._customMapInfo) ? "\n" + Format13Notice : CustomMapFile.UsesFormat12(host._customMapInfo) ? "\n" + Format12Notice : CustomMapFile.UsesFormat11(host._customMapInfo) ? "\nThis map uses scripted-event features of map format 11: it needs game 1.12.140 or newer." : "");
             if (JurassicWar.Core.Maps.Fix166Events.EventChecks)
             {
-                List<(int, string)> problems = iaa.EventSaveProblems(customUnits);
+                List<(int, string)> problems = host.EventSaveProblems(customUnits);
                 // needsRepair holds the Ids of every trigger that has a save problem, not only
                 // this one. Problems with an index outside the trigger list are left out of it.
-                needsRepair = problems.Where(((int, string) p) => p.Item1 >= 0 && p.Item1 < iaa._customMapInfo.Triggers.Count).Select(((int, string) p) => iaa._customMapInfo.Triggers[p.Item1].Id).ToHashSet();
+                needsRepair = problems.Where(((int, string) p) => p.Item1 >= 0 && p.Item1 < host._customMapInfo.Triggers.Count).Select(((int, string) p) => host._customMapInfo.Triggers[p.Item1].Id).ToHashSet();
                 // Problems with a negative index belong to the whole map, so they are shown with
                 // this event's own problems.
                 List<string> ownProblems = problems.Where(((int, string) p) => p.Item1 == index || p.Item1 < 0).Select(((int, string) p) => p.Item2).ToList();
@@ -102,7 +102,7 @@ public partial class MainWindow
             {
                 // Only warnings for this event's line prefix, plus the general "Scripted events "
                 // lines, are shown.
-                List<string> warnings = iaa.EventWarningLines(-1).Where((string w) => w.StartsWith(JurassicWar.Core.Maps.Fix166Events.EventLinePrefix(index), StringComparison.Ordinal) || w.StartsWith("Scripted events ", StringComparison.Ordinal)).ToList();
+                List<string> warnings = host.EventWarningLines(-1).Where((string w) => w.StartsWith(JurassicWar.Core.Maps.Fix166Events.EventLinePrefix(index), StringComparison.Ordinal) || w.StartsWith("Scripted events ", StringComparison.Ordinal)).ToList();
                 if (warnings.Count > 0)
                 {
                     message = message + "\nWarnings (the map saves, but the game may play this differently than you expect):\n" + string.Join("\n", warnings);
@@ -110,7 +110,7 @@ public partial class MainWindow
             }
             else
             {
-                message += iaa.EventWarningText();
+                message += host.EventWarningText();
             }
             // dirty is cleared only here, after every check has passed. Each earlier false return
             // leaves the changes pending.
@@ -118,7 +118,7 @@ public partial class MainWindow
             feedback.Text = message;
             if (refresh)
             {
-                ict(new Guid?(draft.Id), false);
+                RefreshEvents(new Guid?(draft.Id), false);
             }
             else
             {
@@ -130,23 +130,23 @@ public partial class MainWindow
                         item.Tag = applied;
                         item.Content = ShownBlock172(new TextBlock
                         {
-                            Text = ico(applied),
+                            Text = CardText(applied),
                             TextWrapping = TextWrapping.Wrap
                         }, true);
                     }
                 }
             }
-            iaa.RenderTriggerBoxes();
-            iaa.UpdateDocumentStatus();
+            host.RenderTriggerBoxes();
+            host.UpdateDocumentStatus();
             return true;
         }
         internal bool MatchesDraft (CustomMapFile.TriggerBox t) => t.Id == draft.Id;
-        internal bool IsKnownTrigger (ValueTuple<int, string> p) => p.Item1 >= 0 && p.Item1 < iaa._customMapInfo.Triggers.Count;
-        internal System.Guid TriggerIdAt (ValueTuple<int, string> p) => iaa._customMapInfo.Triggers[p.Item1].Id;
+        internal bool IsKnownTrigger (ValueTuple<int, string> p) => p.Item1 >= 0 && p.Item1 < host._customMapInfo.Triggers.Count;
+        internal System.Guid TriggerIdAt (ValueTuple<int, string> p) => host._customMapInfo.Triggers[p.Item1].Id;
 
         internal string DraftProblem()
         {
-            string condition = ibk();
+            string condition = SelectedCondition();
             // The name must not be blank and may be at most 64 characters.
             if (string.IsNullOrWhiteSpace(name.Text) || name.Text.Length > 64) {
                 return DraftNameProblem;
@@ -155,13 +155,13 @@ public partial class MainWindow
             if (draft == null || draft.Events.Count < 1 || draft.Events.Count > chb ()) {
                 return DraftActionsProblem;
             }
-            if (cha (condition, draft.Events.Select ((CustomMapFile.TriggerEvent ev) => ev.UsesRegion)) || ibj (condition)) {
+            if (cha (condition, draft.Events.Select ((CustomMapFile.TriggerEvent ev) => ev.UsesRegion)) || UsesItemRegion (condition)) {
                 int[] rect = coords.Text.Split (',').Select ((string p) => int.TryParse (p.Trim (), out int value) ? value : -1).ToArray ();
                 // The rectangle is x, y, width, height, and any piece that fails to parse becomes
                 // -1 so it fails the bounds test. The right and bottom edges are checked as x >
                 // Width - w rather than x + w > Width, so a large value cannot overflow. On a
                 // 100×80 map, "90,0,10,5" passes and "91,0,10,5" fails.
-                if (rect.Length != 4 || rect [0] < 0 || rect [1] < 0 || rect [2] < 1 || rect [3] < 1 || rect [2] > iaa._currentMap.Width || rect [3] > iaa._currentMap.Height || rect [0] > iaa._currentMap.Width - rect [2] || rect [1] > iaa._currentMap.Height - rect [3]) {
+                if (rect.Length != 4 || rect [0] < 0 || rect [1] < 0 || rect [2] < 1 || rect [3] < 1 || rect [2] > host._currentMap.Width || rect [3] > host._currentMap.Height || rect [0] > host._currentMap.Width - rect [2] || rect [1] > host._currentMap.Height - rect [3]) {
                     return DraftRegionProblem;
                 }
             }
@@ -267,7 +267,7 @@ public partial class MainWindow
     {
         public bool quiet;
         public System.Guid switched;
-        public MainWindow.aaq editorState;
+        public MainWindow.EventEditor editorState;
 
         /// <summary>
         /// Always returns null, so callers can return its result as the failed event. The message
@@ -306,7 +306,7 @@ public partial class MainWindow
         public TextBox box;
         public Window editor;
         public System.Guid id;
-        public MainWindow.aaq editorState;
+        public MainWindow.EventEditor editorState;
 
         internal void OnApplyClick (object a, RoutedEventArgs b) {
             List<CustomMapFile.Counter> counters = MainWindow.ParseCounters (box.Text);
@@ -317,14 +317,14 @@ public partial class MainWindow
                 return;
             }
             // The undo snapshot comes before the manifest is created or changed.
-            editorState.iaa.RecordUndoSnapshot (editorState.iaa._currentMapKey);
-            if (editorState.iaa._customMapInfo == null) {
-                editorState.iaa._customMapInfo = new CustomMapFile.Manifest ();
+            editorState.host.RecordUndoSnapshot (editorState.host._currentMapKey);
+            if (editorState.host._customMapInfo == null) {
+                editorState.host._customMapInfo = new CustomMapFile.Manifest ();
             }
-            MainWindow.ApplyCounters (editorState.iaa._customMapInfo, counters);
+            MainWindow.ApplyCounters (editorState.host._customMapInfo, counters);
             // Only formats 15 and 16 raise the version here. Otherwise it stays as it was.
-            editorState.iaa._customMapInfo.Version = Math.Max (editorState.iaa._customMapInfo.Version, CustomMapFile.UsesFormat16 (editorState.iaa._customMapInfo) ? OiEntrySize : CustomMapFile.UsesFormat15 (editorState.iaa._customMapInfo) ? ScreenTilesHigh166 : editorState.iaa._customMapInfo.Version);
-            editorState.iaa._customMapInfo.Rules = CustomMapFile.RulesFor (editorState.iaa._customMapInfo.Version);
+            editorState.host._customMapInfo.Version = Math.Max (editorState.host._customMapInfo.Version, CustomMapFile.UsesFormat16 (editorState.host._customMapInfo) ? OiEntrySize : CustomMapFile.UsesFormat15 (editorState.host._customMapInfo) ? ScreenTilesHigh166 : editorState.host._customMapInfo.Version);
+            editorState.host._customMapInfo.Rules = CustomMapFile.RulesFor (editorState.host._customMapInfo.Version);
             // Setting DialogResult closes the counter window as accepted.
             editor.DialogResult = true;
         }
@@ -352,19 +352,19 @@ public partial class MainWindow
         public CustomMapFile.EntityTarget target;
         public ComboBox box;
         public string none;
-        public MainWindow.aaq editorState;
+        public MainWindow.EventEditor editorState;
 
         internal void OnMapRegionPicked (int x, int y, int w, int h) {
-            int slot = editorState.iaa.NearestEventEntity(x, y, target);
+            int slot = editorState.host.NearestEventEntity(x, y, target);
             // Slot 0 means nothing suitable was found near the click.
             if (slot == 0) {
                 editorState.feedback.Text = "No suitable living unit or building within 3 tiles of that spot. Click closer to it.";
                 return;
             }
-            // If the picked slot is not among the current choices, the list is rebuilt through ibg
+            // If the picked slot is not among the current choices, the list is rebuilt through EventEntityChooser
             // before it is selected.
             if (!(box.ItemsSource is IEnumerable<EventEntityChoice> choices) || choices.All ((EventEntityChoice c) => ! (c.Slot == slot))) {
-                editorState.ibg(box, target, slot, none);
+                editorState.EventEntityChooser(box, target, slot, none);
             }
             box.SelectedItem = box.Items.Cast<MainWindow.EventEntityChoice> ().First ((EventEntityChoice c) => c.Slot == slot);
         }
@@ -496,7 +496,7 @@ public partial class MainWindow
         public bool foreign;
         public int clearedTargets;
         public MainWindow window;
-        public bool[] live;
+        public HashSet<int> live;
         public int clearedCounters;
         public List<CustomMapFile.TriggerBox> copies;
         public Dictionary<System.Guid, System.Guid> ids;

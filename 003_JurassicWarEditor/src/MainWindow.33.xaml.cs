@@ -8,13 +8,8 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Microsoft.Win32;
 using JurassicWar.Core;
-using JurassicWar.Core.Buildings;
 using JurassicWar.Core.Graphics;
-using JurassicWar.Core.I18n;
 using JurassicWar.Core.Maps;
-using JurassicWar.Core.Multiplayer;
-using JurassicWar.Core.SinglePlayer;
-using JurassicWar.Core.Units;
 using JurassicWar.Render;
 using EntityTarget = JurassicWar.Core.Maps.CustomMapFile.EntityTarget;
 namespace JurassicWar.Editor
@@ -45,7 +40,7 @@ namespace JurassicWar.Editor
                 // undo step, and it is taken before the swap so Undo restores the earlier order.
                 host.RecordUndoSnapshot(host._currentMapKey);
                 (boxes[index], boxes[target]) = (boxes[target], boxes[index]);
-                RefreshBoxList(draft.Id, true); host.RenderTriggerBoxes(); host.UpdateDocumentStatus();
+                RefreshEvents(draft.Id, true); host.RenderTriggerBoxes(); host.UpdateDocumentStatus();
                 // The place is shown 1-based: index 1 of 5 reads "place 2 of 5".
                 feedback.Text = $"Event moved to place {target + 1} of {boxes.Count}. Map Undo restores the old order.";
             }
@@ -103,8 +98,8 @@ namespace JurassicWar.Editor
                 spawnOwner.Text = ev.SpawnOwner.ToString();
                 orderMode.SelectedIndex = ev.Order == "Attack" ? 1 : 0;
                 cameraStay.IsChecked = !ev.Return;
-                BindPick(cameraFollow, EntityTarget.UnitTarget, ev.Kind == "Camera" ? ev.FollowEntity : 0, "Do not follow");
-                BindPick(attackTarget, EntityTarget.AttackTarget, ev.Kind == "Order" && ev.Order == "Attack" ? ev.TargetEntity : 0, null);
+                EventEntityChooser(cameraFollow, EntityTarget.UnitTarget, ev.Kind == "Camera" ? ev.FollowEntity : 0, "Do not follow");
+                EventEntityChooser(attackTarget, EntityTarget.AttackTarget, ev.Kind == "Order" && ev.Order == "Attack" ? ev.TargetEntity : 0, null);
                 actionTribe.SelectedIndex = Math.Clamp((int)ev.Tribe, 0, 8);
                 fromTribe.SelectedIndex = Math.Clamp((int)ev.FromTribe, 0, 7);
                 otherTribe.SelectedIndex = Math.Clamp((int)ev.OtherTribe, 0, 7);
@@ -114,12 +109,12 @@ namespace JurassicWar.Editor
                 // lastActionUnits is cleared before the unit list is rebuilt and then set to the
                 // kind that list was built for.
                 lastActionUnits = "";
-                if (ev.Kind == "Roster") PopulateUnits(actionUnitType, 1, 13, ev.UnitType, null, true, false);
-                else if (ev.Kind == "ConvertUnits") PopulateUnits(actionUnitType, 1, 25, ev.UnitType, null, false, false);
-                else PopulateUnits(actionUnitType, 0, ev.Kind == "Ownership" ? (byte)39 : (byte)25, ev.UnitType,
+                if (ev.Kind == "Roster") cgw(actionUnitType, 1, 13, ev.UnitType, null, true, false);
+                else if (ev.Kind == "ConvertUnits") cgw(actionUnitType, 1, 25, ev.UnitType, null, false, false);
+                else cgw(actionUnitType, 0, ev.Kind == "Ownership" ? (byte)39 : (byte)25, ev.UnitType,
                     ev.Kind == "Ownership" ? (Fix166Events.EventTips ? OwnershipAllUnits166 : "All units and buildings") : "All units and creatures", false, Fix166Events.EventTips && ev.Kind == "Ownership");
                 lastActionUnits = ev.Kind is "RemoveUnits" or "Order" or "Roster" or "Ownership" or "ConvertUnits" ? ev.Kind : "";
-                BindCustomUnit(actionAsset, ev.Kind != "ConvertUnits", ev.UsesCustomUnit ? ev.AssetPack : Guid.Empty, ev.UsesCustomUnit ? ev.AssetVariant : Guid.Empty, null);
+                CustomUnitChooser(actionAsset, ev.Kind != "ConvertUnits", ev.UsesCustomUnit ? ev.AssetPack : Guid.Empty, ev.UsesCustomUnit ? ev.AssetVariant : Guid.Empty, null);
                 lastCustomAction = ev.Kind is "Spawn" or "RemoveUnits" or "ConvertUnits" ? ev.Kind : "";
                 inRegion.IsChecked = ev.InRegion;
                 actionEnabled.IsChecked = ev.Enabled;
@@ -127,8 +122,8 @@ namespace JurassicWar.Editor
                 // The letterbox box shows as checked for every kind except LockControl, which uses
                 // the stored value.
                 letterbox.IsChecked = ev.Kind != "LockControl" || ev.Letterbox;
-                BindTargetEvent(targetEvent, ev.Kind == "EventSwitch" ? ev.TargetEvent : Guid.Empty, true);
-                BindIndex(actionCounter, ev.Kind == CounterCaption ? ev.CounterIndex : 0);
+                EventReferenceChooser(targetEvent, ev.Kind == "EventSwitch" ? ev.TargetEvent : Guid.Empty, true);
+                EventEntityChooser(actionCounter, ev.Kind == CounterCaption ? ev.CounterIndex : 0);
                 counterOp.SelectedIndex = ev.Kind == CounterCaption && ev.CounterOp == "Set" ? 1 : 0;
                 // Invariant culture keeps the decimal separator the same on every system locale.
                 actionCounterValue.Text = ev.Kind == CounterCaption ? ev.CounterValue.ToString(CultureInfo.InvariantCulture) : "1";
@@ -139,10 +134,10 @@ namespace JurassicWar.Editor
                 speaker.Text = ev.Kind == "Message" ? ev.Speaker ?? "" : "";
                 portraitHash = ev.Kind == "Message" ? ev.Portrait : null;
                 portraitAnim?.Load(ev);
-                RefreshPortraitUi();
+                UpdatePortraitLabel();
                 cameraTo.SelectedIndex = ev.Kind == "Camera" ? Math.Max(0, Array.IndexOf(CameraToValues, ev.To)) : 0;
                 lockTribes.SelectedIndex = ev.Kind == "LockControl" ? Math.Max(0, Array.IndexOf(LockTribesValues, ev.Tribes)) : 0;
-                BindPick(actionUnit, EntityTarget.UnitTarget, ev.Kind is "GiveItem" or "SetHealth" or "KillUnit" ? ev.TargetEntity : 0, null);
+                EventEntityChooser(actionUnit, EntityTarget.UnitTarget, ev.Kind is "GiveItem" or "SetHealth" or "KillUnit" ? ev.TargetEntity : 0, null);
                 // ItemType counts from 1 and the list from 0: item 1 shows at index 0, and 0 or
                 // less also falls to 0.
                 giveItem.SelectedIndex = ev.Kind == "GiveItem" ? Math.Clamp(ev.ItemType - 1, 0, 28) : 0;
@@ -182,7 +177,7 @@ namespace JurassicWar.Editor
                     kind.SelectedIndex = 0;
                 }
                 actionBinding = false;
-                UpdateActionGuidance();
+                BindAvailable();
             }
             internal void BoxSelectionChanged(object sender, SelectionChangedEventArgs e)
             {
@@ -210,7 +205,7 @@ namespace JurassicWar.Editor
             {
                 loading = true; draft = null; dirty = false; actionDirty = false; name.Clear(); coords.Clear(); BindActions();
                 loading = false; panel.IsEnabled = duplicateBox.IsEnabled = removeBox.IsEnabled = save.IsEnabled = discardDraft.IsEnabled = false;
-                feedback.Text = "Choose or create an event to edit its condition and actions."; RefreshStatus();
+                feedback.Text = "Choose or create an event to edit its condition and actions."; RefreshEventPosition();
             }
             internal void Load(JurassicWar.Core.Maps.CustomMapFile.TriggerBox source)
             {
@@ -224,26 +219,26 @@ namespace JurassicWar.Editor
                 activation.SelectedIndex = Array.IndexOf(EventWorkflowModel.Conditions, draft.Activation);
                 buildingType.Text = draft.BuildingType.ToString(); requiredCount.Text = draft.RequiredCount.ToString();
                 lastConditionTargets = "";
-                BindPick(conditionTarget,
+                EventEntityChooser(conditionTarget,
                     draft.Activation is "UnitKilled" or "UnitInRegion" ? EntityTarget.UnitTarget : EntityTarget.BuildingTarget,
                     draft.TargetEntity, null);
                 lastConditionTargets = draft.Activation is "UnitKilled" or "UnitInRegion" ? "unit"
                         : (draft.Activation is "BuildingDestroyed" or "BuildingCaptured" ? "building" : "");
-                PopulateUnits(conditionUnitType, draft.Activation is "UnitLevel" or "FewerUnits" ? 0 : 1, 13, draft.UnitType, "Any unit of the tribe", false, false);
+                cgw(conditionUnitType, draft.Activation is "UnitLevel" or "FewerUnits" ? 0 : 1, 13, draft.UnitType, "Any unit of the tribe", false, false);
                 lastUnitCondition = draft.Activation is "UnitCount" or "UnitLevel" or "FewerUnits" ? draft.Activation : "";
                 unitCount.Text = draft.Activation is "UnitCount" or "FewerUnits" ? draft.RequiredCount.ToString() : "5";
                 if (draft.Activation == "BuildingsInRegion") { buildingType.Text = draft.BuildingType.ToString(); requiredCount.Text = draft.RequiredCount.ToString(); }
                 stat.SelectedIndex = Math.Max(0, Array.IndexOf(EventWorkflowModel.StatLabels, draft.Stat));
                 requiredValue.Text = draft.Activation == "UnitLevel" ? draft.RequiredValue.ToString() : "100";
-                BindTargetEvent(sourceEvent, draft.Activation == "EventFired" ? draft.SourceEvent : Guid.Empty, false);
+                EventReferenceChooser(sourceEvent, draft.Activation == "EventFired" ? draft.SourceEvent : Guid.Empty, false);
                 delaySeconds.Text = draft.Activation == "EventFired" ? draft.AfterSeconds.ToString() : "5";
                 enabledAtStart.IsChecked = draft.Enabled;
-                BindCustomUnit(conditionAsset, draft.Activation != "CustomUnitsDestroyed", draft.UsesCustomUnit ? draft.AssetPack : Guid.Empty, draft.UsesCustomUnit ? draft.AssetVariant : Guid.Empty, ConditionNoCustomUnits(draft.Activation));
+                CustomUnitChooser(conditionAsset, draft.Activation != "CustomUnitsDestroyed", draft.UsesCustomUnit ? draft.AssetPack : Guid.Empty, draft.UsesCustomUnit ? draft.AssetVariant : Guid.Empty, cgy(draft.Activation));
                 lastCustomCondition = draft.Activation is "UnitKilled" or "UnitCount" or "UnitLevel" or "CustomUnitsDestroyed" ? draft.Activation : "";
                 conditionTribe.SelectedIndex = Math.Clamp((int)draft.Tribe, 0, 8);
                 itemType.SelectedIndex = draft.Activation == "ItemPickedUp" ? Math.Clamp((int)draft.ItemType, 0, 29) : 0;
                 itemInRegion.IsChecked = draft.Activation == "ItemPickedUp" && draft.InRegion;
-                BindIndex(conditionCounter, draft.Activation == CounterCaption ? draft.CounterIndex : 0);
+                EventEntityChooser(conditionCounter, draft.Activation == CounterCaption ? draft.CounterIndex : 0);
                 compare.SelectedIndex = draft.Activation == CounterCaption || draft.Activation == "Food" ? Math.Max(0, Array.IndexOf(Fix166Events.CounterCompares, draft.Compare)) : 0;
                 conditionCounterValue.Text = draft.Activation == CounterCaption || draft.Activation == "Food" ? draft.CounterValue.ToString(CultureInfo.InvariantCulture) : "1";
                 BindActions();
@@ -255,7 +250,7 @@ namespace JurassicWar.Editor
                 feedback.Text = Fix172EditorText.EventText
                     ? EventWorkflowModel.ShownFormat("WHEN {0} → THEN {1} action(s). Save the map to keep events on disk.", new object[] { EventWorkflowModel.ConditionSummaryShown(draft, host._customMapInfo?.Triggers), draft.Events.Count })
                     : $"WHEN {EventWorkflowModel.ConditionSummaryIn(draft, host._customMapInfo?.Triggers)} → THEN {draft.Events.Count} action(s). Save the map to keep events on disk.";
-                RefreshStatus(); UpdatePreview();
+                RefreshEventPosition(); UpdateMessageHelper();
             }
             internal void DiscardClicked(object sender, RoutedEventArgs e)
             {
@@ -291,7 +286,7 @@ namespace JurassicWar.Editor
                 if (!((events.SelectedItem as ListBoxItem)?.Tag is JurassicWar.Core.Maps.CustomMapFile.TriggerEvent ev)) { editingAction = -1; actionDirty = false; return; }
                 // editingAction is recorded before loading, and actionDirty is cleared afterwards
                 // so the loaded values count as unedited.
-                editingAction = events.SelectedIndex; actionBinding = true; LoadAction(ev); actionBinding = false; actionDirty = false; UpdateActionGuidance();
+                editingAction = events.SelectedIndex; actionBinding = true; LoadAction(ev); actionBinding = false; actionDirty = false; BindAvailable();
             }
         }
         #endregion

@@ -14,17 +14,17 @@ namespace JurassicWar.Editor;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class aaq
+    private sealed partial class EventEditor
     {
         internal void DuplicateEvent(object a, RoutedEventArgs b)
         {
-            if (draft is null || (iaa._customMapInfo?.Triggers?.Count ?? 0) >= MainWindow.chc())
+            if (draft is null || (host._customMapInfo?.Triggers?.Count ?? 0) >= MainWindow.chc())
             {
                 return;
             }
-            // An uncommitted edit must be resolved first. If ifi(false) returns false, nothing is
+            // An uncommitted edit must be resolved first. If ApplyDraft(false) returns false, nothing is
             // duplicated.
-            if (dirty && !ifi(false))
+            if (dirty && !ApplyDraft(false))
             {
                 return;
             }
@@ -34,13 +34,13 @@ public partial class MainWindow : Window
             // plus " copy".
             copy.Name = (copy.Name.Length > 57 ? copy.Name.Substring(0, 57) : copy.Name) + " copy";
             // The snapshot is taken before the copy is added, so undo restores the map without it.
-            iaa.RecordUndoSnapshot(iaa._currentMapKey);
-            iaa._customMapInfo!.Triggers!.Add(copy);
-            ict(copy.Id, true);
-            iaa.RenderTriggerBoxes();
-            iaa.UpdateDocumentStatus();
+            host.RecordUndoSnapshot(host._currentMapKey);
+            host._customMapInfo!.Triggers!.Add(copy);
+            RefreshEvents(copy.Id, true);
+            host.RenderTriggerBoxes();
+            host.UpdateDocumentStatus();
             // An empty note leaves the current feedback text as it is.
-            string note = MainWindow.chd(iaa._customMapInfo!.Triggers!.Count, 32, "events");
+            string note = MainWindow.chd(host._customMapInfo!.Triggers!.Count, 32, "events");
             if (!string.IsNullOrEmpty(note))
             {
                 feedback.Text = note;
@@ -81,7 +81,7 @@ public partial class MainWindow : Window
 
         internal void CreateFromTemplate(object a, RoutedEventArgs b)
         {
-            if (dirty && !ifi(false))
+            if (dirty && !ApplyDraft(false))
             {
                 return;
             }
@@ -96,19 +96,19 @@ public partial class MainWindow : Window
                 // events, and the others add one.
                 added = LibraryTemplateIndex() >= 0 ? library[LibraryTemplateIndex()].Events.Count : t - EventWorkflowModel.TemplateLabels.Length == 3 ? 3 : 1;
             }
-            if ((iaa._customMapInfo?.Triggers?.Count ?? 0) + added > MainWindow.chc())
+            if ((host._customMapInfo?.Triggers?.Count ?? 0) + added > MainWindow.chc())
             {
                 feedback.Text = "This map already has 64 events. Remove an event before adding another.";
                 return;
             }
             int fx = 0, fy = 0, fw = 1, fh = 1;
             bool outside = false;
-            if (iaa.TryGetSelectedTileBounds(out int fx1, out int fy1, out int fx2, out int fy2))
+            if (host.TryGetSelectedTileBounds(out int fx1, out int fy1, out int fx2, out int fy2))
             {
                 // Only the far corner is clamped to the map. If the near corner is outside the
                 // map, the corners cross and the template falls back to tile 0,0 with size 1x1.
-                fx2 = Math.Min(fx2, iaa._currentMap.Width - 1);
-                fy2 = Math.Min(fy2, iaa._currentMap.Height - 1);
+                fx2 = Math.Min(fx2, host._currentMap.Width - 1);
+                fy2 = Math.Min(fy2, host._currentMap.Height - 1);
                 if (fx1 <= fx2 && fy1 <= fy2)
                 {
                     fx = fx1;
@@ -126,20 +126,20 @@ public partial class MainWindow : Window
             // tile is not clear.
             int rewardX = fx, rewardY = fy;
             // Ids start at 1, so the 0 from FirstOrDefault means no map has a usable prototype.
-            int prototype = Enumerable.Range(1, 25).FirstOrDefault(iaa.HasTriggerSpawnPrototype);
+            int prototype = Enumerable.Range(1, 25).FirstOrDefault(host.HasTriggerSpawnPrototype);
             if (t == 1 && prototype == 0)
             {
                 feedback.Text = "Timed reinforcements need one original unit placed on this map first. Place an original unit, then create this template; custom assets cannot be spawned by this native action.";
                 return;
             }
             // Prototype 11 is exempt from the clear-tile check.
-            if (t == 1 && prototype != 11 && !iaa.TerrainRules().Clear(iaa._currentMap, fx, fy))
+            if (t == 1 && prototype != 11 && !host.TerrainRules().Clear(host._currentMap, fx, fy))
             {
                 // Scans row by row from the top-left and stops at the first clear tile.
-                MapPoint[] clear = Enumerable.Range(0, iaa._currentMap.Height)
-                    .SelectMany((int yy) => Enumerable.Range(0, iaa._currentMap.Width)
+                MapPoint[] clear = Enumerable.Range(0, host._currentMap.Height)
+                    .SelectMany((int yy) => Enumerable.Range(0, host._currentMap.Width)
                         .Select((int xx) => new MapPoint(xx, yy)))
-                    .Where((MapPoint p) => iaa.TerrainRules().Clear(iaa._currentMap, p.X, p.Y))
+                    .Where((MapPoint p) => host.TerrainRules().Clear(host._currentMap, p.X, p.Y))
                     .Take(1)
                     .ToArray();
                 if (clear.Length == 0)
@@ -152,7 +152,7 @@ public partial class MainWindow : Window
                 rewardY = clear[0].Y;
             }
             // With no start locations, tribe is 0.
-            int[] starts = MapStartLocations.Read(iaa._currentMap).Select((TribeStart s) => s.Tribe).ToArray();
+            int[] starts = MapStartLocations.Read(host._currentMap).Select((TribeStart s) => s.Tribe).ToArray();
             // The Cast to int? lets "no different tribe" come back as null instead of 0, because 0
             // can be a real tribe. Without a second tribe, other is 1, or 0 when the first tribe
             // is 1.
@@ -166,10 +166,10 @@ public partial class MainWindow : Window
                 string fail = "";
                 // Reset before the events are created, because ForeignClearedText is appended to
                 // the feedback afterwards.
-                iaa.LastForeignCleared167 = (0, 0);
+                host.LastForeignCleared167 = (0, 0);
                 List<CustomMapFile.TriggerBox>? created = LibraryTemplateIndex() >= 0
-                    ? iaa.InstantiateEvents(library[LibraryTemplateIndex()].Events, true)
-                    : iaa.Template166(t - EventWorkflowModel.TemplateLabels.Length, c.tribe, c.other, fx, fy, fw, fh, out fail);
+                    ? host.InstantiateEvents(library[LibraryTemplateIndex()].Events, true)
+                    : host.Template166(t - EventWorkflowModel.TemplateLabels.Length, c.tribe, c.other, fx, fy, fw, fh, out fail);
                 // Null means the template was refused. Only the 166 path fills fail, so a library
                 // failure shows an empty message.
                 if (created is null)
@@ -179,35 +179,35 @@ public partial class MainWindow : Window
                 }
                 // The snapshot is taken only after creation succeeded, so a refused template
                 // leaves no undo step.
-                iaa.RecordUndoSnapshot(iaa._currentMapKey);
-                iaa._customMapInfo ??= new CustomMapFile.Manifest();
-                iaa._customMapInfo.Triggers ??= [];
-                iaa._customMapInfo.Triggers.AddRange(created);
+                host.RecordUndoSnapshot(host._currentMapKey);
+                host._customMapInfo ??= new CustomMapFile.Manifest();
+                host._customMapInfo.Triggers ??= [];
+                host._customMapInfo.Triggers.AddRange(created);
                 // The 166 template at offset 3 also needs the two tribes allied. The alliance is
                 // stored with the lower tribe first.
                 if (LibraryTemplateIndex() < 0 && t - EventWorkflowModel.TemplateLabels.Length == 3)
                 {
-                    if (iaa._customMapInfo.Alliances is null || !iaa._customMapInfo.Alliances.Any((CustomMapFile.Alliance w) => w.Source == c.tribe && w.Target == c.other))
+                    if (host._customMapInfo.Alliances is null || !host._customMapInfo.Alliances.Any((CustomMapFile.Alliance w) => w.Source == c.tribe && w.Target == c.other))
                     {
-                        (iaa._customMapInfo.Alliances ??= []).Add(new CustomMapFile.Alliance(Math.Min(c.tribe, c.other), Math.Max(c.tribe, c.other)));
+                        (host._customMapInfo.Alliances ??= []).Add(new CustomMapFile.Alliance(Math.Min(c.tribe, c.other), Math.Max(c.tribe, c.other)));
                     }
                 }
                 // The version floor comes from the newest format the manifest now uses. Version is
                 // only raised, never lowered, and Rules is recomputed from it.
-                int floor = CustomMapFile.UsesFormat16(iaa._customMapInfo) ? OiEntrySize : CustomMapFile.UsesFormat15(iaa._customMapInfo) ? ScreenTilesHigh166 : CustomMapFile.UsesFormat14(iaa._customMapInfo) ? 14 : CustomMapFile.UsesFormat13(iaa._customMapInfo) ? 13 : CustomMapFile.UsesFormat12(iaa._customMapInfo) ? 12 : CustomMapFile.UsesFormat11(iaa._customMapInfo) ? 11 : 5;
-                iaa._customMapInfo.Version = Math.Max(iaa._customMapInfo.Version, floor);
-                iaa._customMapInfo.Rules = CustomMapFile.RulesFor(iaa._customMapInfo.Version);
+                int floor = CustomMapFile.UsesFormat16(host._customMapInfo) ? OiEntrySize : CustomMapFile.UsesFormat15(host._customMapInfo) ? ScreenTilesHigh166 : CustomMapFile.UsesFormat14(host._customMapInfo) ? 14 : CustomMapFile.UsesFormat13(host._customMapInfo) ? 13 : CustomMapFile.UsesFormat12(host._customMapInfo) ? 12 : CustomMapFile.UsesFormat11(host._customMapInfo) ? 11 : 5;
+                host._customMapInfo.Version = Math.Max(host._customMapInfo.Version, floor);
+                host._customMapInfo.Rules = CustomMapFile.RulesFor(host._customMapInfo.Version);
                 search.Clear();
-                ict(created[0].Id, true);
-                iaa.RenderTriggerBoxes();
-                iaa.UpdateDocumentStatus();
+                RefreshEvents(created[0].Id, true);
+                host.RenderTriggerBoxes();
+                host.UpdateDocumentStatus();
                 feedback.Text = (created.Count == 1 ? TemplateCreatedOne : string.Format(CultureInfo.InvariantCulture, TemplateCreatedMany, created.Count))
-                    + (outside ? "\nThe selected area lies outside this map, so the template starts at tile 0,0. " : "") + iaa.ForeignClearedText();
+                    + (outside ? "\nThe selected area lies outside this map, so the template starts at tile 0,0. " : "") + host.ForeignClearedText();
                 return;
             }
             // Template 7 needs a target. A result of 0 means no enemy was found, and the template
             // is refused.
-            int killTargetTribe = t == 7 ? iaa.StrongestEnemyUnit(c.tribe) : 0;
+            int killTargetTribe = t == 7 ? host.StrongestEnemyUnit(c.tribe) : 0;
             if (t == 7 && killTargetTribe == 0)
             {
                 feedback.Text = "Boss killed → victory needs a living enemy unit or creature on the map. Place the boss first, then create this template.";
@@ -222,27 +222,27 @@ public partial class MainWindow : Window
                 made[0].Events[0].Y = rewardY;
             }
             // The snapshot is taken after all refusals, so a refused template leaves no undo step.
-            iaa.RecordUndoSnapshot(iaa._currentMapKey);
-            iaa._customMapInfo ??= new CustomMapFile.Manifest();
-            iaa._customMapInfo.Triggers ??= [];
-            iaa._customMapInfo.Triggers.AddRange(made);
+            host.RecordUndoSnapshot(host._currentMapKey);
+            host._customMapInfo ??= new CustomMapFile.Manifest();
+            host._customMapInfo.Triggers ??= [];
+            host._customMapInfo.Triggers.AddRange(made);
             bool startsAllied = false;
-            if (t == 6 && (iaa._customMapInfo.Alliances is null
-                || !iaa._customMapInfo.Alliances.Any((CustomMapFile.Alliance w) => w.Source == c.tribe && w.Target == c.other)))
+            if (t == 6 && (host._customMapInfo.Alliances is null
+                || !host._customMapInfo.Alliances.Any((CustomMapFile.Alliance w) => w.Source == c.tribe && w.Target == c.other)))
             {
-                (iaa._customMapInfo.Alliances ??= []).Add(
+                (host._customMapInfo.Alliances ??= []).Add(
                     new CustomMapFile.Alliance(Math.Min(c.tribe, c.other), Math.Max(c.tribe, c.other)));
                 // Chooses which betrayal message is shown below.
                 startsAllied = true;
             }
-            int floor2 = CustomMapFile.UsesFormat16(iaa._customMapInfo) ? OiEntrySize : CustomMapFile.UsesFormat15(iaa._customMapInfo) ? ScreenTilesHigh166 : CustomMapFile.UsesFormat14(iaa._customMapInfo) ? 14 : CustomMapFile.UsesFormat13(iaa._customMapInfo) ? 13 : CustomMapFile.UsesFormat12(iaa._customMapInfo) ? 12 : CustomMapFile.UsesFormat11(iaa._customMapInfo) ? 11 : 5;
-            iaa._customMapInfo.Version = Math.Max(iaa._customMapInfo.Version, floor2);
-            iaa._customMapInfo.Rules = CustomMapFile.RulesFor(iaa._customMapInfo.Version);
+            int floor2 = CustomMapFile.UsesFormat16(host._customMapInfo) ? OiEntrySize : CustomMapFile.UsesFormat15(host._customMapInfo) ? ScreenTilesHigh166 : CustomMapFile.UsesFormat14(host._customMapInfo) ? 14 : CustomMapFile.UsesFormat13(host._customMapInfo) ? 13 : CustomMapFile.UsesFormat12(host._customMapInfo) ? 12 : CustomMapFile.UsesFormat11(host._customMapInfo) ? 11 : 5;
+            host._customMapInfo.Version = Math.Max(host._customMapInfo.Version, floor2);
+            host._customMapInfo.Rules = CustomMapFile.RulesFor(host._customMapInfo.Version);
             CustomMapFile.TriggerBox first = made[0];
             search.Clear();
-            ict(first.Id, true);
-            iaa.RenderTriggerBoxes();
-            iaa.UpdateDocumentStatus();
+            RefreshEvents(first.Id, true);
+            host.RenderTriggerBoxes();
+            host.UpdateDocumentStatus();
             if (first.Activation is "Area" or "Discovery")
             {
                 feedback.Text = "Template created. Draw its region on the map, choose the activating tribe and edit the message.";
@@ -277,13 +277,13 @@ public partial class MainWindow : Window
 
         internal IEnumerable<MapPoint> RowPoints(int yy)
         {
-            return Enumerable.Range(0, iaa._currentMap.Width).Select((int xx) => new MapPoint(xx, yy));
+            return Enumerable.Range(0, host._currentMap.Width).Select((int xx) => new MapPoint(xx, yy));
         }
 
 
         internal bool IsClearTile(MapPoint p)
         {
-            return iaa.TerrainRules().Clear(iaa._currentMap, p.X, p.Y);
+            return host.TerrainRules().Clear(host._currentMap, p.X, p.Y);
         }
         
 
@@ -309,7 +309,7 @@ public partial class MainWindow : Window
 
         internal void EditCounters(object a, RoutedEventArgs b)
         {
-            if (dirty && !ifi(false))
+            if (dirty && !ApplyDraft(false))
             {
                 return;
             }
@@ -365,7 +365,7 @@ public partial class MainWindow : Window
                 AcceptsReturn = true,
                 VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
                 FontFamily = new FontFamily("Consolas"),
-                Text = string.Join("\n", (iaa._customMapInfo?.Counters ?? []).Select((CustomMapFile.Counter c) => c.Name + " = " + c.Start.ToString(CultureInfo.InvariantCulture) + (c.Show ? " show" : ""))),
+                Text = string.Join("\n", (host._customMapInfo?.Counters ?? []).Select((CustomMapFile.Counter c) => c.Name + " = " + c.Start.ToString(CultureInfo.InvariantCulture) + (c.Show ? " show" : ""))),
             };
             EditorLocalization.SetPreserveText(box, true);
             root.Children.Add(box);
@@ -380,13 +380,13 @@ public partial class MainWindow : Window
                     return;
                 }
                 // The snapshot is taken only once the input is valid.
-                iaa.RecordUndoSnapshot(iaa._currentMapKey);
-                iaa._customMapInfo ??= new CustomMapFile.Manifest();
-                MainWindow.ApplyCounters(iaa._customMapInfo, counters);
+                host.RecordUndoSnapshot(host._currentMapKey);
+                host._customMapInfo ??= new CustomMapFile.Manifest();
+                MainWindow.ApplyCounters(host._customMapInfo, counters);
                 // Version rises only when the counters need format 16 or 15. Otherwise it stays as
                 // it was.
-                iaa._customMapInfo.Version = Math.Max(iaa._customMapInfo.Version, CustomMapFile.UsesFormat16(iaa._customMapInfo) ? OiEntrySize : CustomMapFile.UsesFormat15(iaa._customMapInfo) ? ScreenTilesHigh166 : iaa._customMapInfo.Version);
-                iaa._customMapInfo.Rules = CustomMapFile.RulesFor(iaa._customMapInfo.Version);
+                host._customMapInfo.Version = Math.Max(host._customMapInfo.Version, CustomMapFile.UsesFormat16(host._customMapInfo) ? OiEntrySize : CustomMapFile.UsesFormat15(host._customMapInfo) ? ScreenTilesHigh166 : host._customMapInfo.Version);
+                host._customMapInfo.Rules = CustomMapFile.RulesFor(host._customMapInfo.Version);
                 // Setting DialogResult closes the dialog, and ShowDialog then returns true.
                 editor.DialogResult = true;
             };
@@ -395,15 +395,15 @@ public partial class MainWindow : Window
                 return;
             }
             Guid? keep = draft?.Id;
-            ict(keep, true);
-            // The event is looked up again by Id after ict, so idi gets the instance now stored in
+            RefreshEvents(keep, true);
+            // The event is looked up again by Id after RefreshEvents, so Load gets the instance now stored in
             // Triggers, whose actions may have been renumbered.
-            if (keep is Guid id && (iaa._customMapInfo?.Triggers?.FirstOrDefault(
+            if (keep is Guid id && (host._customMapInfo?.Triggers?.FirstOrDefault(
                 (CustomMapFile.TriggerBox t) => t.Id == id) is CustomMapFile.TriggerBox again))
             {
-                idi(again);
+                Load(again);
             }
-            iaa.UpdateDocumentStatus();
+            host.UpdateDocumentStatus();
             feedback.Text = CountersApplied;
         }
         
@@ -441,8 +441,8 @@ public partial class MainWindow : Window
             draft.Events = JsonSerializer.Deserialize<List<CustomMapFile.TriggerEvent>>(actionUndo.Pop())!;
             undoAction.IsEnabled = actionUndo.Count > 0;
             actionDirty = false;
-            iby();
-            idd();
+            BindActions();
+            DraftChanged();
             if (events.Items.Count > 0)
             {
                 events.SelectedIndex = 0;
@@ -463,16 +463,16 @@ public partial class MainWindow : Window
 
         internal void ShowOverview(object a, RoutedEventArgs b)
         {
-            if (dirty && !ifi(false))
+            if (dirty && !ApplyDraft(false))
             {
                 return;
             }
-            if (iaa._customMapInfo?.Triggers is not { Count: > 0 })
+            if (host._customMapInfo?.Triggers is not { Count: > 0 })
             {
                 feedback.Text = "Create an event first.";
                 return;
             }
-            iaa.ShowEventOverview(dialog);
+            host.ShowEventOverview(dialog);
         }
         
 
@@ -483,20 +483,20 @@ public partial class MainWindow : Window
                 feedback.Text = "Create or select an event first.";
                 return;
             }
-            if (dirty && !ifi(false))
+            if (dirty && !ApplyDraft(false))
             {
                 return;
             }
             // Saves the stored event with draft's Id, not draft itself. If that Id is no longer in
             // Triggers, nothing happens.
-            CustomMapFile.TriggerBox? from = iaa._customMapInfo?.Triggers?.FirstOrDefault((CustomMapFile.TriggerBox t) => t.Id == draft.Id);
+            CustomMapFile.TriggerBox? from = host._customMapInfo?.Triggers?.FirstOrDefault((CustomMapFile.TriggerBox t) => t.Id == draft.Id);
             if (from is null)
             {
                 return;
             }
             // All triggers are passed in, and the entry can hold several events, as the feedback
             // count shows.
-            LibraryEntry entry = MainWindow.LibraryEntryFrom(from, iaa._customMapInfo!.Triggers!, from.Name);
+            LibraryEntry entry = MainWindow.LibraryEntryFrom(from, host._customMapInfo!.Triggers!, from.Name);
             try
             {
                 // If writing fails, library is not reassigned, so the picker keeps its previous

@@ -6,6 +6,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using JurassicWar.Core.Formats;
@@ -99,34 +100,15 @@ public partial class MainWindow
       : reply + "\nOnly English letters, digits, spaces and punctuation are shown by the game.";
   }
 
-  // The same checks as an issue list, tagged with the file they came from.
-  internal IEnumerable<MapIntegrityValidator.Issue> EventCheckIssues()
+  // The same checks as an issue list are ScriptedEventIssues (MainWindow.36.xaml.cs); the older
+  // copy here, for an issue record with a file and a source, was dropped.
+
+  // The portraits the map sends the other players with it, as a note when the co-op download
+  // leaves some of them out.
+  internal List<string> MapPictureTransfer173(CustomMapFile events)
   {
-    OpenEditedMapFile();
-    CustomMapFile events = EventCheckFile();
-    if (events is null)
-    {
-      yield break;
-    }
-    // Yield cannot sit inside a try that has a catch, so all warnings are gathered into this list
-    // first and only yielded after the try ends.
-    List<string> reads;
-    try
-    {
-      reads = events.EventWarnings();
-      reads.AddRange(JurassicWar.Core.Maps.Fix166Events.Lint(events));
-      reads.AddRange(StillPortraitWarnings172(events.Info));
-    }
-    catch (Exception e) when (e is IOException or IndexOutOfRangeException or ArgumentException)
-    {
-      yield break;
-    }
-    // With no source path, the issues carry no file name.
-    string fileName = events.Info.SourcePath is null ? null : Path.GetFileName(events.Info.SourcePath);
-    foreach (string read in reads)
-    {
-      yield return new MapIntegrityValidator.Issue(read, null, fileName, "Scripted event", IssueSource.Editor);
-    }
+    string note = CoopLimits172.MapPictureNote(events.Info, [CurrentDocumentFolder166()], CoopLimits172.MapBundleBase(_customMapPath, events.Info));
+    return note.Length == 0 ? [] : [note];
   }
 
   internal static string EventLibraryPath => JurassicWar.Core.Maps.Fix167Data.LibraryStore
@@ -273,6 +255,56 @@ public partial class MainWindow
     {
       LastForeignCleared167 = (clearedTargets, clearedCounters);
     }
+
+    // Another map's counter placeholders in a text would show this map's counters: they become
+    // {0}, and each one that named a counter is counted ({0} and {00} name none).
+    string ClearForeignHelpers(string text) => Regex.Replace(text ?? "", Fix166Events.PlaceholderPattern, m =>
+    {
+      if (m.Value != "{0}" && m.Value != "{00}") clearedCounters++;
+      return "{0}";
+    });
+  }
+
+  // Gives the copies their new ids and points their event references at the copies; a
+  // reference outside the copies, a unit or building that does not live here, or a counter
+  // this map lacks is cleared. For a foreign map every target is cleared and counted.
+  private List<CustomMapFile.TriggerBox> RewireCopies(List<CustomMapFile.TriggerBox> copies, Dictionary<Guid, Guid> ids,
+    HashSet<int> live, bool foreign, ref int clearedTargets, ref int clearedCounters)
+  {
+    int targets = 0, counters = 0;
+    int counterCount = _customMapInfo?.Counters?.Count ?? 0;
+    Guid Rewire(Guid id) => ids.TryGetValue(id, out Guid copy) ? copy
+      : !foreign && _customMapInfo?.Triggers?.Any(t => t?.Id == id) == true ? id : Guid.Empty;
+    int Target(int slot, CustomMapFile.EntityTarget kind)
+    {
+      if (slot == 0) return 0;
+      if (!foreign && _currentMap != null && live != null && CustomMapFile.IsLivingTarget(live, _currentMap.OB, slot, kind)) return slot;
+      if (foreign) targets++;
+      return 0;
+    }
+    int Counter(int index)
+    {
+      if (index < counterCount) return index;
+      counters++;
+      return -1;
+    }
+    foreach (CustomMapFile.TriggerBox box in copies)
+    {
+      box.Id = ids[box.Id];
+      box.SourceEvent = box.SourceEvent == Guid.Empty ? Guid.Empty : Rewire(box.SourceEvent);
+      box.TargetEntity = Target(box.TargetEntity, box.Activation is "UnitKilled" or "UnitInRegion" ? CustomMapFile.EntityTarget.Unit : CustomMapFile.EntityTarget.Building);
+      if (box.Activation == CounterCaption) box.CounterIndex = Counter(box.CounterIndex);
+      foreach (CustomMapFile.TriggerEvent action in box.Events)
+      {
+        if (action.Kind == "EventSwitch") action.TargetEvent = action.TargetEvent == Guid.Empty ? Guid.Empty : Rewire(action.TargetEvent);
+        if (action.Kind == CounterCaption) action.CounterIndex = Counter(action.CounterIndex);
+        action.FollowEntity = Target(action.FollowEntity, CustomMapFile.EntityTarget.Unit);
+        action.TargetEntity = Target(action.TargetEntity, action.Kind == "Order" ? CustomMapFile.EntityTarget.Any : CustomMapFile.EntityTarget.Unit);
+      }
+    }
+    clearedTargets += targets;
+    clearedCounters += counters;
+    return copies;
   }
 
   // True unless the id names the map that is open.
@@ -374,7 +406,29 @@ public partial class MainWindow
         ambush.Events.Add(new CustomMapFile.TriggerEvent { Kind = "Message", Text = "Ambush!" });
         return [ambush];
     }
+
+    // Every template event acts for the activating tribe over the selected area.
+    CustomMapFile.TriggerBox Template166Box(string name, string activation) => new()
+    {
+      Name = name, Activation = activation, Owner = Math.Clamp(tribe, 0, 7),
+      X = x, Y = y, Width = width, Height = height, Events = []
+    };
   }
+
+  // The templates of game 1.12.166, in the order of Template166's cases.
+  internal static readonly string[] TemplateLabels166 = ["Hero must survive", "Capture a building", "Relic hunt", "Escort", "Ambush"];
+  internal static readonly string[] TemplateTips166 =
+  [
+    "Defeat when the activating tribe's strongest hero dies. Place the hero first.",
+    "500 food and a message when the building is captured. Place the building first.",
+    "Victory when the Skull Stick is picked up.",
+    "An ally walks to the selected area; victory when it arrives (three linked events, the tribes start allied).",
+    "Enemy units appear in the selected area and attack when the tribe enters it."
+  ];
+
+  // Stored fog rules of a map, in the order of ScenarioFogLabels; null stands for the first.
+  internal static readonly string[] ScenarioFogValues = ["Player", "Classic", "Modern"];
+  internal static readonly string[] ScenarioFogLabels = ["Player's choice", "Classic fog", "Modern fog"];
 
   // The folder whose Pictures folder holds a document's portraits, or null for
   // a fresh document that has not been saved yet.
