@@ -15,11 +15,8 @@ using Microsoft.Win32;
 using System.Windows.Input;
 using System.Windows.Shapes;
 using SkiaSharp;
-using JurassicWar.Core.Assets;
-using JurassicWar.Core.Common;
 using JurassicWar.Core.Maps;
 using JurassicWar.Editor.Localization;
-using JurassicWar.Editor.Services;
 using Path = System.IO.Path;
 
 namespace JurassicWar.Editor;

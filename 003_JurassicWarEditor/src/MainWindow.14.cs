@@ -13,13 +13,9 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using Microsoft.Win32;
-using JurassicWar.Core.Art;
 using JurassicWar.Core.Maps;
 using JurassicWar.Render;
 using PwarMapDocument = JurassicWar.Core.Maps.PwarMap;
-using JurassicWar.Core.Maps.Io;
-using JurassicWar.Core.Sim;
-using JurassicWar.Core.Wld;
 using SDraw = System.Drawing;
 
 namespace JurassicWar.Editor;

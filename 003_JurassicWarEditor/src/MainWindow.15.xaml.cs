@@ -13,7 +13,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using JurassicWar.Core.Formats;
 using JurassicWar.Core.Graphics;
-using JurassicWar.Core.Imaging;
 using JurassicWar.Core.Maps;
 using JurassicWar.Editor.Localization;
 using Microsoft.Win32;
@@ -22,40 +21,6 @@ namespace JurassicWar.Editor;
 
 public partial class MainWindow : Window
 {
-    /// <summary>
-    /// Checkpoints are grouped per document key. Lookups always go through the key captured when a
-    /// view was opened, so one map's checkpoints are never offered for another.
-    /// </summary>
-    private readonly Dictionary<string, List<NamedCheckpoint>> _namedCheckpoints = [];
-    /// <summary>
-    /// Commands created earlier compare against this counter. If it differs from the value they
-    /// captured, the open document has changed since then.
-    /// </summary>
-    private long _mapDocumentGeneration;
-    internal const int MaxNotes166 = 100;
-    private string? _customMapPath;
-    private string? _documentResourceDirectory;
-    private CustomMapFile.Manifest? _customMapInfo;
-    private string? _gameDataDirectory;
-    private const int WmEndSession = 0x0016;
-    private readonly string _recoveryPath;
-    private UnitEntry? _selectedEntry;
-    private string? _currentMapKey;
-    private PwarMap? _currentMap;
-    private TrcArchive? _tilesArc;
-    private PwarPalette? _pal;
-    private const int OiEntrySize = 16;
-    private static string SettingsPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "JurassicWar.Editor", "settings.txt");
-    /// <summary>
-    /// Only the file name is shown, never the full path. A map that was never saved as a custom map
-    /// gets the fixed label instead.
-    /// </summary>
-    private string SupportDocumentName => _customMapPath is null ? "Unsaved/original map" : Path.GetFileName(_customMapPath);
-    /// <summary>
-    /// True whenever the status bar text contains "Campaign" in any letter case, so this follows
-    /// whatever status message was written last. A null status bar gives false.
-    /// </summary>
-    private bool CampaignActive => StudioStatus?.Text.Contains("Campaign", StringComparison.OrdinalIgnoreCase) == true;
 
     private void ReferenceHub_Click(object sender, RoutedEventArgs e) => ShowSupport("Reference library", "Original game reference and map content have different scopes. Browsing a reference never installs content.",
         [new SupportTopic("Combat", "Combat reference", "Original statistics and controlled simulation", "Compare original combat statistics and simulate a controlled fight. This is a reference tool; authored asset and tribe modifiers belong in their studios.", [Command("Open Combat Studio", () => OpenCombatSimulator_Click(this, new RoutedEventArgs())), Command("Create or edit asset modifiers", () => OpenAssetPackStudio_Click(this, new RoutedEventArgs()))]),

@@ -15,7 +15,6 @@ using System.Windows.Threading;
 using JurassicWar.Core.Formats;
 using JurassicWar.Core.Graphics;
 using JurassicWar.Core.Maps;
-using JurassicWar.Core.Text;
 using Microsoft.Win32;
 using SkiaSharp;
 

@@ -4,8 +4,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using JurassicWar.Core.Common;
-using JurassicWar.Core.Firmament;
 using JurassicWar.Core.Formats;
 using JurassicWar.Core.Maps;
 using SkiaSharp;

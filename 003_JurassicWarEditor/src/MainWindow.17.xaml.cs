@@ -33,7 +33,6 @@ using WinFormsKeys = System.Windows.Forms.Keys;
 using WinFormsToolStripMenuItem2 = System.Windows.Forms.ToolStripMenuItem;
 using WinFormsScrollBar = System.Windows.Forms.ScrollBar;
 using Cursors = System.Windows.Input.Cursors;
-using JurassicWar.Core.Data;
 using JurassicWar.Core.Maps;
 using JurassicWar.Editor.Localization;
 using JurassicWar.Render;

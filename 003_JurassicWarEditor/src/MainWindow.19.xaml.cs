@@ -1,11 +1,7 @@
-using JurassicWar.Core.Archives;
 using JurassicWar.Core.Formats;
 using JurassicWar.Core.Graphics;
-using JurassicWar.Core.Iso;
 using JurassicWar.Core.Maps;
-using JurassicWar.Core.Text;
 using JurassicWar.Editor.Models;
-using JurassicWar.Editor.Resources;
 using JurassicWar.Render;
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
@@ -290,7 +286,6 @@ public partial class MainWindow : Window
         return result;
     }
 
-    private sealed record ObInfo(int Page, byte Id, byte Tribe, byte Kind, int XTiles, int YTiles);
 
     /// <summary>
     /// Each 96-byte page holds id at 0, tribe at 2, kind at 87, and little-endian pixel X and Y at
@@ -339,7 +334,6 @@ public partial class MainWindow : Window
         return id == 11 ? (1, 0, 0) : (0, y / 32, -(x / 32));
     }
 
-    private sealed record UnitInfo(byte Id, byte Tribe, int XPx, int YPx, byte AssetId, bool OriginalObjectExists);
 
     private List<UnitInfo> ExtractUnits(PwarMap map)
     {

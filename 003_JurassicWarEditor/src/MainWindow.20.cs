@@ -74,11 +74,6 @@ public partial class MainWindow
     private void cdx(object a, RoutedEventArgs b) { if (_scatterToggle166?.IsChecked == true) _scatterToggle166.IsChecked = false; }
     private void cdy(object a, RoutedEventArgs b) { if (_scatterToggle166?.IsChecked == true) _scatterToggle166.IsChecked = false; }
     private void cej(object a, EventArgs b) => (PresentationSource.FromVisual(this) as HwndSource)?.AddHook(SessionEndHook);
-    private static void ces(string label, RoutedEventHandler handler, bool enabled, ref xs a) {
-        MenuItem item = new MenuItem { Header = label, IsEnabled = enabled };
-        item.Click += handler;
-        a.menu.Items.Add(item);
-    }
     private bool cet(CustomMapFile.CameraStart c) => c.Tribe == _startTribe.SelectedIndex;
     private bool ceu(TribeStart s) => s.Tribe == _startTribe.SelectedIndex;
     private bool cev(TribeStart s) => s.Tribe == _startTribe.SelectedIndex;
@@ -134,7 +129,6 @@ public partial class MainWindow
     private void cib(object a, SizeChangedEventArgs __) { if (_fitToWindow && MapImage?.Source is BitmapSource) UpdateAutoZoomToFit(_currentMapWidth * 32, _currentMapHeight * 32); }
     private void cic(object a, ScrollChangedEventArgs b) => QueueViewportRender();
     private void cid(object a, SizeChangedEventArgs b) => QueueViewportRender();
-    private void cif(string name, int trcIndex, byte[]? data, ref aed a) { a.sb.AppendLine($"=== {name} (TRC index {trcIndex}, length {(data != null ? data.Length : 0)} bytes) ==="); a.sb.Append(FormatHexSection(data, 0L)); a.sb.AppendLine(); }
     private void cij(object a, ScrollChangedEventArgs b) => UpdateTileSelectionVisuals();
     /// <summary>
     /// The refresh is deferred to Loaded priority so it runs after layout has taken the new DPI.

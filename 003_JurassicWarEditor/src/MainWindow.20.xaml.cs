@@ -11,15 +11,10 @@ using System.Windows.Media;
 using System.Xml.Schema;
 using JurassicWar.Core;
 using JurassicWar.Core.Formats;
-using JurassicWar.Core.Formats.Pwar;
-using JurassicWar.Core.Formats.TrsSheet;
 using JurassicWar.Core.Graphics;
-using JurassicWar.Core.Input;
 using JurassicWar.Core.Maps;
-using JurassicWar.Engine;
 using JurassicWar.Render;
 using Microsoft.Win32;
-using JurassicWar.Editor.Engine;
 using SkiaSharp;
 
 namespace JurassicWar.Editor;

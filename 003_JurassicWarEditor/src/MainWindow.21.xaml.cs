@@ -10,7 +10,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using JurassicWar.Core.Saves;
 using JurassicWar.Core.Maps;
 using JurassicWar.Editor.Models;
 using JurassicWar.Render;

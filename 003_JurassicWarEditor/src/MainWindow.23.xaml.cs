@@ -9,7 +9,6 @@ namespace JurassicWar.Editor
 {
     public partial class MainWindow
     {
-        private sealed record NamedCheckpoint(string Name, DateTime Created, FullMapSnapshot Snapshot);
 
         private sealed class CatalogAsset
         {

@@ -19,20 +19,6 @@ namespace JurassicWar.Editor;
 
 public partial class MainWindow : Window
 {
-    private sealed partial record TourStep
-    {
-        public string Title
-        {
-            get => gbf;
-            init => gbf = value;
-        }
-
-        public string Text
-        {
-            get => gbg;
-            init => gbg = value;
-        }
-    }
     private sealed class TourHighlight : Adorner
     {
         public TourHighlight(UIElement element) : base(element)

@@ -1,11 +1,8 @@
 using SkiaSharp;
 using JurassicWar.Core;
-using JurassicWar.Core.Audio;
 using JurassicWar.Core.Formats;
 using JurassicWar.Core.Graphics;
-using JurassicWar.Core.Map;
 using JurassicWar.Core.Maps;
-using JurassicWar.Core.Model;
 using JurassicWar.Render;
 using System.IO;
 using System.ComponentModel;

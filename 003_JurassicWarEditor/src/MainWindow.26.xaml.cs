@@ -104,7 +104,4 @@ public partial class MainWindow : Window
 
     internal sealed record UndoHistoryRow166(int Delta, string Label, bool Undone, bool Current);
 
-    public partial record UnitEntry(byte[] Payload, byte Id, byte TribeO, byte Tribe, ushort Xpx, ushort Ypx,
-        byte HP, byte HPa, byte OP, byte DP, byte MP, byte MPa, byte VP, uint AbilityMask, ushort Food,
-        List<int> Weapons, List<int> Shields, List<int> Consumables, List<int> Items);
 }

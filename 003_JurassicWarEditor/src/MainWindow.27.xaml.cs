@@ -9,8 +9,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Threading;
 using JurassicWar.Core;
-using JurassicWar.Core.Campaign;
-using JurassicWar.Editor.Services;
 using JurassicWar.Render;
 using ContextMenu = System.Windows.Controls.ContextMenu;
 using MenuItem = System.Windows.Controls.MenuItem;
@@ -56,23 +54,6 @@ public partial class MainWindow : Window
         /// </summary>
         public bool ExplicitOriginal { get; init; }
     }
-
-    /// <summary>
-    /// Record equality compares these byte arrays by reference, not by content.
-    /// </summary>
-    private sealed record MapEditSnapshot(
-        string MapKey,
-        byte[] Ob,
-        byte[] Oi,
-        byte[] Om,
-        byte[] Bi,
-        byte[] Bg,
-        byte[] Mo,
-        byte[] Gi,
-        string Metadata,
-        string Project,
-        byte[] Si,
-        byte[] Ev);
 
     // ---- Record --------------------------------------------------------
     public record UnitEntry(

@@ -12,7 +12,6 @@ using Microsoft.Win32;
 using JurassicWar.Core.Formats;
 using JurassicWar.Core.Graphics;
 using JurassicWar.Core.Maps;
-using JurassicWar.Core.Platform;
 using JurassicWar.Render;
 using Cmf = JurassicWar.Core.Maps.CustomMapFile;
 

@@ -6,8 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using MediaPath = System.IO.Path;
 using JurassicWar.Core.Maps;
-using JurassicWar.Core.Maps.Modding;
-using JurassicWar.Data;
 using JurassicWar.Editor.Localization;
 using JurassicWar.Render;
 using SkiaSharp;

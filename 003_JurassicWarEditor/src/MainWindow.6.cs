@@ -1,7 +1,6 @@
 using JurassicWar.Core;
 using JurassicWar.Core.Formats;
 using JurassicWar.Core.Maps;
-using JurassicWar.Editor.Features;
 using JurassicWar.Editor.Models;
 using JurassicWar.Render;
 using Microsoft.Win32;

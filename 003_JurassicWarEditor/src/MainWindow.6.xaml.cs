@@ -10,7 +10,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using JurassicWar.Core.Formats;
 using JurassicWar.Core.Maps;
-using JurassicWar.Editor.Windows;
 using JurassicWar.Render;
 using Microsoft.Win32;
 using Color = System.Windows.Media.Color;

@@ -8,7 +8,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using JurassicWar.Core.Maps;
-using JurassicWar.Core.Sprites;
 using JurassicWar.Render;
 using SkiaSharp;
 

@@ -15,7 +15,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using JurassicWar.Core.Maps;
-using JurassicWar.Core.Start;
 using JurassicWar.Render;
 using System.Security.AccessControl;
 

@@ -17,7 +17,7 @@ using SkiaSharp;
 using Path = System.Windows.Shapes.Path;
 
 namespace JurassicWar.Editor;
-public partial class MainWindow : Window, IComponentConnector
+public partial class MainWindow : Window
 	{
 		/// <summary>
 		/// Rebuilds the selection from live map data, so selected objects that no longer exist drop

@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using JurassicWar.Engine.Rendering;
 using System.IO.Compression;
 using System.Text.Json;
 using System.Collections.Concurrent;
@@ -10,18 +9,12 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Interop;
-using JurassicWar.Core.Actions;
-using JurassicWar.Core.Configuration;
 using JurassicWar.Core.Maps;
-using JurassicWar.Core.Assets;
-using JurassicWar.Core.Rendering;
 using System.IO.Packaging;
-using JurassicWar.Core.Constants;
 using System.Collections.Frozen;
 using System.Diagnostics.CodeAnalysis;
 using XamlReader = System.Windows.Markup.XamlReader;
 using JurassicWar.Core.Formats;
-using JurassicWar.Core.Creation;
 
 namespace JurassicWar.Editor;
 

@@ -3,7 +3,6 @@ using JurassicWar.Core;
 using JurassicWar.Core.Formats;
 using JurassicWar.Core.Graphics;
 using JurassicWar.Core.Maps;
-using JurassicWar.Core.Sim;
 using JurassicWar.Render;
 using Microsoft.Win32;
 using SkiaSharp;

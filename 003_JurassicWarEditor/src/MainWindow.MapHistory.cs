@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Input;
 using JurassicWar.Core.Maps;
 using JurassicWar.Editor.Models;
-using JurassicWar.Editor.Services;
 using JurassicWar.Render;
 using SkiaSharp;
 

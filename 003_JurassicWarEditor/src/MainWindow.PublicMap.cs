@@ -10,7 +10,6 @@ using System.Windows.Shapes;
 using Microsoft.Win32;
 using JurassicWar.Core.Formats;
 using JurassicWar.Core.Maps;
-using JurassicWar.Core.Library;
 using SkiaSharp;
 using System.IO.Compression;
 

@@ -8,7 +8,6 @@ using System.Windows.Media;
 using System.Text.Json;
 using JurassicWar.Core.Formats;
 using JurassicWar.Core.Maps;
-using JurassicWar.Core.Maps.CustomMapFile;
 using JurassicWar.Editor.Models;
 
 namespace JurassicWar.Editor

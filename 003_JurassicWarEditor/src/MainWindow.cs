@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Interop;
 using JurassicWar.Core.Maps;
-using JurassicWar.Core.Maps.WorldRules;
 using JurassicWar.Editor.Models;
 using Wf = System.Windows.Forms;
 
@@ -17,10 +16,6 @@ namespace JurassicWar.Editor;
 
 public partial class MainWindow : Window
 {
-    // Keep the original snapshot together with the in-memory project sidecar
-    // so a restore does not drop edits that were intentionally kept in memory.
-    private sealed record FullMapSnapshot(byte[] SI, byte[] GI, byte[] OB, byte[] OI, byte[] OM, byte[] EV, byte[] BI, byte[] BG, byte[] MO, string Project, string Metadata);
-    private sealed record NamedCheckpoint(string Name, DateTime Created, FullMapSnapshot Snapshot);
     /// <summary>
     /// Returns the Guid from SetEffectiveMagic for the healing and veteran presets and null
     /// otherwise. An unknown preset name leaves the record untouched.

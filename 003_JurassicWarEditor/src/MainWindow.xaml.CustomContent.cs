@@ -654,11 +654,6 @@ public partial class MainWindow
         return Fix165.UniqueIndependent(packs).Values.ToArray();
     }
 
-    private void OpenWorldRulesStudio(bool tribes)
-    {
-        OpenWorldRulesStudioContext(tribes, null);
-    }
-
     private System.Windows.Media.ImageSource? WorldRulesAssetImage(int template, int tribe, Guid asset)
     {
         SKImage? image = GetUnitSpriteImage(

@@ -129,6 +129,32 @@ sealed partial class PortraitAnimation169
 
     internal void SetStill() => Set(1, 120, true);
 
+    // Frames come from an animated GIF, a sprite strip or several pictures taken in file name order;
+    // MainWindow builds the strip into the map's Pictures folder, which needs a saved map.
+    void Import()
+    {
+        var folder = _studio.CurrentDocumentFolder166();
+        if (folder == null)
+        {
+            MessageBox.Show(_owner, MainWindow.PictureSaveFirst, "Animated portrait", MessageBoxButton.OK);
+            return;
+        }
+        var dialog = new Microsoft.Win32.OpenFileDialog
+        {
+            Title = "Animated portrait",
+            Filter = "Pictures (*.gif;*.png;*.bmp;*.jpg;*.jpeg)|*.gif;*.png;*.bmp;*.jpg;*.jpeg",
+            Multiselect = true
+        };
+        if (dialog.ShowDialog(_owner) != true) return;
+        var paths = dialog.FileNames.OrderBy(Path.GetFileName, StringComparer.OrdinalIgnoreCase).ToArray();
+        try { Choose(MainWindow.ImportPortraitAnimation169(paths, folder)); }
+        catch (Exception ex) when (ex is IOException or InvalidDataException or NotSupportedException or ArgumentException
+            or System.Runtime.InteropServices.COMException)
+        {
+            MessageBox.Show(_owner, ex.Message, "Animated portrait", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+    }
+
     internal void Choose(AnimatedPortraits.LibraryEntry row)
     {
         // Library rows with 0 or negative frames count as a still. Set runs with the guard on, so

@@ -1,9 +1,7 @@
 using Microsoft.Win32;
 using System.Windows;
 using System.Windows.Controls;
-using JurassicWar.Core.Generation;
 using JurassicWar.Core;
-using JurassicWar.Core.Services;
 using System.ComponentModel;
 using Microsoft.Win32;
 using System.Drawing;
@@ -14,9 +12,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using SkiaSharp;
 using JurassicWar.Render;
-using JurassicWar.Core.Generation;
-using JurassicWar.Core.IO;
-using JurassicWar.Core.Sounds;
 using WinForms = System.Windows.Forms;
 namespace JurassicWar.Editor;
 public partial class MainWindow : System.Windows.Window
