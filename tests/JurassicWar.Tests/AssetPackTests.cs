@@ -41,7 +41,8 @@ public sealed class AssetPackTests : IDisposable
         CustomAssetPack back = Decode(bytes);
         Assert.Equal(bytes, back.Encode());
         Assert.Equal(pack.EncodedSha256(), back.EncodedSha256());
-        Assert.Equal(([1, 2, 3, 4], new byte[] { 128, 140, 116 }), (back.Assets[0].Frames[0].Pixels, back.Sounds[0].Samples));
+        Assert.Equal([1, 2, 3, 4], back.Assets[0].Frames[0].Pixels);
+        Assert.Equal([128, 140, 116], back.Sounds[0].Samples);
         Assert.Equal((pack.Id, "Round", 27), (back.Id, back.Name, back.Assets[0].Frames[0].FlippedX));
         // The saved file is the same bytes, and its hash is what a reference records.
         Assert.Equal(Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes)), LoadWithHash(Saved(pack, "r.jwassets")).hash);

@@ -500,7 +500,7 @@ public sealed partial class CustomAssetPack
         json.CopyTo(bytes, 64);
         int at = 64 + json.Length;
         foreach (var data in records) { data.CopyTo(bytes, at); at += data.Length; }
-        WriteHeader(bytes, json.Length, payloadLength, SHA256.HashData(bytes.AsSpan(64)));
+        WriteHeader(bytes.AsSpan(0, 64), json.Length, payloadLength, SHA256.HashData(bytes.AsSpan(64)));
         return bytes;
     }
 
