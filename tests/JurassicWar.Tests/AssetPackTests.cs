@@ -127,4 +127,72 @@ public sealed class AssetPackTests : IDisposable
         Assert.Throws<InstallConflictException>(() => CustomContentDeployment.Install(Path("Island.jwmap"), game, default, InstallConflict.Refuse));
         Assert.EndsWith("Island (2).jwmap", CustomContentDeployment.Install(Path("Island.jwmap"), game, default, InstallConflict.KeepBoth));
     }
+
+    [Fact]
+    public void MergeKeepsIdenticalSharedIdentitiesOnceAndSettlesDifferingOnes()
+    {
+        Guid id = Guid.NewGuid();
+        Assert.Single(AssetPackMerger.Merge([Pack("A", id), Pack("B", id)], "M", AssetPackMerger.SharedIdentity.FileHash).Pack.Assets);
+        CustomAssetPack a = Pack("A", id), b = Pack("B", id);
+        b.Assets[0].Frames[0].Pixels = [9, 9, 9, 9];
+        var conflict = Assert.Throws<AssetPackMerger.SharedIdentityConflict>(() => AssetPackMerger.Merge([a, b], "M", AssetPackMerger.SharedIdentity.FileHash));
+        Assert.Equal((id, "A", "B", a.Id, b.Id), (conflict.Conflicts[0].Id, conflict.Conflicts[0].FirstPackName, conflict.Conflicts[0].SecondPackName, conflict.FirstPack, conflict.SecondPack));
+        var first = AssetPackMerger.Merge([a, b], "M", AssetPackMerger.SharedIdentity.DuplicateUnity);
+        Assert.Equal([1, 2, 3, 4], Assert.Single(first.Pack.Assets).Frames[0].Pixels);
+        Assert.Equal([(b.Id, id)], first.LosingSharedCopies());
+        var second = AssetPackMerger.Merge([a, b], "M", AssetPackMerger.SharedIdentity.SkipConflicts);
+        Assert.Equal([9, 9, 9, 9], Assert.Single(second.Pack.Assets).Frames[0].Pixels);
+        // The older rule renames the repeat, and says which pack's identity became which.
+        var renamed = AssetPackMerger.Merge([a, b]);
+        Assert.Equal(renamed.Pack.Assets[1].Id, renamed.Renamed[(b.Id, id)]);
+        Assert.Equal(new[] { a.Id, b.Id }.ToHashSet(), renamed.RemovedPackIds);
+    }
+
+    [Fact]
+    public void AutoHdArtUpscalesAFrameWithItsTeamColour()
+    {
+        var palette = Enumerable.Range(0, 256).Select(i => new JurassicWar.Core.Graphics.Rgba32((byte)i, 0, 0, 255)).ToArray();
+        var frame = new Frame { Width = 2, Height = 1, Pixels = [0, 192] };
+        HdArt art = AutoHdArt.ForFrame(frame, palette);
+        Assert.Equal((8, 4, 8 * 4 * 6), (art.Width, art.Height, art.Data.Length));
+        Assert.Null(art.Problem(2, 1, art.Data.Length));
+        Assert.Equal(0, art.Data[3]);                          // index 0 stays clear
+        Assert.Equal((192, 255), (art.Data[4 * 4], art.Data[8 * 4 * 4 + 4 * 2]));   // index 192 is team colour
+        Assert.True(AutoHdArt.IsAutomatic(art.Data, AutoHdArt.ForFrame(frame, palette).Data));
+        Assert.Equal(128 * 128 * 6, AutoHdArt.ForTile(new byte[32 * 32], palette).Data.Length);
+    }
+
+    [Fact]
+    public void LevelPriceFollowsTrainerThenUnitThenOriginal()
+    {
+        var trainer = new Definition { ProducedTierCosts = [null, 40], ProducedUnitCost = 30 };
+        var unit = new Definition { TierCosts = [12], Cost = 10 };
+        Assert.Equal((40, "trainer level price"), Fix166Assets.LevelPrice(trainer, unit, 2, 5));
+        Assert.Equal((30, "trainer recruit food"), Fix166Assets.LevelPrice(trainer, unit, 1, 5));
+        Assert.Equal((12, "unit level price"), Fix166Assets.LevelPrice(null, unit, 1, 5));
+        Assert.Equal((10, "unit food"), Fix166Assets.LevelPrice(null, unit, 2, 5));
+        Assert.Equal((5, "original"), Fix166Assets.LevelPrice(null, new Definition(), 2, 5));
+    }
+
+    [Fact]
+    public void DetectCellsFindsTheGridOfASheet()
+    {
+        // Two 8×8 cells side by side, each with a 2×2 dot; then one dot across the cell edge.
+        byte[] Sheet(params int[] xs) { var bgra = new byte[16 * 8 * 4]; foreach (int x in xs) for (int y = 3; y < 5; y++) bgra[(y * 16 + x) * 4 + 3] = bgra[(y * 16 + x + 1) * 4 + 3] = 255; return bgra; }
+        Assert.Equal((8, 8), Fix166Assets.DetectCells(Sheet(3, 11), 16, 8));
+        Assert.Null(Fix166Assets.DetectCells(Sheet(7), 16, 8));
+    }
+
+    [Fact]
+    public void ImportedHdCountsMagentaOutsideTeamAreas()
+    {
+        var frame = new Frame { Width = 1, Height = 1, Pixels = [5] };
+        byte[] rgba = new byte[16 * 4];
+        for (int i = 0; i < 16; i++) (rgba[i * 4], rgba[i * 4 + 2], rgba[i * 4 + 3]) = (255, 255, (byte)(i < 3 ? 255 : 0));
+        Fix166Assets.HdArtForImport(rgba, frame, false, out int leftover);
+        Assert.Equal(3, leftover);
+        frame.Pixels = [193];
+        Fix166Assets.HdArtForImport(rgba, frame, false, out leftover);
+        Assert.Equal(0, leftover);
+    }
 }

@@ -92,7 +92,7 @@ public sealed class DocumentsTests : IDisposable
         CustomCampaignFile campaign = new()
         {
             Name = "Saga",
-            Missions = [new() { Name = "First", SourcePath = Path("one.jwmap"), NextOnWin = second.Id, StartingFood = [1, 2, 3, 4, 5, 6, 7, 8],
+            Missions = [new() { Name = "First", SourcePath = Path("one.jwmap"), NextOnWin = 2, StartingFood = [1, 2, 3, 4, 5, 6, 7, 8],
                 WeatherEvents = [new() { Name = "Storm", Activation = "Area", Weather = 3, X = 1, Y = 2, Width = 3, Height = 4, Message = "Rain!" }] }, second]
         };
         string path = Path("saga.jwcampaign");
@@ -100,7 +100,7 @@ public sealed class DocumentsTests : IDisposable
 
         CustomCampaignFile loaded = CustomCampaignFile.Load(path, false);
         Assert.Equal(["First", "Second"], loaded.Missions.Select(m => m.Name));
-        Assert.Equal((second.Id, 8u), (loaded.Missions[0].NextOnWin, loaded.Missions[0].StartingFood![7]));
+        Assert.Equal((2, 8u), (loaded.Missions[0].NextOnWin, loaded.Missions[0].StartingFood![7]));
         CustomCampaignFile.WeatherEvent storm = loaded.Missions[0].WeatherEvents.Single();
         Assert.Equal(("Storm", "Area", 3, 4, "Rain!"), (storm.Name, storm.Activation, storm.Weather, storm.Height, storm.Message));
         // The maps were packaged by content; a packaged copy is never a map's save destination.
@@ -165,5 +165,92 @@ public sealed class DocumentsTests : IDisposable
             new() { Name = "Waker", Activation = "GameStart", Events = [new() { Kind = "EventSwitch", TargetEvent = Guid.NewGuid() }] }];
         Assert.Contains(Fix166Events.Lint(file), w => w.StartsWith("Scripted event 1 \"Sleeper\"") && w.Contains("never fires"));
         Assert.Single(file.EventSaveProblems<object>(null));
+    }
+
+    // Map() plus slot 2: a living Barracks (27) owned and controlled by tribe 3 at tile (2, 1).
+    private static PwarMap MapWithBarracks()
+    {
+        PwarMap map = Map();
+        BinaryPrimitives.WriteUInt32LittleEndian(map.OB.AsSpan(96 + 92), 192);
+        map.OB[192] = 27; map.OB[193] = 3; map.OB[194] = 3; map.OB[202] = 50;
+        BinaryPrimitives.WriteUInt32LittleEndian(map.OB.AsSpan(192 + 43), 64 | 32 << 16);
+        return map;
+    }
+
+    [Fact]
+    public void CaptureObjectiveIsCheckedAgainstTheMap()
+    {
+        CustomMapFile file = FromMap(MapWithBarracks(), "Fort");
+        CustomCampaignFile.Mission mission = new() { Objective = "CaptureBuilding", PlayerTribe = 2 };
+        Assert.Contains("capture target", Assert.Throws<InvalidDataException>(() => CampaignObjectives.Validate(mission)).Message);
+        mission.TargetEntity = 2;
+        CampaignObjectives.Validate(mission);
+        CampaignObjectives.EnsureCaptureIdentities(mission, file);
+        CampaignObjectives.ValidateMap(mission, file);
+        CampaignObjectives.Building barracks = Assert.Single(CampaignObjectives.Buildings(file.ToMap()));
+        Assert.Equal((2, mission.TargetIdentity, "Barracks", 3, "(2, 1)", true), (barracks.Id, barracks.Identity, barracks.Name, barracks.Controller, barracks.Location, barracks.IsGenerator));
+        Assert.Equal("", CampaignObjectives.StartProblem(mission, file));
+        file.Sections[2][194] = 2;
+        Assert.Throws<InvalidDataException>(() => CampaignObjectives.ValidateStart(mission, file));
+        // A new building in the slot is a different target.
+        file.Info.Editor = CampaignEntityIdentity.Invalidate(file.Info.Editor, 2);
+        Assert.Contains("missing", Assert.Throws<InvalidDataException>(() => CampaignObjectives.ValidateMap(mission, file)).Message);
+        Assert.Throws<InvalidDataException>(() => CampaignObjectives.Validate(new() { Objective = "EliminateTribe", PlayerTribe = 1, TargetTribe = 1 }));
+    }
+
+    [Fact]
+    public void RecoveryStorePoolsPacksKeepsAndPrunes()
+    {
+        new CustomAssetPack { Name = "Sounds", Version = 2 }.Save(Path("s.jwassets"));
+        CustomMapFile file = FromMap(Map(), "Crash");
+        file.Info.AssetPacks = [AssetPackReference.FromFile(Path("s.jwassets"))];
+        string folder = Path("Recovery"), copy = System.IO.Path.Combine(folder, "session-" + Guid.NewGuid().ToString("N") + ".jwmap");
+        RecoveryAssetStore.WriteMap(file, copy);
+        string pooled = LoadRecovery(copy).Info.AssetPacks[0].SourcePath;
+        Assert.Equal(System.IO.Path.Combine(folder, RecoveryAssetStore.PacksFolder), System.IO.Path.GetDirectoryName(pooled));
+        Assert.Equal(Path("s.jwassets"), file.Info.AssetPacks[0].SourcePath);
+        File.WriteAllText(System.IO.Path.Combine(folder, "Packs", "stray.jwassets"), "x");
+        Assert.True(RecoveryAssetStore.TryPrune(folder, []));
+        Assert.Equal([pooled], Directory.GetFiles(System.IO.Path.Combine(folder, "Packs")));
+        // A kept copy outlives its lifetime; once deleted, its pack goes only when nobody pins it.
+        RecoveryAssetStore.SetKept(folder, System.IO.Path.GetFileName(copy), true);
+        File.SetLastWriteTimeUtc(copy, DateTime.UtcNow - RecoveryAssetStore.CrashedCopyLifetime - TimeSpan.FromDays(1));
+        Assert.True(RecoveryAssetStore.ExpireAndPrune(folder, []) && File.Exists(copy));
+        using (RecoveryAssetStore.PinSources([pooled]))
+        {
+            RecoveryAssetStore.DeleteRecoveryFile(copy, []);
+            Assert.True(File.Exists(pooled));
+        }
+        RecoveryAssetStore.TryPrune(folder, []);
+        Assert.False(File.Exists(pooled));
+    }
+
+    [Fact]
+    public void CampaignRecordsDetachedPacksAuthoredFoodAndRebasedBranches()
+    {
+        CustomMapFile file = FromMap(Map(), "Packs");
+        AssetPackReference pack = new() { Id = Guid.NewGuid(), Name = "Voices", Sha256 = "ab", SourcePath = "v.jwassets" };
+        CustomCampaignFile.RecordAuthoredAssetPack(file, pack);
+        Assert.Empty(CustomCampaignFile.ResourceRestorePacks(file));
+        CustomCampaignFile.RecordRemovedAssetPack(file, pack.Id);
+        Assert.Equal(("Voices", "v.jwassets"), (CustomCampaignFile.ResourceRestorePacks(file).Single().Name, CustomCampaignFile.ResourceRestorePacks(file)[0].SourcePath));
+        CustomCampaignFile.RecordAuthoredStartingFood(file.Info, 3, 700);
+        Assert.Equal((700u, 0u), (CustomCampaignFile.AuthoredStartingFood(file)[3], CustomCampaignFile.AuthoredStartingFood(file)[4]));
+
+        CustomCampaignFile campaign = new() { Missions = [new() { Name = "A", NextOnWin = 3 }, new() { Name = "B" }, new() { Name = "C", NextOnDefeat = 2 }] };
+        Guid[] order = [.. campaign.Missions.Select(m => m.Id)];
+        campaign.Missions.RemoveAt(1);
+        Assert.Equal(["C"], campaign.RebaseBranches(order).Select(m => m.Name));
+        Assert.Equal((2, null), (campaign.Missions[0].NextOnWin, campaign.Missions[1].NextOnDefeat));
+    }
+
+    [Fact]
+    public void ArchiveReadFileGivesAMapsNineSections()
+    {
+        var entries = Enumerable.Range(0, 18).Select(i => new JurassicWar.Core.Formats.TrcArchiveWriter.TrcEntryData($"E{i}", [(byte)i], 0)).ToList();
+        var archive = new JurassicWar.Core.Formats.TrcArchive(JurassicWar.Core.Formats.TrcArchiveWriter.BuildArchive(entries));
+        Assert.Equal(Enumerable.Range(9, 9).Select(i => (byte)i), archive.ReadFile(1).Select(s => s[0]));
+        Assert.Equal(new byte[] { 17 }, TrcSerializer.ParsePwar(archive.ReadFile(1)).MO);
+        Assert.Throws<ArgumentOutOfRangeException>(() => archive.ReadFile(2));
     }
 }

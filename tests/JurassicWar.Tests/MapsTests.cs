@@ -138,6 +138,39 @@ public class MapsTests
     }
 
     [Fact]
+    public void FairnessSplitsGroundByNearestStartAndFlagsAWalledOffPlayer()
+    {
+        var terrain = Catalog();
+        var template = Map(20, 20);
+        MapStartLocations.AddWildlife(template, terrain, new MapPoint(4, 5), Entity(MapStartLocations.Hut, 0));
+        MapStartLocations.AddWildlife(template, terrain, new MapPoint(5, 9), Entity(3, 0));
+        var map = Map(60, 30);
+        MapStartLocations.Add(map, terrain, 0, new MapPoint(10, 10), new StartTemplates(template, template, null));
+        MapStartLocations.Add(map, terrain, 1, new MapPoint(48, 10), new StartTemplates(template, template, null));
+        var open = Fairness166.Compute(map, terrain);
+        Assert.Equal([0, 1], open.Rows.Select(r => r.Tribe));
+        Assert.Equal((0, 1), (open.Owner[15 * 60 + 2], open.Owner[15 * 60 + 57]));
+        Assert.Empty(open.Uneven);
+        // A wall at x = 20 leaves the first player a third of the ground and no way to the enemy.
+        for (int y = 0; y < 30; y++) map.SetBg(20, y, Blocked);
+        var walled = Fairness166.Compute(map, terrain);
+        Assert.Contains("Area", walled.Uneven);
+        Assert.Equal(-1, walled.Rows[0].NearestEnemy);
+    }
+
+    [Fact]
+    public void TemplateStartPointsMirrorTheFirstBase()
+    {
+        Assert.Equal([new MapPoint(9, 45), new MapPoint(116, 45)], MapTemplates166.StartPoints(2, 128, 96));
+        // Three players still get the four mirrored corners.
+        Assert.Equal([new MapPoint(9, 9), new MapPoint(116, 9), new MapPoint(9, 85), new MapPoint(116, 85)], MapTemplates166.StartPoints(3, 128, 96));
+        var eight = MapTemplates166.StartPoints(8, 128, 96);
+        Assert.Equal(8, eight.Distinct().Count());
+        Assert.Contains(new MapPoint(17, 16), eight);
+        Assert.Contains(new MapPoint(63, 11), eight);
+    }
+
+    [Fact]
     public void MapLargerThan256By176IsRefused()
     {
         var gi = new byte[80];

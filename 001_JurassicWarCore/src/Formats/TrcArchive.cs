@@ -65,6 +65,16 @@ public sealed class TrcArchive
         return Verify(e, _bytes.AsSpan(start, (int)e.UnpackedSize).ToArray());
     }
 
+    /// <summary>
+    /// Map <paramref name="id"/> of a map archive: its nine sections, entries 9·id to 9·id + 8 in
+    /// stored order (MapIndexFinder's groups), as TrcSerializer.ParsePwar takes them.
+    /// </summary>
+    public byte[][] ReadFile(int id)
+    {
+        if (id < 0 || (long)id * 9 + 9 > Entries.Count) throw new ArgumentOutOfRangeException(nameof(id), $"The archive holds no map {id}.");
+        return [.. Enumerable.Range(id * 9, 9).Select(i => ReadEntryBytes(Entries[i]))];
+    }
+
     static byte[] Verify(Entry entry, byte[] bytes)
     {
         // The checksum covers the unpacked bytes and uses the writer's routine, so both sides

@@ -20,6 +20,44 @@ public sealed class AssetPackDraft
     public Guid? SelectedAsset { get; init; }
     public bool SoundsOnly { get; init; }
 
+    // The studio finds the selected asset again by these keys; a draft that names none takes
+    // them from its selected asset.
+    public int? SelectedKind { get => _selectedKind ?? SelectedDefinition?.Kind; init => _selectedKind = value; }
+    public Guid? SelectedLegacyId { get => _selectedLegacyId ?? SelectedDefinition?.LegacyId; init => _selectedLegacyId = value; }
+    private readonly int? _selectedKind;
+    private readonly Guid? _selectedLegacyId;
+    private CustomAssetPack.Definition SelectedDefinition => Pack?.Assets.FirstOrDefault(a => a.Id == SelectedAsset);
+
+    /// <summary>The source-picture features of the selected asset's poses, or null.</summary>
+    public Dictionary<int, long[]> Image => SelectedDefinition?.Image;
+
+    /// <summary>Every payload array the draft's pack holds; shared arrays appear once per use.</summary>
+    public IEnumerable<byte[]> Payloads() => Pack.Payloads();
+
+    /// <summary>
+    /// The draft's pack, with each payload whose bytes the open pack already holds pointing at the
+    /// open pack's array, so a restored draft does not hold a second copy of unchanged art.
+    /// </summary>
+    public CustomAssetPack RestorePack(CustomAssetPack current)
+    {
+        var restored = Snapshot(Pack);
+        var held = new Dictionary<byte[], byte[]>(new ContentComparer());
+        foreach (var data in current?.Payloads() ?? []) held.TryAdd(data, data);
+        restored.SharePayloads(data => held.GetValueOrDefault(data, data));
+        return restored;
+    }
+
+    private sealed class ContentComparer : IEqualityComparer<byte[]>
+    {
+        public bool Equals(byte[] x, byte[] y) => x.AsSpan().SequenceEqual(y);
+        public int GetHashCode(byte[] data)
+        {
+            var hash = new HashCode();
+            hash.AddBytes(data);
+            return hash.ToHashCode();
+        }
+    }
+
     /// <summary>A stored "True" or "False"; null when the field is absent or holds something else.</summary>
     public bool? Flag(string name) => Fields.TryGetValue(name, out var value) && bool.TryParse(value, out bool flag) ? flag : null;
 

@@ -6,7 +6,30 @@ public static class AssetPackMerger
     // building/unit replacements are made independent rather than creating unsafe map bindings.
     // Identical shared sounds are kept once. The original files remain untouched.
 
-    public static Result Merge(IEnumerable<CustomAssetPack> sources, string name = "Merged assets")
+    /// <summary>What a merge does with an asset identity that two packs both carry.</summary>
+    public enum SharedIdentity
+    {
+        /// <summary>Every repeat gets a new identity (the older merge).</summary>
+        Reject,
+        /// <summary>Identical copies are kept once; copies that differ stop the merge with <see cref="SharedIdentityConflict"/>.</summary>
+        FileHash,
+        /// <summary>One copy of each shared identity is kept: the first pack's.</summary>
+        DuplicateUnity,
+        /// <summary>The first pack's differing copies are skipped, so the later pack's copy is kept.</summary>
+        SkipConflicts,
+    }
+
+    /// <summary>Packs carry the same asset identity with different content; each conflict is (identity, asset, first pack, second pack).</summary>
+    public sealed class SharedIdentityConflict(IReadOnlyList<(Guid Id, string Asset, string FirstPackName, string SecondPackName)> conflicts, Guid firstPack, Guid secondPack)
+        : Exception($"{conflicts.Count} shared asset identit{(conflicts.Count == 1 ? "y has" : "ies have")} different content in the packs being merged.")
+    {
+        public IReadOnlyList<(Guid Id, string Asset, string FirstPackName, string SecondPackName)> Conflicts { get; } = conflicts;
+        /// <summary>The packs of the first conflict.</summary>
+        public Guid FirstPack { get; } = firstPack;
+        public Guid SecondPack { get; } = secondPack;
+    }
+
+    public static Result Merge(IEnumerable<CustomAssetPack> sources, string name = "Merged assets", SharedIdentity rule = SharedIdentity.Reject)
     {
         ArgumentNullException.ThrowIfNull(sources);
         CustomAssetPack[] packs = sources.ToArray();
@@ -39,8 +62,16 @@ public static class AssetPackMerger
         HashSet<Guid> usedIds = packs.SelectMany(p => p.Assets).Select(a => a.Id).ToHashSet();
         var seen = new HashSet<Guid>();
         int remapped = 0, independent = 0, sharedSounds = 0;
+        // The kept copy of each identity, with the pack it came from.
+        var owners = new Dictionary<Guid, (CustomAssetPack Pack, CustomAssetPack.Definition Asset, string Key)>();
+        var conflicts = new List<(Guid, string, string, string)>();
+        var conflictPacks = new List<(Guid First, Guid Second)>();
+        var losing = new List<(Guid Pack, Guid Asset)>();
+        var renamed = new Dictionary<(Guid Pack, Guid Asset), Guid>();
+        var replacementNames = new List<string>();
         foreach (CustomAssetPack pack in source)
         {
+            var dropped = new HashSet<CustomAssetPack.Definition>(ReferenceEqualityComparer.Instance);
             // Built per pack before any reference is rewritten, because Produces and sound links
             // point to ids in the same pack, which may be renamed later in that pack's list.
             var mapping = new Dictionary<Guid, Guid>();
@@ -49,18 +80,46 @@ public static class AssetPackMerger
                 Guid old = asset.Id;
                 // The first pack to use an id keeps it; only later repeats are renamed, so earlier
                 // references stay valid.
-                if (!seen.Add(old))
+                bool repeat = !seen.Add(old);
+                if (repeat && rule != SharedIdentity.Reject)
+                {
+                    // A shared identity: identical copies are one asset; differing ones follow the rule.
+                    var owner = owners[old];
+                    string key = ContentKey(asset);
+                    if (key != owner.Key)
+                    {
+                        conflicts.Add((old, asset.Name, owner.Pack.Name, pack.Name));
+                        conflictPacks.Add((owner.Pack.Id, pack.Id));
+                        if (rule == SharedIdentity.SkipConflicts)
+                        {
+                            merged.Assets.Remove(owner.Asset);
+                            merged.Sounds.RemoveAll(sound => sound.Asset == old);
+                            losing.Add((owner.Pack.Id, old));
+                            owners[old] = (pack, asset, key);
+                            mapping.Add(old, old);
+                            continue;
+                        }
+                        losing.Add((pack.Id, old));
+                    }
+                    dropped.Add(asset);
+                    mapping.Add(old, old);
+                    continue;
+                }
+                if (repeat)
                 {
                     // A GUID that is new across every source pack's original ids and every
                     // replacement already issued, so a renamed asset cannot collide with an id
                     // still to be read from a later pack.
                     Guid replacement; do replacement = Guid.NewGuid(); while (!usedIds.Add(replacement));
                     asset.Id = replacement; remapped++;
+                    renamed[(pack.Id, old)] = replacement;
                 }
                 mapping.Add(old, asset.Id);
+                if (rule != SharedIdentity.Reject) owners.Add(asset.Id, (pack, asset, ContentKey(asset)));
             }
             foreach (CustomAssetPack.Definition asset in pack.Assets)
             {
+                if (dropped.Contains(asset)) continue;
                 // Rewritten through this pack's own mapping; an id from another pack would throw
                 // KeyNotFoundException here.
                 if (asset.Produces is { } produced) asset.Produces = mapping[produced];
@@ -71,6 +130,8 @@ public static class AssetPackMerger
             }
             foreach (CustomAssetPack.Sound sound in pack.Sounds)
             {
+                // A copy that lost its shared identity takes its sounds with it.
+                if (sound.Asset is { } bound && losing.Contains((pack.Id, bound))) continue;
                 if (sound.Asset is { } asset) sound.Asset = mapping[asset];
                 // Sounds match on both asset link and resource slot; a second identical copy is
                 // counted and dropped, a differing one aborts the whole merge.
@@ -86,6 +147,8 @@ public static class AssetPackMerger
                 merged.Sounds.Add(sound);
             }
         }
+        if (conflicts.Count > 0 && rule == SharedIdentity.FileHash)
+            throw new SharedIdentityConflict(conflicts, conflictPacks[0].First, conflictPacks[0].Second);
         // Version-1 template ownership is map-wide. Overlapping scenery or spell
         // overrides are rejected; all other overlapping replacements become
         // independent so the merged library is unambiguous and keeps all artwork.
@@ -96,12 +159,21 @@ public static class AssetPackMerger
             // independent.
             if (duplicates.Key >= 40) throw new InvalidDataException($"Multiple packs replace scenery or spell template {duplicates.Key}. One merged pack can have only one map-wide replacement per template; keep these packs separate. No artwork was discarded.");
             foreach (CustomAssetPack.Definition asset in duplicates) { asset.Independent = true; independent++; }
+            replacementNames.AddRange(duplicates.Select(a => a.Name).Distinct());
             // Independent replacements need format version 2 or later, so the version is raised
             // only when some were created.
             merged.Version = Math.Max(merged.Version, 2);
         }
         merged.ValidateEncoding();
-        return new Result(merged, packs.Length, remapped, independent, sharedSounds);
+        return new Result(merged, packs.Length, remapped, independent, sharedSounds)
+        {
+            Bases = packs,
+            RemovedPackIds = packs.Select(p => p.Id).ToHashSet(),
+            Renamed = renamed,
+            ReplacementNames = replacementNames,
+            SharedIdentityConflicts = conflicts.Count == 0 ? null : new SharedIdentityConflict(conflicts, conflictPacks[0].First, conflictPacks[0].Second),
+            Losing = losing,
+        };
     }
 
     public static Result MergeFiles(IEnumerable<string> sourcePaths, string name = "Merged assets")
@@ -163,6 +235,24 @@ public static class AssetPackMerger
         return result with { SharedSounds = result.SharedSounds + sharedSoundCount };
     }
 
+    /// <summary>A hash of an asset's content: its metadata without file spans, then every payload.</summary>
+    private static string ContentKey(CustomAssetPack.Definition asset)
+    {
+        foreach (var frame in asset.DataImages)
+        {
+            frame.Offset = frame.Length = 0;
+            if (frame.Hd is { } hd) hd.Offset = hd.Length = 0;
+        }
+        using var hash = System.Security.Cryptography.IncrementalHash.CreateHash(System.Security.Cryptography.HashAlgorithmName.SHA256);
+        hash.AppendData(System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(asset));
+        foreach (var frame in asset.DataImages)
+        {
+            hash.AppendData(frame.Pixels);
+            if (frame.Hd is { } hd) hash.AppendData(hd.Data);
+        }
+        return Convert.ToHexString(hash.GetHashAndReset());
+    }
+
     private static bool SameSoundContent(CustomAssetPack.Sound left, CustomAssetPack.Sound right) =>
         left.Name == right.Name && left.Rate == right.Rate && left.IntervalSeconds == right.IntervalSeconds &&
         left.VolumePercent == right.VolumePercent && left.Samples.AsSpan().SequenceEqual(right.Samples);
@@ -188,6 +278,26 @@ public static class AssetPackMerger
 
     public sealed record Result(CustomAssetPack Pack, int SourceCount, int RemappedIdentities, int IndependentReplacements, int SharedSounds)
     {
+        /// <summary>The packs merged, as they were passed in.</summary>
+        public IReadOnlyList<CustomAssetPack> Bases { get; init; } = [];
+        /// <summary>The packs the merged one replaces.</summary>
+        public IReadOnlySet<Guid> RemovedPackIds { get; init; } = new HashSet<Guid>();
+        public Guid MergedId => Pack.Id;
+        /// <summary>The new identity of each renamed asset, by the pack and identity it had.</summary>
+        public IReadOnlyDictionary<(Guid Pack, Guid Asset), Guid> Renamed { get; init; } = new Dictionary<(Guid, Guid), Guid>();
+        /// <summary>The assets that several packs used to replace one original family map-wide.</summary>
+        public IReadOnlyList<string> ReplacementNames { get; init; } = [];
+        /// <summary>The shared identities whose copies differed, settled by the merge's rule; null when none.</summary>
+        public SharedIdentityConflict SharedIdentityConflicts { get; init; }
+        internal IReadOnlyList<(Guid Pack, Guid Asset)> Losing { get; init; } = [];
+
+        /// <summary>The copies left out for a shared identity: the pack each came from and its identity.</summary>
+        public IReadOnlyList<(Guid Pack, Guid Asset)> LosingSharedCopies() => Losing;
+
+        /// <summary>The packs a map loads after the merge: the given ones, then the merged pack in place of its sources.</summary>
+        public CustomAssetPack[] With(IEnumerable<CustomAssetPack> others) =>
+            [.. (others ?? []).Where(p => !RemovedPackIds.Contains(p.Id)), Pack];
+
         public string Summary => $"Merged {SourceCount} packs: {Pack.Assets.Count} assets and {Pack.Sounds.Count} sounds. {RemappedIdentities} duplicate identities renewed; {IndependentReplacements} overlapping unit replacements made independent; {SharedSounds} identical shared sounds combined. Source files are unchanged.";
     }
 }

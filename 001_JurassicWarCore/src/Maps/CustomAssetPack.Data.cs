@@ -449,6 +449,26 @@ public sealed partial class CustomAssetPack
         }
     }
 
+    /// <summary>Every payload array in the order Decode reads them.</summary>
+    internal IEnumerable<byte[]> Payloads() => PayloadRecords().Select(r => r.Data);
+
+    /// <summary>Replaces each payload array with the one <paramref name="share"/> gives for it.</summary>
+    internal void SharePayloads(Func<byte[], byte[]> share)
+    {
+        foreach (var asset in Assets)
+            foreach (var frame in asset.DataImages)
+            {
+                frame.Pixels = share(frame.Pixels);
+                if (frame.Hd is { } hd) hd.Data = share(hd.Data);
+            }
+        foreach (var tile in Tiles ?? new()) { tile.Pixels = share(tile.Pixels); if (tile.Hd is { } hd) hd.Data = share(hd.Data); }
+        foreach (var slice in Interface ?? new()) { slice.Pixels = share(slice.Pixels); if (slice.Hd is { } hd) hd.Data = share(hd.Data); }
+        foreach (var cursor in Cursors ?? new()) { cursor.Record = share(cursor.Record); if (cursor.Hd is { } hd) hd.Data = share(hd.Data); }
+        foreach (var menu in Menus ?? new()) { menu.Pixels = share(menu.Pixels); if (menu.Hd is { } hd) hd.Data = share(hd.Data); }
+        foreach (var icon in Icons ?? new()) { icon.Pixels = share(icon.Pixels); if (icon.Hd is { } hd) hd.Data = share(hd.Data); }
+        foreach (var sound in Sounds) sound.Samples = share(sound.Samples);
+    }
+
     /// <summary>Gives every record its span, identical records of one kind sharing one copy, and returns the unique records in file order.</summary>
     private List<byte[]> LayOut(out long payloadLength)
     {
@@ -607,12 +627,20 @@ public sealed partial class CustomAssetPack
         [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public string StoredGroup { get; set; }
         /// <summary>Per slot, the features of the source picture the pose was imported from; index 7 is its file size.</summary>
         [JsonIgnore] public Dictionary<int, long[]> Image { get; set; }
+        /// <summary>The kind of object the asset is: the template it is built on.</summary>
+        [JsonIgnore] public int Kind => Template;
+        /// <summary>The identity drafts and older studios name the asset by.</summary>
+        [JsonIgnore] public Guid LegacyId => Id;
+        /// <summary>HD art the studio holds for the asset as a whole while it is exported; not written to the pack.</summary>
+        [JsonIgnore] public HdArt HdArt { get; set; }
     }
 
     public sealed partial class Frame
     {
         /// <summary>Studio layers kept beside the frame while it is edited; they are not written to the pack.</summary>
         [JsonIgnore] public byte[] HDVariable { get; set; } = Array.Empty<byte>();
+        /// <summary>The frame's picture as RGBA, width × height × 4 bytes, where the studio keeps one.</summary>
+        [JsonIgnore] public byte[] Rgba { get; set; } = Array.Empty<byte>();
         [JsonIgnore] public byte[] ShadowTopVariable { get; set; } = Array.Empty<byte>();
         [JsonIgnore] public byte[] ReflectionVariable { get; set; } = Array.Empty<byte>();
     }

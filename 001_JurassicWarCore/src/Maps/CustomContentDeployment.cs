@@ -83,6 +83,37 @@ public static class CustomContentDeployment
     public static long FilmBytes(string source) =>
         IsCampaign(source) ? CoopLimits172.Films(CustomCampaignFile.Load(source, true)).Sum(f => f.Bytes) : 0;
 
+    /// <summary>
+    /// How many pictures a saved map or campaign names that are found in none of the folders it
+    /// is delivered from, each counted once; 0 while picture messages are off.
+    /// </summary>
+    public static int MissingPictures(string document)
+    {
+        if (!Fix167Data.CampaignPictures || !Fix166Events.Formats166) return 0;
+        string full = Path.GetFullPath(document);
+        var pictures = new List<string>();
+        var folders = new List<string>();
+        if (!IsCampaign(full))
+        {
+            pictures.AddRange(Fix166Events.MapPictures(CustomMapFile.Load(full).Info));
+            folders.AddRange(Fix167Data.PictureFolders(Path.GetDirectoryName(full)));
+        }
+        else
+        {
+            // The campaign's own folder first, then each mission's map folder, as Save copies them.
+            var campaign = CustomCampaignFile.Load(full, true);
+            folders.Add(Path.GetDirectoryName(full));
+            foreach (var mission in campaign.Missions)
+            {
+                if (Fix166Events.IsPictureHash(mission.Picture)) pictures.Add(mission.Picture);
+                if (string.IsNullOrEmpty(mission.SourcePath) || !File.Exists(mission.SourcePath)) continue;
+                pictures.AddRange(Fix166Events.MapPictures(CustomMapFile.Load(mission.SourcePath).Info));
+                folders.AddRange(Fix167Data.PictureFolders(Path.GetDirectoryName(Path.GetFullPath(mission.SourcePath))));
+            }
+        }
+        return pictures.Distinct(StringComparer.OrdinalIgnoreCase).Count(sha => Fix166Events.FindPicture(sha, folders) is null);
+    }
+
     /// <summary>The installed document a different one of the same name would replace, or null.</summary>
     public static string FindInstallConflict(string source, string gameFolder)
     {

@@ -8,6 +8,13 @@ public sealed partial class CustomMapFile
     /// <summary>The newest map format this editor writes (16: animated message portraits).</summary>
     public const int MaximumVersion = 16;
     private const int SlotBytes = 96, Slots = 600;
+
+    /// <summary>
+    /// The fixed length of each section in <see cref="SectionNames"/> order, 0 where it has none:
+    /// GI is 7072 bytes (the editor refuses any other) and OB holds 600 records of 96. No code fixes
+    /// SI, OI, OM or EV, and BI, BG and MO follow the map's row stride (PwarMap).
+    /// </summary>
+    public static readonly IReadOnlyList<int> SectionSizes = [0, 7072, Slots * SlotBytes, 0, 0, 0, 0, 0, 0];
     // OB is an intrusive list: its head is the uint32 at GI 190, each record links on at +92.
     private const int ObListHead = 190, ObNext = 92;
 
@@ -63,6 +70,13 @@ public sealed partial class CustomMapFile
 
     /// <summary>Animated message portraits.</summary>
     public static bool UsesFormat16(Manifest info) => Actions(info).Any(AnimatedPortraits.IsAnimated);
+
+    /// <summary>
+    /// The stats a UnitLevel event can watch, in the event editor's order, with the highest value it
+    /// accepts (the editor's rule: Experience 1–10000000, the others 1–255).
+    /// </summary>
+    public static readonly IReadOnlyList<(string Stat, int Maximum)> LevelStats =
+        [("Experience", 10_000_000), ("Health", 255), ("Attack", 255), ("Defence", 255), ("Vision", 255), ("Magic", 255)];
 
     /// <summary>Actions per scripted event: four in the classic formats, eight from format 11.</summary>
     public static int ActionLimit(int version) => version >= 11 ? 8 : 4;

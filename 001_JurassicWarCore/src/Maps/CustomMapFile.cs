@@ -26,8 +26,16 @@ public sealed partial class CustomMapFile
     {
         if (Sections is not { Length: 9 } s || s.Any(b => b is null))
             throw new InvalidDataException("The map needs all nine sections.");
-        return new PwarMap(s[0], s[1], s[2], s[3], s[4], s[5], s[6], s[7], s[8]);
+        PwarMap map = new(s[0], s[1], s[2], s[3], s[4], s[5], s[6], s[7], s[8]);
+        Origins.AddOrUpdate(map, Info);
+        return map;
     }
+
+    // Which manifest each map from ToMap belongs to: callers hand CampaignObjectives.Buildings only
+    // the map, yet its buildings carry the document's entity identities.
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<PwarMap, Manifest> Origins = new();
+
+    internal static Manifest? ManifestOf(PwarMap map) => Origins.TryGetValue(map, out Manifest? info) ? info : null;
 
     /// <summary>A new document for <paramref name="map"/>, holding copies of its sections.</summary>
     public static CustomMapFile FromMap(PwarMap map, string name) => new()

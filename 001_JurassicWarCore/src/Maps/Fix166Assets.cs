@@ -145,6 +145,103 @@ public static class Fix166Assets
         ? "Each asset pack may hold 1 GiB and a map's packs 2 GiB in all; the art the game keeps loaded is limited to 128 MiB, counting packs over 64 MiB without their HD artwork."
         : $"Each asset pack may hold 64 MiB and a map's packs 128 MiB in all. Game {NativeFeatureGates.BigPacksNative} or newer takes packs up to 1 GiB.";
 
+    /// <summary>
+    /// The food a unit costs at a training level when its own box is blank, and where it comes
+    /// from: the trainer's price for the level, the trainer's recruit food, the unit's price for
+    /// the level, the unit's food, else the original price (null when that is unknown).
+    /// </summary>
+    public static (int? Value, string Source) LevelPrice(CustomAssetPack.Definition producer, CustomAssetPack.Definition unit, int level, int? original)
+    {
+        static int? At(int?[] prices, int level) => prices is not null && level >= 1 && level <= prices.Length ? prices[level - 1] : null;
+        if (At(producer?.ProducedTierCosts, level) is { } trainerLevel) return (trainerLevel, "trainer level price");
+        if (producer?.ProducedUnitCost is { } trainer) return (trainer, "trainer recruit food");
+        if (At(unit?.TierCosts, level) is { } unitLevel) return (unitLevel, "unit level price");
+        if (unit?.Cost is { } food) return (food, "unit food");
+        return (original, "original");
+    }
+
+    /// <summary>
+    /// HD art for a frame from imported RGBA at 4x. The team plane follows the classic frame's team
+    /// pixels unless team colour is removed; <paramref name="leftover"/> counts visible samples
+    /// that look magenta but touch no team area, so they keep their colour.
+    /// </summary>
+    public static CustomAssetPack.HdArt HdArtForImport(byte[] rgba, CustomAssetPack.Frame frame, bool removeTeam, out int leftover)
+    {
+        var art = CustomAssetPack.HdArt.FromRgba(rgba, frame, !removeTeam);
+        int samples = art.Width * art.Height;
+        leftover = 0;
+        if (!removeTeam)
+            for (int i = 0; i < samples; i++)
+                if (art.Data[i * 4 + 3] != 0 && art.Data[samples * 4 + i * 2] == 0 && LooksMagenta(art.Data[i * 4], art.Data[i * 4 + 1], art.Data[i * 4 + 2]))
+                    leftover++;
+        return art;
+    }
+
+    // A shade of magenta: red and blue alike and well above green, as FF00FF or 800080.
+    private static bool LooksMagenta(byte r, byte g, byte b) => r >= 64 && b >= 64 && Math.Abs(r - b) <= 48 && g * 2 < Math.Min(r, b);
+
+    /// <summary>
+    /// The reason version-12 HD art cannot be accepted, or null. Version 12 places the art freely
+    /// within the padding, so it need only cover the frame at 4x, stay within the padding and
+    /// hold six bytes a sample.
+    /// </summary>
+    public static string HdProblemV12(CustomAssetPack.HdArt art, int frameWidth, int frameHeight, int dataLength)
+    {
+        const int d = CustomAssetPack.HdArt.Density, pad = CustomAssetPack.HdArt.MaximumPadding;
+        if (art.Width <= 0 || art.Height <= 0 || art.Left > 0 || art.Top > 0
+            || -art.Left + frameWidth * d > art.Width || -art.Top + frameHeight * d > art.Height
+            || art.Left < -pad * d || art.Top < -pad * d
+            || art.Width + art.Left > (frameWidth + pad) * d || art.Height + art.Top > (frameHeight + pad) * d)
+            return HdRuleProblem(art, frameWidth, frameHeight) ??
+                $"HD artwork must cover the whole frame at {d}x and add at most {pad} pixels of padding.";
+        return (long)art.Width * art.Height * 6 != dataLength ? "HD artwork data has the wrong length." : null;
+    }
+
+    /// <summary>A frame's classic offsets in HD pixels: the picture's origin moved by −X, −Y at the HD scale.</summary>
+    public static (int X, int Y) ScaleOffsets(int x, int y, int hdWidth, int hdHeight, int width, int height) =>
+        (width > 0 ? -x * hdWidth / width : 0, height > 0 ? -y * hdHeight / height : 0);
+
+    /// <summary>A copy of BGRA art with its magenta key shades drawn in a player's colour, keeping their brightness.</summary>
+    public static byte[] PlayerDemoColoured(byte[] bgra, JurassicWar.Core.Graphics.Rgba32 team)
+    {
+        var result = bgra.ToArray();
+        for (int i = 0; i + 3 < result.Length; i += 4)
+        {
+            byte b = result[i], g = result[i + 1], r = result[i + 2];
+            if (result[i + 3] == 0 || !LooksMagenta(r, g, b)) continue;
+            int light = Math.Max(r, b);
+            result[i] = (byte)(team.B * light / 255);
+            result[i + 1] = (byte)(team.G * light / 255);
+            result[i + 2] = (byte)(team.R * light / 255);
+        }
+        return result;
+    }
+
+    /// <summary>
+    /// The cell size of a tightly packed sprite sheet, or null: along each side, the smallest
+    /// cell of at least 8 pixels that divides it with art in every band and no art crossing an edge.
+    /// </summary>
+    public static (int, int)? DetectCells(byte[] bgra, int width, int height)
+    {
+        if (width < 8 || height < 8 || bgra.Length < width * height * 4) return null;
+        bool Opaque(int x, int y) => bgra[(y * width + x) * 4 + 3] != 0;
+        bool Column(int x) { for (int y = 0; y < height; y++) if (Opaque(x, y)) return true; return false; }
+        bool Row(int y) { for (int x = 0; x < width; x++) if (Opaque(x, y)) return true; return false; }
+        // An edge between cells is clear when no row (or column) has art on both of its sides.
+        bool ClearColumn(int x) { for (int y = 0; y < height; y++) if (Opaque(x - 1, y) && Opaque(x, y)) return false; return true; }
+        bool ClearRow(int y) { for (int x = 0; x < width; x++) if (Opaque(x, y - 1) && Opaque(x, y)) return false; return true; }
+        static int Cell(int side, Func<int, bool> clear, Func<int, bool> art)
+        {
+            for (int cell = 8; cell < side; cell++)
+                if (side % cell == 0 && Enumerable.Range(1, side / cell - 1).All(k => clear(k * cell))
+                    && Enumerable.Range(0, side / cell).All(k => Enumerable.Range(k * cell, cell).Any(art)))
+                    return cell;
+            return side;
+        }
+        int cw = Cell(width, ClearColumn, Column), ch = Cell(height, ClearRow, Row);
+        return cw == width && ch == height ? null : (cw, ch);
+    }
+
     /// <summary>Compares strings with runs of digits taken as numbers, ignoring case elsewhere.</summary>
     public sealed class NaturalComparer : IComparer<string>
     {

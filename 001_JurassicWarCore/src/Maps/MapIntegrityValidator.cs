@@ -9,7 +9,21 @@ public static class MapIntegrityValidator
 
     public enum Severity { Warning, Error }
 
-    public sealed record Issue(Severity Severity, string Area, string Message);
+    public sealed record Issue(Severity Severity, string Area, string Message)
+    {
+        /// <summary>
+        /// The editor's form for issues it finds itself (message first, the file they come from and who
+        /// found them); no caller shows what a null severity means, so it is the milder one, a warning.
+        /// </summary>
+        public Issue(string message, Severity? severity, string? file, string area, IssueSource source) : this(severity ?? Severity.Warning, area, message)
+        {
+            File = file;
+            Source = source;
+        }
+
+        public string? File { get; init; }
+        public IssueSource Source { get; init; }
+    }
 
     public sealed record Result(IReadOnlyList<Issue> Issues, int ActiveEntities, int FreeEntities, int ActiveItems, int FreeItems, int OwnershipErrorCount)
     {
@@ -65,3 +79,6 @@ public static class MapIntegrityValidator
             live.Count, Math.Max(0, Slots - 1 - live.Count), items, Math.Max(0, itemSlots - items), ownership);
     }
 }
+
+/// <summary>Who found an integrity issue: this validator (the map) or the editor's own checks.</summary>
+public enum IssueSource { Map, Editor }
