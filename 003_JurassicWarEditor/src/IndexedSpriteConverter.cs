@@ -1,3 +1,4 @@
+using System.IO;
 using System.Threading;
 
 using System.Windows.Media;
