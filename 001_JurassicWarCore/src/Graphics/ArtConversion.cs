@@ -30,6 +30,13 @@ public static class ArtConversion
     }
 
     /// <summary>
+    /// The ground shadow of 4x artwork. 16 is the smallest region floor that gives the HD growth in
+    /// the full overload; nothing shows another value, and the alpha floor is the classic threshold.
+    /// </summary>
+    public static bool[] ShadowMask(byte[] rgba, int w, int h, ShadowMode mode) =>
+        ShadowMask(rgba, w, h, mode, 16, ClassicAlphaThreshold);
+
+    /// <summary>
     /// Finds the ground shadow. In legacy mode every dark translucent pixel is shadow; in key colour mode every pixel
     /// of the key colour. Otherwise the opaque body is grown by distance, and connected dark translucent regions
     /// that lie mostly outside the grown body make up the shadow.

@@ -104,7 +104,7 @@ public static class AssetPackDependencies
     }
 
     /// <summary>A string that changes whenever a referenced pack or its file changes.</summary>
-    public static string StateFingerprint(IReadOnlyList<AssetPackReference> references) =>
+    public static string StateFingerprint(IEnumerable<AssetPackReference> references) =>
         string.Join("\n", (references ?? []).Select(r => $"{r.Id:N}|{r.Sha256}|{r.SourcePath}|{ContentFileIdentity.Read(r.SourcePath)}"));
 
     /// <summary>True when both lists name the same packs with the same bytes, in the same order.</summary>

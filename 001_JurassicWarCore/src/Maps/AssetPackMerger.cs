@@ -257,7 +257,8 @@ public static class AssetPackMerger
         left.Name == right.Name && left.Rate == right.Rate && left.IntervalSeconds == right.IntervalSeconds &&
         left.VolumePercent == right.VolumePercent && left.Samples.AsSpan().SequenceEqual(right.Samples);
 
-    public static void SaveNew(Result result, string destination)
+    /// <summary>Writes the merged pack to a new file and returns the SHA-256 of the bytes written.</summary>
+    public static string SaveNew(Result result, string destination)
     {
         string path = Path.GetFullPath(destination);
         CustomAssetPack.ValidateSaveDestination(path);
@@ -274,6 +275,8 @@ public static class AssetPackMerger
             File.Move(temp, path, overwrite: false);
         }
         finally { if (File.Exists(temp)) File.Delete(temp); }
+        // The same form as CustomAssetPack.EncodedSha256, which the studio compares it with.
+        return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes));
     }
 
     public sealed record Result(CustomAssetPack Pack, int SourceCount, int RemappedIdentities, int IndependentReplacements, int SharedSounds)

@@ -43,6 +43,7 @@ public sealed class CampaignRecoveryFile
         public string Name { get; init; } = "";
         public string Seconds { get; init; } = "";
         public string Region { get; init; } = "";
+        public string Count { get; init; } = "";
         public string Message { get; init; } = "";
         public string Activation { get; init; } = "Timer";
         public int Weather { get; init; }

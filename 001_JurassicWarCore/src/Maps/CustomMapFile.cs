@@ -58,6 +58,8 @@ public sealed partial class CustomMapFile
         public string Name { get; set; } = "";
         public string Author { get; set; } = "";
         public string Description { get; set; } = "";
+        /// <summary>The map's fog rule, "Classic" or "Modern"; null leaves it to the player.</summary>
+        public string? Fog { get; set; }
         public int Version { get; set; } = 1;
         public string Rules { get; set; } = RulesFor(1);
         public DateTime ModifiedUtc { get; set; }

@@ -25,7 +25,8 @@ public static class Fix166Assets
     public static readonly bool AssetMessages = Read("JW_EDITOR_ASSET_MESSAGES");
     public static readonly bool NaturalOrder = Read("JW_EDITOR_NATURAL_ORDER");
     public static readonly bool MergeBudget = Read("JW_EDITOR_MERGE_BUDGET");
-    public static readonly bool LoopPhases = Read("JW_EDITOR_LOOP_PHASES");
+    /// <summary>The loop phases in the studio's order; the first, Shared, is stored as null.</summary>
+    public static readonly string[] LoopPhases = ["Shared", "Unit", "Pose"];
     public static readonly bool AmbiencePreview = Read("JW_EDITOR_AMBIENCE_PREVIEW");
     public static readonly bool HdTeamKey = Read("JW_EDITOR_HD_TEAM_KEY");
 
@@ -49,7 +50,7 @@ public static class Fix166Assets
     /// <summary>A new clip keeps the loop phase and play mode of the clip it replaces in the same slot.</summary>
     public static CustomAssetPack.Clip KeepClipSettings(CustomAssetPack.Definition asset, CustomAssetPack.Clip clip)
     {
-        if (asset?.Clips.FirstOrDefault(c => c.Slot == clip.Slot) is { } old && LoopPhases)
+        if (asset?.Clips.FirstOrDefault(c => c.Slot == clip.Slot) is { } old)
         {
             clip.Phase ??= old.Phase;
             clip.Once ??= old.Once;

@@ -252,29 +252,29 @@ public sealed class SymmetryPlan166 {
   public SymmetryPlan166(SymmetryMode166 mode, int width, int height) {
     if (width < 2 || height < 2)
       throw new ArgumentException("The map is too small for symmetry.");
-    if (mode == SymmetryMode166.RotateQuarter && width != height)
+    if (mode == SymmetryMode166.AllQuadrantsTurned && width != height)
       throw new ArgumentException("Quarter turns need a square map.");
     Mode = mode;
     Width = width;
     Height = height;
-    // Any mode not named here gets the three quarter turns, which only the RotateQuarter check
+    // Any mode not named here gets the three quarter turns, which only the AllQuadrantsTurned check
     // above guards for squareness.
     Copies = mode switch {
-      SymmetryMode166.MirrorLeftRight => new[] { SymmetryTurn166.H },
-      SymmetryMode166.MirrorTopBottom => new[] { SymmetryTurn166.V },
-      SymmetryMode166.MirrorFourWay => new[] { SymmetryTurn166.H, SymmetryTurn166.V, SymmetryTurn166.R180 },
-      SymmetryMode166.RotateHalfLeftRight or SymmetryMode166.RotateHalfTopBottom => new[] { SymmetryTurn166.R180 },
+      SymmetryMode166.LeftToRight => new[] { SymmetryTurn166.H },
+      SymmetryMode166.TopToBottom => new[] { SymmetryTurn166.V },
+      SymmetryMode166.AllQuadrants => new[] { SymmetryTurn166.H, SymmetryTurn166.V, SymmetryTurn166.R180 },
+      SymmetryMode166.LeftToRightTurned or SymmetryMode166.TopToBottomTurned => new[] { SymmetryTurn166.R180 },
       _ => new[] { SymmetryTurn166.R90, SymmetryTurn166.R180, SymmetryTurn166.R270 }
     };
   }
 
   /// Whether a cell sits in the editable part that turning copies onto the rest.
   public bool InSource(int x, int y) => Mode switch {
-    SymmetryMode166.MirrorLeftRight => x <= (Width - 1) / 2,
-    SymmetryMode166.MirrorTopBottom => y <= (Height - 1) / 2,
-    SymmetryMode166.MirrorFourWay => x <= (Width - 1) / 2 && y <= (Height - 1) / 2,
-    SymmetryMode166.RotateHalfLeftRight => x < Width / 2 || (Width % 2 == 1 && x == Width / 2 && y <= (Height - 1) / 2),
-    SymmetryMode166.RotateHalfTopBottom => y < Height / 2 || (Height % 2 == 1 && y == Height / 2 && x <= (Width - 1) / 2),
+    SymmetryMode166.LeftToRight => x <= (Width - 1) / 2,
+    SymmetryMode166.TopToBottom => y <= (Height - 1) / 2,
+    SymmetryMode166.AllQuadrants => x <= (Width - 1) / 2 && y <= (Height - 1) / 2,
+    SymmetryMode166.LeftToRightTurned => x < Width / 2 || (Width % 2 == 1 && x == Width / 2 && y <= (Height - 1) / 2),
+    SymmetryMode166.TopToBottomTurned => y < Height / 2 || (Height % 2 == 1 && y == Height / 2 && x <= (Width - 1) / 2),
     _ => x < (Width + 1) / 2 && y < Width / 2 || (Width % 2 == 1 && x == Width / 2 && y == Width / 2)
   };
 

@@ -20,17 +20,19 @@ public enum AutoTileGround
     Soil,
     Stone,
     DryEarth,
-    Water
+    Water,
+    // The editor skips it when it picks a ground; it has no fill, so rules never offer it.
+    Boundary
 }
 
 public enum SymmetryMode166
 {
-    MirrorLeftRight,
-    MirrorTopBottom,
-    MirrorFourWay,
-    RotateHalfLeftRight,
-    RotateHalfTopBottom,
-    RotateQuarter
+    LeftToRight,
+    TopToBottom,
+    AllQuadrants,
+    LeftToRightTurned,
+    TopToBottomTurned,
+    AllQuadrantsTurned
 }
 
 public enum SymmetryTurn166

@@ -18,12 +18,12 @@ public static class MapTemplates166
         int y0 = height / 2 - 3;
         if (players == 2)
         {
-            var plan = new SymmetryPlan166(SymmetryMode166.MirrorLeftRight, width, height);
+            var plan = new SymmetryPlan166(SymmetryMode166.LeftToRight, width, height);
             var a = new MapPoint(marginX, y0);
             return new[] { a, plan.ImageAnchor(a.X, a.Y, 3, 2, SymmetryTurn166.H) };
         }
 
-        var four = new SymmetryPlan166(SymmetryMode166.MirrorFourWay, width, height);
+        var four = new SymmetryPlan166(SymmetryMode166.AllQuadrants, width, height);
         var first = new MapPoint(marginX, marginX);
         var starts = new List<MapPoint> { first };
         foreach (var turn in new[] { SymmetryTurn166.H, SymmetryTurn166.V, SymmetryTurn166.R180 })

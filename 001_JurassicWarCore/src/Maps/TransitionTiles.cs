@@ -43,6 +43,9 @@ public static class TransitionTiles
         Original = 0,
         Example = 1,
         Geometric = 2,
+        // The editor's names: the shape of a chosen tile, and the shape made from the corners alone.
+        Tile = Example,
+        Corners = Geometric,
     }
 
     /// <summary>
@@ -458,7 +461,7 @@ public static class TransitionTiles
         return result;
     }
 
-    public static int LayoutCorners(int x, int y, bool invert)
+    public static int LayoutCorners(int x, int y, bool invert = false)
     {
         // x and y are grid points of the 7 x 7 layout, so a cell needs 0..5. `invert` swaps which
         // ground '1' stands for.
