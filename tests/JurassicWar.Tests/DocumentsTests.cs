@@ -93,7 +93,7 @@ public sealed class DocumentsTests : IDisposable
         {
             Name = "Saga",
             Missions = [new() { Name = "First", SourcePath = Path("one.jwmap"), NextOnWin = 2, StartingFood = [1, 2, 3, 4, 5, 6, 7, 8],
-                WeatherEvents = [new() { Name = "Storm", Activation = "Area", Weather = 3, X = 1, Y = 2, Width = 3, Height = 4, Message = "Rain!" }] }, second]
+                WeatherEvents = [new() { Name = "Storm", Activation = "Discovery", Weather = 3, X = 1, Y = 2, Width = 3, Height = 4, Message = "Rain!" }] }, second]
         };
         string path = Path("saga.jwcampaign");
         campaign.Save(path, CancellationToken.None);
@@ -102,7 +102,7 @@ public sealed class DocumentsTests : IDisposable
         Assert.Equal(["First", "Second"], loaded.Missions.Select(m => m.Name));
         Assert.Equal((2, 8u), (loaded.Missions[0].NextOnWin, loaded.Missions[0].StartingFood![7]));
         CustomCampaignFile.WeatherEvent storm = loaded.Missions[0].WeatherEvents.Single();
-        Assert.Equal(("Storm", "Area", 3, 4, "Rain!"), (storm.Name, storm.Activation, storm.Weather, storm.Height, storm.Message));
+        Assert.Equal(("Storm", "Discovery", 3, 4, "Rain!"), (storm.Name, storm.Activation, storm.Weather, storm.Height, storm.Message));
         // The maps were packaged by content; a packaged copy is never a map's save destination.
         string packaged = System.IO.Path.Combine(_dir, loaded.Missions[1].Map);
         Assert.True(IsPackagedCopy(packaged));
