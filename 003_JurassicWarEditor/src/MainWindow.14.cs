@@ -135,7 +135,7 @@ private void InitializeScatter166()
 
 /// <summary>Only animals, trees and map objects can be scattered.</summary>
 private static bool ScatterKind166(AssetKind kind)
-    => kind is AssetKind.Critter or AssetKind.Tree or AssetKind.MapObject;
+    => kind is AssetKind.Critter or AssetKind.Tree or AssetKind.Item;
 
 private void SetScatterEnabled166(bool on)
 {

@@ -233,7 +233,7 @@ public partial class MainWindow
                     // Templates 0-13 are units, 14-25 scenery and 26-39 resources. From 40 on they
                     // are trees with id template - 39, so 40 becomes tree 1.
                     AssetKind kind = packDefinition.Template < 14 ? AssetKind.Unit :
-                        packDefinition.Template < 26 ? AssetKind.Scenery : packDefinition.Template < 40 ? AssetKind.Resource : AssetKind.Tree;
+                        packDefinition.Template < 26 ? AssetKind.Critter : packDefinition.Template < 40 ? AssetKind.Building : AssetKind.Tree;
                     placeable = _catalog.FirstOrDefault(item => item.Key.Kind == kind &&
                         item.Key.Id == (kind == AssetKind.Tree ? packDefinition.Template - 39 : packDefinition.Template) &&
                         (item.Key.Tribe < 0 || item.Key.Tribe == AssetTribeFilter.SelectedIndex));

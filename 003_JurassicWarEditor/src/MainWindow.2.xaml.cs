@@ -279,7 +279,7 @@ public partial class MainWindow : Window
         // A map-search selection takes precedence while the area tool is off.
         var explicitTargets = WorkflowTargets();
         if (!_assetSelectionToolEnabled && explicitTargets.Count > 0)
-            return explicitTargets.Where(t => t.Kind is AssetKind.ActionUnit or AssetKind.Critter or AssetKind.Building).Select(t => t.Offset).ToList();
+            return explicitTargets.Where(t => t.Kind is AssetKind.Unit or AssetKind.Critter or AssetKind.Building).Select(t => t.Offset).ToList();
 
         // Include every active entity record inside the green area.
         foreach (int offset in EnumerateObPoolOffsets(_currentMap.GI, _currentMap.OB, 190))
@@ -293,7 +293,7 @@ public partial class MainWindow : Window
                 byte id = _currentMap.OB[offset];
                 // There is no Unknown branch here: every id above 25 counts as Building for the
                 // filter.
-                var kind = id <= 13 ? AssetKind.ActionUnit : id <= 25 ? AssetKind.Critter : AssetKind.Building;
+                var kind = id <= 13 ? AssetKind.Unit : id <= 25 ? AssetKind.Critter : AssetKind.Building;
                 if (MatchesAssetSelectionFilter(kind))
                     offsets.Add(offset);
             }

@@ -349,7 +349,7 @@ public partial class MainWindow
         // A group selection survives context menus at any member, including a unit,
         // so its right-click commands can run across the whole selection (issue #30).
         if (targets.Count > 1 && targets.Any(t => t.X == x && t.Y == y
-            || (t.Kind is AssetKind.Unit or AssetKind.Boat or AssetKind.Building && hitEntity?.Offset == t.Offset)))
+            || (t.Kind is AssetKind.Unit or AssetKind.Critter or AssetKind.Building && hitEntity?.Offset == t.Offset)))
             return true;
         SelectClipboardObjectAt(px, py);
         var single = CurrentSingleWorkflowTarget();

@@ -231,7 +231,7 @@ public partial class MainWindow
         // Find is offered only for placeable instance kinds that have at least one copy on the
         // map.
         FindAssetButton.IsEnabled = active is not null && active.Key.Kind is
-            AssetKind.Critter or AssetKind.Object or AssetKind.Tree && AssetUseCount(active.Key) > 0;
+            AssetKind.Critter or AssetKind.Item or AssetKind.Tree && AssetUseCount(active.Key) > 0;
     }
 
     private void FavoriteAsset_Click(object sender, RoutedEventArgs e)
@@ -290,7 +290,7 @@ public partial class MainWindow
         };
         pin.Click += FavoriteAsset_Click;
         menu.Items.Add(pin);
-        if (asset.Key.Kind is AssetKind.Critter or AssetKind.Object or AssetKind.Tree)
+        if (asset.Key.Kind is AssetKind.Critter or AssetKind.Item or AssetKind.Tree)
         {
             var find = new MenuItem
             {

@@ -348,13 +348,13 @@ public partial class MainWindow
         if (_workflowSelectionGeneration == _mapDocumentGeneration && _workflowSelectionKey == _currentMapKey)
         {
             var entityOffsets = _workflowSelection
-                .Where(t => t.Kind is AssetKind.Mobile or AssetKind.StaticUnit or AssetKind.Structure)
+                .Where(t => t.Kind is AssetKind.Unit or AssetKind.Critter or AssetKind.Building)
                 .Select(t => t.Offset).ToHashSet();
             // Entity kinds are also re-found by offset alone, so a unit whose id changed through
             // history stays selected.
             targets = AllWorkflowTargets().Where(t =>
                 targets.Contains(t)
-                || (t.Kind is AssetKind.Mobile or AssetKind.StaticUnit or AssetKind.Structure && entityOffsets.Contains(t.Offset)))
+                || (t.Kind is AssetKind.Unit or AssetKind.Critter or AssetKind.Building && entityOffsets.Contains(t.Offset)))
                 .ToList();
         }
         SetWorkflowTargets(targets);
@@ -373,7 +373,7 @@ public partial class MainWindow
 
         _selectedEntry = null;
         // Only a lone unit target binds _selectedEntry, looked up by offset.
-        if (_workflowSelection.Count == 1 && _workflowSelection[0] is { Kind: AssetKind.Mobile or AssetKind.StaticUnit or AssetKind.Structure } unit)
+        if (_workflowSelection.Count == 1 && _workflowSelection[0] is { Kind: AssetKind.Unit or AssetKind.Critter or AssetKind.Building } unit)
             _selectedEntry = _currentUnitEntries.FirstOrDefault(u => u.Offset == unit.Offset);
 
         // Keep the existing ground adapter coherent for one selected item or tree.
@@ -449,7 +449,7 @@ public partial class MainWindow
         // The buffer is built before any cut, because removal would invalidate the offsets and
         // unit entries read here.
         foreach (var target in targets)
-            if (target.Kind is AssetKind.Mobile or AssetKind.StaticUnit or AssetKind.Structure)
+            if (target.Kind is AssetKind.Unit or AssetKind.Critter or AssetKind.Building)
             {
                 // Single throws unless exactly one entry has this offset, so unit offsets must be
                 // unique.

@@ -1,32 +1,12 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using System.Windows.Media.Imaging;
-using System.Windows.Threading;
 
 namespace JurassicWar.Editor;
 
-// What a library or map entry is. The later names are the ones other parts of the studio gave the
-// same kinds (OB ids 0-13 are action units, 14-25 critters, the rest buildings), so they share a value.
-internal enum AssetKind
-{
-    Unit,
-    Critter,
-    Building,
-    Boat,
-    Item,
-    Upgrade,
-    Tree,
-    Object,
-    Scenery,
-    Resource,
-    Tile,
-    ActionUnit = Unit,
-    Mobile = Unit,
-    StaticUnit = Critter,
-    Structure = Building,
-    MapObject = Object,
-}
+// What a library or map entry is. The library's category list and search chips follow this order
+// by number (MainWindow.Library.cs), so it stays: Items are the map objects of the OI pool.
+internal enum AssetKind { Unit, Critter, Building, Tree, Item, Tile }
 
 // The map layers a lock can hold; Tiles is the raw tile layer of the terrain painter.
 internal enum MapLayer166 { Objects, Terrain, Events, Tiles }
@@ -58,52 +38,4 @@ internal class RegionImage : Image
 internal sealed class MapGridLayer166(MainWindow owner) : FrameworkElement
 {
     protected override void OnRender(DrawingContext dc) => owner.DrawGrid166(dc, this);
-}
-
-// Plays the frames of an animated portrait on an image, once or in a loop.
-internal sealed class PortraitPlayer169
-{
-    private readonly Image _target;
-    private readonly DispatcherTimer _timer = new();
-    private IReadOnlyList<BitmapSource> _frames = [];
-    private int _frame;
-    private bool _loop;
-
-    public PortraitPlayer169(Image target)
-    {
-        _target = target;
-        _timer.Tick += (_, _) => Next();
-        // A portrait off screen has nothing to animate.
-        _target.Unloaded += (_, _) => _timer.Stop();
-    }
-
-    public void Play(IReadOnlyList<BitmapSource> frames, int frameMs, bool loop)
-    {
-        _timer.Stop();
-        _frames = frames;
-        _loop = loop;
-        _frame = 0;
-        _target.Source = frames.Count > 0 ? frames[0] : null;
-        if (frames.Count < 2) return;
-        _timer.Interval = TimeSpan.FromMilliseconds(Math.Max(1, frameMs));
-        _timer.Start();
-    }
-
-    public void Stop()
-    {
-        _timer.Stop();
-        _frames = [];
-        _target.Source = null;
-    }
-
-    private void Next()
-    {
-        if (_frame + 1 >= _frames.Count)
-        {
-            // Played once, it holds the last frame.
-            if (!_loop) { _timer.Stop(); return; }
-            _frame = -1;
-        }
-        _target.Source = _frames[++_frame];
-    }
 }

@@ -103,7 +103,7 @@ public partial class MainWindow : Window
         // Kinds that fail to parse skip this tribe check, but Enum.Parse below throws for them, so
         // an unknown kind ends in an exception rather than false.
         if (stamp.Items.Any(i=>Enum.TryParse<AssetKind>(i.Kind, true, out var k) && k is AssetKind.Unit or AssetKind.Critter && (i.Tribe<0||i.Tribe>8))) return false;
-        if (stamp.Items.Any(i=>Enum.TryParse<AssetKind>(i.Kind,true,out var k) && k is AssetKind.Item or AssetKind.Upgrade && i.Payload?.Walkable==true
+        if (stamp.Items.Any(i=>Enum.TryParse<AssetKind>(i.Kind,true,out var k) && k is AssetKind.Item && i.Payload?.Walkable==true
             && (i.RelX>=_currentMap.Tiles.GetLength(0)||i.RelY>=_currentMap.Tiles.GetLength(1)||_currentMap.Tiles[i.RelX,i.RelY].Water>0))) return false;
         var assets=stamp.Items.Select(item=>new AssetSelectionItem(Enum.Parse<AssetKind>(item.Kind,true),item.Id,item.Tribe,item.RelX,item.RelY,item.Payload,item.AssetId){ExplicitOriginal=item.ExplicitOriginal}).ToArray();
         // Merge only against the same effective asset type it would replace, not

@@ -265,91 +265,178 @@ public partial class MainWindow : System.Windows.Window
         InspectorMenu.Click += ToggleInspector_Click;
         ShowPassabilityMenu.Click += ShowPassability_Click;
         ShowEventZonesMenu.Click += ShowEventZones_Click;
-        foreach (var item in new[]
+        RecentDocumentsMenu.Header = "Recent documents";
+        SaveAsMenuItem.Header = "Save as…";
+        FocusMapMenu.Header = "Focus on map";
+        AssetsMenu.Header = "Assets panel";
+        InspectorMenu.Header = "Inspector panel";
+        ShowPassabilityMenu.Header = "Show passability";
+        ShowPassabilityMenu.IsCheckable = true;
+        ShowEventZonesMenu.Header = "Show event zones";
+        ShowEventZonesMenu.IsCheckable = true;
+        // Each job sits under the top menu it belongs to; the map features (7.xaml.cs) and the
+        // localisation find these menus by their headers.
+        foreach (var (header, items) in new (string, Control[])[]
         {
-            MenuCommand(OpenContentFile_Click),
-            MenuCommand(NewCustomMap_Click),
-            MenuCommand(OpenCustomMap_Click),
-            MenuCommand(OpenCampaign_Click),
-            RecentDocumentsMenu,
-            MenuCommand(RecoverDocument_Click),
-            MenuCommand(ImportGameMap_Click),
-            MenuCommand(OpenSavegameMap_Click),
-            MenuCommand(SaveWorkspace_Click),
-            SaveAsMenuItem,
-            MenuCommand(InstallDocument_Click),
-            MenuCommand(ExportDocument_Click),
-            MenuCommand(TestDocument_Click),
-            MenuCommand(PlaytestDocument_Click),
-            MenuCommand(GameFolder_Click),
-            MenuCommand(Preferences_Click),
-            MenuCommand(FileAssociations_Click),
-            MenuCommand(Exit_Click),
-            MenuCommand(UndoWorkspace_Click),
-            MenuCommand(RedoWorkspace_Click),
-            MenuCommand(CopyMap_Click),
-            MenuCommand(CutMap_Click),
-            MenuCommand(PasteMap_Click),
-            MenuCommand(DuplicateMap_Click),
-            MenuCommand(OpenMapSearch_Click),
-            MenuCommand(OpenBulkTools_Click),
-            MenuCommand(OpenStampLibrary_Click),
-            MenuCommand(OpenHistoryCompare_Click),
-            MenuCommand(WorldSetup_Click),
-            MenuCommand(MapWorkspace_Click),
-            MenuCommand(MapDetails_Click),
-            MenuCommand(ResizeMap_Click),
-            MenuCommand(OpenAssetPackStudio_Click),
-            MenuCommand(MapAssetPacks_Click),
-            MenuCommand(OpenSpellStudio_Click),
-            MenuCommand(OpenTribeStudio_Click),
-            MenuCommand(OpenUnitCreator_Click),
-            MenuCommand(StartTool_Click),
-            MenuCommand(TriggerBoxes_Click),
-            MenuCommand(Diplomacy_Click),
-            MenuCommand(PlayableStarts_Click),
-            MenuCommand(ValidateCurrentMap_Click),
-            MenuCommand(CampaignGuide_Click),
-            MenuCommand(NewCampaign_Click),
-            MenuCommand(OpenCampaign_Click),
-            MenuCommand(CampaignStudio_Click),
-            MenuCommand(SaveCampaign_Click),
-            MenuCommand(InstallCampaign_Click),
-            MenuCommand(ViewDrawer_Click),
-            MenuCommand(FitButton_Click),
-            MenuCommand(FocusSelection_Click),
-            MenuCommand(ActualSize_Click),
-            FocusMapMenu,
-            AssetsMenu,
-            InspectorMenu,
-            MenuCommand(MinimapPreview_Click),
-            MenuCommand(TimePreview_Click),
-            ShowPassabilityMenu,
-            MenuCommand(WalkableRockList_Click),
-            ShowEventZonesMenu,
-            MenuCommand(DiagnosticsHub_Click),
-            MenuCommand(OpenHexViewer_Click),
-            MenuCommand(OpenGiSummary_Click),
-            MenuCommand(OpenObInspector_Click),
-            MenuCommand(OpenEventDiagnostics_Click),
-            MenuCommand(DumpGi_Click),
-            MenuCommand(DumpArmories_Click),
-            MenuCommand(ClearActiveEffects_Click),
-            MenuCommand(ReferenceHub_Click),
-            MenuCommand(OpenCombatSimulator_Click),
-            MenuCommand(OpenMainMenu_Click),
-            MenuCommand(OpenSounds_Click),
-            MenuCommand(HelpHub_Click),
-            MenuCommand(HistoryRecovery_Click),
-            MenuCommand(CreationGuides_Click),
-            MenuCommand(StudioGuide_Click),
-            MenuCommand(GuidedTour_Click),
-            MenuCommand(OpenGuides_Click),
-            MenuCommand(OpenAbout_Click),
+            ("_File", new Control[]
+            {
+                MenuCommand("Open…", OpenContentFile_Click),
+                MenuCommand("New map…", NewCustomMap_Click),
+                MenuCommand("Open map…", OpenCustomMap_Click),
+                MenuCommand("Open campaign…", OpenCampaign_Click),
+                RecentDocumentsMenu,
+                MenuCommand("Recover document…", RecoverDocument_Click),
+                new Separator(),
+                MenuCommand("Import game map…", ImportGameMap_Click),
+                MenuCommand("Import savegame map…", OpenSavegameMap_Click),
+                new Separator(),
+                MenuCommand("Save", SaveWorkspace_Click),
+                SaveAsMenuItem,
+                MenuCommand("Install in game", InstallDocument_Click),
+                MenuCommand("Export shareable ZIP…", ExportDocument_Click),
+                MenuCommand("Test in game", TestDocument_Click),
+                MenuCommand("Playtest inside editor…", PlaytestDocument_Click),
+                new Separator(),
+                MenuCommand("Game asset folder…", GameFolder_Click),
+                MenuCommand("Preferences…", Preferences_Click),
+                MenuCommand("File associations…", FileAssociations_Click),
+                new Separator(),
+                MenuCommand("Exit", Exit_Click),
+            }),
+            ("_Edit", new Control[]
+            {
+                MenuCommand("Undo", UndoWorkspace_Click),
+                MenuCommand("Redo", RedoWorkspace_Click),
+                new Separator(),
+                MenuCommand("Copy", CopyMap_Click),
+                MenuCommand("Cut", CutMap_Click),
+                MenuCommand("Paste", PasteMap_Click),
+                MenuCommand("Duplicate", DuplicateMap_Click),
+                new Separator(),
+                MenuCommand("Search the map…", OpenMapSearch_Click),
+                MenuCommand("Bulk tools…", OpenBulkTools_Click),
+                MenuCommand("Stamp library…", OpenStampLibrary_Click),
+                MenuCommand("Compare history…", OpenHistoryCompare_Click),
+            }),
+            ("_Map", new Control[]
+            {
+                MenuCommand("World setup…", WorldSetup_Click),
+                MenuCommand("Map workspace", MapWorkspace_Click),
+                MenuCommand("Map details…", MapDetails_Click),
+                MenuCommand("Resize map…", ResizeMap_Click),
+                new Separator(),
+                MenuCommand("Asset Pack Studio…", OpenAssetPackStudio_Click),
+                MenuCommand("Map asset packs…", MapAssetPacks_Click),
+                MenuCommand("Spell Studio…", OpenSpellStudio_Click),
+                MenuCommand("Tribe Studio…", OpenTribeStudio_Click),
+                MenuCommand("Unit creator…", OpenUnitCreator_Click),
+                new Separator(),
+                MenuCommand("Starting positions", StartTool_Click),
+                MenuCommand("Trigger boxes and events…", TriggerBoxes_Click),
+                MenuCommand("Diplomacy…", Diplomacy_Click),
+                MenuCommand("Playable starts…", PlayableStarts_Click),
+                MenuCommand("Check map…", ValidateCurrentMap_Click),
+            }),
+            ("_Campaign", new Control[]
+            {
+                MenuCommand("Campaign guide…", CampaignGuide_Click),
+                MenuCommand("New campaign…", NewCampaign_Click),
+                MenuCommand("Open campaign…", OpenCampaign_Click),
+                MenuCommand("Campaign Studio", CampaignStudio_Click),
+                MenuCommand("Save campaign", SaveCampaign_Click),
+                MenuCommand("Install campaign in game", InstallCampaign_Click),
+            }),
+            ("_View", new Control[]
+            {
+                MenuCommand("View options…", ViewDrawer_Click),
+                MenuCommand("Fit map to window", FitButton_Click),
+                MenuCommand("Focus on selection", FocusSelection_Click),
+                MenuCommand("Actual size", ActualSize_Click),
+                FocusMapMenu,
+                AssetsMenu,
+                InspectorMenu,
+                MenuCommand("Minimap", MinimapPreview_Click),
+                MenuCommand("Night preview", TimePreview_Click),
+                ShowPassabilityMenu,
+                MenuCommand("Walkable rock list…", WalkableRockList_Click),
+                ShowEventZonesMenu,
+            }),
+            ("_Tools", new Control[]
+            {
+                MenuCommand("Diagnostics…", DiagnosticsHub_Click),
+                MenuCommand("Hex viewer…", OpenHexViewer_Click),
+                MenuCommand("GI summary…", OpenGiSummary_Click),
+                MenuCommand("Object inspector…", OpenObInspector_Click),
+                MenuCommand("Event diagnostics…", OpenEventDiagnostics_Click),
+                MenuCommand("Dump GI…", DumpGi_Click),
+                MenuCommand("Dump armories…", DumpArmories_Click),
+                MenuCommand("Clear active effects", ClearActiveEffects_Click),
+                new Separator(),
+                MenuCommand("Reference library…", ReferenceHub_Click),
+                MenuCommand("Combat Studio…", OpenCombatSimulator_Click),
+                MenuCommand("Original menu art…", OpenMainMenu_Click),
+                MenuCommand("Sounds…", OpenSounds_Click),
+            }),
+            ("_Help", new Control[]
+            {
+                MenuCommand("Help…", HelpHub_Click),
+                MenuCommand("History and recovery…", HistoryRecovery_Click),
+                MenuCommand("Creation guides…", CreationGuides_Click),
+                MenuCommand("Studio guide…", StudioGuide_Click),
+                MenuCommand("Guided tour", GuidedTour_Click),
+                MenuCommand("Guides…", OpenGuides_Click),
+                new Separator(),
+                MenuCommand("About…", OpenAbout_Click),
+            }),
         })
         {
-            MainMenu.Items.Add(item);
+            var top = new MenuItem { Header = header };
+            foreach (var item in items) top.Items.Add(item);
+            MainMenu.Items.Add(top);
         }
+
+        foreach (var (control, caption) in new (ContentControl, string)[]
+        {
+            (HeaderWorldSetupButton, "World setup"), (HeaderNewMapButton, "New map"), (HeaderOpenButton, "Open"),
+            (UndoButton, "Undo"), (RedoButton, "Redo"), (InspectToolButton, "Select"), (EditModeToggle, "Place"),
+            (EditTilesToggle, "Terrain"), (StartToolToggle, "Starts"), (HandToolToggle, "Hand"), (FocusMapToggle, "Focus"),
+            (HeaderCheckButton, "Check"), (HeaderPlaytestButton, "Playtest"), (SaveMapButton, "Save"),
+            (SelectionPasteButton, "Paste"), (SelectionArrangeButton, "Arrange"), (SelectionTribeButton, "Tribe"), (SelectionPresetButton, "Preset"),
+            (AssetBrushToggle, "Brush"), (EraserToggle, "Eraser"), (AssetSelectionToolToggle, "Select area"),
+            (TileBrushToggle, "Paint"), (TileSelectionToolToggle, "Select area"), (TerrainShapeToggle, "Shape"),
+            (FavoriteAssetButton, "Favourite"), (FindAssetButton, "Find on map"),
+            (DiscardSelectedButton, "Discard"), (ApplySelectedButton, "Apply"),
+            (OpenObInspectorButton, "Object record…"), (ClearBiButton, "Clear BI"), (ClearMoButton, "Clear MO"),
+            (HdArtToggle, "HD art"), (UnitSpritesToggle, "Unit sprites"), (UnitsToggle, "Units"), (TreesToggle, "Trees"), (ItemsToggle, "Items"),
+            (IntegrityOverlayToggle, "Integrity"), (FootprintOverlayToggle, "Footprints"), (CameraViewToggle, "Camera view"),
+            (BiDebugToggle, "BI layer"), (MoDebugToggle, "MO layer"), (ReachabilityOverlayToggle, "Reachability"), (RenderButton, "Render"),
+        })
+        {
+            control.Content = caption;
+        }
+        SourceLabel.Text = "Source";
+        SourceMapLabel.Text = "Map";
+        foreach (var source in new[] { "Campaign", "Demo", "Multiplayer" }) MapSourceSelect.Items.Add(new ComboBoxItem { Content = source });
+        // The filter is read by its number and the library category by (int)AssetKind.
+        foreach (var filter in Enum.GetValues<AssetSelectionFilter>()) AssetSelectionFilterSelect.Items.Add(filter.ToString());
+        AssetSelectionFilterSelect.SelectedIndex = 0;
+        foreach (var category in new[] { "Units", "Wildlife", "Buildings", "Scenery", "Items", "Terrain" }) AssetCategoryFilter.Items.Add(category);
+        AssetCategoryFilter.SelectedIndex = 0;
+        AssetTribeFilter.Items.Add("All tribes");
+        for (var tribe = 1; tribe <= 7; tribe++) AssetTribeFilter.Items.Add($"Tribe {tribe}");
+        AssetTribeFilter.SelectedIndex = 0;
+        foreach (var scope in new[] { "All assets", "Custom", "Favourites", "Recent" }) AssetScopeFilter.Items.Add(scope);
+        AssetScopeFilter.SelectedIndex = 0;
+        foreach (var size in new[] { 1, 2, 3, 4, 5 }) RawBrushSizeSelect.Items.Add(size);
+        RawBrushSizeSelect.SelectedIndex = 0;
+        // Mode 0 clears the trees under pasted or cut terrain, mode 1 keeps what is there.
+        foreach (var mode in new[] { "Replace trees", "Keep trees" }) TerrainPasteModeSelect.Items.Add(mode);
+        TerrainPasteModeSelect.SelectedIndex = 0;
+        // The localisation and the studio find these by name.
+        NameScope.SetNameScope(this, new NameScope());
+        RegisterName(nameof(MainMenu), MainMenu);
+        RegisterName(nameof(InspectorDraftState), InspectorDraftState);
+        RegisterName(nameof(SelectionContextText), SelectionContextText);
 
         HeaderWorldSetupButton.Click += WorldSetup_Click;
         HeaderNewMapButton.Click += NewCustomMap_Click;
@@ -371,12 +458,12 @@ public partial class MainWindow : System.Windows.Window
         SaveMapButton.Click += SaveWorkspace_Click;
         WithChildren(MapEditingToolbar,
             UndoButton, RedoButton, InspectToolButton, EditModeToggle, EditTilesToggle, StartToolToggle, HandToolToggle,
-            CommandButton(ZoomOut_Click), CommandButton(FitButton_Click), CommandButton(ActualSize_Click), ZoomPercent,
-            CommandButton(ZoomIn_Click), ZoomSlider, FocusMapToggle, CommandButton(ViewDrawer_Click));
+            CommandButton("−", ZoomOut_Click), CommandButton("Fit", FitButton_Click), CommandButton("100%", ActualSize_Click), ZoomPercent,
+            CommandButton("+", ZoomIn_Click), ZoomSlider, FocusMapToggle, CommandButton("View options", ViewDrawer_Click));
         DocumentHeader.Child = WithChildren(new StackPanel(),
             WithChildren(new WrapPanel(),
-                CommandButton(MapWorkspace_Click), CommandButton(CampaignStudio_Click), CommandButton(CreateContent_Click),
-                HeaderWorldSetupButton, CommandButton(HelpHub_Click), HeaderNewMapButton, HeaderOpenButton),
+                CommandButton("Map workspace", MapWorkspace_Click), CommandButton("Campaign Studio", CampaignStudio_Click), CommandButton("Create content", CreateContent_Click),
+                HeaderWorldSetupButton, CommandButton("Help", HelpHub_Click), HeaderNewMapButton, HeaderOpenButton),
             DocumentTitle,
             DocumentSubtitle,
             MapEditingToolbar,
@@ -387,11 +474,11 @@ public partial class MainWindow : System.Windows.Window
         SelectionArrangeButton.Click += SelectionArrange_Click;
         SelectionTribeButton.Click += SelectionTribe_Click;
         SelectionPresetButton.Click += SelectionPreset_Click;
-        WithChildren(CompactDockTabs, CommandButton(CompactLibrary_Click), CommandButton(CompactSelection_Click));
+        WithChildren(CompactDockTabs, CommandButton("Library", CompactLibrary_Click), CommandButton("Selection", CompactSelection_Click));
         WithChildren(SelectionActionsPanel,
-            SelectionContextText, CommandButton(SelectionCopy_Click), SelectionPasteButton, CommandButton(SelectionDuplicate_Click),
-            CommandButton(SelectionDelete_Click), CommandButton(SelectionStamp_Click), SelectionArrangeButton, SelectionTribeButton, SelectionPresetButton);
-        ClipboardPlacementNotice.Child = CommandButton(CancelClipboardPaste_Click);
+            SelectionContextText, CommandButton("Copy", SelectionCopy_Click), SelectionPasteButton, CommandButton("Duplicate", SelectionDuplicate_Click),
+            CommandButton("Delete", SelectionDelete_Click), CommandButton("Save as stamp", SelectionStamp_Click), SelectionArrangeButton, SelectionTribeButton, SelectionPresetButton);
+        ClipboardPlacementNotice.Child = CommandButton("Cancel paste", CancelClipboardPaste_Click);
         SelectionWorkflowStrip.Child = WithChildren(new StackPanel(),
             CompactDockTabs, ToolContextHint, SelectionActionsPanel, ClipboardPlacementNotice);
 
@@ -403,7 +490,7 @@ public partial class MainWindow : System.Windows.Window
         HookToggle(AssetSelectionToolToggle, AssetSelectionToolToggle_Changed);
         AssetSelectionFilterSelect.SelectionChanged += AssetSelectionFilterSelect_SelectionChanged;
         WithChildren(AssetToolContext,
-            AssetBrushToggle, EraserToggle, AssetSelectionToolToggle, AssetSelectionFilterSelect, CommandButton(OpenUnitCreator_Click));
+            AssetBrushToggle, EraserToggle, AssetSelectionToolToggle, AssetSelectionFilterSelect, CommandButton("Unit creator…", OpenUnitCreator_Click));
         TileBrushToggle.Click += TerrainPaintMaterial_Click;
         HookToggle(TileBrushToggle, TileBrushToggle_Changed);
         TileSelectionToolToggle.Click += TerrainSelectArea_Click;
@@ -413,7 +500,7 @@ public partial class MainWindow : System.Windows.Window
         TerrainPasteModeSelect.SelectionChanged += TerrainPasteMode_SelectionChanged;
         WithChildren(TileToolContext,
             TileBrushToggle, TileSelectionToolToggle, TerrainShapeToggle, RawBrushSizeSelect, TerrainPasteModeSelect,
-            CommandButton(PaintTileSelection_Click), CommandButton(GenerateSelectedTerrain_Click), CommandButton(PickTerrain_Click));
+            CommandButton("Paint selection", PaintTileSelection_Click), CommandButton("Generate terrain", GenerateSelectedTerrain_Click), CommandButton("Pick terrain", PickTerrain_Click));
         AssetSearch.TextChanged += AssetFilter_Changed;
         AssetCategoryFilter.SelectionChanged += AssetFilter_Changed;
         AssetTribeFilter.SelectionChanged += AssetFilter_Changed;
@@ -421,11 +508,11 @@ public partial class MainWindow : System.Windows.Window
         TerrainFamilyFilter.SelectionChanged += AssetFilter_Changed;
         FavoriteAssetButton.Click += FavoriteAsset_Click;
         FindAssetButton.Click += FindAsset_Click;
-        WithChildren(AssetPreviewActions, CommandButton(PlaceSelectedLibraryAsset_Click), FavoriteAssetButton, FindAssetButton);
+        WithChildren(AssetPreviewActions, CommandButton("Place", PlaceSelectedLibraryAsset_Click), FavoriteAssetButton, FindAssetButton);
         AssetGallery.SelectionChanged += AssetGallery_SelectionChanged;
         AssetGallery.ContextMenuOpening += AssetGallery_ContextMenuOpening;
         var assetHeader = WithChildren(new StackPanel(),
-            AssetToolContext, TileToolContext, AssetSearch, CommandButton(ClearAssetSearch_Click), AssetCategoryFilter, AssetTribeFilter,
+            AssetToolContext, TileToolContext, AssetSearch, CommandButton("Clear", ClearAssetSearch_Click), AssetCategoryFilter, AssetTribeFilter,
             AssetResultCount, AssetScopeFilter, TerrainFamilyFilter, ActiveAssetImage, ActiveAssetName, ActiveAssetDetail, AssetPreviewActions);
         DockPanel.SetDock(assetHeader, Dock.Top);
         WithChildren(AssetSidebar, assetHeader, WithChildren(new Grid(), AssetGallery, AssetEmptyText));
@@ -469,16 +556,16 @@ public partial class MainWindow : System.Windows.Window
             SelShieldSlot1, SelShieldSlot2, SelShieldSlot3,
             SelConsumableSlot1, SelConsumableSlot2, SelConsumableSlot3,
             SelItemSlot1, SelItemSlot2, SelItemSlot3);
-        WithChildren(SelAbilitiesPanel, SelAbilityMask, CommandButton(RecomputeAbilityMask_Click), SelAbilitySummary);
+        WithChildren(SelAbilitiesPanel, SelAbilityMask, CommandButton("Recompute", RecomputeAbilityMask_Click), SelAbilitySummary);
         WithChildren(SelObKnownPanel, OpenObInspectorButton, ClearBiButton, ClearMoButton);
         WithChildren(SelCarryingSummaryPanel, SelWeapons, SelShields, SelConsumables, SelItems);
         WithChildren(SelectedEntityContent,
-            SelIcon, SelName, SelLocation, CommandButton(ApplyAssetChoice_Click), SelectedAssetChoice, BuilderJobPanel,
+            SelIcon, SelName, SelLocation, CommandButton("Use this asset", ApplyAssetChoice_Click), SelectedAssetChoice, BuilderJobPanel,
             SelHPa, SelHP, SelOP, SelDP, MagicStatsRow, SelFood, EquipmentSummaryPanel, LoadoutExpander,
             SelTileX, SelTileY, SelIdBox, SelTribeOBox, SelTribeBox, SelXBox, SelYBox, SelBi, SelMo, SelVP,
             SelAbilitiesPanel, SelInventoryRuleSummary, SelObKnownPanel, SelCarryingSummaryPanel);
         InspectorSidebar.Child = WithChildren(new StackPanel(),
-            CommandButton(InspectorPanel_Click), InspectorEmptyState, InspectorError, InspectorDraftState,
+            CommandButton("Inspector", InspectorPanel_Click), InspectorEmptyState, InspectorError, InspectorDraftState,
             DiscardSelectedButton, ApplySelectedButton, SelectedEntityContent);
 
         HookToggle(HdArtToggle, HdArtToggle_Changed);
@@ -496,7 +583,7 @@ public partial class MainWindow : System.Windows.Window
         TilesetSelect.SelectionChanged += TilesetSelect_SelectionChanged;
         RenderButton.Click += Render_Click;
         ViewerOptionsPopup.Child = WithChildren(new StackPanel(),
-            CommandButton(AssetsPanel_Click), CommandButton(InspectorPanel_Click), CommandButton(MinimapPreview_Click),
+            CommandButton("Assets panel", AssetsPanel_Click), CommandButton("Inspector", InspectorPanel_Click), CommandButton("Minimap", MinimapPreview_Click),
             MapOverviewText, HdArtToggle, UnitSpritesToggle, UnitsToggle, TreesToggle, ItemsToggle,
             IntegrityOverlayToggle, FootprintOverlayToggle, CameraViewToggle, BiDebugToggle, MoDebugToggle, ReachabilityOverlayToggle,
             PalSelect, TilesetSelect, RenderButton, PropText);
@@ -517,18 +604,18 @@ public partial class MainWindow : System.Windows.Window
         RecentWorldSearch.TextChanged += RecentSearch_Changed;
         WelcomePanel.Child = WithChildren(new StackPanel(),
             RecentWorldSearch,
-            CommandButton(RefreshRecentWorlds_Click),
+            CommandButton("Refresh", RefreshRecentWorlds_Click),
             RecentWorldEmpty,
             RecentDocumentsPanel,
-            CommandButton(NewCustomMap_Click),
-            CommandButton(CreateContent_Click),
-            CommandButton(OpenContentFile_Click),
-            CommandButton(CampaignStudio_Click),
-            CommandButton(HelpHub_Click),
-            CommandButton(ImportGameMap_Click),
-            CommandButton(CreationGuides_Click),
-            CommandButton(CampaignGuide_Click),
-            CommandButton(GameFolder_Click),
+            CommandButton("New map…", NewCustomMap_Click),
+            CommandButton("Create content", CreateContent_Click),
+            CommandButton("Open…", OpenContentFile_Click),
+            CommandButton("Campaign Studio", CampaignStudio_Click),
+            CommandButton("Help", HelpHub_Click),
+            CommandButton("Import game map…", ImportGameMap_Click),
+            CommandButton("Creation guides", CreationGuides_Click),
+            CommandButton("Campaign guide", CampaignGuide_Click),
+            CommandButton("Game folder…", GameFolder_Click),
             WorkspaceServiceStatus,
             GameCompatibilityStatus);
 
@@ -541,16 +628,16 @@ public partial class MainWindow : System.Windows.Window
             WithChildren(new Grid(), MapWorkspace, WelcomePanel, CampaignWorkspace));
     }
 
-    private static MenuItem MenuCommand(RoutedEventHandler click)
+    private static MenuItem MenuCommand(string header, RoutedEventHandler click)
     {
-        var item = new MenuItem();
+        var item = new MenuItem { Header = header };
         item.Click += click;
         return item;
     }
 
-    private static Button CommandButton(RoutedEventHandler click)
+    private static Button CommandButton(string content, RoutedEventHandler click)
     {
-        var button = new Button();
+        var button = new Button { Content = content };
         button.Click += click;
         return button;
     }

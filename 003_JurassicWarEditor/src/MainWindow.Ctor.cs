@@ -1,0 +1,43 @@
+using System.Windows;
+using System.Windows.Input;
+
+namespace JurassicWar.Editor;
+
+public partial class MainWindow
+{
+    public MainWindow()
+    {
+        InitializeComponent();
+        WireMapEvents();
+        // The map tools hook the controls the UI built; the map features then add their overlays
+        // and menu entries on top of those; the shell and the document services come last, since
+        // they may open the document named on the command line.
+        InitializeNavigation();
+        InitializeSelectionWorkflow();
+        InitializeAutoTile084();
+        InitializeBrushStrokes();
+        InitializeShapeArea166();
+        InitializeInspectorFields166();
+        InitSelectedInventoryCombos();
+        InitializeMapFeatures166();
+        InitializeShellWorkflow();
+        InitializeMapStudio();
+    }
+
+    // The map image's own mouse handlers and the viewport events whose wiring went with the old XAML.
+    private void WireMapEvents()
+    {
+        MapImage.MouseLeftButtonDown += MapImage_MouseLeftButtonDown;
+        MapImage.MouseLeftButtonUp += MapImage_MouseLeftButtonUp;
+        MapImage.MouseRightButtonUp += MapImage_MouseRightButtonUp;
+        MapImage.MouseMove += MapImage_MouseMove;
+        MapImage.MouseLeave += MapImage_MouseLeave;
+        MapScroll.ScrollChanged += cic;
+        MapScroll.SizeChanged += cid;
+        MapScroll.ScrollChanged += cij;
+        DpiChanged += cik;
+        // Picking the object brush or the eraser ends the scatter brush.
+        AssetBrushToggle.Checked += cdx;
+        EraserToggle.Checked += cdy;
+    }
+}
