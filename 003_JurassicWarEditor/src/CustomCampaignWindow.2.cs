@@ -372,7 +372,7 @@ internal sealed partial class CustomCampaignWindow : UserControl
             _guideSourceMaps[path] = (sha, sourceMap);
         }
         var resources = (sourceMap.Info.AssetPacks ?? []).Concat(CustomCampaignFile.ResourceRestorePacks(sourceMap))
-            .Concat(mission.SoundPack is null ? Array.Empty<AssetPackReference>() : new[] { mission.SoundPack });
+            .Concat(mission.SoundPack is null ? Array.Empty<AssetPackReference>() : new[] { mission.SoundPack }).ToList();
         var picture = MissingPicturesNote167(mission, sourceMap, CampaignFolder166);
         var objectiveForm = input.ObjectiveForms.GetValueOrDefault(mission.Id);
         // The key holds every input the preview depends on. Any change in the file, metadata,

@@ -44,7 +44,7 @@ internal sealed partial class CustomCampaignWindow : UserControl
                 var missionAnalysis = analyzedMission.ToJsonString();
                 var analyzedMap = CustomMapFile.Load(m.SourcePath);
                 var resourcePacks = (analyzedMap.Info.AssetPacks ?? new()).Concat(CustomCampaignFile.ResourceRestorePacks(analyzedMap))
-                    .Concat(m.SoundPack is null ? Array.Empty<AssetPackReference>() : [m.SoundPack]);
+                    .Concat(m.SoundPack is null ? Array.Empty<AssetPackReference>() : [m.SoundPack]).ToList();
                 // Any change to the path, mission settings, map hash, asset pack state, file
                 // identity or objective form gives a new key. The old entry is then never reused.
                 var mapCacheKey = Path.GetFullPath(m.SourcePath) + "\n" + missionAnalysis + "\n" + m.MapSha256 + "\n" + AssetPackDependencies.StateFingerprint(resourcePacks) + "\n" + ContentFileIdentity.Read(m.SourcePath) + "\n" + JsonSerializer.Serialize(input.ObjectiveForms.GetValueOrDefault(m.Id));
