@@ -88,7 +88,7 @@ public partial class MainWindow : Window
 		/// </summary>
 		private string TimerFingerprint166()
 		{
-			if (!Maps.MapFix166.IdleScan)
+			if (!MapFix166.IdleScan)
 			{
 				return DocumentFingerprint();
 			}
@@ -117,7 +117,7 @@ public partial class MainWindow : Window
 		/// </summary>
 		private uint HdTileCrc166(int tile, ReadOnlySpan<byte> native)
 		{
-			if (!Maps.MapFix166.HdCrcCache || _tiles == null)
+			if (!MapFix166.HdCrcCache || _tiles == null)
 			{
 				return HdArtPack.Crc32(native);
 			}
@@ -139,7 +139,7 @@ public partial class MainWindow : Window
 			ushort[] materialVariants = _materialVariants166;
 			// Only tiles from a variant set of two or more are swapped. The variant is chosen from
 			// the cell position, and the modulo keeps the index in range.
-			if (Maps.MapFix166.MaterialBrush && materialVariants != null && materialVariants.Length > 1 && materialVariants.Contains((ushort)tileId))
+			if (MapFix166.MaterialBrush && materialVariants != null && materialVariants.Length > 1 && materialVariants.Contains((ushort)tileId))
 			{
 				return materialVariants[AutoTileBrush.Variant(x, y) % materialVariants.Length];
 			}
@@ -150,7 +150,7 @@ public partial class MainWindow : Window
 		{
 			// Size is clamped to 1–5. A size-1 cell is yielded without a bounds check, so callers
 			// must pass an in-map cell.
-			int size = (Maps.MapFix166.MaterialBrush ? Math.Clamp(_rawBrushSize166, 1, 5) : 1);
+			int size = (MapFix166.MaterialBrush ? Math.Clamp(_rawBrushSize166, 1, 5) : 1);
 			if (size == 1)
 			{
 				yield return (X: x, Y: y);
@@ -200,7 +200,7 @@ public partial class MainWindow : Window
 		/// </summary>
 		private bool HandleKeys166(KeyEventArgs e)
 		{
-			if (!Maps.MapFix166.Keys || CampaignActive || IsTextInputFocused() || _currentMap == null)
+			if (!MapFix166.Keys || CampaignActive || IsTextInputFocused() || _currentMap == null)
 			{
 				return false;
 			}
@@ -283,7 +283,7 @@ public partial class MainWindow : Window
 		/// </summary>
 		private void FocusHistoryChange166(MapEditSnapshot before, MapEditSnapshot after)
 		{
-			if (!Maps.MapFix166.UndoFocus || _currentMap == null || MapScroll == null)
+			if (!MapFix166.UndoFocus || _currentMap == null || MapScroll == null)
 			{
 				return;
 			}
@@ -380,7 +380,7 @@ public partial class MainWindow : Window
 		private (int Player, int Difficulty, int View)? ReadPlaytestChoice166()
 		{
 			string key;
-			if (!Maps.MapFix166.PlaytestLoop || (key = PlaytestChoiceKey166()) == null)
+			if (!MapFix166.PlaytestLoop || (key = PlaytestChoiceKey166()) == null)
 			{
 				return null;
 			}
@@ -408,7 +408,7 @@ public partial class MainWindow : Window
 		private void SavePlaytestChoice166(MapPlaytestWindow window)
 		{
 			string key;
-			if (Maps.MapFix166.PlaytestLoop && (key = PlaytestChoiceKey166()) != null)
+			if (MapFix166.PlaytestLoop && (key = PlaytestChoiceKey166()) != null)
 			{
 				try
 				{
@@ -471,7 +471,7 @@ public partial class MainWindow : Window
 
 		internal static string? TinyMapWarning166(int width, int height)
 		{
-			if (!Maps.MapFix166.TinyMapWarn || (width >= ScreenTilesWide166 && height >= ScreenTilesHigh166))
+			if (!MapFix166.TinyMapWarn || (width >= ScreenTilesWide166 && height >= ScreenTilesHigh166))
 			{
 				return null;
 			}
@@ -486,7 +486,7 @@ public partial class MainWindow : Window
 			UnitEntry selectedEntry;
 			// Starts only with a single selection and a press on that same entry, matched by
 			// offset.
-			if (!Maps.MapFix166.DragMove || (selectedEntry = _selectedEntry) == null || WorkflowTargets().Count > 1)
+			if (!MapFix166.DragMove || (selectedEntry = _selectedEntry) == null || WorkflowTargets().Count > 1)
 			{
 				return false;
 			}
@@ -669,7 +669,7 @@ public partial class MainWindow : Window
 		/// </summary>
 		private bool UpdateAssetSelectionVisuals166()
 		{
-			if (!Maps.MapFix166.SelectionLayer || AssetSelectionCanvas == null || MapImage == null)
+			if (!MapFix166.SelectionLayer || AssetSelectionCanvas == null || MapImage == null)
 			{
 				return false;
 			}
@@ -720,7 +720,7 @@ public partial class MainWindow : Window
 
 		private SKRect? LayerWindow166()
 		{
-			if (!Maps.MapFix166.VisibleLayers)
+			if (!MapFix166.VisibleLayers)
 			{
 				return null;
 			}
@@ -747,7 +747,7 @@ public partial class MainWindow : Window
 		{
 			// With the flag off, the caller owns and must dispose the new bitmap. With it on, the
 			// cached bitmap is shared and must not be disposed by the caller.
-			if (!Maps.MapFix166.VisibleLayers)
+			if (!MapFix166.VisibleLayers)
 			{
 				return new SKBitmap(w, h, SKColorType.Bgra8888, SKAlphaType.Premul);
 			}

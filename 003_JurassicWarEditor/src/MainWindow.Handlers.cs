@@ -301,4 +301,45 @@ public partial class MainWindow
             e.Handled = true;
         }
     }
+
+    // A pending paste waits for a click on the map; the notice offers the way out.
+    private void SetClipboardPastePending(bool pending)
+    {
+        _clipboardPastePending = pending;
+        ClipboardPlacementNotice.Visibility = pending ? Visibility.Visible : Visibility.Collapsed;
+        UpdateMapCursor();
+    }
+
+    // The object tools show while placing, the terrain tools while editing terrain.
+    private void UpdateToolContext()
+    {
+        AssetToolContext.Visibility = _editMode && !_editTiles ? Visibility.Visible : Visibility.Collapsed;
+        TileToolContext.Visibility = _editTiles ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    private void ResetAssetSelectionDragState()
+    {
+        _assetSelectPending = false;
+        _assetSelectDragActive = false;
+        _assetSelectStartPx = null;
+        AssetDragRect.Visibility = Visibility.Collapsed;
+        if (MapImage.IsMouseCaptured) MapImage.ReleaseMouseCapture();
+    }
+
+    private void ResetTileSelectionDragState()
+    {
+        _tileSelectPending = false;
+        _tileSelectDragActive = false;
+        _tileSelectStartPx = null;
+        TileDragRect.Visibility = Visibility.Collapsed;
+        if (MapImage.IsMouseCaptured) MapImage.ReleaseMouseCapture();
+    }
+
+    private void ClearAssetSelection()
+    {
+        _assetSelectionActive = false;
+        _selectedAssetTiles.Clear();
+        foreach (var rect in _selectedAssetRects) AssetSelectionCanvas.Children.Remove(rect);
+        _selectedAssetRects.Clear();
+    }
 }
