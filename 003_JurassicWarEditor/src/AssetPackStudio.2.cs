@@ -118,14 +118,14 @@ public sealed partial class AssetPackStudio : Window
         // Asset and slot are captured now, so a selection change during the import does not
         // redirect the result.
         var slot = SelectedSlot;
-        return RunImageImportAsync((_, token) =>
+        return RunImageImportAsync((converter, token) =>
         {
-            using var source = new IndexedSpriteConverter(path, _palette.Colors);
+            var source = new AnimationExport.Source(converter, path);
             return AnimationExport.ImportSheet(source, width, height, ticks, asset.Template, hd);
         }, frames =>
         {
-            // Only a non-HD import removes the HD layer stored at the first frame's position.
-            if (frames.Length > 0 && !hd) Hd082().RemoveFrameHd(frames[0].X, frames[0].Y);
+            // A non-HD import carries no HD layer (HD art is kept on each frame in this pack format).
+            if (frames.Length > 0 && !hd) frames[0].Hd = null;
             SetGeneratedPoseClip(asset, slot, frames, $"{AnimationExport.Key(asset.Template)} {slot} sheet animation");
         }, true);
     }
@@ -293,7 +293,7 @@ public sealed partial class AssetPackStudio : Window
         {
             // Slots 128 and above are accepted only on an independent asset.
             if (clip.Slot >= 128 && !asset.Independent) throw new InvalidDataException("Custom death art requires an independent asset.");
-            ValidatePreparedArtwork(result, repository: true);
+            ValidatePreparedArtwork(result, asLoop: true);
             asset.Clips[asset.Clips.IndexOf(clip)] = new()
             {
                 Slot = clip.Slot,
@@ -388,14 +388,14 @@ public sealed partial class AssetPackStudio : Window
         // Problem poses are filtered again here, so callers may pass the plan unfiltered.
         var work = poses.Where(p => p.Problem == null).ToArray();
         var spell = SpellAnimationCatalog.IsTemplate(asset.Template);
-        return RunImageImportAsync((_, token) =>
+        return RunImageImportAsync((converter, token) =>
         {
             // Results are written by index, so output keeps plan order even though files are read
             // in parallel.
             var groups = new (int Slot, CustomAssetPack.Frame[] Frames)[work.Length];
             Parallel.For(0, work.Length, _parallelism, i =>
             {
-                using var source = new IndexedSpriteConverter(work[i].Path, _palette.Colors);
+                var source = new AnimationExport.Source(converter, work[i].Files.Select(f => f.Path).ToArray(), work[i].Hd);
                 var imported = AnimationExport.ImportFile(source, asset.Template, work[i].Slot, spell);
                 var hd = imported.Length > 0 ? imported[0].Hd : null;
                 groups[i] = (work[i].Slot, AnimationExport.Normalized(imported, hd));
@@ -403,11 +403,9 @@ public sealed partial class AssetPackStudio : Window
             return groups;
         }, groups =>
         {
-            var hd = Hd082();
+            // Each imported frame carries its own HD art (or none), so no separate HD layer is cleared.
             foreach (var (slot, frames) in groups)
             {
-                // A single-frame group removes the HD layer stored at its frame position.
-                if (frames.Length == 1) hd.RemoveFrameHd(frames[0].X, frames[0].Y);
                 SetGeneratedPoseClip(asset, slot, frames, $"{AnimationExport.Key(asset.Template)} {slot} folder animation");
             }
         }, true);

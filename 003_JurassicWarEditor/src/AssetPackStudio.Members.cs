@@ -579,4 +579,17 @@ public sealed partial class AssetPackStudio
         internal Dictionary<byte[], int> counts;
         internal long total;
     }
+
+    // The state DropOwn reads: whether the price view leaves out the asset's own level, and which (1-based).
+    private struct StudioInteraction
+    {
+        internal bool dropOwnLevel;
+        internal int level;
+    }
+
+    // The asset a tier grid is bound to (SetTierGrid).
+    private struct InheritApplicationState
+    {
+        internal CustomAssetPack.Definition? asset;
+    }
 }

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Diagnostics.CodeAnalysis;
 using System.Security.Cryptography;
 using System.Windows;

@@ -9,7 +9,7 @@ using System.Windows.Markup;
 using System.Windows.Media.Imaging;
 using JurassicWar.Core.Graphics;
 using JurassicWar.Core.Maps;
-using JurassicWar.Core.Maps.CustomAssetPack;
+using static JurassicWar.Core.Maps.CustomAssetPack;
 using Application = System.Windows.Application;
 using Button = System.Windows.Controls.Button;
 using CheckBox = System.Windows.Controls.CheckBox;
@@ -316,14 +316,14 @@ internal sealed partial class TransitionTilesWindow : StudioToolWindow
             if (wanted == Source.Example && examples.TryGetValue(mask, out int tile)
                 && tile >= 0 && tile < 591 && original(tile) is not null)
             {
-                chosen[mask] = TransitionTiles.MaskSource.Tile;
+                chosen[mask] = TransitionTiles.MaskSource.Example;
                 tiles[mask] = tile;
                 notes[mask] = $"shape of original tile {tile}";
                 reliable[mask] = true;
             }
             else if (wanted == Source.Geometric || (wanted == Source.Auto && !automatic[mask].Reliable))
             {
-                chosen[mask] = TransitionTiles.MaskSource.Corners;
+                chosen[mask] = TransitionTiles.MaskSource.Geometric;
                 notes[mask] = wanted == Source.Auto
                     ? "corner shape (the original's mask is not reliable)" : "corner shape";
                 // A corner shape picked on purpose counts as reliable. One reached only because
@@ -358,7 +358,7 @@ internal sealed partial class TransitionTilesWindow : StudioToolWindow
             TransitionTiles.Mask shape = masks[mask];
             // Only the Tile and Original sources have an original tile to copy from. For a corner
             // shape, mapTile is null and the edge detail is switched off.
-            byte[]? mapTile = chosen[mask] == TransitionTiles.MaskSource.Tile ? original(tiles[mask])
+            byte[]? mapTile = chosen[mask] == TransitionTiles.MaskSource.Example ? original(tiles[mask])
                 : chosen[mask] == TransitionTiles.MaskSource.Original ? original(tile) : null;
             bool detail = keepDetail && mapTile is not null;
             byte[] pixels = TransitionTiles.Compose(shape, a, b, mapTile ?? Array.Empty<byte>(), detail);
@@ -434,7 +434,7 @@ internal sealed partial class TransitionTilesWindow : StudioToolWindow
         for (int ty = 0; ty < n; ty++)
             for (int tx = 0; tx < n; tx++)
             {
-                int corners = TransitionTiles.LayoutCorners(tx, ty);
+                int corners = TransitionTiles.LayoutCorners(tx, ty, false);
                 // Corner value 0 is all ground A and 15 is all ground B. Every other value must
                 // have a generated tile with that mask.
                 byte[] tile = corners == 0 ? a : corners == 15 ? b
