@@ -134,13 +134,13 @@ public sealed partial class AssetPackStudio:Window
             }
             _matchups.Items.Refresh();
             _artworkDraftAsset=Selected;_artworkDraftFrame=Selected==null?null:Frame();
-            _artworkOffsetsDirty=state.Flag("offsets");_artworkTimingDirty=state.Flag("timing");
+            _artworkOffsetsDirty=state.Flag("offsets")==true;_artworkTimingDirty=state.Flag("timing")==true;
             if(int.TryParse(state.Fields.GetValueOrDefault("ambientResource"),out var resource)){
                 Guid? owner=Guid.TryParse(state.Fields.GetValueOrDefault("ambientAsset"),out var a)?a:null;
                 _ambienceDraftSound=_pack.Sounds.FirstOrDefault(s=>s.Resource==resource&&s.Asset==owner);
                 // A pending ambience edit is only kept if its sound still exists in the restored
                 // pack.
-                _ambienceDraftPending=state.Flag("ambientPending")&&_ambienceDraftSound!=null;}
+                _ambienceDraftPending=state.Flag("ambientPending")==true&&_ambienceDraftSound!=null;}
             // Invariant culture keeps the decimal separator independent of the user's locale.
             if(double.TryParse(state.Fields.GetValueOrDefault("ambientVolume"),NumberStyles.Float,CultureInfo.InvariantCulture,out var vol))_ambientVolume.Value=vol;
             _binding=false;_artworkFieldsBinding=false;_audioBinding=false;
@@ -218,7 +218,7 @@ public sealed partial class AssetPackStudio:Window
     async Task RecoverAssetDraftAsync()
     {
         if(!await ConfirmAsync())return;
-        var dialog=new OpenFileDialog{Filter="Asset draft recovery|*.jwdraft",InitialDirectory=AssetRecoveryDirectory};if(!dialog.ShowDialog(this).GetValueOrDefault())return;
+        var dialog=new Microsoft.Win32.OpenFileDialog{Filter="Asset draft recovery|*.jwdraft",InitialDirectory=AssetRecoveryDirectory};if(!dialog.ShowDialog(this).GetValueOrDefault())return;
         await RecoverAssetDraftPathAsync(dialog.FileName);
     }
     internal async Task<bool> RecoverAssetDraftPathAsync(string path)

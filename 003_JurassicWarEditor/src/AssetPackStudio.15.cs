@@ -392,7 +392,7 @@ public sealed partial class AssetPackStudio : Window
         if (asset is null || SelectedSlot < 0) return null;
         return FrameForSlot(asset, SelectedSlot, _previewTicks);
     }
-    private CustomAssetPack.Frame FrameForSlot(CustomAssetPack.Definition asset, int slot, int previewTicks)
+    private CustomAssetPack.Frame FrameForSlot(CustomAssetPack.Definition asset, int slot, int previewTicks = 0)
     {
         CustomAssetPack.Clip clip = asset.Clips.FirstOrDefault(c => c.Slot == slot);
         if (clip is not null)

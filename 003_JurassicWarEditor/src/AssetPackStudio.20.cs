@@ -351,7 +351,7 @@ public sealed partial class AssetPackStudio : Window
         _replace.IsChecked = false;
         _artworkOffsetsDirty = false;
         _dirty = true;
-        RenderPreview();
+        ShowFrame(false);
         return true;
     }
 

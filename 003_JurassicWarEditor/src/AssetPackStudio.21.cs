@@ -360,12 +360,9 @@ public sealed partial class AssetPackStudio : Window
             var prepared = await Task.Run(() => paths.Select((p, i) =>
             {
                 var slot = slots[i];
-                return new CustomAssetPack.Sound
-                {
-                    Resource = slot.Resource,
-                    Format = CustomAssetPack.AudioFormat.LeeMcpContainer,
-                    LeeMcpBytes = LeeMcpAudio.Encode(p),
-                };
+                // Nothing in the repo describes the game's LeeMcp container, so no encoder for it is
+                // written: the voices go through Core's converter (mono 22,050 Hz WAV or 8-bit PCM).
+                return AssetAudioImporter.ImportAsync(p, slot.Resource).GetAwaiter().GetResult();
             }).ToArray(), cancellation.Token);
             // After the await, this continues on the UI thread, so the pack and controls can be
             // changed here.

@@ -346,7 +346,7 @@ public sealed partial class AssetPackStudio : Window
         return mapping;
     }
 
-    private async Task<bool> SaveAsync(bool saveAs)
+    private async Task<bool> SaveAsync(bool saveAs = false)
     {
         if (_assetStorageBusy || _assetClosed) return false;
         var path = saveAs ? null : _path;

@@ -40,7 +40,7 @@ public sealed partial class AssetPackStudio : Window
         try
         {
             var data = new DataObject();
-            data.SetData(AssetClipboardFormat, new MemoryStream(bytes, writable: false), convert: false);
+            data.SetData(AssetClipboardFormat, new MemoryStream(bytes, writable: false), autoConvert: false);
             // true keeps the data on the clipboard after this process exits.
             Clipboard.SetDataObject(data, true);
             _status.Text = "Asset copied with artwork, sounds and custom production outputs. Paste in this pack or another Creation Studio.";
@@ -53,7 +53,7 @@ public sealed partial class AssetPackStudio : Window
         if (_assetStorageBusy || _assetClosed || _soundsOnly) return;
         try
         {
-            var item = Clipboard.GetDataObject()?.GetData(AssetClipboardFormat, convert: false);
+            var item = Clipboard.GetDataObject()?.GetData(AssetClipboardFormat, autoConvert: false);
             // The format may come back as a stream or a byte array, and both get the same size cap
             // as decoding.
             var payload = item switch
@@ -227,7 +227,7 @@ public sealed partial class AssetPackStudio : Window
     /// always when restoreOnSuccess is set. Copy uses that so committing drafts for the payload
     /// leaves the editor unchanged.
     /// </summary>
-    private T AssetClipboardTransaction<T>(Func<T> operation, bool restoreOnSuccess)
+    private T AssetClipboardTransaction<T>(Func<T> operation, bool restoreOnSuccess = false)
     {
         var state = CaptureAssetDraft();
         var dirty = _dirty;

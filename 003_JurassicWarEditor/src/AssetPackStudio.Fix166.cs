@@ -143,7 +143,7 @@ public sealed partial class AssetPackStudio
         RefreshFrames(prepared.Min(p => p.Item1));
     }
 
-    internal async Task<bool> ImportAsepriteAsync(string? path)
+    internal async Task<bool> ImportAsepriteAsync(string? path = null)
     {
         var asset = Selected;
         if (asset is null)
@@ -161,7 +161,7 @@ public sealed partial class AssetPackStudio
         var template = asset.Template;
         bool spell = SpellAnimationCatalog.IsTemplate(template);
         var labels = all.ToDictionary(s => s,
-            s => DisplayPoseName(s, template, asset.Template == CustomAssetPack.BuildingTemplate));
+            s => PoseLabel(template, s));
         var sizes = all.ToDictionary(s => s, FrameSize.Dimensions);
         int unmatched = 0;
         return await RunImageImportAsync((converter, token) =>
@@ -212,7 +212,7 @@ public sealed partial class AssetPackStudio
     // The artist names the folder their poses live in; each image names its own
     // pose. Prepared off the UI thread (one HD decode per image); committing it
     // is the checked part.
-    internal async Task<int> AttachHdFolderAsync(string? folder)
+    internal async Task<int> AttachHdFolderAsync(string? folder = null)
     {
         var asset = Selected;
         if (asset is null)
@@ -292,7 +292,7 @@ public sealed partial class AssetPackStudio
             made = hds.Length;
             _pack.Version = Math.Max(_pack.Version, 8);
             Changed();
-            ShowFrame(fit: true);
+            ShowFrame();
             _status.Text = string.Format(CultureInfo.InvariantCulture, HdOnlyDone, made, unmatched);
         }, reloadTemplates: false);
         // made stays 0 unless the commit step above ran.

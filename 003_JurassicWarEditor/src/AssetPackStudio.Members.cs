@@ -444,7 +444,10 @@ public sealed partial class AssetPackStudio : Window
         catch (Exception exception) when (AssetStorageError(exception)) { _status.Text = exception.Message; }
     }
 
-    /// <summary>Converts an audio file to the game's sound container off the UI thread and attaches it to the slot.</summary>
+    /// <summary>
+    /// Converts an audio file off the UI thread and attaches it to the slot. Nothing in the repo
+    /// describes the game's LeeMcp container, so Core's converter (AssetAudioImporter) is used.
+    /// </summary>
     private async Task<bool> ImportSoundFileAsync(string path, int resource)
     {
         if (_audioImportCancellation is not null) return false;
@@ -453,15 +456,9 @@ public sealed partial class AssetPackStudio : Window
         _soundPlaybackStatus.Text = $"Converting {Path.GetFileName(path)}…";
         try
         {
-            var bytes = await Task.Run(() => LeeMcpAudio.Encode(path), cancellation.Token);
+            var sound = await AssetAudioImporter.ImportAsync(path, resource, cancellation.Token);
             if (_audioWindowClosed) return false;
-            var sound = new CustomAssetPack.Sound
-            {
-                Resource = resource,
-                Name = Path.GetFileNameWithoutExtension(path),
-                Format = CustomAssetPack.AudioFormat.LeeMcpContainer,
-                LeeMcpBytes = bytes,
-            };
+            sound.Name = Path.GetFileNameWithoutExtension(path);
             FlushAssetHistory();
             AttachSound(sound);
             FlushAssetHistory();
@@ -591,5 +588,74 @@ public sealed partial class AssetPackStudio
     private struct InheritApplicationState
     {
         internal CustomAssetPack.Definition? asset;
+    }
+
+    // --- Live frames, tier costs, preview drawing ---------------------------
+
+    /// <summary>Builds the pack a running playtest shows from a painter's frames for one asset's slot.</summary>
+    private Func<IReadOnlyList<CustomAssetPack.Frame>, CustomAssetPack?> LiveFramesLink(Guid asset, int slot) =>
+        frames => frames.Count == 0 ? null : LiveCandidate(c =>
+        {
+            if (c.Assets.FirstOrDefault(a => a.Id == asset) is { } target) StoreFramesInto(c, target, slot, frames);
+        });
+
+    /// <summary>How many training levels the catalog lists for a unit (at most the three boxes).</summary>
+    private int TierLevels(int unit) => Math.Min(_tierCosts.Length, _catalog.Rows("level_variants")
+        .Where(r => r.GetProperty("entity_id").GetInt32() == unit)
+        .Select(r => r.GetProperty("level").GetInt32()).DefaultIfEmpty(0).Max());
+
+    // Unit costs go with the unit templates whose food can be set; a trainer's with the unit it trains (template - 26).
+    private int UnitTierLevels(CustomAssetPack.Definition? a) => a is not null && _cost.IsEnabled && a.Template < 26 ? TierLevels(a.Template) : 0;
+    private int TrainerTierLevels(CustomAssetPack.Definition? a) => a is not null && _producedCost.IsEnabled ? TierLevels(a.Template - 26) : 0;
+
+    private void BindTierCosts(CustomAssetPack.Definition? a)
+    {
+        var state = new InheritApplicationState { asset = a };
+        SetTierGrid(_tierPanel, _tierCosts, _tierHints, UnitTierLevels(a), a?.TierCosts, a?.Template ?? 0, a?.Cost, ref state);
+        SetTierGrid(_producedTierPanel, _producedTierCosts, _producedTierHints, TrainerTierLevels(a), a?.ProducedTierCosts,
+            (a?.Template ?? 26) - 26, a?.ProducedUnitCost, ref state);
+        RefreshTierNote();
+    }
+
+    /// <summary>The level costs typed for the template; throws with TierProblem for a bad box.</summary>
+    private (int?[]?, int?[]?) ReadTierCosts(int template)
+    {
+        var a = Selected;
+        return (ProductionLevels(_tierCosts, UnitTierLevels(a)), ProductionLevels(_producedTierCosts, TrainerTierLevels(a)));
+    }
+
+    /// <summary>Shows the problem of a level box as it is typed, and refreshes the inherited prices beside the boxes.</summary>
+    private void RefreshTierNote()
+    {
+        bool bad = _tierCosts.Concat(_producedTierCosts).Any(b => b.IsVisible && b.Text.Trim() is { Length: > 0 } text
+            && !(int.TryParse(text, out var n) && n is >= 1 and <= 65535));
+        _tierNote.Text = bad ? TierProblem : "";
+        UpdateEffective();
+    }
+
+    /// <summary>With the price chain on, an empty level shows the price it inherits from the live boxes.</summary>
+    private void UpdateEffective()
+    {
+        if (!Fix166Assets.PriceChain || Selected is not { } a) return;
+        foreach (var (hints, trainer) in new[] { (_tierHints, false), (_producedTierHints, true) })
+            for (int i = 0; i < hints.Length; i++)
+            {
+                var (value, source) = InheritedLevelPrice(a, trainer, i + 1);
+                hints[i].Text = value is { } n ? string.Format(CultureInfo.InvariantCulture, TierInherit, n) : TierInheritPlain;
+                hints[i].ToolTip = source is null ? null : PriceSourceText(source);
+            }
+    }
+
+    /// <summary>Draws a frame at its offsets (the mirrored ones when mirrored) for the artwork preview.</summary>
+    private void Draw(DrawingContext d, CustomAssetPack.Frame f, double opacity, bool mirror, double ax, double ay, double zoom)
+    {
+        if (f.Width <= 0 || f.Height <= 0) return;
+        int left = mirror ? f.FlippedX : f.X, top = mirror ? f.FlippedY : f.Y;
+        var rect = new Rect(ax + left * zoom, ay + top * zoom, f.Width * zoom, f.Height * zoom);
+        d.PushOpacity(opacity);
+        if (mirror) d.PushTransform(new ScaleTransform(-1, 1, rect.X + rect.Width / 2, 0));
+        d.DrawImage(Image(f), rect);
+        if (mirror) d.Pop();
+        d.Pop();
     }
 }
