@@ -194,7 +194,7 @@ public sealed partial class AssetPackStudio : Window
         root.Children.Add(grid);
         var family=new ListBox{ItemsSource=WorkflowFamilies,DisplayMemberPath=nameof(FamilyChoice.Name),Margin=new Thickness(0,0,12,0)}; grid.Children.Add(family);
         var templates=new ListBox{}; Grid.SetColumn(templates,1); grid.Children.Add(templates);
-        family.SelectionChanged+=(_,_)=>templates.ItemsSource=((FamilyChoice)family.SelectedItem).Templates;
+        family.SelectionChanged+=(_,_)=>templates.ItemsSource=((FamilyChoice)family.SelectedItem).Templates.Select(t=>t with{Name=WorkflowFamilyName(t.Index)}).ToArray();
         // Scenery offers a single scope entry, so index 1, the replace choice, can only be picked
         // for actor templates.
         templates.SelectionChanged+=(_,_)=>{if(templates.SelectedItem is FamilyChoice c){bool scenery=c.Index>=CustomAssetPack.SceneryBase;scope.ItemsSource=scenery?new[]{"New map-wide scenery"}:new[]{"New independent asset",convertedCopy?"Create compatible copy that replaces original family":"Replace original family"};scope.SelectedIndex=0;detail.Text=WorkflowTemplateDetail(c.Index);create.IsEnabled=true;}else create.IsEnabled=false;};
@@ -225,7 +225,7 @@ public sealed partial class AssetPackStudio : Window
         // The copy is built from a decoded clipboard payload and only re-pasted at the end. Any
         // throw before the paste leaves the live pack and the original asset as they were.
         var transfer = DecodeAssetClipboardSelection(PrepareAssetClipboardPayload());
-        var root = transfer.Pack.Assets.Single(a => a.Id == transfer.RootAssetId);
+        var root = transfer.Pack.Assets.Single(a => a.Id == transfer.Root);
         if (CustomAssetPack.IsScenery(root.Template) != CustomAssetPack.IsScenery(template))
             throw new InvalidDataException("Scenery and actor families use different rules. Create a new asset instead of converting between them.");
         // Every private sound attached to the copied root must use a slot the target family plays.
@@ -238,7 +238,7 @@ public sealed partial class AssetPackStudio : Window
                 ". Remove those assignments or choose a compatible family. The original asset and its sounds were kept unchanged.");
         root.Template = template;
         transfer.Pack.ValidateEncoding();
-        PasteAssetClipboardPayload(EncodeAssetClipboardSelection(transfer.Pack, transfer.RootAssetId));
+        PasteAssetClipboardPayload(EncodeAssetClipboardSelection(transfer.Pack, transfer.Root));
     }
 
     private void CreateWorkflowProducer()

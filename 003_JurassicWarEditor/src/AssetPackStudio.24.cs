@@ -44,5 +44,12 @@ public sealed partial class AssetPackStudio : Window
             Name, Author, Assets.Length, Sounds, (Bytes / 1_048_576.0).ToString("0.0", CultureInfo.InvariantCulture),
             Version, System.IO.Path.GetFileName(Path));
     }
-    private sealed record FamilyChoice(string Name, int First, int Last);
+    private sealed record FamilyChoice(string Name, int First, int Last)
+    {
+        // One template of the family is a choice of its own: First = Last = the template.
+        internal int Index => First;
+        internal FamilyChoice[] Templates => Enumerable.Range(First, Last - First + 1)
+            .Where(t => CustomAssetPack.FrameCount(t) > 0).Select(t => new FamilyChoice($"Template {t}", t, t)).ToArray();
+        public override string ToString() => Name;
+    }
 }
