@@ -172,7 +172,7 @@ namespace JurassicWar.Editor
             {
                 Generation = dialog.AcceptedOptions
             });
-            await LoadCustomDocumentAsync(dialog.Result);
+            await LoadCustomDocumentAsync(dialog.Result, null);
             }
             catch (Exception ex)
             {
@@ -304,7 +304,7 @@ namespace JurassicWar.Editor
                     var custom = CreateTemplateMap166((int)((ComboBoxItem)players.SelectedItem).Tag, w, h,
                         (int)((ComboBoxItem)set.SelectedItem).Tag, name.Text.Trim());
                     if (!await ConfirmDocumentReplacementAsync()) return;
-                    await LoadCustomDocumentAsync(custom);
+                    await LoadCustomDocumentAsync(custom, null);
                     // The window closes only after the new document loads. Any failure, including
                     // a cancelled replacement prompt, leaves it open, and an exception's text
                     // appears in the note.

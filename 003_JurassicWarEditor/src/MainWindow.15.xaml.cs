@@ -251,7 +251,7 @@ public partial class MainWindow : Window
             // Confirmation is asked only after the copy has been fully built. Declining leaves the
             // open document as it was.
             if (!await ConfirmDocumentReplacementAsync()) return;
-            if (await LoadCustomDocumentAsync(map)) StudioStatus.Text = "Checkpoint opened as a new unsaved map. Save as keeps a separate file.";
+            if (await LoadCustomDocumentAsync(map, null)) StudioStatus.Text = "Checkpoint opened as a new unsaved map. Save as keeps a separate file.";
         }
         catch (Exception ex) { MessageBox.Show(this, ex.Message, "Cannot restore checkpoint copy"); }
     }
