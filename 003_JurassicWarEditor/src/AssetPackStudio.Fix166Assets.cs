@@ -453,7 +453,7 @@ public sealed partial class AssetPackStudio
                     System.Windows.Media.Color.FromArgb(70, 200, 40, 40)), null,
                     new Rect(0, 0, image.PixelWidth, image.PixelHeight));
             else
-                foreach (var (x, y) in positions)
+                foreach (var (x, y, _, _) in positions)
                     context.DrawRectangle(null, pen, new Rect(x, y, cw, ch));
         }
         // The drawing is never changed after this, so it is frozen.
