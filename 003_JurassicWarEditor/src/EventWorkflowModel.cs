@@ -673,6 +673,14 @@ internal static class EventWorkflowModel
         return text.ToString();
     }
 
+    /// <summary>
+    /// The event's own words as the list and search show them (name, condition, switch state,
+    /// each action's kind, text and summary), in English: any rename or edit changes it.
+    /// </summary>
+    internal static string DisplayedText(CustomMapFile.TriggerBox trigger) =>
+        string.Join("\n", [trigger.Name, trigger.Activation, ConditionSummary(trigger), trigger.Enabled ? "" : "Starts switched off",
+            .. trigger.Events.Select(e => e.Kind + " " + e.Text + " " + ActionSummary(e))]);
+
     /// <summary>Preset for the "add a typical event" button. <paramref name="template" /> indexes
     /// <see cref="TemplateLabels" />; <paramref name="spawnClass" /> is the unit on the map, if any.</summary>
     internal static CustomMapFile.TriggerBox Template(int template, int owner, int x, int y, int width, int height, int spawnClass)

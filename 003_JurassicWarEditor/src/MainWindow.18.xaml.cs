@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
@@ -154,11 +155,9 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Whether the open map has a unit of this class that can serve as prototype for the trigger spawn's custom variant.</summary>
+    // A placed unit's custom variant is its instance asset (UnitEntry.AssetId); Id is its template.
     private bool HasTriggerVariantPrototype(int classId, Guid variant) => variant != Guid.Empty &&
-        _currentUnitEntries.Any(u => u.Class == classId
-                                     && CustomMapFile.UnitVariantGuid(u.Subclass) == variant
-                                     && CustomMapFile.UnitVariant(u.Subclass) != 0
-                                     && CustomMapFile.UnitVariant(u.Subclass + CustomMapFile.VariantSubclassSpan) != 0);
+        _currentUnitEntries.Any(u => u.Id == classId && u.AssetId == variant);
 
     internal static string Format12Notice => "This map uses custom units in scripted events (map format 12): it needs game "
         + NativeFeatureGates.CustomUnitEventsNative + " or newer.";

@@ -18,10 +18,12 @@ namespace JurassicWar.Editor;
 
 public partial class MainWindow : Window
 {
+private sealed partial class EventEditor
+{
     /// <summary>
     /// Drops the reference once the window closes.
     /// </summary>
-    void TriggerIntentEditor_Closed(object? sender, EventArgs e) => _triggerWorkflowWindow = null;
+    void TriggerIntentEditor_Closed(object? sender, EventArgs e) => host._triggerWorkflowWindow = null;
 
     TextBox Field(string label, string value, string? tip = null)
     {
@@ -71,13 +73,13 @@ public partial class MainWindow : Window
 
 
     string? IndependentAssetName(System.Guid id) =>
-        _independentAssets.TryGetValue(id, out var definition) ? definition.Name : null;
+        host._independentAssets.TryGetValue(id, out var definition) ? definition.Name : null;
 
 
     void UpdateMessageHelper()
     {
         if (Fix166Events.EventTools) EditorLocalization.SetPreserveText(messageHelper, false);
-        messageHelper.Text = Fix166Events.EventTools ? MessageHelperText(text.Text, messageSeconds.Text) : "";
+        messageHelper.Text = Fix166Events.EventTools ? host.MessageHelperText(text.Text, messageSeconds.Text) : "";
     }
 
 
@@ -87,7 +89,7 @@ public partial class MainWindow : Window
     void MessageHelper_Changed(object sender, TextChangedEventArgs e) => UpdateMessageHelper();
 
 
-    (int Value, string Label) SpawnAssetOption(int id) => (id, EventWorkflowModel.AssetName(id) + (HasTriggerSpawnPrototype(id) ? " · placed example ready" : " · place an original example first"));
+    (int Value, string Label) SpawnAssetOption(int id) => (id, EventWorkflowModel.AssetName(id) + (host.HasTriggerSpawnPrototype(id) ? " · placed example ready" : " · place an original example first"));
 
 
     void EventSpawn_Changed(object sender, TextChangedEventArgs e)
@@ -105,7 +107,7 @@ public partial class MainWindow : Window
 
     void EventEntityChooser(ComboBox box, int value)
     {
-        var choices = (_customMapInfo?.Counters ?? []).Select((c, i) => new EventEntityChoice(i, $"{i + 1} · {c.Name}")).ToList();
+        var choices = (host._customMapInfo?.Counters ?? []).Select((c, i) => new EventEntityChoice(i, $"{i + 1} · {c.Name}")).ToList();
         // && binds tighter than ||, so this reads (value >= 0 and not listed) or value < 0. An
         // unknown or negative counter gets a placeholder that keeps its own value rather than
         // being silently remapped.
@@ -139,9 +141,9 @@ public partial class MainWindow : Window
     }
 
 
-    void EventEntityChooser(ComboBox box, CustomMapFile.EntityTarget target, int slot, string? none = null)
+    internal void EventEntityChooser(ComboBox box, CustomMapFile.EntityTarget target, int slot, string? none = null)
     {
-        var choices = EventEntityChoices(target).ToList();
+        var choices = host.EventEntityChoices(target).ToList();
         if (none != null) choices.Insert(0, new EventEntityChoice(0, none));
         // Slot 0 never gets a placeholder. With a none entry it selects that entry; without one
         // the selection stays null.
@@ -154,7 +156,7 @@ public partial class MainWindow : Window
 
     void EventReferenceChooser(ComboBox box, System.Guid value, bool includeCurrent)
     {
-        var choices = EventReferenceChoices(_customMapInfo?.Triggers, draft?.Id ?? System.Guid.Empty, includeCurrent).ToList();
+        var choices = EventReferenceChoices(host._customMapInfo?.Triggers, draft?.Id ?? System.Guid.Empty, includeCurrent).ToList();
         // Guid.Empty means no reference, so it gets no placeholder and selects nothing.
         if (value != System.Guid.Empty && choices.All(c => c.Id != value))
             choices.Add(new EventReferenceChoice(value, "[Missing event: choose another]"));
@@ -172,7 +174,7 @@ public partial class MainWindow : Window
     }
 
 
-    bool UsesItemRegion(string condition) => condition == nameof(MapEventConditionKind.ItemPickedUp) && itemInRegion.IsChecked == true;
+    bool UsesItemRegion(string condition) => condition == "ItemPickedUp" && itemInRegion.IsChecked == true;
 
 
     /// <summary>
@@ -202,4 +204,5 @@ public partial class MainWindow : Window
             rebinding = prior;
         }
     }
+}
 }

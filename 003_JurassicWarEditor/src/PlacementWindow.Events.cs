@@ -334,18 +334,20 @@ public partial class MainWindow
     reason = "";
     // This is the centre of the area, using integer division: x 10 and width 5 give cx 12.
     int cx = x + width / 2, cy = y + height / 2;
-    // The live slot table of the scenario being edited.
-    object live = _currentMap is { } m ? CustomMapFile.LiveEntitySlots(m.GI, m.OB) : null;
+    // The live slot table of the scenario being edited. Each slot is 96 bytes of OB: the
+    // template at +0, the tribe at +1 and the health left at +10.
+    HashSet<int> live = _currentMap is { } m ? CustomMapFile.LiveEntitySlots(m.GI, m.OB) : [];
     switch (index)
     {
       case 0:
-        // Among live hero slots 1 to 599 of the tribe, this picks the one with the most timers,
-        // and the lowest slot on a tie. Slot 0 is outside the range, so 0 means none was found.
+        // Among live tribe units (templates 1-13, the classes a hero can be) in slots 1 to 599
+        // of the tribe, this picks the strongest (most health left), and the lowest slot on a
+        // tie. Slot 0 is outside the range, so 0 means none was found.
         int victim = _currentMap is { } mapForHero
           ? Enumerable.Range(1, 599)
-            .Where(s => CustomMapFile.TriggerUnitSlotIsLive(_currentMap.GI, s, tribe)
-              && CustomMapFile.TriggerUnitSlotMatches(_currentMap.GI, s, TriggerTargetCategory.HeroUnit))
-            .OrderByDescending(s => CustomMapFile.TriggerUnitSlotTimerCount(_currentMap.GI, s)).ThenBy(s => s).FirstOrDefault()
+            .Where(s => CustomMapFile.IsLivingTarget(live, mapForHero.OB, s, CustomMapFile.EntityTarget.Unit)
+              && mapForHero.OB[s * 96 + 1] == tribe && mapForHero.OB[s * 96] <= 13)
+            .OrderByDescending(s => mapForHero.OB[s * 96 + 10]).ThenBy(s => s).FirstOrDefault()
           : 0;
         if (victim == 0)
         {
@@ -358,10 +360,12 @@ public partial class MainWindow
         hero.Events.Add(new CustomMapFile.TriggerEvent { Kind = "Defeat", Tribe = Math.Clamp(tribe, 0, 7) });
         return [hero];
       case 1:
-        // The first live building slot for the tribe, or 0 when there is none.
+        // The first live building slot of another tribe (one the tribe can capture), or 0 when
+        // there is none.
         int target = _currentMap is { } mapForCapture
           ? Enumerable.Range(1, 599)
-            .FirstOrDefault(s => CustomMapFile.TriggerBuildingSlotIsLive(mapForCapture.GI, s, tribe))
+            .FirstOrDefault(s => CustomMapFile.IsLivingTarget(live, mapForCapture.OB, s, CustomMapFile.EntityTarget.Building)
+              && mapForCapture.OB[s * 96 + 1] != tribe)
           : 0;
         if (target == 0)
         {
