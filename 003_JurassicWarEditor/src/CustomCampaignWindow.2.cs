@@ -417,13 +417,14 @@ internal sealed partial class CustomCampaignWindow : UserControl
         using var geometryHash = System.Security.Cryptography.IncrementalHash.CreateHash(
             System.Security.Cryptography.HashAlgorithmName.SHA256);
         // Sections are hashed in this fixed order, so reordering them changes every geometry
-        // identity.
-        foreach (var geometry in new[] { MapSection.Heightmap, MapSection.Rooms, MapSection.Caves, MapSection.Portals, MapSection.Water })
-            geometryHash.AppendData(restored.Sections[(int)geometry]);
+        // identity. The layout is the map's ground: terrain, background and movement map.
+        foreach (var geometry in new[] { pwar.BI, pwar.BG, pwar.MO })
+            geometryHash.AppendData(geometry);
         var geometryIdentity = Convert.ToHexString(geometryHash.GetHashAndReset());
         using var laterSetupHash = System.Security.Cryptography.IncrementalHash.CreateHash(
             System.Security.Cryptography.HashAlgorithmName.SHA256);
-        laterSetupHash.AppendData(restored.Sections[(int)MapSection.Personnel]);
+        // The placed units, wildlife and buildings.
+        laterSetupHash.AppendData(pwar.OB);
         laterSetupHash.AppendData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new
         {
             mission.StartingFood, mission.SoundPack, mission.WeatherEvents, mission.Difficulty,
@@ -453,11 +454,11 @@ internal sealed partial class CustomCampaignWindow : UserControl
             // A value of -2 is passed when the objective names no target tribe.
             var target = CampaignObjectives.HasTribe(mission.Objective) ? mission.TargetTribe : -2;
             notes.AddRange(Fix166Events.Lint(map, mission.PlayerTribe, target, active, true));
-            // EventsDecide warns when no trigger has an effect or a positive nudge. With
+            // EventsDecide warns when no trigger holds a Win (Declare victory) action. With
             // Formats166 off it always warns.
             if (mission.Objective == "EventsDecide" &&
                 (map.Info.Triggers is not { } boxes ||
-                 !boxes.Any(box => Fix166Events.Formats166 && (box.Effect != null || box.NudgeFide > 0))))
+                 !boxes.Any(box => Fix166Events.Formats166 && box?.Events?.Any(e => e?.Kind == "Win") == true)))
                 notes.Add(EventsDecideNoWin);
         }
         catch (Exception ex) when (ex is InvalidDataException or IndexOutOfRangeException or ArgumentException) { }

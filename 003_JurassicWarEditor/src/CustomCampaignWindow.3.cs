@@ -81,8 +81,9 @@ internal sealed partial class CustomCampaignWindow : UserControl
     {
         if (!Fix166Events.TribeNames) return;
         var master = Enumerable.Range(0, 8).Select(i => $"Tribe {i}: {map.Info.TribeName(i)}").ToArray();
-        var greeting = Enumerable.Range(0, 8).Select(
-            t => $"Tribe {t}: {map.Info.TribeName(Fix167Events.GreetingRosterTribe(map.Info, t))}").ToArray();
+        // The target list names each slot like the player list: no file maps a target slot to
+        // another tribe's greeting roster.
+        var greeting = Enumerable.Range(0, 8).Select(t => $"Tribe {t}: {map.Info.TribeName(t)}").ToArray();
         // The caller's _binding state is saved and restored, not just cleared, so calls made while
         // binding stay silent.
         var selected = _binding;
