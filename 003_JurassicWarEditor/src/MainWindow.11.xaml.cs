@@ -131,14 +131,14 @@ public partial class MainWindow
             Foreground = new SolidColorBrush(Color.FromRgb(213, 182, 108)),
             Margin = new Thickness(0, 0, 0, 10),
         });
-        CheckDrawer(layers, "Unit & building artwork", UnitSpritesToggle);
-        CheckDrawer(layers, "Unit markers & information", UnitsToggle);
-        AddDrawerHdSwitch169(layers, (label, toggle) => CheckDrawer(layers, label, toggle));
-        CheckDrawer(layers, "Trees & scenery", TreesToggle);
-        CheckDrawer(layers, "Ground items", ItemsToggle);
-        CheckDrawer(layers, "Validation highlights", IntegrityOverlayToggle);
-        CheckDrawer(layers, "Unit & building footprints", FootprintOverlayToggle);
-        CheckDrawer(layers, "Default map camera · editing this rectangle changes the map",
+        AddMinimapLayerToggle(layers, "Unit & building artwork", UnitSpritesToggle);
+        AddMinimapLayerToggle(layers, "Unit markers & information", UnitsToggle);
+        AddDrawerHdSwitch169(layers, (label, toggle) => AddMinimapLayerToggle(layers, label, toggle));
+        AddMinimapLayerToggle(layers, "Trees & scenery", TreesToggle);
+        AddMinimapLayerToggle(layers, "Ground items", ItemsToggle);
+        AddMinimapLayerToggle(layers, "Validation highlights", IntegrityOverlayToggle);
+        AddMinimapLayerToggle(layers, "Unit & building footprints", FootprintOverlayToggle);
+        AddMinimapLayerToggle(layers, "Default map camera · editing this rectangle changes the map",
             CameraViewToggle);
         layers.Children.Add(new TextBlock
         {
@@ -148,7 +148,7 @@ public partial class MainWindow
             Foreground = Brushes.DarkSeaGreen,
             Margin = new Thickness(0, 4, 0, 10),
         });
-        AddDrawerDiagnostics169(layers, (label, toggle) => CheckDrawer(layers, label, toggle));
+        AddDrawerDiagnostics169(layers, (label, toggle) => AddMinimapLayerToggle(layers, label, toggle));
         var diagnostics = new Button
         {
             Content = "Advanced diagnostics…",
@@ -195,20 +195,18 @@ public partial class MainWindow
         minimapPin.Checked += (_, _) =>
         {
             _minimapPinned = true;
-            UpdateMinimapOverlayPlacement();
-            UpdateViewWorkflowShortcuts();
+            UpdateMinimapPanelVisibility();
             RenderAdvancedDiagnosticsOverlay();
         };
         minimapPin.Unchecked += (_, _) =>
         {
             _minimapPinned = false;
-            UpdateMinimapOverlayPlacement();
-            UpdateViewWorkflowShortcuts();
+            UpdateMinimapPanelVisibility();
             RenderAdvancedDiagnosticsOverlay();
         };
         _viewTabs.SelectionChanged += (_, _) =>
         {
-            UpdateViewWorkflowShortcuts();
+            UpdateMinimapPanelVisibility();
             RenderAdvancedDiagnosticsOverlay();
         };
         _viewTabs.SelectedIndex = selectedTab;
@@ -230,7 +228,9 @@ public partial class MainWindow
         _minimapWindow.Closed += (_, _) =>
         {
             // Clearing these makes every minimap update return early until the window is rebuilt,
-            // and lets the next call create a fresh window.
+            // and lets the next call create a fresh window. A lighting preview ends with it.
+            _stopLightingPreview?.Invoke();
+            _stopLightingPreview = null;
             _minimapWindow = null;
             _minimapImage = null;
             _minimapSurface = null;

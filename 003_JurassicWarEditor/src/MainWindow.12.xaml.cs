@@ -24,13 +24,13 @@ public partial class MainWindow : Window
 		// The screen grows to cover every frame's offset plus its size, so a frame that reaches
 		// past the declared screen is not cut off. Long arithmetic keeps the sums from
 		// overflowing.
-		long width = GifMetadata(decoder.Metadata, "/logscrdesc/Width", 0);
-		long height = GifMetadata(decoder.Metadata, "/logscrdesc/Height", 0);
+		long width = MetadataInt169(decoder.Metadata, "/logscrdesc/Width", 0);
+		long height = MetadataInt169(decoder.Metadata, "/logscrdesc/Height", 0);
 		foreach (BitmapFrame raw in decoder.Frames)
 		{
 			var metadata = raw.Metadata as BitmapMetadata;
-			width = Math.Max(width, (long)GifMetadata(metadata, "/imgdesc/Left", 0) + raw.PixelWidth);
-			height = Math.Max(height, (long)GifMetadata(metadata, "/imgdesc/Top", 0) + raw.PixelHeight);
+			width = Math.Max(width, (long)MetadataInt169(metadata, "/imgdesc/Left", 0) + raw.PixelWidth);
+			height = Math.Max(height, (long)MetadataInt169(metadata, "/imgdesc/Top", 0) + raw.PixelHeight);
 		}
 		int count = decoder.Frames.Count;
 		// Subsampling is worked out before the size check because the memory budget depends on how
@@ -70,12 +70,12 @@ public partial class MainWindow : Window
 			{
 				BitmapFrame raw = decoder.Frames[i];
 				var metadata = raw.Metadata as BitmapMetadata;
-				int left = GifMetadata(metadata, "/imgdesc/Left", 0);
-				int top = GifMetadata(metadata, "/imgdesc/Top", 0);
-				int disposal = GifMetadata(metadata, "/grctlext/Disposal", 0);
+				int left = MetadataInt169(metadata, "/imgdesc/Left", 0);
+				int top = MetadataInt169(metadata, "/imgdesc/Top", 0);
+				int disposal = MetadataInt169(metadata, "/grctlext/Disposal", 0);
 				// A delay is recorded for every source frame, not only the kept ones, so Delays
 				// can hold more entries than Frames.
-				delays.Add(GifMetadata(metadata, "/grctlext/Delay", 0));
+				delays.Add(MetadataInt169(metadata, "/grctlext/Delay", 0));
 				FormatConvertedBitmap frame = new FormatConvertedBitmap(raw, PixelFormats.Bgra32, null, 0);
 				byte[] pixels = new byte[raw.PixelWidth * raw.PixelHeight * 4];
 				frame.CopyPixels(pixels, raw.PixelWidth * 4, 0);

@@ -497,7 +497,7 @@ public partial class MainWindow : Window
         try
         {
             if (_currentMap is null) return;
-            if (OverlayRenderDeferred166(trees: true)) return;
+            if (OverlayRenderDeferred166(tiles: true)) return;
 
             // With every tile layer off, the overlay is cleared instead of drawing an empty
             // bitmap.
@@ -537,7 +537,7 @@ public partial class MainWindow : Window
         try
         {
             if (_currentMap is null) return;
-            if (OverlayRenderDeferred166(trees: false)) return;
+            if (OverlayRenderDeferred166(tiles: false)) return;
 
             if (!_showUnits)
             {

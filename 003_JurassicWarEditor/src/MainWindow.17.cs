@@ -218,9 +218,9 @@ public partial class MainWindow : Window
         // cloned arrays have changed, so cancelling leaves the map as it was.
         _lastResizeMetadataChanges = ResizeMetadataChanges(offsetX, offsetY, req.NewWidth, req.NewHeight, apply: false);
         var notes167 = ResizeNotes167(offsetX, offsetY, req.NewWidth, req.NewHeight, apply: false);
-        _lastResizeMetadataChanges.AddRange(notes167.Outside);
+        _lastResizeMetadataChanges.AddRange(notes167.Lost);
         _lastResizeNotesMoved167 = notes167.Moved;
-        _lastResizeNotesOutside167 = notes167.Outside.Count;
+        _lastResizeNotesOutside167 = notes167.Lost.Count;
         // Without a confirm callback, changes are applied with no prompt.
         if (_lastResizeMetadataChanges.Count > 0 && _confirmResizeMetadataChanges != null
             && !_confirmResizeMetadataChanges(_lastResizeMetadataChanges))
