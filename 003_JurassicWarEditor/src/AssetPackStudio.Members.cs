@@ -444,7 +444,10 @@ public sealed partial class AssetPackStudio : Window
         catch (Exception exception) when (AssetStorageError(exception)) { _status.Text = exception.Message; }
     }
 
-    /// <summary>Converts an audio file to the game's sound container off the UI thread and attaches it to the slot.</summary>
+    /// <summary>
+    /// Converts an audio file off the UI thread and attaches it to the slot. Nothing in the repo
+    /// describes the game's LeeMcp container, so Core's converter (AssetAudioImporter) is used.
+    /// </summary>
     private async Task<bool> ImportSoundFileAsync(string path, int resource)
     {
         if (_audioImportCancellation is not null) return false;
@@ -453,15 +456,9 @@ public sealed partial class AssetPackStudio : Window
         _soundPlaybackStatus.Text = $"Converting {Path.GetFileName(path)}…";
         try
         {
-            var bytes = await Task.Run(() => LeeMcpAudio.Encode(path), cancellation.Token);
+            var sound = await AssetAudioImporter.ImportAsync(path, resource, cancellation.Token);
             if (_audioWindowClosed) return false;
-            var sound = new CustomAssetPack.Sound
-            {
-                Resource = resource,
-                Name = Path.GetFileNameWithoutExtension(path),
-                Format = CustomAssetPack.AudioFormat.LeeMcpContainer,
-                LeeMcpBytes = bytes,
-            };
+            sound.Name = Path.GetFileNameWithoutExtension(path);
             FlushAssetHistory();
             AttachSound(sound);
             FlushAssetHistory();
@@ -578,5 +575,114 @@ public sealed partial class AssetPackStudio
     {
         internal Dictionary<byte[], int> counts;
         internal long total;
+    }
+
+    // The state DropOwn reads: whether the price view leaves out the asset's own level, and which (1-based).
+    private struct StudioInteraction
+    {
+        internal bool dropOwnLevel;
+        internal int level;
+    }
+
+    // The asset a tier grid is bound to (SetTierGrid).
+    private struct InheritApplicationState
+    {
+        internal CustomAssetPack.Definition? asset;
+    }
+
+    // --- Live frames, tier costs, preview drawing ---------------------------
+
+    /// <summary>Builds the pack a running playtest shows from a painter's frames for one asset's slot.</summary>
+    private Func<IReadOnlyList<CustomAssetPack.Frame>, CustomAssetPack?> LiveFramesLink(Guid asset, int slot) =>
+        frames => frames.Count == 0 ? null : LiveCandidate(c =>
+        {
+            if (c.Assets.FirstOrDefault(a => a.Id == asset) is { } target) StoreFramesInto(c, target, slot, frames);
+        });
+
+    /// <summary>How many training levels the catalog lists for a unit (at most the three boxes).</summary>
+    private int TierLevels(int unit) => Math.Min(_tierCosts.Length, _catalog.Rows("level_variants")
+        .Where(r => r.GetProperty("entity_id").GetInt32() == unit)
+        .Select(r => r.GetProperty("level").GetInt32()).DefaultIfEmpty(0).Max());
+
+    // Unit costs go with the unit templates whose food can be set; a trainer's with the unit it trains (template - 26).
+    private int UnitTierLevels(CustomAssetPack.Definition? a) => a is not null && _cost.IsEnabled && a.Template < 26 ? TierLevels(a.Template) : 0;
+    private int TrainerTierLevels(CustomAssetPack.Definition? a) => a is not null && _producedCost.IsEnabled ? TierLevels(a.Template - 26) : 0;
+
+    private void BindTierCosts(CustomAssetPack.Definition? a)
+    {
+        var state = new InheritApplicationState { asset = a };
+        SetTierGrid(_tierPanel, _tierCosts, _tierHints, UnitTierLevels(a), a?.TierCosts, a?.Template ?? 0, a?.Cost, ref state);
+        SetTierGrid(_producedTierPanel, _producedTierCosts, _producedTierHints, TrainerTierLevels(a), a?.ProducedTierCosts,
+            (a?.Template ?? 26) - 26, a?.ProducedUnitCost, ref state);
+        RefreshTierNote();
+    }
+
+    /// <summary>The level costs typed for the template; throws with TierProblem for a bad box.</summary>
+    private (int?[]?, int?[]?) ReadTierCosts(int template)
+    {
+        var a = Selected;
+        return (ProductionLevels(_tierCosts, UnitTierLevels(a)), ProductionLevels(_producedTierCosts, TrainerTierLevels(a)));
+    }
+
+    /// <summary>Shows the problem of a level box as it is typed, and refreshes the inherited prices beside the boxes.</summary>
+    private void RefreshTierNote()
+    {
+        bool bad = _tierCosts.Concat(_producedTierCosts).Any(b => b.IsVisible && b.Text.Trim() is { Length: > 0 } text
+            && !(int.TryParse(text, out var n) && n is >= 1 and <= 65535));
+        _tierNote.Text = bad ? TierProblem : "";
+        UpdateEffective();
+    }
+
+    /// <summary>With the price chain on, an empty level shows the price it inherits from the live boxes.</summary>
+    private void UpdateEffective()
+    {
+        if (!Fix166Assets.PriceChain || Selected is not { } a) return;
+        foreach (var (hints, trainer) in new[] { (_tierHints, false), (_producedTierHints, true) })
+            for (int i = 0; i < hints.Length; i++)
+            {
+                var (value, source) = InheritedLevelPrice(a, trainer, i + 1);
+                hints[i].Text = value is { } n ? string.Format(CultureInfo.InvariantCulture, TierInherit, n) : TierInheritPlain;
+                hints[i].ToolTip = source is null ? null : PriceSourceText(source);
+            }
+    }
+
+    /// <summary>Draws a frame at its offsets (the mirrored ones when mirrored) for the artwork preview.</summary>
+    private void Draw(DrawingContext d, CustomAssetPack.Frame f, double opacity, bool mirror, double ax, double ay, double zoom)
+    {
+        if (f.Width <= 0 || f.Height <= 0) return;
+        int left = mirror ? f.FlippedX : f.X, top = mirror ? f.FlippedY : f.Y;
+        var rect = new Rect(ax + left * zoom, ay + top * zoom, f.Width * zoom, f.Height * zoom);
+        d.PushOpacity(opacity);
+        if (mirror) d.PushTransform(new ScaleTransform(-1, 1, rect.X + rect.Width / 2, 0));
+        d.DrawImage(Image(f), rect);
+        if (mirror) d.Pop();
+        d.Pop();
+    }
+
+    // --- Tool folder export -------------------------------------------------------
+
+    // The demo copies show the magenta team shades in a player's colour: the first player's blue.
+    private readonly JurassicWar.Core.Graphics.Rgba32 _playerPreviewTeam = new(0, 96, 255, 255);
+
+    private static byte[] Rgba32ToBgra(byte[] rgba)
+    {
+        var bgra = rgba.ToArray();
+        for (int i = 0; i + 3 < bgra.Length; i += 4) (bgra[i], bgra[i + 2]) = (bgra[i + 2], bgra[i]);
+        return bgra;
+    }
+
+    /// <summary>
+    /// Writes one exported picture as a PNG in the folder. The origin (where the frame's anchor
+    /// lies in the picture) is carried by offsets.json, which the export writes beside; WPF's PNG
+    /// encoder writes no offset chunk.
+    /// </summary>
+    private static void ToolPng(string folder, string name, byte[] bgra, int width, int height, (int X, int Y) origin)
+    {
+        Directory.CreateDirectory(folder);
+        var bitmap = BitmapSource.Create(width, height, 96, 96, PixelFormats.Bgra32, null, bgra, width * 4);
+        var encoder = new PngBitmapEncoder();
+        encoder.Frames.Add(BitmapFrame.Create(bitmap));
+        using var stream = File.Create(Path.Combine(folder, name));
+        encoder.Save(stream);
     }
 }
