@@ -381,12 +381,12 @@ public partial class MainWindow : Window
             foreach (MapStampItem item in prefab.Items)
             {
                 // The payload is checked before anything of this item is written.
-                int materialX = x + item.X, materialY = y + item.Y;
+                int materialX = x + item.RelX, materialY = y + item.RelY;
                 // Items landing off the map are dropped without being counted as skipped.
                 if (materialX < 0 || materialY < 0
                     || materialX >= _currentMap.Width || materialY >= _currentMap.Height)
                     continue;
-                ValidateEditableUnitPayload167((int)item.AssetFile, item.Id, item.Payload);
+                ValidateEditableUnitPayload167(Enum.Parse<AssetKind>(item.Kind, true), item.Id, item.Payload);
                 uint position = MapStartLocations.PositionOf(_currentMap, materialX, materialY);
                 int offset = ApplyMapStampItem(item, position, out _);
                 // A negative offset means the item could not be placed and is counted as skipped.

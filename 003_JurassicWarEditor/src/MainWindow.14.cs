@@ -48,7 +48,7 @@ internal static Version? PackageVersion(string path)
                 StringComparison.OrdinalIgnoreCase) && e.Length < 256L * 1024 * 1024);
             if (entry is null) return null;
             tempAssembly = Path.Combine(Path.GetTempPath(), "jw-version-" + Guid.NewGuid().ToString("N") + ".dll");
-            entry.ExtractToFile(tempAssembly);
+            System.IO.Compression.ZipFileExtensions.ExtractToFile(entry, tempAssembly);
             assemblyOnDisk = tempAssembly;
         }
         if (assemblyOnDisk is null) return null;
@@ -213,7 +213,7 @@ internal void BeginScatterStroke166(int x, int y)
         Mutation = new BrushStroke { Kind = BrushStrokeKind.Asset, MapKey = _currentMapKey,
             DocumentGeneration = _mapDocumentGeneration },
         Random = new Random(ScatterSeed166 ?? Environment.TickCount),
-        Occupied = MapGround166.Occupied(_currentMap, asset: true, scenery: true)
+        Occupied = MapGround166.Occupied(_currentMap, includeFlying: false, items: true)
     };
     // Capture keeps the drag alive outside the image. A refused capture only loses that.
     try { MapImage?.CaptureMouse(); } catch (InvalidOperationException) { }
@@ -427,7 +427,7 @@ private void OpenScatterOptions166()
     {
         // Art is looked up by display name, so entries sharing a name show the same image.
         list.ItemsSource = _scatterMix166.Select(key => new SelectionListItem(ScatterAssetName166(key),
-                CatalogAssets().FirstOrDefault(a => a.DisplayLabel == ScatterAssetName166(key))?.ArtImage, key))
+                _catalog.FirstOrDefault(a => a.Name == ScatterAssetName166(key))?.Image, key))
             .ToList();
     }
     var add = new Button { Content = "Add the library asset",
@@ -463,7 +463,8 @@ private void OpenScatterOptions166()
         combo.ToolTip = tip;
         // SelectedIndex is -1 while the list is emptied; Max keeps it a valid index.
         combo.SelectionChanged += (_, _) => apply(values[Math.Max(0, combo.SelectedIndex)]);
-        root.Children.Add(StudioUi.Column(caption, combo, 10));
+        root.Children.Add(StudioUi.Caption(caption, 10));
+        root.Children.Add(combo);
     }
     AddPicker("Brush size", "The radius of the round brush in tiles.", new[] { 0, 1, 2, 3, 4, 6, 8 },
         ScatterRadius166, radius => radius == 0 ? "One tile" : $"Radius {radius} tiles",

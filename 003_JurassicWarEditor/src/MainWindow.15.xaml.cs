@@ -102,7 +102,7 @@ public partial class MainWindow : Window
         var languageState = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 5, 0, 5), Text = "Remembered for this editor. Current interface: " + EditorLocalization.CurrentLanguage };
         languages.SelectionChanged += (_, _) =>
         {
-            EditorLocalization.PreferredLanguage = languages.SelectedItem as string == "Follow game language" ? null : languages.SelectedItem as string;
+            EditorLocalization.SetPreferredLanguage(languages.SelectedItem as string == "Follow game language" ? null : languages.SelectedItem as string);
             languageState.Text = "Preference saved. Changed labels use the new language where practical; controls created by an already open window may require reopening it.";
         };
         panel.Children.Add(languages);
@@ -127,7 +127,7 @@ public partial class MainWindow : Window
         Section("Files and storage", true);
         Section($"Editor settings, recovery drafts, stamps and guide progress:\n{Path.GetDirectoryName(SettingsPath)}", false);
         Button("History & recovery", () => HistoryRecovery_Click(this, new RoutedEventArgs()));
-        Button("Set up double-click file opening…", () => RegisterFileExtensions_Click(this, new RoutedEventArgs()));
+        Button("Set up double-click file opening…", () => FileAssociations_Click(this, new RoutedEventArgs()));
         // The local Section and Button helpers are passed in, so the storage controls use the same
         // styling and are appended in order to this panel.
         AddStorageSection166(panel, window,
@@ -152,7 +152,7 @@ public partial class MainWindow : Window
         // check them later, in case the user switched maps while this view stayed open.
         long generation = _mapDocumentGeneration;
         List<SupportTopic> live = [
-            new("Session checkpoints", "Current map checkpoints", SupportDocumentName, "Session checkpoints belong to this open map and are kept in memory until the editor closes. Compare before restoring; restoring is undoable. Disk recovery drafts are listed separately and survive a crash. Save recovered work to a normal document file.", [Command("Create / compare checkpoints", CheckpointCurrentMap), Command("Refresh history", () => HistoryRecovery_Click(this, new RoutedEventArgs())), Command("Browse another recovery file…", RecoverDraft_Click)])];
+            new("Session checkpoints", "Current map checkpoints", SupportDocumentName, "Session checkpoints belong to this open map and are kept in memory until the editor closes. Compare before restoring; restoring is undoable. Disk recovery drafts are listed separately and survive a crash. Save recovered work to a normal document file.", [Command("Create / compare checkpoints", CheckpointCurrentMap), Command("Refresh history", () => HistoryRecovery_Click(this, new RoutedEventArgs())), Command("Browse another recovery file…", BrowseRecovery_Click)])];
         foreach (var point in ListNamedCheckpoints().OrderByDescending(p => p.Created))
             live.Add(new SupportTopic("Session checkpoints", point.Name, $"Map · {point.Created:g} · session only",
                 $"Document: {SupportDocumentName}\nType: map checkpoint\nTime: {point.Created:F}\nState: in-memory session snapshot; not a saved file\nChanges from original: {point.EntityChanges} entities, {point.ItemChanges} items, {point.TileChanges} terrain values.",
@@ -165,7 +165,7 @@ public partial class MainWindow : Window
         // Storage failures are reported as a topic instead of aborting the view. Notes becomes
         // empty so the later count and manager topics see zero drafts.
         try { notes = [.. SupportRecoveryFiles(folder)]; }
-        catch (Exception error) when (error is IOException or UnauthorizedAccessException or System.Security.SecurityException) { notes = []; live.Add(new SupportTopic("Crash recovery", "Recovery folder unavailable", "Your files have not been changed", error.Message + "\nStorage: " + folder, [Command("Browse another recovery file…", RecoverDraft_Click)])); }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or System.Security.SecurityException) { notes = []; live.Add(new SupportTopic("Crash recovery", "Recovery folder unavailable", "Your files have not been changed", error.Message + "\nStorage: " + folder, [Command("Browse another recovery file…", BrowseRecovery_Click)])); }
         foreach (var note in notes)
         {
             string document = note.FullName;
@@ -173,7 +173,7 @@ public partial class MainWindow : Window
             // the enumerated files only have these four suffixes, unmatched means .jwmap.
             string kind = document.EndsWith(".jwassets", StringComparison.OrdinalIgnoreCase) ? "Spell animation recovery" : document.EndsWith(".jwdraft", StringComparison.OrdinalIgnoreCase) ? "Asset / audio draft" : document.EndsWith(".jwcampaign-recovery", StringComparison.OrdinalIgnoreCase) ? "Campaign draft" : "Map draft";
             live.Add(new SupportTopic("Crash recovery", note.Name, $"{kind} · {note.LastWriteTime:g}", $"Type: {kind}\nTime: {note.LastWriteTime:F}\nState: local recovery copy; may contain incomplete fields\nFile: {document}\nThe original recovery file is retained. Restore opens an unsaved document or independent studio, then use Save as to keep a permanent copy.",
-                [Command("Restore as unsaved copy", () => RestoreRecoveryCopy(document)), .. RecoveryFileCommands166(document)]) { Preview = () => PreviewSupportRecoveryAsync(document) });
+                [Command("Restore as unsaved copy", () => RestoreSupportRecovery(document)), .. RecoveryFileCommands166(document)]) { Preview = () => PreviewSupportRecoveryAsync(document) });
         }
         live.AddRange(RecoveryManagerTopics166(folder, notes));
         live.AddRange(FileHistoryTopics166());

@@ -253,7 +253,7 @@ public partial class MainWindow : Window
                     if (studio == null) return; studio.ShowDialog();
                 } catch (Exception ex) {
                     MessageBox.Show(this, ex.Message,
-                        JurassicWar.Editor.Localization.EditorLocalization.Text("Campaign sounds"), MessageBoxButton.OK, MessageBoxImage.Error);
+                        JurassicWar.Editor.Localization.EditorLocalization.Translate("Campaign sounds"), MessageBoxButton.OK, MessageBoxImage.Error);
                 } };
             _campaignWorkspace.OpenSoundStudioAsync = async (path, attach) => {
                 try {

@@ -94,7 +94,7 @@ public partial class MainWindow : System.Windows.Window
             // campaign editor must never prompt for game files.
             if (!await EnsureGameAssets(false)) return;
             // The view switches to the map workspace only when the file actually opened.
-            if (await OpenCustomDocumentAsync(path, allowRepair: true))
+            if (await OpenCustomDocumentAsync(path, null, recovery: true))
                 MapWorkspace_Click(this, new RoutedEventArgs());
         }
         catch (Exception ex)
