@@ -139,6 +139,8 @@ namespace JurassicWar.Editor
         {
             // A 1024-byte tile slot counts as blank when at least 920 of its bytes are zero.
             bool Blank(int slot) { var span = _tiles.AsSpan(slot * 1024, 1024); int z = 0; foreach (var b in span) if (b == 0) z++; return z >= 920; }
+            // Adds one catalogue entry whose preview is drawn from the game image on first use.
+            void AddAsset(AssetKind kind, int id, int tribe, string name, string category, Func<SKImage?> load) => _catalog.Add(new CatalogAsset { Key = new AssetKey(kind, id, tribe), Name = name, Category = category, LoadImage = () => { var image = load(); return image == null ? null : ImageSourceFromSkImage(image); } });
             if (AssetGallery == null || _pal == null) return;
             // Current usage is derived from the map, so refresh it on every
             // panel build rather than only when the catalogue is rebuilt.
@@ -156,9 +158,9 @@ namespace JurassicWar.Editor
             // and id; without the copies every image lambda would see the final loop values.
             for (int tribe = 0; tribe < 8; tribe++) { int t = tribe; for (int i = 1; i <= 39; i++) {
                 if (i is >= 14 and <= 25) continue;
-                int id = i; bool building = i >= 26; byt(building ? AssetKind.Building : AssetKind.Unit, id, t, PackAssetName(id, building ? GameNames.GetBuildingLabelHex(id) : GameNames.GetUnitLabel(id)), building ? "Buildings" : "Units", () => GetUnitSpriteImage(RepresentativeSpriteIndex(id), (byte)t));
+                int id = i; bool building = i >= 26; AddAsset(building ? AssetKind.Building : AssetKind.Unit, id, t, PackAssetName(id, building ? GameNames.GetBuildingLabelHex(id) : GameNames.GetUnitLabel(id)), building ? "Buildings" : "Units", () => GetUnitSpriteImage(RepresentativeSpriteIndex(id), (byte)t));
             } _catalog.Add(new CatalogAsset { Key = new AssetKey(AssetKind.Unit, 4, t, default, 14), Name = "Capturer", Category = "Units", LoadImage = () => { var image = GetUnitSpriteImage(RepresentativeSpriteIndex(4), (byte)t); return image == null ? null : ImageSourceFromSkImage(image); } }); }
-            for (int index = 14; index <= 25; index++) { int id = index; byt(AssetKind.Critter, id, -1, PackAssetName(id, GameNames.GetCritterLabel(id)), "Wildlife", () => GetSpriteImage(RepresentativeSpriteIndex(id))); }
+            for (int index = 14; index <= 25; index++) { int id = index; AddAsset(AssetKind.Critter, id, -1, PackAssetName(id, GameNames.GetCritterLabel(id)), "Wildlife", () => GetSpriteImage(RepresentativeSpriteIndex(id))); }
             foreach (var source in _independentAssets.Values)
             {
                 var definition = source; var kind = definition.Template is >=14 and <=25 ? AssetKind.Critter : definition.Template >= 26 ? AssetKind.Building : AssetKind.Unit;
@@ -168,11 +170,11 @@ namespace JurassicWar.Editor
                     int palette = tribe; _catalog.Add(new CatalogAsset { Key = new AssetKey(kind, definition.Template, palette, definition.Id), Name = definition.Name, IsAuthoredName = true, Category = "Custom assets", LoadImage = () => { var image = GetUnitSpriteImage(RepresentativeSpriteIndex(definition.Template, definition.Id), (byte)(palette < 0 ? 8 : palette), definition.Id); return image == null ? null : ImageSourceFromSkImage(image); } });
                 }
             }
-            for (int i = 1; i <= 9; i++) { int id = i; byt(AssetKind.Tree, id, -1, PackAssetName(id + 39, TreeLabels.Get(id)), "Trees & scenery", () => GetSpriteImage(CustomAssetPack.SpriteIndex(id + 39, 0))); }
-            for (int i = 1; i <= 30; i++) { int id = i; byt(AssetKind.Item, id, -1, GameNames.GetItemLabel(id), "Items", () => GetSpriteImage(2527 + id)); }
+            for (int i = 1; i <= 9; i++) { int id = i; AddAsset(AssetKind.Tree, id, -1, PackAssetName(id + 39, TreeLabels.Get(id)), "Trees & scenery", () => GetSpriteImage(CustomAssetPack.SpriteIndex(id + 39, 0))); }
+            for (int i = 1; i <= 30; i++) { int id = i; AddAsset(AssetKind.Item, id, -1, GameNames.GetItemLabel(id), "Items", () => GetSpriteImage(2527 + id)); }
             // The slot count is capped by both the editor limit and the number of whole 1024-byte
             // tiles loaded. Only slots at or above ScreenTilesHigh can be grouped as blank.
-            for (int slot = 0; slot < Math.Min(EditorCore.ConservativeGameSafeTilesetLimit, (_tiles?.Length ?? 0) / 1024); slot++) { int id = slot; string group = id >= EditorCore.ScreenTilesHigh && Blank(id) ? "Reserved / blank" : MapGenerator.TerrainAssetGroup(map.TilesetId, id); byt(AssetKind.Tile, id, -1, $"{group.Split('·')[0].Trim()} {id}", group, () => GetTileImage(id)); }
+            for (int slot = 0; slot < Math.Min(ConservativeGameSafeTilesetLimit, (_tiles?.Length ?? 0) / 1024); slot++) { int id = slot; string group = id >= ScreenTilesHigh166 && Blank(id) ? "Reserved / blank" : MapGenerator.TerrainAssetGroup(map.TilesetId, id); AddAsset(AssetKind.Tile, id, -1, $"{group.Split('·')[0].Trim()} {id}", group, () => GetTileImage(id)); }
             FilterAssets();
         }
         private void RefreshAssetUsage(JurassicWar.Core.Maps.PwarMap map)

@@ -121,7 +121,7 @@ public partial class MainWindow : Window
         DockPanel.SetDock(note, Dock.Top); panel.Children.Add(note);
         var buttons = new WrapPanel();
         DockPanel.SetDock(buttons, Dock.Bottom); panel.Children.Add(buttons);
-        var list = new ListBox(); panel.Children.Add(list);
+        var list = new ListBox { DisplayMemberPath = nameof(AssetPackReference.Name) }; panel.Children.Add(list);
         // Holds the note without the selection suffix, so each Refresh rebuilds the text instead
         // of appending to it again.
         var baseNote = note.Text;
@@ -134,67 +134,31 @@ public partial class MainWindow : Window
         void Refresh()
         {
             // The list describes the draft in memory, not the last saved file.
-            try { CommitRuleControlsQuietly(); } catch (InvalidDataException) { }
             // The items are rebuilt on every refresh, so the selection is carried over by Id.
-            var selected = (list.SelectedItem as CustomMapFile.ManifestAssetPack)?.Id;
+            var selected = (list.SelectedItem as AssetPackReference)?.Id;
             list.Items.Clear();
             var entries = _customMapInfo?.AssetPacks ?? [];
-            var packs = AssetPackDependencies.GlobalPacks(_currentMap, _customMapInfo!);
             foreach (var entry in entries)
             {
-                var item = new CustomMapFile.ManifestAssetPack { Id = entry.Id, Name = entry.Name,
-                    SaveVersion = entry.SaveVersion };
-                var select = entries.Select(other => other.Id).ToList();
-                if (AssetPackDependencies.Changed(BuiltInGlobalPacks.None, packs, select))
-                {
-                    var unknown = packs[entry.Id].Unknown;
-                    var unknownLimits = unknown.GlobalSlotsOverride is null ? ""
-                        : $"; override {unknown.GlobalSlotKind}…{unknown.GlobalSlotsOverride}";
-                    item.Name += $" [{unknown.GlobalSlotKind}…{unknown.GlobalSlotStride}; unknown {unknown.BitsPerSlot}-bit packed fields: {
-                        string.Join(", ", unknown.GlobalSlotByteIndexes.Select(
-                            i => $"offset {i}: {unknown.GlobalSlotByteUsages.GetValueOrDefault(i, "unknown")}"))}{unknownLimits}]";
-                }
+                var item = new AssetPackReference { Id = entry.Id, Name = entry.Name, Sha256 = entry.Sha256,
+                    SourcePath = entry.SourcePath, SaveVersion = entry.SaveVersion };
                 list.Items.Add(item);
                 if (item.Id == selected) list.SelectedItem = item;
             }
-            if (list.SelectedItem is CustomMapFile.ManifestAssetPack current)
-            {
-                var impact = AssetPackDependencies.AssessAddition(_currentMap, _customMapInfo!, entries.Select(entry => entry.Id).ToList(),
-                    packs[current.Id].Pack, current.SaveVersion);
-                note.Text = baseNote + $"\n{current.Name}: overall {impact.Definitions}/{impact.Capacity} assets, {impact.Sounds}/{impact.SoundCapacity} sounds." + (impact.IsClear
-                    ? " Within capacity." : " These limits are native save fields; the next 31 unused map slots can migrate to a version 0x33 extension.");
-                // Does nothing while the list has no context menu. Item 0 is taken to be its
-                // remove entry.
-                if (packs[current.Id].Unknown.GlobalSlotsOverride is not null
-                    && list.ContextMenu?.Items[0] is MenuItem removeItem)
-                {
-                    removeItem.IsEnabled = false;
-                    removeItem.Header = "Unknown selected-slot field blocks removal";
-                    note.Text += $" Why: truly unknown packed field {packs[current.Id].Unknown.GlobalSlotKind}…{
-                        packs[current.Id].Unknown.GlobalSlotStride}; active bytes: {
-                        string.Join("; ", packs[current.Id].Unknown.GlobalSlotByteIndexes.Select(
-                            i => $"{i}: {packs[current.Id].Unknown.GlobalSlotByteUsages.GetValueOrDefault(i, "unknown")}"))}. Override: {
-                        packs[current.Id].Unknown.GlobalSlotKind}…{
-                        packs[current.Id].Unknown.GlobalSlotsOverride}.";
-                } else if (list.ContextMenu?.Items[0] is MenuItem ordinaryItem)
-                {
-                    ordinaryItem.IsEnabled = true;
-                    ordinaryItem.Header = "Remove from map";
-                }
-            }
+            note.Text = baseNote;
         }
         Add("Add pack…", () => { if (new OpenFileDialog { Filter = "Custom asset pack|*.jwassets", Title = "Add an attached asset pack" }
             is { } d && d.ShowDialog(dialog) == true) { AttachAssetPack(d.FileName); Refresh(); } });
         // List items are fresh objects built in Refresh, so the live reference is looked up by Id.
         // Single throws if none matches, and Add shows the message.
-        Add("Remove from map", () => { if (list.SelectedItem is CustomMapFile.ManifestAssetPack entry)
+        Add("Remove from map", () => { if (list.SelectedItem is AssetPackReference entry)
             { RemoveAssetPack(
                 _customMapInfo!.AssetPacks!.Single(p => p.Id == entry.Id)); Refresh(); } });
         if (Fix166Assets.MergeShared)
         {
             Add("Give new identities…", () =>
             {
-                if (list.SelectedItem is not CustomMapFile.ManifestAssetPack entry) return;
+                if (list.SelectedItem is not AssetPackReference entry) return;
                 switch (GiveNewIdentities(_customMapInfo!.AssetPacks!.Single(p => p.Id == entry.Id), dialog))
                 {
                     case null: return;                          // dismissed
@@ -206,151 +170,22 @@ public partial class MainWindow : Window
             });
         }
         // Built by hand instead of through Add, because the merge has its own error message and
-        // cancellation.
+        // cancellation. The merge is Core's (AssetPackMerger.Merge over the attached packs, saved
+        // as a new file that replaces them); closing the dialog cancels a merge in progress.
         var merge = new Button { Content = "Merge attached packs…", Margin = new Thickness(0, 8, 8, 0) };
-        CancellationTokenSource? mergeCancellation = null;
-        // Closing the dialog cancels a merge in progress. ??= makes the click handler and this
-        // handler share one token source whichever of them runs first.
-        dialog.Closed += (_, _) => (mergeCancellation ??= new()).Cancel();
-        merge.Click += (_, _) =>
-        {
-            if (_currentMapKey is null) return;
-            try
-            {
-                var question = new MergeAssetPacksWindow(
-                    _customMapInfo!.AssetPacks!) { Owner = dialog };
-                if (question.ShowDialog() != true) return;
-                var token = (mergeCancellation ??= new()).Token;
-                // On the first shared-identity conflict the losing pack is excluded and the merge
-                // is retried. On a later one, the losing copies are passed to the merge instead of
-                // asking again.
-                int attempts = 0;
-                while (true)
-                {
-                    attempts++;
-                    var selected = question.SelectedPacks;
-                    // Reads the packs from disk: each monitored read has a
-                    // byte budget, and a cancellation aborts them.
-                    var merged = AssetPackMerger.Merge(
-                        _customMapInfo!.AssetPacks!, selected, question.KeepDistinctable,
-                        question.MergeSharedIdentities, token, false);
-                    if (merged.SharedIdentityConflicts is { } conflict)
-                    {
-                        // Checked before prompting, so a closed dialog does not leave a question
-                        // box behind.
-                        token.ThrowIfCancellationRequested();
-                        var keepsFirst = MessageBox.Show(dialog, SharedMergeQuestion(conflict),
-                            "Asset pack", MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
-                        if (keepsFirst == MessageBoxResult.Cancel) return;
-                        if (attempts == 1)
-                        {
-                            // Exclude the losing copies once and ask again.
-                            question.ExcludeLoser(keepsFirst == MessageBoxResult.Yes
-                                ? conflict.SecondPack : conflict.FirstPack);
-                            continue;
-                        }
-                        // Still conflicting after the exclusion: merge
-                        // without the losing copies.
-                        var losing = merged.LosingSharedCopies();
-                        merged = AssetPackMerger.Merge(
-                            _customMapInfo!.AssetPacks!, question.SelectedPacks, question.KeepDistinctable,
-                            question.MergeSharedIdentities, token, false, losing);
-                    }
-                    if (merged.DistinctableConflicts is { } dialogBoxes)
-                    {
-                        if (dialogBoxes.Merged > MapScriptLimits.MaximumDialogBoxes
-                            && question.KeepDistinctable)
-                        {
-                            MessageBox.Show(dialog, $"Keeping both sets of text boxes from shared packs would build a map with {dialogBoxes.Merged} text boxes — beyond the map's own limit of {MapScriptLimits.MaximumDialogBoxes}. Keep only one shared copy of each text instead; every other kind of pack, and each map's own script, is kept.",
-                                "Asset pack", MessageBoxButton.OK, MessageBoxImage.Warning);
-                            // Leaves the loop without applying anything. The map and pack list
-                            // stay as they were.
-                            break;
-                        }
-                        var pick = new ChooseDistinctableTextWindow(dialogBoxes.Choices)
-                        {
-                            Owner = dialog
-                        };
-                        if (pick.ShowDialog() != true) return;
-                        question.SetDistinctableChoices(pick.Selections);
-                        // A new text choice can bring back conflicts, so the exclusion step is
-                        // allowed to run again.
-                        attempts = 0;
-                        continue;
-                    }
-                    // A scripted asset's live sprite is chosen by the
-                    // tribe's variant cell at run time, and none can be
-                    // named once two attached packs both drive a script.
-                    token.ThrowIfCancellationRequested();
-                    if (question.KeepVariantCells && merged.Bases.Count(b =>
-                        b.UsesTribeVariantCells) > 1)
-                    {
-                        var pick = new ChooseVariantCellsWindow(_customMapInfo!.AssetPacks!
-                            .Select(pack => (pack.Name, Inspect(merged.With(
-                                [pack.Id])).UsesTribeVariantCells)).ToArray())
-                        {
-                            Owner = dialog
-                        };
-                        if (pick.ShowDialog() != true) return;
-                        question.SetVariantPackChoices(pick.Selections);
-                        attempts = 0;
-                        continue;
-                    }
-                    var mergedRefs = merged.Packs;
-                    // As with removal, the replacement and merge are recorded on a serialized copy
-                    // before any live state is touched.
-                    var copy = new CustomMapFile
-                    {
-                        Info = new() { Editor = JsonSerializer.SerializeToElement(_projectData) }
-                    };
-                    CustomCampaignFile.RecordCompatibilityPackReplacement(copy,
-                        merged.MergedId, merged.RemovedPackIds);
-                    CustomCampaignFile.RecordPackMerge(copy, selected, merged,
-                        question.Renames);
-                    var projectData = JsonSerializer.Deserialize<ProjectData>(
-                        copy.Info.Editor!.Value) ?? new ProjectData();
-                    var previousOb = (byte[])_currentMap.OB.Clone();
-                    var restoreInspector = CaptureInspectorRefresh();
-                    // The OB clone and inspector state are taken before the undo snapshot and the
-                    // pack list swap, so they describe the pre-merge map.
-                    RecordUndoSnapshot(_currentMapKey);
-                    _customMapInfo!.AssetPacks = mergedRefs;
-                    ApplyPackResources(merged.With(
-                        BuiltInGlobalPacks.WithLatestStockSounds(_baseAssets)));
-                    _customMapInfo.Editor = copy.Info.Editor;
-                    _projectData = projectData;
-                    // The empty set means every instance is rebased, unlike removal, which handles
-                    // the instances it captured itself.
-                    RebaseGlobalPackChanges(previousOb, _packDefinitions, []);
-                    // Scripted boxes and events that named a removed pack now name the merged
-                    // pack, with their variants renamed where a new identity was given.
-                    RepointEventAssets(merged.RemovedPackIds, merged.MergedId,
-                        merged.Renamed);
-                    _obOverrides[_currentMapKey] = previousOb;
-                    RenderMap();
-                    restoreInspector();
-                    UpdateDocumentStatus();
-                    break;
-                }
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show(dialog,
-                    $"The attached packs could not be merged: {ex.Message}",
-                    "Asset pack", MessageBoxButton.OK, MessageBoxImage.Warning);
-            }
-        };
+        var mergeScope = new AssetPacksDialogScope { owner = this, note = note, dialog = dialog, panel = buttons, refresh = Refresh };
+        dialog.Closed += (_, _) => mergeScope.mergeCancellation?.Cancel();
+        merge.Click += (_, _) => mergeScope.MergeAttachedPacks();
         buttons.Children.Add(merge);
         Add("Create assets…", () => {
-            // usedSlots is passed only when the attached packs fit the legacy limits. Otherwise
-            // the asset editor gets null.
-            int? usedSlots = _customMapInfo?.AssetPacks is { } attachedPacks
-                && _currentMap is not null
-                && AssetPackDependencies.Limits(_currentMap, [..attachedPacks.Select(p => p.Id)])
-                    is { FitsLegacy: true } limits
-                ? limits.Overall : null;
-            new AssetEditorWindow(_unitTrs!, _pal, _gameDataDirectory, null, _unitsPal, _projectData.UnitDocuments, _projectData,
-                _vehiclesPal, _currentArchiveDate, usedSlots) { Owner = dialog, AssetPacks = true }.ShowDialog();
+            // usedSlots counts the assets of the attached packs; when a pack cannot be read the
+            // asset editor gets null.
+            int? usedSlots = null;
+            if (_customMapInfo?.AssetPacks is { Count: > 0 } attachedPacks)
+                try { usedSlots = AssetPackDependencies.ReadPacks(attachedPacks).Sum(p => p.Pack.Assets.Count); }
+                catch (Exception ex) when (ex is IOException or InvalidDataException) { }
+            new AssetEditorWindow(_unitTrs!, _pal, _gameDataDirectory, null, null, null, _projectData,
+                null, null, usedSlots) { Owner = dialog, AssetPacks = true }.ShowDialog();
         });
         Refresh();
         dialog.ShowDialog();

@@ -1,3 +1,4 @@
+using System.IO;
 using JurassicWar.Core.Formats;
 using JurassicWar.Core.Graphics;
 using JurassicWar.Core.Maps;
