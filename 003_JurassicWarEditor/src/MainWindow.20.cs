@@ -32,10 +32,10 @@ public partial class MainWindow
     private sealed record FullMapSnapshot(byte[] SI, byte[] GI, byte[] OB, byte[] OI, byte[] OM, byte[] BI, byte[] EV, byte[] BG, byte[] MO, string Metadata, string Project);
     private sealed partial record NamedCheckpoint(string Name, DateTime Created, FullMapSnapshot Snapshot);
     private FoodRow ccm(int t) {
-        FoodRow row = new FoodRow { Tribe = t, AuthoredName = _customMapInfo?.TribeRules?.FirstOrDefault(rule => rule.Slot == t)?.Name };
         // A unit counts only if both tribe fields equal t, its HP is positive, and it passes both
         // payload bit tests. Payload must hold at least 88 bytes, or the indexing throws.
-        row.Starts = _currentUnitEntries.Count(u => u.Tribe == t && u.TribeO == t && u.HPa > 0 && (u.Payload[87] & 1) == 0 && (u.Payload[39] & 0xF0) != 0x60);
+        FoodRow row = new FoodRow { Tribe = t, AuthoredName = _customMapInfo?.TribeRules?.FirstOrDefault(rule => rule.Slot == t)?.Name,
+            Starts = _currentUnitEntries.Count(u => u.Tribe == t && u.TribeO == t && u.HPa > 0 && (u.Payload[87] & 1) == 0 && (u.Payload[39] & 0xF0) != 0x60) };
         row.Food = WorldRules.StartingFood(_currentMap, t, _customMapInfo?.TribeRules).ToString();
         return row;
     }
@@ -50,8 +50,8 @@ public partial class MainWindow
     /// <summary>
     /// This check needs archives 01, 09 and 13. cdl instead needs the executable plus 01 and 09.
     /// </summary>
-    internal static bool cdb(string? p) => p is not null && File.Exists(Path.Combine(p, "_PWAR01.TRC")) && File.Exists(Path.Combine(p, "_PWAR09.TRC")) && File.Exists(Path.Combine(p, "_PWAR13.TRC"));
-    private string[] cdc(int index) {
+    internal static bool IsGameDataFolder(string? p) => p is not null && File.Exists(Path.Combine(p, "_PWAR01.TRC")) && File.Exists(Path.Combine(p, "_PWAR09.TRC")) && File.Exists(Path.Combine(p, "_PWAR13.TRC"));
+    private string[] SourceMapNames(int index) {
         // The index must be 0 to 2, and _gameDataDirectory must already be set.
         string[] archives = ["_PWAR08.TRC", "_PWAR10.TRC", "_PWAR13.TRC"];
         var bytes = File.ReadAllBytes(Path.Combine(_gameDataDirectory!, archives[index]));

@@ -20,8 +20,13 @@ namespace JurassicWar.Editor;
 
 public partial class MainWindow : Window
 {
+    // The fairness report window (OpenFairness166): its table, summary and owner.
     private sealed partial class agd
     {
+        public MainWindow isn;
+        public Grid grid;
+        public TextBlock summary;
+
         internal void Refresh()
         {
             // Everything is cleared first, so a refresh never stacks a second table over the old
@@ -277,7 +282,7 @@ public partial class MainWindow : Window
                         owner._editMode = true;
                         try
                         {
-                            if (!owner.PlaceAssetAtTile(new AssetSelectionItem(AssetKind.Item, to, -1), x, y))
+                            if (!owner.PlaceAssetAtTile(new AssetSelectionItem(AssetKind.Item, to, -1, 0, 0), x, y))
                             {
                                 throw new InvalidOperationException("The item could not be placed.");
                             }
@@ -347,7 +352,7 @@ public partial class MainWindow : Window
                                 // the group stays where it is, whatever the
                                 // other kind of group would have refused
                                 owner._groundRuleDecided167 = true;
-                                laid = owner.PlaceAssetAtTile(new AssetSelectionItem(kind.Value, to, groupOwner), position.X, position.Y);
+                                laid = owner.PlaceAssetAtTile(new AssetSelectionItem(kind.Value, to, groupOwner, 0, 0), position.X, position.Y);
                             }
                             finally
                             {
@@ -402,7 +407,7 @@ public partial class MainWindow : Window
                             try
                             {
                                 owner._editMode = true;
-                                if (!owner.PlaceAssetAtTile(new AssetSelectionItem(kind.Value, to, groupOwner), position.X, position.Y))
+                                if (!owner.PlaceAssetAtTile(new AssetSelectionItem(kind.Value, to, groupOwner, 0, 0), position.X, position.Y))
                                 {
                                     throw new InvalidOperationException("The new type could not be placed (no template or no free slot).");
                                 }

@@ -19,13 +19,21 @@ public partial class MainWindow : Window
 {
     private sealed partial class AssetPacksDialogScope
     {
+        // The asset packs dialog: its owner, note line, window and button panel; refresh redraws its list.
+        public MainWindow owner;
+        public TextBlock note;
+        public Window dialog;
+        public Panel panel;
+        public CancellationTokenSource? mergeCancellation;
+        public Action refresh;
+
         /// <summary>
         /// The attached packs are copied to an array once, so the merge, the replacement and the
         /// repointing all use the same set. This is async void, so failures are shown in message
         /// boxes rather than thrown.
         /// </summary>
         internal async void MergeAttachedPacks()
-        {var originals=(hrq._customMapInfo?.AssetPacks??new List<AssetPackReference>()).ToArray();
+        {var originals=(owner._customMapInfo?.AssetPacks??new List<AssetPackReference>()).ToArray();
         // A null pack list counts as empty. Fewer than two packs leaves nothing to merge.
         if(originals.Length<2){note.Text="Attach at least two packs, or use Merge packs in the Creation Studio to combine files from disk.";return;}
         var output=new Microsoft.Win32.SaveFileDialog{Filter="Custom asset pack|*.jwassets",DefaultExt=".jwassets",FileName="Merged assets.jwassets",Title="Save merged library as a new file"};
@@ -51,13 +59,13 @@ public partial class MainWindow : Window
         Fix166Assets.MergeShared&&result.ReplacementNames.Count>0?string.Format(CultureInfo.InvariantCulture,MergeReplacementConflict,string.Join(", ",result.ReplacementNames)):"Attached libraries have conflicting asset identities or replacements. Repair their references before merging this map.");
         // A campaign SoundPack string override blocks the merge. This check runs after merging but
         // before saving, so no file is created.
-        if(hrq._customMapInfo?.Editor is JsonElement editor&&editor.ValueKind==JsonValueKind.Object&&editor.TryGetProperty("CampaignResourceOverridesV1",out var resources)&&
+        if(owner._customMapInfo?.Editor is JsonElement editor&&editor.ValueKind==JsonValueKind.Object&&editor.TryGetProperty("CampaignResourceOverridesV1",out var resources)&&
         resources.TryGetProperty("SoundPack",out var sounds)&&sounds.ValueKind==JsonValueKind.String)
         throw new InvalidDataException("Open the mission as an editable working map before merging attached libraries, so campaign sound overrides can be restored safely.");
                 await Task.Run(()=>AssetPackMerger.SaveNew(result,output.FileName));cancellation.Token.ThrowIfCancellationRequested();
                 // Every original reference is replaced by the one new file. Event assets are
                 // repointed to the merged pack id only when MergeShared is set.
-                hrq.AttachAssetPackReplacing(output.FileName,originals.Select(r=>r.Id).ToHashSet());if(Fix166Assets.MergeShared)hrq.RepointEventAssets(originals.Select(r=>r.Id).ToHashSet(),result.Pack.Id);hrr();
+                owner.AttachAssetPackReplacing(output.FileName,originals.Select(r=>r.Id).ToHashSet());if(Fix166Assets.MergeShared)owner.RepointEventAssets(originals.Select(r=>r.Id).ToHashSet(),result.Pack.Id,null);refresh();
                 note.Text=result.Summary+" Placed units and tribe rosters keep their asset identities. Save the map to keep its new library reference.";}
             catch(OperationCanceledException){}
             catch(Exception error){if(dialog.IsVisible)System.Windows.MessageBox.Show(dialog,error.Message,"Cannot merge asset packs",MessageBoxButton.OK,
@@ -65,10 +73,10 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// hrr runs only when the action doesn't throw. Errors are shown over the dialog.
+    /// refresh runs only when the action doesn't throw. Errors are shown over the dialog.
     /// </summary>
     private sealed class AssetPackActionScope { public System.Action action;public AssetPacksDialogScope scope;internal void OnClick(object a,RoutedEventArgs b){
-    try{action();scope.hrr();}catch(Exception c){System.Windows.MessageBox.Show(scope.dialog,c.Message,"Asset packs",MessageBoxButton.OK,MessageBoxImage.None);}} }
+    try{action();scope.refresh();}catch(Exception c){System.Windows.MessageBox.Show(scope.dialog,c.Message,"Asset packs",MessageBoxButton.OK,MessageBoxImage.None);}} }
 
     /// <summary>
     /// A map choice stays disabled unless a map is open and no campaign is active. attach stays

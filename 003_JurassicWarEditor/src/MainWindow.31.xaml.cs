@@ -15,12 +15,12 @@ public partial class MainWindow : Window
     {
         public PwarMap map;
         public TerrainCatalog terrain;
-        public zj symmetry;
+        public SymmetryPlan166 plan;
 
         internal bool IsOutsideSource(MapPoint c)
         {
             // True for cells off the map and for cells the plan puts in its source part.
-            return c.X < 0 || c.Y < 0 || c.X >= map.Width || c.Y >= map.Height || symmetry.plan.InSource(c.X, c.Y);
+            return c.X < 0 || c.Y < 0 || c.X >= map.Width || c.Y >= map.Height || plan.InSource(c.X, c.Y);
         }
 
         internal bool IsWalkable(MapPoint c)
@@ -58,7 +58,7 @@ public partial class MainWindow : Window
         {
             // Occupied cells use a different key, Y * 256 + X, so (5, 3) is 773; callers must fill
             // the set with the same formula.
-            return c.X < 0 || c.Y < 0 || c.X >= ground.map.Width || c.Y >= ground.map.Height || ground.symmetry.plan.InSource(c.X, c.Y) || occupied.Contains(c.Y * 256 + c.X);
+            return c.X < 0 || c.Y < 0 || c.X >= ground.map.Width || c.Y >= ground.map.Height || ground.plan.InSource(c.X, c.Y) || occupied.Contains(c.Y * 256 + c.X);
         }
     }
 

@@ -124,7 +124,7 @@ public partial class MainWindow : Window
                 if (mission is null && !CommitInspectorDraft())
                     throw new InvalidDataException("Correct or apply the Inspector changes first. " + InspectorError.Text);
                 var document = mission is not null
-                    ? await Task.Run(() => CampaignTestDocument(mission))
+                    ? await Task.Run(() => CustomCampaignFile.PrepareMissionMap(mission))
                     : CaptureCustomDocument();
                 if (_closingApproved || campaign != CampaignActive) return;
                 if (campaign && (workspace != _campaignWorkspace || backgroundRevision != workspace!.BackgroundRevision))
@@ -150,7 +150,7 @@ public partial class MainWindow : Window
                 _playtestWindow = view;
                 _playtestCampaign = campaign;
                 var choiceKey = mission is null ? PlaytestChoiceKey166() : null;
-                view.Closed += (_, _) => PlaytestClosed(view, choiceKey, mission);
+                view.Closed += (_, _) => PlaytestWindowClosed166(view, choiceKey);
                 view.Show();
             } catch (Exception ex) {
                 WinMessageBox.Show(this, ex.Message, "Cannot test this map", MessageBoxButton.OK, MessageBoxImage.None);
