@@ -20,7 +20,7 @@ private void OpenPrefabs166()
     // At most one prefab window exists. A second call only brings it to the front.
     if (_prefabWindow166 is not null) { _prefabWindow166.Activate(); return; }
 
-    List<MapPrefab> prefabs;
+    List<MapPrefab166> prefabs;
     // A load failure is shown in a box and the window is not opened.
     try { prefabs = LoadPrefabs166(); }
     catch (InvalidOperationException exception)
@@ -86,11 +86,10 @@ private void OpenPrefabs166()
     {
         try
         {
-            var prefab = MapPrefab.FromSelection("Prefab", _currentMap, (int)_tileSelection.Start, (int)_tileSelection.End,
-                _objectSelection.X0, _objectSelection.Y0, _objectSelection.X1, _objectSelection.Y1);
+            var prefab = CapturePrefab166("Prefab", SelectionBounds166() ?? throw new InvalidOperationException("Select a region on the map first."));
             // A blank name falls back to "Prefab". A surrounding-space-only difference counts as
             // the same name.
-            prefab = prefab with { Name = string.IsNullOrWhiteSpace(name.Text) ? "Prefab" : name.Text.Trim() };
+            prefab.Name = string.IsNullOrWhiteSpace(name.Text) ? "Prefab" : name.Text.Trim();
             // Names are unique ignoring case. A replaced prefab is removed and re-added at the end
             // of the list.
             int replaced = prefabs.RemoveAll(existing => string.Equals(existing.Name, prefab.Name, StringComparison.OrdinalIgnoreCase));
@@ -110,7 +109,7 @@ private void OpenPrefabs166()
             return;
         }
         // Guards against the list and prefabs getting out of step.
-        try { SelectedPrefabName166 = prefabs[list.SelectedIndex].Name; }
+        try { BeginPrefabPlacement166(prefabs[list.SelectedIndex]); }
         catch
         {
             resultMessage.Text = "Choose a prefab first.";

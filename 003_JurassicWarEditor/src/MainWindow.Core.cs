@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using System.IO;
 using System.IO.Compression;
 using System.Text.Json;
 using System.Collections.Concurrent;

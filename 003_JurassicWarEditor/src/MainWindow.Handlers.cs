@@ -256,7 +256,7 @@ public partial class MainWindow
                     return;
             }
             var choice = new FileOpenChoiceWindow(this, request.Path, DocumentShell.Inspect(request.Path), _gameDataDirectory,
-                (folder, token) => Task.Run(() => DocumentShell.InstallLibrary(request.Path, folder, token), token));
+                (folder, token) => InstallActivatedDocumentAsync(request.Path, folder, token));
             choice.ShowDialog();
             if (choice.OpenEditor && type.Kind == StudioDocumentKind.AssetPack) OpenAssetPackStudio_Click(this, new RoutedEventArgs());
             else if (choice.OpenEditor && type.Kind == StudioDocumentKind.Rules) OpenWorldRulesStudio(false);

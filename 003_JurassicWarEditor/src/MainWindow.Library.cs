@@ -51,7 +51,7 @@ public partial class MainWindow
         // Tribe index 0 means every tribe and index n matches tribe n - 1; assets without a tribe
         // and all tiles always pass.
         var q = _catalog.Where(a =>
-            (tribe <= 0 || a.Key.Tribe is null || a.Key.Tribe == tribe - 1 || a.Key.Kind == AssetKind.Tile) &&
+            (tribe <= 0 || a.Key.Tribe < 0 || a.Key.Tribe == tribe - 1 || a.Key.Kind == AssetKind.Tile) &&
             (effectiveCategory is < 0 or 5 || (int)a.Key.Kind == effectiveCategory) &&
             (effectiveCategory != 4 || a.Category == "Objects and panels") &&
             (search.Length == 0 || FuzzyContains(a.Identity + " " + a.Name + " " + a.Category + " " + a.Detail, search)));

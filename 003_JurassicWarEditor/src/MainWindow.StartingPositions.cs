@@ -136,6 +136,7 @@ namespace JurassicWar.Editor
             if (_startTribe != null) return;
             var panel = new StackPanel { Margin = new Thickness(8, 8, 16, 8) };
             StartToolsPanel.Content = panel;
+            var scope = new StartPanelScope { panel = panel, owner = this };
             panel.Children.Add(new TextBlock { Text = "PLAYER / AI STARTS", Foreground = Brushes.DarkSeaGreen, FontSize = 12 });
             panel.Children.Add(new TextBlock { Text = "Place your tribes", FontSize = 22, Margin = new Thickness(0, 6, 0, 8) });
             panel.Children.Add(new TextBlock { Text = "Choose a tribe, then its player marker, AI base or camera. Click clear ground or drag that marker. Moving an army is an explicit option below.", TextWrapping = TextWrapping.Wrap, Foreground = Brushes.LightGray, Margin = new Thickness(0, 0, 0, 12) });
@@ -154,7 +155,7 @@ namespace JurassicWar.Editor
             }
             panel.Children.Add(grid);
             _startTarget = new ComboBox { ItemsSource = new[] { "Player start marker", "AI base / sanctuary", "Per-tribe camera center" }, SelectedIndex = 0 };
-            AddLabeled("Move this target", _startTarget);
+            scope.AddField("Move this target", _startTarget);
             _startMoveArmy = new CheckBox { Content = "Move entire army with start", Margin = new Thickness(0, 9, 0, 0) };
             panel.Children.Add(_startMoveArmy);
             // Changing the target always unticks the army option, so an army move is never carried
@@ -174,22 +175,22 @@ namespace JurassicWar.Editor
             panel.Children.Add(new TextBlock { Text = "Tile coordinates · X / Y", Margin = new Thickness(0, 8, 0, 5) });
             panel.Children.Add(coords);
             var move = new Button { Content = "Apply position", Margin = new Thickness(0, 6, 0, 0) };
-            move.Click += (_, _) => MoveStartForSelectedTribe();
+            move.Click += scope.OnApplyCoordinates;
             panel.Children.Add(move);
             var find = new Button { Content = "Find selected position", Margin = new Thickness(0, 6, 0, 0) };
-            find.Click += (_, _) => FindSelectedStartPosition();
+            find.Click += scope.OnFocusStart;
             panel.Children.Add(find);
             var camera = new Button { Content = "Center camera on this tribe", Margin = new Thickness(0, 6, 0, 0) };
-            camera.Click += (_, _) => CenterStartingCameraOnSelectedTribe();
+            camera.Click += scope.OnUsePlayerStart;
             panel.Children.Add(camera);
             var defaultCamera = new Button { Content = "Use default camera for this tribe", Margin = new Thickness(0, 6, 0, 0) };
-            defaultCamera.Click += (_, _) => ClearStartingCameraForSelectedTribe();
+            defaultCamera.Click += scope.OnRemoveCameraOverride;
             panel.Children.Add(defaultCamera);
             var reach = new Button { Content = "Check routes between starts", Margin = new Thickness(0, 6, 0, 0) };
-            reach.Click += (_, _) => CheckStartPairReachability();
+            reach.Click += scope.OnAnalyze;
             panel.Children.Add(reach);
             var clear = new Button { Content = "Remove this tribe's army…", Margin = new Thickness(0, 6, 0, 0) };
-            clear.Click += (_, _) => ClearStartArmyForSelectedTribe();
+            clear.Click += scope.OnRemoveArmy;
             panel.Children.Add(clear);
             _startFeedback = new TextBlock { TextWrapping = TextWrapping.Wrap, Foreground = Brushes.DarkSeaGreen, Margin = new Thickness(0, 14, 0, 8) };
             panel.Children.Add(_startFeedback);

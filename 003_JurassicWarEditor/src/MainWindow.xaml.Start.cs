@@ -85,7 +85,7 @@ public partial class MainWindow
         _fitToWindow = false;
         // The zoom is raised to at least 0.70 and the layout is updated first, so the viewport
         // size used below matches the new zoom.
-        SetZoom(Math.Max(0.70, _zoom), renderNow: false, saveSettings: false);
+        SetZoom(Math.Max(0.70, _zoom), center: false, fromSlider: false);
         MapScroll.UpdateLayout();
         // This centres the tile in the viewport. Tile 10 sits at 10*32 + OiEntrySize map pixels,
         // scaled by zoom, minus half the viewport.

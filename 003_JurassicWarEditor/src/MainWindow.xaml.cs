@@ -125,7 +125,7 @@ public partial class MainWindow : WpfWindow
     private System.Windows.Controls.Canvas? _autoTileCanvas;
     private AutoTileRules _autoTileRules;
     private (int, object, object, object) _autoTileRulesKey;
-    private (int, int, int, AutoTileGround, long, bool)? _autoTileHover;
+    private (int X, int Y, int Size, AutoTileGround Ground, long Revision, bool Hd)? _autoTileHover;
     private readonly Dictionary<(int, bool), System.Windows.Media.ImageSource> _autoTileImages = new();
     private object? _autoTileImagesBank;
     private bool _autoTileImagesHd;
@@ -275,7 +275,7 @@ public partial class MainWindow : WpfWindow
     private long _hdPackChecked;
     private bool _hdPackExisted;
     private bool _loadingHdToggle;
-    private (int, byte[])? _hdBaseGrass;
+    private (int Tileset, byte[]? Grass)? _hdBaseGrass;
     private Dictionary<int, CustomAssetPack.Frame>? _mapWideHdFrameStore;
     internal const string HdArtLabel169 = "HD artwork (as in the game's HD view)";
     internal const string HdArtTip169 = "Show the map with the game's HD artwork, as in the game's HD view. Zoom in to see the full detail. Custom artwork keeps its own pixels.";
@@ -319,7 +319,7 @@ public partial class MainWindow : WpfWindow
     private readonly System.Runtime.CompilerServices.ConditionalWeakTable<MapEditSnapshot, string> _undoLabels166 = new();
     private static bool _mapFeatures166ClassKeys;
     internal readonly Dictionary<string, WpfMenuItem> MapFeatureMenu166 = new();
-    private (int, int)? _lastClickTile166;
+    private (int X, int Y)? _lastClickTile166;
     private bool _pressConsumed167;
     internal WpfPoint? PointerOverride167;
     private long _statusNoteUntil;
@@ -346,7 +346,7 @@ public partial class MainWindow : WpfWindow
     private (long, long, string, object, string)? _fingerprintCache166;
     private long _fingerprintTaken166;
     private long _fingerprintsTaken166;
-    private (byte[], int, uint[], bool[]) _hdCrc166;
+    private (byte[] Tiles, int Set, uint[] Crc, bool[] Known) _hdCrc166;
     private ushort[]? _materialVariants166;
     private int _rawBrushSize166;
     /// <summary>
@@ -484,7 +484,7 @@ public partial class MainWindow : WpfWindow
     private bool _preparingPlaytest;
     private bool _playtestPick166;
     private (int, int)? _pendingPlaytestCamera166;
-    private (long, DateTime) _pendingPlaytestScope166;
+    private (long Generation, DateTime Expires) _pendingPlaytestScope166;
     internal const string AnimatedPortraitButton = "Animated portrait…";
     internal const string AnimatedPortraitTip = "Import an animated GIF, a sprite strip (frames side by side) or several images (used in file name order). The frames become one strip picture kept as Pictures\\<code>.bmp beside the map. Makes the map format 16 (game 1.12.170).";
     internal const string PortraitLibraryButton = "Portrait library…";
@@ -539,7 +539,7 @@ public partial class MainWindow : WpfWindow
     private int _recentPreviewGeneration;
     private PreviewLibrary _recentPreviewLibrary;
     private string? _workspaceServiceWarning;
-    private readonly Dictionary<string, (bool, DateTime)> _recentAvailability = new();
+    private readonly Dictionary<string, (bool Available, DateTime Checked)> _recentAvailability = new();
     private readonly HashSet<string> _recentChecking = new();
     private readonly Dictionary<int, byte[]> _terrainCache = new();
     private TrcArchive? _terrainArchive;
@@ -551,11 +551,11 @@ public partial class MainWindow : WpfWindow
     /// </summary>
     private const long PreviewCacheBudgetBytes = 64L * 1024 * 1024;
     private Dictionary<(Guid, int), long>? _spriteCacheUse;
-    private (Guid, int)? _lastSpriteCacheKey;
+    private (Guid PackId, int Flat)? _lastSpriteCacheKey;
     private long _spriteCacheClock;
-    private Dictionary<(int, int), byte[]>? _packTiles;
-    private Dictionary<(int, int), (byte[], byte[])>? _packTileHd;
-    private readonly Dictionary<int, (byte[], byte[])> _packTileBanks = new();
+    private Dictionary<(int TileSet, int Slot), byte[]>? _packTiles;
+    private Dictionary<(int, int), (byte[] Native, byte[] Art128)>? _packTileHd;
+    private readonly Dictionary<int, (byte[] Source, byte[] Combined)> _packTileBanks = new();
     private string? _undoMetadataText;
     private string? _undoProjectText;
     /// <summary>
@@ -764,7 +764,7 @@ public partial class MainWindow : WpfWindow
     /// references.
     /// </summary>
     internal const string ForeignCleared = "They come from another map, so {0} unit or building targets and {1} counter references were cleared. Choose them again on this map.";
-    internal (int, int) LastForeignCleared167;
+    internal (int Targets, int Counters) LastForeignCleared167;
     /// <summary>
     /// Clipboard format names are seen by every process that reads the clipboard. Renaming either
     /// one means events copied under the old name are no longer recognised on paste.
