@@ -25,12 +25,13 @@ namespace JurassicWar.Editor
             var map = _currentMap; bool advanced = IntegrityOverlayToggle?.IsChecked == true || FootprintOverlayToggle?.IsChecked == true || ReachabilityOverlayToggle?.IsChecked == true;
             ReadViewOverlayFlags();
             // When nothing is enabled, the stale overlay is cleared instead of left on screen.
-            if (map is null || (!advanced && !_startTool && !_showPassability)) { _advancedDiagnosticsBitmap = null; MapDiagnosticsImage.Source = null; return; }
+            if (map is null || (!advanced && !_startTool && !_showPassability && !_fairnessVisible166)) { _advancedDiagnosticsBitmap = null; MapDiagnosticsImage.Source = null; return; }
             // The minimum of 1 avoids a zero-sized bitmap when the render region is empty.
             int viewportWidth = Math.Max(1, (int)Math.Ceiling(_renderRegion.Width * _renderScale)); int viewportHeight = Math.Max(1, (int)Math.Ceiling(_renderRegion.Height * _renderScale));
             // The clip keeps overlays inside the map's pixel extent of 32 per tile.
             using var bitmap = new SKBitmap(viewportWidth, viewportHeight, SKColorType.Bgra8888, SKAlphaType.Premul); using var canvas = new SKCanvas(bitmap); canvas.Clear(SKColors.Transparent); TransformViewport(canvas); canvas.ClipRect(new SKRect(0, 0, map.Width * 32, map.Height * 32), SKClipOperation.Intersect, false);
             if (_showPassability) DrawPassability(canvas, map);
+            if (_fairnessVisible166) DrawFairness166(canvas, map);
             if (ReachabilityOverlayToggle?.IsChecked == true) DrawReachability(canvas, map);
             var stacked = new Dictionary<(int X, int Y), List<(int Offset, byte Template)>>();
             foreach (var offset in EnumerateObPoolOffsets(map.GI, map.OB, 190))

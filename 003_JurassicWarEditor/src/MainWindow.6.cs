@@ -65,7 +65,7 @@ public partial class MainWindow : Window
     internal void SetLayerLock166(MapLayer166 layer, bool locked)
     {
         _layerLocks166[(int)layer] = locked;
-        if (MapFeatureMenu166.TryGetValue(layer switch { MapLayer166.Terrain => nameof(IMapFeatureHost.LockTerrain), MapLayer166.Objects => nameof(IMapFeatureHost.LockObjects), _ => nameof(IMapFeatureHost.LockEvents) }, out MenuItem? menu)) menu.IsChecked = locked;
+        if (MapFeatureMenu166.TryGetValue(layer switch { MapLayer166.Terrain => "LockTerrain", MapLayer166.Objects => "LockObjects", _ => "LockEvents" }, out MenuItem? menu)) menu.IsChecked = locked;
         if (locked)
         {
             // Locking ends any stroke in progress, so a gesture that began unlocked does not keep
@@ -274,6 +274,37 @@ public partial class MainWindow : Window
             {
                 return false;
             }
+        }
+        // A value that reads as its type (and passes `valid`) is kept as it is.
+        bool TryDeserialize<T>(JsonNode value, Func<T, bool>? valid)
+        {
+            try { return value.Deserialize<T>() is { } record && (valid is null || valid(record)); }
+            catch (Exception ex) when (ex is JsonException or InvalidDataException or NotSupportedException
+                or InvalidOperationException or FormatException) { return false; }
+        }
+        // Drops the records of one named list or table that do not read, keeps the others, and
+        // says how many went; a value that is neither a list nor a table goes as a whole.
+        void ReadRecords<T>(string property, string noun, Func<T, bool>? valid)
+        {
+            if (!node.TryGetPropertyValue(property, out JsonNode? value) || value is null) return;
+            int removed = 0;
+            if (value is JsonArray list)
+            {
+                for (int i = list.Count - 1; i >= 0; i--)
+                    if (list[i] is not { } record || !TryDeserialize(record, valid)) { list.RemoveAt(i); removed++; }
+            }
+            else if (value is JsonObject table)
+            {
+                foreach (var (key, record) in table.ToList())
+                    if (record is null || !TryDeserialize(record, valid)) { table.Remove(key); removed++; }
+            }
+            else
+            {
+                node.Remove(property);
+                notices.Add($"Studio project data: removed unreadable {noun}.");
+                return;
+            }
+            if (removed > 0) notices.Add($"Studio project data: removed {removed} unreadable {noun}.");
         }
         ReadRecords<PlacementStatOverride>("PlacementStatOverrides",
             "stat preset(s)", null);

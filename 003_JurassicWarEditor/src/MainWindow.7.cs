@@ -177,19 +177,19 @@ namespace JurassicWar.Editor
                 var item = new MenuItem { Header = shortcut.Length == 0 ? label : label + "    " + shortcut, IsEnabled = enabled };
                 // A failing action gives an error sound and a dialog instead of throwing out of
                 // the click handler.
-                item.Click += (_, _) => { try { action(); } catch (Exception ex) { AudioFeedback.Error(); OkDialog("Could not finish that action: " + ex.Message); } };
+                item.Click += (_, _) => { try { action(); } catch (Exception ex) { System.Media.SystemSounds.Hand.Play(); MessageBox.Show(this, "Could not finish that action: " + ex.Message, "Map", MessageBoxButton.OK, MessageBoxImage.Warning); } };
                 menu.Items.Add(item);
             }
             if (selectMode)
             {
                 bool hasSelection = PrepareMapClipboardContextSelection(point.X, point.Y);
                 hasTarget = hasSelection;
-                add("Copy", "Ctrl+C", hasSelection, () => CopySelectedMapObjects(false));
-                add("Cut", "Ctrl+X", hasSelection && objectsUnlocked, () => CopySelectedMapObjects(true));
-                add("Duplicate…", "Ctrl+D", hasSelection && objectsUnlocked, () => DuplicateSelectedMapObjects());
-                add("Paste here", "", (_singleObjectCopy is not null || _assetCopyBuffer.Count > 0) && objectsUnlocked, () => PasteMapClipboard167(false));
+                add("Copy", "Ctrl+C", hasSelection, () => CopyMapSelection(false));
+                add("Cut", "Ctrl+X", hasSelection && objectsUnlocked, () => CopyMapSelection(true));
+                add("Duplicate…", "Ctrl+D", hasSelection && objectsUnlocked, () => SelectionDuplicate_Click(this, new RoutedEventArgs()));
+                add("Paste here", "", (_singleObjectCopy is not null || _assetCopyBuffer.Count > 0) && objectsUnlocked, () => PasteMapClipboardAt(x, y));
                 menu.Items.Add(new Separator());
-                add("Delete", "Delete", hasSelection && objectsUnlocked, () => DeleteSelectedMapObjects());
+                add("Delete", "Delete", hasSelection && objectsUnlocked, () => SelectionDelete_Click(this, new RoutedEventArgs()));
                 // Locked entries stay visible but disabled, and the lock is reported.
                 if (!objectsUnlocked) LockRefused166(MapLayer166.Objects);
             }
@@ -197,22 +197,22 @@ namespace JurassicWar.Editor
             {
                 hasTarget = FindBestUnitEntryAtPoint(point.X, point.Y, x, y) != null || TryGetItemAtTile(x, y, out _) || ((_currentMap.GetBg(x, y) >> 11) & 31) != 0;
                 add("Delete", "", hasTarget && objectsUnlocked, () => DeleteObjectAtTile(x, y, point));
-                add("Paste here", "", (_singleObjectCopy is not null || _assetCopyBuffer.Count > 0) && objectsUnlocked, () => PasteAssetClipboardAt166(x, y));
+                add("Paste here", "", (_singleObjectCopy is not null || _assetCopyBuffer.Count > 0) && objectsUnlocked, () => PasteMapClipboardAt(x, y));
                 if (!objectsUnlocked) LockRefused166(MapLayer166.Objects);
             }
             else if (_editTiles)
             {
-                add("Paste here", "", _tileCopyBuffer is not null && terrainUnlocked, () => PasteTileClipboard167(false));
+                add("Paste here", "", _tileCopyBuffer is not null && terrainUnlocked, () => PasteMapClipboardAt(x, y));
                 // Shift binds tighter than |, so the key is (y << OiEntrySize) | x. It must match
                 // how keys are put into _selectedTiles.
-                add("Delete (plain ground)", "Delete", _selectedTiles.Contains(y << OiEntrySize | x) && terrainUnlocked, PaintSelection);
+                add("Delete (plain ground)", "Delete", _selectedTiles.Contains(y << OiEntrySize | x) && terrainUnlocked, () => DeleteSelectedTiles166());
                 if (!terrainUnlocked) LockRefused166(MapLayer166.Terrain);
             }
             // Always enabled, since picking reads terrain and edits no layer.
             add("Pick this terrain", "", true, () => PickTerrainTile166(x, y));
             if (selectMode || _editMode)
                 add("Properties", "", selectMode ? hasTarget : FindBestUnitEntryAtPoint(point.X, point.Y, x, y) != null, () => { if (selectMode) FocusProperties161(); else FocusMapUnit166(x, y, point); });
-            add("Raw tile details…", "Shift+right-click", true, () => ShowMapTileRawPopup(x, y, point));
+            add("Raw tile details…", "Shift+right-click", true, () => ShowRawTileDetails(x, y, point));
             _lastContextMenu167 = menu;
             // In tests the menu is kept in _lastContextMenu167 and not opened.
             if (SuppressContextMenuForTests167)
@@ -326,12 +326,11 @@ namespace JurassicWar.Editor
                 };
                 box.TextChanged += (_, _) =>
                 {
-                    // Only user edits clear the mirrored-item flag. Refills made while
-                    // _updatingInspector is set do not.
-                    if (!_updatingInspector) ClearMirroredItemFlag166();
-                    int value = int.TryParse(box.Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsed) ? parsed : 0;
-                    bool confirms = ReferenceEquals(box, SelIdBox) && UnitDefinitions.GetById(value) is not null || ReferenceEquals(box, SelTribeOBox) || BuildingDefinitions.GetById(value) is not null || ReferenceEquals(box, SelTribeBox);
-                    MarkInspectorField166(box, !Fix167Inspector.NormalNumber(box.Text, (int)max) || !confirms);
+                    bool number = int.TryParse(box.Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsed);
+                    int value = number ? parsed : 0;
+                    // Ids 1-25 are units and wildlife, 26-39 buildings.
+                    bool confirms = ReferenceEquals(box, SelIdBox) && value is >= 1 and <= 25 || ReferenceEquals(box, SelTribeOBox) || value is >= 26 and <= 39 || ReferenceEquals(box, SelTribeBox);
+                    MarkInspectorField166(box, !(number && value >= 0 && value <= max) || !confirms);
                 };
                 string range = $"{(box == SelIdBox ? 1 : 0)}–{max}";
                 // The Contains check stops the range note from being added twice.

@@ -100,7 +100,6 @@ namespace JurassicWar.Editor
                 InitializeMapOverlayHost166();
                 if (Fix166MapFeatures.MapReadout) InitializeMapReadout166();
                 if (Fix166MapFeatures.DockedMinimap) InitializeDockedMinimap166();
-                if (Fix166MapFeatures.Fairness) InitializeFairness166();
                 if (Fix166MapFeatures.MapNotes) InitializeMapNotes166();
                 if (Fix166MapFeatures.SharedClipboard) InitializeSharedClipboard166();
                 if (Fix166MapFeatures.PlaytestHere) InitializePlaytestHere166();
@@ -143,6 +142,9 @@ namespace JurassicWar.Editor
 
         private void BuildMapFeatureMenus166()
         {
+            // Adds an item to its menu's list and registers it under its feature key, where the
+            // check marks and hotkey hints find it.
+            MenuItem Add(List<Control> items, string key, MenuItem item) { items.Add(item); MapFeatureMenu166[key] = item; return item; }
             var edit = TopMenu166("_Edit");
             var map = TopMenu166("_Map");
             var view = TopMenu166("_View");

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -101,5 +102,190 @@ public partial class MainWindow
             packed);
         _autoTileRulesKey = key;
         return _autoTileRules;
+    }
+
+    // The object under the pointer (unit, building, item or tree) removed as one undo step.
+    private void DeleteObjectAtTile(int x, int y, Point point) =>
+        EditClipboardObjectCore(() => TryRemoveObAtPoint(point.X, point.Y, x, y) || TryRemoveItemAtTile(x, y) || TryRemoveTreeAtTile(x, y), true);
+
+    // The context menu's Properties: the Inspector shows the current selection.
+    private void FocusProperties161() => SetInspectorVisible(true);
+
+    // The unit under the pointer becomes the selection, shown in the Inspector.
+    private void FocusMapUnit166(int x, int y, Point point)
+    {
+        if (FindBestUnitEntryAtPoint(point.X, point.Y, x, y) is not { } entry) return;
+        _selectedEntry = entry;
+        UpdateSelectedPanel();
+        UpdateSelectedOverlay();
+        SetInspectorVisible(true);
+    }
+
+    // Centres the view on a map pixel at the current zoom.
+    private void CenterMapOnTile(int px, int py) => FrameTiles166(px / 32, py / 32, px / 32, py / 32, keepZoom: true);
+
+    // The tool buttons and commands the hotkeys reach (HotkeyActions166); grid, scatter and fill
+    // register themselves where their controls are built. Tool tips then show the keys.
+    private void InitializeToolHotkeys166()
+    {
+        RegisterHotkeyTool166("Select", EditModeToggle, AssetSelectionToolToggle);
+        RegisterHotkeyTool166("Place", EditModeToggle, AssetBrushToggle);
+        RegisterHotkeyTool166("Erase", EditModeToggle, EraserToggle);
+        RegisterHotkeyTool166("Terrain", EditTilesToggle, TileBrushToggle);
+        if (_autoTileToggle is not null) RegisterHotkeyTool166("PaintMaterial", EditTilesToggle, _autoTileToggle);
+        RegisterHotkeyTool166("ShapeArea", EditTilesToggle, TerrainShapeToggle);
+        RegisterHotkeyTool166("AreaSelect", EditTilesToggle, TileSelectionToolToggle);
+        RegisterHotkeyTarget166("Starts", StartToolToggle);
+        RegisterHotkeyTarget166("Pan", HandToolToggle);
+        if (Fix166MapFeatures.DockedMinimap) RegisterHotkeyCommand166("Minimap", () => SetDockedMinimapVisible166(!_dockedMinimapVisible166, true));
+        if (Fix166MapFeatures.FindReplace) RegisterHotkeyCommand166("FindReplace", OpenFindReplace166);
+        if (Fix166MapFeatures.UndoHistory) RegisterHotkeyCommand166("UndoHistory", OpenUndoHistory166);
+        if (Fix166MapFeatures.PlaytestHere) RegisterHotkeyCommand166("PlaytestHere", BeginPlaytestHerePick166);
+        if (Fix166MapFeatures.Prefabs) RegisterHotkeyCommand166("Prefabs", OpenPrefabs166);
+        if (Fix166MapFeatures.Symmetry) RegisterHotkeyCommand166("Symmetry", OpenSymmetry166);
+        ApplyHotkeyHints166();
+    }
+
+    // The map's undo steps by name, newest first; a row undoes back to before that step.
+    private void OpenUndoHistory166()
+    {
+        if (_currentMap is null || _currentMapKey is null) { FeatureStatus166("Open a map first."); return; }
+        if (_undoHistoryWindow166 is not null) { _undoHistoryWindow166.Activate(); return; }
+        var panel = new DockPanel { Margin = new Thickness(14) };
+        var undo = new Button { Content = "Undo to before this step", Margin = new Thickness(0, 10, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
+        DockPanel.SetDock(undo, Dock.Bottom);
+        panel.Children.Add(undo);
+        var list = new ListBox();
+        panel.Children.Add(list);
+        void Refresh()
+        {
+            list.Items.Clear();
+            if (_currentMapKey is null || !_undoRedoByMapKey.TryGetValue(_currentMapKey, out var state)) return;
+            for (int i = state.Undo.Count - 1; i >= 0; i--)
+                list.Items.Add(_undoLabels166.TryGetValue(state.Undo[i], out var label) ? label : $"Edit {i + 1}");
+        }
+        undo.Click += (_, _) =>
+        {
+            // Row 0 is the newest step, so row n takes n + 1 undos.
+            for (int steps = list.SelectedIndex + 1; steps > 0; steps--) Undo_Click(this, new RoutedEventArgs());
+            Refresh();
+        };
+        list.MouseDoubleClick += (_, _) => undo.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
+        Refresh();
+        _undoHistoryWindow166 = new StudioToolWindow
+        {
+            Title = "Undo history", Owner = this, Content = panel, Width = 380, Height = 460, ShowInTaskbar = false,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner,
+        };
+        _undoHistoryWindow166.Closed += (_, _) => _undoHistoryWindow166 = null;
+        _undoHistoryWindow166.Show();
+    }
+
+    // The docked minimap: the map at two pixels a tile in the map's lower right corner, with the
+    // view's frame; a click or drag moves the view there. It follows the map on a timer and
+    // redraws only when the map, its edits or the palette change.
+    private void InitializeDockedMinimap166()
+    {
+        if (_dockedMinimap166 is not null || _overlayHost166 is null) return;
+        _dockedMinimapImage166 = new Image { Stretch = Stretch.Fill };
+        RenderOptions.SetBitmapScalingMode(_dockedMinimapImage166, BitmapScalingMode.NearestNeighbor);
+        _dockedMinimapFrame166 = new System.Windows.Shapes.Rectangle { Stroke = Brushes.White, StrokeThickness = 1, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top, IsHitTestVisible = false };
+        _dockedMinimapSurface166 = new Grid { Background = Brushes.Black, Cursor = System.Windows.Input.Cursors.Hand };
+        _dockedMinimapSurface166.Children.Add(_dockedMinimapImage166);
+        _dockedMinimapSurface166.Children.Add(_dockedMinimapFrame166);
+        _dockedMinimap166 = new Border
+        {
+            Child = _dockedMinimapSurface166, BorderBrush = Brushes.DimGray, BorderThickness = new Thickness(1),
+            HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom,
+            Margin = new Thickness(0, 0, 22, 22), Visibility = Visibility.Collapsed,
+        };
+        _dockedMinimapSurface166.MouseLeftButtonDown += (_, e) => { _dockedMinimapDragging166 = true; _dockedMinimapSurface166.CaptureMouse(); NavigateDockedMinimap166(e.GetPosition(_dockedMinimapSurface166)); e.Handled = true; };
+        _dockedMinimapSurface166.MouseMove += (_, e) => { if (_dockedMinimapDragging166) NavigateDockedMinimap166(e.GetPosition(_dockedMinimapSurface166)); };
+        _dockedMinimapSurface166.MouseLeftButtonUp += (_, e) => { _dockedMinimapDragging166 = false; _dockedMinimapSurface166.ReleaseMouseCapture(); e.Handled = true; };
+        _dockedMinimapSurface166.LostMouseCapture += (_, _) => _dockedMinimapDragging166 = false;
+        _overlayHost166.Children.Add(_dockedMinimap166);
+        _dockedMinimapTimer166 = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
+        _dockedMinimapTimer166.Tick += (_, _) => UpdateDockedMinimap166();
+        SetDockedMinimapVisible166(_dockedMinimapVisible166, false);
+    }
+
+    internal void SetDockedMinimapVisible166(bool visible, bool save)
+    {
+        _dockedMinimapVisible166 = visible;
+        if (MapFeatureMenu166.TryGetValue("DockedMinimap", out var item)) item.IsChecked = visible;
+        if (visible) _dockedMinimapTimer166?.Start(); else _dockedMinimapTimer166?.Stop();
+        _dockedMinimapKey166 = null;
+        UpdateDockedMinimap166();
+        if (save) SaveMapToolSettings166();
+    }
+
+    private void UpdateDockedMinimap166()
+    {
+        if (_dockedMinimap166 is null || _dockedMinimapImage166 is null || _dockedMinimapFrame166 is null || _dockedMinimapSurface166 is null) return;
+        bool show = _dockedMinimapVisible166 && _currentMap is not null && _tiles is not null && _pal is not null && !CampaignActive;
+        // With the margin fix the minimap only shows while the map is larger than the view.
+        if (show && Fix167Map.MinimapMargin && MapScroll is not null && _currentMap!.Width * 32 * _zoom <= MapScroll.ViewportWidth
+            && _currentMap.Height * 32 * _zoom <= MapScroll.ViewportHeight) show = false;
+        _dockedMinimap166.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
+        if (!show) return;
+        var map = _currentMap!;
+        if (_dockedMinimapColours166 is null || !ReferenceEquals(_dockedMinimapPalette166, _pal) || !ReferenceEquals(_dockedMinimapTiles166, _tiles))
+        {
+            _dockedMinimapColours166 = WorldMinimap.TerrainColours(_pal!, _tiles!);
+            _dockedMinimapPalette166 = _pal;
+            _dockedMinimapTiles166 = _tiles;
+            _dockedMinimapKey166 = null;
+        }
+        var key = (_mapEditRevision, (long)_dockedMinimapSize166, (object)map, _dockedMinimapDots166);
+        if (_dockedMinimapKey166 != key)
+        {
+            _dockedMinimapKey166 = key;
+            _dockedMinimapImage166.Source = WorldMinimap.Create(map, _dockedMinimapColours166, _pal!, _dockedMinimapDots166 ? _customMapInfo?.TribeRules : null);
+            // The longest side takes the chosen size; the other follows the map's shape.
+            double scale = Math.Max(40, _dockedMinimapSize166) / (double)Math.Max(map.Width, map.Height);
+            _dockedMinimapSurface166.Width = map.Width * scale;
+            _dockedMinimapSurface166.Height = map.Height * scale;
+        }
+        if (MapScroll is null || _zoom <= 0) return;
+        // One surface unit is a tile times the scale; the view covers offset / (32 × zoom) tiles.
+        double perTile = _dockedMinimapSurface166.Width / map.Width, tiles = 32 * _zoom;
+        double x = Math.Clamp(MapScroll.HorizontalOffset / tiles * perTile, 0, _dockedMinimapSurface166.Width);
+        double y = Math.Clamp(MapScroll.VerticalOffset / tiles * perTile, 0, _dockedMinimapSurface166.Height);
+        _dockedMinimapFrame166.Margin = new Thickness(x, y, 0, 0);
+        _dockedMinimapFrame166.Width = Math.Clamp(MapScroll.ViewportWidth / tiles * perTile, 0, _dockedMinimapSurface166.Width - x);
+        _dockedMinimapFrame166.Height = Math.Clamp(MapScroll.ViewportHeight / tiles * perTile, 0, _dockedMinimapSurface166.Height - y);
+    }
+
+    // Centres the view on the minimap point.
+    private void NavigateDockedMinimap166(Point point)
+    {
+        if (_currentMap is null || MapScroll is null || _dockedMinimapSurface166 is null || _dockedMinimapSurface166.Width <= 0) return;
+        double tiles = _currentMap.Width / _dockedMinimapSurface166.Width;
+        MapScroll.ScrollToHorizontalOffset(point.X * tiles * 32 * _zoom - MapScroll.ViewportWidth / 2);
+        MapScroll.ScrollToVerticalOffset(point.Y * tiles * 32 * _zoom - MapScroll.ViewportHeight / 2);
+        MapScroll.UpdateLayout();
+        QueueViewportRender();
+        UpdateDockedMinimap166();
+    }
+
+    // The fairness overlay: each start's territory (the tiles it reaches first) in its tribe's
+    // colour. The report is computed again only after an edit.
+    private Fairness166? _fairnessResult166;
+    private void DrawFairness166(SKCanvas canvas, PwarMap map)
+    {
+        var key = (_mapEditRevision, (long)RuntimeHelpers.GetHashCode(map));
+        if (_fairnessKey166 != key) { _fairnessKey166 = key; _fairnessResult166 = ComputeFairness166(); }
+        if (_fairnessResult166 is not { } fairness) return;
+        using var paint = new SKPaint { Style = SKPaintStyle.Fill };
+        for (int y = 0; y < fairness.Height; y++)
+            for (int x = 0; x < fairness.Width; x++)
+            {
+                int owner = fairness.Owner[y * fairness.Width + x];
+                if (owner < 0 || owner >= fairness.Rows.Count) continue;
+                int tribe = fairness.Rows[owner].Tribe;
+                var colour = _tribeColors is { } colours && tribe >= 0 && tribe < colours.Length ? colours[tribe] : DefaultTribeColors[Math.Abs(tribe) % DefaultTribeColors.Length];
+                paint.Color = colour.WithAlpha(80);
+                canvas.DrawRect(x * 32, y * 32, 32, 32, paint);
+            }
     }
 }
