@@ -28,6 +28,8 @@ using MouseEventArgs = System.Windows.Input.MouseEventArgs;
 using ScrollViewer = System.Windows.Controls.ScrollViewer;
 using Panel = System.Windows.Controls.Panel;
 
+using GridRange = (int X1, int Y1, int X2, int Y2);
+
 namespace JurassicWar.Editor;
 
 public partial class MainWindow : System.Windows.Window
@@ -47,6 +49,16 @@ public partial class MainWindow : System.Windows.Window
             return;
         }
         var root = new StackPanel { Margin = new Thickness(14) };
+        // A caption beside its control, one row of the form.
+        UIElement FormLine(string caption, Control control)
+        {
+            var line = new DockPanel { Margin = new Thickness(0, 6, 0, 0) };
+            var label = new TextBlock { Text = caption, Width = 110, VerticalAlignment = VerticalAlignment.Center };
+            DockPanel.SetDock(label, Dock.Left);
+            line.Children.Add(label);
+            line.Children.Add(control);
+            return line;
+        }
         // Combo first: its SelectionChanged fills the rows below.
         var what = new ComboBox();
         foreach (var (label, kind) in new[] {
@@ -112,10 +124,10 @@ public partial class MainWindow : System.Windows.Window
             GridRange? area = (scopeBox.SelectedItem as ComboBoxItem)?.Tag is true ? SelectionBounds166() : null;
             result.Text = RunReplace166(kind, from.Id, to.Id, area);
         };
-        root.Children.Add(StudioUi.FormLine("Replace", what));
-        root.Children.Add(StudioUi.FormLine("Where", scopeBox));
-        root.Children.Add(StudioUi.FormLine("Find", fromBox));
-        root.Children.Add(StudioUi.FormLine("Replace with", toBox));
+        root.Children.Add(FormLine("Replace", what));
+        root.Children.Add(FormLine("Where", scopeBox));
+        root.Children.Add(FormLine("Find", fromBox));
+        root.Children.Add(FormLine("Replace with", toBox));
         root.Children.Add(replace);
         root.Children.Add(result);
         root.Children.Add(StudioUi.Note("Replaced units and buildings get the new type's standard stats; owner and position stay. Ctrl+Z undoes a replacement.", 6));
@@ -302,7 +314,7 @@ public partial class MainWindow : System.Windows.Window
             TerrainCatalog rules = TerrainRules();
             // Cells under units, buildings and items: the solver gets them as
             // blocked cells, the tile fill keeps them unless the tile is walkable.
-            HashSet<int> occupied = MapGround166.Occupied(map, includeTrees: false, includeItems: true);
+            HashSet<int> occupied = MapGround166.Occupied(map, includeFlying: false, items: true);
             if (_floodGround166)
             {
                 AutoTileRules auto = AutoTileRulesForMap()!;
@@ -388,7 +400,7 @@ public partial class MainWindow : System.Windows.Window
         // IndexOutOfRangeException.
         return new(originals[1], originals[26], originals[20])
         {
-            WildlifeKinds = new[] { 16, 17, 19, 20, 21, 22, 23 }.ToDictionary(id => id, arc.ReadFile),
+            WildlifeKinds = new[] { 16, 17, 19, 20, 21, 22, 23 }.ToDictionary(id => id, id => arc.ReadEntryBytes(arc.Entries[id])),
         };
     }
 

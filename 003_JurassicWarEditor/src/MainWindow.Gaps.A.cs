@@ -288,4 +288,60 @@ public partial class MainWindow
                 canvas.DrawRect(x * 32, y * 32, 32, 32, paint);
             }
     }
+
+    // A stamp item names a custom asset that no attached pack provides.
+    private bool NeedsPackAttachment(string kind, int id, Guid asset) =>
+        asset != Guid.Empty && !_independentAssets.ContainsKey(asset) && !_packDefinitions.Values.Any(d => d.Id == asset);
+
+    // The live entry of this kind standing on the tile; a building stands on its whole footprint.
+    private UnitEntry? FindEntryCovering(AssetKind kind, int x, int y) =>
+        _currentUnitEntries.FirstOrDefault(e => TryGetAssetKindForUnit(e, out var k) && k == kind
+            && (kind == AssetKind.Building
+                ? MapStartLocations.Footprint(e.Id, new MapPoint(e.Xpx / 32, e.Ypx / 32)).Contains(new MapPoint(x, y))
+                : e.Xpx / 32 == x && e.Ypx / 32 == y));
+
+    // The selection filters whose replacement clears an entry of this kind: its own and All.
+    private static AssetSelectionFilter[] ClearTargetFilters(AssetKind kind) =>
+    [
+        AssetSelectionFilter.All,
+        kind switch { AssetKind.Unit => AssetSelectionFilter.Units, AssetKind.Critter => AssetSelectionFilter.Critters,
+            AssetKind.Building => AssetSelectionFilter.Buildings, AssetKind.Tree => AssetSelectionFilter.Trees, _ => AssetSelectionFilter.Items },
+    ];
+
+    // One entry of the find-and-replace lists: a value of the chosen kind and its name, with how
+    // often the map holds it.
+    private sealed record ReplaceChoice166(int Id, string Label)
+    {
+        public override string ToString() => Label;
+    }
+
+    // Every value the chosen kind can take (entity types 1-39 for entities), the map's own
+    // counts beside those it holds.
+    private List<ReplaceChoice166> ReplaceChoices166(ReplaceWhat166 kind)
+    {
+        var found = FindValues166(kind, null).ToDictionary(p => p.Key, p => p.Value);
+        var values = kind == ReplaceWhat166.Entity ? Enumerable.Range(1, 39) : ReplaceTargets166(kind, 0);
+        return [.. values.Select(v => new ReplaceChoice166(v, found.TryGetValue(v, out int count)
+            ? $"{ReplaceValueName166(kind, v)} · {count} on the map" : ReplaceValueName166(kind, v)))];
+    }
+
+    // The Find list starts at the value the map holds most; -1 when it holds none.
+    private int FindReplaceChoice166(PwarMap map, ReplaceWhat166 kind)
+    {
+        var most = FindValues166(kind, null).OrderByDescending(p => p.Value).Select(p => (int?)p.Key).FirstOrDefault();
+        return most is { } value ? ReplaceChoices166(kind).FindIndex(c => c.Id == value) : -1;
+    }
+
+    // Another tool taking over ends the fill tool.
+    private void SwitchToolClearFill166(object sender, RoutedEventArgs e)
+    {
+        if (_floodToggle166?.IsChecked == true) _floodToggle166.IsChecked = false;
+    }
+
+    // The new-map window's preview of a generated map: its minimap in the map's own terrain set.
+    private ImageSource? GeneratedMapPreview(PwarMap map)
+    {
+        if (_pal is null) return null;
+        return WorldMinimap.Create(map, WorldMinimap.TerrainColours(_pal, LoadTileset(map.TilesetId)), _pal);
+    }
 }

@@ -103,12 +103,13 @@ public partial class MainWindow : Window
         // Kinds that fail to parse skip this tribe check, but Enum.Parse below throws for them, so
         // an unknown kind ends in an exception rather than false.
         if (stamp.Items.Any(i=>Enum.TryParse<AssetKind>(i.Kind, true, out var k) && k is AssetKind.Unit or AssetKind.Critter && (i.Tribe<0||i.Tribe>8))) return false;
-        if (stamp.Items.Any(i=>Enum.TryParse<AssetKind>(i.Kind,true,out var k) && k is AssetKind.Item && i.Payload?.Walkable==true
-            && (i.RelX>=_currentMap.Tiles.GetLength(0)||i.RelY>=_currentMap.Tiles.GetLength(1)||_currentMap.Tiles[i.RelX,i.RelY].Water>0))) return false;
+        // Items go only on ground the game lets units walk.
+        if (stamp.Items.Any(i=>Enum.TryParse<AssetKind>(i.Kind,true,out var k) && k is AssetKind.Item
+            && !MapGround166.WalkableBase(TerrainRules(),_currentMap,x+i.RelX,y+i.RelY))) return false;
         var assets=stamp.Items.Select(item=>new AssetSelectionItem(Enum.Parse<AssetKind>(item.Kind,true),item.Id,item.Tribe,item.RelX,item.RelY,item.Payload,item.AssetId){ExplicitOriginal=item.ExplicitOriginal}).ToArray();
         // Merge only against the same effective asset type it would replace, not
         // just its primary tribe. Mixed-footprint variants may safely share space.
-        if (stamp.Additive && assets.Any(a=>FindEntryCovering(ActionUnitReference(a.Kind),x+a.RelX,y+a.RelY) is not null))
+        if (stamp.Additive && assets.Any(a=>FindEntryCovering(a.Kind,x+a.RelX,y+a.RelY) is not null))
             return false;
         // Critters share the unit cap. Upgrades count against neither cap.
         int units=assets.Count(i=>i.Kind is AssetKind.Unit or AssetKind.Critter), items=assets.Count(i=>i.Kind==AssetKind.Item);
@@ -120,8 +121,8 @@ public partial class MainWindow : Window
         if (clearFilters.Length==5) clearFilters=new AssetSelectionFilter[1];
         int maxX=x+stamp.Width-1, maxY=y+stamp.Height-1;
         // Units inside the footprint that will be cleared free their slots, so they add to the
-        // cap. Only bank 0 entries that are not cargo count.
-        unitCap+=(_currentUnitEntries??new()).Count(e=>e.Bank==0&&e.Cargo==null&&clearFilters.Intersect(ClearTargetFilters(e.Kind)).Any()&&e.X>=x&&e.X<=maxX&&e.Y>=y&&e.Y<=maxY);
+        // cap.
+        unitCap+=(_currentUnitEntries??new()).Count(e=>TryGetAssetKindForUnit(e,out var kind)&&clearFilters.Intersect(ClearTargetFilters(kind)).Any()&&e.Xpx/32>=x&&e.Xpx/32<=maxX&&e.Ypx/32>=y&&e.Ypx/32<=maxY);
         // OI records are 16 bytes with the position at bytes 6 and 7, so record 3 reads bytes 54
         // and 55. This extra room is counted only when the stamp carries items.
         if (assets.Any(a=>a.Kind==AssetKind.Item)) itemCap+=EnumerateOiPool(_currentMap.GI,_currentMap.OI,206).Count(o=>{int px=_currentMap.OI[o*16+6],py=_currentMap.OI[o*16+7];return px>=x&&px<=maxX&&py>=y&&py<=maxY;});
