@@ -48,7 +48,7 @@ public partial class MainWindow
     }
     private bool ccy(Window child) => !ReferenceEquals(child, _minimapWindow);
     /// <summary>
-    /// This check needs archives 01, 09 and 13. cdl instead needs the executable plus 01 and 09.
+    /// This check needs archives 01, 09 and 13. HasRequiredGameAssets instead needs the executable plus 01 and 09.
     /// </summary>
     internal static bool IsGameDataFolder(string? p) => p is not null && File.Exists(Path.Combine(p, "_PWAR01.TRC")) && File.Exists(Path.Combine(p, "_PWAR09.TRC")) && File.Exists(Path.Combine(p, "_PWAR13.TRC"));
     private string[] SourceMapNames(int index) {
@@ -65,12 +65,12 @@ public partial class MainWindow
     /// Unlike cdj, this also returns the fallback when the value overflows Int32 or isn't numeric.
     /// </summary>
     internal static int cdk(BitmapMetadata? m, string path, int fallback) { try { object? value = m?.GetQuery(path); return value is null ? fallback : Convert.ToInt32(value, CultureInfo.InvariantCulture); } catch (Exception ex) when (ex is NotSupportedException or ArgumentException or InvalidOperationException or InvalidCastException or OverflowException or FormatException or System.Runtime.InteropServices.COMException) { return fallback; } }
-    internal static bool cdl(string? folder) => folder is not null && File.Exists(Path.Combine(folder, "PWAR.EXE")) && File.Exists(Path.Combine(folder, "_PWAR01.TRC")) && File.Exists(Path.Combine(folder, "_PWAR09.TRC"));
+    internal static bool HasRequiredGameAssets(string? folder) => folder is not null && File.Exists(Path.Combine(folder, "PWAR.EXE")) && File.Exists(Path.Combine(folder, "_PWAR01.TRC")) && File.Exists(Path.Combine(folder, "_PWAR09.TRC"));
     /// <summary>
     /// Only top-level files are summed. The result is 0 when the folder is missing or an
     /// IOException occurs.
     /// </summary>
-    internal static long cdt(string? folder) { try { return Directory.Exists(folder) ? new DirectoryInfo(folder).EnumerateFiles().Sum(f => f.Length) : 0; } catch (IOException) { return 0; } }
+    internal static long SettingsRootBytes(string? folder) { try { return Directory.Exists(folder) ? new DirectoryInfo(folder).EnumerateFiles().Sum(f => f.Length) : 0; } catch (IOException) { return 0; } }
     private void cdx(object a, RoutedEventArgs b) { if (_scatterToggle166?.IsChecked == true) _scatterToggle166.IsChecked = false; }
     private void cdy(object a, RoutedEventArgs b) { if (_scatterToggle166?.IsChecked == true) _scatterToggle166.IsChecked = false; }
     private void cej(object a, EventArgs b) => (PresentationSource.FromVisual(this) as HwndSource)?.AddHook(SessionEndHook);
