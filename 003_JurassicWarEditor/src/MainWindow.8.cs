@@ -356,7 +356,7 @@ public partial class MainWindow : Window
 			Rect view = new Rect(MapScroll.HorizontalOffset / scale, MapScroll.VerticalOffset / scale, MapScroll.ViewportWidth / scale, MapScroll.ViewportHeight / scale);
 			if (!view.IntersectsWith(new Rect(minX * 32, minY * 32, (maxX - minX + 1) * 32, (maxY - minY + 1) * 32)))
 			{
-				FrameTiles166(minX, minY, maxX, maxY, animate: true);
+				FrameTiles166(minX, minY, maxX, maxY);
 				MapNote($"Undo/Redo changed tiles {minX},{minY} to {maxX},{maxY}; the view moved there.");
 			}
 		}
@@ -449,7 +449,7 @@ public partial class MainWindow : Window
 			}
 			if (_customMapPath != null || HasDocumentChanges)
 			{
-				await SaveCustomMapAsync(showErrors: false);
+				await SaveCustomMapAsync(false);
 				// Changes still pending after the save mean it failed, so no playtest starts.
 				if (HasDocumentChanges)
 				{
@@ -725,7 +725,7 @@ public partial class MainWindow : Window
 				return null;
 			}
 			// Pads the render region by 256 px (8 tiles) on each side. Null means the whole map.
-			return new SKRect(_renderRegion.Left - 256, _renderRegion.Top - 256, _renderRegion.Right + 256, _renderRegion.Bottom + 256);
+			return new SKRect((float)_renderRegion.Left - 256, (float)_renderRegion.Top - 256, (float)_renderRegion.Right + 256, (float)_renderRegion.Bottom + 256);
 		}
 
 		private (int X0, int Y0, int X1, int Y1) LayerTiles166(PwarMap map)

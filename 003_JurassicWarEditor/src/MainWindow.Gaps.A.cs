@@ -18,16 +18,12 @@ namespace JurassicWar.Editor;
 // Members the MainWindow.cs and MainWindow.2-9 files call that no other part declared (group A).
 public partial class MainWindow
 {
-    // Being written (group A): ActionUnitReference AudioFeedback AutoTileRulesForMap BuildingDefinitions CenterMapOnTile
-    // ClearMirroredItemFlag166 ClearTargetFilters CommitRuleControlsQuietly CopySelectedMapObjects DeleteObjectAtTile
-    // DeleteSelectedMapObjects DuplicateSelectedMapObjects FindEntryCovering FindReplaceChoice166 Fix167Inspector
-    // FocusMapUnit166 FocusProperties161 GetAssetSelectionFilterLabel GridRange HasRecoveryCycle IMapFeatureHost
-    // InitializeDockedMinimap166 InitializeFairness166 InitializeToolHotkeys166 IsGameDataFolder LayoutViewOverlay166
-    // NeedsPackAttachment OkDialog OpenUndoHistory166 PaintSelection PasteAssetClipboardAt166 PasteMapClipboard167
-    // PasteTileClipboard167 PopulateSelectedAssetTiles ReadRecords ReplaceChoice166 ReplaceChoices166
-    // SetDockedMinimapVisible166 ShowMapTileRawPopup StudioDialogOwner SwitchToolClearFill166 TryDeserialize
-    // UnitDefinitions MapScriptLimits GeneratedMapPreview
-    // (done below: DrawPassability IsOwnershipMarker _mapWideHdFrames IsPlaceholderTile GroundTone Over)
+    // Still to write (group A): ActionUnitReference? (mended away) HasRecoveryCycle StudioDialogOwner MapScriptLimits
+    // (done below: DrawPassability IsOwnershipMarker _mapWideHdFrames IsPlaceholderTile GroundTone Over AutoTileRulesForMap
+    // DeleteObjectAtTile FocusProperties161 FocusMapUnit166 CenterMapOnTile InitializeToolHotkeys166 OpenUndoHistory166
+    // InitializeDockedMinimap166 SetDockedMinimapVisible166 DrawFairness166 NeedsPackAttachment FindEntryCovering
+    // ClearTargetFilters ReplaceChoice166 ReplaceChoices166 FindReplaceChoice166 SwitchToolClearFill166 GeneratedMapPreview
+    // PopulateSelectedAssetTiles GetAssetSelectionFilterLabel)
 
     // Tiles the game treats as blocked (a nonzero BI byte) get a red wash.
     private static void DrawPassability(SKCanvas canvas, PwarMap map)
@@ -344,4 +340,33 @@ public partial class MainWindow
         if (_pal is null) return null;
         return WorldMinimap.Create(map, WorldMinimap.TerrainColours(_pal, LoadTileset(map.TilesetId)), _pal);
     }
+
+    // The tiles of the rectangle that hold something the selection filter takes: units,
+    // wildlife and buildings at their position, ground items and trees.
+    private void PopulateSelectedAssetTiles(int minX, int minY, int maxX, int maxY)
+    {
+        bool Inside(int x, int y) => x >= minX && x <= maxX && y >= minY && y <= maxY;
+        foreach (var entry in _currentUnitEntries)
+            if (TryGetAssetKindForUnit(entry, out var kind) && MatchesAssetSelectionFilter(kind) && Inside(entry.Xpx / 32, entry.Ypx / 32))
+                _selectedAssetTiles.Add(entry.Ypx / 32 << OiEntrySize | entry.Xpx / 32);
+        if (_currentMap is not { } map) return;
+        if (MatchesAssetSelectionFilter(AssetKind.Item))
+            foreach (var item in ExtractItems(map))
+                if (Inside(item.X, item.Y)) _selectedAssetTiles.Add(item.Y << OiEntrySize | item.X);
+        if (!MatchesAssetSelectionFilter(AssetKind.Tree)) return;
+        for (int y = Math.Max(0, minY); y <= Math.Min(maxY, map.Height - 1); y++)
+            for (int x = Math.Max(0, minX); x <= Math.Min(maxX, map.Width - 1); x++)
+                if ((map.GetBg(x, y) >> 11 & 31) != 0) _selectedAssetTiles.Add(y << OiEntrySize | x);
+    }
+
+    // What the selection filter takes, for the status line.
+    private string GetAssetSelectionFilterLabel() => _assetSelectionFilter switch
+    {
+        AssetSelectionFilter.Units => "units",
+        AssetSelectionFilter.Trees => "trees",
+        AssetSelectionFilter.Items => "items",
+        AssetSelectionFilter.Critters => "wildlife",
+        AssetSelectionFilter.Buildings => "buildings",
+        _ => "all objects",
+    };
 }
