@@ -484,13 +484,13 @@ private void RefreshRecentDocuments()
 
 private static string? FindPreviewGameFolder(string? configured)
 {
-    if (HasRequiredOriginalFiles(configured))
+    if (HasRequiredGameAssets(configured))
         return configured;
     // Walks up from the application folder. At each level it tries the folder itself, then GAME,
     // then JurassicWar\GAME.
     for (var directory = new DirectoryInfo(AppContext.BaseDirectory); directory is not null; directory = directory.Parent)
         foreach (string candidate in new[] { directory.FullName, Path.Combine(directory.FullName, "GAME"), Path.Combine(directory.FullName, "JurassicWar", "GAME") })
-            if (HasRequiredOriginalFiles(candidate)) return candidate;
+            if (HasRequiredGameAssets(candidate)) return candidate;
     return null;
 }
 

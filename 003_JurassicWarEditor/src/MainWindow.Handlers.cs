@@ -255,11 +255,17 @@ public partial class MainWindow
                     OpenRecent(request.Path);
                     return;
             }
-            var choice = new FileOpenChoiceWindow(this, request.Path, DocumentShell.Inspect(request.Path), _gameDataDirectory,
-                (folder, token) => InstallActivatedDocumentAsync(request.Path, folder, token));
-            choice.ShowDialog();
-            if (choice.OpenEditor && type.Kind == StudioDocumentKind.AssetPack) OpenAssetPackStudio_Click(this, new RoutedEventArgs());
-            else if (choice.OpenEditor && type.Kind == StudioDocumentKind.Rules) OpenWorldRulesStudio(false);
+            // --open-editor goes straight to the editor; otherwise the author chooses to install or edit.
+            bool openEditor = request.OpenEditor;
+            if (!openEditor)
+            {
+                var choice = new FileOpenChoiceWindow(this, request.Path, DocumentShell.Inspect(request.Path), _gameDataDirectory,
+                    (folder, token) => InstallActivatedDocumentAsync(request.Path, folder, token));
+                choice.ShowDialog();
+                openEditor = choice.OpenEditor;
+            }
+            if (openEditor && type.Kind == StudioDocumentKind.AssetPack) OpenAssetPackStudio_Click(this, new RoutedEventArgs());
+            else if (openEditor && type.Kind == StudioDocumentKind.Rules) OpenWorldRulesStudio(false);
         }
         catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException)
         {

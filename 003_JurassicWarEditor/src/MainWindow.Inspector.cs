@@ -94,7 +94,7 @@ public partial class MainWindow : Window
         string? abilityDraft = TryParseAbilityMask(SelAbilityMask.Text, out var ability) && ability == entry.AbilityMask ? null : SelAbilityMask.Text;
         var comboFields = InventorySlots.Select((box, i) => (box, (int)entry.Payload[23 + i]))
             .Concat([(SelEquippedWeapon, (int)entry.Payload[17]), (SelEquippedShield, (int)entry.Payload[18]), (BuilderJobChoice, (int)entry.Payload[85])]);
-        var comboDrafts = comboFields.Where(f => f.box.SelectedValue is int id && id != f.Item2).Select(f => (f.box, f.box.SelectedValue)).ToArray();
+        var comboDrafts = comboFields.Where(f => f.Item1.SelectedValue is int id && id != f.Item2).Select(f => (box: f.Item1, f.Item1.SelectedValue)).ToArray();
         var asset = CurrentAssetChoice(entry);
         var assetDraft = SelectedAssetChoice.SelectedItem is AssetChoice choice && choice.Id != asset ? choice : null;
         return () =>

@@ -327,7 +327,7 @@ public partial class MainWindow : WpfWindow
     private bool[]? _tileCopyMask;
     private int _terrainPasteMode;
     private string? _pasteRefusal;
-    private (int, int, int, int)? _dirtyTiles166;
+    private (int X0, int Y0, int X1, int Y1)? _dirtyTiles166;
     private bool _dirtyQueued166;
     private long _dirtyRedraws166;
     private HashSet<MapPoint>? _brushOccupied166;
