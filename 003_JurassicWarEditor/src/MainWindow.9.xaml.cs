@@ -345,7 +345,7 @@ public partial class MainWindow : Window
             MapSourceSelect.Items.Clear();
         }
         finally { _loadingDocument = false; }
-        EndMapPan(notify: true); _spacePan = false;
+        EndMapPan(true); _spacePan = false;
         HandToolToggle.IsChecked = false;
         UpdateSelectedPanel();
         return true;

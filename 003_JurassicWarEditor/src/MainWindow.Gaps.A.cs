@@ -18,12 +18,12 @@ namespace JurassicWar.Editor;
 // Members the MainWindow.cs and MainWindow.2-9 files call that no other part declared (group A).
 public partial class MainWindow
 {
-    // Still to write (group A): ActionUnitReference? (mended away) HasRecoveryCycle StudioDialogOwner MapScriptLimits
+    // Still to write (group A): HasRecoveryCycle
     // (done below: DrawPassability IsOwnershipMarker _mapWideHdFrames IsPlaceholderTile GroundTone Over AutoTileRulesForMap
     // DeleteObjectAtTile FocusProperties161 FocusMapUnit166 CenterMapOnTile InitializeToolHotkeys166 OpenUndoHistory166
     // InitializeDockedMinimap166 SetDockedMinimapVisible166 DrawFairness166 NeedsPackAttachment FindEntryCovering
     // ClearTargetFilters ReplaceChoice166 ReplaceChoices166 FindReplaceChoice166 SwitchToolClearFill166 GeneratedMapPreview
-    // PopulateSelectedAssetTiles GetAssetSelectionFilterLabel)
+    // PopulateSelectedAssetTiles GetAssetSelectionFilterLabel StudioDialogOwner)
 
     // Tiles the game treats as blocked (a nonzero BI byte) get a red wash.
     private static void DrawPassability(SKCanvas canvas, PwarMap map)
@@ -369,4 +369,10 @@ public partial class MainWindow
         AssetSelectionFilter.Buildings => "buildings",
         _ => "all objects",
     };
+
+    // The main window as the owner of a WinForms dialog, by its handle.
+    private sealed class StudioDialogOwner(IntPtr handle) : System.Windows.Forms.IWin32Window
+    {
+        public IntPtr Handle { get; } = handle;
+    }
 }
