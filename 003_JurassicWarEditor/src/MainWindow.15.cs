@@ -211,7 +211,7 @@ public partial class MainWindow
             {
                 if (_currentMap is null || generation != _mapDocumentGeneration || mapKey != _currentMapKey || CampaignActive)
                     throw new InvalidOperationException("Return to the original map before editing this caster's tribe magic.");
-                OpenWorldRulesStudioContext(true, (Math.Clamp(AssetTribeFilter.SelectedIndex, 0, 7), template, id));
+                OpenWorldRulesStudio(true, (Math.Clamp(AssetTribeFilter.SelectedIndex, 0, 7), template, id));
             });
         }
         studio.PlaceAssetRequested += id =>

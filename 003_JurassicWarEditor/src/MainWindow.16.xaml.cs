@@ -111,7 +111,7 @@ public partial class MainWindow : System.Windows.Window
     /// </summary>
     internal List<int> SymmetrySourceTribes166(SymmetryPlan166 plan)
         => _currentUnitEntries.Where(u => IsSpawnable(u) && u.Tribe < 8 && plan.InSource(u.Xpx / 32, u.Ypx / 32))
-                              .Select(u => u.Tribe).Distinct().OrderBy(t => t).ToList();
+                              .Select(u => (int)u.Tribe).Distinct().OrderBy(t => t).ToList();
 
     /// <summary>
     /// The taken set is shared across copies, so no tribe is handed out twice until all eight are
@@ -168,7 +168,7 @@ public partial class MainWindow : System.Windows.Window
         {
             if (terrainOn)
             {
-                var (generic, special) = MirrorTerrain166(_currentMap, plan);
+                var (generic, special) = MirrorTerrain166(_currentMap, plan, out mirror, out keptTiles);
                 tiles = generic + special;
             }
 
@@ -176,13 +176,13 @@ public partial class MainWindow : System.Windows.Window
             {
                 // With no custom owners, the defaults are computed from the units in the source
                 // part when this layer runs.
-                var owners = o.CustomOwners ?? DefaultSymmetryOwners166(plan);
-                MirrorObjects166(_currentMap, plan, owners, out mirror, out objects, out skipped, out keptTiles);
+                var owners = o.Owners ?? DefaultSymmetryOwners166(plan);
+                MirrorObjects166(_currentMap, plan, owners, out objects, out skipped);
             }
 
             if (eventsOn)
             {
-                var owners = o.CustomOwners ?? DefaultSymmetryOwners166(plan);
+                var owners = o.Owners ?? DefaultSymmetryOwners166(plan);
                 (events, eventsSkipped) = MirrorEvents166(plan, owners);
             }
 
@@ -425,14 +425,8 @@ public partial class MainWindow : System.Windows.Window
         {
             if (mode.SelectedItem is not ComboBoxItem { Tag: SymmetryMode166 selected }) return;
             var custom = boxes.Select(row => (IReadOnlyDictionary<int, int>)row.ToDictionary(b => b.Source, b => b.Box.SelectedIndex)).ToList();
-            var summary = ApplySymmetry166(new SymmetryOptions166
-            {
-                Mode = selected,
-                Terrain = terrain.IsChecked == true,
-                Objects = objects.IsChecked == true,
-                Events = events.IsChecked == true,
-                CustomOwners = custom.Count > 0 ? custom : null
-            });
+            var summary = ApplySymmetry166(new SymmetryOptions166(selected, terrain.IsChecked == true,
+                objects.IsChecked == true, events.IsChecked == true, custom.Count > 0 ? custom : null));
             result.Text = summary ?? "";
         };
         panel.Children.Add(apply);

@@ -253,8 +253,9 @@ public partial class MainWindow : Window
         var changes = new List<string>();
         if (_customMapInfo == null) return changes;
 
+        // A shifted target that leaves the map is clamped onto its nearest edge tile.
         (int X, int Y) ClampTarget(int x, int y) =>
-            ScenarioCoordinates.ClampTileTarget(newWidth, newHeight, x + offsetX, y + offsetY);
+            (Math.Clamp(x + offsetX, 0, newWidth - 1), Math.Clamp(y + offsetY, 0, newHeight - 1));
 
         if (_customMapInfo.CameraStarts != null)
         {

@@ -157,7 +157,7 @@ public partial class MainWindow
 
     // @165: the tools only open trigger actions that exist for the identified unit.
     private bool HasTriggerSpawnPrototype(int classId)
-        => _currentUnitEntries.Any(unit => unit.HasValidatedSpawnPrototype && unit.ClassId == classId);
+        => _currentUnitEntries.Any(unit => IsSpawnable(unit) && unit.Id == classId);
 
     // @166 triggers get their spawn and camera buttons from Tools.
     internal static bool IsTriggerCameraDuration(int duration) => duration >= 30 && duration <= 1000;

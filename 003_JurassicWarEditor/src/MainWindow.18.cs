@@ -1006,9 +1006,9 @@ namespace JurassicWar.Editor
                     destinationHashMap,
                     destinationTile,
                     di,
-                    transformFlipX: false,
-                    transformFlipY: false,
-                    flipBits: 0,
+                    flipH: false,
+                    flipV: false,
+                    flipXor: 0,
                     flippedScratch167);
             }
 
@@ -1036,8 +1036,8 @@ namespace JurassicWar.Editor
                     CopyFlippedTile(
                         destTile,
                         sourceFlipped,
-                        flipX: (candidate.FlipBits & 16384) != 0,
-                        flipY: (candidate.FlipBits & 32768) != 0);
+                        flipH: (candidate.FlipBits & 16384) != 0,
+                        flipV: (candidate.FlipBits & 32768) != 0);
                     if (sourceTile.SequenceEqual(sourceFlipped.AsSpan(0, 1024)))
                     {
                         bestIndex = candidate.Index;
