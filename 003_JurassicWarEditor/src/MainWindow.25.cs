@@ -21,9 +21,9 @@ namespace JurassicWar.Editor;
 public partial class MainWindow : Window
 {
     // The fairness report window (OpenFairness166): its table, summary and owner.
-    private sealed partial class agd
+    private sealed partial class FairnessReport
     {
-        public MainWindow isn;
+        public MainWindow owner;
         public Grid grid;
         public TextBlock summary;
 
@@ -34,7 +34,7 @@ public partial class MainWindow : Window
             grid.Children.Clear();
             grid.RowDefinitions.Clear();
             grid.ColumnDefinitions.Clear();
-            var report = isn.ComputeFairness166();
+            var report = owner.ComputeFairness166();
             // A null report and an empty one both show this message and leave the grid empty.
             if (report == null || report.Rows.Count == 0)
             {
@@ -108,13 +108,13 @@ public partial class MainWindow : Window
 
         internal void OnToggle(object a, RoutedEventArgs b)
         {
-            isn.SetFairnessVisible166(!isn._fairnessVisible166);
+            owner.SetFairnessVisible166(!owner._fairnessVisible166);
         }
 
         internal void OnClosed(object a, EventArgs b)
         {
             // The owner drops its reference once the window has closed.
-            isn._fairnessWindow166 = null;
+            owner._fairnessWindow166 = null;
         }
     }
 
@@ -474,7 +474,7 @@ public partial class MainWindow : Window
             var w = What();
             var scope = Scope();
             var values = owner.FindValues166(w, scope);
-            cah(fromBox, values.Select(p => (p.Key, $"{owner.ReplaceValueName166(w, p.Key)} · {p.Value} on the map")));
+            FillChoices(fromBox, values.Select(p => (p.Key, $"{owner.ReplaceValueName166(w, p.Key)} · {p.Value} on the map")));
         }
 
         internal void FillTo()
@@ -483,7 +483,7 @@ public partial class MainWindow : Window
             // With no from chosen, the value reads as 0.
             int from = fromBox.SelectedItem is ComboBoxItem { Tag: int tag } ? tag : 0;
             // The found value is left out of the targets, so nothing is replaced by itself.
-            cah(toBox, owner.ReplaceTargets166(w, from).Where(v => v != from).Select(v => (v, owner.ReplaceValueName166(w, v))));
+            FillChoices(toBox, owner.ReplaceTargets166(w, from).Where(v => v != from).Select(v => (v, owner.ReplaceValueName166(w, v))));
         }
 
         internal void OnScopeChanged(object? a, SelectionChangedEventArgs b)
