@@ -39,7 +39,7 @@ public partial class MainWindow
         row.Food = WorldRules.StartingFood(_currentMap, t, _customMapInfo?.TribeRules).ToString();
         return row;
     }
-    private void ccn() {
+    private void LayoutViewOverlay166() {
         // The viewport size is NaN before layout, and a negative Width throws. Both are forced to
         // a finite non-negative value so the overlays never fall back to auto size.
         double width = double.IsNaN(MapScroll.ViewportWidth) ? 0 : Math.Max(0, MapScroll.ViewportWidth);
@@ -78,7 +78,7 @@ public partial class MainWindow
     private bool ceu(TribeStart s) => s.Tribe == _startTribe.SelectedIndex;
     private bool cev(TribeStart s) => s.Tribe == _startTribe.SelectedIndex;
     private bool cew(CustomMapFile.CameraStart c) => c.Tribe == _startTribe.SelectedIndex;
-    private void cgr(string id, ToggleButton mode, ToggleButton tool) {
+    private void RegisterHotkeyTool166(string id, ToggleButton mode, ToggleButton tool) {
         if (tool is null || mode is null) return;
         _hotkeyButtons166[id] = (tool, tool.ToolTip as string ?? "");
         // The mode is clicked before the tool, and only buttons not yet checked are clicked.
