@@ -240,7 +240,7 @@ namespace JurassicWar.Editor
 					: File.ReadAllBytes(path);
 				var identity=AssetPackSource.Identity(source);
 				var decoded=AssetPackSource.Decode(source);
-				var where=JurassicWar.Core.Maps.MapValidator.Validate(decoded);
+				var where=AssetPackSource.Validate(decoded);
 				string? hash=decoded!=null?AssetPackSource.CanonicalHash(decoded):null;
 				// The check passes only with no validation problem and a hash. A decode failure
 				// gets its own message.

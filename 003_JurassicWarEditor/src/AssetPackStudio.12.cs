@@ -93,7 +93,7 @@ public sealed partial class AssetPackStudio:Window
             _assetSourceHash=state.Fields.GetValueOrDefault("sourceHash");
             Bind();
             // If no asset matches every stored key, the first listed asset is selected.
-            _binding=true;_assets.SelectedItem=_pack.Assets.FirstOrDefault(a=>a.Kind==state.SelectedKind&&a.SpellEffect==state.SelectedSpellEffect&&a.TerrainShape==state.SelectedTerrainShape&&a.TerrainClutter==state.SelectedTerrainClutter&&a.WeatherEffect==state.SelectedWeatherEffect&&a.LegacyId==state.SelectedLegacyId&&a.ObjectClass==state.SelectedObjectClass)??_assets.Items.Cast<CustomAssetPack.Definition>().FirstOrDefault();
+            _binding=true;_assets.SelectedItem=_pack.Assets.FirstOrDefault(a=>a.Kind==state.SelectedKind&&a.LegacyId==state.SelectedLegacyId)??_assets.Items.Cast<CustomAssetPack.Definition>().FirstOrDefault();
             _binding=false;BindSelected();
             _binding=true;
             // A stored index outside the list is clamped. With no items the index becomes 0.
@@ -236,7 +236,7 @@ public sealed partial class AssetPackStudio:Window
             var fields=new Dictionary<string,string>(StringComparer.Ordinal);
             foreach(var field in draft.Fields)fields[field.Key]=field.Value;
             // Controls may only be touched on the UI thread, so the restore is marshalled there.
-            Dispatcher.Invoke(()=>RestoreAssetDraft(new AssetPackDraft{Pack=pack,SourcePath=draft.SourcePath,ProtectedSource=draft.ProtectedSource,HadProtectedSource=draft.HadProtectedSource,Fields=fields,SelectedKind=draft.SelectedKind,SelectedSpellEffect=draft.SelectedSpellEffect,SelectedTerrainShape=draft.SelectedTerrainShape,SelectedTerrainClutter=draft.SelectedTerrainClutter,SelectedWeatherEffect=draft.SelectedWeatherEffect,SelectedLegacyId=draft.SelectedLegacyId,SelectedObjectClass=draft.SelectedObjectClass,SelectedPose=draft.SelectedPose}));
+            Dispatcher.Invoke(()=>RestoreAssetDraft(new AssetPackDraft{Pack=pack,SourcePath=draft.SourcePath,ProtectedSource=draft.ProtectedSource,HadProtectedSource=draft.HadProtectedSource,Fields=fields,SelectedKind=draft.SelectedKind,SelectedLegacyId=draft.SelectedLegacyId,SelectedPose=draft.SelectedPose}));
             return true;
         }));
     }

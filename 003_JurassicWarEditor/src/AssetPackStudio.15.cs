@@ -76,12 +76,12 @@ public sealed partial class AssetPackStudio : Window
                     : StraightRgba(ReadSized(source, w * factor, h * factor));
                 var converter = new IndexedSpriteConverter(palette, ArtworkScaling.Shadow,
                     teamFromClassic ? ArtworkScaling.Team : TeamColourMode.Frame,
-                    ArtworkScaling.DitherFor(false), automatic: false);
+                    ArtworkScaling.DitherFor(false)) { AutoHd = false };
                 byte[] pal;
                 CustomAssetPack.InterfaceHd art = null;
                 if (writeHd)
                 {
-                    pal = converter.ClassicFromHd(pixels, w, h, tintableMask: !icons, out bool[] teamPixels);
+                    pal = converter.ClassicFromHd(pixels, w, h, icons, out bool[] teamPixels);
                     // Pixels flagged as team colour become fully transparent in the HD RGBA, with
                     // all four bytes at p * 4 set to zero.
                     if (teamPixels is not null)

@@ -292,7 +292,7 @@ public sealed partial class AssetPackStudio : Window
         {
             if (SidebarPixels(tribe, frame) is not { } px) return;
             TrsSheet.Sprite sp = _retail.Sprites[tribe * 19 + frame + 1];
-            RetailSheetRenderer.ForEachNativeRectMappedPixel(sp.Width, scale, (x, y) =>
+            RetailSheetRenderer.ForEachNativeRectMappedPixel(sp.Width, sp.Height, scale, (x, y) =>
             {
                 int nx = sp.Ox - sp.Oxf + x / scale, ny = sp.Oy - sp.Oyf + y / scale;
                 // Transparent pixels and pixels outside the canvas are skipped. Untouched bytes
@@ -302,12 +302,13 @@ public sealed partial class AssetPackStudio : Window
                 // Channels are written in BGRA order. With UiTransparent the tribe colour is used
                 // alone. Otherwise the result is 190/255 of the classic colour plus 65/255 of the
                 // tribe colour, e.g. (200*190 + 100*65)/255 = 174.
-                TribeRecolour map = TribeRecolour.BattleOwner((byte)tribe);
+                uint map = WorldMinimap.TribeColours(_palette)[tribe];
+                var classic = _palette.Colors[px[y / scale * sp.Width + x / scale]];
                 (bgra[o], bgra[o + 1], bgra[o + 2]) = _pack.UiTransparent
-                    ? ((byte)map.Blue, (byte)map.Classic(15), (byte)map.Classic(48))
-                    : ((byte)((Classic(px[y / scale * sp.Width + x / scale]) * 190 + map.Blue * 65) / 255),
-                       (byte)((Classic(px[y / scale * sp.Width + x / scale]) * 190 + map.Classic(15) * 65) / 255),
-                       (byte)((Classic(px[y / scale * sp.Width + x / scale]) * 190 + map.Classic(48) * 65) / 255));
+                    ? ((byte)map, (byte)(map >> 8), (byte)(map >> 16))
+                    : ((byte)((classic.B * 190 + (byte)map * 65) / 255),
+                       (byte)((classic.G * 190 + (byte)(map >> 8) * 65) / 255),
+                       (byte)((classic.R * 190 + (byte)(map >> 16) * 65) / 255));
                 bgra[o + 3] = 255;
             });
         }
@@ -333,17 +334,18 @@ public sealed partial class AssetPackStudio : Window
         {
             if (SidebarPixels(tribe, frame) is not { } px) return;
             TrsSheet.Sprite sp = _retail.Sprites[tribe * 19 + frame + 1];
-            RetailSheetRenderer.ForEachNativeRectMappedPixel(sp.Width, scale, (x, y) =>
+            RetailSheetRenderer.ForEachNativeRectMappedPixel(sp.Width, sp.Height, scale, (x, y) =>
             {
                 int nx = sp.Ox - sp.Oxf + x / scale, ny = sp.Oy - sp.Oyf + y / scale;
                 if (!NativeOpaque(px, sp, nx, ny) || ox + nx < 0 || oy + ny < 0 || ox + nx >= width || oy + ny >= height) return;
                 int o = ((oy + ny) * width + ox + nx) * 4;
-                TribeRecolour map = TribeRecolour.BattleOwner((byte)tribe);
+                uint map = WorldMinimap.TribeColours(_palette)[tribe];
+                var classic = _palette.Colors[px[y / scale * sp.Width + x / scale]];
                 (bgra[o], bgra[o + 1], bgra[o + 2]) = _pack.UiTransparent
-                    ? ((byte)map.Blue, (byte)map.Classic(15), (byte)map.Classic(48))
-                    : ((byte)((Classic(px[y / scale * sp.Width + x / scale]) * 190 + map.Blue * 65) / 255),
-                       (byte)((Classic(px[y / scale * sp.Width + x / scale]) * 190 + map.Classic(15) * 65) / 255),
-                       (byte)((Classic(px[y / scale * sp.Width + x / scale]) * 190 + map.Classic(48) * 65) / 255));
+                    ? ((byte)map, (byte)(map >> 8), (byte)(map >> 16))
+                    : ((byte)((classic.B * 190 + (byte)map * 65) / 255),
+                       (byte)((classic.G * 190 + (byte)(map >> 8) * 65) / 255),
+                       (byte)((classic.R * 190 + (byte)(map >> 16) * 65) / 255));
                 bgra[o + 3] = 255;
             });
         }

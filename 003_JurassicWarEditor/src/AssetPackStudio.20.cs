@@ -310,7 +310,7 @@ public sealed partial class AssetPackStudio : Window
         var beforeSlots = Selected == null ? new HashSet<int>() : EditableSlots(Selected).ToHashSet();
         bool succeeded = await AssetStorageAsync(async token =>
         {
-            var added = await Task.Run(() => CustomAssetPack.AddArtworkFiles(_pack, paths, source, sourceSlot), token);
+            var added = AddArtworkFiles(paths);
             // After rebinding, the asset is found again by name and stored group. Otherwise the
             // previous index is used if still in range, or else the last asset.
             int before = _assets.SelectedIndex;

@@ -94,7 +94,7 @@ public sealed partial class AssetPackStudio
         return await RunImageImportAsync((converter, token) =>
             SpriteSheetSlice.Frames(AssetImageImporter.Read(path!), cellWidth, cellHeight, rows,
                 margin, spacing, skip)
-                .Select((frame, i) => (i < slots.Length ? slots[i] : -1, new[] { frame }))
+                .Select((cell, i) => (i < slots.Length ? slots[i] : -1, new[] { converter.Convert(cell, i < slots.Length ? slots[i] : -1) }))
                 .ToArray(), prepared =>
         {
             CommitPoses(asset, prepared);
@@ -167,7 +167,7 @@ public sealed partial class AssetPackStudio
         return await RunImageImportAsync((converter, token) =>
         {
             var sheet = AsepriteReader.Read(path!);
-            var (named, anonymous) = AsepriteReader.Assign(sheet, labels, sizes);
+            var (named, anonymous) = AsepriteReader.Assign(sheet, labels, sizes, converter);
             // Only named tags that matched no slot are counted; they are reported as skipped.
             unmatched = named.Count(u => u.Item2 is []);
             int next = 0;
@@ -185,10 +185,9 @@ public sealed partial class AssetPackStudio
                         Slot = index < slots.Length ? slots[index] : int.MaxValue,
                         Width = sheet.Frames[i].Width,
                         Height = sheet.Frames[i].Height,
-                        AnchorX = sheet.Frames[i].Width / 2,
-                        AnchorY = sheet.Frames[i].Height,
-                        RightPixels = ConvertPixels(sheet.Frames[i].Pixels, 1, _palette),
-                        Rle = true,
+                        X = sheet.Frames[i].Width / 2,
+                        Y = sheet.Frames[i].Height,
+                        Pixels = converter.ClassicPixels(AsepriteReader.Bgra(sheet.Frames[i].Rgba), sheet.Frames[i].Width, sheet.Frames[i].Height),
                     };
                 }).ToArray())
                 .Where(frames => frames.Length > 0 && frames[0].Slot != int.MaxValue)

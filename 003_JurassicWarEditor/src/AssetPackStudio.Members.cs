@@ -7,6 +7,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using JurassicWar.Core.Formats;
+using JurassicWar.Core.Graphics;
 using JurassicWar.Core.Maps;
 using Microsoft.Win32;
 using Image = System.Windows.Controls.Image;
@@ -684,5 +685,168 @@ public sealed partial class AssetPackStudio
         encoder.Frames.Add(BitmapFrame.Create(bitmap));
         using var stream = File.Create(Path.Combine(folder, name));
         encoder.Save(stream);
+    }
+    /// <summary>A new independent asset with the source's poses recoloured through the map; the
+    /// source asset's properties are kept, its id and name are new.</summary>
+    private CustomAssetPack.Definition AddRecolouredCopy(RecolourSource source, TribeRecolour map, string name, bool includeHd)
+    {
+        if (_pack.Assets.Count >= 128)
+            throw new InvalidDataException("A pack holds at most 128 assets. Remove one before making a recoloured copy.");
+        var poses = RecolourPoses(source);
+        CustomAssetPack.Definition copy = source.Asset is { } id
+            ? AssetPackDraft.Snapshot(_pack).Assets.Single(a => a.Id == id)
+            : new CustomAssetPack.Definition { Template = source.Template };
+        copy.Id = Guid.NewGuid();
+        copy.Name = name;
+        copy.Independent = true;
+        copy.Frames = poses.Where(p => !p.Loop).Select(p => RecolourFrame(map, p.Frames[0], includeHd)).ToList();
+        copy.Clips = poses.Where(p => p.Loop).Select(p => Fix166Assets.KeepClipSettings(copy, new CustomAssetPack.Clip
+            { Slot = p.Slot, Frames = p.Frames.Select(f => RecolourFrame(map, f, includeHd)).ToList() })).ToList();
+        // Clips need version 2 (3 for scenery or slots from 128), HD art version 8.
+        if (copy.Clips.Count > 0) _pack.Version = Math.Max(_pack.Version, copy.Clips.Any(c => c.Slot >= 128) ? 3 : 2);
+        if (copy.Frames.Any(f => f.Hd is not null) || copy.Clips.Any(c => c.Frames.Any(f => f.Hd is not null))) _pack.Version = Math.Max(_pack.Version, 8);
+        _pack.Assets.Add(copy);
+        Changed();
+        BindAssets();
+        _assets.SelectedItem = copy;
+        return copy;
+    }
+
+    /// <summary>Whether the sprite has an opaque pixel at a point given in sheet (native) coordinates.</summary>
+    private static bool NativeOpaque(byte[] px, TrsSheet.Sprite sp, int nx, int ny)
+    {
+        int x = nx - (sp.Ox - sp.Oxf), y = ny - (sp.Oy - sp.Oyf);
+        return x >= 0 && y >= 0 && x < sp.Width && y < sp.Height && y * sp.Width + x < px.Length && px[y * sp.Width + x] != 0;
+    }
+
+    /// <summary>Writes the snapshot and, when the same pack is still open, makes the written file its source.
+    /// Returns false when edits made during the save remain unsaved.</summary>
+    private async Task<bool> SaveAssetDocumentAsync(string path, CustomAssetPack snapshot, bool replacesSource, string expectedSource,
+        SourceStamp? expectedStamp, Dictionary<Guid, Guid> renewed, int renewedCount, long revision, CustomAssetPack current, CancellationToken token)
+    {
+        _status.Text = "Saving asset pack…";
+        string hash = await Task.Run(() => snapshot.SaveStreamed(path, () =>
+        {
+            token.ThrowIfCancellationRequested();
+            // The source is read back only when this save replaces it and its stamp has moved.
+            if (replacesSource && !SourceStamp.Unchanged(path, expectedSource, expectedStamp))
+                ValidateAssetSourceEdition(path, expectedSource, token);
+        }), token);
+        // Taken after writing, so the next save compares against this file as written.
+        SourceStamp? savedStamp = await Task.Run(() => SourceStamp.Of(path));
+        if (_assetClosed) return true;
+        if (renewed is not null && ReferenceEquals(current, _pack))
+        {
+            Guid? keep = (_produces.SelectedItem as ProductChoice)?.Id;
+            if (keep is { } old && renewed.TryGetValue(old, out Guid replacement)) keep = replacement;
+            RenewIdentity(_pack, renewed, snapshot.Id);
+            bool wasBinding = _binding;
+            try { _binding = true; BindProductionChoices(keep); }
+            finally { _binding = wasBinding; }
+            InitializeAssetHistory();
+        }
+        if (ReferenceEquals(current, _pack))
+        {
+            _path = path;
+            _assetSourceHash = hash;
+            _assetSourceStamp = savedStamp is { } ? savedStamp with { Hash = hash } : null;
+            _protectedSource = null;
+        }
+        // Clean only when the same pack is open and nothing was edited since the snapshot.
+        bool newerEdits = ReferenceEquals(current, _pack) && _guideContentChange == revision;
+        if (newerEdits)
+        {
+            _pack.Name = snapshot.Name; _pack.Author = snapshot.Author; _pack.Description = snapshot.Description;
+            _dirty = false;
+            RetireOwnAssetRecovery();
+            UpdateAssetStudioTitle();
+        }
+        InvalidateSavedVerification();
+        _savedEncodedHash = hash;
+        _savedEncodedRevision = newerEdits ? _guideContentChange : -1;
+        _status.Text = (newerEdits
+                ? $"Saved {_pack.Assets.Count} assets and {_pack.Sounds.Count} sounds to {path}"
+                : "Saved the captured pack. Newer edits remain unsaved.")
+            + (renewedCount > 0 ? $" {renewedCount} asset identities were renewed." : "")
+            + string.Concat(snapshot.GameWarnings(_studioExePath is null ? null : Path.GetDirectoryName(_studioExePath)).Select(w => "\n" + w));
+        UpdateWorkflowSummaries();
+        return newerEdits;
+    }
+
+    /// <summary>Dropped images fill free slots from the selected one; returns the frames that are new.</summary>
+    private int AddArtworkFiles(string[] paths)
+    {
+        var before = Selected?.Frames.Select(f => f.Slot).ToHashSet() ?? new HashSet<int>();
+        ImportFrameFiles(paths);
+        return Selected?.Frames.Count(f => !before.Contains(f.Slot)) ?? 0;
+    }
+
+    /// <summary>A library row for a pack file, or null when it cannot be read as a pack.</summary>
+    private static LibraryEntry? PeekPack(string path, Func<int, string> family, Rgba32[]? palette)
+    {
+        try
+        {
+            var pack = CustomAssetPack.Load(path);
+            var entry = new LibraryEntry(path, pack.Id.ToString(), pack.Name, pack.Author,
+                pack.Assets.Select(a => a.Name).ToArray(), pack.Assets.Select(a => family(a.Template)).Distinct().ToArray(),
+                pack.Sounds.Count, new FileInfo(path).Length, pack.Version);
+            // The thumbnail is the first asset's first frame; index 0 is see-through.
+            var frame = pack.Assets.SelectMany(a => a.Frames.Concat(a.Clips.SelectMany(c => c.Frames)))
+                .FirstOrDefault(f => f.Width > 0 && f.Height > 0 && f.Pixels.Length == f.Width * f.Height);
+            if (palette is null || frame is null) return entry;
+            var bgra = new byte[frame.Pixels.Length * 4];
+            for (int i = 0; i < frame.Pixels.Length; i++)
+                if (frame.Pixels[i] != 0)
+                {
+                    var c = palette[frame.Pixels[i]];
+                    bgra[i * 4] = c.B; bgra[i * 4 + 1] = c.G; bgra[i * 4 + 2] = c.R; bgra[i * 4 + 3] = 255;
+                }
+            var bitmap = BitmapSource.Create(frame.Width, frame.Height, 96, 96, PixelFormats.Bgra32, null, bgra, frame.Width * 4);
+            bitmap.Freeze();
+            return entry with { Thumbnail = bitmap };
+        }
+        catch (Exception exception) when (exception is IOException or InvalidDataException or UnauthorizedAccessException) { return null; }
+    }
+
+    /// <summary>The guide's view of this studio: the creation it follows, a revision of the content its
+    /// steps judge, and whether the saved pack is current and attached.</summary>
+    internal CreationState GuideSnapshot(CreationDefinition guide)
+    {
+        string stamp = $"{_guideContentChange}/{Selected?.Id}/{_dirty}/{_path}/{_guideSaved}/{_guideSavedHash}";
+        if (stamp != _guideCacheStamp) { _guideSnapshots.Clear(); _guideCacheStamp = stamp; }
+        if (!_guideSnapshots.TryGetValue(guide.Id, out var state))
+        {
+            bool packGuide = guide.Id is not ("units" or "buildings" or "wildlife");
+            var selected = Selected is { } s && GuideFamily(guide, s) ? s : _pack.Assets.FirstOrDefault(a => GuideFamily(guide, a));
+            var targets = _pack.Assets.Where(a => GuideFamily(guide, a)).Select(a => new CreationTarget(a.Id.ToString(), a.Name)).ToArray();
+            // The revision covers what the steps review: the pack details, the followed asset and its sounds.
+            string revision = CreationCatalog.Hash(new
+            {
+                _pack.Name, _pack.Author, _pack.Description,
+                Asset = selected is null ? null : new
+                {
+                    selected.Id, selected.Name, selected.Template, selected.Independent, selected.Stats, selected.Produces,
+                    selected.Passive, selected.Cost, selected.ProducedUnitCost, selected.CarriedFood, selected.DamageDealt, selected.DamageReceived,
+                    Frames = selected.Frames.Select(f => new { f.Slot, f.Ticks, f.Width, f.Height, f.X, f.Y, f.FlippedX, f.FlippedY, Pixels = PayloadFingerprint(f.Pixels) }).ToArray(),
+                    Clips = selected.Clips.Select(c => new { c.Slot, Frames = c.Frames.Select(f => new { f.Ticks, f.X, f.Y, Pixels = PayloadFingerprint(f.Pixels) }).ToArray() }).ToArray(),
+                },
+                Sounds = _pack.Sounds.Where(sound => packGuide || sound.Asset == selected?.Id)
+                    .Select(sound => new { sound.Asset, sound.Resource, sound.Name, sound.Rate, sound.IntervalSeconds, sound.VolumePercent, Samples = PayloadFingerprint(sound.Samples) }).ToArray(),
+            });
+            var ready = new Dictionary<string, bool> { ["save"] = _path is not null && !_dirty && _guideSaved };
+            string status = _path is null ? "Not saved yet." : _dirty ? "Unsaved changes." : _guideSaved ? "Saved." : "Saved file not verified.";
+            state = new CreationState(selected?.Id.ToString() ?? "", revision, selected?.Name ?? "No creation selected",
+                status, ready, null, targets, Selected?.Id.ToString() ?? "", _path is not null && !_dirty && !_guideSaved ? _guideSavedProblem ?? "" : "");
+            _guideSnapshots[guide.Id] = state;
+        }
+        // Save stays unready while polling runs; attach needs a ready save and the owner's confirmation.
+        var flags = new Dictionary<string, bool>(state.Ready);
+        flags["save"] = state.Ready.GetValueOrDefault("save") && !GuidePollingPending;
+        flags["attach"] = flags["save"] && (GuideAttached?.Invoke(_pack, _path, _guideSavedHash) ?? false);
+        return state with
+        {
+            Ready = flags,
+            Problem = GuidePollingPending || _verificationPending ? "Checking the saved asset pack…" : state.Problem,
+        };
     }
 }
