@@ -533,6 +533,32 @@ internal sealed class SpellAnimationWindow : Window
     // Emergency state recovery
     internal bool EmergencyRecoveryIncomplete { get; private set; }
 
+    /// <summary>Writes the unsaved animation as a pack in the recovery folder, with no dialog and no
+    /// destination checks; returns its path, or null when there are no frames to keep.</summary>
+    internal string? EmergencyRecoverySave(string folder)
+    {
+        EmergencyRecoveryIncomplete = false;
+        // A field that fails to apply is left out; the frames already made are still kept.
+        try { ApplyFields(); } catch (InvalidDataException) { EmergencyRecoveryIncomplete = true; }
+        if (_data.Count is < 1 or > 32) return null;
+        string name = _name.Text.Trim();
+        var asset = new CustomAssets.Definition
+        {
+            Template = JurassicWar.Core.Maps.SpellAnimationCatalog.Template(_bit),
+            Name = name.Length is >= 1 and <= 80 ? name : _spell
+        };
+        if (_data.Count == 1) asset.Frames.Add(Clone(_data[0]));
+        else asset.Clips.Add(new CustomAssets.Clip { Slot = 0, Frames = _data.Select(Clone).ToList() });
+        var pack = new CustomAssets { Version = 5, Name = asset.Name };
+        pack.Assets.Add(asset);
+        Directory.CreateDirectory(folder);
+        // One recovery file per window; closing the window deletes it.
+        _recoveryPath ??= Path.Combine(folder, string.Concat(_spell.Where(c => !Path.GetInvalidFileNameChars().Contains(c)))
+            + $" recovery {DateTime.Now:yyyyMMdd-HHmmss}.jwassets");
+        pack.Save(_recoveryPath);
+        return _recoveryPath;
+    }
+
     private void DeleteRecoveryCopy()
     {
         if (_recoveryPath is null) return;
