@@ -115,4 +115,30 @@ public class EditorTests
         Assert.StartsWith("Spawn Brachiosaurus for Wildlife at 10, 12", EventWorkflowModel.ActionSummary(trigger.Events[0]));
         Assert.Equal(2, EventWorkflowModel.Template(1, 2, 10, 12, 4, 4, 9).Events[0].SpawnOwner);
     }
+
+    [Fact]
+    public void AssetPackSourceChecksSavedPackAndRefusesDamagedBytes()
+    {
+        var pack = new JurassicWar.Core.Maps.CustomAssetPack { Name = "Check" };
+        var bytes = pack.Encode();
+        var decoded = AssetPackSource.Decode(bytes);
+        Assert.NotNull(decoded);
+        Assert.Null(AssetPackSource.Validate(decoded));
+        Assert.Equal(pack.EncodedSha256(), AssetPackSource.CanonicalHash(decoded!));
+        Assert.Equal(Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes)), AssetPackSource.Identity(bytes));
+        bytes[^1] ^= 1;
+        Assert.Null(AssetPackSource.Decode(bytes));
+        // A folder without exactly one pack gives no bytes, which decode to nothing.
+        Assert.Null(AssetPackSource.Decode(AssetPackSource.CompleteFiles(TempFolder())));
+    }
+
+    [Fact]
+    public void AssetSoundToolsTrimThenNormaliseAroundSilence()
+    {
+        byte[] pcm = [128, 129, 168, 88, 130, 128];
+        var trimmed = AssetSoundTools.TrimSilence(pcm, 2);
+        Assert.Equal(new byte[] { 168, 88 }, trimmed);
+        Assert.Equal(new byte[] { 255, 1 }, AssetSoundTools.Normalise(trimmed, 100));
+        Assert.Equal(new byte[] { 128 }, AssetSoundTools.TrimSilence([127, 128, 129], 2));
+    }
 }
