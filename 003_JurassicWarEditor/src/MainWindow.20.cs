@@ -32,14 +32,14 @@ public partial class MainWindow
     private sealed record FullMapSnapshot(byte[] SI, byte[] GI, byte[] OB, byte[] OI, byte[] OM, byte[] BI, byte[] EV, byte[] BG, byte[] MO, string Metadata, string Project);
     private sealed partial record NamedCheckpoint(string Name, DateTime Created, FullMapSnapshot Snapshot);
     private FoodRow ccm(int t) {
-        FoodRow row = new FoodRow { Tribe = t, AuthoredName = _customMapInfo?.TribeRules?.FirstOrDefault(rule => rule.Slot == t)?.Name };
         // A unit counts only if both tribe fields equal t, its HP is positive, and it passes both
         // payload bit tests. Payload must hold at least 88 bytes, or the indexing throws.
-        row.Starts = _currentUnitEntries.Count(u => u.Tribe == t && u.TribeO == t && u.HPa > 0 && (u.Payload[87] & 1) == 0 && (u.Payload[39] & 0xF0) != 0x60);
+        FoodRow row = new FoodRow { Tribe = t, AuthoredName = _customMapInfo?.TribeRules?.FirstOrDefault(rule => rule.Slot == t)?.Name,
+            Starts = _currentUnitEntries.Count(u => u.Tribe == t && u.TribeO == t && u.HPa > 0 && (u.Payload[87] & 1) == 0 && (u.Payload[39] & 0xF0) != 0x60) };
         row.Food = WorldRules.StartingFood(_currentMap, t, _customMapInfo?.TribeRules).ToString();
         return row;
     }
-    private void ccn() {
+    private void LayoutViewOverlay166() {
         // The viewport size is NaN before layout, and a negative Width throws. Both are forced to
         // a finite non-negative value so the overlays never fall back to auto size.
         double width = double.IsNaN(MapScroll.ViewportWidth) ? 0 : Math.Max(0, MapScroll.ViewportWidth);
@@ -48,10 +48,10 @@ public partial class MainWindow
     }
     private bool ccy(Window child) => !ReferenceEquals(child, _minimapWindow);
     /// <summary>
-    /// This check needs archives 01, 09 and 13. cdl instead needs the executable plus 01 and 09.
+    /// This check needs archives 01, 09 and 13. HasRequiredGameAssets instead needs the executable plus 01 and 09.
     /// </summary>
-    internal static bool cdb(string? p) => p is not null && File.Exists(Path.Combine(p, "_PWAR01.TRC")) && File.Exists(Path.Combine(p, "_PWAR09.TRC")) && File.Exists(Path.Combine(p, "_PWAR13.TRC"));
-    private string[] cdc(int index) {
+    internal static bool IsGameDataFolder(string? p) => p is not null && File.Exists(Path.Combine(p, "_PWAR01.TRC")) && File.Exists(Path.Combine(p, "_PWAR09.TRC")) && File.Exists(Path.Combine(p, "_PWAR13.TRC"));
+    private string[] SourceMapNames(int index) {
         // The index must be 0 to 2, and _gameDataDirectory must already be set.
         string[] archives = ["_PWAR08.TRC", "_PWAR10.TRC", "_PWAR13.TRC"];
         var bytes = File.ReadAllBytes(Path.Combine(_gameDataDirectory!, archives[index]));
@@ -65,12 +65,12 @@ public partial class MainWindow
     /// Unlike cdj, this also returns the fallback when the value overflows Int32 or isn't numeric.
     /// </summary>
     internal static int cdk(BitmapMetadata? m, string path, int fallback) { try { object? value = m?.GetQuery(path); return value is null ? fallback : Convert.ToInt32(value, CultureInfo.InvariantCulture); } catch (Exception ex) when (ex is NotSupportedException or ArgumentException or InvalidOperationException or InvalidCastException or OverflowException or FormatException or System.Runtime.InteropServices.COMException) { return fallback; } }
-    internal static bool cdl(string? folder) => folder is not null && File.Exists(Path.Combine(folder, "PWAR.EXE")) && File.Exists(Path.Combine(folder, "_PWAR01.TRC")) && File.Exists(Path.Combine(folder, "_PWAR09.TRC"));
+    internal static bool HasRequiredGameAssets(string? folder) => folder is not null && File.Exists(Path.Combine(folder, "PWAR.EXE")) && File.Exists(Path.Combine(folder, "_PWAR01.TRC")) && File.Exists(Path.Combine(folder, "_PWAR09.TRC"));
     /// <summary>
     /// Only top-level files are summed. The result is 0 when the folder is missing or an
     /// IOException occurs.
     /// </summary>
-    internal static long cdt(string? folder) { try { return Directory.Exists(folder) ? new DirectoryInfo(folder).EnumerateFiles().Sum(f => f.Length) : 0; } catch (IOException) { return 0; } }
+    internal static long SettingsRootBytes(string? folder) { try { return Directory.Exists(folder) ? new DirectoryInfo(folder).EnumerateFiles().Sum(f => f.Length) : 0; } catch (IOException) { return 0; } }
     private void cdx(object a, RoutedEventArgs b) { if (_scatterToggle166?.IsChecked == true) _scatterToggle166.IsChecked = false; }
     private void cdy(object a, RoutedEventArgs b) { if (_scatterToggle166?.IsChecked == true) _scatterToggle166.IsChecked = false; }
     private void cej(object a, EventArgs b) => (PresentationSource.FromVisual(this) as HwndSource)?.AddHook(SessionEndHook);
@@ -78,7 +78,7 @@ public partial class MainWindow
     private bool ceu(TribeStart s) => s.Tribe == _startTribe.SelectedIndex;
     private bool cev(TribeStart s) => s.Tribe == _startTribe.SelectedIndex;
     private bool cew(CustomMapFile.CameraStart c) => c.Tribe == _startTribe.SelectedIndex;
-    private void cgr(string id, ToggleButton mode, ToggleButton tool) {
+    private void RegisterHotkeyTool166(string id, ToggleButton mode, ToggleButton tool) {
         if (tool is null || mode is null) return;
         _hotkeyButtons166[id] = (tool, tool.ToolTip as string ?? "");
         // The mode is clicked before the tool, and only buttons not yet checked are clicked.

@@ -20,8 +20,13 @@ namespace JurassicWar.Editor;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class agd
+    // The fairness report window (OpenFairness166): its table, summary and owner.
+    private sealed partial class FairnessReport
     {
+        public MainWindow owner;
+        public Grid grid;
+        public TextBlock summary;
+
         internal void Refresh()
         {
             // Everything is cleared first, so a refresh never stacks a second table over the old
@@ -29,7 +34,7 @@ public partial class MainWindow : Window
             grid.Children.Clear();
             grid.RowDefinitions.Clear();
             grid.ColumnDefinitions.Clear();
-            var report = isn.ComputeFairness166();
+            var report = owner.ComputeFairness166();
             // A null report and an empty one both show this message and leave the grid empty.
             if (report == null || report.Rows.Count == 0)
             {
@@ -103,13 +108,13 @@ public partial class MainWindow : Window
 
         internal void OnToggle(object a, RoutedEventArgs b)
         {
-            isn.SetFairnessVisible166(!isn._fairnessVisible166);
+            owner.SetFairnessVisible166(!owner._fairnessVisible166);
         }
 
         internal void OnClosed(object a, EventArgs b)
         {
             // The owner drops its reference once the window has closed.
-            isn._fairnessWindow166 = null;
+            owner._fairnessWindow166 = null;
         }
     }
 
@@ -277,7 +282,7 @@ public partial class MainWindow : Window
                         owner._editMode = true;
                         try
                         {
-                            if (!owner.PlaceAssetAtTile(new AssetSelectionItem(AssetKind.Item, to, -1), x, y))
+                            if (!owner.PlaceAssetAtTile(new AssetSelectionItem(AssetKind.Item, to, -1, 0, 0), x, y))
                             {
                                 throw new InvalidOperationException("The item could not be placed.");
                             }
@@ -347,7 +352,7 @@ public partial class MainWindow : Window
                                 // the group stays where it is, whatever the
                                 // other kind of group would have refused
                                 owner._groundRuleDecided167 = true;
-                                laid = owner.PlaceAssetAtTile(new AssetSelectionItem(kind.Value, to, groupOwner), position.X, position.Y);
+                                laid = owner.PlaceAssetAtTile(new AssetSelectionItem(kind.Value, to, groupOwner, 0, 0), position.X, position.Y);
                             }
                             finally
                             {
@@ -402,7 +407,7 @@ public partial class MainWindow : Window
                             try
                             {
                                 owner._editMode = true;
-                                if (!owner.PlaceAssetAtTile(new AssetSelectionItem(kind.Value, to, groupOwner), position.X, position.Y))
+                                if (!owner.PlaceAssetAtTile(new AssetSelectionItem(kind.Value, to, groupOwner, 0, 0), position.X, position.Y))
                                 {
                                     throw new InvalidOperationException("The new type could not be placed (no template or no free slot).");
                                 }
@@ -469,7 +474,7 @@ public partial class MainWindow : Window
             var w = What();
             var scope = Scope();
             var values = owner.FindValues166(w, scope);
-            cah(fromBox, values.Select(p => (p.Key, $"{owner.ReplaceValueName166(w, p.Key)} · {p.Value} on the map")));
+            FillChoices(fromBox, values.Select(p => (p.Key, $"{owner.ReplaceValueName166(w, p.Key)} · {p.Value} on the map")));
         }
 
         internal void FillTo()
@@ -478,7 +483,7 @@ public partial class MainWindow : Window
             // With no from chosen, the value reads as 0.
             int from = fromBox.SelectedItem is ComboBoxItem { Tag: int tag } ? tag : 0;
             // The found value is left out of the targets, so nothing is replaced by itself.
-            cah(toBox, owner.ReplaceTargets166(w, from).Where(v => v != from).Select(v => (v, owner.ReplaceValueName166(w, v))));
+            FillChoices(toBox, owner.ReplaceTargets166(w, from).Where(v => v != from).Select(v => (v, owner.ReplaceValueName166(w, v))));
         }
 
         internal void OnScopeChanged(object? a, SelectionChangedEventArgs b)
