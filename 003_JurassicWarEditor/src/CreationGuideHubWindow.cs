@@ -62,7 +62,12 @@ internal sealed class CreationGuideHubWindow : Window
     }
 
     /// <summary>Recounts each guide's finished steps for the creation it currently works on.</summary>
-    internal void RefreshProgress() => _batch(() =>
+    internal void RefreshProgress() => RefreshProgressBatch(polling: false);
+
+    /// <summary>The timer's recount: the batch callback is told it came from polling.</summary>
+    internal void RefreshPolledProgress() => RefreshProgressBatch(polling: true);
+
+    void RefreshProgressBatch(bool polling) => _batch(() =>
     {
         foreach (var guide in CreationCatalog.All)
         {
@@ -72,5 +77,5 @@ internal sealed class CreationGuideHubWindow : Window
             _progress[guide.Id].Text = $"{done} of {guide.Steps.Length} steps complete";
         }
         _progress["campaign"].Text = "Opens the campaign studio's guide";
-    }, false);
+    }, polling);
 }

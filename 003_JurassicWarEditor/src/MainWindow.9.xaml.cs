@@ -233,9 +233,10 @@ public partial class MainWindow : Window
             }
             // A window opened during the awaited prompts also blocks the close.
             if (OwnedWindows.Cast<Window>().Any(child => child != _minimapWindow)) return;
-            // Let pending recovery writes finish before the final check.
-            await _mapRecoveryTask;
-            await _campaignRecoveryTask;
+            // Let pending recovery writes finish before the final check (neither task exists
+            // before the first timed write).
+            await (_mapRecoveryTask ?? Task.CompletedTask);
+            await (_campaignRecoveryTask ?? Task.CompletedTask);
             // Everything is checked again after the awaits. The campaign revision, the map
             // fingerprint and the document generation must all match what was captured after the
             // final replacement answer. The generation catches a document that was replaced by one

@@ -437,6 +437,10 @@ public partial class MainWindow : System.Windows.Window
         RegisterName(nameof(MainMenu), MainMenu);
         RegisterName(nameof(InspectorDraftState), InspectorDraftState);
         RegisterName(nameof(SelectionContextText), SelectionContextText);
+        // The guided tour's steps name the controls they highlight.
+        foreach (var (name, target) in new (string, FrameworkElement)[] { (nameof(DocumentHeader), DocumentHeader), (nameof(MapEditingToolbar), MapEditingToolbar),
+            (nameof(AssetSidebar), AssetSidebar), (nameof(MapViewportBorder), MapViewportBorder), (nameof(InspectorSidebar), InspectorSidebar), (nameof(StudioStatus), StudioStatus) })
+            RegisterName(name, target);
 
         HeaderWorldSetupButton.Click += WorldSetup_Click;
         HeaderNewMapButton.Click += NewCustomMap_Click;
