@@ -308,7 +308,7 @@ public sealed partial class AssetPackStudio
         var count = 0;
         void Export(CustomAssetPack.Frame frame, string label, int tick)
         {
-            var bgra = Rgba32ToBgra(frame.Rgba);
+            var bgra = BgraOf(frame.Rgba);
             if (asset.HdArt is { } hd)
             {
                 var hdName = Normalised($"{label}.png");

@@ -665,13 +665,6 @@ public sealed partial class AssetPackStudio
     // The demo copies show the magenta team shades in a player's colour: the first player's blue.
     private readonly JurassicWar.Core.Graphics.Rgba32 _playerPreviewTeam = new(0, 96, 255, 255);
 
-    private static byte[] Rgba32ToBgra(byte[] rgba)
-    {
-        var bgra = rgba.ToArray();
-        for (int i = 0; i + 3 < bgra.Length; i += 4) (bgra[i], bgra[i + 2]) = (bgra[i + 2], bgra[i]);
-        return bgra;
-    }
-
     /// <summary>
     /// Writes one exported picture as a PNG in the folder. The origin (where the frame's anchor
     /// lies in the picture) is carried by offsets.json, which the export writes beside; WPF's PNG

@@ -29,7 +29,8 @@ public sealed class DocumentsTests : IDisposable
         CustomMapFile file = FromMap(Map(), "Round");
         TriggerBox target = new() { Name = "Target", Enabled = false };
         file.Info.Triggers = [target, new() { Name = "Switch", Activation = "GameStart", TargetEntity = 1,
-            Events = [new() { Kind = "EventSwitch", TargetEvent = target.Id }, new() { Kind = "Message", Text = "Hi {1}", Seconds = 6 }] }];
+            Events = [new() { Kind = "EventSwitch", TargetEvent = target.Id }, new() { Kind = "Message", Text = "Hi {1}", Seconds = 6 },
+            new() { Kind = "Spawn", SpawnClass = 9, SpawnOwner = 8, X = 3, Y = 2 }] }];
         file.Info.Counters = [new() { Name = "Eggs", Start = 3, Show = true }];
         file.Save(Path("a.jwmap"));
 
@@ -41,6 +42,7 @@ public sealed class DocumentsTests : IDisposable
         Assert.Equal(["Target", "Switch"], loaded.Info.Triggers!.Select(t => t.Name));
         TriggerBox row = loaded.Info.Triggers![1];
         Assert.Equal((1, target.Id, 6, false), (row.TargetEntity, row.Events[0].TargetEvent, row.Events[1].Seconds, loaded.Info.Triggers[0].Enabled));
+        Assert.Equal(("Spawn", 9, 8, 3, 2), (row.Events[2].Kind, row.Events[2].SpawnClass, row.Events[2].SpawnOwner, row.Events[2].X, row.Events[2].Y));
         Assert.Equal(("Eggs", 3L, true), (loaded.Info.Counters![0].Name, loaded.Info.Counters[0].Start, loaded.Info.Counters[0].Show));
         Assert.Equal(file.LastSavedSha256, loaded.LoadedSourceSha256);
     }
@@ -165,6 +167,26 @@ public sealed class DocumentsTests : IDisposable
             new() { Name = "Waker", Activation = "GameStart", Events = [new() { Kind = "EventSwitch", TargetEvent = Guid.NewGuid() }] }];
         Assert.Contains(Fix166Events.Lint(file), w => w.StartsWith("Scripted event 1 \"Sleeper\"") && w.Contains("never fires"));
         Assert.Single(file.EventSaveProblems<object>(null));
+    }
+
+    [Fact]
+    public void PlaytestMissionIsWrittenForAMapWithALivingTribeUnit()
+    {
+        // As the playtest window does: the prepared map and a one-mission campaign go into the snapshot
+        // folder, the player being a tribe with a living unit (none means the test is refused).
+        FromMap(Map(), "Test").Save(Path("Working map.jwmap"));
+        CustomCampaignFile.Mission mission = new() { Name = "Test", SourcePath = Path("Working map.jwmap"), Objective = "Survive", SurvivalSeconds = 86400, Difficulty = 2 };
+        CustomMapFile prepared = CustomCampaignFile.PrepareMissionMap(mission);
+        mission.PlayerTribe = Assert.Single(MapPlayability.LivingTribes(prepared.ToMap()));
+        prepared.Save(Path("Playable map.jwmap"));
+        mission.SourcePath = Path("Playable map.jwmap");
+        new CustomCampaignFile { Name = "Editor playtest", Missions = [mission] }.Save(Path("Test.jwcampaign"), CancellationToken.None);
+        CustomCampaignFile.Mission loaded = CustomCampaignFile.Load(Path("Test.jwcampaign"), false).Missions.Single();
+        Assert.Equal((2, 2, "Test"), (loaded.PlayerTribe, loaded.Difficulty, Load(System.IO.Path.Combine(_dir, loaded.Map)).Info.Name));
+        PwarMap dead = Map();
+        dead.OB[106] = 0;
+        Assert.Empty(MapPlayability.LivingTribes(dead));
+        Assert.Empty(MapPlayability.LivingTribes(Map(entityClass: 14)));
     }
 
     // Map() plus slot 2: a living Barracks (27) owned and controlled by tribe 3 at tile (2, 1).

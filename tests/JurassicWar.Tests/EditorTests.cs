@@ -1,3 +1,4 @@
+using JurassicWar.Core.Maps;
 using JurassicWar.Editor;
 using JurassicWar.Editor.Combat;
 using JurassicWar.Editor.Localization;
@@ -117,9 +118,32 @@ public class EditorTests
     }
 
     [Fact]
+    public void EventRowsNameALivingTargetAndFlagOneThatIsGone()
+    {
+        // OB slot 1 on the entity list: a living Elf. Lint has no check for a gone target; the rows
+        // report it through the editor's live-slot lookup, as MainWindow.EventEntityName binds it.
+        byte[] gi = new byte[194], ob = new byte[192];
+        gi[190] = 96; ob[96] = 5; ob[106] = 40;
+        var trigger = new CustomMapFile.TriggerBox { Name = "Ambush", Activation = "UnitKilled", TargetEntity = 1,
+            Events = [new() { Kind = "Message", Text = "Run!" }, new() { Kind = "Spawn", SpawnClass = 9, SpawnOwner = 8, X = 3, Y = 2 }] };
+        EventWorkflowModel.EntityName = slot => CustomMapFile.IsLivingTarget(gi, ob, slot, CustomMapFile.EntityTarget.Event) ? "Elf" : null;
+        try
+        {
+            Assert.Equal(["Ambush", "UnitKilled", "Elf dies", "", "Message Run! Show “Run!”", "Spawn  Spawn Velociraptor for Wildlife at 3, 2"],
+                EventWorkflowModel.DisplayedText(trigger).Split('\n'));
+            ob[106] = 0;
+            Assert.Equal("[Missing target, slot 1: pick it again] dies", EventWorkflowModel.ConditionSummary(trigger));
+            // Deleting the entity clears the reference and names the event that needs a new target.
+            Assert.Equal(["Ambush"], Fix166Events.ClearTargetReferences(new() { Triggers = [trigger] }, 1, 0, 0));
+            Assert.Equal("[Target was deleted: pick it again] dies", EventWorkflowModel.ConditionSummary(trigger));
+        }
+        finally { EventWorkflowModel.EntityName = null; }
+    }
+
+    [Fact]
     public void AssetPackSourceChecksSavedPackAndRefusesDamagedBytes()
     {
-        var pack = new JurassicWar.Core.Maps.CustomAssetPack { Name = "Check" };
+        var pack = new CustomAssetPack { Name = "Check" };
         var bytes = pack.Encode();
         var decoded = AssetPackSource.Decode(bytes);
         Assert.NotNull(decoded);

@@ -1,5 +1,3 @@
-using System.Diagnostics;
-
 namespace JurassicWar.Core.Maps;
 
 /// <summary>
@@ -38,7 +36,7 @@ public static class AssetAudioImporter
         arguments.AddRange(["-c:a", wav ? "pcm_s16le" : "pcm_u8", "-f", "wav", output]);
         try
         {
-            await Run(ffmpeg, arguments, token);
+            await CampaignVideoImporter.Run(ffmpeg, arguments, token, null, "audio converter", "sound");
             byte[] bytes = await File.ReadAllBytesAsync(output, token);
             if (AssetWave.Problem(bytes) is { } problem)
                 throw new InvalidDataException("The sound could not be used: " + problem + (TrimToLimit ? "" : " Turn on trimming or shorten it."));
@@ -48,29 +46,5 @@ public static class AssetAudioImporter
             return sound;
         }
         finally { try { File.Delete(output); } catch (Exception e) when (e is IOException or UnauthorizedAccessException) { } }
-    }
-
-    private static async Task Run(string exe, IEnumerable<string> arguments, CancellationToken token)
-    {
-        var info = new ProcessStartInfo(exe) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true, RedirectStandardOutput = true };
-        foreach (var argument in arguments) info.ArgumentList.Add(argument);
-        using var process = new Process { StartInfo = info };
-        if (!process.Start()) throw new IOException("The audio converter could not start.");
-        // Both pipes are drained so the converter never blocks on a full buffer.
-        var errors = process.StandardError.ReadToEndAsync();
-        var output = process.StandardOutput.ReadToEndAsync();
-        try { await process.WaitForExitAsync(token); }
-        catch (OperationCanceledException)
-        {
-            try { if (!process.HasExited) process.Kill(true); } catch (InvalidOperationException) { }
-            throw;
-        }
-        string log = await errors;
-        await output;
-        if (process.ExitCode != 0)
-        {
-            string last = log.Split('\n').Select(l => l.Trim()).LastOrDefault(l => l.Length > 0) ?? "";
-            throw new InvalidDataException("The sound could not be converted. " + last);
-        }
     }
 }

@@ -86,8 +86,7 @@ public static class AssetPackDependencies
     public static bool FileMatches(string path, string sha)
     {
         if (string.IsNullOrEmpty(sha) || !File.Exists(path)) return false;
-        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
-        return Convert.ToHexString(SHA256.HashData(stream)).Equals(sha, StringComparison.OrdinalIgnoreCase);
+        return CampaignVideoImporter.Sha(path).Equals(sha, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>Copies a pack only when its bytes match the hash and decode, and checks the copy.</summary>

@@ -284,14 +284,14 @@ public static class CampaignVideoImporter
         catch (System.ComponentModel.Win32Exception) { }
     }
 
-    private static async Task Run(string exe, IEnumerable<string> args, CancellationToken token,
-        Action<double>? position = null)
+    internal static async Task Run(string exe, IEnumerable<string> args, CancellationToken token,
+        Action<double>? position = null, string converter = "video converter", string what = "video")
     {
         var info = new ProcessStartInfo(exe) { UseShellExecute = false, CreateNoWindow = true,
             RedirectStandardError = true, RedirectStandardOutput = true };
         foreach (var argument in args) info.ArgumentList.Add(argument);
         using var process = new Process { StartInfo = info };
-        if (!process.Start()) throw new IOException("The video converter could not start.");
+        if (!process.Start()) throw new IOException($"The {converter} could not start.");
         // The pipe reads cannot observe the cancellation token, so after a cancel the wait for
         // them is bounded.
         var errors = process.StandardError.ReadToEndAsync();
@@ -313,7 +313,7 @@ public static class CampaignVideoImporter
         {
             // The last non-empty log line is used as the error detail.
             var last = log.Split('\n').Select(l => l.Trim()).LastOrDefault(l => l.Length > 0) ?? "";
-            throw new InvalidDataException("The video could not be converted. " + last);
+            throw new InvalidDataException($"The {what} could not be converted. " + last);
         }
     }
 

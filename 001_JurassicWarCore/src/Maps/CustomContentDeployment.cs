@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using System.Security.Cryptography;
 using JurassicWar.Core.Formats;
 
 namespace JurassicWar.Core.Maps;
@@ -44,7 +43,7 @@ public static class CustomContentDeployment
         {
             if (string.IsNullOrEmpty(mission.SourcePath) || !File.Exists(mission.SourcePath))
                 throw new FileNotFoundException($"A mission's map is missing: {mission.SourcePath}", mission.SourcePath);
-            string sha = string.IsNullOrEmpty(mission.MapSha256) ? Sha(mission.SourcePath) : mission.MapSha256;
+            string sha = string.IsNullOrEmpty(mission.MapSha256) ? CampaignVideoImporter.Sha(mission.SourcePath) : mission.MapSha256;
             if (seen.Add(sha)) parts.Add(new Part(mission.SourcePath, Path.Combine("Maps", sha.ToLowerInvariant() + ".jwmap"), sha));
             Packs((CustomMapFile.Load(mission.SourcePath).Info.AssetPacks ?? []).Append(mission.SoundPack));
         }
@@ -65,12 +64,6 @@ public static class CustomContentDeployment
             if (sha.Equals(video.ClassicSha256, StringComparison.OrdinalIgnoreCase) && File.Exists(video.ClassicSourcePath)) return video.ClassicSourcePath;
         }
         return null;
-    }
-
-    private static string Sha(string path)
-    {
-        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
-        return Convert.ToHexString(SHA256.HashData(stream));
     }
 
     /// <summary>The bytes the game downloads for a co-op partner: the document, its maps and its packs.</summary>
@@ -118,7 +111,7 @@ public static class CustomContentDeployment
     public static string FindInstallConflict(string source, string gameFolder)
     {
         string target = Path.Combine(Root(source, gameFolder), Path.GetFileName(source));
-        return File.Exists(target) && !Sha(target).Equals(Sha(source), StringComparison.OrdinalIgnoreCase) ? target : null;
+        return File.Exists(target) && !CampaignVideoImporter.Sha(target).Equals(CampaignVideoImporter.Sha(source), StringComparison.OrdinalIgnoreCase) ? target : null;
     }
 
     /// <summary>
