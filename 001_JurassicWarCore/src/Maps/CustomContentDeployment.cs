@@ -7,7 +7,8 @@ namespace JurassicWar.Core.Maps;
 /// Installs a map or campaign with everything it needs into the game's CustomContent folder, or
 /// packs the same files into a shareable ZIP. A map goes to Maps\&lt;name&gt;.jwmap with its packs in
 /// Maps\Assets\&lt;sha256&gt;.jwassets; a campaign gets its own folder under Campaigns, holding the
-/// campaign, Maps\&lt;sha256&gt;.jwmap (its packaged maps), Assets\ and Videos\.
+/// campaign, Maps\&lt;sha256&gt;.jwmap (its packaged maps), Assets\ and Videos\. The pictures of either go to
+/// Pictures\&lt;sha256&gt;.bmp beside the document, where Fix166Events.FindPicture looks.
 /// </summary>
 public static class CustomContentDeployment
 {
@@ -32,6 +33,10 @@ public static class CustomContentDeployment
                 if (pack is not null && !string.IsNullOrEmpty(pack.Sha256) && seen.Add(pack.Sha256))
                     parts.Add(new Part(pack.SourcePath, Path.Combine("Assets", pack.Sha256.ToLowerInvariant() + ".jwassets"), pack.Sha256));
         }
+        var (pictures, folders) = PictureSources(full);
+        foreach (string sha in pictures)
+            if (Fix166Events.FindPicture(sha, folders) is { } picture)
+                parts.Add(new Part(picture, Path.Combine(Fix166Events.PicturesFolder, sha + ".bmp"), sha));
         if (!IsCampaign(full))
         {
             Packs(CustomMapFile.Load(full).Info.AssetPacks ?? []);
@@ -83,6 +88,13 @@ public static class CustomContentDeployment
     public static int MissingPictures(string document)
     {
         if (!Fix167Data.CampaignPictures || !Fix166Events.Formats166) return 0;
+        var (pictures, folders) = PictureSources(document);
+        return pictures.Count(sha => Fix166Events.FindPicture(sha, folders) is null);
+    }
+
+    /// <summary>The pictures a saved map or campaign names, each once, and the folders it is delivered from.</summary>
+    public static (List<string> Pictures, List<string> Folders) PictureSources(string document)
+    {
         string full = Path.GetFullPath(document);
         var pictures = new List<string>();
         var folders = new List<string>();
@@ -104,7 +116,7 @@ public static class CustomContentDeployment
                 folders.AddRange(Fix167Data.PictureFolders(Path.GetDirectoryName(Path.GetFullPath(mission.SourcePath))));
             }
         }
-        return pictures.Distinct(StringComparer.OrdinalIgnoreCase).Count(sha => Fix166Events.FindPicture(sha, folders) is null);
+        return ([.. pictures.Distinct(StringComparer.OrdinalIgnoreCase)], folders);
     }
 
     /// <summary>The installed document a different one of the same name would replace, or null.</summary>

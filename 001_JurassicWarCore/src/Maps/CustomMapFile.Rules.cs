@@ -29,9 +29,10 @@ public sealed partial class CustomMapFile
     /// <summary>The format the document is saved in: its version, raised to the newest format it uses.</summary>
     public int SavedFormat() => Math.Max(Info.Version, NeededFormat(Info));
 
+    // Any scripted event needs format 4, the first that has them (RulesFor).
     private static int NeededFormat(Manifest info) =>
         UsesFormat16(info) ? 16 : UsesFormat15(info) ? 15 : UsesFormat14(info) ? 14 : UsesFormat13(info) ? 13
-        : UsesFormat12(info) ? 12 : UsesFormat11(info) ? 11 : 1;
+        : UsesFormat12(info) ? 12 : UsesFormat11(info) ? 11 : Rows(info).Any() ? 4 : 1;
 
     // Format 11 (1.12.140) brought alliances, more events and actions, cinematics and the
     // conditions and actions listed after the original ones.

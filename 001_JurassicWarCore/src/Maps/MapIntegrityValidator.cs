@@ -53,6 +53,8 @@ public static class MapIntegrityValidator
         List<Issue> issues = [];
         int ownership = 0;
         HashSet<int> live = CustomMapFile.LiveEntitySlots(map.GI, map.OB);
+        Dictionary<MapPoint, int> ground = [];
+        HashSet<(int, int)> overlaps = [];
         foreach (int slot in live.Order())
         {
             int o = slot * SlotBytes;
@@ -71,6 +73,37 @@ public static class MapIntegrityValidator
                 issues.Add(new(Severity.Error, area, problem));
                 ownership++;
             }
+            // Ground entities (as MapFix166.OccupiedCells counts them) may not share a cell.
+            if (id == 11 || map.OB[o + 10] == 0 || (map.OB[o + 87] & 1) != 0 || (map.OB[o + 39] & 0xF0) == 0x60) continue;
+            foreach (MapPoint cell in MapStartLocations.Footprint(id, MapStartLocations.Position(map, o)))
+                if (!ground.TryAdd(cell, slot) && overlaps.Add((ground[cell], slot)))
+                    issues.Add(new(Severity.Warning, "OB", $"Ground entities in slots {ground[cell]} and {slot} overlap at tile {cell.X},{cell.Y}."));
+        }
+        // The item chain: from the head at GI 206, each record's next link (+12) names another
+        // 16-byte record of OI not yet on the chain. A broken link loses the items after it; an
+        // unknown item (byte 0, 1-30) or one off the map (bytes 1-2) is a warning, as the map draws it.
+        HashSet<int> chain = [];
+        int at = map.GI.Length < 214 ? 0 : BitConverter.ToInt32(map.GI, 206), from = 0;
+        while (at != 0)
+        {
+            string link = from == 0 ? "GI" : $"OI slot {from / ItemBytes}";
+            if (at < ItemBytes || at % ItemBytes != 0 || at > map.OI.Length - ItemBytes)
+            {
+                issues.Add(new(Severity.Error, link, $"The item chain links to {at}, outside OI."));
+                break;
+            }
+            if (!chain.Add(at))
+            {
+                issues.Add(new(Severity.Error, link, $"The item chain loops back to OI slot {at / ItemBytes}."));
+                break;
+            }
+            string area = $"OI slot {at / ItemBytes}";
+            if (map.OI[at] is < 1 or > 30)
+                issues.Add(new(Severity.Warning, area, $"Item class {map.OI[at]} does not exist."));
+            if (map.OI[at + 1] >= map.Width || map.OI[at + 2] >= map.Height)
+                issues.Add(new(Severity.Warning, area, $"Item lies at tile {map.OI[at + 1]},{map.OI[at + 2]}, outside the {map.Width}×{map.Height} map."));
+            from = at;
+            at = BitConverter.ToInt32(map.OI, at + 12);
         }
         int items = MapGround166.ItemOffsets(map).Count();
         int itemSlots = Math.Max(0, map.OI.Length / ItemBytes - 1);
