@@ -24,10 +24,10 @@ public partial class MainWindow : Window
             ? CustomUnitChoices()
             : null;
         foreach (var (_, message) in EventSaveProblems(choices))
-            yield return new MapIntegrityValidator.Issue(MapIntegrityValidator.Severity.Error, ScriptedEventsArea, message);
+            yield return new MapIntegrityValidator.Issue(message, MapIntegrityValidator.Severity.Error, null, ScriptedEventsArea, IssueSource.Editor);
         if (!Fix166Events.EventLint) yield break;
         foreach (var line in EventWarningLines(-1))
-            yield return new MapIntegrityValidator.Issue(MapIntegrityValidator.Severity.Warning, ScriptedEventsArea, line);
+            yield return new MapIntegrityValidator.Issue(line, MapIntegrityValidator.Severity.Warning, null, ScriptedEventsArea, IssueSource.Editor);
     }
 
     private async void ImportRetailMap()

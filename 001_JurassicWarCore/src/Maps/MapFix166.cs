@@ -82,17 +82,18 @@ public static class MapFix166
             // counts as blocked through WalkableCell.
             var cells=MapStartLocations.Footprint(id,at).Where(c=>c.X<map.Width && c.Y<map.Height).ToArray();
             if(cells.Any(c=>!WalkableCell(map,terrain,c.X,c.Y)))
-                yield return new MapIntegrityValidator.Issue(MapIntegrityValidator.Severity.Warning,$"OB slot {b/96}",
+                yield return new MapIntegrityValidator.Issue(
                     id>=26
                         ? $"Building at tile {at.X},{at.Y} stands on blocked ground (water, cliff, rock or a tree). Walking units cannot move there; move it to clear ground."
-                        : $"Unit at tile {at.X},{at.Y} stands on blocked ground (water, cliff, rock or a tree). Walking units cannot move there; move it to clear ground.");
+                        : $"Unit at tile {at.X},{at.Y} stands on blocked ground (water, cliff, rock or a tree). Walking units cannot move there; move it to clear ground.",
+                    MapIntegrityValidator.Severity.Warning,null,$"OB slot {b/96}",IssueSource.Editor);
             int builtUnder=0;
             if(id<26)
                 foreach(var c in cells)
                     if(buildings.TryGetValue(c,out int other) && other!=b){builtUnder=other;break;}
             if(builtUnder!=0)
-                yield return new MapIntegrityValidator.Issue(MapIntegrityValidator.Severity.Warning,$"OB slot {b/96}",
-                    $"Unit at tile {at.X},{at.Y} stands under the building in slot {builtUnder/96}. Move one of them.");
+                yield return new MapIntegrityValidator.Issue($"Unit at tile {at.X},{at.Y} stands under the building in slot {builtUnder/96}. Move one of them.",
+                    MapIntegrityValidator.Severity.Warning,null,$"OB slot {b/96}",IssueSource.Editor);
         }
     }
 
