@@ -9,7 +9,7 @@ public class MapsTests
 {
     const ushort Blocked = 100;
 
-    // Flags for sets 0-6: every tile walkable except open water and tile 100.
+    // Flags for sets 0-6: every tile walkable except open water, cliff edges and tile 100.
     static TerrainCatalog Catalog()
     {
         var entries = Enumerable.Range(0, 7).Select(set =>
@@ -17,6 +17,7 @@ public class MapsTests
             var flags = Enumerable.Repeat((byte)1, 2048).ToArray();
             foreach (var f in MapGenerator.TransitionFamilies(set).Where(f => f.GroundA == "Water")) foreach (var t in f.SamplesA) flags[t] = 0;
             flags[Blocked] = 0;
+            foreach (var t in Enumerable.Range(0, 591).Where(t => TerrainPassability.IsCliffFamily(set, t))) flags[t] = 0;
             return new TrcArchiveWriter.TrcEntryData($"FLAGS{set}", flags, 0);
         }).ToList();
         return new TerrainCatalog(new TrcArchive(TrcArchiveWriter.BuildArchive(entries)));
@@ -168,6 +169,50 @@ public class MapsTests
         Assert.Equal(8, eight.Distinct().Count());
         Assert.Contains(new MapPoint(17, 16), eight);
         Assert.Contains(new MapPoint(63, 11), eight);
+    }
+
+    static StartTemplates Templates(TerrainCatalog terrain)
+    {
+        var template = Map(20, 20);
+        MapStartLocations.AddWildlife(template, terrain, new MapPoint(4, 5), Entity(MapStartLocations.Hut, 0));
+        MapStartLocations.AddWildlife(template, terrain, new MapPoint(5, 9), Entity(3, 0));
+        return new StartTemplates(template, template, null);
+    }
+
+    static MapGenerationOptions Options(Landscape landscape, int players) =>
+        new(64, 40, 0, GroundFill.Grass, landscape, players, 7, 50, 50, true, true, false, true, LandscapeLayout.Auto);
+
+    [Fact]
+    public void GenerateLinksTheStartsOfEveryLandscapeAndRepeatsItsSeed()
+    {
+        var terrain = Catalog();
+        foreach (var landscape in Enum.GetValues<Landscape>())
+            foreach (int players in new[] { 2, 4 })
+            {
+                var (map, report) = MapGenerator.Generate(Map(64, 40), terrain, Options(landscape, players), Templates(terrain));
+                var rows = Fairness166.Compute(map, terrain).Rows;
+                Assert.Equal(players, rows.Count);
+                Assert.All(rows, r => Assert.True(r.NearestEnemy >= 0, $"{landscape}: {report.Summary}"));
+                Assert.True(report.Ground * 2 > 64 * 40, $"{landscape}: {report.Summary}");
+                if (landscape == Landscape.River) Assert.Equal((1, 2), (report.Details.Rivers, report.Details.Bridges));
+            }
+        var a = MapGenerator.Generate(Map(64, 40), terrain, Options(Landscape.River, 4), Templates(terrain)).Map;
+        var b = MapGenerator.Generate(Map(64, 40), terrain, Options(Landscape.River, 4), Templates(terrain)).Map;
+        Assert.Equal(a.BG, b.BG);
+        Assert.Equal(a.OB, b.OB);
+    }
+
+    [Fact]
+    public void GenerateWithVegetationOffPlantsNothingAndChangesNothingElse()
+    {
+        var terrain = Catalog();
+        var on = MapGenerator.Generate(Map(64, 40), terrain, Options(Landscape.Lakes, 2), Templates(terrain));
+        var off = MapGenerator.Generate(Map(64, 40), terrain, Options(Landscape.Lakes, 2) with { Vegetation = false }, Templates(terrain));
+        var words = (PwarMap map) => Enumerable.Range(0, 64 * 40).Select(i => map.GetBg(i % 64, i / 64)).ToArray();
+        Assert.True(on.Report.Ecology.Trees + on.Report.Ecology.Palms > 0);
+        Assert.Equal((0, 0, 0), (off.Report.Ecology.Trees, off.Report.Ecology.Palms, off.Report.Ecology.Cacti));
+        // Plants sit in the top five bits; without them both maps are the same.
+        Assert.Equal(words(on.Map).Select(w => (ushort)(w & 0x7FF)), words(off.Map));
     }
 
     [Fact]

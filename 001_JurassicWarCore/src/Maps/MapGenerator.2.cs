@@ -86,11 +86,11 @@ public static partial class MapGenerator
                 int from = Math.Max(5, desired - length / 7), to = Math.Min(length - 5, desired + length / 7);
                 foreach (int v in Enumerable.Range(from, Math.Max(0, to - from + 1)).OrderBy(v => Math.Abs(v - desired)))
                 {
-                    // Fords need at least 24 rows between them and a channel within 3 columns of u
-                    // at v-3 and v+5; terrain is dereferenced whenever the landscape is not
-                    // mountainous.
+                    // Fords need at least 24 rows between them, a channel within 5 columns of u over
+                    // v-2..v+4 and within 3 at v-3 and v+5; terrain is dereferenced whenever the
+                    // landscape is not mountainous.
                     int u = centres[v + 1];
-                    if (fords.Any(s => Math.Abs(s - v) < 24) || Enumerable.Range(v - 2, 7).Any(q => Math.Abs(centres[q] - u) < 6)
+                    if (fords.Any(s => Math.Abs(s - v) < 24) || Enumerable.Range(v - 2, 7).Any(q => Math.Abs(centres[q] - u) >= 6)
                         || Math.Abs(centres[v - 3] - u) > 3 || Math.Abs(centres[v + 5] - u) > 3) continue;
                     MapPoint beside = At(horizontal, u - step - 3, v + 1), inside = At(horizontal, u + step + 3, v + 1);
                     if (!mountain && (!terrain!.Clear(map, beside.X, beside.Y) || !terrain.Clear(map, inside.X, inside.Y))) continue;

@@ -76,7 +76,7 @@ public static partial class MapGenerator
         var grounds = new List<HuntingGround>();
         var reserved = new bool[w * h];
         if (templates.Wildlife == null) return (grounds, reserved);
-        var occupied = MapStartLocations.Active(map).SelectMany(i => MapStartLocations.Footprint(MapStartLocations.Hut + MapStartLocations.Player, starts[i])).ToHashSet();
+        var occupied = starts.SelectMany(s => MapStartLocations.Footprint(MapStartLocations.Hut + MapStartLocations.Player, s)).ToHashSet();
         var open = new bool[w * h];
         for (int y = 0; y < h; y++) for (int x = 0; x < w; x++) open[y * w + x] = terrain.Clear(map, x, y) && !IsBridge(map.GetBg(x, y), o.Tileset);
         // The 26-sized footprint around every start is closed, so no ground lands on or next to a
