@@ -10,9 +10,10 @@ using JurassicWar.Core.Maps;
 namespace JurassicWar.Editor.Windows;
 
 /// <summary>
-/// Sets up a new map: its name, size and terrain set, an optional generated landscape over the
-/// whole map, and fair starts for 2, 4 or 8 players copied from the original start templates. The
-/// map can be previewed before it is created; Result holds it and AcceptedOptions its settings.
+/// Sets up a new map: its name, size and terrain set, a generated landscape with its rivers,
+/// detail, wildlife and vegetation, and fair starts for 2, 4 or 8 players copied from the original
+/// start templates. The map can be previewed before it is created; Result holds it and
+/// AcceptedOptions its settings.
 /// </summary>
 internal sealed class NewMapWindow : Window
 {
@@ -27,6 +28,13 @@ internal sealed class NewMapWindow : Window
     private readonly ComboBox _landscape = new();
     private readonly ComboBox _players = new();
     private readonly TextBox _seed = new() { Width = 110, Padding = new Thickness(4) };
+    private readonly ComboBox _layout = new();
+    private readonly TextBox _detail = new() { Text = "50", Width = 70, Padding = new Thickness(4) };
+    private readonly TextBox _ruggedness = new() { Text = "50", Width = 70, Padding = new Thickness(4) };
+    private readonly CheckBox _rivers = new() { Content = "Rivers (always on the River landscape)", Margin = new Thickness(0, 10, 0, 0) };
+    private readonly CheckBox _bridges = new() { Content = "Bridges over rivers", IsChecked = true, Margin = new Thickness(0, 4, 0, 0) };
+    private readonly CheckBox _wildlife = new() { Content = "Wildlife hunting grounds", Margin = new Thickness(0, 4, 0, 0) };
+    private readonly CheckBox _vegetation = new() { Content = "Trees and scenery", IsChecked = true, Margin = new Thickness(0, 4, 0, 0) };
     private readonly Image _image = new() { Stretch = Stretch.Uniform };
     private readonly TextBlock _status = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
     private readonly Button _previewButton = new() { Content = "Preview", Padding = new Thickness(14, 5, 14, 5), Margin = new Thickness(0, 0, 8, 0) };
@@ -51,7 +59,8 @@ internal sealed class NewMapWindow : Window
         root.ColumnDefinitions.Add(new ColumnDefinition());
         Content = root;
         var form = new StackPanel { Margin = new Thickness(0, 0, 16, 0) };
-        root.Children.Add(form);
+        // The options run taller than the window's least height, so the form scrolls.
+        root.Children.Add(new ScrollViewer { Content = form, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
         var view = new Border { BorderBrush = Brushes.DimGray, BorderThickness = new Thickness(1), Background = Brushes.Black, Child = _image };
         Grid.SetColumn(view, 1);
         root.Children.Add(view);
@@ -68,6 +77,8 @@ internal sealed class NewMapWindow : Window
         form.Children.Add(_tileset);
         form.Children.Add(Caption("Landscape"));
         form.Children.Add(_landscape);
+        form.Children.Add(Caption("Layout"));
+        form.Children.Add(_layout);
         form.Children.Add(Caption("Players"));
         form.Children.Add(_players);
         form.Children.Add(Caption("Seed"));
@@ -76,6 +87,16 @@ internal sealed class NewMapWindow : Window
         var reseed = new Button { Content = "New seed", Margin = new Thickness(8, 0, 0, 0), Padding = new Thickness(8, 2, 8, 2) };
         seedRow.Children.Add(reseed);
         form.Children.Add(seedRow);
+        form.Children.Add(Caption("Detail and ruggedness (0–100)"));
+        var detail = new StackPanel { Orientation = Orientation.Horizontal };
+        detail.Children.Add(_detail);
+        detail.Children.Add(new TextBlock { Text = "  ", VerticalAlignment = VerticalAlignment.Center });
+        detail.Children.Add(_ruggedness);
+        form.Children.Add(detail);
+        form.Children.Add(_rivers);
+        form.Children.Add(_bridges);
+        form.Children.Add(_wildlife);
+        form.Children.Add(_vegetation);
         var buttons = new WrapPanel { Margin = new Thickness(0, 16, 0, 0) };
         buttons.Children.Add(_previewButton);
         buttons.Children.Add(_create);
@@ -86,6 +107,9 @@ internal sealed class NewMapWindow : Window
         for (int i = 0; i < 7; i++) _tileset.Items.Add($"Terrain {i + 1} · {TerrainCatalog.FillNames(i)[0]}");
         foreach (var landscape in Enum.GetValues<Landscape>()) _landscape.Items.Add(landscape);
         foreach (var players in new[] { "No starts", "2 players", "4 players", "8 players" }) _players.Items.Add(players);
+        // Item i is LandscapeLayout i; Auto picks one of the other three from the seed.
+        foreach (var layout in new[] { "Auto (from the seed)", "Broad regions", "Broken country", "Long ridges" }) _layout.Items.Add(layout);
+        _layout.SelectedIndex = 0;
         _tileset.SelectedIndex = 0;
         _landscape.SelectedItem = Landscape.Empty;
         _players.SelectedIndex = 0;
@@ -107,48 +131,31 @@ internal sealed class NewMapWindow : Window
     {
         if (!int.TryParse(_width.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int width)
             || !int.TryParse(_height.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int height)
-            || !int.TryParse(_seed.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int seed))
+            || !int.TryParse(_seed.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int seed)
+            || !int.TryParse(_detail.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int detail)
+            || !int.TryParse(_ruggedness.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int ruggedness))
         {
-            _status.Text = "Width, height and seed must be whole numbers.";
+            _status.Text = "Width, height, seed, detail and ruggedness must be whole numbers.";
             return null;
         }
         var landscape = _landscape.SelectedItem is Landscape chosen ? chosen : Landscape.Empty;
         int players = _players.SelectedIndex switch { 1 => 2, 2 => 4, 3 => 8, _ => 0 };
-        // Only the landscape and the starts are generated here; detail, ruggedness, bridges,
-        // wildlife and vegetation stay off.
+        // Detail and ruggedness are percentages; the River landscape always has its river.
         return new MapGenerationOptions(width, height, Math.Max(0, _tileset.SelectedIndex), GroundFill.Grass, landscape,
-            players, seed, 0, 0, landscape == Landscape.River, false, false, false, LandscapeLayout.Auto);
+            players, seed, Math.Clamp(detail, 0, 100), Math.Clamp(ruggedness, 0, 100), landscape == Landscape.River || _rivers.IsChecked == true,
+            _bridges.IsChecked == true, _wildlife.IsChecked == true, _vegetation.IsChecked == true, (LandscapeLayout)Math.Max(0, _layout.SelectedIndex));
     }
 
-    private static TerrainFeature Feature(Landscape landscape) => landscape switch
-    {
-        Landscape.Grasslands => TerrainFeature.Grassland,
-        Landscape.Mountains => TerrainFeature.Mountains,
-        Landscape.Islands => TerrainFeature.Island,
-        Landscape.Lakes => TerrainFeature.Lakes,
-        Landscape.VolcanicMountains => TerrainFeature.VolcanoCrater,
-        _ => TerrainFeature.Rivers,
-    };
-
     /// <summary>
-    /// The blank map of the chosen size and set, its landscape generated over every tile, then the
-    /// starts placed at the fair template points. A start that lands on blocked ground throws.
+    /// The blank map of the chosen size and set, generated whole with its starts at the fair
+    /// template points. A start that lands on blocked ground throws.
     /// </summary>
-    private CustomMapFile Build(MapGenerationOptions options, string name)
+    private (CustomMapFile Map, MapGenerationReport Report) Build(MapGenerationOptions options, string name)
     {
         var custom = _createBlank(options, name);
-        var map = custom.ToMap();
-        if (options.Landscape != Landscape.Empty)
-        {
-            var all = Enumerable.Range(0, map.Height).SelectMany(y => Enumerable.Range(0, map.Width).Select(x => new MapPoint(x, y)));
-            custom.Sections[7] = MapGenerator.GenerateSelection(map, _terrain, all, Feature(options.Landscape), options.Seed).Background;
-            map = custom.ToMap();
-        }
-        // The map shares the document's arrays, so the starts are written into its sections.
-        if (options.Players > 0)
-            foreach (var (start, tribe) in MapTemplates166.StartPoints(options.Players, map.Width, map.Height).Select((p, i) => (p, i)))
-                MapStartLocations.Add(map, _terrain, tribe, start, _templates);
-        return custom;
+        // The map shares the document's arrays, so the generator writes into its sections.
+        var (_, report) = MapGenerator.Generate(custom.ToMap(), _terrain, options, _templates);
+        return (custom, report);
     }
 
     private async Task BuildAsync(bool accept)
@@ -159,9 +166,10 @@ internal sealed class NewMapWindow : Window
         _status.Text = "Building the map…";
         try
         {
-            var custom = await Task.Run(() => Build(options, name));
+            var (custom, report) = await Task.Run(() => Build(options, name));
             _image.Source = _preview(custom.ToMap());
-            _status.Text = $"{options.Width} × {options.Height} tiles, {options.Landscape}, {(options.Players == 0 ? "no starts" : options.Players + " starts")}, seed {options.Seed}.";
+            _status.Text = $"{options.Width} × {options.Height} tiles, {options.Landscape}, {(options.Players == 0 ? "no starts" : options.Players + " starts")}, seed {options.Seed}. "
+                + $"{report.Summary} {report.Details.Summary} {report.Ecology.Summary}";
             if (!accept) return;
             Result = custom;
             AcceptedOptions = options;
