@@ -78,7 +78,9 @@ namespace JurassicWar.Editor
                         packs,
                         AssetPackSprites.Apply(trs, packs),
                         ReadGameAssetArchive(packFolder, "_PWAR08.TRC"),
-                        ReadGameAssetArchive(packFolder, "_PWAR13.TRC"));
+                        ReadGameAssetArchive(packFolder, "_PWAR13.TRC"),
+                        // The demo maps are not among the verified assets, so a folder without them still loads.
+                        File.Exists(Path.Combine(packFolder, "_PWAR10.TRC")) ? ReadGameAssetArchive(packFolder, "_PWAR10.TRC") : null);
                 });
                 if (generation != _mapDocumentGeneration || gameToken != DocumentFingerprint())
                 {
@@ -94,16 +96,16 @@ namespace JurassicWar.Editor
                 _libraryMultiplayer = loaded.Item7;
                 _globalObTemplates.Clear();
                 _globalItemTemplates.Clear();
-                // The map archives are switched only while a custom document is open.
-                if (_customMapInfo != null)
-                {
-                    _mapsArc08 = _libraryCampaign;
-                    _mapsArc13 = _libraryMultiplayer;
-                }
+                // The header's Source and Map combos browse these original maps.
+                _mapsArc08 = _libraryCampaign;
+                _mapsArc10 = loaded.Item8;
+                _mapsArc13 = _libraryMultiplayer;
                 _gameDataDirectory = folder;
                 _pwarExePathOverride = Path.Combine(folder, "PWAR.EXE");
                 EditorLocalization.UseGameDirectory(folder);
                 LoadPaletteFromTrc();
+                // A source chosen before the library loaded now lists its maps.
+                if (_documentSections is null && MapSourceSelect.SelectedIndex >= 0) ApplyMapSource();
                 UpdateCompatibilityStatus();
                 // A failed settings write only produces a warning. By this point the library is
                 // already applied, so the method still returns true.

@@ -215,8 +215,8 @@ public partial class MainWindow
 
     private void CampaignGuide_Click(object sender, RoutedEventArgs e)
     {
-        if (_campaignGuide is { IsLoaded: true }) { _campaignGuide.Activate(); return; }
-        _campaignGuide = new CampaignGuideWindow { Owner = this };
+        if (_campaignGuide is { IsLoaded: true }) { _campaignGuide.Show(); _campaignGuide.Activate(); return; }
+        _campaignGuide = new CampaignGuideWindow(ShowCampaignWorkspace()) { Owner = this };
         _campaignGuide.Show();
     }
 
@@ -241,7 +241,7 @@ public partial class MainWindow
         if (request is not null) Loaded += (_, _) => OpenStudioDocument(request);
     }
 
-    private void OpenStudioDocument(StudioFileRequest request)
+    private async void OpenStudioDocument(StudioFileRequest request)
     {
         try
         {
@@ -264,8 +264,24 @@ public partial class MainWindow
                 choice.ShowDialog();
                 openEditor = choice.OpenEditor;
             }
-            if (openEditor && type.Kind == StudioDocumentKind.AssetPack) OpenAssetPackStudio_Click(this, new RoutedEventArgs());
-            else if (openEditor && type.Kind == StudioDocumentKind.Rules) OpenWorldRulesStudio(false);
+            if (openEditor && type.Kind == StudioDocumentKind.CampaignRecovery) RestoreSupportRecovery(request.Path);
+            // A pack or rules library opens in its studio, which needs the game's assets.
+            if (!openEditor || type.Kind is not (StudioDocumentKind.AssetPack or StudioDocumentKind.Rules)
+                || !await EnsureGameAssets(false) || _pal is null || _unitTrs is null) return;
+            if (type.Kind == StudioDocumentKind.AssetPack)
+            {
+                var studio = GetCreationAssetStudio();
+                studio.Show();
+                studio.Activate();
+                // The studio's own pack is saved or dropped before the named one replaces it.
+                if (await studio.ConfirmAsync()) await studio.OpenPathAsync(request.Path);
+                return;
+            }
+            // A rules library is edited on its own, with no map: saving writes back to the library.
+            var (catalog, _) = await Task.Run(() => LoadWorldRulesCatalog(Path.Combine(_gameDataDirectory!, "PWAR.EXE"), null));
+            var rules = new WorldRulesWindow(new CustomMapFile.Manifest(), catalog, [], WorldRulesAssetImage, ApplyWorldRules) { Owner = this };
+            rules.ConfigureLibraryDocument(request.Path);
+            rules.ShowDialog();
         }
         catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException)
         {

@@ -275,4 +275,14 @@ public sealed class DocumentsTests : IDisposable
         Assert.Equal(new byte[] { 17 }, TrcSerializer.ParsePwar(archive.ReadFile(1)).MO);
         Assert.Throws<ArgumentOutOfRangeException>(() => archive.ReadFile(2));
     }
+
+    [Fact]
+    public void NamedDocumentBesideAGameFolderReachesItsKind()
+    {
+        // The folder after --game-dir is no document; the editor opens the pack, library or recovery by its kind.
+        var request = JurassicWar.Editor.DocumentShell.ParseArguments(["--game-dir", Path("Game.jwmap"), "--open-editor", Path("r.jwcampaign-recovery")])!;
+        Assert.Equal((Path("r.jwcampaign-recovery"), true), (request.Path, request.OpenEditor));
+        Assert.Equal([JurassicWar.Editor.StudioDocumentKind.AssetPack, JurassicWar.Editor.StudioDocumentKind.Rules, JurassicWar.Editor.StudioDocumentKind.CampaignRecovery],
+            new[] { "p.jwassets", "l.jwrules", "r.jwcampaign-recovery" }.Select(f => JurassicWar.Editor.DocumentShell.TypeOf(f).Kind));
+    }
 }

@@ -303,7 +303,8 @@ public static partial class EditorLocalization
             return null;
         }
 
-        GameDirectory = Value("--game-directory", ref args);
+        // --game and --game-dir are shorter names of --game-directory (DocumentShell skips all three).
+        GameDirectory = Value("--game-directory", ref args) ?? Value("--game", ref args) ?? Value("--game-dir", ref args);
         GameDirectoryExplicit = !string.IsNullOrWhiteSpace(GameDirectory);
         // --language comes first, then the saved preference, then the game's ini. An unsupported
         // --language value still turns off following the game, and SetLanguage then uses English.
