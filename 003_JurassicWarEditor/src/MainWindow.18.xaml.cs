@@ -297,6 +297,8 @@ public partial class MainWindow : Window
         EventWorkflowModel.EntityName = Fix166Events.EventTargets ? EventEntityName : null;
         // Reads the manifest on each call, so later counter edits show without rebinding.
         EventWorkflowModel.CounterName = i => _customMapInfo?.Counters is { } c && i >= 0 && i < c.Count ? c[i].Name : null;
+        // A custom unit is named by its attached pack's definition.
+        EventWorkflowModel.CustomUnitName = id => _independentAssets.TryGetValue(id, out var definition) ? definition.Name : null;
     }
 
     /// <summary>The tribe names an event's tribe box offers: the eight tribes, and the wildlife too when asked.</summary>

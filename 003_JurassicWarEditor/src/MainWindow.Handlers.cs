@@ -20,7 +20,14 @@ public partial class MainWindow
     private void InspectTool_Click(object sender, RoutedEventArgs e)
     {
         SetClipboardPastePending(false);
-        _startTool = false;
+        // The start tool ends as its own code ends it: the dock layout takes its panel away and
+        // the diagnostics overlay its markers.
+        if (_startTool)
+        {
+            EndStartTool();
+            UpdateMapDockLayout();
+            RenderAdvancedDiagnosticsOverlay();
+        }
         StartToolToggle.IsChecked = false;
         EditModeToggle.IsChecked = false;
         EditTilesToggle.IsChecked = false;
@@ -167,6 +174,12 @@ public partial class MainWindow
 
     private void PalSelect_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
+        // The chosen bank becomes the palette as LoadPaletteFromTrc builds it; tribe colours and
+        // cached sprites follow it.
+        if (_mainPalBytes is null || PalSelect.SelectedIndex < 0) return;
+        _pal = JurassicWar.Core.Graphics.PwarPalette.FromMainPalBank(_mainPalBytes, PalSelect.SelectedIndex);
+        UpdateTribeColorsFromPalette();
+        ClearSpriteCache();
         if (_bindingMapDocument || _currentMap is null) return;
         RenderMap();
     }

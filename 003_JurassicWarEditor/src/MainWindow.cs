@@ -123,9 +123,9 @@ public partial class MainWindow : Window
         // Units inside the footprint that will be cleared free their slots, so they add to the
         // cap.
         unitCap+=(_currentUnitEntries??new()).Count(e=>TryGetAssetKindForUnit(e,out var kind)&&clearFilters.Intersect(ClearTargetFilters(kind)).Any()&&e.Xpx/32>=x&&e.Xpx/32<=maxX&&e.Ypx/32>=y&&e.Ypx/32<=maxY);
-        // OI records are 16 bytes with the position at bytes 6 and 7, so record 3 reads bytes 54
-        // and 55. This extra room is counted only when the stamp carries items.
-        if (assets.Any(a=>a.Kind==AssetKind.Item)) itemCap+=EnumerateOiPool(_currentMap.GI,_currentMap.OI,206).Count(o=>{int px=_currentMap.OI[o*16+6],py=_currentMap.OI[o*16+7];return px>=x&&px<=maxX&&py>=y&&py<=maxY;});
+        // The pool yields each OI record's byte offset, with the item's tile x and y at offset + 1
+        // and + 2. This extra room is counted only when the stamp carries items.
+        if (assets.Any(a=>a.Kind==AssetKind.Item)) itemCap+=EnumerateOiPool(_currentMap.GI,_currentMap.OI,206).Count(o=>{int px=_currentMap.OI[o+1],py=_currentMap.OI[o+2];return px>=x&&px<=maxX&&py>=y&&py<=maxY;});
         if (units>unitCap||items>itemCap)return false;
         if (EditModeToggle is null) return false;
         // The paste borrows the clipboard. The finally block puts it back whenever the paste fails

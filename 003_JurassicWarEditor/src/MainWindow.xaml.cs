@@ -300,7 +300,8 @@ public partial class MainWindow : WpfWindow
     private bool _updatingInspector;
     private const string RosterConstructorAssignmentMessage = "The tribe roster controls this constructor's building assignment. Choose Original or an independent asset before changing it.";
     private System.Windows.Controls.ContextMenu? _equipmentMenu169;
-    private readonly bool[] _layerLocks166;
+    // One lock per MapLayer166, indexed by the layer's value.
+    private readonly bool[] _layerLocks166 = new bool[Enum.GetValues<MapLayer166>().Length];
     private long _mapDocumentGeneration;
     private bool _mapFeatures166Ready;
     /// <summary>
@@ -334,8 +335,9 @@ public partial class MainWindow : WpfWindow
     private int _tileBrushKept166;
     private bool _tileBrushTreesChanged166;
     private (int, int)? _tileBrushArea166;
-    private readonly System.Windows.Shapes.Rectangle _pasteGhost166;
-    private readonly System.Windows.Shapes.Path _pasteGhostCells166;
+    // ShowPasteGhost166 colours the outline by whether the paste fits; the blocked cells are filled red.
+    private readonly System.Windows.Shapes.Rectangle _pasteGhost166 = new() { StrokeThickness = 2 };
+    private readonly System.Windows.Shapes.Path _pasteGhostCells166 = new() { Fill = new SolidColorBrush(WpfColor.FromArgb(110, 220, 60, 40)) };
     private (int, int)? _pasteGhostAt166;
     internal System.Windows.Controls.ContextMenu? _lastContextMenu167;
     internal bool SuppressContextMenuForTests167;
@@ -443,7 +445,7 @@ public partial class MainWindow : WpfWindow
     /// A DispatcherTimer raises Tick on the dispatcher thread that created it. Tick handlers can
     /// therefore touch UI elements and the window's fields without marshalling.
     /// </summary>
-    private readonly System.Windows.Threading.DispatcherTimer _documentTimer;
+    private readonly System.Windows.Threading.DispatcherTimer _documentTimer = new() { Interval = TimeSpan.FromSeconds(1) };
     private bool _closingApproved;
     private bool _confirmingClose;
     private const string OwnedWindowStayedOpen = "A window stayed open, so World Studio did not close. Close World Studio again when you are ready.";
@@ -533,7 +535,7 @@ public partial class MainWindow : WpfWindow
     /// Readonly: one cancellation source for the window's whole life. _recentRefreshCancellation
     /// below is replaceable instead.
     /// </summary>
-    private readonly System.Threading.CancellationTokenSource _recentPreviewCancellation;
+    private readonly System.Threading.CancellationTokenSource _recentPreviewCancellation = new();
     private System.Threading.CancellationTokenSource? _recentRefreshCancellation;
     private System.Threading.Tasks.Task? _recentPreviewTask;
     private int _recentPreviewGeneration;
@@ -580,9 +582,10 @@ public partial class MainWindow : WpfWindow
     private bool _selectionWorkflowInitialized;
     private bool _workflowMarquee;
     private WpfPoint? _workflowDragStart;
-    private readonly System.Windows.Shapes.Rectangle _workflowGhost;
+    // The marquee and stamp outline is gold unless a drag-move target does not fit.
+    private readonly System.Windows.Shapes.Rectangle _workflowGhost = new() { Stroke = WpfBrushes.Goldenrod, StrokeThickness = 2 };
     private MapStampDefinition _workflowStampPlacement;
-    private readonly System.Windows.Controls.Image _workflowStampGhost;
+    private readonly System.Windows.Controls.Image _workflowStampGhost = new() { Stretch = Stretch.Fill, Opacity = 0.6 };
     /// <summary>
     /// WM_QUERYENDSESSION: Windows asks each top-level window whether the session may end.
     /// </summary>
@@ -622,13 +625,14 @@ public partial class MainWindow : WpfWindow
     private System.Windows.Controls.TextBlock? _startFeedback;
     private WpfComboBox? _startTarget;
     private WpfCheckBox? _startMoveArmy;
-    private readonly WpfButton[] _startCards;
+    // One card per tribe slot, made by BuildStartPanel.
+    private readonly WpfButton[] _startCards = new WpfButton[8];
     private bool _refreshingStarts;
     private WpfPoint? _startDragOrigin;
     private MapPoint? _startDragAnchor;
     private MapPoint? _startGhost;
     private bool _startDragging;
-    private readonly string[] _startTribeNames;
+    private readonly string[] _startTribeNames = Enumerable.Range(0, 8).Select(GameNames.GetTribeLabel).ToArray();
     private System.Threading.Mutex? _recoverySessionLock;
     private WpfWindow? _symmetryWindow166;
     private bool _terrainShapePending;
@@ -833,7 +837,8 @@ public partial class MainWindow : WpfWindow
     private readonly List<string> _recentDocuments = new();
     private string? _recoveryFingerprint;
     private DateTime _lastRecovery;
-    private readonly string _recoveryPath;
+    // This session's recovery file: RecoverySessionId reads the session from its name.
+    private readonly string _recoveryPath = System.IO.Path.Combine(StudioFolders.RecoveryFolder, $"session-{Guid.NewGuid():N}.jwmap");
     private string? _campaignRecoveryFingerprint;
     private int _compatibilityGeneration;
     private string? _lastTimedDraftKey;

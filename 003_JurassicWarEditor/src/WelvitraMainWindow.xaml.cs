@@ -270,6 +270,9 @@ public partial class MainWindow : System.Windows.Window
         FocusMapMenu.Header = "Focus on map";
         AssetsMenu.Header = "Assets panel";
         InspectorMenu.Header = "Inspector panel";
+        // Their handlers read the state the click has just toggled.
+        AssetsMenu.IsCheckable = true;
+        InspectorMenu.IsCheckable = true;
         ShowPassabilityMenu.Header = "Show passability";
         ShowPassabilityMenu.IsCheckable = true;
         ShowEventZonesMenu.Header = "Show event zones";
@@ -463,7 +466,7 @@ public partial class MainWindow : System.Windows.Window
         WithChildren(MapEditingToolbar,
             UndoButton, RedoButton, InspectToolButton, EditModeToggle, EditTilesToggle, StartToolToggle, HandToolToggle,
             CommandButton("−", ZoomOut_Click), CommandButton("Fit", FitButton_Click), CommandButton("100%", ActualSize_Click), ZoomPercent,
-            CommandButton("+", ZoomIn_Click), ZoomSlider, FocusMapToggle, CommandButton("View options", ViewDrawer_Click));
+            CommandButton("+", ZoomIn_Click), ZoomSlider, FocusMapToggle, CommandButton("View options", ViewerOptions_Click));
         DocumentHeader.Child = WithChildren(new StackPanel(),
             WithChildren(new WrapPanel(),
                 CommandButton("Map workspace", MapWorkspace_Click), CommandButton("Campaign Studio", CampaignStudio_Click), CommandButton("Create content", CreateContent_Click),
@@ -513,6 +516,11 @@ public partial class MainWindow : System.Windows.Window
         FavoriteAssetButton.Click += FavoriteAsset_Click;
         FindAssetButton.Click += FindAsset_Click;
         WithChildren(AssetPreviewActions, CommandButton("Place", PlaceSelectedLibraryAsset_Click), FavoriteAssetButton, FindAssetButton);
+        // Each library entry shows its picture and name; its tooltip says how to place it.
+        AssetGallery.ItemTemplate = (DataTemplate)System.Windows.Markup.XamlReader.Parse(
+            "<DataTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation'><StackPanel Orientation='Horizontal' ToolTip='{Binding Tooltip}'>"
+            + "<Image Source='{Binding Image}' Width='32' Height='32' RenderOptions.BitmapScalingMode='NearestNeighbor'/>"
+            + "<TextBlock Text='{Binding Name}' Margin='6,0,0,0' VerticalAlignment='Center'/></StackPanel></DataTemplate>");
         AssetGallery.SelectionChanged += AssetGallery_SelectionChanged;
         AssetGallery.ContextMenuOpening += AssetGallery_ContextMenuOpening;
         var assetHeader = WithChildren(new StackPanel(),
@@ -522,6 +530,23 @@ public partial class MainWindow : System.Windows.Window
         WithChildren(AssetSidebar, assetHeader, WithChildren(new Grid(), AssetGallery, AssetEmptyText));
 
         MapScroll.PreviewMouseMove += MapScroll_PreviewMouseMove;
+        // The layers above MapImage only draw, as the old XAML's map overlay did: every press,
+        // move and release goes through them to MapImage, where the tools listen.
+        foreach (var layer in new UIElement[] { MapOverlayImage, MapUnitsImage, TimePreviewTint, MapDiagnosticsImage,
+            TriggerBoxCanvas, TileSelectionCanvas, AssetSelectionCanvas, HoverCanvas, SelectionCanvas, CameraCanvas })
+            layer.IsHitTestVisible = false;
+        // The drag, hover, selection and camera marks are outlines, hidden until the code places them.
+        foreach (var (mark, stroke) in new (System.Windows.Shapes.Rectangle, System.Windows.Media.Brush)[]
+        {
+            (TileDragRect, System.Windows.Media.Brushes.DeepSkyBlue), (AssetDragRect, System.Windows.Media.Brushes.MediumSeaGreen),
+            (HoverTileRect, System.Windows.Media.Brushes.White), (SelectedEntityRect, System.Windows.Media.Brushes.Gold),
+            (CameraViewRect, System.Windows.Media.Brushes.White), (CameraCenterRect, System.Windows.Media.Brushes.Orange),
+        })
+        {
+            mark.Stroke = stroke;
+            mark.StrokeThickness = 2;
+            mark.Visibility = Visibility.Collapsed;
+        }
         MapScroll.Content = WithChildren(new Grid { LayoutTransform = MapScale },
             MapImage,
             MapOverlayImage,
@@ -574,6 +599,8 @@ public partial class MainWindow : System.Windows.Window
 
         HookToggle(HdArtToggle, HdArtToggle_Changed);
         HookToggle(UnitSpritesToggle, UnitSpritesToggle_Changed);
+        // Units, trees and items are drawn from the start, so their boxes start checked.
+        UnitsToggle.IsChecked = TreesToggle.IsChecked = ItemsToggle.IsChecked = true;
         HookToggle(UnitsToggle, UnitsToggle_Changed);
         HookToggle(TreesToggle, TreesToggle_Changed);
         HookToggle(ItemsToggle, ItemsToggle_Changed);
