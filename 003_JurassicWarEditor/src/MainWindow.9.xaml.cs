@@ -338,7 +338,8 @@ public partial class MainWindow : Window
             _activePlacementAsset = null; EditTilesToggle.IsChecked = false; EditModeToggle.IsChecked = false; _globalObTemplates.Clear(); _globalItemTemplates.Clear(); _itemOffsetCache.Clear(); _assetJumpIndex.Clear(); _assetJumpCursor.Clear();
             _currentMapOb = null; _currentMapOi = null; _openedZipPath = null; _documentSections = null; _customMapPath = null; _documentResourceDirectory = null; _customMapInfo = null; _projectFilePath = null; _projectData = new ProjectData();
             ClearMapSourceIdentity();
-            _mapsArc = null; _mapsArc08 = null; _mapsArc10 = null; _mapsArc13 = null; _mapsArcSave = null;
+            // The original map archives are the game library's (LoadGameAssetLibraryAsync) and stay.
+            _mapsArc = null; _mapsArcSave = null;
             _tilesetOverride = -1; _tilesetPasteRemapCache.Clear(); _tileCopyBuffer = null;
             if (JurassicWar.Core.Maps.Fix167Map.ClipboardMask) _tileCopyMask = null;
             ClearSpriteCache();
