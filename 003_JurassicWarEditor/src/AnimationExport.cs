@@ -29,7 +29,7 @@ internal static class AnimationExport
 
     // A frame's picture as straight RGBA: index 0 transparent, index 1 the shadow (black at alpha 96),
     // as the studio's previews show it; HD uses the frame's HD art, or automatic HD made from its pixels.
-    private static (byte[] Rgba, int Width, int Height, int Left, int Top) Picture(CustomAssetPack.Frame f, Rgba32[] colours, bool hd)
+    internal static (byte[] Rgba, int Width, int Height, int Left, int Top) Picture(CustomAssetPack.Frame f, Rgba32[] colours, bool hd)
     {
         if (hd)
         {
@@ -130,7 +130,7 @@ internal static class AnimationExport
     }
 
     /// <summary>A folder pose's files, each file's frames in order (an animated file gives several).</summary>
-    internal static CustomAssetPack.Frame[] ImportFile(Source source, int template, int slot, bool spell)
+    internal static CustomAssetPack.Frame[] ImportFile(Source source, int template, int slot, bool spell, int ticks)
     {
         var images = source.Paths.SelectMany(p => AssetImageImporter.ReadFrames(p)).ToArray();
         // One shared scale and canvas, so the frames of the pose stay aligned with each other.
@@ -138,8 +138,8 @@ internal static class AnimationExport
         return canvas.Select((image, i) =>
         {
             var frame = source.Hd ? source.Converter.ConvertHd(image, slot, spell, default) : source.Converter.Convert(image, slot, spell);
-            // A file's own frame durations count in 55 ms game ticks.
-            if (images[i].DurationMilliseconds > 0) frame.Ticks = Math.Clamp((int)Math.Round(images[i].DurationMilliseconds / 55d), 1, 120);
+            // A file's own frame durations count in 55 ms game ticks; a frame without one lasts the chosen ticks.
+            frame.Ticks = images[i].DurationMilliseconds > 0 ? Math.Clamp((int)Math.Round(images[i].DurationMilliseconds / 55d), 1, 120) : ticks;
             return frame;
         }).ToArray();
     }

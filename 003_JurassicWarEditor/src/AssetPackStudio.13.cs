@@ -545,5 +545,7 @@ public sealed partial class AssetPackStudio
         {
             _status.Text = status;
         }
+        // With Auto on, every committed picture is shown in the running test.
+        _uiLive?.Committed();
     }
 }

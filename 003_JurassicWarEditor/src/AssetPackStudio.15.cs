@@ -492,6 +492,7 @@ public sealed partial class AssetPackStudio : Window
         a.Frames.RemoveAll(other => other.Slot == f.Slot);
         a.Frames.Add(f);
         if (f.Slot >= 128 || CustomAssetPack.IsScenery(a.Template)) _pack.Version = Math.Max(_pack.Version, 3);
+        if (f.Hd is not null) _pack.Version = Math.Max(_pack.Version, 8);
         Changed();
     }
     private void RefreshFrames(int selected)
@@ -526,7 +527,7 @@ public sealed partial class AssetPackStudio : Window
 
     private CustomAssetPack.Frame ConvertFrame(BitmapSource source, int slot)
     {
-        IndexedSpriteConverter converter = new(_palette);
+        IndexedSpriteConverter converter = new(_palette) { AutoHd = ArtworkScaling.AutoHd };
         return converter.Convert(source, slot);
     }
     private static BitmapSource ReadPng(string path)

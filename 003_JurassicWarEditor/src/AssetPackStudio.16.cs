@@ -155,6 +155,7 @@ public sealed partial class AssetPackStudio : Window
         // Math.Max only ever raises the pack version. Death slots and scenery need 3, and other
         // clips need 2.
         _pack.Version = Math.Max(_pack.Version, slot >= 128 || CustomAssetPack.IsScenery(asset.Template) ? 3 : 2);
+        if (frames.Any(f => f.Hd is not null)) _pack.Version = Math.Max(_pack.Version, 8);
         Changed(); RefreshFrames(slot); _previewMode.SelectedIndex = 0;
         _status.Text = $"Imported {frames.Count} animation frames and converted them to the game palette." +
             (paths.Length == 1 ? " Image timing was fitted to the game's 55 ms ticks." : "");

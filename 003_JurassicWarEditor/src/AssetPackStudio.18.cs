@@ -181,7 +181,7 @@ public sealed partial class AssetPackStudio : Window
         // copy is then marked pending and flushed as its own step.
         FlushAssetHistory();
         CustomAssetPack.Definition copy = AssetClipboardTransaction(
-            () => AddRecolouredCopy(source, map, name, includeHd), false);
+            () => Recolour(source, map, includeHd, name), false);
         _historyPending = true;
         FlushAssetHistory();
         return copy;

@@ -94,6 +94,9 @@ public sealed partial class AssetPackStudio : Window
         // Single throws when the asset is missing from the snapshot or appears twice, so the owner
         // must already be in the pack.
         var target = candidate.Assets.Single(a => a.Id == asset.Id);
+        // HD art (imported, or made by auto-HD) needs version 8, which the commit raises; the
+        // candidate takes it first.
+        if (frames.Any(f => f.Hd is not null)) candidate.Version = Math.Max(candidate.Version, 8);
         if (asLoop)
         {
             int count = frames.Count;
@@ -181,16 +184,19 @@ public sealed partial class AssetPackStudio : Window
             var dialog = new Microsoft.Win32.SaveFileDialog { Filter = "Jurassic creation|*.jwassets;*.zip", FileName = "asset-pack.jwassets" };
             // Cancelling returns before LockWorkflow, so there is nothing to unlock.
             if (dialog.ShowDialog(this) != true) return;
+            // ExportCopy takes _path as its source, so the pack is saved first; a cancelled or failed
+            // save stops here. It runs before LockWorkflow, whose busy flag would refuse it.
+            if (!await SaveAsync()) return;
             LockWorkflow(); _workflowProblem.Text = "";
-            // ExportCopy takes _path as its source, so the pack is saved first.
-            try { await SaveAsync(); await Task.Run(() => AssetPackAuthoring.ExportCopy(_path, dialog.FileName)); _status.Text = "Saved a separate copy of the current pack."; }
+            try { await Task.Run(() => AssetPackAuthoring.ExportCopy(_path, dialog.FileName)); _status.Text = "Saved a separate copy of the current pack."; }
             catch (Exception error) when (AssetStorageError(error)) { _workflowProblem.Text = RecoveryInstructions($"Could not save the separate copy: {error.Message}"); _status.Text = "Could not save the separate copy."; if (Selected is { } currentAfterFailure) SelectAsset(currentAfterFailure); }
             finally { UnlockWorkflow(); if (before is not null) SelectAsset(before); }
         }) });
         // Merging is not offered in sounds-only mode.
         if (!_soundsOnly) pack.Items.Add(new MenuItem { Header = "Merge packs…", Command = new AsyncCommand(MergePacksAsync) });
         pack.Items.Add(new MenuItem { Header = "Recover local draft…", Command = new AsyncCommand(RecoverAssetDraftAsync) });
-        AddAsyncButton(bar, "Save pack", async () => { await SaveAsync(); _status.Text = "Saved the pack. The map was not changed."; });
+        // With a use callback the button is labelled Save & place/use, so it saves and places.
+        AddAsyncButton(bar, "Save pack", async () => { if (_use is not null || UseAsync is not null) { await SaveWorkflowAsync(true); return; } await SaveAsync(); _status.Text = "Saved the pack. The map was not changed."; });
         // This picks the button AddAsyncButton just added, so nothing else may be added to the bar
         // between the two calls.
         _workflowPrimary = bar.Children.OfType<Button>().Last();

@@ -124,8 +124,6 @@ public sealed partial class AssetPackStudio : Window
             return AnimationExport.ImportSheet(source, width, height, ticks, asset.Template, hd);
         }, frames =>
         {
-            // A non-HD import carries no HD layer (HD art is kept on each frame in this pack format).
-            if (frames.Length > 0 && !hd) frames[0].Hd = null;
             SetGeneratedPoseClip(asset, slot, frames, $"{AnimationExport.Key(asset.Template)} {slot} sheet animation");
         }, true);
     }
@@ -396,7 +394,7 @@ public sealed partial class AssetPackStudio : Window
             Parallel.For(0, work.Length, _parallelism, i =>
             {
                 var source = new AnimationExport.Source(converter, work[i].Files.Select(f => f.Path).ToArray(), work[i].Hd);
-                var imported = AnimationExport.ImportFile(source, asset.Template, work[i].Slot, spell);
+                var imported = AnimationExport.ImportFile(source, asset.Template, work[i].Slot, spell, ticks);
                 var hd = imported.Length > 0 ? imported[0].Hd : null;
                 groups[i] = (work[i].Slot, AnimationExport.Normalized(imported, hd));
             });

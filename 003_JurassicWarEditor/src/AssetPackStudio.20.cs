@@ -142,19 +142,20 @@ public sealed partial class AssetPackStudio : Window
     {
         // Only templates 1..39 have a cost row. Templates 26 and up read construction_cost and the
         // rest read base_cost; for example, 30 reads construction_cost. A missing or non-numeric
-        // value gives null. Single throws if the id has no row or more than one.
+        // value gives null, and so does a template without its row (the shipped tables hold none).
         if (template is < 1 or > 39) return null;
-        var row = _catalog.Rows("entities").Single(r => r.GetProperty("id").GetInt32() == template);
+        var row = _catalog.Rows("entities").FirstOrDefault(r => r.GetProperty("id").GetInt32() == template);
         var key = template >= 26 ? "construction_cost" : "base_cost";
-        return row.TryGetProperty(key, out var value) && value.ValueKind == JsonValueKind.Number ? value.GetInt32() : null;
+        return row.ValueKind == JsonValueKind.Object && row.TryGetProperty(key, out var value) && value.ValueKind == JsonValueKind.Number ? value.GetInt32() : null;
     }
 
     /// <summary>
-    /// Templates from 40 index tree labels from 1, so 40 gives label 1.
+    /// Templates from 40 index tree labels from 1, so 40 gives label 1. A unit without its catalog
+    /// row (the shipped tables hold none) takes its GameNames name.
     /// </summary>
     private string WorkflowFamilyName(int template) =>
         template < 40
-            ? _catalog.Units.Single(u => u.Id == template).Name
+            ? _catalog.Units.FirstOrDefault(u => u.Id == template)?.Name ?? AnimationExport.Key(template)
             : TreeLabels.Get(template - 39);
 
     private string WorkflowTemplateDetail(int template)
@@ -217,6 +218,8 @@ public sealed partial class AssetPackStudio : Window
             if((replace||scenery)&&_pack.Assets.Any(a=>a.Template==template&&!a.Independent))throw new InvalidDataException("That original family or scenery slot is already replaced. Choose another slot or create an independent asset.");
             // Scenery is never independent, whatever scope was chosen.
             var asset=new CustomAssetPack.Definition{Template=template,Independent=!replace&&!scenery,Name="Custom "+WorkflowFamilyName(template)};
+            // Independent assets need pack version 2 and scenery 3, the floors ApplyProperties keeps.
+            _pack.Version=Math.Max(_pack.Version,scenery?3:asset.Independent?2:1);
             _pack.Assets.Add(asset);_pack.ValidateEncoding();Changed();BindAssets();_assets.SelectedItem=asset;});
     }
 
@@ -305,8 +308,6 @@ public sealed partial class AssetPackStudio : Window
     private async Task<bool> ImportArtworkFilesAsync(string[] paths)
     {
         if (Selected == null) return false;
-        AssetPackDraft source = Selected?.Image == null ? null : CaptureAssetDraft();
-        int sourceSlot = Selected?.Image == null ? 0 : (int)_frames.SelectedItem;
         var beforeSlots = Selected == null ? new HashSet<int>() : EditableSlots(Selected).ToHashSet();
         bool succeeded = await AssetStorageAsync(async token =>
         {
@@ -325,20 +326,8 @@ public sealed partial class AssetPackStudio : Window
                 _status.Text = $"Saved {added:n0} new frame{(added == 1 ? "" : "s")} left to right, preserving any existing blank artwork slot.";
                 return true;
             }
-            int changed = source?.Image == null ? 0 : 1;
-            if (Selected != null)
-                foreach (int slot in EditableSlots(Selected).Where(Selected.Image.ContainsKey))
-                {
-                    // A pose counts as changed when its stored source size (feature index 7,
-                    // treated as 0 when the array has fewer than 8 entries) or its features differ
-                    // from the source slot.
-                    long[] sourceFeatures = source.Image[sourceSlot];
-                    long[] targetFeatures = Selected.Image[slot];
-                    changed += CustomAssetPack.SourceSize(sourceFeatures == null || sourceFeatures.Length < 8 ? 0 : sourceFeatures[7]) != CustomAssetPack.SourceSize(targetFeatures == null || targetFeatures.Length < 8 ? 0 : targetFeatures[7]) ||
-                        !Selected.Image[slot].SequenceEqual(source.Image[sourceSlot])
-                        ? 1
-                        : 0;
-                }
+            // ImportFrameFiles puts one frame per image; with none new, each replaced an existing pose.
+            int changed = paths.Length;
             // The combat-pose wording is used only when the asset had at least 48 editable slots
             // and none of them was slot 0.
             _status.Text = beforeSlots.Count >= 48 && !beforeSlots.Contains(0) && _assets.SelectedItem is CustomAssetPack.Definition replacement

@@ -92,7 +92,7 @@ public sealed partial class AssetPackStudio : Window
         {
             Independent = true,
             Template = id,
-            Name = "Custom " + _catalog.Units.Single(u => u.Id == id).Name
+            Name = "Custom " + WorkflowFamilyName(id)
         };
         // Independent assets need pack version 2 or higher; Math.Max never lowers the version.
         _pack.Version = Math.Max(_pack.Version, 2);
@@ -140,8 +140,10 @@ public sealed partial class AssetPackStudio : Window
     }
     private int[] OriginalStats(int id)
     {
-        // Single throws unless exactly one entity row has this id.
-        var row = _catalog.Rows("entities").Single(a => CombatCatalog.Number(a, "id") == id);
+        // A template without its verified row (the shipped tables hold none) takes BaseStats, as
+        // the main window's OriginalAssetStats does.
+        var row = _catalog.Rows("entities").FirstOrDefault(a => CombatCatalog.Number(a, "id") == id);
+        if (row.ValueKind == System.Text.Json.JsonValueKind.Undefined) { BaseStats.TryGet(id, out var st); return [st.HP, st.MP, st.MP, st.OP, st.DP, st.VP]; }
         return new[] { "hp", "mp_initial", "mp_max", "op", "dp", "vp" }.Select(k => CombatCatalog.Number(row, k)).ToArray();
     }
     private void ApplyProperties()

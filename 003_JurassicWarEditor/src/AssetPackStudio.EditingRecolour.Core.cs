@@ -76,6 +76,8 @@ public sealed partial class AssetPackStudio
             foreach (CustomAssetPack.Sound sound in draft.Sounds.Where(s => s.Asset == from.Id).ToList())
                 draft.Sounds.Add(new CustomAssetPack.Sound { Asset = copy.Id, Resource = sound.Resource, Name = sound.Name, Rate = sound.Rate, IntervalSeconds = sound.IntervalSeconds, VolumePercent = sound.VolumePercent, Samples = sound.Samples });
         draft.Assets.Add(copy);
+        // The copy is independent (version 2); death poses need 3 and HD art 8.
+        draft.Version = Math.Max(draft.Version, copy.DataImages.Any(f => f.Hd is not null) ? 8 : copy.DataFrames.Any(f => f.Slot >= 128) ? 3 : 2);
         draft.ValidateEncoding();
         _pack = draft;
         // The pending drafts were already committed above and would otherwise apply to the new

@@ -90,16 +90,32 @@ public sealed partial class AssetPackStudio
             ? parsedTicks : 3;
         ticks = ticks is >= 1 and <= 120 ? ticks : 3;
 
-        // Frames past the last editable slot at or after the selection are paired with -1.
+        // Each cell, or with "One row per pose" each row, takes the next slot; groups past the last
+        // editable slot at or after the selection are paired with -1. A row of several cells
+        // becomes the pose's loop, each frame lasting the animation ticks.
         return await RunImageImportAsync((converter, token) =>
-            SpriteSheetSlice.Frames(AssetImageImporter.Read(path!), cellWidth, cellHeight, rows,
-                margin, spacing, skip)
-                .Select((cell, i) => (i < slots.Length ? slots[i] : -1, new[] { converter.Convert(cell, i < slots.Length ? slots[i] : -1) }))
-                .ToArray(), prepared =>
+        {
+            var sheet = AssetImageImporter.Read(path!);
+            return SpriteSheetSlice.Cells(ArtworkScaling.Rgba(sheet), sheet.PixelWidth, sheet.PixelHeight, cellWidth, cellHeight, rows,
+                    margin, spacing, skip)
+                .Select((cells, i) =>
+                {
+                    int slot = i < slots.Length ? slots[i] : -1;
+                    return (slot, cells.Select(c =>
+                    {
+                        var cell = new System.Windows.Media.Imaging.CroppedBitmap(sheet, new Int32Rect(c.Left, c.Top, cellWidth, cellHeight));
+                        cell.Freeze();
+                        var frame = converter.Convert(cell, slot);
+                        frame.Ticks = ticks;
+                        return frame;
+                    }).ToArray());
+                })
+                .ToArray();
+        }, prepared =>
         {
             CommitPoses(asset, prepared);
             _status.Text = string.Format(CultureInfo.InvariantCulture,
-                EditorLocalization.Translate("Sliced {0} frames into this asset."), prepared.Length);
+                EditorLocalization.Translate("Sliced {0} frames into this asset."), prepared.Sum(p => p.Item2.Length));
         }, reloadTemplates: true);
     }
 

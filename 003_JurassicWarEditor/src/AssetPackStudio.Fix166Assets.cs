@@ -308,11 +308,13 @@ public sealed partial class AssetPackStudio
         var count = 0;
         void Export(CustomAssetPack.Frame frame, string label, int tick)
         {
-            var bgra = BgraOf(frame.Rgba);
-            if (asset.HdArt is { } hd)
+            // The frame's indexed pixels through the palette, and its own HD art, as the sheet and
+            // GIF exports draw them.
+            var bgra = BgraOf(AnimationExport.Picture(frame, _palette.Colors, false).Rgba);
+            if (frame.Hd is { } hd)
             {
                 var hdName = Normalised($"{label}.png");
-                var hdf = HdViewOptions(hd, bgra);
+                var hdf = HdViewOptions(hd, BgraOf(Fix166Assets.HdExportRgba(hd)));
                 // HD entries are keyed under HDView/ so they don't collide with the classic entry
                 // of the same label.
                 offsets[$"HDView/{hdName}"] = [hd.Width, hd.Height,
@@ -331,13 +333,13 @@ public sealed partial class AssetPackStudio
             offsets[name] = [frame.Width, frame.Height, frame.X, frame.Y,
                 frame.FlippedX, frame.FlippedY, tick];
             // count counts frames, not files. Each frame writes two classic PNGs, plus one HD PNG
-            // when the asset has HD art.
+            // when the frame has HD art.
             ++count;
         }
         String Normalised(string file) => Fix166Assets.NormalisedArtName(file);
-        // Still frames whose Rgba length doesn't match width*height*4 are skipped. Their tick is
+        // Still frames whose pixel count doesn't match width*height are skipped. Their tick is
         // 0, while clip frames get their 1-based frame number.
-        foreach (var frame in asset.Frames.Where(frame => frame.Rgba.Length == frame.Width * frame.Height * 4))
+        foreach (var frame in asset.Frames.Where(frame => frame.Pixels.Length == frame.Width * frame.Height))
             Export(frame, PoseLabel(asset.Template, frame.Slot), 0);
         foreach (var clip in asset.Clips)
             for (var f = 0; f < clip.Frames.Count; ++f)
@@ -453,7 +455,7 @@ public sealed partial class AssetPackStudio
                     System.Windows.Media.Color.FromArgb(70, 200, 40, 40)), null,
                     new Rect(0, 0, image.PixelWidth, image.PixelHeight));
             else
-                foreach (var (x, y, _, _) in positions)
+                foreach (var (_, _, x, y) in positions)
                     context.DrawRectangle(null, pen, new Rect(x, y, cw, ch));
         }
         // The drawing is never changed after this, so it is frozen.

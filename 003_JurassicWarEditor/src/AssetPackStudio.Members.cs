@@ -18,8 +18,10 @@ namespace JurassicWar.Editor;
 // image and sound imports, history entry points and the workflow lock.
 public sealed partial class AssetPackStudio : Window
 {
-    /// <summary>The game's terrain bank of a tile set (1,024 bytes per tile), from the host.</summary>
-    internal Func<int, byte[]?>? TileBankProvider { get; set; }
+    /// <summary>The game's terrain bank of a tile set (1,024 bytes per tile), from the host. The host sets it
+    /// after the constructor has bound the tiles without it, so setting it binds them again.</summary>
+    internal Func<int, byte[]?>? TileBankProvider { get => _tileBankProvider; set { _tileBankProvider = value; BindTiles(); } }
+    private Func<int, byte[]?>? _tileBankProvider;
     /// <summary>The game's own 128 x 128 RGBA HD art of a tile, from the host.</summary>
     internal Func<int, int, byte[]?>? HdTileProvider { get; set; }
     /// <summary>The open map: its tile set, size and base tile at a cell.</summary>
@@ -212,7 +214,9 @@ public sealed partial class AssetPackStudio : Window
         _tilePainter.AddToStrip(_tileLive.Button, _tileLive.Auto);
         root.PreviewKeyDown += (_, e) =>
         {
-            if (!PixelPainter.InTextInput(e.OriginalSource as DependencyObject) && _tilePainter.HandleKey(e)) e.Handled = true;
+            // Ctrl+Enter shows the art in the running test, as the live button's tip says.
+            if (e.Key == System.Windows.Input.Key.Enter && System.Windows.Input.Keyboard.Modifiers == System.Windows.Input.ModifierKeys.Control && LiveShortcut(_tilePainter)) e.Handled = true;
+            else if (!PixelPainter.InTextInput(e.OriginalSource as DependencyObject) && _tilePainter.HandleKey(e)) e.Handled = true;
         };
         return root;
     }
@@ -332,7 +336,9 @@ public sealed partial class AssetPackStudio : Window
         _uiPainter.AddToStrip(_uiLive.Button, _uiLive.Auto);
         root.PreviewKeyDown += (_, e) =>
         {
-            if (!PixelPainter.InTextInput(e.OriginalSource as DependencyObject) && _uiPainter.HandleKey(e)) e.Handled = true;
+            // Ctrl+Enter shows the art in the running test, as the live button's tip says.
+            if (e.Key == System.Windows.Input.Key.Enter && System.Windows.Input.Keyboard.Modifiers == System.Windows.Input.ModifierKeys.Control && LiveShortcut(_uiPainter)) e.Handled = true;
+            else if (!PixelPainter.InTextInput(e.OriginalSource as DependencyObject) && _uiPainter.HandleKey(e)) e.Handled = true;
         };
         return root;
     }
@@ -353,7 +359,8 @@ public sealed partial class AssetPackStudio : Window
         _status.Text = "Importing images…";
         try
         {
-            var converter = new IndexedSpriteConverter(_palette);
+            // The auto-HD setting is read here, on the UI thread, as SpellAnimationWindow does.
+            var converter = new IndexedSpriteConverter(_palette) { AutoHd = ArtworkScaling.AutoHd };
             var result = await Task.Run(() => prepare(converter, cancellation.Token), cancellation.Token);
             cancellation.Token.ThrowIfCancellationRequested();
             if (_imageWindowClosed) return false;
@@ -426,6 +433,8 @@ public sealed partial class AssetPackStudio : Window
             // Animation loops need pack version 5.
             _pack.Version = Math.Max(_pack.Version, 5);
         }
+        // HD art needs pack version 8.
+        if (frames.Any(f => f.Hd is not null)) _pack.Version = Math.Max(_pack.Version, 8);
         Changed();
         if (ReferenceEquals(asset, Selected)) RefreshFrames(slot);
         _status.Text = $"{name}: {frames.Length} frame(s) imported.";
@@ -540,9 +549,12 @@ public sealed partial class AssetPackStudio : Window
         TrimAssetHistory();
     }
 
-    /// <summary>Whether a storage result still belongs to the document it was started for.</summary>
+    /// <summary>
+    /// Whether a storage result still belongs to the document it was started for. It is asked from
+    /// inside AssetStorageAsync, whose own busy flag is set then, so that flag is not part of it.
+    /// </summary>
     private bool AssetStorageMatches(long revision, string path) =>
-        !_assetClosed && revision == _guideContentChange && !_assetStorageBusy;
+        !_assetClosed && revision == _guideContentChange;
 
     // --- Workflow -----------------------------------------------------------
 
@@ -679,32 +691,6 @@ public sealed partial class AssetPackStudio
         using var stream = File.Create(Path.Combine(folder, name));
         encoder.Save(stream);
     }
-    /// <summary>A new independent asset with the source's poses recoloured through the map; the
-    /// source asset's properties are kept, its id and name are new.</summary>
-    private CustomAssetPack.Definition AddRecolouredCopy(RecolourSource source, TribeRecolour map, string name, bool includeHd)
-    {
-        if (_pack.Assets.Count >= 128)
-            throw new InvalidDataException("A pack holds at most 128 assets. Remove one before making a recoloured copy.");
-        var poses = RecolourPoses(source);
-        CustomAssetPack.Definition copy = source.Asset is { } id
-            ? AssetPackDraft.Snapshot(_pack).Assets.Single(a => a.Id == id)
-            : new CustomAssetPack.Definition { Template = source.Template };
-        copy.Id = Guid.NewGuid();
-        copy.Name = name;
-        copy.Independent = true;
-        copy.Frames = poses.Where(p => !p.Loop).Select(p => RecolourFrame(map, p.Frames[0], includeHd)).ToList();
-        copy.Clips = poses.Where(p => p.Loop).Select(p => Fix166Assets.KeepClipSettings(copy, new CustomAssetPack.Clip
-            { Slot = p.Slot, Frames = p.Frames.Select(f => RecolourFrame(map, f, includeHd)).ToList() })).ToList();
-        // Clips need version 2 (3 for scenery or slots from 128), HD art version 8.
-        if (copy.Clips.Count > 0) _pack.Version = Math.Max(_pack.Version, copy.Clips.Any(c => c.Slot >= 128) ? 3 : 2);
-        if (copy.Frames.Any(f => f.Hd is not null) || copy.Clips.Any(c => c.Frames.Any(f => f.Hd is not null))) _pack.Version = Math.Max(_pack.Version, 8);
-        _pack.Assets.Add(copy);
-        Changed();
-        BindAssets();
-        _assets.SelectedItem = copy;
-        return copy;
-    }
-
     /// <summary>Whether the sprite has an opaque pixel at a point given in sheet (native) coordinates.</summary>
     private static bool NativeOpaque(byte[] px, TrsSheet.Sprite sp, int nx, int ny)
     {

@@ -28,6 +28,7 @@ public sealed partial class AssetPackStudio : Window
         _use = use;
         _soundsOnly = attachedToMission;
         _studioExePath = exePath;
+        _retailSoundBankPath = GameFile("_PWAR06.TRW");
         // The combat tables are read from the verified PWAR.EXE; an unverified one throws here.
         _catalog = new CombatCatalog(exePath);
         _pack = new() { Version = _soundsOnly ? 3 : 1 };
@@ -159,6 +160,7 @@ public sealed partial class AssetPackStudio : Window
         _matchupFilter = new ComboBox { ItemsSource = new[] { "All families", "Units", "Wildlife", "Buildings", "Changed" }, SelectedIndex = 0, MinWidth = 120 };
 
         // Sounds.
+        _sounds = new ListBox();
         _soundSearch = new TextBox();
         _allSoundSlots = new CheckBox { Content = "All sound slots", Margin = new Thickness(10, 22, 0, 0) };
         _soundContext = new TextBlock { TextWrapping = TextWrapping.Wrap, FontWeight = FontWeights.SemiBold };

@@ -370,6 +370,8 @@ public sealed partial class AssetPackStudio
         Changed();
         RefreshTileChoice(tile);
         if (status != null) _status.Text = status;
+        // With Auto on, every committed tile is shown in the running test.
+        _tileLive?.Committed();
     }
 
     /// <summary>

@@ -403,11 +403,12 @@ public partial class MainWindow : Window
         if (!string.IsNullOrEmpty(_gameDataDirectory))
         {
             var combat = new CombatCatalog(Path.Combine(_gameDataDirectory, "PWAR.EXE"));
-            // Single throws unless exactly one entity row has this id.
-            var row = combat.Rows("entities").Single(r => CombatCatalog.Number(r, "id") == template);
+            // A template without its verified row (the shipped tables hold none) falls back below.
+            var row = combat.Rows("entities").FirstOrDefault(r => CombatCatalog.Number(r, "id") == template);
             // The order is hp, initial mp, max mp, op, dp, vp.
-            return _originalAssetStats[template] = new[] { "hp", "mp_initial", "mp_max", "op", "dp", "vp" }
-                .Select(key => CombatCatalog.Number(row, key)).ToArray();
+            if (row.ValueKind == JsonValueKind.Object)
+                return _originalAssetStats[template] = new[] { "hp", "mp_initial", "mp_max", "op", "dp", "vp" }
+                    .Select(key => CombatCatalog.Number(row, key)).ToArray();
         }
         BaseStats.TryGet(template, out var st);
         // Same order as above. Initial and max MP both take the single MP value.

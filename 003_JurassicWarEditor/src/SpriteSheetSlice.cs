@@ -1,6 +1,4 @@
 using System.IO;
-using System.Windows;
-using System.Windows.Media.Imaging;
 using JurassicWar.Core.Maps;
 
 namespace JurassicWar.Editor;
@@ -8,21 +6,29 @@ namespace JurassicWar.Editor;
 /// <summary>Cuts a sprite sheet into its grid cells.</summary>
 internal static class SpriteSheetSlice
 {
-    /// <summary>The cells left to right by rows (or top to bottom by columns when rows is false),
-    /// leaving out fully transparent cells when skipEmpty is set.</summary>
-    internal static List<BitmapSource> Frames(BitmapSource sheet, int cellWidth, int cellHeight, bool rows, int margin, int spacing, bool skipEmpty)
+    /// <summary>The cells' top-left pixels in reading order (left to right, rows top to bottom), one
+    /// group per sheet row when rows is set (each row one pose's animation) and otherwise one per
+    /// cell, leaving out fully transparent cells of the RGBA sheet when skipEmpty is set.</summary>
+    internal static List<(int Left, int Top)[]> Cells(byte[] rgba, int width, int height, int cellWidth, int cellHeight, bool rows, int margin, int spacing, bool skipEmpty)
     {
-        var cells = Fix166Assets.SheetCells(sheet.PixelWidth, sheet.PixelHeight, cellWidth, cellHeight, margin, spacing)
+        var cells = Fix166Assets.SheetCells(width, height, cellWidth, cellHeight, margin, spacing)
             ?? throw new InvalidDataException("No grid of these cells fits the sheet. Check the cell size, margin and spacing.");
-        var ordered = rows ? cells.OrderBy(c => c.Y).ThenBy(c => c.X) : cells.OrderBy(c => c.X).ThenBy(c => c.Y);
-        var result = new List<BitmapSource>();
-        foreach (var (x, y, _, _) in ordered)
+        // SheetCells lists the cells in reading order; X and Y number them, Left and Top place them.
+        var groups = rows ? cells.GroupBy(c => c.Y).Select(g => g.ToArray()) : cells.Chunk(1);
+        var result = new List<(int Left, int Top)[]>();
+        foreach (var group in groups)
         {
-            var cell = new CroppedBitmap(sheet, new Int32Rect(x, y, cellWidth, cellHeight));
-            cell.Freeze();
-            if (skipEmpty && ArtworkScaling.Rgba(cell).Where((_, i) => i % 4 == 3).All(a => a == 0)) continue;
-            result.Add(cell);
+            var kept = group.Where(c => !skipEmpty || !Empty(c.Left, c.Top)).Select(c => (c.Left, c.Top)).ToArray();
+            if (kept.Length > 0) result.Add(kept);
         }
         return result;
+
+        bool Empty(int left, int top)
+        {
+            for (int y = top; y < top + cellHeight; y++)
+                for (int x = left; x < left + cellWidth; x++)
+                    if (rgba[(y * width + x) * 4 + 3] != 0) return false;
+            return true;
+        }
     }
 }

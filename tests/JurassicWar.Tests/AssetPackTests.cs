@@ -195,4 +195,42 @@ public sealed class AssetPackTests : IDisposable
         Fix166Assets.HdArtForImport(rgba, frame, false, out leftover);
         Assert.Equal(0, leftover);
     }
+
+    [Fact]
+    public void SheetSlicesInReadingOrderAndOneGroupPerRowWithoutEmptyCells()
+    {
+        // Three 2×2 cells across, two down, a 1 px margin and 2 px spacing (12 × 8 px); the last cell is empty.
+        byte[] rgba = new byte[12 * 8 * 4];
+        foreach (var (left, top) in new[] { (1, 1), (5, 1), (9, 1), (1, 5), (5, 5) }) rgba[(top * 12 + left) * 4 + 3] = 255;
+        var cells = JurassicWar.Editor.SpriteSheetSlice.Cells(rgba, 12, 8, 2, 2, false, 1, 2, true);
+        Assert.Equal([(1, 1), (5, 1), (9, 1), (1, 5), (5, 5)], cells.Select(Assert.Single));
+        var rows = JurassicWar.Editor.SpriteSheetSlice.Cells(rgba, 12, 8, 2, 2, true, 1, 2, true);
+        Assert.Equal([[(1, 1), (5, 1), (9, 1)], [(1, 5), (5, 5)]], rows);
+        Assert.Equal(6, JurassicWar.Editor.SpriteSheetSlice.Cells(rgba, 12, 8, 2, 2, false, 1, 2, false).Count);
+    }
+
+    [Fact]
+    public void PngFolderHdIsTheFramesArtWithoutItsTeamPlane()
+    {
+        var frame = new Frame { Width = 1, Height = 1, Pixels = [193] };
+        byte[] rgba = Enumerable.Range(0, 16).SelectMany(i => new byte[] { (byte)i, 40, 80, 255 }).ToArray();
+        HdArt art = HdArt.FromRgba(rgba, frame);
+        Assert.Equal(16 * 6, art.Data.Length);
+        Assert.Equal(rgba, Fix166Assets.HdExportRgba(art));
+    }
+
+    [Fact]
+    public void RecolouredHdCopyNeedsVersionTwoForItsIndependenceAndEightForItsHd()
+    {
+        // The copy Recolour adds to a new studio pack (version 1): independent, with HD art.
+        var palette = Enumerable.Range(0, 256).Select(i => new JurassicWar.Core.Graphics.Rgba32((byte)i, 0, 0, 255)).ToArray();
+        var frame = new Frame { Width = 1, Height = 1, Pixels = [5] };
+        frame.Hd = AutoHdArt.ForFrame(frame, palette);
+        var pack = new CustomAssetPack { Assets = [new Definition { Name = "Copy", Template = 5, Independent = true, Frames = [frame] }] };
+        Assert.Contains("version 2", Assert.Throws<InvalidDataException>(pack.ValidateEncoding).Message);
+        pack.Version = 2;
+        Assert.Contains("version 8", Assert.Throws<InvalidDataException>(pack.ValidateEncoding).Message);
+        pack.Version = 8;
+        pack.ValidateEncoding();
+    }
 }
