@@ -28,9 +28,6 @@ public sealed class AssetPackDraft
     private readonly Guid? _selectedLegacyId;
     private CustomAssetPack.Definition SelectedDefinition => Pack?.Assets.FirstOrDefault(a => a.Id == SelectedAsset);
 
-    /// <summary>The source-picture features of the selected asset's poses, or null.</summary>
-    public Dictionary<int, long[]> Image => SelectedDefinition?.Image;
-
     /// <summary>Every payload array the draft's pack holds; shared arrays appear once per use.</summary>
     public IEnumerable<byte[]> Payloads() => Pack.Payloads();
 

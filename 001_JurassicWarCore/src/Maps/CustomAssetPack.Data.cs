@@ -126,9 +126,6 @@ public sealed partial class CustomAssetPack
                 throw new InvalidDataException($"Stat {i + 1} must be from 0 to {limits[i]}.");
     }
 
-    /// <summary>A source file's size in KiB, so a re-encoded copy of the same art counts as unchanged.</summary>
-    public static long SourceSize(long bytes) => bytes <= 0 ? 0 : (bytes + 1023) / 1024;
-
     /// <summary>Maps keep their own copy of each pack in an Assets folder, named by its hash.</summary>
     public static bool IsDependencyCopy(string path) =>
         string.Equals(Path.GetFileName(Path.GetDirectoryName(Path.GetFullPath(path))), "Assets", StringComparison.OrdinalIgnoreCase)
@@ -625,22 +622,16 @@ public sealed partial class CustomAssetPack
     {
         /// <summary>The studio's folder for the asset; null keeps it in the main list.</summary>
         [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public string StoredGroup { get; set; }
-        /// <summary>Per slot, the features of the source picture the pose was imported from; index 7 is its file size.</summary>
-        [JsonIgnore] public Dictionary<int, long[]> Image { get; set; }
         /// <summary>The kind of object the asset is: the template it is built on.</summary>
         [JsonIgnore] public int Kind => Template;
         /// <summary>The identity drafts and older studios name the asset by.</summary>
         [JsonIgnore] public Guid LegacyId => Id;
-        /// <summary>HD art the studio holds for the asset as a whole while it is exported; not written to the pack.</summary>
-        [JsonIgnore] public HdArt HdArt { get; set; }
     }
 
     public sealed partial class Frame
     {
         /// <summary>Studio layers kept beside the frame while it is edited; they are not written to the pack.</summary>
         [JsonIgnore] public byte[] HDVariable { get; set; } = Array.Empty<byte>();
-        /// <summary>The frame's picture as RGBA, width × height × 4 bytes, where the studio keeps one.</summary>
-        [JsonIgnore] public byte[] Rgba { get; set; } = Array.Empty<byte>();
         [JsonIgnore] public byte[] ShadowTopVariable { get; set; } = Array.Empty<byte>();
         [JsonIgnore] public byte[] ReflectionVariable { get; set; } = Array.Empty<byte>();
     }
