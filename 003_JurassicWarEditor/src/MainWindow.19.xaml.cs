@@ -402,7 +402,7 @@ public partial class MainWindow : Window
         UpdateInfoAndMaybeRender();
     }
 
-    private void MapSourceSelect_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    private async void MapSourceSelect_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (_bindingMapDocument || MapSourceSelect == null)
         {
@@ -413,6 +413,13 @@ public partial class MainWindow : Window
         _mapSourceLabel = ((MapSourceSelect.SelectedItem as ComboBoxItem)?.Content?.ToString()
                            ?? MapSourceSelect.SelectedItem?.ToString()
                            ?? "Campaign");
+        // The original maps come with the game library, which lists the chosen source once loaded.
+        if (_libraryCampaign is null)
+        {
+            try { await EnsureGameAssets(); }
+            catch (Exception error) { MessageBox.Show(this, error.Message, "Game assets", MessageBoxButton.OK, MessageBoxImage.Error); }
+            return;
+        }
         ApplyMapSource();
     }
 
