@@ -76,7 +76,8 @@ public partial class MainWindow : Window
 
         // small tile/viewport move: same controls, new placement only
         var origin = MapImage.TranslatePoint(new Point(0, 0), TriggerBoxCanvas);
-        var s = MapScale.ScaleX;
+        // One map pixel in canvas units; the canvas sits in the zoomed layer grid with the map.
+        var s = MapImage.TranslatePoint(new Point(1, 0), TriggerBoxCanvas).X - origin.X;
         if (s != _zoneScale || origin != _zoneOrigin)
         {
             foreach (var (b, r, lab) in _zoneMarkers)
@@ -108,8 +109,9 @@ public partial class MainWindow : Window
         var vis = 0;
         foreach (var (b, r, lab) in _zoneMarkers)
         {
-            var sr = new Rect(b.X * s, b.Y * s,
-                                            Math.Max(1, b.Width * s), Math.Max(1, b.Height * s));
+            // The view is in zoomed scroll pixels, so the bounds are zoomed by MapScale to match.
+            var sr = new Rect(b.X * MapScale.ScaleX, b.Y * MapScale.ScaleY,
+                                            Math.Max(1, b.Width * MapScale.ScaleX), Math.Max(1, b.Height * MapScale.ScaleY));
             var v = sr.IntersectsWith(rectView) ? Visibility.Visible : Visibility.Collapsed;
             if (v == Visibility.Visible) vis++;
             // Visibility is assigned only when it differs, and the label always follows its

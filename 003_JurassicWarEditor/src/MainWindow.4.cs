@@ -171,11 +171,7 @@ public partial class MainWindow
             TileToolContext.Children.Add(strip);
             // The overlay ignores hit testing so mouse input reaches the map image underneath.
             _autoTileCanvas = new Canvas { IsHitTestVisible = false, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top, ClipToBounds = false };
-            var scale = new System.Windows.Media.ScaleTransform();
-            System.Windows.Data.BindingOperations.SetBinding(scale, System.Windows.Media.ScaleTransform.ScaleXProperty, new System.Windows.Data.Binding("ScaleX") { Source = MapScale });
-            System.Windows.Data.BindingOperations.SetBinding(scale, System.Windows.Media.ScaleTransform.ScaleYProperty, new System.Windows.Data.Binding("ScaleY") { Source = MapScale });
-            // It is bound as a LayoutTransform to MapScale so the overlay tracks the map zoom.
-            _autoTileCanvas.LayoutTransform = scale;
+            // The map's layer grid already scales by MapScale, so the overlay tracks the zoom with it.
             // The overlay sits directly above the diagnostics image when one exists, otherwise on
             // top.
             int index = MapDiagnosticsImage is not null && mapGrid.Children.Contains(MapDiagnosticsImage) ? mapGrid.Children.IndexOf(MapDiagnosticsImage) + 1 : mapGrid.Children.Count;

@@ -72,7 +72,8 @@ public partial class MainWindow : System.Windows.Window
     /// neither sets a column, and AssetSidebar is added later, so it draws above StartToolsPanel.
     /// The splitters sit in auto columns 1 and 3, and the viewport fills star column 2.
     /// </summary>
-    internal ColumnDefinition AssetColumn = new();
+    // A star column reads Value 1, which UpdateMapDockLayout would keep as a 1-pixel panel.
+    internal ColumnDefinition AssetColumn = new() { Width = new GridLength(300) };
     internal ColumnDefinition InspectorColumn = new();
     internal ScrollViewer StartToolsPanel = new();
     internal DockPanel AssetSidebar = new();
@@ -489,7 +490,8 @@ public partial class MainWindow : System.Windows.Window
         SelectionWorkflowStrip.Child = WithChildren(new StackPanel(),
             CompactDockTabs, ToolContextHint, SelectionActionsPanel, ClipboardPlacementNotice);
 
-        var statusBar = WithChildren(new StackPanel { Orientation = Orientation.Horizontal },
+        // A DockPanel, so the pointer readout (InitializeMapReadout166) can dock into it.
+        var statusBar = WithChildren(new DockPanel(),
             StudioStatus, WorkspaceServiceBadge, CapacityStatusText);
 
         HookToggle(AssetBrushToggle, AssetBrushToggle_Changed);
@@ -629,6 +631,8 @@ public partial class MainWindow : System.Windows.Window
         Grid.SetColumn(ViewerOptionsPopup, 2);
         Grid.SetColumn(AssetSplitter, 1);
         Grid.SetColumn(InspectorSplitter, 3);
+        // In their auto columns the splitters would measure 0 wide and could not be dragged.
+        AssetSplitter.Width = InspectorSplitter.Width = 5;
         WithChildren(MapWorkspace,
             StartToolsPanel, AssetSidebar, MapViewportBorder, InspectorSidebar, ViewerOptionsPopup, AssetSplitter, InspectorSplitter);
 
