@@ -268,6 +268,8 @@ public sealed partial class AssetPackStudio : Window
 		if (!asset.Independent) throw new InvalidDataException("Create an independent asset to customize its production icon.");
 		// The image is fitted within 128 pixels before conversion to the palette.
 		var icon = ConvertFrame(AssetImageImporter.Fit(import.Image, 128), 0);
+		// Icons never keep HD data (PrepareIcon drops it too), whatever the auto-HD setting.
+		icon.Hd = null;
 		ValidatePreparedIcon(icon, asset);
 		asset.Icon = icon;
 		// Custom icons raise the pack version to at least 6.

@@ -290,8 +290,9 @@ public sealed partial class AssetPackStudio : Window
 
         void Draw(int frame, int ox, int oy)
         {
-            if (SidebarPixels(tribe, frame) is not { } px) return;
-            TrsSheet.Sprite sp = _retail.Sprites[tribe * 19 + frame + 1];
+            // The frame's placement is the sidebar sheet's (_PWAR05.TRS), not the unit sheet's.
+            if (SidebarPixels(tribe, frame) is not { } px || HudBank() is not { } hud) return;
+            TrsSheet.Sprite sp = hud.Sprites[tribe * 19 + frame + 1];
             RetailSheetRenderer.ForEachNativeRectMappedPixel(sp.Width, sp.Height, scale, (x, y) =>
             {
                 int nx = sp.Ox - sp.Oxf + x / scale, ny = sp.Oy - sp.Oyf + y / scale;
@@ -332,8 +333,9 @@ public sealed partial class AssetPackStudio : Window
 
         void Draw(int frame, int ox, int oy)
         {
-            if (SidebarPixels(tribe, frame) is not { } px) return;
-            TrsSheet.Sprite sp = _retail.Sprites[tribe * 19 + frame + 1];
+            // The frame's placement is the sidebar sheet's (_PWAR05.TRS), not the unit sheet's.
+            if (SidebarPixels(tribe, frame) is not { } px || HudBank() is not { } hud) return;
+            TrsSheet.Sprite sp = hud.Sprites[tribe * 19 + frame + 1];
             RetailSheetRenderer.ForEachNativeRectMappedPixel(sp.Width, sp.Height, scale, (x, y) =>
             {
                 int nx = sp.Ox - sp.Oxf + x / scale, ny = sp.Oy - sp.Oyf + y / scale;

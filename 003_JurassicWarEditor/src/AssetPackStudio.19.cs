@@ -94,9 +94,10 @@ public sealed partial class AssetPackStudio : Window
         // Single throws when the asset is missing from the snapshot or appears twice, so the owner
         // must already be in the pack.
         var target = candidate.Assets.Single(a => a.Id == asset.Id);
-        // HD art (imported, or made by auto-HD) needs version 8, which the commit raises; the
-        // candidate takes it first.
+        // HD art (imported, or made by auto-HD) needs version 8 and death art version 3, which the
+        // commit raises; the candidate takes them first.
         if (frames.Any(f => f.Hd is not null)) candidate.Version = Math.Max(candidate.Version, 8);
+        if (frames.Any(f => f.Slot >= 128)) candidate.Version = Math.Max(candidate.Version, 3);
         if (asLoop)
         {
             int count = frames.Count;

@@ -433,8 +433,9 @@ public sealed partial class AssetPackStudio : Window
             // Animation loops need pack version 5.
             _pack.Version = Math.Max(_pack.Version, 5);
         }
-        // HD art needs pack version 8.
+        // HD art needs pack version 8, and death art 3.
         if (frames.Any(f => f.Hd is not null)) _pack.Version = Math.Max(_pack.Version, 8);
+        if (slot >= 128) _pack.Version = Math.Max(_pack.Version, 3);
         Changed();
         if (ReferenceEquals(asset, Selected)) RefreshFrames(slot);
         _status.Text = $"{name}: {frames.Length} frame(s) imported.";
