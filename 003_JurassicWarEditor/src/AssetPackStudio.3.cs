@@ -82,7 +82,7 @@ public sealed partial class AssetPackStudio : Window {
         AddButton(importButtons, "Export frame…", ExportFrame);
         if (Fix166Assets.AssetTools) {
             AddButton(importButtons, "Export as PNG folder…", () => ExportAssetFolder());
-            AddButton(importButtons, "Import Aseprite…", () => ImportAsepriteAsync());
+            AddAsyncButton(importButtons, "Import Aseprite…", () => ImportAsepriteAsync());
         }
         AddButton(importButtons, "Restore pose", RestoreFrame);
 
@@ -97,7 +97,7 @@ public sealed partial class AssetPackStudio : Window {
         AddButton(hdButtons, "Make HD from pixels", MakeHdFromPixels);
         hdButtons.Children.Add(_removeHd);
         AddButton(hdButtons, "Export HD PNG…", () => ExportFrameHd());
-        if (Fix166Assets.AssetTools) AddButton(hdButtons, "Attach HD folder…", () => AttachHdFolderAsync());
+        if (Fix166Assets.AssetTools) AddAsyncButton(hdButtons, "Attach HD folder…", () => AttachHdFolderAsync());
         hd.Children.Add(new TextBlock { Text = AddHdManyHint, TextWrapping = TextWrapping.Wrap,
             Foreground = Brushes.LightGray, Margin = new Thickness(0, 0, 0, 4), ToolTip = StudioButtonTip("Add HD artwork…") });
         hd.Children.Add(BuildAutoHdControls());

@@ -211,7 +211,7 @@ public sealed partial class AssetPackStudio
         body.Children.Add(fades);
         fades.Children.Add(Field("Fade in · ms", _fadeIn));
         fades.Children.Add(Field("Fade out · ms", _fadeOut));
-        AddButton(body, "Import sounds by slot number…", () => ImportSoundsBySlotAsync(null));
+        AddAsyncButton(body, "Import sounds by slot number…", () => ImportSoundsBySlotAsync(null));
         body.Children.Add(_trimLong);
         body.Children.Add(_dither);
         var wave = new WrapPanel { Margin = new Thickness(0, 6, 0, 0),
@@ -393,7 +393,7 @@ public sealed partial class AssetPackStudio
         body.Children.Add(_sheetRows);
         foreach (var box in new[] { _cellWidth, _cellHeight, _sheetMargin, _sheetSpacing })
             box.TextChanged += (_, _) => DrawSheetGrid();
-        AddButton(body, "Import sheet with margins…", () => ImportSlicedSheetAsync(_sheetPath));
+        AddAsyncButton(body, "Import sheet with margins…", () => ImportSlicedSheetAsync(_sheetPath));
         return body;
     }
 
