@@ -46,10 +46,6 @@ public partial class MainWindow
 
     void ConfigureAssetStudioTiles169(AssetPackStudio studio)
     {
-        // Only tile sets 0 to 6 are served. Other values, or a missing tile archive, yield null.
-        studio.TileBankProvider = @set =>
-            (@set < 0 || @set >= 7 || _tilesArc is null) ? null : GetCachedTerrain(@set);
-
         studio.HdTileProvider = OriginalHdTileRgba;
         studio.MapTilesProvider = () =>
         {
@@ -59,6 +55,10 @@ public partial class MainWindow
             return map is null ? null
                 : (map.TilesetId, map.Width, map.Height, (x, y) => map.GetBg(x, y) & BaseTileIdMask);
         };
+        // Only tile sets 0 to 6 are served. Other values, or a missing tile archive, yield null.
+        // Set last: setting it binds the tiles, which read the map and HD providers above.
+        studio.TileBankProvider = @set =>
+            (@set < 0 || @set >= 7 || _tilesArc is null) ? null : GetCachedTerrain(@set);
     }
 
     void InitializeCreationGuideServices()
