@@ -23,7 +23,7 @@ public class MapsTests
         return new TerrainCatalog(new TrcArchive(TrcArchiveWriter.BuildArchive(entries)));
     }
 
-    // A w×h map of one tile; OB slots 1-20 form the free list.
+    // A w×h map of one tile; OB slots 1-100 form the free list.
     static PwarMap Map(int w, int h, int set = 0, ushort fill = 0)
     {
         var gi = new byte[7072];
@@ -31,8 +31,8 @@ public class MapsTests
         BinaryPrimitives.WriteUInt16LittleEndian(gi.AsSpan(78), (ushort)h);
         BinaryPrimitives.WriteUInt32LittleEndian(gi.AsSpan(7068), (uint)set);
         BinaryPrimitives.WriteUInt32LittleEndian(gi.AsSpan(194), 96);
-        var ob = new byte[21 * 96];
-        for (int s = 1; s < 20; s++) BinaryPrimitives.WriteUInt32LittleEndian(ob.AsSpan(s * 96 + 92), (uint)(s + 1) * 96);
+        var ob = new byte[101 * 96];
+        for (int s = 1; s < 100; s++) BinaryPrimitives.WriteUInt32LittleEndian(ob.AsSpan(s * 96 + 92), (uint)(s + 1) * 96);
         var map = new PwarMap([], gi, ob, [], [], new byte[256 * 176], [], new byte[256 * 176 * 2], new byte[256 * 176]);
         for (int y = 0; y < h; y++) for (int x = 0; x < w; x++) map.SetBg(x, y, fill == 0 ? TerrainCatalog.GrassVariants(set)[0] : fill);
         return map;
@@ -176,11 +176,11 @@ public class MapsTests
         var template = Map(20, 20);
         MapStartLocations.AddWildlife(template, terrain, new MapPoint(4, 5), Entity(MapStartLocations.Hut, 0));
         MapStartLocations.AddWildlife(template, terrain, new MapPoint(5, 9), Entity(3, 0));
-        return new StartTemplates(template, template, null);
+        return new StartTemplates(template, template, template) { WildlifeKinds = new[] { 16, 17, 19, 20, 21, 22, 23 }.ToDictionary(k => k, k => Entity((byte)k, 0)) };
     }
 
     static MapGenerationOptions Options(Landscape landscape, int players) =>
-        new(64, 40, 0, GroundFill.Grass, landscape, players, 7, 50, 50, true, true, false, true, LandscapeLayout.Auto);
+        new(64, 40, 0, GroundFill.Grass, landscape, players, 7, 50, 50, true, true, true, true, LandscapeLayout.Auto);
 
     [Fact]
     public void GenerateLinksTheStartsOfEveryLandscapeAndRepeatsItsSeed()
@@ -192,7 +192,8 @@ public class MapsTests
                 var (map, report) = MapGenerator.Generate(Map(64, 40), terrain, Options(landscape, players), Templates(terrain));
                 var rows = Fairness166.Compute(map, terrain).Rows;
                 Assert.Equal(players, rows.Count);
-                Assert.All(rows, r => Assert.True(r.NearestEnemy >= 0, $"{landscape}: {report.Summary}"));
+                // Every start also gets its own hunting ground.
+                Assert.All(rows, r => Assert.True(r.NearestEnemy >= 0 && r.Wildlife > 0, $"{landscape}: {report.Summary}"));
                 Assert.True(report.Ground * 2 > 64 * 40, $"{landscape}: {report.Summary}");
                 if (landscape == Landscape.River) Assert.Equal((1, 2), (report.Details.Rivers, report.Details.Bridges));
             }

@@ -1,19 +1,14 @@
 namespace JurassicWar.Core.Maps;
 
 /// <summary>
-/// The settings of one generated map. Players, the four switches and the two tribes are not named
-/// at any call site; their names here are the plainest reading of their place.
+/// The settings of one generated map. Players and the four switches are not named at any call
+/// site; their names here are the plainest reading of their place.
 /// </summary>
 public sealed record MapGenerationOptions(
     int Width, int Height, int Tileset, GroundFill Fill, Landscape Landscape,
     int Players, int Seed, int Detail, int Ruggedness,
     bool Rivers, bool Bridges, bool Wildlife, bool Vegetation,
-    LandscapeLayout Layout)
-{
-    /// <summary>The start index of the human and of the computer tribe, for fair wildlife grounds.</summary>
-    public int HumanTribe { get; init; }
-    public int CpuTribe { get; init; } = 1;
-}
+    LandscapeLayout Layout);
 
 /// <summary>A generated background (BG bytes) and the cells whose word changed.</summary>
 public sealed record TerrainGenerationResult(byte[] Background, IReadOnlyList<MapPoint> Changed);

@@ -85,14 +85,14 @@ public static partial class MapGenerator
         var distances = starts.Select(s => GroundDistances(map, terrain, starts, s)).ToArray();
         var rng = new GeneratorRandom(o.Seed ^ 0x1BA819);
         int verySmall = 1 + rng.Next(3);
-        // verySmall plus (4 - verySmall) always makes four grounds of kinds 23 and 22 together.
+        // verySmall plus (4 - verySmall) always gives each tribe four animals of kinds 23 and 22 together.
         foreach (var (kind, count, radius) in new[] { (23, verySmall, 11), (22, 4 - verySmall, 15), (20, 1 + rng.Next(2), 19) })
         {
-            if (!templates.WildlifeKinds.TryGetValue(kind, out var pattern)) throw new InvalidDataException("Missing original wildlife definition.");
+            if (!templates.WildlifeKinds.TryGetValue(kind, out var animal)) throw new InvalidDataException("Missing original wildlife definition.");
             var offsets = new[] { radius, radius + 4, Math.Max(7, radius - 4), 7, 23, 27, 31, 35 };
-            // Offsets are tried in order until one places every ground of this kind. If all fail,
-            // generation stops rather than leaving a tribe without hunting.
-            if (!offsets.Any(offset => AddUnreachableHuntingGround(kind >= 22, pattern, offset, offset + 4, count)))
+            // Offsets are tried in order until one places this kind's ground for every tribe. If all
+            // fail, generation stops rather than leaving a tribe without hunting.
+            if (!offsets.Any(offset => AddUnreachableHuntingGround(kind >= 22, animal, offset, offset + 4, count)))
                 throw new InvalidDataException("This crowded landscape has no fair hunting space for every tribe. Try a larger map or another seed.");
         }
         int smallField = o.Landscape switch { Landscape.Grasslands => 16, Landscape.Islands or Landscape.Lakes or Landscape.River => 17, _ => 19 };
@@ -100,56 +100,64 @@ public static partial class MapGenerator
         if (o.Detail > 30 && (long)w * h / starts.Count >= 1800 && templates.WildlifeKinds.TryGetValue(21, out var gatherers)) AddUnreachableHuntingGround(false, gatherers, 23, 29, 1 + rng.Next(2));
         return (grounds, reserved);
 
-        bool AddUnreachableHuntingGround(bool rabbits, byte[] pattern, int minimum, int maximum, int count)
+        // Gives every tribe one ground of count animals on cells its start walks minimum to maximum
+        // steps to and no other start reaches as soon, or none when one tribe's does not fit.
+        bool AddUnreachableHuntingGround(bool rabbits, byte[] animal, int minimum, int maximum, int count)
         {
-            // bound is at least maximum plus 5. For maximum 15 and a ground height of 12,
-            // ceil(0.707 * 15) is 11, so bound is 15 + 5 = 20.
-            int height = pattern.Length / 8, bound = Math.Max(maximum, (int)Math.Ceiling(Math.Sqrt(0.5) * Math.Max(maximum, WildlifeGround.Height))) + 5;
-            // The sweep starts from the triangular number of bound. With bound 20, index starts at
-            // 210 and rises by one per pattern cell.
-            long index = (long)bound * (bound + 1) / 2;
-            for (int d = bound; d >= 0; d--) for (int x = 0; x <= d; x++)
+            var placed = new List<HuntingGround>();
+            for (int tribe = 0; tribe < starts.Count; tribe++)
             {
-                int y = d - x, ox = 0, oy = 0;
-                for (int i = 0; i < pattern.Length; i++)
+                cancellation.ThrowIfCancellationRequested();
+                var distance = distances[tribe];
+                // A cell fits an animal when it is open and free, in the band, nearer this start than
+                // any other, and the tribe reaches the escape points that AddVegetation checks.
+                bool Fits(int x, int y) => x >= 0 && y >= 0 && x < w && y < h && open[y * w + x] && !occupied.Contains(new(x, y))
+                    && minimum <= distance[y * w + x] && distance[y * w + x] <= maximum && distances.Where((_, i) => i != tribe).All(other => other[y * w + x] < 0 || other[y * w + x] > distance[y * w + x])
+                    && Escapes(new(x, y)).All(e => e >= 0 && e < w * h && distance[e] > 0);
+                int before = placed.Count;
+                // Up to 32 centres are tried in seeded order; the ground is the box around one.
+                foreach (int centre in Enumerable.Range(0, w * h).Where(i => Fits(i % w, i / w)).OrderBy(_ => rng.Next(int.MaxValue)).Take(32).ToList())
                 {
-                    // index counts every pattern cell across the whole diagonal sweep. Only
-                    // non-empty cells whose running index lies within [minimum, maximum] are
-                    // tried, so the offset band picks which diagonals get used.
-                    if (0 < pattern[i] && minimum <= index && index <= maximum)
+                    int px = centre % w - WildlifeGround.Width / 2, py = centre / w - WildlifeGround.Height / 2;
+                    var herd = new List<MapPoint>();
+                    for (int j = 0; j < WildlifeGround.Width * WildlifeGround.Height && herd.Count < count; j++)
                     {
-                        int px = x + ox * (WildlifeGround.Width + 5), py = y + oy * (WildlifeGround.Height + 5);
-                        bool place = 3 <= px && 3 <= py && px + WildlifeGround.Width + 3 <= w && py + height + 3 <= h && Enumerable.Range(0, WildlifeGround.Width * height).All(j =>
-                        {
-                            int dx = j % WildlifeGround.Width, dy = j / WildlifeGround.Width, tx = px + dx, ty = py + dy;
-                            return !reserved[ty * w + tx] && (pattern[dy * 8 + dx] != 0) == open[ty * w + tx] && !occupied.Contains(new(tx, ty)) && (!rabbits || open[ty * w + tx]);
-                        }) && (distances[o.HumanTribe][py * w + px + 4] >= 0 ^ distances[o.CpuTribe][py * w + px + 4] >= 0);
-                        for (int dy = 0; dy < height && place; dy++) for (int dx = 0; dx < WildlifeGround.Width && place; dx++)
-                        {
-                            int tx = px + dx, ty = py + dy;
-                            // Within two tiles of the ground, any open tile that the pattern marks
-                            // as empty blocks placement. The pattern's closed cells therefore have
-                            // to meet closed terrain.
-                            for (int ny = ty - 2; ny < ty + 3 && place; ny++) for (int nx = tx - 2; nx < tx + 3; nx++) if (nx >= 0 && ny >= 0 && nx < w && ny < h && open[ny * w + nx] && pattern[(ny - py) * 8 + nx - px] == 0) { place = false; break; }
-                        }
-                        if (place)
-                        {
-                            grounds.Add(new(px, py, rabbits, Enumerable.Range(0, rabbits ? 5 : 4).Select(j => new MapPoint(px + 6 + j * 5, py + 28)).ToArray())
-                                // Exactly one of the two starts reaches the ground (tested above); it is that start's.
-                                { Tribe = distances[o.HumanTribe][py * w + px + 4] >= 0 ? o.HumanTribe : o.CpuTribe });
-                            // Reserving the rectangle stops later grounds, including those of
-                            // other kinds, from overlapping it.
-                            for (int j = 0; j < WildlifeGround.Width * height; j++) reserved[py * w + px + j % WildlifeGround.Width + j / WildlifeGround.Width * w] = true;
-                            if (--count == 0) return true;
-                        }
-                        if (ox < 7) ox++;
-                        else { ox = 0; oy++; }
+                        var p = new MapPoint(px + j % WildlifeGround.Width, py + j / WildlifeGround.Width);
+                        // Animals stay at least 3 cells apart (squared gap 9).
+                        if (Fits(p.X, p.Y) && herd.All(a => (a.X - p.X) * (a.X - p.X) + (a.Y - p.Y) * (a.Y - p.Y) >= 9)) herd.Add(p);
                     }
-                    index++;
+                    if (herd.Count == count) { placed.Add(new(px, py, rabbits, [.. herd]) { Tribe = tribe }); break; }
+                }
+                if (placed.Count == before) return false;
+            }
+            foreach (var ground in placed)
+            {
+                grounds.Add(ground);
+                // Reserving the box keeps plants off the ground; later grounds may share it but
+                // not an animal's cell.
+                for (int j = 0; j < WildlifeGround.Width * WildlifeGround.Height; j++)
+                {
+                    int x = ground.X + j % WildlifeGround.Width, y = ground.Y + j / WildlifeGround.Width;
+                    if (x >= 0 && y >= 0 && x < w && y < h) reserved[y * w + x] = true;
+                }
+                foreach (var point in ground.Animals) { MapStartLocations.AddWildlife(map, terrain, point, animal); occupied.Add(point); }
+                foreach (int cell in ground.Animals.SelectMany(a => Escapes(a).Append(a.Y * w + a.X)))
+                {
+                    // The way back to the start, one step nearer each time, is reserved so plants
+                    // leave it free.
+                    for (int at = cell, x = at % w, y = at / w; distances[ground.Tribe][at] > 0; x = at % w, y = at / w)
+                    {
+                        reserved[at] = true;
+                        at = new[] { x > 0 ? at - 1 : -1, x < w - 1 ? at + 1 : -1, y > 0 ? at - w : -1, y < h - 1 ? at + w : -1 }.First(n => n >= 0 && distances[ground.Tribe][n] == distances[ground.Tribe][at] - 1);
+                    }
                 }
             }
-            return false;
+            return true;
         }
+
+        // The cells four rows below an animal that AddVegetation keeps reachable from its start,
+        // indexed as it indexes them.
+        IEnumerable<int> Escapes(MapPoint a) => new[] { -16, -10, -4, 4, 10 }.Select(dx => (a.Y + 4) * w + a.X + dx);
     }
 
     private static int[] GroundDistances(PwarMap map, TerrainCatalog terrain, List<MapPoint> starts, MapPoint origin)

@@ -38,7 +38,7 @@ public static partial class MapGenerator
         // Lava too is kept only where every start that could walk to another still can.
         var (channels, lakes) = AddLavaFeatures(map, o, terrain, starts, () => Linked() == linked, cancellation);
         int surfaces = AddGroundTextures(map, o, terrain, cancellation);
-        // Grounds are shared between the human and the computer tribe, so they need two starts.
+        // Grounds are shared fairly between the starts, so they need two.
         var (grounds, hunting) = o.Wildlife && starts.Count > 1 ? AddHuntingGrounds(map, o, terrain, starts, templates, cancellation) : ([], new bool[w * h]);
         var ecology = o.Vegetation ? AddVegetation(map, o, terrain, starts, routes, hunting, grounds, surfaces, cancellation)
             : new MapEcologyReport(0, 0, 0, surfaces) { HuntingGrounds = grounds };
