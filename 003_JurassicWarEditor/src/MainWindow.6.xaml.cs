@@ -398,9 +398,14 @@ public partial class MainWindow : System.Windows.Window
         PwarMap[] originals = Enumerable.Range(0, arc.Entries.Count / 9).Select(id => TrcSerializer.ParsePwar(arc.ReadFile(id))).ToArray();
         // Indices 1, 26 and 20 need at least 27 parsed maps, or this throws
         // IndexOutOfRangeException.
-        return new(originals[1], originals[26], originals[20])
+        // Each wildlife kind is an animal record of that class (GameNames.Critter) as the wildlife
+        // template holds it; the generator copies it onto the map.
+        var wildlife = originals[20];
+        return new(originals[1], originals[26], wildlife)
         {
-            WildlifeKinds = new[] { 16, 17, 19, 20, 21, 22, 23 }.ToDictionary(id => id, id => arc.ReadEntryBytes(arc.Entries[id])),
+            WildlifeKinds = MapStartLocations.Active(wildlife).GroupBy(o => (int)wildlife.OB[o])
+                .Where(kind => kind.Key is 16 or 17 or 19 or 20 or 21 or 22 or 23)
+                .ToDictionary(kind => kind.Key, kind => wildlife.OB.AsSpan(kind.First(), 96).ToArray()),
         };
     }
 
