@@ -169,6 +169,8 @@ namespace JurassicWar.Editor
             // Family replacements and scenery keep native matchups, shown as (null, null).
             if (_editing?.Independent != true || CustomAssetPack.IsScenery(_editing.Template))
                 return (null, null);
+            // With no families listed (the shipped tables hold no rows) the asset keeps its own.
+            if (_matchupRows is not { Length: > 0 }) return (_editing.DamageDealt, _editing.DamageReceived);
             _matchups.CommitEdit(DataGridEditingUnit.Cell, true);
             _matchups.CommitEdit(DataGridEditingUnit.Row, true);
             var received = Parse(r => r.Received);
