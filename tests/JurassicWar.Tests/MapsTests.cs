@@ -217,6 +217,16 @@ public class MapsTests
     }
 
     [Fact]
+    public void GenerateOnSmallMapsLeavesTheRiverOutAndRefusesStartsAtTheEdge()
+    {
+        var terrain = Catalog();
+        var small = MapGenerator.Generate(Map(12, 12), terrain, Options(Landscape.River, 0) with { Width = 12, Height = 12 }, Templates(terrain));
+        Assert.Equal(0, small.Report.Details.Rivers);
+        // The starts' routes keep three cells off the edges, which a 10×10 map does not leave.
+        Assert.Throws<InvalidDataException>(() => MapGenerator.Generate(Map(10, 10), terrain, Options(Landscape.Grasslands, 2) with { Width = 10, Height = 10 }, Templates(terrain)));
+    }
+
+    [Fact]
     public void MapLargerThan256By176IsRefused()
     {
         var gi = new byte[80];

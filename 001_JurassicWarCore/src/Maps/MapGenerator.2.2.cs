@@ -288,6 +288,10 @@ public static partial class MapGenerator
 
     static List<MapPoint> TerrainPath(MapPoint a, MapPoint b, double[] height, double threshold, int w, int h, int seed, CancellationToken cancellation)
     {
+        // Paths keep three cells off every edge, so an end nearer it could never be joined and
+        // the backtrack below would find no chain.
+        if (new[] { a, b }.Any(p => p.X < 3 || p.Y < 3 || p.X > w - 3 || p.Y > h - 3))
+            throw new InvalidDataException("The starts do not fit: they lie too near the map's edge. Try a larger map.");
         int stride = w + 1, start = a.Y * stride + a.X, goal = b.Y * stride + b.X;
         double[] cost = Enumerable.Repeat(double.PositiveInfinity, height.Length).ToArray(); int[] prev = new int[height.Length];
         var frontier = new PriorityQueue<int, double>();
@@ -302,8 +306,7 @@ public static partial class MapGenerator
                 {
                     if (dx == 0 && dy == 0) continue;
                     int nx = x + dx, ny = y + dy;
-                    // Paths stay three cells clear of every map edge; start and goal are assumed
-                    // reachable, otherwise the backtrack below has no valid chain.
+                    // Paths stay three cells clear of every map edge.
                     if (nx < 3 || ny < 3 || nx > w - 3 || ny > h - 3) continue;
                     // Steps get dearer the further a corner sits below threshold + 0.06, 13 per
                     // unit, plus up to 1.4 of noise; diagonals cost about 1.414 times as much.

@@ -51,6 +51,8 @@ public static partial class MapGenerator
                     }
                 }
             }
+            // Under 13 cells across no column keeps six from both edges, so there is no river.
+            if (breadth < 13) continue;
             int end = Enumerable.Range(6, breadth - 12).MinBy(u => cost[length * breadth + u]);
             // An infinite cost means no row-by-row path exists, so this attempt yields nothing.
             if (double.IsPositiveInfinity(cost[length * breadth + end])) continue;

@@ -78,7 +78,7 @@ public static partial class MapGenerator
         if (templates.Wildlife == null) return (grounds, reserved);
         var occupied = starts.SelectMany(s => MapStartLocations.Footprint(MapStartLocations.Hut + MapStartLocations.Player, s)).ToHashSet();
         var open = new bool[w * h];
-        for (int y = 0; y < h; y++) for (int x = 0; x < w; x++) open[y * w + x] = terrain.Clear(map, x, y) && !IsBridge(map.GetBg(x, y), o.Tileset);
+        for (int y = 0; y < h; y++) for (int x = 0; x < w; x++) open[y * w + x] = terrain.Clear(map, x, y) && !IsBridgeTile(map.GetBg(x, y), o.Tileset);
         // The 26-sized footprint around every start is closed, so no ground lands on or next to a
         // start.
         foreach (var start in starts) foreach (var point in MapStartLocations.Footprint(26, start)) open[point.Y * w + point.X] = false;
@@ -237,7 +237,7 @@ public static partial class MapGenerator
             if (random.Next(10000) >= density * o.Detail * 100) continue;
             bool clear = true;
             for (int ny = -2; ny <= 2 && clear; ny++) for (int nx = -2; nx <= 2; nx++)
-                if (!terrain.Walkable(o.Tileset, (ushort)(map.GetBg(x + nx, y + ny) & 2047)) || IsBridge(map.GetBg(x + nx, y + ny), o.Tileset)) { clear = false; break; }
+                if (!terrain.Walkable(o.Tileset, (ushort)(map.GetBg(x + nx, y + ny) & 2047)) || IsBridgeTile(map.GetBg(x + nx, y + ny), o.Tileset)) { clear = false; break; }
             // The noisy modulo tests leave wavy gaps every 7 columns and 9 rows, so vegetation
             // never forms a solid wall.
             if (!clear || (x + (int)(Noise(y / 9.0, 1, o.Seed) * 3)) % 7 == 0 || (y + (int)(Noise(x / 9.0, 2, o.Seed) * 3)) % 9 == 0) continue;
@@ -295,8 +295,9 @@ public static partial class MapGenerator
     private static (int Lakes, int Volcanoes) AddLavaFeature(PwarMap map, MapGenerationOptions o, TerrainCatalog terrain, List<MapPoint> starts, Func<bool> connected, CancellationToken cancellation, bool channel)
     {
         // Lava is only placed on volcanic maps with detail on and both sides at least 64. This
-        // keeps the random ranges in the placement loop positive.
-        if (o.Landscape != Landscape.VolcanicMountains || o.Detail == 0 || Math.Min(map.Width, map.Height) < 64) return (0, 0);
+        // keeps the random ranges in the placement loop positive. Its tiles and dry earth are set
+        // 2's numbering, which set 0 does not share.
+        if (o.Landscape != Landscape.VolcanicMountains || o.Detail == 0 || map.TilesetId == 0 || Math.Min(map.Width, map.Height) < 64) return (0, 0);
         var random = new GeneratorRandom(o.Seed ^ 0x77A471);
         var volcanoImage = channel ? BuildLavaRiver(terrain, o.Seed, 12 + random.Next(Math.Max(1, Math.Min(map.Width, map.Height) / 5)), cancellation) : null;
         if (channel && volcanoImage == null) return (0, 0);

@@ -175,7 +175,7 @@ public static partial class MapGenerator
                 foreach (var lateral in new[] { start - 2, start - 1, end + 1, end + 2 })
                 {
                     var point = river.At(lateral, crossingStart + lane);
-                    if (!terrain.Clear(map, point.X, point.Y) || IsBridge(map.GetBg(point.X, point.Y), map.TilesetId))
+                    if (!terrain.Clear(map, point.X, point.Y) || IsBridgeTile(map.GetBg(point.X, point.Y), map.TilesetId))
                         return false;
                 }
             }
