@@ -19,6 +19,10 @@ public static class MapFix166
     /// Slots listed in except add no cells, so a slot can be checked against everything but itself.
     /// On the first conflict the earlier slot in Active order keeps the cell.
     /// </summary>
+    // Whether the entity at b takes its cells on the ground: not the flyer (11), alive, bit 0 of +87
+    // clear and not in mode 0x60. Occupancy, the ground warnings and the map check share it.
+    public static bool OnGround(PwarMap map,int b)=>map.OB[b]!=11 && map.OB[b+10]!=0 && (map.OB[b+87]&1)==0 && (map.OB[b+39]&0xF0)!=0x60;
+
     public static Dictionary<MapPoint,int> OccupiedCells(PwarMap map,ISet<int>? except=null)
     {
         var result=new Dictionary<MapPoint,int>();
@@ -31,9 +35,7 @@ public static class MapFix166
         foreach(var b in ids)
         {
             if(except!=null && except.Contains(b))continue;
-            // GroundWarnings applies this same skip filter. Keep the two in step, or occupancy and
-            // warnings will disagree.
-            if(map.OB[b]==11 || map.OB[b+10]==0 || (map.OB[b+87]&1)!=0 || (map.OB[b+39]&0xF0)==0x60)continue;
+            if(!OnGround(map,b))continue;
             foreach(var cell in MapStartLocations.Footprint(map.OB[b],MapStartLocations.Position(map,b)))result.TryAdd(cell,b);
         }
         return result;
@@ -70,13 +72,13 @@ public static class MapFix166
         foreach(var b in ids)
         {
             byte t=map.OB[b];
-            if(t<26 || t>39 || map.OB[b+10]==0 || (map.OB[b+87]&1)!=0 || (map.OB[b+39]&0xF0)==0x60)continue;
+            if(t<26 || t>39 || !OnGround(map,b))continue;
             foreach(var c in MapStartLocations.Footprint(map.OB[b],MapStartLocations.Position(map,b)))buildings.TryAdd(c,b);
         }
         foreach(var b in ids)
         {
             int id=map.OB[b];
-            if(id==11 || id<1 || id>39 || map.OB[b+10]==0 || (map.OB[b+87]&1)!=0 || (map.OB[b+39]&0xF0)==0x60)continue;
+            if(id<1 || id>39 || !OnGround(map,b))continue;
             var at=MapStartLocations.Position(map,b);
             // Only cells past the right or bottom edge are dropped. A negative cell stays and
             // counts as blocked through WalkableCell.

@@ -73,8 +73,8 @@ public static class MapIntegrityValidator
                 issues.Add(new(Severity.Error, area, problem));
                 ownership++;
             }
-            // Ground entities (as MapFix166.OccupiedCells counts them) may not share a cell.
-            if (id == 11 || map.OB[o + 10] == 0 || (map.OB[o + 87] & 1) != 0 || (map.OB[o + 39] & 0xF0) == 0x60) continue;
+            // Ground entities may not share a cell.
+            if (!MapFix166.OnGround(map, o)) continue;
             foreach (MapPoint cell in MapStartLocations.Footprint(id, MapStartLocations.Position(map, o)))
                 if (!ground.TryAdd(cell, slot) && overlaps.Add((ground[cell], slot)))
                     issues.Add(new(Severity.Warning, "OB", $"Ground entities in slots {ground[cell]} and {slot} overlap at tile {cell.X},{cell.Y}."));
