@@ -143,7 +143,7 @@ public sealed partial class AssetPackStudio : Window
         // A template without its verified row (the shipped tables hold none) takes BaseStats, as
         // the main window's OriginalAssetStats does.
         var row = _catalog.Rows("entities").FirstOrDefault(a => CombatCatalog.Number(a, "id") == id);
-        if (row.ValueKind == System.Text.Json.JsonValueKind.Undefined) { BaseStats.TryGet(id, out var st); return [st.HP, st.MP, st.MP, st.OP, st.DP, st.VP]; }
+        if (row.ValueKind == System.Text.Json.JsonValueKind.Undefined) return BaseStats.Ordered(id);
         return new[] { "hp", "mp_initial", "mp_max", "op", "dp", "vp" }.Select(k => CombatCatalog.Number(row, k)).ToArray();
     }
     private void ApplyProperties()

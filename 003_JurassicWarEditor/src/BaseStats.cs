@@ -12,6 +12,16 @@ internal static class BaseStats
     internal static bool TryGet(int id, out Entry entry) => ById.TryGetValue(id, out entry);
 
     /// <summary>
+    /// An id's stats in the combat tables' order: hp, initial mp, max mp, op, dp, vp. The single MP
+    /// value is both initial and max; an unknown id gives zeros.
+    /// </summary>
+    internal static int[] Ordered(int id)
+    {
+        TryGet(id, out var st);
+        return [st.HP, st.MP, st.MP, st.OP, st.DP, st.VP];
+    }
+
+    /// <summary>
     /// The stats are bytes, so 255 is their ceiling. Food is a ushort because costs reach 1000,
     /// which a byte cannot hold.
     /// </summary>

@@ -410,8 +410,6 @@ public partial class MainWindow : Window
                 return _originalAssetStats[template] = new[] { "hp", "mp_initial", "mp_max", "op", "dp", "vp" }
                     .Select(key => CombatCatalog.Number(row, key)).ToArray();
         }
-        BaseStats.TryGet(template, out var st);
-        // Same order as above. Initial and max MP both take the single MP value.
-        return [st.HP, st.MP, st.MP, st.OP, st.DP, st.VP];
+        return BaseStats.Ordered(template);
     }
 }
