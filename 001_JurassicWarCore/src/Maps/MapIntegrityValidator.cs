@@ -79,33 +79,29 @@ public static class MapIntegrityValidator
                 if (!ground.TryAdd(cell, slot) && overlaps.Add((ground[cell], slot)))
                     issues.Add(new(Severity.Warning, "OB", $"Ground entities in slots {ground[cell]} and {slot} overlap at tile {cell.X},{cell.Y}."));
         }
-        // The item chain: from the head at GI 206, each record's next link (+12) names another
-        // 16-byte record of OI not yet on the chain. A broken link loses the items after it; an
-        // unknown item (byte 0, 1-30) or one off the map (bytes 1-2) is a warning, as the map draws it.
+        // The item chain as MapGround166.ItemOffsets walks it from the head at GI 206: an unknown
+        // item (byte 0, 1-30) or one off the map (bytes 1-2) is a warning, as the map draws it.
         HashSet<int> chain = [];
-        int at = map.GI.Length < 214 ? 0 : BitConverter.ToInt32(map.GI, 206), from = 0;
-        while (at != 0)
+        int from = 0;
+        foreach (int at in MapGround166.ItemOffsets(map))
         {
-            string link = from == 0 ? "GI" : $"OI slot {from / ItemBytes}";
-            if (at < ItemBytes || at % ItemBytes != 0 || at > map.OI.Length - ItemBytes)
-            {
-                issues.Add(new(Severity.Error, link, $"The item chain links to {at}, outside OI."));
-                break;
-            }
-            if (!chain.Add(at))
-            {
-                issues.Add(new(Severity.Error, link, $"The item chain loops back to OI slot {at / ItemBytes}."));
-                break;
-            }
+            chain.Add(at);
             string area = $"OI slot {at / ItemBytes}";
             if (map.OI[at] is < 1 or > 30)
                 issues.Add(new(Severity.Warning, area, $"Item class {map.OI[at]} does not exist."));
             if (map.OI[at + 1] >= map.Width || map.OI[at + 2] >= map.Height)
                 issues.Add(new(Severity.Warning, area, $"Item lies at tile {map.OI[at + 1]},{map.OI[at + 2]}, outside the {map.Width}×{map.Height} map."));
             from = at;
-            at = BitConverter.ToInt32(map.OI, at + 12);
         }
-        int items = MapGround166.ItemOffsets(map).Count();
+        // The walk ends early at a link that returns to the chain or leaves OI; either loses the
+        // items after it.
+        int next = map.GI.Length < 214 ? 0 : from == 0 ? BitConverter.ToInt32(map.GI, 206) : BitConverter.ToInt32(map.OI, from + 12);
+        string link = from == 0 ? "GI" : $"OI slot {from / ItemBytes}";
+        if (next != 0 && chain.Contains(next))
+            issues.Add(new(Severity.Error, link, $"The item chain loops back to OI slot {next / ItemBytes}."));
+        else if (next != 0 && (next < ItemBytes || next % ItemBytes != 0 || next > map.OI.Length - ItemBytes))
+            issues.Add(new(Severity.Error, link, $"The item chain links to {next}, outside OI."));
+        int items = chain.Count;
         int itemSlots = Math.Max(0, map.OI.Length / ItemBytes - 1);
         // Slot 0 is never used, so 599 entity slots can be filled.
         return new([.. issues.OrderByDescending(i => i.Severity).ThenBy(i => i.Area, StringComparer.Ordinal)],
