@@ -108,14 +108,16 @@ namespace JurassicWar.Editor
             // This is set after InspectTool_Click so the tool state ends up as chosen here.
             _startTool = enable;
             StartToolToggle.IsChecked = enable;
+            // Turning the tool off has already laid out the dock and redrawn the overlay in
+            // InspectTool_Click, which ends a running start tool.
             if (enable)
             {
                 _focusMap = false;
                 BuildStartPanel();
                 RefreshStartPanel();
+                UpdateMapDockLayout();
+                RenderAdvancedDiagnosticsOverlay();
             }
-            UpdateMapDockLayout();
-            RenderAdvancedDiagnosticsOverlay();
         }
 
         void EndStartTool()
