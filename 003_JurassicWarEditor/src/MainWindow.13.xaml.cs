@@ -720,8 +720,13 @@ public partial class MainWindow : Window
         PalSelect.ItemsSource = banks;
         if (PalSelect.SelectedIndex < 0) PalSelect.SelectedIndex = 0;
 
-        _pal = PwarPalette.FromMainPalBank(_mainPalBytes, PalSelect.SelectedIndex);
-        // Tribe colours and cached sprites are refreshed after the palette changes.
+        ApplyPaletteBank();
+    }
+
+    // The chosen bank becomes the palette; tribe colours and cached sprites are refreshed after it.
+    private void ApplyPaletteBank()
+    {
+        _pal = PwarPalette.FromMainPalBank(_mainPalBytes!, PalSelect.SelectedIndex);
         UpdateTribeColorsFromPalette();
         ClearSpriteCache();
     }

@@ -174,12 +174,8 @@ public partial class MainWindow
 
     private void PalSelect_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        // The chosen bank becomes the palette as LoadPaletteFromTrc builds it; tribe colours and
-        // cached sprites follow it.
         if (_mainPalBytes is null || PalSelect.SelectedIndex < 0) return;
-        _pal = JurassicWar.Core.Graphics.PwarPalette.FromMainPalBank(_mainPalBytes, PalSelect.SelectedIndex);
-        UpdateTribeColorsFromPalette();
-        ClearSpriteCache();
+        ApplyPaletteBank();
         if (_bindingMapDocument || _currentMap is null) return;
         RenderMap();
     }
