@@ -127,7 +127,7 @@ public sealed partial class AssetPackStudio : Window
             : a.Template >= 9 ? "Playable dinosaur: original movement, attacks and training family. To create a caster choose an Elf, Wizard, Warlock or Ranger template before authoring its artwork."
             : a.Template == 4 ? "Constructor: builds original building families. Custom output chooses an independent building in this pack; a Sanctuary can produce this custom Constructor."
             : "Human fighter: original equipment, attacks and level progression. Choose a caster template for magic, or a dinosaur template for dinosaur behaviour, before authoring artwork.";
-        _statLimitsNote.Text = a == null || a.Template >= 40 ? "" : $"Maximum base stats (HP, initial MP, max MP, attack, defence, vision): {string.Join(", ", CustomAssetPack.StatLimits(a.Template))}. These limits leave room for the original level bonuses.";
+        _statLimitsNote.Text = a == null || a.Template >= 40 ? "" : $"Maximum base stats (HP, initial MP, max MP, attack, defence, vision): {string.Join(", ", CustomAssetPack.StatLimits(a.Template))}.";
         BindCreator(); BindPoses(0); _binding = false;
         ShowFrame(true); BindSounds();
     }

@@ -324,9 +324,10 @@ public sealed partial class AssetPackStudio
                         frame.Width, frame.Height));
             }
             var demoName = Normalised(label + "_Demo.png");
-            // The team-coloured demo copy is written beside the frame but gets no offsets entry.
+            // The team-coloured demo copy gets a Demo folder and no offsets entry: beside the frame,
+            // Import folder… would read "pose 01 demo" as another frame of pose 01.
             var demoBgra = Fix166Assets.PlayerDemoColoured(bgra, _playerPreviewTeam);
-            ToolPng(classic, demoName, demoBgra,
+            ToolPng(Path.Combine(folder, "Demo"), demoName, demoBgra,
                 frame.Width, frame.Height, (-frame.X, -frame.Y));
             var name = Normalised($"{label}.png");
             ToolPng(classic, name, bgra, frame.Width, frame.Height, (-frame.X, -frame.Y));

@@ -367,7 +367,7 @@ public sealed partial class AssetPackStudio : Window
     internal const string SlotImportDone = "Imported {0} sounds by slot number; skipped {1} files without a slot number 0-107.";
     internal const string SlotImportDoneFailed = "Imported {0} sounds by slot number; skipped {1} files without a slot number 0-107. {2} files could not be imported: {3}";
     internal string[]? LastSlotImportFailed;
-    internal const string ExportFolderDone = "Exported {0} frames of \"{1}\" to {2} (Classic, HD and offsets.json). Import folder… reads them back with their offsets.";
+    internal const string ExportFolderDone = "Exported {0} frames of \"{1}\" to {2} (Classic, HD, Demo and offsets.json). Import folder… on Classic or HD reads them back.";
     private readonly TextBox _sheetMargin;
     private readonly TextBox _sheetSpacing;
     private readonly CheckBox _sheetSkipEmpty;

@@ -233,4 +233,21 @@ public sealed class AssetPackTests : IDisposable
         pack.Version = 8;
         pack.ValidateEncoding();
     }
+
+    [Fact]
+    public void EveryTemplatesOriginalStatsPassTheStatLimitsAndAStatPastAByteDoesNot()
+    {
+        // The studio shows BaseStats (the shipped tables have no rows) and ApplyProperties checks them.
+        foreach (int template in Enumerable.Range(1, 39))
+            ValidateStats(template, JurassicWar.Editor.BaseStats.Ordered(template));
+        Assert.Throws<InvalidDataException>(() => ValidateStats(26, [256, 0, 0, 0, 255, 200]));
+    }
+
+    [Fact]
+    public void SceneryListsTheAmbienceSlot() =>
+        Assert.Contains(JurassicWar.Editor.RetailSoundCatalog.ForTemplate(40, false), s => s.Resource == 0);
+
+    [Fact]
+    public void PngFolderNamesKeepTheirExtension() =>
+        Assert.Equal("pose 01 02.png", Fix166Assets.NormalisedArtName("Pose 01 - 02.png"));
 }

@@ -112,9 +112,10 @@ public sealed partial class CustomAssetPack
 
     /// <summary>
     /// Maximum base stats (HP, initial MP, max MP, attack, defence, vision). The game keeps each in
-    /// a byte; 55 is left for the original level bonuses, and vision counts tiles.
+    /// a byte, and the originals already reach 255 (buildings' HP, defence and vision), so the
+    /// limit is the byte's own.
     /// </summary>
-    public static int[] StatLimits(int template) => IsScenery(template) ? new[] { 200, 0, 0, 0, 0, 0 } : new[] { 200, 200, 200, 200, 200, 15 };
+    public static int[] StatLimits(int template) => IsScenery(template) ? new[] { 200, 0, 0, 0, 0, 0 } : new[] { 255, 255, 255, 255, 255, 255 };
 
     public static void ValidateStats(int template, int[] stats)
     {

@@ -118,11 +118,11 @@ public static class Fix166Assets
     public static IEnumerable<string> FileOrder(IEnumerable<string> files) =>
         NaturalOrder ? files.OrderBy(Path.GetFileName, NaturalComparer.Instance) : files.OrderBy(f => Path.GetFileName(f), StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>A file name without its folder and extension, lower case, with runs of spaces, dashes and underscores made one space.</summary>
+    /// <summary>A file name without its folder, lower case, with runs of spaces, dashes, underscores and dots made one space; the extension the caller gives is kept, so Import folder… takes the file.</summary>
     public static string NormalisedArtName(string file)
     {
         var name = Path.GetFileNameWithoutExtension(file).ToLowerInvariant();
-        return string.Join(' ', name.Split([' ', '-', '_', '.'], StringSplitOptions.RemoveEmptyEntries));
+        return string.Join(' ', name.Split([' ', '-', '_', '.'], StringSplitOptions.RemoveEmptyEntries)) + Path.GetExtension(file);
     }
 
     /// <summary>The HD art's RGBA without its team plane, for export as a picture.</summary>
