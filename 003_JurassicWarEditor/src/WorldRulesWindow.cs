@@ -862,9 +862,9 @@ internal sealed class WorldRulesWindow : Window
             Enumerable.Range(26, 5).Select(id => (id, GameNames.Building[id])));
         AddProductionChecks(production, _barracksOverride, _barracksChecks,
             Enumerable.Range(1, 3).Select(id => (id, GameNames.Unit[id])));
-        AddProductionChecks(production, _itemOverride, _itemChecks, _catalog.Rows("items")
-            .Where(r => CombatCatalog.Number(r, "id") is >= 1 and <= 14)
-            .Select(r => (CombatCatalog.Number(r, "id"), r.GetProperty("name").GetString()!)));
+        // Named by GameNames like the groups above: the shipped tables hold no item rows.
+        AddProductionChecks(production, _itemOverride, _itemChecks,
+            Enumerable.Range(1, 14).Select(id => (id, GameNames.Item[id])));
         production.Children.Add(Hint("An unchecked recipe is unavailable. Empty custom groups disable all their recipes. Disabling construction leaves placed buildings intact. Item choices apply to both armories."));
         production.Children.Add(_buildingRoster);
         var magic = new System.Windows.Controls.StackPanel();
@@ -963,10 +963,12 @@ internal sealed class WorldRulesWindow : Window
         // nothing is read from it until the override is ticked.
         _food.Text = tribe.StartingFood.GetValueOrDefault(3000u).ToString();
         _food.IsEnabled = tribe.StartingFood.HasValue;
-        var heritage = _catalog.Rows("tribes").First(r => CombatCatalog.Number(r, "id") == slot);
-        _tribeHint.Text = $"Heritage: {GameNames.GetTribeLabel(slot)} · slot {slot + 1}\n"
-            + heritage.GetProperty("specialty").GetString()
-            + "\nTrainers: " + heritage.GetProperty("special_training_buildings").GetString();
+        // A slot without a heritage row (the shipped tables hold none) shows its hint without
+        // those lines.
+        var heritage = _catalog.Rows("tribes").FirstOrDefault(r => CombatCatalog.Number(r, "id") == slot);
+        _tribeHint.Text = $"Heritage: {GameNames.GetTribeLabel(slot)} · slot {slot + 1}"
+            + (heritage.ValueKind == JsonValueKind.Undefined ? "" : "\n" + heritage.GetProperty("specialty").GetString()
+            + "\nTrainers: " + heritage.GetProperty("special_training_buildings").GetString());
         if (Fix166Events.TribeNames)
             _tribeHint.Text += "\n" + RetailNameNote;
         BindProductionChecks(_buildingOverride, _buildingChecks, tribe.CoreBuildings);

@@ -45,6 +45,18 @@ public class RulesTests
         finally { File.Delete(path); }
     }
 
+    [Fact]
+    public void StudioCatalogOfTheShippedTablesListsTheUnits()
+    {
+        // The shipped tables hold no rows and no "tribes" table: the units come from GameNames and
+        // BaseStats, and a tribe's heritage reads as no rows.
+        var catalog = new JurassicWar.Editor.Combat.CombatCatalog();
+        Assert.Equal(Enumerable.Range(1, 39), catalog.Units.Select(u => u.Id));
+        Assert.Equal(("Wizard", 45, 30, 25, 25, 30), catalog.Units.Where(u => u.Id == 6).Select(u => (u.Name, u.HP, u.MP, u.OP, u.DP, u.VP)).Single());
+        Assert.Equal("Barracks", catalog.Units.Single(u => u.Id == 27).Name);
+        Assert.Empty(catalog.Rows("tribes"));
+    }
+
     // A 4×3 map: GI 190 lists OB slots 1, 2 and 3 (each a living entity of tribe 2 at the tile
     // given); OI has room for three items.
     static PwarMap Map(params (byte Id, int X, int Y)[] entities)

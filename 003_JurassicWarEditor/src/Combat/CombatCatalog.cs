@@ -12,22 +12,18 @@ public sealed class CombatCatalog
     public JsonElement Data { get; }
     public IReadOnlyList<Unit> Units { get; }
     public int VerifiedValues { get; private set; }
-    public IEnumerable<JsonElement> Rows(string table) => Data.GetProperty(table).EnumerateArray();
+    // A table the file lacks (the shipped file has no "tribes") reads as no rows.
+    public IEnumerable<JsonElement> Rows(string table) => Data.TryGetProperty(table, out var rows) ? rows.EnumerateArray() : [];
     public static int Number(JsonElement row, string key) => row.GetProperty(key).GetInt32();
     private static int Hex(JsonElement row, string key) => Convert.ToInt32(row.GetProperty(key).GetString()!, 16);
 
-    public CombatCatalog(string exePath)
+    public CombatCatalog(string exePath) : this()
     {
         var exe = File.ReadAllBytes(exePath);
         // Any byte difference in the file changes the hash, so only the one matching executable
         // passes.
         if (Convert.ToHexString(SHA256.HashData(exe)) != ExeSha256)
             throw new InvalidDataException("Combat studio requires the verified original PWAR.EXE supplied with this game's asset library.");
-        using var stream = typeof(CombatCatalog).Assembly.GetManifestResourceStream("JurassicWar.Editor.Combat.Data.retail-tables.json")!;
-        using var document = JsonDocument.Parse(stream);
-        // Clone detaches the root from the JsonDocument, which is disposed when the constructor
-        // returns.
-        Data = document.RootElement.Clone();
         // Base fields: mismatched tables abort.
         foreach (var e in Rows("entities"))
         {
@@ -53,9 +49,6 @@ public sealed class CombatCatalog
             Check(237056 + Hex(row, "attack_ds") + Number(row, "target_id"), Number(row, "bonus_damage"));
         foreach (var row in Rows("innate_shield_matrix"))
             Check(237056 + Hex(row, "shield_ds") + Number(row, "shield_id"), Number(row, "damage_reduction"));
-        // Id 0 is byte-checked above but is never offered as a unit.
-        Units = Rows("entities").Where(e => Number(e, "id") != 0).Select(e => new Unit(Number(e, "id"), e.GetProperty("name").GetString()!, e.GetProperty("class").GetString()!,
-            Number(e, "hp"), Number(e, "mp_max"), Number(e, "op"), Number(e, "dp"), Number(e, "vp"))).ToArray();
         void Check(int address, int expected)
         {
             // Each value is compared as a single byte, so table values must lie in 0–255. An
@@ -63,6 +56,23 @@ public sealed class CombatCatalog
             if (exe[address] != expected) throw new InvalidDataException($"Combat data differs at PWAR.EXE + 0x{address:X}.");
             VerifiedValues++;
         }
+    }
+
+    /// <summary>The embedded tables and their units, before PWAR.EXE is checked.</summary>
+    internal CombatCatalog()
+    {
+        using var stream = typeof(CombatCatalog).Assembly.GetManifestResourceStream("JurassicWar.Editor.Combat.Data.retail-tables.json")!;
+        using var document = JsonDocument.Parse(stream);
+        // Clone detaches the root from the JsonDocument, which is disposed when the constructor
+        // returns.
+        Data = document.RootElement.Clone();
+        // Id 0 is byte-checked but is never offered as a unit.
+        var rows = Rows("entities").Where(e => Number(e, "id") != 0).Select(e => new Unit(Number(e, "id"), e.GetProperty("name").GetString()!, e.GetProperty("class").GetString()!,
+            Number(e, "hp"), Number(e, "mp_max"), Number(e, "op"), Number(e, "dp"), Number(e, "vp"))).ToArray();
+        // An id the tables hold no row for (the shipped tables hold none) takes its name from
+        // GameNames and its stats from BaseStats, so every reader of Units lists ids 1 to 39.
+        Units = [.. rows.Concat(BaseStats.ById.Where(b => rows.All(u => u.Id != b.Key)).Select(b => new Unit(b.Key, EventWorkflowModel.AssetName(b.Key),
+            b.Key <= 13 ? "Unit" : b.Key <= 25 ? "Critter" : "Building", b.Value.HP, b.Value.MP, b.Value.OP, b.Value.DP, b.Value.VP))).OrderBy(u => u.Id)];
     }
 
     public Unit AtLevel(int id, int level)
@@ -81,7 +91,8 @@ public sealed class CombatCatalog
     /// </summary>
     public int[] Levels(int id) => Rows("level_variants").Where(r => Number(r, "entity_id") == id && !r.GetProperty("hidden_or_glitched").GetBoolean()).Select(r => Number(r, "level")).DefaultIfEmpty(1).ToArray();
     private int Matrix(string table, string first, int a, string second, int b, string value) =>
-        Number(Rows(table).Single(r => Number(r, first) == a && Number(r, second) == b), value);
+        // A pair the tables hold no row for (the shipped tables hold none) reads 0.
+        Rows(table).Where(r => Number(r, first) == a && Number(r, second) == b).Select(r => Number(r, value)).SingleOrDefault();
 
     /// <summary>Exact damage sequence, including selected equipment and explicitly modeled utility paths.</summary>
     public Hit Calculate(Fighter attacker, Fighter target)
