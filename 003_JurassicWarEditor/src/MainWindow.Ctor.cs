@@ -8,6 +8,9 @@ public partial class MainWindow
     public MainWindow()
     {
         InitializeComponent();
+        // The campaign workspace is built visible over the map and the welcome panel; the window
+        // starts on the map workspace, so its commands, status and welcome panel are live at once.
+        MapWorkspace_Click(this, new RoutedEventArgs());
         WireMapEvents();
         // The map tools hook the controls the UI built; the map features then add their overlays
         // and menu entries on top of those; the shell and the document services come last, since
