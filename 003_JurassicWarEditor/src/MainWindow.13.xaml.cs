@@ -77,15 +77,14 @@ public partial class MainWindow : Window
         // Loaded document sections take priority over the archive's entries.
         if (baseSection < 0 || baseSection + 8 >= (_documentSections?.Length ?? _mapsArc!.Entries.Count)) return;
 
-        // The section order is fixed. Offsets 0 to 8 are base, gi, ob, oi, om, bi, bi data, bg and
-        // mo.
+        // The section order is fixed. Offsets 0 to 8 are base, gi, ob, oi, om, bi, ev, bg and mo.
         var baseData = ReadDocumentSection(baseSection, 0);
         var rawGi = ReadDocumentSection(baseSection, 1);
         var rawOb = ReadDocumentSection(baseSection, 2);
         var rawOi = ReadDocumentSection(baseSection, 3);
         var rawOm = ReadDocumentSection(baseSection, 4);
         var rawBi = ReadDocumentSection(baseSection, 5);
-        var biData = ReadDocumentSection(baseSection, 6);
+        var rawEv = ReadDocumentSection(baseSection, 6);
         var rawBg = ReadDocumentSection(baseSection, 7);
         var rawMo = ReadDocumentSection(baseSection, 8);
         // Every per-map override and the resized set are keyed by source label plus map number, so
@@ -111,9 +110,9 @@ public partial class MainWindow : Window
         if (_obOverrides?.TryGetValue(key, out var obOv) == true && obOv is not null &&
             (isResized || obOv.Length == rawOb.Length))
             obData = obOv;
-        var effectiveBi = biData;
+        var effectiveBi = rawBi;
         if (_biOverrides?.TryGetValue(key, out var biOv) == true && biOv is not null &&
-            (isResized || biOv.Length == biData.Length))
+            (isResized || biOv.Length == rawBi.Length))
             effectiveBi = biOv;
         var bgData = rawBg;
         if (_bgOverrides?.TryGetValue(key, out var bgOv) == true && bgOv is not null &&
@@ -126,9 +125,9 @@ public partial class MainWindow : Window
         // These hold the override-applied sections, not the raw ones.
         _currentMapOb = obData;
         _currentMapOi = oiData;
-        // Missing sections become empty arrays, so PwarMap never receives null. The unmodified bi
-        // data is passed alongside the effective one.
-        var map = new PwarMap(baseData ?? [], giData ?? [], obData ?? [], oiData ?? [], omData ?? [], effectiveBi ?? [], biData ?? [], bgData ?? [], effectiveMo ?? []);
+        // Missing sections become empty arrays, so PwarMap never receives null. BI is section 5
+        // (with its override) and EV section 6, as every other reader takes them.
+        var map = new PwarMap(baseData ?? [], giData ?? [], obData ?? [], oiData ?? [], omData ?? [], effectiveBi ?? [], rawEv ?? [], bgData ?? [], effectiveMo ?? []);
         _currentMap = map;
         PruneAssetInstances(map);
         _currentMapWidth = map.Width;
@@ -155,7 +154,7 @@ public partial class MainWindow : Window
         UpdateAssetSelectionVisuals();
         UpdateCameraOverlay();
         // Raw sections are passed, so the captured original never includes saved overrides.
-        CaptureOriginalMapIfNeeded(key, baseData, rawGi, rawOb, rawOi, rawOm, rawBi, biData, rawBg, rawMo);
+        CaptureOriginalMapIfNeeded(key, baseData, rawGi, rawOb, rawOi, rawOm, rawBi, rawEv, rawBg, rawMo);
         UpdateLiveCapacityStatus();
         RevalidateSelectedEntry();
         UpdateUndoRedoUi();
