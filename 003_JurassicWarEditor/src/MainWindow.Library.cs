@@ -53,7 +53,7 @@ public partial class MainWindow
         var q = _catalog.Where(a =>
             (tribe <= 0 || a.Key.Tribe < 0 || a.Key.Tribe == tribe - 1 || a.Key.Kind == AssetKind.Tile) &&
             (effectiveCategory is < 0 or 5 || (int)a.Key.Kind == effectiveCategory) &&
-            (effectiveCategory != 4 || a.Category == "Objects and panels") &&
+            (effectiveCategory != 4 || a.Category == "Items") &&
             (search.Length == 0 || FuzzyContains(a.Identity + " " + a.Name + " " + a.Category + " " + a.Detail, search)));
         if (effectiveCategory == 5)
         {
