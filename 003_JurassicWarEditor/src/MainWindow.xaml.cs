@@ -569,7 +569,8 @@ public partial class MainWindow : WpfWindow
     private ScatterStroke166 _scatterStroke166;
     private System.Windows.Controls.Primitives.ToggleButton? _scatterToggle166;
     internal int ScatterRadius166;
-    internal int ScatterDensity166;
+    // 25 % is one of the Scatter options window's choices, so the first stroke scatters what it shows.
+    internal int ScatterDensity166 = 25;
     internal int ScatterSpacing166;
     internal bool ScatterWalkableOnly166;
     internal int? ScatterSeed166;
@@ -961,7 +962,8 @@ public partial class MainWindow : WpfWindow
     /// </summary>
     private readonly Dictionary<string, MainWindow.UndoRedoState> _undoRedoByMapKey = [];
 
-    private ProjectData? _projectData;
+    // The empty project ResetDocumentState gives, so the notes timer and undo have one before any load.
+    private ProjectData? _projectData = new();
     private string? _projectFilePath;
 
     private readonly Dictionary<string, string> _mpMapNameOverrides = [];
