@@ -180,7 +180,8 @@ sealed partial class CustomCampaignWindow
     void BindWeatherForm()
     {
         bool binding = _binding; _binding = true;
-        var e = _editingWeather ?? new WeatherEvent();
+        // A new event starts on building 27, the form's own default: the list holds only 26–39.
+        var e = _editingWeather ?? new WeatherEvent { BuildingType = 27 };
         _weatherName.Text = e.Name;
         _weatherSeconds.Text = e.AfterSeconds.ToString();
         _weatherRegion.Text = $"{e.X}, {e.Y}, {e.Width}, {e.Height}";
