@@ -76,6 +76,7 @@ internal sealed partial class CustomCampaignWindow : UserControl
         CommitObjective();
         CommitMissionResources();
         CommitFog164();
+        CommitBranching166();
     }
     private void ApplyCampaignTribeNames(CustomMapFile map)
     {
@@ -248,6 +249,7 @@ internal sealed partial class CustomCampaignWindow : UserControl
             BindMissionResources();
             BindWeatherEvents();
             BindFog164();
+            BindBranching166();
         }
         finally { _binding = selected; }
         // These run after _binding is restored.
@@ -368,12 +370,12 @@ internal sealed partial class CustomCampaignWindow : UserControl
         try
         {
             _campaign.SourceDirectory = CampaignFolder166;
-            _campaign.Save(path, CancellationToken.None, ExpectedCampaignManifest(path));
+            var written = _campaign.Save(path, CancellationToken.None, ExpectedCampaignManifest(path));
             _lastSaveMissingPictures167 = _campaign.MissingPictures;
             // History ids are rewritten only after the file was written, so a failed save leaves
             // the history untouched.
             if (renewed != null) RenewHistoryIdentities(renewed);
-            RememberWrittenCampaign(_campaign);
+            RememberWrittenCampaign(written);
             DocumentSaved?.Invoke(path);
             _path = path; RememberDocumentFolder(); _dirty = false; _renewIdentities = false; _identityOwner = null;
             Refresh(); Title = "Campaign Studio · " + Path.GetFileName(path);
