@@ -95,14 +95,14 @@ internal sealed partial class CustomCampaignWindow : UserControl
             // This is the folder of the current document, not of the new path, so on Save As
             // relative sources still resolve against where they were.
             evaluated.Campaign.SourceDirectory = CampaignFolder166;
-            await Task.Run(() => evaluated.Campaign.Save(path!, cancellation.Token, expected), cancellation.Token);
+            var written = await Task.Run(() => evaluated.Campaign.Save(path!, cancellation.Token, expected), cancellation.Token);
             _lastSaveMissingPictures167 = evaluated.Campaign.MissingPictures;
             // The file on disk now holds this snapshot, so the saved baseline is recorded even if
             // a later check drops the result. The reference test means no other campaign was
             // opened during the write.
             if (SameFile(_path, path) && ReferenceEquals(_campaignFileBytes, openedEdition))
             {
-                RememberWrittenCampaign(evaluated.Campaign);
+                RememberWrittenCampaign(written);
                 _savedState = writtenState;
                 if (evaluated.Key != EvaluationKey()) RefreshSavedState();
             }
@@ -133,7 +133,7 @@ internal sealed partial class CustomCampaignWindow : UserControl
                 current.SecondTargetIdentity = saved.SecondTargetIdentity;
                 if (current.SoundPack is not null) current.SoundPack.SourcePath = saved.SoundPack!.SourcePath;
             }
-            _path = path; RememberWrittenCampaign(evaluated.Campaign); RememberDocumentFolder(); _dirty = false;
+            _path = path; RememberWrittenCampaign(written); RememberDocumentFolder(); _dirty = false;
             _renewIdentities = false; _identityOwner = null; DocumentSaved?.Invoke(path); Refresh();
             Title = "Campaign Studio · " + Path.GetFileName(path);
             RememberSavedState();

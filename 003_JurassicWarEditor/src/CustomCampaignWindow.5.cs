@@ -431,9 +431,10 @@ internal sealed partial class CustomCampaignWindow : UserControl
     /// </summary>
     private byte[]? ExpectedCampaignManifest(string path) => SameFile(path, _path) ? _campaignFileBytes : null;
 
-    private void RememberWrittenCampaign(CustomCampaignFile saved)
+    // The bytes CustomCampaignFile.Save wrote, so the next save's check compares like with like.
+    private void RememberWrittenCampaign(byte[] written)
     {
-        _campaignFileBytes = JsonSerializer.SerializeToUtf8Bytes(saved, new JsonSerializerOptions { WriteIndented = true });
+        _campaignFileBytes = written;
     }
 
     private static byte[] ReadCampaignManifest(FileStream stream)

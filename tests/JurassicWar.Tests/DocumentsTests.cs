@@ -113,6 +113,15 @@ public sealed class DocumentsTests : IDisposable
         Assert.Equal(8u, BinaryPrimitives.ReadUInt32LittleEndian(CustomCampaignFile.PrepareMissionMap(loaded.Missions[0]).Sections[1].AsSpan(378 + 28)));
     }
 
+    [Fact]
+    public void CampaignSavesTwiceOverItsOwnFile()
+    {
+        // As the campaign workspace does: the second save expects the file to hold what the first one wrote.
+        CustomCampaignFile campaign = new() { Name = "Twice", Missions = [new() { Name = "First" }] };
+        byte[] written = campaign.Save(Path("twice.jwcampaign"), CancellationToken.None);
+        campaign.Save(Path("twice.jwcampaign"), CancellationToken.None, written);
+    }
+
     [Theory]
     [InlineData("{\"Name\":\"a\",\"Name\":\"b\",\"Missions\":[]}")]
     [InlineData("{\"Name\":\"a\",\"Missions\":[{\"Id\":")]
