@@ -332,6 +332,8 @@ public sealed partial class MapPlaytestWindow : Window
         mission.SourcePath = snapshot.SourcePath;
         if (mission.SoundPack != null) mission.SoundPack.SourcePath = snapshot.SoundPack.SourcePath;
         mission.Difficulty = difficulty;
+        // The test campaign holds this mission alone, so a branch to another mission would be refused by Validate.
+        mission.NextOnWin = mission.NextOnDefeat = null;
         var prepared = await Task.Run(() =>
         {
             using var materials = AssetPackDependencies.BeginReadScope(token);
