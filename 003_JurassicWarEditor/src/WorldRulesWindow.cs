@@ -1090,7 +1090,9 @@ internal sealed class WorldRulesWindow : Window
             Draft.Tribes.Add(tribe);
         }
         RefreshSpells();
-        RefreshTribes();
+        // Selecting the slot already selected raises no selection change, so the form is bound to
+        // the imported tribe here, as ConfigureLibraryDocument does.
+        RefreshTribes(); BindTribe();
         _status.Text = "Imported matching spell and tribe slots. Review missing roster packs before applying.";
     }
 

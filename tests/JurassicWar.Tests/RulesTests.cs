@@ -57,6 +57,18 @@ public class RulesTests
         Assert.Empty(catalog.Rows("tribes"));
     }
 
+    [Fact]
+    public void ExchangeOfTheShippedTablesUsesASupplyWithoutAnItemRow()
+    {
+        // A Tyrannosaurus hits a 20 HP Elf for 12: below half HP, the Elf's apple has no item row
+        // and restores 0 instead of ending the exchange.
+        var catalog = new JurassicWar.Editor.Combat.CombatCatalog();
+        var elf = new JurassicWar.Editor.Combat.CombatCatalog.Fighter(catalog.AtLevel(5, 1), 20, 0, 0, 0, 12, 1);
+        var duel = new JurassicWar.Editor.Combat.CombatCatalog.Duel(catalog, new(catalog.AtLevel(14, 1), 200, 0, 0, 0), elf);
+        Assert.EndsWith("supply restores 0 HP · target 8 HP", duel.Step());
+        Assert.Equal(0, elf.Supplies);
+    }
+
     // A 4×3 map: GI 190 lists OB slots 1, 2 and 3 (each a living entity of tribe 2 at the tile
     // given); OI has room for three items.
     static PwarMap Map(params (byte Id, int X, int Y)[] entities)

@@ -185,10 +185,12 @@ public sealed class CombatCatalog
             // The supply check runs after the transition loss. At most one supply is used per hit.
             if (target.HP > 0 && target.HP < target.Stats.HP / 2 && target.Supplies > 0 && target.Consumable != 0)
             {
-                var item = _catalog.Rows("items").Single(i => Number(i, "id") == target.Consumable);
+                // An item the tables hold no row for (the shipped tables hold none) restores 0, as a
+                // matrix pair without a row reads 0.
+                int Restores(string key) => _catalog.Rows("items").Where(i => Number(i, "id") == target.Consumable).Select(i => Number(i, key)).SingleOrDefault();
                 // Healing is capped at maximum HP, and the message reports the actual gain.
-                int oldHp = target.HP; target.HP = Math.Min(target.Stats.HP, target.HP + Number(item, "record_hp"));
-                target.MP = Math.Min(target.Stats.MP, target.MP + Number(item, "record_mp_restore")); target.Supplies--;
+                int oldHp = target.HP; target.HP = Math.Min(target.Stats.HP, target.HP + Restores("record_hp"));
+                target.MP = Math.Min(target.Stats.MP, target.MP + Restores("record_mp_restore")); target.Supplies--;
                 supply = $" · supply restores {target.HP - oldHp} HP";
             }
             return $"{Turn:000} · {side} {hit.Path}: {hit.Base} base + {hit.Bonus} bonus − {hit.Block} block − {hit.Falloff} falloff = {hit.Damage} damage" +
