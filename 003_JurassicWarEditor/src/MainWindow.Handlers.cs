@@ -185,6 +185,9 @@ public partial class MainWindow
         if (_currentMap is null) { StudioStatus.Text = "Open a map first."; return; }
         var dialog = new MapResizeWindow(_currentMap.Width, _currentMap.Height) { Owner = this };
         if (dialog.ShowDialog() != true) return;
+        // The author sees what the resize would do to events, cameras and notes, and may cancel.
+        _confirmResizeMetadataChanges ??= changes => MessageBox.Show(this, string.Join("\n", changes) + "\n\nResize anyway?",
+            "Resize map", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes;
         var problem = ResizeCurrentMap(new MapResizeRequest(dialog.NewWidth, dialog.NewHeight, dialog.Anchor));
         if (problem is not null && problem != ResizeCancelled) MessageBox.Show(this, problem, "Resize map", MessageBoxButton.OK, MessageBoxImage.Warning);
     }
