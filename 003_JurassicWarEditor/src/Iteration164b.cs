@@ -172,7 +172,7 @@ internal static class CrashSafety
             + (recovery.Length > 0 ? recovery + "\n\n" : "")
             + (report != null ? "Details were written to " + report + "\n\n" : "")
             + (permanent
-                ? "The studio must close. Reopen it and use File → Recover unsaved work… "
+                ? "The studio must close. Reopen it and use File → Recover document… "
                   + "to restore your work."
                 : recent > 2 && StormLimit + 1 - recent == 1
                     ? $"This problem has happened {recent} times in a few seconds. "
@@ -345,7 +345,7 @@ internal static class CrashSafety
         }
         // Returns an empty string when nothing was copied and nothing was incomplete.
         var copies = saved.Count == 0 ? ""
-            : "Recovery copies were written (File → Recover unsaved work…):\n"
+            : "Recovery copies were written (File → Recover document…):\n"
               + string.Join("\n", saved);
         return copies + (incompleteCopy
             ? (copies.Length > 0 ? "\n\n" : "")
