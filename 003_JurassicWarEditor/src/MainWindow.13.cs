@@ -208,12 +208,8 @@ public partial class MainWindow
         yield return new SupportTopic("Crash recovery",
             "Recovery storage",
             $"{folderBytes / 1_048_576.0:F1} MiB · {stale.Length} copies from closed sessions",
-            (Fix167Data.RecoveryOfferedOnly
-            ? $"Recovery copies of sessions that closed without saving are kept for "
-                + $"{RecoveryAssetStore.CrashedCopyLifetime.TotalDays:F0} days after World Studio "
-                + "offered them at a start, then removed (unless kept). A copy that was not "
-                + "offered yet is never removed. "
-            : $"Recovery copies of sessions that closed without saving are kept for "
+            // Housekeeping (ExpireAndPrune) goes by each copy's last write, whether or not it was offered.
+            ($"Recovery copies of sessions that closed without saving are kept for "
                 + $"{RecoveryAssetStore.CrashedCopyLifetime.TotalDays:F0} days, then removed (unless kept). ")
             + "Pack copies that no recovery file uses any more are removed too. "
             + $"Kept: {kept.Count}.\nStorage: {recoveryFolder}",

@@ -184,7 +184,7 @@ public partial class MainWindow : Window
                 [Command("Browse another recovery file…", BrowseRecovery_Click)]));
         ShowSupport("History & recovery", "Current map: " + SupportDocumentName + " · Session checkpoints and disk recovery have separate persistence. " +
             (Fix166Robust.RecoveryHousekeeping
-                ? "Copies from closed sessions expire after 30 days unless kept; Delete asks first."
+                ? $"Copies from closed sessions expire after {RecoveryAssetStore.CrashedCopyLifetime.TotalDays:F0} days unless kept; Delete asks first."
                 : "Nothing is deleted by this view.") +
             (notes.Count == MaxNotes166 ? " Showing the 100 newest disk drafts; Browse opens older copies." : ""), live);
     }
