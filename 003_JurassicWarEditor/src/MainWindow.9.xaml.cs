@@ -77,7 +77,9 @@ public partial class MainWindow : Window
         try
         {
             // The guard is opened again at commit time, so a change made during preparation still
-            // stops the write.
+            // stops the write. File history keeps the version on disk before the new bytes
+            // replace it.
+            StudioFileHistory.Keep(path);
             file.SaveWithCommitGuard(path, () => OpenMapCommitGuard(path, expected));
             return prepared;
         }
@@ -447,8 +449,6 @@ public partial class MainWindow : Window
         _customMapPath = path; _documentResourceDirectory = Path.GetDirectoryName(Path.GetFullPath(path)); _customMapInfo = file.Info; BindMapSourceIdentity(file, path);
         RememberPackSources(file.Info.AssetPacks);
         MarkDocumentSaved(); ClearRecovery(); AddRecentDocument(path);
-        // File history runs in the background and is not awaited.
-        _ = Task.Run(() => StudioFileHistory.Keep(path));
     }
     private void CampaignStudio_Click(object sender, RoutedEventArgs e) => ShowCampaignWorkspace();
     // Save and Save As are independent commands. Neither command falls back
