@@ -45,7 +45,8 @@ internal static class PlaytestSnapshotCleanup
     private static bool IsProfileReceipt(string receipt) => (File.GetAttributes(receipt) & FileAttributes.ReparsePoint) == 0 && new FileInfo(receipt).Length == System.Text.Encoding.UTF8.GetByteCount(ProfileReceiptContent) && File.ReadAllText(receipt) == ProfileReceiptContent;
     private static async Task<bool> RemoveProfileCoreAsync(string game, string id, int retries)
     {
-        string full = Path.GetFullPath(game), folder = Path.Combine(full, "Profiles"), live = Path.Combine(folder, id + ".jwstudio")
+        // The playtest starts the game with --profile editor-<id>, so that is the profile file's name (as the receipt's).
+        string full = Path.GetFullPath(game), folder = Path.Combine(full, "Profiles"), live = Path.Combine(folder, "editor-" + id + ".jwstudio")
             , receipt = Path.Combine(folder, ProfileReceiptPrefix + id + ProfileReceiptSuffix);
         try { if (!Directory.Exists(folder) || (File.GetAttributes(folder) & FileAttributes.ReparsePoint) != 0) return false;
             // An already retired profile counts as removed.

@@ -54,7 +54,7 @@ public class EditorTests
         var id = Guid.NewGuid().ToString("N");
         Assert.False(await PlaytestSnapshotCleanup.RemoveProfileAsync(game, id));
         var profiles = Directory.CreateDirectory(Path.Combine(game, "Profiles")).FullName;
-        File.WriteAllText(Path.Combine(profiles, id + ".jwstudio"), "profile");
+        File.WriteAllText(Path.Combine(profiles, "editor-" + id + ".jwstudio"), "profile");
         Assert.True(await PlaytestSnapshotCleanup.RemoveProfileAsync(game, id));
         Assert.Empty(Directory.GetFiles(profiles));
     }
