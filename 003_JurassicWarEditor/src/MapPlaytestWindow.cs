@@ -391,7 +391,7 @@ public sealed partial class MapPlaytestWindow : Window
             && (prepared.Info.Version >= 14
                 || CustomMapFile.UsesFormat14(prepared.Info)), nativeVersion);
         NativeFeatureGates.Require(NativeFeatureGates.CampaignFog,
-            Fix164.Formats164 && mission.Fog != "Player", nativeVersion);
+            Fix164.Formats164 && mission.Fog is not (null or "Player"), nativeVersion);
         NativeFeatureGates.Require(NativeFeatureGates.DefeatItemEvents,
             prepared.Info.Version >= 13
             || CustomMapFile.UsesFormat13(prepared.Info), nativeVersion);
@@ -1337,8 +1337,9 @@ public sealed partial class MapPlaytestWindow : Window
         // format it would be saved in.
         int format = Math.Max(prepared.Info.Version,
             prepared.Sections.Length == 9 ? prepared.SavedFormat() : prepared.Info.Version);
+        // A map playtest's mission names no fog (null), which like "Player" leaves it to the player.
         NativeFeatureGates.Require(NativeFeatureGates.CampaignFog,
-            Fix164.Formats164 && mission.Fog != "Player", nativeVersion);
+            Fix164.Formats164 && mission.Fog is not (null or "Player"), nativeVersion);
         NativeFeatureGates.Require(NativeFeatureGates.CampaignEventsDecide,
             Fix166Events.Formats166 && mission.Objective == "EventsDecide", nativeVersion);
         // Every map-version gate at or below the format applies, and a game older than its minimum
