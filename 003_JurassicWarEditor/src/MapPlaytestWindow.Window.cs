@@ -46,7 +46,7 @@ public sealed partial class MapPlaytestWindow
         _includeFilms = new CheckBox
         {
             Content = "Include films", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 0),
-            ToolTip = "Copies the mission film into the test when it cannot be linked from its drive."
+            ToolTip = "Keeps the mission film in the test, named at its own path, when it cannot be linked from its drive."
         };
         _run = new Button { Content = "▶ Play", Padding = new Thickness(12, 5, 12, 5), Margin = new Thickness(0, 0, 6, 0) };
         var latest = new Button { Content = "Run latest edits", Padding = new Thickness(12, 5, 12, 5), Margin = new Thickness(0, 0, 6, 0),

@@ -503,12 +503,13 @@ public sealed partial class MapPlaytestWindow : Window
                 var prepared = CustomCampaignFile.PrepareMissionMap(mission);
                 token.ThrowIfCancellationRequested();
                 ValidatePlaytestContent(prepared, mission, nativeVersion);
-                // A film that cannot be linked into the snapshot is skipped with a note unless films are included.
+                // A film that cannot be linked into the snapshot is skipped with a note unless films are included;
+                // an included film is not copied: the test names it at its own path.
                 var video = mission.Video;
                 if (video != null && !includeFilms && !CustomCampaignFile.TryLinkVideo(video, SnapshotDirectory))
                 {
                     mission.Video = null;
-                    filmNotice = "The mission film is on another drive, so this test skips it (tick Include films to copy it into the test).";
+                    filmNotice = "The mission film is on another drive, so this test skips it (tick Include films to keep it).";
                 }
                 new CustomCampaignFile { Name = "Editor playtest", Missions = [mission] }.Save(path, token);
             }, token);
