@@ -391,7 +391,7 @@ public sealed partial class MapPlaytestWindow : Window
             && (prepared.Info.Version >= 14
                 || CustomMapFile.UsesFormat14(prepared.Info)), nativeVersion);
         NativeFeatureGates.Require(NativeFeatureGates.CampaignFog,
-            Fix164.Formats164 && mission.Fog != "Player", nativeVersion);
+            Fix164.Formats164 && mission.Fog is not (null or "Player"), nativeVersion);
         NativeFeatureGates.Require(NativeFeatureGates.DefeatItemEvents,
             prepared.Info.Version >= 13
             || CustomMapFile.UsesFormat13(prepared.Info), nativeVersion);
@@ -503,12 +503,13 @@ public sealed partial class MapPlaytestWindow : Window
                 var prepared = CustomCampaignFile.PrepareMissionMap(mission);
                 token.ThrowIfCancellationRequested();
                 ValidatePlaytestContent(prepared, mission, nativeVersion);
-                // A film that cannot be linked into the snapshot is skipped with a note unless films are included.
+                // A film that cannot be linked into the snapshot is skipped with a note unless films are included;
+                // an included film is not copied: the test names it at its own path.
                 var video = mission.Video;
                 if (video != null && !includeFilms && !CustomCampaignFile.TryLinkVideo(video, SnapshotDirectory))
                 {
                     mission.Video = null;
-                    filmNotice = "The mission film is on another drive, so this test skips it (tick Include films to copy it into the test).";
+                    filmNotice = "The mission film is on another drive, so this test skips it (tick Include films to keep it).";
                 }
                 new CustomCampaignFile { Name = "Editor playtest", Missions = [mission] }.Save(path, token);
             }, token);
@@ -1337,8 +1338,9 @@ public sealed partial class MapPlaytestWindow : Window
         // format it would be saved in.
         int format = Math.Max(prepared.Info.Version,
             prepared.Sections.Length == 9 ? prepared.SavedFormat() : prepared.Info.Version);
+        // A map playtest's mission names no fog (null), which like "Player" leaves it to the player.
         NativeFeatureGates.Require(NativeFeatureGates.CampaignFog,
-            Fix164.Formats164 && mission.Fog != "Player", nativeVersion);
+            Fix164.Formats164 && mission.Fog is not (null or "Player"), nativeVersion);
         NativeFeatureGates.Require(NativeFeatureGates.CampaignEventsDecide,
             Fix166Events.Formats166 && mission.Objective == "EventsDecide", nativeVersion);
         // Every map-version gate at or below the format applies, and a game older than its minimum
