@@ -111,7 +111,7 @@ public partial class MainWindow : Window
         var folder = new TextBlock { Text = _gameDataDirectory ?? "No game folder selected", TextWrapping = TextWrapping.Wrap };
         panel.Children.Add(folder);
         Section("Used to read original art and game data and as the default install target. Choosing a folder validates its content before changing the current library.", false);
-        Button("Choose game folder…", () =>
+        Button("Choose game folder…", async () =>
         {
             var dialog = new Microsoft.Win32.OpenFolderDialog { Title = "Select a local Jurassic War game content folder" };
             if (dialog.ShowDialog(window) != true) return;
@@ -121,8 +121,7 @@ public partial class MainWindow : Window
             {
                 MessageBox.Show(window, "The folder does not contain the required Jurassic War data. The current folder was left unchanged.", "Unsupported game folder"); return;
             }
-            SetGameFolder(dialog.FolderName);
-            folder.Text = dialog.FolderName;
+            if (await SetGameFolder(dialog.FolderName)) folder.Text = dialog.FolderName;
         });
         Section("Files and storage", true);
         Section($"Editor settings, recovery drafts, stamps and guide progress:\n{Path.GetDirectoryName(SettingsPath)}", false);
