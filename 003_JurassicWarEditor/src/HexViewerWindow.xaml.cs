@@ -111,7 +111,7 @@ namespace JurassicWar.Editor
         /// Associate this viewer with a specific GAME map so that per-map notes
         /// can be saved and restored between sessions.
         /// </summary>
-        /// <param name="zipPath">Full path to the GAME zip (may be empty for NEWGAME).</param>
+        /// <param name="zipPath">Full path to the GAME zip or the saved map (may be empty for NEWGAME).</param>
         /// <param name="mapSourceLabel">Label used in the UI, e.g. GAME / DEFAULT.</param>
         /// <param name="mapNum">Map number within the selection.</param>
         public void SetContext(string zipPath, string mapSourceLabel, int mapNum)
@@ -1462,7 +1462,8 @@ namespace JurassicWar.Editor
 
         private void OpenGuide_Click(object sender, RoutedEventArgs e)
         {
-            var win = new GuideWindow
+            // GuideWindow is an empty page; the guides' TRC page explains the map sections shown here.
+            var win = new GuidesWindow("TRC maps & blocks")
             {
                 Owner = this
             };
