@@ -445,7 +445,7 @@ public partial class MainWindow
     {
         if (!TryGetCurrentMapChunks(out int mapNum, out int baseIdx, out byte[] _, out byte[] gi, out var _, out var _, out var _, out var _, out var _, out var _, out var _))
         {
-            MessageBox.Show(this, "No map is currently loaded. Please open a game ZIP and select a map first.", "GI Dump", MessageBoxButton.OK, MessageBoxImage.Information);
+            MessageBox.Show(this, "No map is currently loaded. Open a map first.", "GI Dump", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
 
@@ -456,7 +456,7 @@ public partial class MainWindow
 
         var win = new HexViewerWindow { Owner = this };
         win.SetHeader($"GI for Map #{mapNum} from {_mapSourceLabel} (TRC index {baseIdx + 1})");
-        win.SetContext(_openedZipPath, _mapSourceLabel + "_GI", mapNum);
+        win.SetContext(_customMapPath ?? _openedZipPath, _mapSourceLabel + "_GI", mapNum);
         win.SetContent(sb.ToString());
 
         // Enable editing for GI if we have valid bytes and an open ZIP.
@@ -487,7 +487,7 @@ public partial class MainWindow
     {
         if (!TryGetCurrentMapChunks(out int mapNum, out int baseIdx, out byte[] si, out byte[] gi, out byte[] ob, out byte[] oi, out byte[] om, out byte[] bi, out byte[] ev, out byte[] bg, out byte[] mo))
         {
-            MessageBox.Show(this, "No map is currently loaded. Please open a game ZIP and select a map first.", "GI Summary", MessageBoxButton.OK, MessageBoxImage.Information);
+            MessageBox.Show(this, "No map is currently loaded. Open a map first.", "GI Summary", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
         if (gi == null || ob == null)
@@ -558,7 +558,7 @@ public partial class MainWindow
     {
         if (!TryGetCurrentMapChunks(out int mapNum, out int _, out byte[] _, out byte[] _, out byte[] ob, out byte[] _, out byte[] _, out byte[] _, out byte[] _, out byte[] _, out byte[] _))
         {
-            MessageBox.Show(this, "No map is currently loaded. Please open a game ZIP and select a map first.", "Armory Debug", MessageBoxButton.OK, MessageBoxImage.Information);
+            MessageBox.Show(this, "No map is currently loaded. Open a map first.", "Armory Debug", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
 
@@ -618,7 +618,7 @@ public partial class MainWindow
         string text = sb.ToString();
         var win = new HexViewerWindow { Owner = this };
         win.SetHeader($"Armory OB dump for Map #{mapNum} from {_mapSourceLabel}");
-        win.SetContext(_openedZipPath, _mapSourceLabel + "_Armory", mapNum);
+        win.SetContext(_customMapPath ?? _openedZipPath, _mapSourceLabel + "_Armory", mapNum);
         win.SetContent(text);
         win.Show();
     }
@@ -627,7 +627,7 @@ public partial class MainWindow
     {
         if (!TryGetCurrentMapChunks(out int mapNum, out int baseIdx, out byte[] si, out byte[] gi, out byte[] ob, out byte[] oi, out byte[] om, out byte[] bi, out byte[] ev, out byte[] bg, out byte[] mo))
         {
-            MessageBox.Show(this, "No map is currently loaded. Please open a game ZIP and select a map first.", "HEX Viewer", MessageBoxButton.OK, MessageBoxImage.Information);
+            MessageBox.Show(this, "No map is currently loaded. Open a map first.", "HEX Viewer", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
 
@@ -657,7 +657,9 @@ public partial class MainWindow
 
         var win = new HexViewerWindow { Owner = this };
         win.SetHeader($"Map #{mapNum} from {_mapSourceLabel} (baseIdx={baseIdx})");
-        win.SetContext(_openedZipPath, _mapSourceLabel, mapNum);
+        // A saved map's file names its notes; every custom map is "Custom" map 1, so without it
+        // all of them would share one set of notes.
+        win.SetContext(_customMapPath ?? _openedZipPath, _mapSourceLabel, mapNum);
         win.SetContent(sb.ToString());
         // Provide raw sections for section-level editing support.
         win.SetRawSectionsNamed(new[]
