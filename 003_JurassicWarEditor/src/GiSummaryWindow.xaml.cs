@@ -53,6 +53,9 @@ public partial class GiSummaryWindow : Window
         InitTribeMission();
         InitFoodGrid();
         InitPlayerTribe();
+        // Both saves rewrite a TRC inside a game ZIP, which only the old GAME.ZIP mode opened.
+        if (string.IsNullOrEmpty(_openedZipPath))
+            SaveGiOverrideBtn.Visibility = SaveGiCopyBtn.Visibility = Visibility.Collapsed;
     }
 
     private void InitTribeMission()
