@@ -154,13 +154,8 @@ public partial class MainWindow
             Content = "Advanced diagnostics…",
             HorizontalAlignment = HorizontalAlignment.Left,
         };
-        diagnostics.Click += (_, _) =>
-        {
-            // Reuses the open window and switches it to the Layers tab (index 0) instead of
-            // building a second one.
-            ShowViewDrawer(0);
-            SetInspectorVisible(true);
-        };
+        // The button sits on the Layers tab already; it opens the diagnostics hub its label names.
+        diagnostics.Click += (_, _) => DiagnosticsHub_Click(this, new RoutedEventArgs());
         layers.Children.Add(diagnostics);
         _viewTabs.Items.Add(new TabItem
         {
