@@ -64,7 +64,7 @@ public partial class MainWindow : Window
         [new SupportTopic("Map", "Map overview", "Dimensions, source, selection and attached content", BuildSupportDiagnostics(), [Command("Check world", () => ValidateCurrentMap_Click(this, new RoutedEventArgs())), Command("Raw map bytes (hex)", () => OpenHexViewer_Click(this, new RoutedEventArgs()))]),
         new SupportTopic("Entities", "Units, wildlife, buildings and items", "Search readable object names and locate them on the map", "Entity search uses the current unsaved map and can locate the selected result. Selected record opens only the exact currently selected pool record. All records remains available separately; opening either view does not apply pending Inspector drafts.", [Command("Find and locate objects", () => OpenMapSearch_Click(this, new RoutedEventArgs())), Command("Focus selected object", () => FocusSelection_Click(this, new RoutedEventArgs())), Command("Selected entity record (OB)", OpenSelectedSupportRecord), Command("All entity records (OB)", () => OpenObInspector_Click(this, new RoutedEventArgs()))]),
         new SupportTopic("Events", "Events and authored triggers", "Original event records and current authored map events", "Original EV records are diagnostic data. Authored map triggers are edited in the event tool and saved in this map. Changes to the original game archives are never performed by this hub.", [Command("Original event records (EV)", () => OpenEventDiagnostics_Click(this, new RoutedEventArgs())), Command("Edit authored map events", () => TriggerBoxes_Click(this, new RoutedEventArgs()))]),
-        new SupportTopic("Game state", "Game state and armory data", "Readable summaries before numeric fields", "Game state summary explains the current map's original GI fields. Dump commands save technical reports only after you choose a destination. Clear active effects remains a separate explicit command under Advanced.", [Command("Game state summary (GI)", () => OpenGiSummary_Click(this, new RoutedEventArgs())), Command("Export game state report", () => DumpGi_Click(this, new RoutedEventArgs())), Command("Export armory report", () => DumpArmories_Click(this, new RoutedEventArgs()))]),
+        new SupportTopic("Game state", "Game state and armory data", "Readable summaries before numeric fields", "Game state summary explains the current map's original GI fields. Dump commands save technical reports only after you choose a destination. Clear active effects remains a separate explicit command in the Tools menu.", [Command("Game state summary (GI)", () => OpenGiSummary_Click(this, new RoutedEventArgs())), Command("Export game state report", () => DumpGi_Click(this, new RoutedEventArgs())), Command("Export armory report", () => DumpArmories_Click(this, new RoutedEventArgs()))]),
         new SupportTopic("Report", "Copy support report", "Editor version, document scope and local environment", BuildSupportDiagnostics(), [Command("Copy report", () => { Clipboard.SetText(BuildSupportDiagnostics()); StudioStatus.Text = "Support report copied. Review local paths before sharing."; }), Command("Preferences", () => Preferences_Click(this, new RoutedEventArgs()))])]);
 
     private void OpenSelectedSupportRecord()
@@ -111,7 +111,7 @@ public partial class MainWindow : Window
         var folder = new TextBlock { Text = _gameDataDirectory ?? "No game folder selected", TextWrapping = TextWrapping.Wrap };
         panel.Children.Add(folder);
         Section("Used to read original art and game data and as the default install target. Choosing a folder validates its content before changing the current library.", false);
-        Button("Choose game folder…", () =>
+        Button("Choose game folder…", async () =>
         {
             var dialog = new Microsoft.Win32.OpenFolderDialog { Title = "Select a local Jurassic War game content folder" };
             if (dialog.ShowDialog(window) != true) return;
@@ -121,8 +121,7 @@ public partial class MainWindow : Window
             {
                 MessageBox.Show(window, "The folder does not contain the required Jurassic War data. The current folder was left unchanged.", "Unsupported game folder"); return;
             }
-            SetGameFolder(dialog.FolderName);
-            folder.Text = dialog.FolderName;
+            if (await SetGameFolder(dialog.FolderName)) folder.Text = dialog.FolderName;
         });
         Section("Files and storage", true);
         Section($"Editor settings, recovery drafts, stamps and guide progress:\n{Path.GetDirectoryName(SettingsPath)}", false);
