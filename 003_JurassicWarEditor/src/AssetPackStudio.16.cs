@@ -292,7 +292,7 @@ public sealed partial class AssetPackStudio : Window
             InitializeAssetHistory();
             InvalidateSavedVerification();
             UpdateAssetStudioTitle();
-            _status.Text = merged.Summary + " Use in this map attaches the new library. In a map already using the originals, use Map asset packs → Merge attached packs instead.";
+            _status.Text = merged.Summary + " Map asset packs → Add pack… attaches the new library. In a map already using the originals, use Map asset packs → Merge attached packs instead.";
             return true;
         });
     }
