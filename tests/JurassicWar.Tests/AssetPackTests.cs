@@ -70,6 +70,16 @@ public sealed class AssetPackTests : IDisposable
     }
 
     [Fact]
+    public void SaveNewWritesTheMergedPackAsANewFileOnly()
+    {
+        var result = AssetPackMerger.Merge([Pack("A"), Pack("B")], "Merged");
+        string hash = AssetPackMerger.SaveNew(result, Path("m.jwassets"));
+        var reference = AssetPackReference.FromFile(Path("m.jwassets"));
+        Assert.Equal((hash, 2), (reference.Sha256, Assert.Single(AssetPackDependencies.ReadPacks([reference])).Pack.Assets.Count));
+        Assert.Throws<IOException>(() => AssetPackMerger.SaveNew(result, Path("m.jwassets")));
+    }
+
+    [Fact]
     public void BudgetCountsThePack()
     {
         CustomAssetPack pack = Pack("Budget");
