@@ -232,8 +232,8 @@ public partial class MainWindow
         _campaignGuide.Show();
     }
 
-    // Any studio document: maps open in the map workspace, campaigns in the campaign workspace,
-    // the rest through the open-or-install choice.
+    // Any studio document: File ▸ Open opens it in the editor (maps in the map workspace,
+    // campaigns in the campaign workspace); a double-click first offers open or install.
     private void OpenContentFile_Click(object sender, RoutedEventArgs e)
     {
         var dialog = new OpenFileDialog
@@ -258,15 +258,6 @@ public partial class MainWindow
         try
         {
             var type = DocumentShell.TypeOf(request.Path);
-            switch (type.Kind)
-            {
-                case StudioDocumentKind.Map:
-                    OpenWorkingMap(request.Path);
-                    return;
-                case StudioDocumentKind.Campaign:
-                    OpenRecent(request.Path);
-                    return;
-            }
             // --open-editor goes straight to the editor; otherwise the author chooses to install or edit.
             bool openEditor = request.OpenEditor;
             if (!openEditor)
@@ -276,6 +267,16 @@ public partial class MainWindow
                 choice.ShowDialog();
                 openEditor = choice.OpenEditor;
             }
+            if (openEditor)
+                switch (type.Kind)
+                {
+                    case StudioDocumentKind.Map:
+                        OpenWorkingMap(request.Path);
+                        return;
+                    case StudioDocumentKind.Campaign:
+                        OpenRecent(request.Path);
+                        return;
+                }
             if (openEditor && type.Kind == StudioDocumentKind.CampaignRecovery) RestoreSupportRecovery(request.Path);
             // A pack or rules library opens in its studio, which needs the game's assets.
             if (!openEditor || type.Kind is not (StudioDocumentKind.AssetPack or StudioDocumentKind.Rules)
