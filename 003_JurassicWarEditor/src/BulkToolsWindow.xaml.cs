@@ -19,6 +19,9 @@ public partial class BulkToolsWindow
         for (var tribe = 0; tribe <= 8; tribe++)
             TribeBox.Items.Add($"{tribe}: {GameNames.GetTribeLabel(tribe)}");
         TribeBox.SelectedIndex = 0;
+        PresetBox.Items.Add("Keep current");
+        foreach (var preset in MainWindow.EntityPresets) PresetBox.Items.Add(preset);
+        PresetBox.SelectedIndex = 0;
     }
 
     private static string SelectedText(ComboBox box) => box.SelectedItem is ComboBoxItem item ? item.Content?.ToString() ?? string.Empty : box.SelectedItem?.ToString() ?? string.Empty;

@@ -519,7 +519,7 @@ public partial class MainWindow : Window
         RenderMap();
         // Keep the edited entities selected after the render.
         var changedOffsets = offsets.ToHashSet();
-        SetWorkflowTargets(AllWorkflowTargets().Where(t => !changedOffsets.Contains(t.Offset)).Concat(nonEntitySelection));
+        SetWorkflowTargets(AllWorkflowTargets().Where(t => t.Kind is AssetKind.Unit or AssetKind.Critter or AssetKind.Building && changedOffsets.Contains(t.Offset)).Concat(nonEntitySelection));
         RenderUnitsOverlayOnly();
         RenderAdvancedDiagnosticsOverlay();
         UpdateSelectedOverlay();

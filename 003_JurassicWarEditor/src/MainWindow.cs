@@ -16,6 +16,9 @@ namespace JurassicWar.Editor;
 
 public partial class MainWindow : Window
 {
+    // The presets ApplyEntityPreset knows, as the bulk tools and the map search offer them.
+    internal static readonly string[] EntityPresets = ["Fresh retail entity", "Retail base stats", "Retail food loadout",
+        "Fully healed", "Veteran / full abilities", "Clear inventory", "Abilities from MP"];
     /// <summary>
     /// Returns the Guid from SetEffectiveMagic for the healing and veteran presets and null
     /// otherwise. An unknown preset name leaves the record untouched.
