@@ -64,6 +64,7 @@ public partial class MapSearchWindow : Window
         }
         TribeFilterBox.SelectedIndex = 0;
         BatchTribeBox.SelectedIndex = 0;
+        foreach (string preset in MainWindow.EntityPresets) PresetBox.Items.Add(preset);
         ApplyFilter();
     }
 
@@ -91,7 +92,8 @@ public partial class MapSearchWindow : Window
         // -1 means the "All tribes" entry, which disables tribe filtering.
         int tribe = TribeFilterBox.SelectedIndex - 1;
         var visible = _all.Where(r =>
-            (kind == "All" || string.Equals(r.Kind, kind, StringComparison.OrdinalIgnoreCase)) &&
+            // "Entity" takes the unit, animal and building rows, whose kinds name them one by one.
+            (kind == "All" || kind == "Entity" && r.IsEntity || string.Equals(r.Kind, kind, StringComparison.OrdinalIgnoreCase)) &&
             (tribe < 0 || r.Tribe == tribe) &&
             (query.Length == 0 ||
              MatchesSearchText(r.Name, query) ||
