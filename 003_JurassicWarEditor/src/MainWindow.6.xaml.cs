@@ -96,7 +96,7 @@ public partial class MainWindow : System.Windows.Window
         {
             // "the selected area" is only a choice when there is one.
             GridRange? bounds = SelectionBounds166();
-            (scopeBox.SelectedItem as ComboBoxItem)!.IsEnabled = bounds.HasValue;
+            ((ComboBoxItem)scopeBox.Items[1]).IsEnabled = bounds.HasValue;
         };
         fromBox.SelectionChanged += (_, _) =>
         {
