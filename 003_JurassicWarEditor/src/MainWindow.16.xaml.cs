@@ -166,9 +166,11 @@ public partial class MainWindow : System.Windows.Window
         // false result from the lambda means nothing changed, and no step is kept.
         if (!RunMapEdit166("Mirror · " + SymmetryModeName166(o.Mode), () =>
         {
-            if (terrainOn)
+            // Trees ride in the terrain cells, so the cells are copied for objects too; with
+            // objects on this runs once the target part is cleared, before the copies are placed.
+            void MirrorCells()
             {
-                var (generic, special) = MirrorTerrain166(_currentMap, plan, out mirror, out keptTiles);
+                var (generic, special) = MirrorTerrain166(_currentMap, plan, terrainOn, objectsOn, out mirror, out keptTiles);
                 tiles = generic + special;
             }
 
@@ -177,8 +179,9 @@ public partial class MainWindow : System.Windows.Window
                 // With no custom owners, the defaults are computed from the units in the source
                 // part when this layer runs.
                 var owners = o.Owners ?? DefaultSymmetryOwners166(plan);
-                MirrorObjects166(_currentMap, plan, owners, out objects, out skipped);
+                MirrorObjects166(_currentMap, plan, owners, MirrorCells, out objects, out skipped);
             }
+            else if (terrainOn) MirrorCells();
 
             if (eventsOn)
             {
@@ -186,8 +189,10 @@ public partial class MainWindow : System.Windows.Window
                 (events, eventsSkipped) = MirrorEvents166(plan, owners);
             }
 
-            // The counters are set through the closure and read after the edit returns.
-            return tiles > 0 || objects > 0 || events > 0;
+            // The counters are set through the closure and read after the edit returns. With
+            // objects on, the cleared target part or copied trees change the map uncounted;
+            // RunMapEdit166 keeps no step when nothing changed.
+            return tiles > 0 || objects > 0 || events > 0 || objectsOn;
         }))
         {
             FeatureStatus166(_lastMapEditError166 ?? "Nothing to mirror: the other parts already match."); return null;

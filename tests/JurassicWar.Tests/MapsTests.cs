@@ -160,6 +160,24 @@ public class MapsTests
     }
 
     [Fact]
+    public void SymmetryCopiesTheSourceOntoEveryOtherCellOnceAndTurnsAFootprintByItsCentre()
+    {
+        foreach (var mode in Enum.GetValues<SymmetryMode166>())
+            foreach (var (w, h) in mode == SymmetryMode166.AllQuadrantsTurned ? [(5, 5), (6, 6)] : new[] { (5, 4), (6, 5) })
+            {
+                var plan = new SymmetryPlan166(mode, w, h);
+                var targets = plan.Targets().ToList();
+                var others = Enumerable.Range(0, w * h).Where(i => !plan.InSource(i % w, i / w)).Select(i => new MapPoint(i % w, i / w));
+                Assert.Equal(others.OrderBy(p => (p.Y, p.X)), targets.Select(t => t.To).OrderBy(p => (p.Y, p.X)));
+                Assert.All(targets, t => Assert.True(plan.InSource(t.From.X, t.From.Y) && plan.Image(t.From.X, t.From.Y, t.Turn) == t.To, $"{mode} {w}x{h}"));
+            }
+        // A 3×2 hut at the left edge of a 10-wide map lands at the right edge, turned about its centre.
+        var half = new SymmetryPlan166(SymmetryMode166.LeftToRightTurned, 10, 8);
+        Assert.Equal(new MapPoint(7, 5), half.ImageAnchor(0, 1, 3, 2, SymmetryTurn166.R180));
+        Assert.Equal(new MapPoint(7, 1), new SymmetryPlan166(SymmetryMode166.LeftToRight, 10, 8).ImageAnchor(0, 1, 3, 2, SymmetryTurn166.H));
+    }
+
+    [Fact]
     public void TemplateStartPointsMirrorTheFirstBase()
     {
         Assert.Equal([new MapPoint(9, 45), new MapPoint(116, 45)], MapTemplates166.StartPoints(2, 128, 96));
