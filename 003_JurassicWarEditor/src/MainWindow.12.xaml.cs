@@ -364,6 +364,14 @@ public partial class MainWindow : Window
             return null;
         }
         int tiles = 0, objects = 0, skipped = 0;
+        // A prefab from another terrain set takes this set's tiles of the same role, as a terrain
+        // paste does; a tile with no counterpart goes in as it is.
+        var conversion = prefab.Tileset != _currentMap.TilesetId ? TerrainConversion() : null;
+        ushort PrefabTile(ushort tile)
+        {
+            try { return conversion?.ConvertTile(tile, prefab.Tileset, _currentMap.TilesetId) ?? tile; }
+            catch (InvalidDataException) { return tile; }
+        }
         if (!RunMapEdit166("Prefab: " + prefab.Name, () =>
         {
             // Ground first, so an object placement lands on its own footprint.
@@ -371,7 +379,7 @@ public partial class MainWindow : Window
                 for (int yy = 0; yy < prefab.Height; yy++)
                     for (int xx = 0; xx < prefab.Width; xx++)
                         if (_currentMap.WriteBgIfChanged(x + xx, y + yy,
-                            prefab.Terrain[yy * prefab.Width + xx]))
+                            PrefabTile(prefab.Terrain[yy * prefab.Width + xx])))
                             tiles++;
             if (!objectsOn)
                 return tiles > 0;
