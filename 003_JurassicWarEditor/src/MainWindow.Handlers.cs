@@ -20,6 +20,8 @@ public partial class MainWindow
     private void InspectTool_Click(object sender, RoutedEventArgs e)
     {
         SetClipboardPastePending(false);
+        // Escape comes here too, and a pending stamp says Escape cancels it.
+        CancelWorkflowStampPlacement();
         // The start tool ends as its own code ends it: the dock layout takes its panel away and
         // the diagnostics overlay its markers.
         if (_startTool)
