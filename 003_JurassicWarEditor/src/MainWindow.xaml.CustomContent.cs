@@ -301,8 +301,9 @@ public partial class MainWindow
             {
                 await studio!.GuideRecordDeliveryAsync(path, "install", revision).ConfigureAwait(true);
             }
+            // The install checks the document and the game's version; the game itself does not run.
             MessageBox.Show(this,
-                "Installed and validated by the native game:\n" + path,
+                "Installed in the game:\n" + path,
                 "Install complete", MessageBoxButton.OK, MessageBoxImage.None);
             // Installation is an ordinary working session; warn here too.
             await ReportMissingPictures167Async(path);
@@ -407,7 +408,7 @@ public partial class MainWindow
             ? $"\n\n1 other installed map is also called \"{name}\". This test uses the file \"{filename}\"."
             : $"\n\n{others} other installed maps are also called \"{name}\". This test uses the file \"{filename}\".";
         return $"The game will open. Select {menu}, then {name}.\n\n" +
-               $"Your saved version has been installed as \"{Path.GetFileName(installed)}\" in {Path.GetDirectoryName(installed)} and checked by the native game.{duplicates}";
+               $"Your saved version has been installed as \"{Path.GetFileName(installed)}\" in {Path.GetDirectoryName(installed)}.{duplicates}";
     }
 
     /// <summary>The name that the game's custom-content menu displays for a pack.</summary>
