@@ -122,6 +122,24 @@ public sealed class DocumentsTests : IDisposable
         campaign.Save(Path("twice.jwcampaign"), CancellationToken.None, written);
     }
 
+    [Fact]
+    public void CampaignInstallsFromItsSnapshotAndExportsWithItsPackagedMap()
+    {
+        FromMap(Map(), "One").Save(Path("one.jwmap"));
+        CustomCampaignFile campaign = new() { Name = "Saga", Missions = [new() { Name = "First", SourcePath = Path("one.jwmap") }] };
+        Directory.CreateDirectory(Path("saga"));
+        campaign.Save(Path("saga/Saga.jwcampaign"), CancellationToken.None);
+        // As the editor installs: the campaign file alone in a cache folder.
+        Directory.CreateDirectory(Path("cache"));
+        File.Copy(Path("saga/Saga.jwcampaign"), Path("cache/Saga.jwcampaign"));
+        string installed = CustomContentDeployment.Install(Path("cache/Saga.jwcampaign"), Directory.CreateDirectory(Path("game")).FullName, default, InstallConflict.Refuse);
+        Assert.Equal(System.IO.Path.Combine(_dir, "game", "CustomContent", "Campaigns", "Saga", "Saga.jwcampaign"), installed);
+        Assert.Equal("One", Load(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(installed)!, campaign.Missions[0].Map!)).Info.Name);
+        CustomContentDeployment.Export(Path("saga/Saga.jwcampaign"), Path("Saga.zip"), default);
+        using var zip = System.IO.Compression.ZipFile.OpenRead(Path("Saga.zip"));
+        Assert.NotNull(zip.GetEntry(campaign.Missions[0].Map!));
+    }
+
     [Theory]
     [InlineData("{\"Name\":\"a\",\"Name\":\"b\",\"Missions\":[]}")]
     [InlineData("{\"Name\":\"a\",\"Missions\":[{\"Id\":")]
