@@ -265,7 +265,12 @@ public partial class MainWindow
             if (!openEditor)
             {
                 var choice = new FileOpenChoiceWindow(this, request.Path, DocumentShell.Inspect(request.Path), _gameDataDirectory,
-                    (folder, token) => InstallActivatedDocumentAsync(request.Path, folder, token));
+                    async (folder, token) =>
+                    {
+                        // A map or campaign goes only into the pinned retail game, as File ▸ Install's folder (EnsureGameAssets).
+                        if (type.Kind is StudioDocumentKind.Map or StudioDocumentKind.Campaign) await Task.Run(() => VerifyCanonicalAssets(folder), token);
+                        return await InstallActivatedDocumentAsync(request.Path, folder, token);
+                    });
                 choice.ShowDialog();
                 openEditor = choice.OpenEditor;
             }
