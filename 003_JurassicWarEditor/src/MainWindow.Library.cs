@@ -72,7 +72,7 @@ public partial class MainWindow
                 .ThenBy(a => a.Key.Id);
         }
         var scope = AssetScopeFilter.SelectedIndex;
-        if (scope == 1) q = q.Where(a => a.Identity.Contains(":Custom:", StringComparison.Ordinal) || (a.Key.Kind != AssetKind.Tile && a.Category == "Created sets"));
+        if (scope == 1) q = q.Where(a => a.Identity.Contains(":Custom:", StringComparison.Ordinal) || (a.Key.Kind != AssetKind.Tile && a.Category == "Custom assets"));
         else if (scope == 2)
         {
             // OrderBy is stable, so favourites are grouped by kind but keep their earlier order
@@ -228,10 +228,10 @@ public partial class MainWindow
         FavoriteAssetButton.IsEnabled = active is not null;
         FavoriteAssetButton.Content = active is not null && _favoriteAssets.Contains(active.Identity)
             ? "★ Favorite" : "☆ Favorite";
-        // Find is offered only for placeable instance kinds that have at least one copy on the
-        // map.
+        // Find is offered only for the entity kinds the jump index holds (units, wildlife and
+        // buildings) that have at least one copy on the map.
         FindAssetButton.IsEnabled = active is not null && active.Key.Kind is
-            AssetKind.Critter or AssetKind.Item or AssetKind.Tree && AssetUseCount(active.Key) > 0;
+            AssetKind.Unit or AssetKind.Critter or AssetKind.Building && AssetUseCount(active.Key) > 0;
     }
 
     private void FavoriteAsset_Click(object sender, RoutedEventArgs e)
@@ -290,7 +290,7 @@ public partial class MainWindow
         };
         pin.Click += FavoriteAsset_Click;
         menu.Items.Add(pin);
-        if (asset.Key.Kind is AssetKind.Critter or AssetKind.Item or AssetKind.Tree)
+        if (asset.Key.Kind is AssetKind.Unit or AssetKind.Critter or AssetKind.Building)
         {
             var find = new MenuItem
             {
