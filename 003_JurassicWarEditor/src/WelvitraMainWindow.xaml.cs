@@ -427,7 +427,8 @@ public partial class MainWindow : System.Windows.Window
         foreach (var category in new[] { "Units", "Wildlife", "Buildings", "Scenery", "Items", "Terrain" }) AssetCategoryFilter.Items.Add(category);
         AssetCategoryFilter.SelectedIndex = 0;
         AssetTribeFilter.Items.Add("All tribes");
-        for (var tribe = 1; tribe <= 7; tribe++) AssetTribeFilter.Items.Add($"Tribe {tribe}");
+        // The library holds tribes 0-7, shown as Tribe 1-8 (FilterAssets: index n is tribe n - 1).
+        for (var tribe = 1; tribe <= 8; tribe++) AssetTribeFilter.Items.Add($"Tribe {tribe}");
         AssetTribeFilter.SelectedIndex = 0;
         foreach (var scope in new[] { "All assets", "Custom", "Favourites", "Recent" }) AssetScopeFilter.Items.Add(scope);
         AssetScopeFilter.SelectedIndex = 0;
