@@ -328,8 +328,9 @@ namespace JurassicWar.Editor
                 {
                     bool number = int.TryParse(box.Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsed);
                     int value = number ? parsed : 0;
-                    // Ids 1-25 are units and wildlife, 26-39 buildings.
-                    bool confirms = ReferenceEquals(box, SelIdBox) && value is >= 1 and <= 25 || ReferenceEquals(box, SelTribeOBox) || value is >= 26 and <= 39 || ReferenceEquals(box, SelTribeBox);
+                    // Ids 1-25 are units and wildlife, 26-39 buildings; only the class box names
+                    // one, so the stat, position and tribe boxes are marked by their range alone.
+                    bool confirms = !ReferenceEquals(box, SelIdBox) || value is >= 1 and <= 39;
                     MarkInspectorField166(box, !(number && value >= 0 && value <= max) || !confirms);
                 };
                 string range = $"{(box == SelIdBox ? 1 : 0)}–{max}";
