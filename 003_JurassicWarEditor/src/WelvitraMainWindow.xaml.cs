@@ -572,7 +572,8 @@ public partial class MainWindow : System.Windows.Window
         EquippedShieldButton.Content = WithChildren(new StackPanel { Orientation = Orientation.Horizontal }, EquippedShieldImage, EquippedShieldText);
         SelTileX.TextChanged += SelTileX_TextChanged;
         SelTileY.TextChanged += SelTileY_TextChanged;
-        OpenObInspectorButton.Click += OpenObInspector_Click;
+        // The inspector's button opens the selected object's record; Tools > Object inspector lists them all.
+        OpenObInspectorButton.Click += (_, _) => OpenSelectedSupportRecord();
         ClearBiButton.Click += ClearBiAtUnit_Click;
         ClearMoButton.Click += ClearMoAtUnit_Click;
         MagicStatsRow.ColumnDefinitions.Add(new ColumnDefinition());
