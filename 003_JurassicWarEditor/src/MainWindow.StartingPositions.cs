@@ -160,13 +160,14 @@ namespace JurassicWar.Editor
             scope.AddField("Move this target", _startTarget);
             _startMoveArmy = new CheckBox { Content = "Move entire army with start", Margin = new Thickness(0, 9, 0, 0) };
             panel.Children.Add(_startMoveArmy);
-            // Changing the target always unticks the army option, so an army move is never carried
-            // over to a new target by accident.
-            _startTarget.SelectionChanged += (_, _) => { _startMoveArmy.IsChecked = false; RefreshStartPanel(); };
-            _startMoveArmy.Checked += (_, _) => RefreshStartPanel();
-            _startMoveArmy.Unchecked += (_, _) => RefreshStartPanel();
-            _startTribe.SelectionChanged += (_, _) => RefreshStartPanel();
-            _startScope.SelectionChanged += (_, _) => RefreshStartPanel();
+            // The target and the army box choose the scope (UpdateScope); the refresh sets them back
+            // from the scope, so a plain refresh here undid every choice. Any target but the player
+            // marker unticks the army option.
+            _startTarget.SelectionChanged += scope.OnTargetChanged;
+            _startMoveArmy.Checked += scope.OnMoveArmyChecked;
+            _startMoveArmy.Unchecked += scope.OnMoveArmyUnchecked;
+            _startTribe.SelectionChanged += scope.OnStartTribeChanged;
+            _startScope.SelectionChanged += scope.OnStartScopeChanged;
             _startSummary = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 12, 0, 8) };
             panel.Children.Add(_startSummary);
             var coords = new Grid();
