@@ -119,7 +119,8 @@ public class MapsTests
         Assert.Equal((2, new MapPoint(20, 14), new MapPoint(19, 10), 2), (start.Tribe, start.Player, start.Base, start.Entities));
         MapStartLocations.Move(map, terrain, 2, new MapPoint(25, 20), StartMoveScope.StartingArmy);
         start = MapStartLocations.Read(map)[0];
-        Assert.Equal((new MapPoint(25, 20), new MapPoint(24, 16)), (start.Player, start.Base));
+        // The whole army lands with its AI base on the point, as the start tool anchors it.
+        Assert.Equal((new MapPoint(26, 24), new MapPoint(25, 20)), (start.Player, start.Base));
         Assert.Throws<InvalidDataException>(() => MapStartLocations.Move(map, terrain, 2, new MapPoint(30, 30), StartMoveScope.Player));
         Assert.Throws<InvalidDataException>(() => MapStartLocations.Add(map, terrain, 3, new MapPoint(30, 26), new StartTemplates(template, template, null)));
     }

@@ -111,7 +111,10 @@ public static class MapStartLocations
         }
     }
 
-    /// <summary>Moves a tribe's whole army, its player start or its AI base so that the moved part lands at p.</summary>
+    /// <summary>
+    /// Moves a tribe's whole army, its player start or its AI base so that the moved part lands at p;
+    /// a whole army lands with its AI base (its player start without one) at p, the anchor the start tool shows.
+    /// </summary>
     public static void Move(PwarMap map, TerrainCatalog terrain, int tribe, MapPoint p, StartMoveScope scope)
     {
         var start = Read(map).SingleOrDefault(s => s.Tribe == tribe) ?? throw new InvalidDataException($"Tribe {tribe + 1} has no start.");
@@ -121,7 +124,7 @@ public static class MapStartLocations
             StartMoveScope.Player => [start.PlayerOffset],
             _ => start.BaseOffset == 0 ? throw new InvalidDataException("The tribe has no AI base.") : [start.BaseOffset],
         };
-        var from = scope == StartMoveScope.AiBase ? start.Base : start.Player;
+        var from = scope == StartMoveScope.Player ? start.Player : start.Base;
         var targets = moved.Select(o => (Offset: o, At: new MapPoint(Position(map, o).X + p.X - from.X, Position(map, o).Y + p.Y - from.Y))).ToList();
         // Cells the moved entities leave count as free.
         var leaving = moved.SelectMany(o => Footprint(map.OB[o], Position(map, o))).ToHashSet();
