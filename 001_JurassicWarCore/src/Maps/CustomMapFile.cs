@@ -106,7 +106,9 @@ public sealed partial class CustomMapFile
         public int UnitType { get; set; }
         public int BuildingType { get; set; }
         public int ItemType { get; set; }
-        public int RequiredUnits { get; set; }
+        // An area event needs someone inside: a new one ("From selected area", the area templates)
+        // asks for one unit, as the event form does; the other conditions store 0.
+        public int RequiredUnits { get; set; } = 1;
         public int RequiredBuildings { get; set; }
         public int RequiredCount { get; set; }
         public int RequiredValue { get; set; }
