@@ -8,7 +8,7 @@ namespace JurassicWar.Tests;
 
 // The Spell & Tribe Studio's preset library (.jwrules), saved and loaded through WorldRules.Library;
 // the map check's item chain and overlap rules, the format a scripted event needs, and the pictures
-// an installed or exported map carries.
+// an installed or exported map carries, and the animated portraits stored beside it.
 public class RulesTests
 {
     [Fact]
@@ -152,6 +152,21 @@ public class RulesTests
             CustomContentDeployment.Export(source, Path.Combine(dir, "Portrait.zip"), default);
             using var zip = ZipFile.OpenRead(Path.Combine(dir, "Portrait.zip"));
             Assert.NotNull(zip.GetEntry("Pictures/" + sha + ".bmp"));
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+
+    [Fact]
+    public void AnAnimatedPortraitOfLargeFramesIsFittedStoredAndOffered()
+    {
+        string dir = Directory.CreateTempSubdirectory("jw-rules-").FullName;
+        try
+        {
+            // Two 640x480 frames, as a GIF gives them: the import fits each frame into 512x512.
+            var (w, h) = AnimatedPortraits.FitFrame(640, 480, 2);
+            string sha = AnimatedPortraits.StoreStrip(AnimatedPortraits.BuildStrip([new byte[w * h * 3], new byte[w * h * 3]], w, h), 2, dir, "Wave", 120, true);
+            var entry = Assert.Single(AnimatedPortraits.Library(dir, null));
+            Assert.Equal((sha, 2, w * 2), (entry.Sha, entry.Frames, entry.Width));
         }
         finally { Directory.Delete(dir, true); }
     }
