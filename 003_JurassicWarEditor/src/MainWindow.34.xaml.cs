@@ -187,7 +187,7 @@ public partial class MainWindow : Window
                 // stored with the lower tribe first.
                 if (LibraryTemplateIndex() < 0 && t - EventWorkflowModel.TemplateLabels.Length == 3)
                 {
-                    if (host._customMapInfo.Alliances is null || !host._customMapInfo.Alliances.Any((CustomMapFile.Alliance w) => w.Source == c.tribe && w.Target == c.other))
+                    if (host._customMapInfo.Alliances is null || !host._customMapInfo.Alliances.Any((CustomMapFile.Alliance w) => w.A == Math.Min(c.tribe, c.other) && w.B == Math.Max(c.tribe, c.other)))
                     {
                         (host._customMapInfo.Alliances ??= []).Add(new CustomMapFile.Alliance(Math.Min(c.tribe, c.other), Math.Max(c.tribe, c.other)));
                     }
@@ -228,7 +228,7 @@ public partial class MainWindow : Window
             host._customMapInfo.Triggers.AddRange(made);
             bool startsAllied = false;
             if (t == 6 && (host._customMapInfo.Alliances is null
-                || !host._customMapInfo.Alliances.Any((CustomMapFile.Alliance w) => w.Source == c.tribe && w.Target == c.other)))
+                || !host._customMapInfo.Alliances.Any((CustomMapFile.Alliance w) => w.A == Math.Min(c.tribe, c.other) && w.B == Math.Max(c.tribe, c.other))))
             {
                 (host._customMapInfo.Alliances ??= []).Add(
                     new CustomMapFile.Alliance(Math.Min(c.tribe, c.other), Math.Max(c.tribe, c.other)));
