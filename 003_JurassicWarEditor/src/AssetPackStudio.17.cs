@@ -102,8 +102,10 @@ public sealed partial class AssetPackStudio : Window
 			else { selected.Clips.RemoveAll(c => c.Slot == slot); selected.Clips.Add(animated); }
 			// The clip supersedes single frames on the same slot, so those are removed.
 			selected.Frames.RemoveAll(f => f.Slot == slot);
-			// The pack version is raised to at least 2 and never lowered.
-			_pack.Version = Math.Max(_pack.Version, 2);
+			// The pack version is only raised: clips need 2, death art and scenery 3, and HD art
+			// (painted with Paint HD…) 8, as the save checks.
+			_pack.Version = Math.Max(_pack.Version, slot >= 128 || CustomAssetPack.IsScenery(selected.Template) ? 3 : 2);
+			if (frames.Any(f => f.Hd is not null)) _pack.Version = Math.Max(_pack.Version, 8);
 			Changed();
 		}
 		else
