@@ -164,6 +164,8 @@ public sealed partial class AssetPackStudio : Window
         var candidate = ValidationCandidate();
         // Single throws here too if the asset is not in the pack exactly once.
         candidate.Assets.Single(a => a.Id == asset.Id).Icon = CandidateFrame(frame);
+        // An icon needs version 6, which the commit raises; the candidate takes it first.
+        candidate.Version = Math.Max(candidate.Version, 6);
         candidate.ValidateEncoding();
     }
 
