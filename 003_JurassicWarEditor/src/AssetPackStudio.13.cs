@@ -212,18 +212,19 @@ public sealed partial class AssetPackStudio
         _uiSelected < 0 ? null : _uiStroke ?? CustomInterfacePixels(_uiSelected) ?? OriginalInterface(_uiSelected);
 
     /// <summary>
-    /// Whether the game uses HD artwork for this key: always for menu pictures and icons, and for
-    /// the sidebar frames that <see cref="CustomAssetPack.InterfaceFrame.TakesHd"/> accepts.
+    /// Whether the game uses HD artwork for this key: always for menu pictures, icons and cursors
+    /// (whose keys are not sidebar frames), and for the sidebar frames that
+    /// <see cref="CustomAssetPack.InterfaceFrame.TakesHd"/> accepts.
     /// </summary>
     private bool InterfaceTakesHd(int key) =>
-        UiMenus || UiIcons || CustomAssetPack.InterfaceFrame.TakesHd(key);
+        UiMenus || UiIcons || UiCursors || CustomAssetPack.InterfaceFrame.TakesHd(key);
 
     /// <summary>
     /// Whether this key's HD artwork needs game version 1.12.149.0 or newer: all menu pictures and
     /// the sidebar frames that <see cref="CustomAssetPack.InterfaceFrame.HdNeeds149"/> names.
     /// </summary>
     private bool InterfaceHdNeeds149(int key) =>
-        key >= 0 && (UiMenus || !UiIcons && CustomAssetPack.InterfaceFrame.HdNeeds149(key));
+        key >= 0 && (UiMenus || !UiIcons && !UiCursors && CustomAssetPack.InterfaceFrame.HdNeeds149(key));
 
     /// <summary>A list thumbnail, scaled down to fit 80 x 80 when larger.</summary>
     private BitmapSource InterfaceThumbnail(byte[] pixels, int w, int h)

@@ -359,7 +359,7 @@ public sealed partial class AssetPackStudio : Window
 
     private void ShowSidebarPreview()
     {
-        if (UiIcons || UiMenus)
+        if (UiIcons || UiMenus || UiCursors)
         {
             _uiSidebarTitle.Text = "Sidebar preview (choose a tribe)";
             _uiSidebar.Source = null;
