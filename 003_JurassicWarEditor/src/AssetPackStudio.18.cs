@@ -46,7 +46,9 @@ public sealed partial class AssetPackStudio : Window
             else if (asset?.Frames.FirstOrDefault(f => f.Slot == slot) is { } own)
                 poses.Add(new RecolourPose(slot, label, false, false,
                     [RecolourSourceFrame(asset!, own)]));
-            else if (CustomAssetPack.SpriteIndex(t, slot) is { } n
+            // The game's own sprite: death and destruction slots have none in the sheet (their
+            // SpriteIndex lands on another template's poses), so they get no pose.
+            else if (CustomAssetPack.NativeSpriteIndex(t, slot) is { } n
                      && n > 0 && n < _retail.Sprites.Count
                      && _retail.Sprites[n] is { Width: not 0, Height: not 0 } sp)
             {
