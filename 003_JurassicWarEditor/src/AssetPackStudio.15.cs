@@ -302,6 +302,8 @@ public sealed partial class AssetPackStudio : Window
             copy.Slot = slot;
             return copy;
         }).ToList();
+        // HD art (painted with Paint HD…) needs version 8, which the live test's Encode checks.
+        if (frames.Any(f => f.Hd is not null)) pack.Version = Math.Max(pack.Version, 8);
         // Two or more frames become a clip that replaces any clip for this slot. The stored single
         // frame is dropped, so only one form exists per slot.
         if (frames.Count >= 2)
@@ -311,8 +313,9 @@ public sealed partial class AssetPackStudio : Window
             if (index >= 0) asset.Clips[index] = clip;
             else asset.Clips.Add(clip);
             asset.Frames.RemoveAll(f => f.Slot == slot);
-            // Math.Max only ever raises the pack version, never lowers it.
-            pack.Version = Math.Max(pack.Version, 2);
+            // Math.Max only ever raises the pack version, never lowers it. Death art and scenery
+            // need 3, other clips 2.
+            pack.Version = Math.Max(pack.Version, slot >= 128 || CustomAssetPack.IsScenery(asset.Template) ? 3 : 2);
             return;
         }
         // A single frame replaces both any clip and any stored frame for the slot.
