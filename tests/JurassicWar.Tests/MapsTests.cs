@@ -57,6 +57,20 @@ public class MapsTests
     }
 
     [Fact]
+    public void GenerateSelectionPaintsGrassAndLandscapesWithTheMapsOwnSet()
+    {
+        var terrain = Catalog();
+        var map = Map(40, 30, set: 2, fill: terrain.Variants(2, GroundFill.Sand)[0]);
+        var cells = Enumerable.Range(5, 15).SelectMany(y => Enumerable.Range(5, 15).Select(x => new MapPoint(x, y))).ToArray();
+        PwarMap Painted(TerrainFeature feature) => new(map.SI, map.GI, map.OB, map.OI, map.OM, map.BI, map.EV,
+            MapGenerator.GenerateSelection(map, terrain, cells, feature, 7).Background, map.MO);
+        var grass = Painted(TerrainFeature.Grass);
+        Assert.All(cells, c => Assert.Contains(grass.GetBg(c.X, c.Y), TerrainCatalog.GrassVariants(2)));
+        // The selection's rim is the landscape's grass layer: set 2's grass, not set 0's.
+        Assert.Equal(TerrainCatalog.GrassVariants(2)[0], Painted(TerrainFeature.Grassland).GetBg(5, 5));
+    }
+
+    [Fact]
     public void AutoTileBrushPicksEdgeTilesByCornerMaskAndKeepsOccupiedGroundOpen()
     {
         var terrain = Catalog();

@@ -54,7 +54,8 @@ public static partial class MapGenerator
             var assigned = terrain.AssignmentTerrain;
             if (assigned != null && terrain.TryGetMaterial(assigned, f, out level)) material = level.MaterialIndex;
             else if (!terrain.TryGetPrimaryMaterial(f, out material)) terrain.TryGetMaterial(TerrainCatalog.RockyPlateauGround, f, out level);
-            MaterialLevel selected = level ?? terrain.Materials[material].Levels[0];
+            // A material has one level per tile set: the map's own set, not set 0's tile numbers.
+            MaterialLevel selected = level ?? terrain.Materials[material].Levels[map.TilesetId];
             // The 16 tiles are indexed by a 4-bit corner mask, so mask 15 is the fully covered
             // tile and 0 the empty one.
             ushort[] tiles = Enumerable.Range(0, 16).Select(i => terrain.GetTile(selected, i)).ToArray();

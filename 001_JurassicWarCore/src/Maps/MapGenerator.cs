@@ -209,6 +209,9 @@ public static partial class MapGenerator
         var selected = selection.Distinct().Where(p => p.X >= 0 && p.Y >= 0 && p.X < source.Width && p.Y < source.Height).ToHashSet();
         if (selected.Count == 0)
             throw new InvalidDataException("Drag-select an area first.");
+        // Grass has no edge table of its own (shape below): it is plain grass, as H_Ground paints it.
+        if (feature == TerrainFeature.Grass)
+            feature = TerrainFeature.H_Ground;
         // Relies on enum order: the landscape features (Grassland on, VolcanoCrater included)
         // go to the landscape generator; H_Ground, appended after them, is painted here.
         if (feature >= TerrainFeature.Grassland && feature != TerrainFeature.H_Ground)
