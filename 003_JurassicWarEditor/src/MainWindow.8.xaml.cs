@@ -317,6 +317,13 @@ public partial class MainWindow : Window
             return true;
         }
 
+        // Pick terrain only reads a tile: its press goes on to MapImage, which leaves it to the
+        // release, and neither a lock nor fill or scatter acts on it.
+        if (_pickingTerrain)
+        {
+            return false;
+        }
+
         // This is checked after the pick modes, so playtest, note and prefab picks are never
         // stopped by the layer lock here.
         if (Fix166MapFeatures.LayerLock && LayerLockBlocksClick166())

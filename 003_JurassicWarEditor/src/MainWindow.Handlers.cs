@@ -308,6 +308,8 @@ public partial class MainWindow
     private void MapImage_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
         if (_currentMap is null || _clipboardPastePending) return;
+        // Pick terrain takes the tile at the release (PickTerrainFromMap); its press paints nothing.
+        if (_pickingTerrain) { e.Handled = true; return; }
         if (StartMouseDown(e)) { e.Handled = true; return; }
         if (TryBeginCameraDrag(e)) { MapImage.CaptureMouse(); e.Handled = true; return; }
         if (_cameraViewVisible) return;
