@@ -231,7 +231,8 @@ public partial class MainWindow : Window
         // The overlay (pips, paste marquees, grid) is clipped to the viewport's column.
         _overlayHost166 = new Grid { Margin = new Thickness(1), ClipToBounds = true }; Grid.SetColumn(_overlayHost166, Grid.GetColumn(MapViewportBorder));
         _overlayCanvas166 = new Canvas { IsHitTestVisible = false, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top, ClipToBounds = true };
-        _gridLayer166 = new MapGridLayer166(this) { IsHitTestVisible = false, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top, Visibility = Visibility.Collapsed };
+        // The grid starts as the saved view choice left it (LoadMapToolSettings166 runs first), as the View menu shows it.
+        _gridLayer166 = new MapGridLayer166(this) { IsHitTestVisible = false, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top, Visibility = _gridVisible166 ? Visibility.Visible : Visibility.Collapsed };
         _overlayHost166.Children.Add(_gridLayer166); _overlayHost166.Children.Add(_overlayCanvas166);
         MapWorkspace.Children.Add(_overlayHost166); // Added last so it draws above the map.
         MapScroll.ScrollChanged += (_, _) => Safe166(() => { LayoutViewOverlay166(); return false; });
