@@ -114,6 +114,9 @@ public partial class MainWindow
                 _suppressZoomSliderChange = false;
             }
         }
+        // The toolbar's readout beside the slider shows the zoom the map is drawn at.
+        if (ZoomPercent is not null)
+            ZoomPercent.Text = $"{_zoom * 100:0}%";
         if (center)
             CenterMap();
         // Layout is refreshed before the overlays are updated so they are positioned against the

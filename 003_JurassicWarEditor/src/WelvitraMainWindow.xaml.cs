@@ -44,7 +44,8 @@ public partial class MainWindow : System.Windows.Window
     internal ToggleButton StartToolToggle = new();
     internal ToggleButton HandToolToggle = new();
     internal TextBlock ZoomPercent = new();
-    internal Slider ZoomSlider = new();
+    // The old toolbar's slider: a horizontal WrapPanel gives a Slider no width of its own.
+    internal Slider ZoomSlider = new() { Width = 84, Minimum = 0.25, Maximum = 4, Value = 1 };
     internal ToggleButton FocusMapToggle = new();
     internal TextBlock SourceLabel = new();
     internal ComboBox MapSourceSelect = new();
