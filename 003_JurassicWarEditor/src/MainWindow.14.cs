@@ -307,6 +307,9 @@ internal void ScatterDab166(int x, int y)
                 // Precedence is rule || (OneGroundRule && !ScatterWalkableOnly166). The previous
                 // value is restored after each cell, including after continue.
                 _groundRuleDecided167 = rule || Fix167Map.OneGroundRule && !(ScatterWalkableOnly166);
+                // PlaceAssetAtTile records no undo of its own: the stroke's first placement
+                // records its one step here, under the stroke's mutation.
+                RecordUndoSnapshot(stroke.Mutation.MapKey);
                 // A refused placement leaves the cell unoccupied, so a later candidate can still
                 // use the space around it.
                 if (!PlaceAssetAtTile(item, tx, ty)) continue;
