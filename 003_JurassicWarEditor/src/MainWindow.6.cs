@@ -560,13 +560,14 @@ public partial class MainWindow : Window
             // Custom maps pass no retail sprites, so preparing skips applying pack sprites.
             TrsSheet? retailSprites = _mapSourceLabel == "Custom"
                 ? null : _retailPackSprites ?? _unitTrs;
+            string? pictureFolder = CurrentDocumentFolder166();
             _studioBusy = true;
             UpdateDocumentStatus();
             try
             {
                 using PreparedMapDocument prepared = await Task.Run(() =>
                     SaveMapSnapshotGuarded(
-                        file, path, retailSprites, expectedSourceIdentity));
+                        file, path, retailSprites, expectedSourceIdentity, pictureFolder));
                 // The file was written, but the map changed during the save. Path, identity and
                 // saved fingerprint are updated only when it is still the same Custom document
                 // (same generation and key). The saved fingerprint is set to the written snapshot,

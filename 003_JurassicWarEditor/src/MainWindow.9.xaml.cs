@@ -62,7 +62,7 @@ public partial class MainWindow : Window
             throw new IOException(changedOutside, error);
         }
     }
-    private static PreparedMapDocument SaveMapSnapshotGuarded(CustomMapFile file, string path, TrsSheet retailSprites, string expected)
+    private static PreparedMapDocument SaveMapSnapshotGuarded(CustomMapFile file, string path, TrsSheet retailSprites, string expected, string? pictureFolder)
     {
         // The guard is checked once here before any work. Disposing it at once releases the file
         // again.
@@ -80,6 +80,9 @@ public partial class MainWindow : Window
             // stops the write. File history keeps the version on disk before the new bytes
             // replace it.
             StudioFileHistory.Keep(path);
+            // A save to another folder takes the portraits along, as a campaign save does.
+            if (Fix166Events.Formats166 && pictureFolder is not null)
+                Fix166Events.CopyPictures(Fix166Events.MapPictures(file.Info), [pictureFolder], Path.GetDirectoryName(Path.GetFullPath(path))!);
             file.SaveWithCommitGuard(path, () => OpenMapCommitGuard(path, expected));
             return prepared;
         }
