@@ -203,15 +203,15 @@ public partial class MainWindow
             studio.ConfigureTribeMagic("selected placement tribe", template =>
             {
                 if (_currentMap is null || generation != _mapDocumentGeneration || mapKey != _currentMapKey || CampaignActive) return Array.Empty<WorldRules.Spell>();
-                // The tribe index is clamped to 0-7 so that an out-of-range selection index still
-                // names a tribe.
-                int placementTribe = Math.Clamp(AssetTribeFilter.SelectedIndex, 0, 7);
+                // Filter index n is tribe n - 1 (index 0 is every tribe), clamped to 0-7 so that
+                // "All tribes" still names a tribe.
+                int placementTribe = Math.Clamp(AssetTribeFilter.SelectedIndex - 1, 0, 7);
                 return EffectiveSpells(template, placementTribe).ToArray();
             }, (template, id) =>
             {
                 if (_currentMap is null || generation != _mapDocumentGeneration || mapKey != _currentMapKey || CampaignActive)
                     throw new InvalidOperationException("Return to the original map before editing this caster's tribe magic.");
-                OpenWorldRulesStudio(true, (Math.Clamp(AssetTribeFilter.SelectedIndex, 0, 7), template, id));
+                OpenWorldRulesStudio(true, (Math.Clamp(AssetTribeFilter.SelectedIndex - 1, 0, 7), template, id));
             });
         }
         studio.PlaceAssetRequested += id =>
@@ -224,7 +224,7 @@ public partial class MainWindow
             // An entry for the filtered tribe is preferred. Otherwise any tribe's entry with that
             // asset id is used.
             CatalogAsset? placeable =
-                _catalog.FirstOrDefault(item => item.Key.AssetId == id && item.Key.Tribe == AssetTribeFilter.SelectedIndex) ??
+                _catalog.FirstOrDefault(item => item.Key.AssetId == id && item.Key.Tribe == AssetTribeFilter.SelectedIndex - 1) ??
                 _catalog.FirstOrDefault(item => item.Key.AssetId == id);
             if (placeable is null)
             {
@@ -236,7 +236,7 @@ public partial class MainWindow
                         packDefinition.Template < 26 ? AssetKind.Critter : packDefinition.Template < 40 ? AssetKind.Building : AssetKind.Tree;
                     placeable = _catalog.FirstOrDefault(item => item.Key.Kind == kind &&
                         item.Key.Id == (kind == AssetKind.Tree ? packDefinition.Template - 39 : packDefinition.Template) &&
-                        (item.Key.Tribe < 0 || item.Key.Tribe == AssetTribeFilter.SelectedIndex));
+                        (item.Key.Tribe < 0 || item.Key.Tribe == AssetTribeFilter.SelectedIndex - 1));
                 }
             }
             if (placeable is null)
