@@ -73,7 +73,8 @@ internal sealed class FileOpenChoiceWindow : Window
         {
             body.Children.Add(new TextBlock
             {
-                Text = type.Kind is StudioDocumentKind.StoryTown or StudioDocumentKind.StoryCutscene
+                // Packs and rule libraries install as authoring libraries (DocumentShell.InstallLibrary), not playable copies.
+                Text = type.Kind is StudioDocumentKind.AssetPack or StudioDocumentKind.Rules
                     ? "Add to your game's authoring library" : "Install a playable copy",
                 FontWeight = FontWeights.Bold, FontSize = 17
             });
@@ -125,7 +126,7 @@ internal sealed class FileOpenChoiceWindow : Window
                 _status.Text = "Checking content and preparing installation…";
                 var installedPath = await install(_folder.Text, _cancel.Token);
                 _status.Text = "Installed and verified:\n" + installedPath +
-                    (type.Kind is StudioDocumentKind.StoryTown or StudioDocumentKind.StoryCutscene
+                    (type.Kind is StudioDocumentKind.AssetPack or StudioDocumentKind.Rules
                         ? "\nThis is an authoring library. Open it in the editor and use it in a map to play with it."
                         : "");
                 _install.Content = "Install again";
