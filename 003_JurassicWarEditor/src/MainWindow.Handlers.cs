@@ -267,8 +267,8 @@ public partial class MainWindow
                 var choice = new FileOpenChoiceWindow(this, request.Path, DocumentShell.Inspect(request.Path), _gameDataDirectory,
                     async (folder, token) =>
                     {
-                        // A map or campaign goes only into the pinned retail game, as File ▸ Install's folder (EnsureGameAssets).
-                        if (type.Kind is StudioDocumentKind.Map or StudioDocumentKind.Campaign) await Task.Run(() => VerifyCanonicalAssets(folder), token);
+                        // Content goes only into the pinned retail game, as File ▸ Install's folder (EnsureGameAssets).
+                        await Task.Run(() => VerifyCanonicalAssets(folder), token);
                         return await InstallActivatedDocumentAsync(request.Path, folder, token);
                     });
                 choice.ShowDialog();
