@@ -108,9 +108,11 @@ internal sealed partial class CustomCampaignWindow : UserControl
     /// </summary>
     private async void PreviewKeyDown(object sender, KeyEventArgs e)
     {
-        if (Keyboard.Modifiers != ModifierKeys.Alt || e.Key is not (Key.Up or Key.Down)) return;
+        // With Alt held, WPF reports Key.System and the real key in SystemKey.
+        var key = e.Key == Key.System ? e.SystemKey : e.Key;
+        if (Keyboard.Modifiers != ModifierKeys.Alt || key is not (Key.Up or Key.Down)) return;
         e.Handled = true;
-        if (await CommitAsync()) Move(e.Key == Key.Up ? -1 : +1);
+        if (await CommitAsync()) Move(key == Key.Up ? -1 : +1);
     }
     /// <summary>
     /// _binding stops this handler from reacting when the code itself resets SelectedItem. If the
