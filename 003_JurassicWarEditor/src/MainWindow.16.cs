@@ -265,7 +265,9 @@ public partial class MainWindow : Window
                 } catch (Exception ex) {
                     MessageBox.Show(this, ex.Message, "Campaign sounds");
                 } }; CampaignWorkspace.Content = _campaignWorkspace; }
-        CampaignWorkspace.Visibility = Visibility.Visible; MapWorkspace.Visibility = Visibility.Collapsed;
+        // The welcome panel shares the workspace's grid cell and shows through its open areas;
+        // MapWorkspace_Click shows it again when no map is open.
+        CampaignWorkspace.Visibility = Visibility.Visible; MapWorkspace.Visibility = Visibility.Collapsed; WelcomePanel.Visibility = Visibility.Collapsed;
         MapEditingToolbar.Visibility = Visibility.Collapsed;
         JurassicWar.Editor.Localization.EditorLocalization.SetPreserveText(DocumentTitle, false);
         DocumentTitle.Text = "Campaign Studio";
