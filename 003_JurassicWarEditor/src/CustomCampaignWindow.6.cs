@@ -268,11 +268,14 @@ internal sealed partial class CustomCampaignWindow : UserControl
                 break;
             case "check": Check(); break;
             case "test": TestRequested?.Invoke(); break;
-            case "export": ExportRequested?.Invoke(); break;
+            case "export": ExportSaved(); break;
             case "install": InstallRequested?.Invoke(); break;
             case "save": _ = SaveAsync(false); break;
         }
     }
+
+    // The guide's "Save & export" step: the export packages the saved file, so the campaign is saved first.
+    private async void ExportSaved() { if (await SaveAsync(false)) ExportRequested?.Invoke(); }
 
     /// <summary>
     /// Keywords are tested in order on the lower-cased message, so earlier matches win. For
