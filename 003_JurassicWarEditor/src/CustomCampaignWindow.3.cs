@@ -81,10 +81,11 @@ internal sealed partial class CustomCampaignWindow : UserControl
     private void ApplyCampaignTribeNames(CustomMapFile map)
     {
         if (!Fix166Events.TribeNames) return;
-        var master = Enumerable.Range(0, 8).Select(i => $"Tribe {i}: {map.Info.TribeName(i)}").ToArray();
+        // Numbered 1 to 8, as the checks' messages and the thumbnail's start markers number them.
+        var master = Enumerable.Range(0, 8).Select(i => $"Tribe {i + 1}: {map.Info.TribeName(i)}").ToArray();
         // The target list names each slot like the player list: no file maps a target slot to
         // another tribe's greeting roster.
-        var greeting = Enumerable.Range(0, 8).Select(t => $"Tribe {t}: {map.Info.TribeName(t)}").ToArray();
+        var greeting = Enumerable.Range(0, 8).Select(t => $"Tribe {t + 1}: {map.Info.TribeName(t)}").ToArray();
         // The caller's _binding state is saved and restored, not just cleared, so calls made while
         // binding stay silent.
         var selected = _binding;
