@@ -229,7 +229,7 @@ public partial class MainWindow
 
     private void CampaignGuide_Click(object sender, RoutedEventArgs e)
     {
-        if (_campaignGuide is { IsLoaded: true }) { _campaignGuide.Show(); _campaignGuide.Activate(); return; }
+        if (_campaignGuide is { IsLoaded: true }) { ShowCampaignWorkspace(); _campaignGuide.Show(); _campaignGuide.Activate(); return; }
         _campaignGuide = new CampaignGuideWindow(ShowCampaignWorkspace()) { Owner = this };
         _campaignGuide.Show();
     }
