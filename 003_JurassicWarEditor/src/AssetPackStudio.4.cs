@@ -100,8 +100,9 @@ public sealed partial class AssetPackStudio : Window
         // The combo index is used directly as a resource number, as it is when the slot is set
         // from the action below. The order of RetailSoundCatalog.All() must therefore match
         // resource numbers. Changes made while binding are ignored so that programmatic slot
-        // updates don't reselect rows.
-        _soundSlot.SelectionChanged += (_, _) => { if (_audioBinding || SceneryAudio) return; _allSoundSlots.IsChecked = true; _sounds.SelectedItem = _sounds.Items.Cast<SoundActionRow>().FirstOrDefault(r => r.Resource == _soundSlot.SelectedIndex); };
+        // updates don't reselect rows. The slot is read first: checking All sound slots rebinds,
+        // which sets the combo back to the row still selected.
+        _soundSlot.SelectionChanged += (_, _) => { if (_audioBinding || SceneryAudio) return; int slot = _soundSlot.SelectedIndex; _allSoundSlots.IsChecked = true; _sounds.SelectedItem = _sounds.Items.Cast<SoundActionRow>().FirstOrDefault(r => r.Resource == slot); };
         _soundSearch.TextChanged += (_, _) => BindSounds();
         _allSoundSlots.Checked += (_, _) => BindSounds();
         _allSoundSlots.Unchecked += (_, _) => BindSounds();
