@@ -373,7 +373,8 @@ public sealed partial class AssetPackStudio : Window
         {
             _soundPlaybackStatus.Text = "Selection voice import cancelled. No selections were changed.";
         }
-        catch (Exception ex) when (ex is InvalidDataException or ArgumentException or FormatException)
+        // The same failures as a single import: a missing converter or unreadable file included.
+        catch (Exception ex) when (AssetStorageError(ex) || ex is FormatException)
         {
             _soundPlaybackStatus.Text = $"Batch import failed cleanly: {ex.Message}";
         }
