@@ -238,6 +238,8 @@ public sealed partial class AssetPackStudio : Window
             // or swaps _pack. That result wins, and this load is rejected.
             if (revision != _guideContentChange || !ReferenceEquals(current, _pack))
                 throw new InvalidOperationException("This asset form already changed.");
+            // The drafts belong to the pack being replaced, as New pack drops them.
+            ClearAmbienceDraft(); ClearArtworkDraft();
             _pack = pack;
             _path = Path.GetFullPath(path);
             _assetSourceHash = hash;
