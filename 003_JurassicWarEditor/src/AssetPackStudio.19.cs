@@ -178,7 +178,8 @@ public sealed partial class AssetPackStudio : Window
         pack.Items.Add(new MenuItem { Header = "New pack", Command = new AsyncCommand(NewPackAsync) });
         pack.Items.Add(new MenuItem { Header = "Open pack…", Command = new AsyncCommand(OpenAsync) });
         pack.Items.Add(new Separator());
-        pack.Items.Add(new MenuItem { Header = "Save only", Command = new AsyncCommand(async () => { await SaveAsync(); _status.Text = "Saved the pack only. No map placement was changed."; }) });
+        // A cancelled or refused save keeps its own status instead of claiming the pack was saved.
+        pack.Items.Add(new MenuItem { Header = "Save only", Command = new AsyncCommand(async () => { if (await SaveAsync()) _status.Text = "Saved the pack only. No map placement was changed."; }) });
         pack.Items.Add(new MenuItem { Header = "Save as separate pack…", Command = new AsyncCommand(async () =>
         {
             // The selection is captured before the dialog and reselected in finally, whether the
@@ -199,7 +200,7 @@ public sealed partial class AssetPackStudio : Window
         if (!_soundsOnly) pack.Items.Add(new MenuItem { Header = "Merge packs…", Command = new AsyncCommand(MergePacksAsync) });
         pack.Items.Add(new MenuItem { Header = "Recover local draft…", Command = new AsyncCommand(RecoverAssetDraftAsync) });
         // With a use callback the button is labelled Save & place/use, so it saves and places.
-        AddAsyncButton(bar, "Save pack", async () => { if (_use is not null || UseAsync is not null) { await SaveWorkflowAsync(true); return; } await SaveAsync(); _status.Text = "Saved the pack. The map was not changed."; });
+        AddAsyncButton(bar, "Save pack", async () => { if (_use is not null || UseAsync is not null) { await SaveWorkflowAsync(true); return; } if (await SaveAsync()) _status.Text = "Saved the pack. The map was not changed."; });
         // This picks the button AddAsyncButton just added, so nothing else may be added to the bar
         // between the two calls.
         _workflowPrimary = bar.Children.OfType<Button>().Last();
