@@ -185,7 +185,7 @@ public sealed partial class AssetPackStudio : Window
             // The selection is captured before the dialog and reselected in finally, whether the
             // copy succeeded or failed.
             var before = Selected;
-            var dialog = new Microsoft.Win32.SaveFileDialog { Filter = "Jurassic creation|*.jwassets;*.zip", FileName = "asset-pack.jwassets" };
+            var dialog = new Microsoft.Win32.SaveFileDialog { Filter = "Custom asset pack|*.jwassets", FileName = "asset-pack.jwassets" };
             // Cancelling returns before LockWorkflow, so there is nothing to unlock.
             if (dialog.ShowDialog(this) != true) return;
             // ExportCopy takes _path as its source, so the pack is saved first; a cancelled or failed
