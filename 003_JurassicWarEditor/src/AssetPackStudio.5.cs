@@ -349,6 +349,9 @@ public sealed partial class AssetPackStudio : Window
     private async Task<bool> SaveAsync(bool saveAs = false)
     {
         if (_assetStorageBusy || _assetClosed) return false;
+        // A map's own copy (Assets or AssetPacks folder) is never written over, so it is saved
+        // under another name as a new pack, as the refusal asks.
+        saveAs |= _path is not null && CustomAssetPack.IsDependencyCopy(_path);
         var path = saveAs ? null : _path;
         if (path is null)
         {
