@@ -335,9 +335,9 @@ public sealed partial class AssetPackStudio : Window
                 : $"Replaced {changed:n0} existing {(changed == 1 ? "pose" : "poses")}; tactical map art is not governed by the 48-slot asset cap.";
             return true;
         });
-        // A failed import leaves the replace toggle, offsets flag and dirty state as they were.
+        // A failed import leaves the offsets flag and dirty state as they were. The asset scope
+        // (replace or independent) is the asset's own and stays as it is.
         if (!succeeded) return false;
-        _replace.IsChecked = false;
         _artworkOffsetsDirty = false;
         _dirty = true;
         ShowFrame(false);
