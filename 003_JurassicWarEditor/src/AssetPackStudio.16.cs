@@ -329,6 +329,9 @@ public sealed partial class AssetPackStudio : Window
             // Unchecked is stored as null, not false, so unchecked and never set are the same
             // value.
             _pack.LeanHdCharge = _leanCharge.IsChecked == true ? true : null;
+            // The lean charge needs version 12, as the loop phase and HD shadow raise it; without
+            // it the pack could not be saved.
+            if (_pack.LeanHdCharge == true) _pack.Version = Math.Max(_pack.Version, 12);
             Changed();
             FlushAssetHistory();
             _status.Text = _pack.LeanHdCharge == true ? "Uses a 1.12.166 feature: players need Jurassic War 1.12.166 or newer." : _status.Text;
