@@ -395,6 +395,8 @@ public sealed partial class AssetPackStudio : Window
             {
                 var source = new AnimationExport.Source(converter, work[i].Files.Select(f => f.Path).ToArray(), work[i].Hd);
                 var imported = AnimationExport.ImportFile(source, asset.Template, work[i].Slot, spell, ticks);
+                // Files written by Export as PNG folder… take back their offsets and ticks.
+                for (int f = 0; f < imported.Length && f < work[i].Files.Length; f++) ApplyExportedOffsets(imported[f], work[i].Files[f].Path);
                 var hd = imported.Length > 0 ? imported[0].Hd : null;
                 groups[i] = (work[i].Slot, AnimationExport.Normalized(imported, hd));
             });

@@ -339,20 +339,20 @@ public sealed partial class AssetPackStudio
         }
         String Normalised(string file) => Fix166Assets.NormalisedArtName(file);
         // Still frames whose pixel count doesn't match width*height are skipped. Their tick is
-        // 0, while clip frames get their 1-based frame number.
+        // 0, while clip frames keep their own ticks, which Import folder… reads back.
         foreach (var frame in asset.Frames.Where(frame => frame.Pixels.Length == frame.Width * frame.Height))
             Export(frame, PoseLabel(asset.Template, frame.Slot), 0);
         foreach (var clip in asset.Clips)
             for (var f = 0; f < clip.Frames.Count; ++f)
-                Export(clip.Frames[f], PoseLabel(asset.Template, clip.Slot) + " - " + (f + 1).ToString("00", CultureInfo.InvariantCulture), f + 1);
+                Export(clip.Frames[f], PoseLabel(asset.Template, clip.Slot) + " - " + (f + 1).ToString("00", CultureInfo.InvariantCulture), clip.Frames[f].Ticks);
         File.WriteAllText(Path.Combine(folder, "offsets.json"), JsonSerializer.Serialize(offsets, new JsonSerializerOptions { WriteIndented = true }));
         _status.Text = string.Format(CultureInfo.InvariantCulture, ExportFolderDone, count, asset.Name, folder);
         return count;
     }
 
-    // Reads an offsets.json beside the file or one folder up and applies the
-    // entry for this slot and index to the matching frame.
-    private static void ApplyExportedOffsets(CustomAssetPack.Frame frame, int slot, int index, string anyFile)
+    // Reads an offsets.json beside the file or one folder up (the export writes it above Classic
+    // and HD) and applies the entry of this file, keyed by its name, to the frame made from it.
+    private static void ApplyExportedOffsets(CustomAssetPack.Frame frame, string anyFile)
     {
         if (!Fix166Assets.AssetTools) return;
         foreach (var candidate in new[] { Path.GetDirectoryName(anyFile),
@@ -366,13 +366,12 @@ public sealed partial class AssetPackStudio
                 // Only the first folder that has an offsets.json is used. The loop returns after
                 // it even when the file is unreadable or lacks this key.
                 var map = JsonSerializer.Deserialize<Dictionary<string, int[]>>(File.ReadAllText(path));
-                if (map != null && map.TryGetValue(
-                        $"{slot.ToString(CultureInfo.InvariantCulture)}:{index.ToString(CultureInfo.InvariantCulture)}",
-                        out var o) && o.Length >= 7 && o[0] == frame.Width && o[1] == frame.Height)
+                if (map != null && map.TryGetValue(Path.GetFileName(anyFile), out var o)
+                        && o.Length >= 7 && o[0] == frame.Width && o[1] == frame.Height)
                 { frame.X = o[2]; frame.Y = o[3]; frame.FlippedX = o[4]; frame.FlippedY = o[5];
-                  // Index 0 keeps its ticks. Later frames take the stored tick count, clamped to
-                  // 1..120.
-                  if (index > 0) frame.Ticks = Math.Clamp(o[6], 1, 120); }
+                  // A still stores 0 and keeps its ticks. A clip frame takes its stored tick
+                  // count, clamped to 1..120.
+                  if (o[6] > 0) frame.Ticks = Math.Clamp(o[6], 1, 120); }
             }
             catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException) { /* unreadable */ }
             return;
