@@ -14,18 +14,18 @@ internal static class AsepriteReader
         return (ArtworkScaling.Rgba(source), source.PixelWidth, source.PixelHeight);
     });
 
-    /// <summary>Each tag named like a pose label (ignoring case) gives that slot its frames; a tag that
-    /// names no pose comes back with no frames. Frames outside every tag are returned by index.</summary>
+    /// <summary>Each tag that names a pose, read as Import folder… reads a file name ("Pose 05", "pose5",
+    /// "Fall right 1" or a pose number), gives that slot its frames; a tag that names no pose comes
+    /// back with no frames. Frames outside every tag are returned by index.</summary>
     internal static (List<(string Tag, CustomAssetPack.Frame[] Frames)> Named, List<int> Anonymous) Assign(AsepriteFile.Document sheet,
-        IReadOnlyDictionary<int, string> labels, IReadOnlyDictionary<int, (int Width, int Height)> sizes, IndexedSpriteConverter converter)
+        int template, IReadOnlyDictionary<int, string> labels, IReadOnlyDictionary<int, (int Width, int Height)> sizes, IndexedSpriteConverter converter)
     {
         var named = new List<(string, CustomAssetPack.Frame[])>();
         var tagged = new HashSet<int>();
         foreach (var tag in sheet.Tags)
         {
             for (int i = tag.From; i <= tag.To; i++) tagged.Add(i);
-            var slot = labels.Where(l => string.Equals(l.Value.Trim(), tag.Name.Trim(), StringComparison.OrdinalIgnoreCase))
-                .Select(l => (int?)l.Key).FirstOrDefault();
+            var slot = FolderPoseImport.Parse(tag.Name + ".png", template, labels.Keys.ToArray(), k => labels[k])?.Slot;
             if (slot is not { } s) { named.Add((tag.Name, [])); continue; }
             var frames = Enumerable.Range(tag.From, tag.To - tag.From + 1).Select(i => sheet.Frames[i]).ToArray();
             if (frames.Any(f => f.Width > sizes[s].Width || f.Height > sizes[s].Height))

@@ -183,7 +183,7 @@ public sealed partial class AssetPackStudio
         return await RunImageImportAsync((converter, token) =>
         {
             var sheet = AsepriteReader.Read(path!);
-            var (named, anonymous) = AsepriteReader.Assign(sheet, labels, sizes, converter);
+            var (named, anonymous) = AsepriteReader.Assign(sheet, template, labels, sizes, converter);
             // Only named tags that matched no slot are counted; they are reported as skipped.
             unmatched = named.Count(u => u.Item2 is []);
             int next = 0;
