@@ -102,7 +102,7 @@ public sealed partial class AssetPackStudio : Window {
             Foreground = Brushes.LightGray, Margin = new Thickness(0, 0, 0, 4), ToolTip = StudioButtonTip("Add HD artwork…") });
         hd.Children.Add(BuildAutoHdControls());
         _removeHd.Click += (_, _) => RemoveHdArtwork();
-        hd.Children.Add(new TextBlock { Text = "HD artwork is 4x the frame. Import artwork… can also take HD images and make the Classic frames from them. Make HD from pixels upscales the Classic frame (4x pixel-art upscale).", TextWrapping = TextWrapping.Wrap, Foreground = (Brush)FindResource("StudioMuted"), Margin = new Thickness(0, 4, 0, 0) });
+        hd.Children.Add(new TextBlock { Text = "HD artwork is 4x the frame. Import folder… and Import sheet as pose animation… can also take HD images and make the Classic frames from them. Make HD from pixels upscales the Classic frame (4x pixel-art upscale).", TextWrapping = TextWrapping.Wrap, Foreground = (Brush)FindResource("StudioMuted"), Margin = new Thickness(0, 4, 0, 0) });
 
         var wizard = new WrapPanel();
         side.Children.Add(new Expander { Header = "Detailed import options", Content = wizard });
@@ -142,7 +142,7 @@ public sealed partial class AssetPackStudio : Window {
         side.Children.Add(BuildRecolour084());
         if (Fix166Assets.Pack166) { _recolourRegister.ToolTip = RecolourRegisterTip; side.Children.Add(_recolourRegister); }
         side.Children.Add(new TextBlock {
-            Text = "Drop artwork to preview its import type, destination and order. Drag the sprite around the gold anchor to align it. " +
+            Text = "Drop images to import them as poses from the selected one on. Drag the sprite around the gold anchor to align it. " +
                    "Green marks native collision. Death & corpse contains falling and destruction artwork; " +
                    "unedited poses inherit original art.",
             TextWrapping = TextWrapping.Wrap, Foreground = (Brush)FindResource("StudioMuted"), Margin = new Thickness(0, 14, 0, 0)

@@ -388,7 +388,7 @@ public sealed partial class AssetPackStudio : Window
     internal const string LibraryHint = "Lists the asset packs in a folder and its subfolders. Search by pack name, author, asset name or family; Open loads the pack here.";
     internal const string LibraryMapsNone = "No map in this folder uses \"{0}\".";
     internal const string LibraryMapsFound = "Maps in this folder that use \"{0}\": {1}";
-    internal const string AddHdManyHint = "Add HD artwork takes one PNG for the shown frame. For many frames at once: Import artwork… or Import folder… with HD images, Import sheet as pose animation… with an HD sheet, or Make HD for all Classic-only art below.";
+    internal const string AddHdManyHint = "Add HD artwork takes one PNG for the shown frame. For many frames at once: Import folder… with HD images, Import sheet as pose animation… with an HD sheet, or Make HD for all Classic-only art below.";
     private Func<string, Task<bool>>? _workflowUseAsync;
     private Button? _workflowPrimary;
     private readonly ComboBox _assetScope;
