@@ -288,8 +288,9 @@ public sealed partial class AssetPackStudio:Window
             },
             prepared=>
             {
-                // Validation runs before any frame is written into the asset.
-                ValidatePreparedArtwork(prepared.Frames,false);foreach(var frame in prepared.Frames)PutFrame(frame);
+                // Validation runs before any frame is written into the asset. The form's edits are
+                // applied first, as Import artwork… does, since RefreshFrames rebinds the form.
+                ValidateArtworkProperties(prepared.Frames);ValidatePreparedArtwork(prepared.Frames,false);foreach(var frame in prepared.Frames)PutFrame(frame);
                 RefreshFrames(start);
                 if(hd)_status.Text=$"Imported {prepared.Frames.Length} HD images: kept them as HD artwork (4x) and made the Classic frames from them in the game palette.";
                 else _status.Text=$"Imported {prepared.Frames.Length} frames and converted them to the game palette.{AutoHdNote(prepared.Frames)}"
@@ -308,7 +309,7 @@ public sealed partial class AssetPackStudio:Window
             (converter,token)=>PrepareSheetFrames(AssetImageImporter.Read(path,token),width,height,slots,converter,token,hd),
             frames=>
             {
-                ValidatePreparedArtwork(frames,false);foreach(var frame in frames)PutFrame(frame);
+                ValidateArtworkProperties(frames);ValidatePreparedArtwork(frames,false);foreach(var frame in frames)PutFrame(frame);
                 RefreshFrames(start);
                 if(hd)_status.Text=$"Imported {frames.Length} HD images: kept them as HD artwork (4x) and made the Classic frames from them in the game palette.";
                 else _status.Text=$"Imported {frames.Length} frames and converted them to the game palette.{AutoHdNote(frames)}"

@@ -124,7 +124,8 @@ public sealed partial class AssetPackStudio
     {
         // Everything is validated before anything is changed, so a throw leaves the asset and pack
         // as they were. Singles are checked as one batch; each run is checked on its own as a
-        // clip.
+        // clip. The form's edits are applied first, since RefreshFrames rebinds the form.
+        ValidateArtworkProperties(prepared.SelectMany(p => p.Item2));
         var singles = prepared.Where(p => p.Item2.Length == 1).Select(p => p.Item2[0]).ToArray();
         if (singles.Length != 0)
             ValidatePreparedArtwork(singles, false, null);

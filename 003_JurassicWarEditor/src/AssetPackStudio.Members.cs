@@ -417,6 +417,8 @@ public sealed partial class AssetPackStudio : Window
     {
         if (frames.Length == 0) throw new InvalidDataException("The import holds no frames.");
         foreach (var frame in frames) frame.Slot = slot;
+        // The form's edits are applied first, since RefreshFrames rebinds the form from the asset.
+        ValidateArtworkProperties(frames);
         if (frames.Length == 1)
         {
             ValidatePreparedArtwork(frames, false);
