@@ -49,6 +49,21 @@ public sealed class AssetPackTests : IDisposable
     }
 
     [Fact]
+    public void RecoveryDraftKeepsAnUnfinishedPackAndItsSelection()
+    {
+        // HD art at version 2: the studio's autosave keeps work that cannot be saved as a pack yet.
+        CustomAssetPack pack = Pack("Draft");
+        Frame frame = pack.Assets[0].Frames[0];
+        frame.Hd = AutoHdArt.ForFrame(frame, Enumerable.Range(0, 256).Select(i => new JurassicWar.Core.Graphics.Rgba32((byte)i, 0, 0, 255)).ToArray());
+        new AssetPackDraft { Pack = pack, SelectedAsset = pack.Assets[0].Id, Fields = new() { ["text0"] = "Draft" } }.Save(Path("a.jwdraft"));
+        AssetPackDraft draft = AssetPackDraft.Open(Path("a.jwdraft"));
+        Assert.Equal((5, pack.Assets[0].Id, "Draft"), (draft.SelectedKind, draft.SelectedLegacyId, draft.Fields["text0"]));
+        CustomAssetPack restored = draft.RestorePack(pack);
+        pack.Version = restored.Version = 8;
+        Assert.Equal(pack.Encode(), restored.Encode());
+    }
+
+    [Fact]
     public void NewerPackVersionIsRefused()
     {
         byte[] bytes = Pack("New").Encode();
