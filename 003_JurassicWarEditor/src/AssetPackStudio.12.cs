@@ -156,7 +156,7 @@ public sealed partial class AssetPackStudio:Window
         // The timer fires more often than the interval. Each tick only saves once enough time has
         // passed since the last recovery.
         _assetRecoveryTimer.Tick+=async(_,_)=>{if(DateTime.UtcNow-_lastAssetRecovery>=AssetRecoveryInterval())await SaveAssetRecoveryAsync();};
-        _assetRecoveryTimer.Start();Loaded+=(_,_)=>{try{if(Directory.Exists(AssetRecoveryDirectory)&&Directory.EnumerateFiles(AssetRecoveryDirectory,"*.jwdraft").Any())_status.Text="Recovered asset drafts are available. Choose Recover draft… to reopen unfinished work.";}catch(Exception ex)when(AssetStorageError(ex)){_status.Text="Asset recovery unavailable: "+ex.Message;}};
+        _assetRecoveryTimer.Start();Loaded+=(_,_)=>{try{if(Directory.Exists(AssetRecoveryDirectory)&&Directory.EnumerateFiles(AssetRecoveryDirectory,"*.jwdraft").Any())_status.Text="Recovered asset drafts are available. Choose Pack → Recover local draft… to reopen unfinished work.";}catch(Exception ex)when(AssetStorageError(ex)){_status.Text="Asset recovery unavailable: "+ex.Message;}};
         Closed+=(_,_)=>
         {
             _assetClosed=true;_assetRecoveryTimer.Stop();_assetStorageCancellation?.Cancel();_guideVerificationGeneration++;
