@@ -122,9 +122,9 @@ public sealed partial class AssetPackStudio
     // Single frames go in as frames; a run of several frames becomes a clip of its own.
     private void CommitPoses(CustomAssetPack.Definition asset, (int, CustomAssetPack.Frame[])[] prepared)
     {
-        // Everything is validated before anything is changed, so a throw leaves the asset and pack
-        // as they were. Singles are checked as one batch; each run is checked on its own as a
-        // clip. The form's edits are applied first, since RefreshFrames rebinds the form.
+        // The form's edits are applied first, since RefreshFrames rebinds the form. The frames are
+        // validated before any is stored, so a throw leaves the artwork as it was. Singles are
+        // checked as one batch; each run is checked on its own as a clip.
         ValidateArtworkProperties(prepared.SelectMany(p => p.Item2));
         var singles = prepared.Where(p => p.Item2.Length == 1).Select(p => p.Item2[0]).ToArray();
         if (singles.Length != 0)
