@@ -39,7 +39,7 @@ public sealed partial class AssetPackStudio : Window
         "New asset…" => "Adds a unit, building, animal or scenery item to this pack. Tip: keep New independent asset to sit beside the originals.",
         "Create compatible family copy…" => "Makes a copy of this creation with another behaviour family; the original stays as it is.",
         "Creation guides" => "Opens the step-by-step creation checklists.",
-        "Import artwork…" => "Imports PNG images as the frames of the selected pose. Tip: tick the HD option for 4x art.",
+        "Import artwork…" => "Imports images as poses, one image each from the selected pose on. Tip: Import folder… and Import sheet as pose animation… take 4x HD images.",
         "Import images…" => "Imports several images at once, one per frame.",
         "Import image…" => "Replaces the selected frame with an image.",
         "Import sheet…" => "Imports a sprite sheet and splits it into frames.",
@@ -47,7 +47,7 @@ public sealed partial class AssetPackStudio : Window
         "Import icon image…" => "Uses an image (up to 128 × 128) as the production icon.",
         "Use artwork as icon" => "Uses the creation's own artwork as its production icon.",
         "Paint frames…" => "Opens the frame painter for all frames of this pose.",
-        "Add HD artwork…" => "Adds one 4x HD PNG to the selected frame; the Classic pixels stay. Tip: for many frames use Import artwork…, Import folder… or Import sheet as pose animation… with HD images, or Make HD for all Classic-only art.",
+        "Add HD artwork…" => "Adds one 4x HD PNG to the selected frame; the Classic pixels stay. Tip: for many frames use Import folder… or Import sheet as pose animation… with HD images, or Make HD for all Classic-only art.",
         "Remove HD artwork" => "Removes the HD image of the selected frame; the Classic pixels stay.",
         "Apply offsets" => "Stores the frame's position offsets.",
         "Apply timing" => "Stores how long each frame is shown.",
@@ -178,13 +178,14 @@ public sealed partial class AssetPackStudio : Window
         pack.Items.Add(new MenuItem { Header = "New pack", Command = new AsyncCommand(NewPackAsync) });
         pack.Items.Add(new MenuItem { Header = "Open pack…", Command = new AsyncCommand(OpenAsync) });
         pack.Items.Add(new Separator());
-        pack.Items.Add(new MenuItem { Header = "Save only", Command = new AsyncCommand(async () => { await SaveAsync(); _status.Text = "Saved the pack only. No map placement was changed."; }) });
+        // A cancelled or refused save keeps its own status instead of claiming the pack was saved.
+        pack.Items.Add(new MenuItem { Header = "Save only", Command = new AsyncCommand(async () => { if (await SaveAsync()) _status.Text = "Saved the pack only. No map placement was changed."; }) });
         pack.Items.Add(new MenuItem { Header = "Save as separate pack…", Command = new AsyncCommand(async () =>
         {
             // The selection is captured before the dialog and reselected in finally, whether the
             // copy succeeded or failed.
             var before = Selected;
-            var dialog = new Microsoft.Win32.SaveFileDialog { Filter = "Jurassic creation|*.jwassets;*.zip", FileName = "asset-pack.jwassets" };
+            var dialog = new Microsoft.Win32.SaveFileDialog { Filter = "Custom asset pack|*.jwassets", FileName = "asset-pack.jwassets" };
             // Cancelling returns before LockWorkflow, so there is nothing to unlock.
             if (dialog.ShowDialog(this) != true) return;
             // ExportCopy takes _path as its source, so the pack is saved first; a cancelled or failed
@@ -199,7 +200,7 @@ public sealed partial class AssetPackStudio : Window
         if (!_soundsOnly) pack.Items.Add(new MenuItem { Header = "Merge packs…", Command = new AsyncCommand(MergePacksAsync) });
         pack.Items.Add(new MenuItem { Header = "Recover local draft…", Command = new AsyncCommand(RecoverAssetDraftAsync) });
         // With a use callback the button is labelled Save & place/use, so it saves and places.
-        AddAsyncButton(bar, "Save pack", async () => { if (_use is not null || UseAsync is not null) { await SaveWorkflowAsync(true); return; } await SaveAsync(); _status.Text = "Saved the pack. The map was not changed."; });
+        AddAsyncButton(bar, "Save pack", async () => { if (_use is not null || UseAsync is not null) { await SaveWorkflowAsync(true); return; } if (await SaveAsync()) _status.Text = "Saved the pack. The map was not changed."; });
         // This picks the button AddAsyncButton just added, so nothing else may be added to the bar
         // between the two calls.
         _workflowPrimary = bar.Children.OfType<Button>().Last();
