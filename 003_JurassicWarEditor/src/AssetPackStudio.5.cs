@@ -353,7 +353,8 @@ public sealed partial class AssetPackStudio : Window
         if (_assetStorageBusy || _assetClosed) return false;
         // A map's own copy (Assets or AssetPacks folder) is never written over, so it is saved
         // under another name as a new pack, as the refusal asks.
-        saveAs |= _path is not null && CustomAssetPack.IsDependencyCopy(_path);
+        var mapCopy = _path is not null && CustomAssetPack.IsDependencyCopy(_path);
+        saveAs |= mapCopy;
         var path = saveAs ? null : _path;
         if (path is null)
         {
@@ -364,7 +365,8 @@ public sealed partial class AssetPackStudio : Window
             var dialog = new SaveFileDialog
             {
                 Filter = "Custom asset pack|*.jwassets", DefaultExt = ".jwassets",
-                FileName = _path is null ? protectedName : Path.GetFileName(_path)
+                // A map's copy offers the pack's name, not the copy's own file name the save refuses.
+                FileName = _path is null || mapCopy ? protectedName : Path.GetFileName(_path)
             };
             if (dialog.ShowDialog(this) != true) return false;
             path = dialog.FileName;
