@@ -395,8 +395,11 @@ public sealed partial class AssetPackStudio : Window
             {
                 var source = new AnimationExport.Source(converter, work[i].Files.Select(f => f.Path).ToArray(), work[i].Hd);
                 var imported = AnimationExport.ImportFile(source, asset.Template, work[i].Slot, spell, ticks);
-                // Files written by Export as PNG folder… take back their offsets and ticks.
-                for (int f = 0; f < imported.Length && f < work[i].Files.Length; f++) ApplyExportedOffsets(imported[f], work[i].Files[f].Path);
+                // Files written by Export as PNG folder… take back their offsets and ticks. Offsets
+                // only when the pose's files share one size: SharedCanvas pads the smaller ones,
+                // which then keep its common anchor with the rest of the pose.
+                bool oneSize = work[i].Files.All(e => e.Width == work[i].Files[0].Width && e.Height == work[i].Files[0].Height);
+                for (int f = 0; f < imported.Length && f < work[i].Files.Length; f++) ApplyExportedOffsets(imported[f], work[i].Files[f].Path, oneSize);
                 var hd = imported.Length > 0 ? imported[0].Hd : null;
                 groups[i] = (work[i].Slot, AnimationExport.Normalized(imported, hd));
             });

@@ -351,8 +351,9 @@ public sealed partial class AssetPackStudio
     }
 
     // Reads an offsets.json beside the file or one folder up (the export writes it above Classic
-    // and HD) and applies the entry of this file, keyed by its name, to the frame made from it.
-    private static void ApplyExportedOffsets(CustomAssetPack.Frame frame, string anyFile)
+    // and HD) and applies the entry of this file, keyed by its name, to the frame made from it;
+    // the offsets only with offsets set and the frame at the size the entry was exported at.
+    private static void ApplyExportedOffsets(CustomAssetPack.Frame frame, string anyFile, bool offsets)
     {
         if (!Fix166Assets.AssetTools) return;
         foreach (var candidate in new[] { Path.GetDirectoryName(anyFile),
@@ -366,9 +367,9 @@ public sealed partial class AssetPackStudio
                 // Only the first folder that has an offsets.json is used. The loop returns after
                 // it even when the file is unreadable or lacks this key.
                 var map = JsonSerializer.Deserialize<Dictionary<string, int[]>>(File.ReadAllText(path));
-                if (map != null && map.TryGetValue(Path.GetFileName(anyFile), out var o)
-                        && o.Length >= 7 && o[0] == frame.Width && o[1] == frame.Height)
-                { frame.X = o[2]; frame.Y = o[3]; frame.FlippedX = o[4]; frame.FlippedY = o[5];
+                if (map != null && map.TryGetValue(Path.GetFileName(anyFile), out var o) && o.Length >= 7)
+                { if (offsets && o[0] == frame.Width && o[1] == frame.Height)
+                  { frame.X = o[2]; frame.Y = o[3]; frame.FlippedX = o[4]; frame.FlippedY = o[5]; }
                   // A still stores 0 and keeps its ticks. A clip frame takes its stored tick
                   // count, clamped to 1..120.
                   if (o[6] > 0) frame.Ticks = Math.Clamp(o[6], 1, 120); }
