@@ -262,7 +262,7 @@ namespace JurassicWar.Editor
                 {
                     PersistCurrentMap166();
                     if (MapErrors166(_currentMap) > errorsBefore)
-                        _lastMapEditError166 = "The change would add map errors (Map > Validate map lists them), so it was undone.";
+                        _lastMapEditError166 = "The change would add map errors (Map > Check map… lists them), so it was undone.";
                     else changed = true;
                 }
             }

@@ -657,7 +657,7 @@ public partial class MainWindow : Window
 					// input work.
 					base.Dispatcher.BeginInvoke(new Action(delegate
 					{
-						MapNote(T166($"Moved to tile {tx},{ty}.") + " " + T166(problem) + " " + T166("Validate map lists it."));
+						MapNote(T166($"Moved to tile {tx},{ty}.") + " " + T166(problem) + " " + T166("Check map lists it."));
 					}), DispatcherPriority.Background, Array.Empty<object>());
 				}
 			}

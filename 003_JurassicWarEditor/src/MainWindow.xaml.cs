@@ -650,7 +650,7 @@ public partial class MainWindow : WpfWindow
     internal const string Format11Notice = "This map uses scripted-event features of map format 11: it needs game 1.12.140 or newer.";
     internal const string CustomUnitTip = "Only units of this custom unit (an independent asset of an attached asset pack) count or are changed. Tip: choose Original units to use every unit of the type (a custom unit makes the map format 12; see the note below).";
     internal const string CustomUnitTribeTip = "The tribe, or wildlife for custom creatures, whose units of the chosen custom unit are watched.";
-    internal const string NoCustomUnitsHint = "This map has no custom units yet: attach an asset pack with an independent unit asset (Map → Manage map asset packs) to choose one.";
+    internal const string NoCustomUnitsHint = "This map has no custom units yet: attach an asset pack with an independent unit asset (Map → Map asset packs…) to choose one.";
     internal const string AnyItemLabel = "Any item";
     internal const string PickupItemTip = "The item type to watch; Any item counts every item type 1–29. Food is not an item here. Tip: relics such as the Skull Stick make good quest items.";
     internal const string PickupRegionTip = "Tick to count only the tribe's units standing inside this event's region (draw the region); untick to count its units on the whole map.";
