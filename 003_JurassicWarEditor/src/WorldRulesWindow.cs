@@ -1770,7 +1770,7 @@ internal sealed class WorldRulesWindow : Window
         if (ManagePacksRequested is null)
         {
             _status.Text = _libraryPath is null
-                ? "Attach the exact missing .jwassets pack through Map → Manage map asset packs. Your rules draft stays open."
+                ? "Attach the exact missing .jwassets pack through Map → Map asset packs… Your rules draft stays open."
                 : "This preset library stores exact artwork identities. Attach the matching .jwassets packs in the destination map when importing it. Missing identities are preserved here.";
             return;
         }
