@@ -195,7 +195,7 @@ public sealed partial class AssetPackStudio : Window
         if (action == null)
         {
             _soundAssignment.Text = "No matching actions.";
-            _soundExplanation.Text = "Choose an asset or clear the search. Use All original slots for special ability and item effects.";
+            _soundExplanation.Text = "Choose an asset or clear the search. Use All sound slots for special ability and item effects.";
             _soundWave.Children.Clear();
             return;
         }
@@ -206,7 +206,7 @@ public sealed partial class AssetPackStudio : Window
         _soundAssignment.Text = $"{action.Action}\n{action.Name} · {action.Source}";
         _soundExplanation.Text = action.Explanation + (SceneryAudio
             ? " Nearby visible scenery plays at most one voice per slot, respects fog and master sound volume. Retries reset ambience timing."
-            : "\nPrivate asset overrides take priority over map-wide sounds; untouched slots inherit the original game. Use Attach selection voices to review several variation assignments together. The engine has no general damage-received sound event.");
+            : "\nPrivate asset overrides take priority over map-wide sounds; untouched slots inherit the original game. Use Import selection voices… to review several variation assignments together. The engine has no general damage-received sound event.");
         // A private sound exists but the map-wide scope is selected, so edits here change only the
         // fallback.
         if (!SceneryAudio && sound is { Asset: not null } && _soundForAsset.IsChecked != true)
