@@ -101,7 +101,8 @@ public sealed partial class AssetPackStudio : Window {
         hd.Children.Add(new TextBlock { Text = AddHdManyHint, TextWrapping = TextWrapping.Wrap,
             Foreground = Brushes.LightGray, Margin = new Thickness(0, 0, 0, 4), ToolTip = StudioButtonTip("Add HD artwork…") });
         hd.Children.Add(BuildAutoHdControls());
-        _removeHd.Click += (_, _) => RemoveHdArtwork();
+        // Guarded like AddButton's buttons: committing the offsets or the form can refuse with a message.
+        _removeHd.Click += (_, _) => RunGuarded(_removeHd, RemoveHdArtwork);
         hd.Children.Add(new TextBlock { Text = "HD artwork is 4x the frame. Import folder… and Import sheet as pose animation… can also take HD images and make the Classic frames from them. Make HD from pixels upscales the Classic frame (4x pixel-art upscale).", TextWrapping = TextWrapping.Wrap, Foreground = (Brush)FindResource("StudioMuted"), Margin = new Thickness(0, 4, 0, 0) });
 
         var wizard = new WrapPanel();
