@@ -576,8 +576,10 @@ public sealed partial class AssetPackStudio : Window
         {
             var command = AssetClipboardShortcut(e.Key, Keyboard.Modifiers, e.OriginalSource as DependencyObject);
             // Command 0 means the key is not a clipboard shortcut. The key is marked handled only
-            // when a command actually runs.
-            if (command is 0 || _soundsOnly || _assetStorageBusy || _assetClosed) return;
+            // when a command actually runs. In the tile and interface tabs Ctrl+C and Ctrl+V stay with
+            // the pixel painter, which copies and pastes its selection there.
+            if (command is 0 || _soundsOnly || _assetStorageBusy || _assetClosed
+                || command is not 3 && (_tilesTab?.IsKeyboardFocusWithin == true || _uiTab?.IsKeyboardFocusWithin == true)) return;
             e.Handled = true;
             try
             {
