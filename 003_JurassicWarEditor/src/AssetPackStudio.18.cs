@@ -213,9 +213,10 @@ public sealed partial class AssetPackStudio : Window
         _referenceMapDestination = name;
         UpdateAssetStudioTitle();
         // The header text changes only when the window still has this layout. Otherwise only the
-        // title and workflow update.
+        // title and workflow update. Only a top panel is a header: the bottom one holds the problem
+        // and status lines.
         if (Content is DockPanel panel
-            && panel.Children.OfType<StackPanel>().FirstOrDefault() is { } header)
+            && panel.Children.OfType<StackPanel>().FirstOrDefault(p => DockPanel.GetDock(p) == Dock.Top) is { } header)
         {
             TextBlock[] texts = header.Children.OfType<TextBlock>().ToArray();
             if (texts.Length > 0) texts[0].Text = "Map audio creation";
