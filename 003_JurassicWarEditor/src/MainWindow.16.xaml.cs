@@ -46,6 +46,7 @@ public partial class MainWindow : System.Windows.Window
                     var opened = new AssetPackStudio(_pal, _retailPackSprites ?? _unitTrs,
                         System.IO.Path.Combine(_gameDataDirectory!, "PWAR.EXE"), null, false) { Owner = this };
                     if (Fix169Editor.StudioTiles) ConfigureAssetStudioTiles169(opened);
+                    opened.CreationGuidesRequested = () => CreationGuides_Click(this, new RoutedEventArgs());
                     if (await opened.OpenPathAsync(path))
                     {
                         // The document is reopened as an unsaved copy, so saving never writes over
@@ -73,6 +74,7 @@ public partial class MainWindow : System.Windows.Window
                     Path.Combine(_gameDataDirectory, "PWAR.EXE"), null, draft.SoundsOnly) { Owner = this };
                 // Tile layout is configured only when the draft holds more than sounds.
                 if (Fix169Editor.StudioTiles && !draft.SoundsOnly) ConfigureAssetStudioTiles169(studio);
+                studio.CreationGuidesRequested = () => CreationGuides_Click(this, new RoutedEventArgs());
                 if (await studio.RecoverAssetDraftPathAsync(path))
                 {
                     studio.EditAsCopy();
