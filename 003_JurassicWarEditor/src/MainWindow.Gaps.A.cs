@@ -211,7 +211,7 @@ public partial class MainWindow
     internal void SetDockedMinimapVisible166(bool visible, bool save)
     {
         _dockedMinimapVisible166 = visible;
-        if (MapFeatureMenu166.TryGetValue("DockedMinimap", out var item)) item.IsChecked = visible;
+        if (MapFeatureMenu166.TryGetValue("Minimap", out var item)) item.IsChecked = visible;
         if (visible) _dockedMinimapTimer166?.Start(); else _dockedMinimapTimer166?.Stop();
         _dockedMinimapKey166 = null;
         UpdateDockedMinimap166();
