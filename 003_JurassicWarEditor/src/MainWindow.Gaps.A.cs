@@ -139,7 +139,8 @@ public partial class MainWindow
         if (Fix166MapFeatures.DockedMinimap) RegisterHotkeyCommand166("Minimap", () => SetDockedMinimapVisible166(!_dockedMinimapVisible166, true));
         if (Fix166MapFeatures.FindReplace) RegisterHotkeyCommand166("FindReplace", OpenFindReplace166);
         if (Fix166MapFeatures.UndoHistory) RegisterHotkeyCommand166("UndoHistory", OpenUndoHistory166);
-        if (Fix166MapFeatures.PlaytestHere) RegisterHotkeyCommand166("PlaytestHere", BeginPlaytestHerePick166);
+        // The key starts at the tile under the pointer, as File › Playtest from here… says; the menu item asks for a tile.
+        if (Fix166MapFeatures.PlaytestHere) RegisterHotkeyCommand166("PlaytestHere", PlaytestHereAtPointer166);
         if (Fix166MapFeatures.Prefabs) RegisterHotkeyCommand166("Prefabs", OpenPrefabs166);
         if (Fix166MapFeatures.Symmetry) RegisterHotkeyCommand166("Symmetry", OpenSymmetry166);
         ApplyHotkeyHints166();
