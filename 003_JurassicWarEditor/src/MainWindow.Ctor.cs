@@ -8,6 +8,8 @@ public partial class MainWindow
     public MainWindow()
     {
         InitializeComponent();
+        // View › Show event zones takes its check mark from the saved choice before any map is drawn.
+        ReadViewOverlayFlags();
         // The campaign workspace is built visible over the map and the welcome panel; the window
         // starts on the map workspace, so its commands, status and welcome panel are live at once.
         MapWorkspace_Click(this, new RoutedEventArgs());
