@@ -240,9 +240,10 @@ namespace JurassicWar.Editor
                 sb.AppendLine($"GI: not tile-indexed (len={giLen} bytes)");
 
                 _tileHexPopupText.Text = sb.ToString();
-                // The popup is offset 8 px so it does not sit under the cursor.
-                _tileHexPopup.HorizontalOffset = screen.X + 8;
-                _tileHexPopup.VerticalOffset = screen.Y + 8;
+                // The popup is offset 8 px so it does not sit under the cursor; Placement Mouse adds
+                // the offsets to the pointer's position.
+                _tileHexPopup.HorizontalOffset = 8;
+                _tileHexPopup.VerticalOffset = 8;
                 // It is closed and reopened so an already open popup is shown again at the new
                 // offsets.
                 _tileHexPopup.IsOpen = false;

@@ -44,5 +44,7 @@ public partial class MainWindow
         // Picking the object brush or the eraser ends the scatter brush.
         AssetBrushToggle.Checked += cdx;
         EraserToggle.Checked += cdy;
+        // The raw tile details popup (Shift+right-click, the map menu's Raw tile details…) shows this text.
+        _tileHexPopup.Child = _tileHexPopupText;
     }
 }

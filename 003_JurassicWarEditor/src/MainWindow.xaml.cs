@@ -996,7 +996,7 @@ public partial class MainWindow : WpfWindow
         StaysOpen = false,
         IsOpen = false,
     };
-    private readonly System.Windows.Controls.TextBlock _tileHexPopupText = new();
+    private readonly System.Windows.Controls.TextBlock _tileHexPopupText = new() { Background = WpfBrushes.White, Padding = new Thickness(6) };
     private SKColor[]? _tribeColors;
     /// <summary>
     /// Exactly 10 hue and saturation pairs. An index of 10 or more throws IndexOutOfRangeException.
