@@ -130,6 +130,10 @@ public partial class MainWindow
         RegisterHotkeyTool166("Select", EditModeToggle, AssetSelectionToolToggle);
         RegisterHotkeyTool166("Place", EditModeToggle, AssetBrushToggle);
         RegisterHotkeyTool166("Erase", EditModeToggle, EraserToggle);
+        // Select and Erase only turn object editing on: the Place button's click arms the library's
+        // asset, and a terrain tile there switched to Terrain, where both tools are disabled.
+        foreach (var (id, tool) in new[] { ("Select", AssetSelectionToolToggle), ("Erase", EraserToggle) })
+            _hotkeyCommands166[id] = () => { EditModeToggle.IsChecked = true; if (tool.IsChecked != true) ClickTool166(tool); };
         RegisterHotkeyTool166("Terrain", EditTilesToggle, TileBrushToggle);
         if (_autoTileToggle is not null) RegisterHotkeyTool166("PaintMaterial", EditTilesToggle, _autoTileToggle);
         RegisterHotkeyTool166("ShapeArea", EditTilesToggle, TerrainShapeToggle);
