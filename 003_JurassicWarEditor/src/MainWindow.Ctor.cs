@@ -8,6 +8,8 @@ public partial class MainWindow
     public MainWindow()
     {
         InitializeComponent();
+        // View › Show event zones takes its check mark from the saved choice before any map is drawn.
+        ReadViewOverlayFlags();
         // The campaign workspace is built visible over the map and the welcome panel; the window
         // starts on the map workspace, so its commands, status and welcome panel are live at once.
         MapWorkspace_Click(this, new RoutedEventArgs());
@@ -42,5 +44,7 @@ public partial class MainWindow
         // Picking the object brush or the eraser ends the scatter brush.
         AssetBrushToggle.Checked += cdx;
         EraserToggle.Checked += cdy;
+        // The raw tile details popup (Shift+right-click, the map menu's Raw tile details…) shows this text.
+        _tileHexPopup.Child = _tileHexPopupText;
     }
 }

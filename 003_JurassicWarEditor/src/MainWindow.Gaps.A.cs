@@ -130,6 +130,10 @@ public partial class MainWindow
         RegisterHotkeyTool166("Select", EditModeToggle, AssetSelectionToolToggle);
         RegisterHotkeyTool166("Place", EditModeToggle, AssetBrushToggle);
         RegisterHotkeyTool166("Erase", EditModeToggle, EraserToggle);
+        // Select and Erase only turn object editing on: the Place button's click arms the library's
+        // asset, and a terrain tile there switched to Terrain, where both tools are disabled.
+        foreach (var (id, tool) in new[] { ("Select", AssetSelectionToolToggle), ("Erase", EraserToggle) })
+            _hotkeyCommands166[id] = () => { EditModeToggle.IsChecked = true; if (tool.IsChecked != true) ClickTool166(tool); };
         RegisterHotkeyTool166("Terrain", EditTilesToggle, TileBrushToggle);
         if (_autoTileToggle is not null) RegisterHotkeyTool166("PaintMaterial", EditTilesToggle, _autoTileToggle);
         RegisterHotkeyTool166("ShapeArea", EditTilesToggle, TerrainShapeToggle);
@@ -139,6 +143,7 @@ public partial class MainWindow
         if (Fix166MapFeatures.DockedMinimap) RegisterHotkeyCommand166("Minimap", () => SetDockedMinimapVisible166(!_dockedMinimapVisible166, true));
         if (Fix166MapFeatures.FindReplace) RegisterHotkeyCommand166("FindReplace", OpenFindReplace166);
         if (Fix166MapFeatures.UndoHistory) RegisterHotkeyCommand166("UndoHistory", OpenUndoHistory166);
+        // The key starts at the tile under the pointer, as File › Playtest from here… says; the menu item asks for a tile.
         if (Fix166MapFeatures.PlaytestHere) RegisterHotkeyCommand166("PlaytestHere", PlaytestHereAtPointer166);
         if (Fix166MapFeatures.Prefabs) RegisterHotkeyCommand166("Prefabs", OpenPrefabs166);
         if (Fix166MapFeatures.Symmetry) RegisterHotkeyCommand166("Symmetry", OpenSymmetry166);
@@ -211,7 +216,7 @@ public partial class MainWindow
     internal void SetDockedMinimapVisible166(bool visible, bool save)
     {
         _dockedMinimapVisible166 = visible;
-        if (MapFeatureMenu166.TryGetValue("DockedMinimap", out var item)) item.IsChecked = visible;
+        if (MapFeatureMenu166.TryGetValue("Minimap", out var item)) item.IsChecked = visible;
         if (visible) _dockedMinimapTimer166?.Start(); else _dockedMinimapTimer166?.Stop();
         _dockedMinimapKey166 = null;
         UpdateDockedMinimap166();
