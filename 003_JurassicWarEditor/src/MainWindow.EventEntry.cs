@@ -97,10 +97,11 @@ public partial class MainWindow
             if (condition == "ItemPickedUp" && itemType.SelectedItem is not EventEntityChoice)
                 return false;
             // Counters accept signed values from -1,000,000 to 1,000,000. Food only accepts values
-            // from 0 up.
+            // from 0 up. The counter must be one of the map's, as for a counter action: the
+            // "[Missing counter]" entry a map without counters shows is slot 0.
             int counterValue = 1;
             if (condition == CounterCaption &&
-                (conditionCounter.SelectedItem is not EventEntityChoice slot || slot.Slot < 0 || compare.SelectedIndex < 0 ||
+                (conditionCounter.SelectedItem is not EventEntityChoice slot || slot.Slot < 0 || slot.Slot >= (host._customMapInfo?.Counters?.Count ?? 0) || compare.SelectedIndex < 0 ||
                     !int.TryParse(conditionCounterValue.Text.Trim(), NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out counterValue) ||
                     counterValue is < -1000000 or > 1000000))
                 return false;
