@@ -53,8 +53,8 @@ internal static class PlaytestSnapshotCleanup
             if (!File.Exists(live) && File.Exists(receipt) && IsProfileReceipt(receipt)) return true;
             // The exclusive open only tests for a lock: a profile held open elsewhere is left
             // alone and gets no receipt. The receipt is written before the delete so an
-            // interrupted removal stays marked.
-            if (File.Exists(live)) { var attrs = File.GetAttributes(live); if ((attrs & FileAttributes.ReparsePoint) != 0) return false; try { var fs = new FileStream(live, FileMode.Open, FileAccess.ReadWrite, FileShare.None); fs.Dispose(); } catch (IOException) { return false; } try { File.WriteAllText(receipt, ProfileReceiptContent); File.Delete(live); } catch (IOException) { } }
+            // interrupted or failed removal stays marked (the loop below would remove the mark).
+            if (File.Exists(live)) { var attrs = File.GetAttributes(live); if ((attrs & FileAttributes.ReparsePoint) != 0) return false; try { var fs = new FileStream(live, FileMode.Open, FileAccess.ReadWrite, FileShare.None); fs.Dispose(); } catch (IOException) { return false; } try { File.WriteAllText(receipt, ProfileReceiptContent); File.Delete(live); } catch (IOException) { return false; } }
             if (!File.Exists(live) && !File.Exists(receipt)) File.WriteAllText(receipt, ProfileReceiptContent);
             else if (File.Exists(receipt) && !IsProfileReceipt(receipt)) return false;
             // Retries only IOException: up to retries+1 deletes, 500 ms apart (9 gives 10 tries
