@@ -591,13 +591,15 @@ public partial class MainWindow : System.Windows.Window
             SelConsumableSlot1, SelConsumableSlot2, SelConsumableSlot3,
             SelItemSlot1, SelItemSlot2, SelItemSlot3);
         WithChildren(SelAbilitiesPanel, SelAbilityMask, CommandButton("Recompute", RecomputeAbilityMask_Click), SelAbilitySummary);
-        WithChildren(SelObKnownPanel, OpenObInspectorButton, ClearBiButton, ClearMoButton);
         WithChildren(SelCarryingSummaryPanel, SelWeapons, SelShields, SelConsumables, SelItems);
         WithChildren(SelectedEntityContent,
             SelIcon, SelName, SelLocation, CommandButton("Use this asset", ApplyAssetChoice_Click), SelectedAssetChoice, BuilderJobPanel,
             SelHPa, SelHP, SelOP, SelDP, MagicStatsRow, SelFood, EquipmentSummaryPanel, LoadoutExpander,
             SelTileX, SelTileY, SelIdBox, SelTribeOBox, SelTribeBox, SelXBox, SelYBox, SelBi, SelMo, SelVP,
-            SelAbilitiesPanel, SelInventoryRuleSummary, SelObKnownPanel, SelCarryingSummaryPanel);
+            // RebuildObKnownRows empties SelObKnownPanel for each selection, so the record and clear
+            // buttons sit in their own row above it.
+            SelAbilitiesPanel, SelInventoryRuleSummary, WithChildren(new WrapPanel(), OpenObInspectorButton, ClearBiButton, ClearMoButton),
+            SelObKnownPanel, SelCarryingSummaryPanel);
         InspectorSidebar.Child = WithChildren(new StackPanel(),
             CommandButton("Inspector", InspectorPanel_Click), InspectorEmptyState, InspectorError, InspectorDraftState,
             DiscardSelectedButton, ApplySelectedButton, SelectedEntityContent);
