@@ -1117,6 +1117,8 @@ public partial class MainWindow : WpfWindow
     private readonly System.Windows.Controls.TextBlock _builderJobHint = new()
     {
         Style = (Style)System.Windows.Application.Current.FindResource("EditorHint"),
+        // Shown under a constructor whose job the tribe roster decides (UpdateSelectedPanel).
+        Text = RosterConstructorAssignmentMessage,
     };
     /// <summary>
     /// Set once the content has been loaded, so a second load attempt is skipped instead of

@@ -581,7 +581,8 @@ public partial class MainWindow : System.Windows.Window
         MagicStatsRow.ColumnDefinitions.Add(new ColumnDefinition());
         Grid.SetColumn(SelMP, 1);
         WithChildren(MagicStatsRow, SelMPa, SelMP);
-        WithChildren(BuilderJobPanel, BuilderJobChoice);
+        // The hint says why the combo is locked; a disabled combo shows no tooltip.
+        WithChildren(BuilderJobPanel, BuilderJobChoice, _builderJobHint);
         WithChildren(EquipmentSummaryPanel,
             EquippedWeaponButton, EquippedShieldButton, InventoryHeading, InventoryIcons, EmptyInventoryText);
         LoadoutExpander.Content = WithChildren(SelCarryingEditorPanel,
