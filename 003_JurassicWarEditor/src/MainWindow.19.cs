@@ -341,7 +341,10 @@ public partial class MainWindow
                 }
             }
 
-            bool biChanged = biEntered && _currentMap != null && _currentMap.GetBi(tx, ty) != newBi;
+            // The box shows the BI of the tile the entity stood on, so only a value typed there is
+            // written; a move alone does not carry that tile's BI onto the tile moved to.
+            bool biChanged = biEntered && _currentMap != null && _currentMap.GetBi(tx, ty) != newBi &&
+                newBi != _currentMap.GetBi(selected.Xpx / 32, selected.Ypx / 32);
             // Nothing changed, so no undo snapshot is taken and the panels are not rebuilt.
             if (!obChanged && !biChanged)
                 return true;
