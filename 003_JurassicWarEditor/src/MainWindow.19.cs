@@ -301,7 +301,9 @@ public partial class MainWindow
 
             // An inherited constructor forces byte 85 to its product. If class and owner are
             // unchanged, the builder combo and the drafted byte must already agree with it.
-            var inheritedProduct = InheritedConstructorProduct(entryOffset, id, tribeO);
+            // Only a constructor (class 4) takes a product into byte 85, as ApplyConstructorOutput;
+            // another class's roster product (the item a hut dispenses) leaves byte 85 as set above.
+            var inheritedProduct = id == 4 ? InheritedConstructorProduct(entryOffset, id, tribeO) : null;
             if (inheritedProduct != null)
             {
                 int product = inheritedProduct.Template - 26;
