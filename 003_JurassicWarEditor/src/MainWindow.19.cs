@@ -301,7 +301,9 @@ public partial class MainWindow
 
             // An inherited constructor forces byte 85 to its product. If class and owner are
             // unchanged, the builder combo and the drafted byte must already agree with it.
-            var inheritedProduct = InheritedConstructorProduct(entryOffset, id, tribeO);
+            // Only a constructor (class 4) takes a product into byte 85, as ApplyConstructorOutput;
+            // another class's roster product (the item a hut dispenses) leaves byte 85 as set above.
+            var inheritedProduct = id == 4 ? InheritedConstructorProduct(entryOffset, id, tribeO) : null;
             if (inheritedProduct != null)
             {
                 int product = inheritedProduct.Template - 26;
@@ -341,7 +343,10 @@ public partial class MainWindow
                 }
             }
 
-            bool biChanged = biEntered && _currentMap != null && _currentMap.GetBi(tx, ty) != newBi;
+            // The box shows the BI of the tile the entity stood on, so only a value typed there is
+            // written; a move alone does not carry that tile's BI onto the tile moved to.
+            bool biChanged = biEntered && _currentMap != null && _currentMap.GetBi(tx, ty) != newBi &&
+                newBi != _currentMap.GetBi(selected.Xpx / 32, selected.Ypx / 32);
             // Nothing changed, so no undo snapshot is taken and the panels are not rebuilt.
             if (!obChanged && !biChanged)
                 return true;
