@@ -154,17 +154,19 @@ public partial class MainWindow : System.Windows.Window
     internal ComboBox SelectedAssetChoice = new();
     internal StackPanel BuilderJobPanel = new();
     internal ComboBox BuilderJobChoice = new();
-    internal TextBox SelHPa = new();
-    internal TextBox SelHP = new();
-    internal TextBox SelOP = new();
-    internal TextBox SelDP = new();
+    // Each inspector box is named by its tooltip (the names ValidateInspectorDraft reports);
+    // InitializeInspectorFields166 adds its range.
+    internal TextBox SelHPa = new() { ToolTip = "Current health" };
+    internal TextBox SelHP = new() { ToolTip = "Maximum health" };
+    internal TextBox SelOP = new() { ToolTip = "Attack" };
+    internal TextBox SelDP = new() { ToolTip = "Defense" };
     /// <summary>
     /// Two equal columns. SelMPa stays in column 0 by default and SelMP is placed in column 1.
     /// </summary>
     internal Grid MagicStatsRow = new();
-    internal TextBox SelMPa = new();
-    internal TextBox SelMP = new();
-    internal TextBox SelFood = new();
+    internal TextBox SelMPa = new() { ToolTip = "Magic" };
+    internal TextBox SelMP = new() { ToolTip = "Maximum magic" };
+    internal TextBox SelFood = new() { ToolTip = "Food" };
     internal StackPanel EquipmentSummaryPanel = new();
     internal Button EquippedWeaponButton = new();
     internal System.Windows.Controls.Image EquippedWeaponImage = new();
@@ -197,14 +199,14 @@ public partial class MainWindow : System.Windows.Window
     /// </summary>
     internal TextBox SelTileX = new();
     internal TextBox SelTileY = new();
-    internal TextBox SelIdBox = new();
-    internal TextBox SelTribeOBox = new();
-    internal TextBox SelTribeBox = new();
-    internal TextBox SelXBox = new();
-    internal TextBox SelYBox = new();
-    internal TextBox SelBi = new();
+    internal TextBox SelIdBox = new() { ToolTip = "Entity class" };
+    internal TextBox SelTribeOBox = new() { ToolTip = "Tribe" };
+    internal TextBox SelTribeBox = new() { ToolTip = "Controller" };
+    internal TextBox SelXBox = new() { ToolTip = "X position" };
+    internal TextBox SelYBox = new() { ToolTip = "Y position" };
+    internal TextBox SelBi = new() { ToolTip = "Blocking value" };
     internal TextBlock SelMo = new();
-    internal TextBox SelVP = new();
+    internal TextBox SelVP = new() { ToolTip = "Vision" };
     internal StackPanel SelAbilitiesPanel = new();
     internal TextBox SelAbilityMask = new();
     internal TextBlock SelAbilitySummary = new();
