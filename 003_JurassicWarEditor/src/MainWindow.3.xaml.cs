@@ -29,14 +29,14 @@ public partial class MainWindow : Window
             ProducedAsset(a, _independentAssets) is { } produced
             ? (byte)(produced.Template - 26) : (byte)0;
     }
+    // Whether a pack asset is an attached independent asset of this template (no asset needs none).
+    bool IndependentAssetAttached(Guid asset, int template) =>
+        asset == Guid.Empty || _independentAssets.TryGetValue(asset, out var definition) && definition.Template == template;
     void BindIndependentAsset(byte[] ob, int offset, Guid asset)
     {
-        CustomAssetPack.Definition? definition = null;
         // Validate before changing anything, so a missing or mismatched pack leaves the map and
         // manifest untouched.
-        if (asset != Guid.Empty &&
-            (!_independentAssets.TryGetValue(asset, out definition) ||
-             definition.Template != ob[offset]))
+        if (!IndependentAssetAttached(asset, ob[offset]))
             throw new InvalidOperationException("Attach the matching asset pack before placing this asset or stamp.");
         // Read the previous asset before removing the instance, so food is reinitialized only when
         // the asset actually changes.
@@ -68,6 +68,7 @@ public partial class MainWindow : Window
         _customMapInfo.Rules = Cmf.RulesFor(_customMapInfo.Version);
         ApplyConstructorOutput(ob, offset, asset);
         if (previous != asset) InitializeWildlifeFood(ob, offset, asset);
+        var definition = _independentAssets[asset];
         if (definition.Stats is { } s)
         {
             // The first stat fills both bytes 8 and 10.
