@@ -111,10 +111,7 @@ internal sealed class AssetEditorWindow : Window
     private static StackPanel Row(string caption, TextBox box, double width)
     {
         box.Width = width;
-        var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 3, 0, 3) };
-        row.Children.Add(new TextBlock { Text = caption, Width = 120, VerticalAlignment = VerticalAlignment.Center });
-        row.Children.Add(box);
-        return row;
+        return StudioUi.Row(caption, 120, box);
     }
 
     private static void AddButton(string label, Action run, Panel panel)

@@ -149,6 +149,15 @@ internal static class StudioUi
         return canvas;
     }
 
+    /// <summary>One row of a studio form: a caption of the given width beside its controls.</summary>
+    internal static StackPanel Row(string caption, double captionWidth, params UIElement[] controls)
+    {
+        var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 3, 0, 3) };
+        row.Children.Add(new TextBlock { Text = caption, Width = captionWidth, VerticalAlignment = VerticalAlignment.Center });
+        foreach (var control in controls) row.Children.Add(control);
+        return row;
+    }
+
     internal static FrameworkElement Badge(string text)
     {
         var badge = new TextBlock

@@ -72,13 +72,7 @@ internal sealed class UnitCreatorWindow : Window
 
     private static TextBox Field() => new() { Width = 80, Padding = new Thickness(4) };
 
-    private static StackPanel Row(string caption, TextBox box)
-    {
-        var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 3, 0, 3) };
-        row.Children.Add(new TextBlock { Text = caption, Width = 120, VerticalAlignment = VerticalAlignment.Center });
-        row.Children.Add(box);
-        return row;
-    }
+    private static StackPanel Row(string caption, TextBox box) => StudioUi.Row(caption, 120, box);
 
     private static void AddButton(string label, Action run, Panel panel)
     {
