@@ -391,7 +391,9 @@ public sealed partial class AssetPackStudio : Window
             // Results are written by index, so output keeps plan order even though files are read
             // in parallel.
             var groups = new (int Slot, CustomAssetPack.Frame[] Frames)[work.Length];
-            Parallel.For(0, work.Length, _parallelism, i =>
+            // Parallel.For wraps what a pose throws; the first error is rethrown as itself, so a bad
+            // file reaches the status line as in the other image imports.
+            try { Parallel.For(0, work.Length, _parallelism, i =>
             {
                 var source = new AnimationExport.Source(converter, work[i].Files.Select(f => f.Path).ToArray(), work[i].Hd);
                 var imported = AnimationExport.ImportFile(source, asset.Template, work[i].Slot, spell, ticks);
@@ -402,7 +404,8 @@ public sealed partial class AssetPackStudio : Window
                 for (int f = 0; f < imported.Length && f < work[i].Files.Length; f++) ApplyExportedOffsets(imported[f], work[i].Files[f].Path, oneSize);
                 var hd = imported.Length > 0 ? imported[0].Hd : null;
                 groups[i] = (work[i].Slot, AnimationExport.Normalized(imported, hd));
-            });
+            }); }
+            catch (AggregateException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(e.InnerExceptions[0]); }
             return groups;
         }, groups =>
         {

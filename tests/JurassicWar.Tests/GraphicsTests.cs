@@ -92,6 +92,22 @@ public sealed class GraphicsTests
     }
 
     [Fact]
+    public void ArtConversionSharesOneMatcherAcrossThreads()
+    {
+        // Import folder… converts its poses in parallel through one converter's matcher.
+        var poses = Enumerable.Range(0, 8).Select(p => Enumerable.Range(0, 4096)
+            .SelectMany(i => new[] { (byte)(i * 7 + p), (byte)(i / 16 * 3), (byte)(i % 251 + p * 5), (byte)255 }).ToArray()).ToArray();
+        var expected = poses.Select(px => ArtConversion.ToIndices(px, 4096, 1, ArtMatcher(), ShadowMode.Legacy)).ToArray();
+        for (int round = 0; round < 20; round++)
+        {
+            var shared = ArtMatcher();
+            var results = new byte[poses.Length][];
+            Parallel.For(0, poses.Length, i => results[i] = ArtConversion.ToIndices(poses[i], 4096, 1, shared, ShadowMode.Legacy));
+            Assert.Equal(expected, results);
+        }
+    }
+
+    [Fact]
     public void ArtConversionClassicFromHdBoxFiltersCells()
     {
         // Three 4x4 cells: red, shadow, and red over only 7 of 16 pixels.

@@ -25,8 +25,10 @@ public sealed class PaletteMatcher
     private readonly TeamColourMode _team;
     private readonly bool _legacy;
     // Memoised matches: up to 65536 entries in the dictionary, then a 16 MB lookup table
-    // indexed by the packed RGB value.
-    private readonly Dictionary<int, byte> _cache = new();
+    // indexed by the packed RGB value. Concurrent, as one converter matches the poses of a folder
+    // import on several threads.
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<int, byte> _cache = new();
+    private int _cached;
     private byte[]? _lut;
 
     public PaletteMatcher(Rgba32[] colours, TeamColourMode team = TeamColourMode.KeyColour,
@@ -74,8 +76,10 @@ public sealed class PaletteMatcher
         byte result = Search(r, g, b);
         // Past 65536 entries, a result is kept only when asset caches are on; otherwise it is
         // searched again on every call.
-        if (_cache.Count < 65536)
-            _cache[key] = result;
+        if (Volatile.Read(ref _cached) < 65536)
+        {
+            if (_cache.TryAdd(key, result)) Interlocked.Increment(ref _cached);
+        }
         // The LUT is 16 MB; it is only allocated when asset caches are enabled.
         else if (Maps.Fix166Assets.AssetCaches)
             (_lut ??= new byte[1 << 24])[key] = result;
