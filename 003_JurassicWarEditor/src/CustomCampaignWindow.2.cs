@@ -132,7 +132,9 @@ internal sealed partial class CustomCampaignWindow : UserControl
                 current.TargetIdentity = saved.TargetIdentity;
                 current.SecondTargetIdentity = saved.SecondTargetIdentity;
                 if (current.SoundPack is not null) current.SoundPack.SourcePath = saved.SoundPack!.SourcePath;
+                KeepFilmSource(current.Video, saved.Video);
             }
+            KeepFilmSource(_campaign.EndVideo, evaluated.Campaign.EndVideo);
             _path = path; RememberWrittenCampaign(written); RememberDocumentFolder(); _dirty = false;
             _renewIdentities = false; _identityOwner = null; DocumentSaved?.Invoke(path); Refresh();
             Title = "Campaign Studio · " + Path.GetFileName(path);

@@ -437,6 +437,15 @@ internal sealed partial class CustomCampaignWindow : UserControl
         _campaignFileBytes = written;
     }
 
+    // Save points a film at its copy beside the campaign; the live mission follows, so it outlives
+    // the temporary conversion.
+    private static void KeepFilmSource(CustomCampaignFile.CampaignVideo? live, CustomCampaignFile.CampaignVideo? saved)
+    {
+        if (live is null || saved is null) return;
+        live.SourcePath = saved.SourcePath;
+        live.ClassicSourcePath = saved.ClassicSourcePath;
+    }
+
     private static byte[] ReadCampaignManifest(FileStream stream)
     {
         // The cap is 1,048,576 bytes. The checked cast and ReadExactly throw if the length

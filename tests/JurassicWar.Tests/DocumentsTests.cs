@@ -101,6 +101,8 @@ public sealed class DocumentsTests : IDisposable
         campaign.Save(path, CancellationToken.None);
 
         CustomCampaignFile loaded = CustomCampaignFile.Load(path, false);
+        // The branch after a victory needs campaign format 5.
+        Assert.Equal(5, loaded.Version);
         Assert.Equal(["First", "Second"], loaded.Missions.Select(m => m.Name));
         Assert.Equal((2, 8u), (loaded.Missions[0].NextOnWin, loaded.Missions[0].StartingFood![7]));
         CustomCampaignFile.WeatherEvent storm = loaded.Missions[0].WeatherEvents.Single();
@@ -120,6 +122,8 @@ public sealed class DocumentsTests : IDisposable
         CustomCampaignFile campaign = new() { Name = "Twice", Missions = [new() { Name = "First" }] };
         byte[] written = campaign.Save(Path("twice.jwcampaign"), CancellationToken.None);
         campaign.Save(Path("twice.jwcampaign"), CancellationToken.None, written);
+        // Defeat every enemy is format 1's own objective.
+        Assert.Equal(1, CustomCampaignFile.Load(Path("twice.jwcampaign"), false).Version);
     }
 
     [Fact]
@@ -138,6 +142,46 @@ public sealed class DocumentsTests : IDisposable
         CustomContentDeployment.Export(Path("saga/Saga.jwcampaign"), Path("Saga.zip"), default);
         using var zip = System.IO.Compression.ZipFile.OpenRead(Path("Saga.zip"));
         Assert.NotNull(zip.GetEntry(campaign.Missions[0].Map!));
+    }
+
+    // A game folder whose executable carries the file version the install gates read.
+    private string Game(string name, string version)
+    {
+        string folder = Directory.CreateDirectory(Path(name)).FullName;
+        var builder = new System.Reflection.Emit.PersistedAssemblyBuilder(new("Game"), typeof(object).Assembly);
+        builder.SetCustomAttribute(new(typeof(System.Reflection.AssemblyFileVersionAttribute).GetConstructor([typeof(string)])!, [version]));
+        builder.DefineDynamicModule("Game");
+        builder.Save(System.IO.Path.Combine(folder, "JurassicWarWin11.exe"));
+        return folder;
+    }
+
+    [Fact]
+    public void InstallRefusesACampaignTheGameCannotRun()
+    {
+        FromMap(Map(), "One").Save(Path("one.jwmap"));
+        new CustomCampaignFile { Name = "Saga", Missions = [new() { Name = "First", SourcePath = Path("one.jwmap"), CarryFood = true }] }
+            .Save(Path("Saga.jwcampaign"), CancellationToken.None);
+        Assert.Equal(NativeFeatureGates.CampaignEventsDecide.Message, Assert.Throws<InvalidDataException>(() =>
+            CustomContentDeployment.Install(Path("Saga.jwcampaign"), Game("old", "1.12.165"), default, InstallConflict.Refuse)).Message);
+        Assert.True(File.Exists(CustomContentDeployment.Install(Path("Saga.jwcampaign"), Game("new", "1.12.166"), default, InstallConflict.Refuse)));
+    }
+
+    [Fact]
+    public void SavedCampaignKeepsItsFilmBesideIt()
+    {
+        byte[] film = [1, 2, 3];
+        string sha = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(film)).ToLowerInvariant();
+        File.WriteAllBytes(Path(sha + ".mp4"), film);
+        FromMap(Map(), "One").Save(Path("one.jwmap"));
+        Directory.CreateDirectory(Path("saga"));
+        new CustomCampaignFile { Name = "Saga", Missions = [new() { Name = "First", SourcePath = Path("one.jwmap") }], EndVideo = new() { SourcePath = Path(sha + ".mp4"), Sha256 = sha } }
+            .Save(Path("saga/Saga.jwcampaign"), CancellationToken.None);
+        // The temporary conversion is cleaned away.
+        File.Delete(Path(sha + ".mp4"));
+        Assert.Equal(Path($"saga/Videos/{sha}.mp4"), CustomCampaignFile.Load(Path("saga/Saga.jwcampaign"), false).EndVideo!.SourcePath);
+        CustomContentDeployment.Export(Path("saga/Saga.jwcampaign"), Path("Saga.zip"), default);
+        using var zip = System.IO.Compression.ZipFile.OpenRead(Path("Saga.zip"));
+        Assert.NotNull(zip.GetEntry($"Videos/{sha}.mp4"));
     }
 
     [Theory]

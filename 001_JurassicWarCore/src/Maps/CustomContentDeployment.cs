@@ -133,7 +133,7 @@ public static class CustomContentDeployment
     public static string Install(string source, string gameFolder, CancellationToken cancellation, InstallConflict conflict)
     {
         if (!Directory.Exists(gameFolder)) throw new DirectoryNotFoundException("The game folder was not found: " + gameFolder);
-        if (NativeFeatureGates.GameVersion(gameFolder) is { } native) NativeFeatureGates.ContentDeployment.Require(true, native);
+        if (NativeFeatureGates.GameVersion(gameFolder) is { } native) RequireContent(source, native);
         string root = Root(source, gameFolder);
         string name = Path.GetFileName(source);
         if (FindInstallConflict(source, gameFolder) is { } target)
@@ -171,6 +171,23 @@ public static class CustomContentDeployment
             if (document) installed = destination;
         }
         return installed;
+    }
+
+    /// <summary>
+    /// Refuses a document the game cannot run: the campaign's format, the highest format of its
+    /// maps, the highest version of their packs (and a campaign's sound packs) and WAV sounds in them.
+    /// </summary>
+    private static void RequireContent(string source, Version native)
+    {
+        var campaign = IsCampaign(source) ? CustomCampaignFile.Load(source, true) : null;
+        // A missing mission map is left for Parts, which names it.
+        var maps = (campaign is null ? [Path.GetFullPath(source)] : campaign.Missions.Select(m => m.SourcePath))
+            .Where(File.Exists).Select(CustomMapFile.Load).ToList();
+        var packs = AssetPackDependencies.ReadPacks([.. maps.SelectMany(m => m.Info.AssetPacks ?? [])
+            .Concat(campaign?.Missions.Select(m => m.SoundPack) ?? []).OfType<AssetPackReference>().DistinctBy(p => p.Sha256.ToUpperInvariant())])
+            .Select(p => p.Pack).ToList();
+        NativeFeatureGates.RequireContent(native, maps.Select(m => m.SavedFormat()).DefaultIfEmpty(0).Max(),
+            packs.Select(p => p.Version).DefaultIfEmpty(0).Max(), campaign?.Version ?? 0, campaign is not null, packs.Any(NativeFeatureGates.HasWavSounds));
     }
 
     /// <summary>An export is a new .zip that is not the document itself.</summary>
