@@ -511,7 +511,7 @@ public sealed partial class MapPlaytestWindow : Window
                     mission.Video = null;
                     filmNotice = "The mission film is on another drive, so this test skips it (tick Include films to keep it).";
                 }
-                new CustomCampaignFile { Name = "Editor playtest", Missions = [mission] }.Save(path, token);
+                new CustomCampaignFile { Name = "Editor playtest", Missions = [mission] }.Save(path, token, keepFilms: false);
             }, token);
             token.ThrowIfCancellationRequested();
             // ??= keeps the film-linking note in preference to the version note.
