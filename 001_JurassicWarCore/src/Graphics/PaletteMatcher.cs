@@ -72,7 +72,7 @@ public sealed class PaletteMatcher
         if (_cache.TryGetValue(key, out byte cached)) return cached;
         // Search never returns 0 or 1, so a 0 in the table means the colour has not been stored
         // yet.
-        if (_lut is not null && _lut[key] != 0) return _lut[key];
+        if (_lut is { } lut && lut[key] != 0) return lut[key];
         byte result = Search(r, g, b);
         // Past 65536 entries, a result is kept only when asset caches are on; otherwise it is
         // searched again on every call.
@@ -82,7 +82,7 @@ public sealed class PaletteMatcher
         }
         // The LUT is 16 MB; it is only allocated when asset caches are enabled.
         else if (Maps.Fix166Assets.AssetCaches)
-            (_lut ??= new byte[1 << 24])[key] = result;
+            LazyInitializer.EnsureInitialized(ref _lut, static () => new byte[1 << 24])[key] = result;
         return result;
     }
 
