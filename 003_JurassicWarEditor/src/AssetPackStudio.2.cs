@@ -339,11 +339,11 @@ public sealed partial class AssetPackStudio : Window
             return;
         }
 
-        var plan = FolderImportPlan(picker.SelectedPath);
+        var plan = FolderImportPlan(picker.SelectedPath, out var unmatched);
         // A failed parse leaves 0, so the preview falls back to 3 ticks whenever the field is
         // outside 1-120.
         int.TryParse(_animationTicks.Text, out var previewTicks);
-        var confirm = new FolderImportWindow(picker.SelectedPath, plan,
+        var confirm = new FolderImportWindow(picker.SelectedPath, plan, unmatched,
             previewTicks is >= 1 and <= 120 ? previewTicks : 3) { Owner = this };
         if (confirm.ShowDialog() != true)
         {
@@ -353,10 +353,13 @@ public sealed partial class AssetPackStudio : Window
         await ImportFolderPlanAsync(plan.Where(p => p.Problem == null).ToArray(), confirm.Ticks);
     }
 
-    /// <summary>The folder assignment plan the confirmation window shows.</summary>
-    internal IReadOnlyList<FolderPoseImport.Pose> FolderImportPlan(string folder)
+    internal IReadOnlyList<FolderPoseImport.Pose> FolderImportPlan(string folder) => FolderImportPlan(folder, out _);
+
+    /// <summary>The folder assignment plan the confirmation window shows, and the files it leaves out with why.</summary>
+    internal IReadOnlyList<FolderPoseImport.Pose> FolderImportPlan(string folder, out List<FolderPoseImport.Unmatched> unmatched)
     {
         var asset = Selected;
+        unmatched = [];
         if (asset == null)
         {
             return Array.Empty<FolderPoseImport.Pose>();
@@ -371,7 +374,7 @@ public sealed partial class AssetPackStudio : Window
             {
                 var f = FrameForSlot(asset, slot, 0);
                 return (f.Width, f.Height);
-            });
+            }, out unmatched);
     }
 
     /// <summary>Imports a precomputed plan; poses with a problem are skipped.</summary>

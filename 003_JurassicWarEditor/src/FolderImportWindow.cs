@@ -18,7 +18,7 @@ internal sealed class FolderImportWindow : StudioToolWindow
     private readonly TextBox _ticks;
     internal int Ticks { get; private set; }
 
-    internal FolderImportWindow(string folder, IReadOnlyList<FolderPoseImport.Pose> plan, int ticks)
+    internal FolderImportWindow(string folder, IReadOnlyList<FolderPoseImport.Pose> plan, IReadOnlyList<FolderPoseImport.Unmatched> unmatched, int ticks)
     {
         Title = "Import folder";
         Width = 820;
@@ -43,7 +43,7 @@ internal sealed class FolderImportWindow : StudioToolWindow
         int hd = plan.Count(p => p.Problem == null && p.Hd);
         head.Children.Add(new TextBlock
         {
-            Text = $"{poses} pose(s) will be imported: {anims} animation(s), {hd} from HD images. Poses with a note are skipped.",
+            Text = $"{poses} pose(s) will be imported: {anims} animation(s), {hd} from HD images. Poses and files with a note are skipped.",
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 4, 0, 8),
         });
@@ -55,7 +55,9 @@ internal sealed class FolderImportWindow : StudioToolWindow
             p.Animation ? (f.SourceFrames > 1 ? $"1–{f.SourceFrames}" : (i + 1).ToString()) : "",
             $"{f.Width} × {f.Height}",
             p.Hd ? "HD" : "Classic",
-            p.Problem ?? ""))).ToList();
+            p.Problem ?? "")))
+            // Files that match no pose or cannot be read get a row with the reason.
+            .Concat(unmatched.Select(u => new Row(u.File, "", "", "", "", u.Reason))).ToList();
 
         var grid = new DataGrid
         {
