@@ -308,7 +308,7 @@ public static class NativeFeatureGates
     /// <summary>Map format 14's native release.</summary>
     public static readonly Gate MessageTimes = new(Fix164.Native164, $"Message on-screen times in scripted events (map format 14) require native game build {Fix164.Native164} or newer.");
     /// <summary>Campaign format 5's native release.</summary>
-    public static readonly Gate CampaignEventsDecide = new(Fix166Events.Native166, $"The campaign objective Events decide (campaign format 5) requires native game build {Fix166Events.Native166} or newer. Update the game before installing.");
+    public static readonly Gate CampaignEventsDecide = new(Fix166Events.Native166, $"Events decide, branches after a victory or defeat, carried food and briefing pictures (campaign format 5) require native game build {Fix166Events.Native166} or newer. Update the game before installing.");
     /// <summary>Campaign fog's native release.</summary>
     public static readonly Gate CampaignFog = new(Fix164.Native164, $"A mission's own fog of war (campaign format 4) requires native game build {Fix164.Native164} or newer. Update the game before installing.");
 
