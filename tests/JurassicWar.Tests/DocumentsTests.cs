@@ -167,6 +167,17 @@ public sealed class DocumentsTests : IDisposable
     }
 
     [Fact]
+    public void InstallReadsTheFormatAnOlderSaveLeftAtOne()
+    {
+        FromMap(Map(), "One").Save(Path("one.jwmap"));
+        new CustomCampaignFile { Name = "Old", Missions = [new() { Name = "First", SourcePath = Path("one.jwmap"), NextOnWin = 0 }] }
+            .Save(Path("Old.jwcampaign"), CancellationToken.None);
+        // Before Save set the format, every campaign file said 1.
+        File.WriteAllText(Path("Old.jwcampaign"), File.ReadAllText(Path("Old.jwcampaign")).Replace("\"Version\": 5", "\"Version\": 1"));
+        Assert.Throws<InvalidDataException>(() => CustomContentDeployment.Install(Path("Old.jwcampaign"), Game("old", "1.12.165"), default, InstallConflict.Refuse));
+    }
+
+    [Fact]
     public void SavedCampaignKeepsItsFilmBesideIt()
     {
         byte[] film = [1, 2, 3];

@@ -174,8 +174,9 @@ public static class CustomContentDeployment
     }
 
     /// <summary>
-    /// Refuses a document the game cannot run: the campaign's format, the highest format of its
-    /// maps, the highest version of their packs (and a campaign's sound packs) and WAV sounds in them.
+    /// Refuses a document the game cannot run: the campaign's format (at least the one its missions
+    /// use, as a file from before Save wrote it says 1), the highest format of its maps, the highest
+    /// version of their packs (and a campaign's sound packs) and WAV sounds in them.
     /// </summary>
     private static void RequireContent(string source, Version native)
     {
@@ -187,7 +188,7 @@ public static class CustomContentDeployment
             .Concat(campaign?.Missions.Select(m => m.SoundPack) ?? []).OfType<AssetPackReference>().DistinctBy(p => p.Sha256.ToUpperInvariant())])
             .Select(p => p.Pack).ToList();
         NativeFeatureGates.RequireContent(native, maps.Select(m => m.SavedFormat()).DefaultIfEmpty(0).Max(),
-            packs.Select(p => p.Version).DefaultIfEmpty(0).Max(), campaign?.Version ?? 0, campaign is not null, packs.Any(NativeFeatureGates.HasWavSounds));
+            packs.Select(p => p.Version).DefaultIfEmpty(0).Max(), campaign is null ? 0 : Math.Max(campaign.Version, campaign.FormatInUse()), campaign is not null, packs.Any(NativeFeatureGates.HasWavSounds));
     }
 
     /// <summary>An export is a new .zip that is not the document itself.</summary>
