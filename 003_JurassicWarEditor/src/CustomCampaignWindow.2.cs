@@ -341,11 +341,13 @@ internal sealed partial class CustomCampaignWindow : UserControl
         var path = Path.GetFullPath(mission.SourcePath);
         var file = new FileInfo(path);
         if (!file.Exists) throw new InvalidDataException("Map is missing. Replace or repair it.");
-        // Map and MapSha256 are left out, so re-packaging on save does not change the metadata
-        // identity.
+        // Map and MapSha256 are left out, and so are the film's paths (its hashes stay), so
+        // re-packaging on save, which keeps the film beside the campaign, does not change the
+        // metadata identity.
         var metadata = JsonSerializer.SerializeToNode(mission)!.AsObject();
         metadata.Remove(nameof(CustomCampaignFile.Mission.Map));
         metadata.Remove(nameof(CustomCampaignFile.Mission.MapSha256));
+        if (metadata[nameof(CustomCampaignFile.Mission.Video)] is JsonObject film) { film.Remove(nameof(CustomCampaignFile.CampaignVideo.SourcePath)); film.Remove(nameof(CustomCampaignFile.CampaignVideo.ClassicSourcePath)); }
         var missionMetadata = metadata.ToJsonString();
         // The size is checked before the whole file is read into memory. 8 × 1024 × 1024 =
         // 8,388,608 bytes.

@@ -40,7 +40,9 @@ internal sealed partial class CustomCampaignWindow : UserControl
                 // Map and MapSha256 are dropped from the mission text, so this text and the
                 // fingerprint built from it depend on the prepared map's bytes rather than on
                 // those reference fields. The hash is added back to the cache key separately.
+                // The film's paths go too (its hashes stay): Save moves the film beside the campaign.
                 analyzedMission.Remove("Map"); analyzedMission.Remove("MapSha256");
+                if (analyzedMission["Video"] is JsonObject film) { film.Remove("SourcePath"); film.Remove("ClassicSourcePath"); }
                 var missionAnalysis = analyzedMission.ToJsonString();
                 var analyzedMap = CustomMapFile.Load(m.SourcePath);
                 var resourcePacks = (analyzedMap.Info.AssetPacks ?? new()).Concat(CustomCampaignFile.ResourceRestorePacks(analyzedMap))
