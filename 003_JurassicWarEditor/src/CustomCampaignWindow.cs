@@ -133,7 +133,7 @@ internal sealed partial class CustomCampaignWindow : UserControl
     internal const string BranchResetMany =
         "{0} missions continued with the removed mission; they now use the default again (see After a victory / After a defeat).";
     private int _lastSaveMissingPictures167;
-    // Campaign format 5 (game 1.12.164): the fog of war a mission starts with; the player's choice is the game's default.
+    // Campaign format 4 (game 1.12.164): the fog of war a mission starts with; the player's choice is the game's default.
     internal const string FogCaption = "Fog of war";
     internal const string FogTip = "Player's choice uses each player's own fog setting. Classic shows explored ground and everything on it; Modern hides enemy units outside your units' sight. Classic or Modern fixes the fog for this mission (needs game 1.12.164 or newer).";
     internal const string ClassicRevealHint = "Classic fog keeps revealed areas visible; the reveal time applies only with Modern fog.";

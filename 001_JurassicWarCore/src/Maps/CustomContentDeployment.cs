@@ -184,7 +184,9 @@ public static class CustomContentDeployment
         // A missing mission map is left for Parts, which names it.
         var maps = (campaign is null ? [Path.GetFullPath(source)] : campaign.Missions.Select(m => m.SourcePath))
             .Where(File.Exists).Select(CustomMapFile.Load).ToList();
-        var packs = AssetPackDependencies.ReadPacks([.. maps.SelectMany(m => m.Info.AssetPacks ?? [])
+        // A pack whose source is gone or changed is left to Parts, which takes the installed copy of
+        // the same bytes or refuses.
+        var packs = AssetPackDependencies.ReadPacksKept([.. maps.SelectMany(m => m.Info.AssetPacks ?? [])
             .Concat(campaign?.Missions.Select(m => m.SoundPack) ?? []).OfType<AssetPackReference>().DistinctBy(p => p.Sha256.ToUpperInvariant())])
             .Select(p => p.Pack).ToList();
         NativeFeatureGates.RequireContent(native, maps.Select(m => m.SavedFormat()).DefaultIfEmpty(0).Max(),
