@@ -487,6 +487,12 @@ public partial class MainWindow : Window
             MessageBox.Show(this, "Correct the Inspector changes or select the entity again to discard them before saving.\n\n" + InspectorError.Text, "Map was not saved", MessageBoxButton.OK, MessageBoxImage.Warning);
             return false;
         }
+        // The events the event list marks "Needs repair before Save" are refused here.
+        if (EventSaveProblems(_customMapInfo is not null && CustomMapFile.UsesFormat12(_customMapInfo) ? CustomUnitChoices() : null) is [var problem, ..])
+        {
+            MessageBox.Show(this, "Repair the scripted events before saving.\n\n" + problem.Message, "Map was not saved", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return false;
+        }
         if (!saveAs && !ConfirmWhatChanged166())
         {
             return false;
