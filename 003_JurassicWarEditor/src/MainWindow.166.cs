@@ -92,9 +92,10 @@ private void OpenPrefabs166()
             prefab.Name = string.IsNullOrWhiteSpace(name.Text) ? "Prefab" : name.Text.Trim();
             // Names are unique ignoring case. A replaced prefab is removed and re-added at the end
             // of the list.
-            int replaced = prefabs.RemoveAll(existing => string.Equals(existing.Name, prefab.Name, StringComparison.OrdinalIgnoreCase));
-            // Saved before refresh, because refresh re-reads what was stored.
-            prefabs.Add(prefab); SavePrefabs166(prefabs);
+            int replaced = prefabs.Count(existing => string.Equals(existing.Name, prefab.Name, StringComparison.OrdinalIgnoreCase));
+            // Saved under the library's lock, so prefabs another window saved meanwhile are kept;
+            // refresh re-reads what was stored.
+            SavePrefabToLibrary167(prefabs, prefab);
             refresh();
             resultMessage.Text = replaced == 0 ? "Saved." : $"Replaced {replaced} prefab with the same name.";
         }
@@ -126,7 +127,9 @@ private void OpenPrefabs166()
     {
         // With no selection nothing happens and no message is shown.
         if (list.SelectedIndex < 0) return;
-        prefabs.RemoveAt(list.SelectedIndex); SavePrefabs166(prefabs); refresh();
+        try { DeletePrefabFromLibrary167(prefabs, prefabs[list.SelectedIndex]); }
+        catch (Exception exception) { resultMessage.Text = exception.Message; }
+        refresh();
     };
 
     refresh();
