@@ -181,6 +181,9 @@ public partial class MainWindow
             Title = "Undo history", Owner = this, Content = panel, Width = 380, Height = 460, ShowInTaskbar = false,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
         };
+        // Edits made in the map meanwhile change the steps, so the rows are read again whenever
+        // the window comes back to the front, before a row is clicked.
+        _undoHistoryWindow166.Activated += (_, _) => Refresh();
         _undoHistoryWindow166.Closed += (_, _) => _undoHistoryWindow166 = null;
         _undoHistoryWindow166.Show();
     }
