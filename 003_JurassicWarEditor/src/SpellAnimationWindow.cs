@@ -549,7 +549,8 @@ internal sealed class SpellAnimationWindow : Window
         };
         if (_data.Count == 1) asset.Frames.Add(Clone(_data[0]));
         else asset.Clips.Add(new CustomAssets.Clip { Slot = 0, Frames = _data.Select(Clone).ToList() });
-        var pack = new CustomAssets { Version = 5, Name = asset.Name };
+        // HD artwork needs version 8, as the save checks.
+        var pack = new CustomAssets { Version = asset.DataImages.Any(f => f.Hd is not null) ? 8 : 5, Name = asset.Name };
         pack.Assets.Add(asset);
         Directory.CreateDirectory(folder);
         // One recovery file per window; closing the window deletes it.
@@ -674,8 +675,8 @@ internal sealed class SpellAnimationWindow : Window
         var old = output.Assets.SingleOrDefault(a => a.Template == asset.Template);
         // The replaced asset's Id carries over to the new definition.
         if (old is not null) { asset.Id = old.Id; output.Assets.Remove(old); }
-        // The pack version is never lowered, and it is at least 5.
-        output.Assets.Add(asset); output.Version = Math.Max(output.Version, 5);
+        // The pack version is never lowered, and it is at least 5, or 8 when a frame has HD art.
+        output.Assets.Add(asset); output.Version = Math.Max(output.Version, asset.DataImages.Any(f => f.Hd is not null) ? 8 : 5);
         // Commit through the open world's asset pack
         if (use && SaveAndAttach is { } importAndAttach) { importAndAttach(path, output, asset.Template); }
         else
