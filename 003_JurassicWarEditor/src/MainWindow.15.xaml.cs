@@ -102,8 +102,10 @@ public partial class MainWindow : Window
         var languageState = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 5, 0, 5), Text = "Remembered for this editor. Current interface: " + EditorLocalization.CurrentLanguage };
         languages.SelectionChanged += (_, _) =>
         {
-            EditorLocalization.SetPreferredLanguage(languages.SelectedItem as string == "Follow game language" ? null : languages.SelectedItem as string);
-            languageState.Text = "Preference saved. Changed labels use the new language where practical; controls created by an already open window may require reopening it.";
+            // The language changes even when the save fails; the result reports only the save.
+            languageState.Text = EditorLocalization.SetPreferredLanguage(languages.SelectedItem as string == "Follow game language" ? null : languages.SelectedItem as string)
+                ? "Preference saved. Changed labels use the new language where practical; controls created by an already open window may require reopening it."
+                : "Language changed for this session. The editor preference could not be saved: " + EditorLocalization.LastPreferenceError;
         };
         panel.Children.Add(languages);
         panel.Children.Add(languageState);
