@@ -336,19 +336,24 @@ internal sealed partial class CustomCampaignWindow : UserControl
         ShowPicture();
     }
 
+    // The mission's settings as its guide identity reads them. Map and MapSha256 are left out, and
+    // so are the film's paths (its hashes stay), so re-packaging on save, which keeps the film
+    // beside the campaign, does not change the identity.
+    private static string MissionIdentityText(CustomCampaignFile.Mission mission)
+    {
+        var metadata = JsonSerializer.SerializeToNode(mission)!.AsObject();
+        metadata.Remove(nameof(CustomCampaignFile.Mission.Map));
+        metadata.Remove(nameof(CustomCampaignFile.Mission.MapSha256));
+        if (metadata[nameof(CustomCampaignFile.Mission.Video)] is JsonObject film) { film.Remove(nameof(CustomCampaignFile.CampaignVideo.SourcePath)); film.Remove(nameof(CustomCampaignFile.CampaignVideo.ClassicSourcePath)); }
+        return metadata.ToJsonString();
+    }
+
     private CampaignGuideMission EvaluateMission166(CustomCampaignFile.Mission mission, CampaignEvaluation input)
     {
         var path = Path.GetFullPath(mission.SourcePath);
         var file = new FileInfo(path);
         if (!file.Exists) throw new InvalidDataException("Map is missing. Replace or repair it.");
-        // Map and MapSha256 are left out, and so are the film's paths (its hashes stay), so
-        // re-packaging on save, which keeps the film beside the campaign, does not change the
-        // metadata identity.
-        var metadata = JsonSerializer.SerializeToNode(mission)!.AsObject();
-        metadata.Remove(nameof(CustomCampaignFile.Mission.Map));
-        metadata.Remove(nameof(CustomCampaignFile.Mission.MapSha256));
-        if (metadata[nameof(CustomCampaignFile.Mission.Video)] is JsonObject film) { film.Remove(nameof(CustomCampaignFile.CampaignVideo.SourcePath)); film.Remove(nameof(CustomCampaignFile.CampaignVideo.ClassicSourcePath)); }
-        var missionMetadata = metadata.ToJsonString();
+        var missionMetadata = MissionIdentityText(mission);
         // The size is checked before the whole file is read into memory. 8 × 1024 × 1024 =
         // 8,388,608 bytes.
         if (file.Length > 8L * 1024 * 1024)

@@ -36,14 +36,10 @@ internal sealed partial class CustomCampaignWindow : UserControl
                 if (Fix166Events.CampaignCheck) { missions.Add(EvaluateMission166(m, input)); continue; }
                 var file = new FileInfo(m.SourcePath);
                 if (!file.Exists) throw new InvalidDataException("Map is missing. Replace or repair it.");
-                var analyzedMission = JsonSerializer.SerializeToNode(m)!.AsObject();
-                // Map and MapSha256 are dropped from the mission text, so this text and the
-                // fingerprint built from it depend on the prepared map's bytes rather than on
-                // those reference fields. The hash is added back to the cache key separately.
-                // The film's paths go too (its hashes stay): Save moves the film beside the campaign.
-                analyzedMission.Remove("Map"); analyzedMission.Remove("MapSha256");
-                if (analyzedMission["Video"] is JsonObject film) { film.Remove("SourcePath"); film.Remove("ClassicSourcePath"); }
-                var missionAnalysis = analyzedMission.ToJsonString();
+                // Without Map and MapSha256, this text and the fingerprint built from it depend on
+                // the prepared map's bytes rather than on those reference fields. The hash is added
+                // back to the cache key separately.
+                var missionAnalysis = MissionIdentityText(m);
                 var analyzedMap = CustomMapFile.Load(m.SourcePath);
                 var resourcePacks = (analyzedMap.Info.AssetPacks ?? new()).Concat(CustomCampaignFile.ResourceRestorePacks(analyzedMap))
                     .Concat(m.SoundPack is null ? Array.Empty<AssetPackReference>() : [m.SoundPack]).ToList();
