@@ -62,9 +62,8 @@ public static class CustomContentDeployment
 
     private static string FilmPath(CustomCampaignFile campaign, string sha)
     {
-        foreach (var video in campaign.Missions.Select(m => m.Video).Append(campaign.EndVideo))
+        foreach (var video in campaign.Videos())
         {
-            if (video is null) continue;
             if (sha.Equals(video.Sha256, StringComparison.OrdinalIgnoreCase) && File.Exists(video.SourcePath)) return video.SourcePath;
             if (sha.Equals(video.ClassicSha256, StringComparison.OrdinalIgnoreCase) && File.Exists(video.ClassicSourcePath)) return video.ClassicSourcePath;
         }
