@@ -358,7 +358,7 @@ public partial class MainWindow : Window
             LockRefused166(MapLayer166.Terrain);
             return null;
         }
-        if (objectsOn && prefab.Items.Any(i => i.AssetId is { } id && id != Guid.Empty))
+        if (objectsOn && prefab.Items.Any(i => NeedsPackAttachment(i.Kind, i.Id, i.AssetId)))
         {
             FeatureStatus166("Attach the prefab's custom asset pack before placing it in this map.");
             return null;
@@ -384,7 +384,7 @@ public partial class MainWindow : Window
             if (!objectsOn)
                 return tiles > 0;
             // The check repeats inside the edit and throws instead of returning a status.
-            if (prefab.Items.Any(i => i.AssetId is { } id && id != Guid.Empty))
+            if (prefab.Items.Any(i => NeedsPackAttachment(i.Kind, i.Id, i.AssetId)))
                 throw new InvalidOperationException("Attach the prefab's custom asset pack before placing it in this map.");
             foreach (MapStampItem item in prefab.Items)
             {
