@@ -164,7 +164,7 @@ public partial class MainWindow
     private bool PasteMapClipboardAt(int x, int y)
     {
         if (CampaignActive || _currentMap is null || x < 0 || y < 0 || x >= _currentMapWidth || y >= _currentMapHeight) return false;
-        if (LockStopsEdit167(_editTiles ? MapLayer166.Tiles : MapLayer166.Objects)) return false;
+        if (LockStopsEdit167(_editTiles ? MapLayer166.Terrain : MapLayer166.Objects)) return false;
         // This message is about the destination the player just picked, so nothing
         // recorded by an earlier aborted paste may colour it.
         _pasteRefusal = null;
