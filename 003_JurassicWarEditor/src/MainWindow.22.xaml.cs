@@ -225,7 +225,7 @@ public partial class MainWindow : Window
         // because they were built from the old tileset contents.
         _tilesArc = new TrcArchive(updated);
         _tilesetPasteRemapCache.Clear();
-        string limitMessage = string.Empty;
+        string limitMessage = error;
         addedTiles = missingTiles.Count;
 
         if (TryGetOrBuildTilesetPasteRemap(sourceTileset, destinationTileset, out TilesetPasteRemap? rebuilt, out string rebuildError))
