@@ -347,7 +347,12 @@ public partial class MainWindow
                 case "events": TriggerBoxes_Click(this, new RoutedEventArgs()); break;
                 case "check":
                     if (await CheckCreationMapAsync())
-                        CreationJournal.Record(definition, CreationSnapshot(definition), definition.Steps.Single(s => s.Key == "check"));
+                    {
+                        // The passed check is recorded against a fresh snapshot, as the asset check
+                        // above is: the polled one is still "checking" after the check committed a draft.
+                        CreationStep check = definition.Steps.Single(s => s.Key == "check");
+                        CreationJournal.Record(definition, await PrepareCreationReview(definition, check), check);
+                    }
                     break;
                 case "save":
                     await SaveCustomMapAsync(_customMapPath is not null && !HasDocumentChanges
