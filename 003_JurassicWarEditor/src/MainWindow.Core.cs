@@ -417,7 +417,10 @@ public partial class MainWindow
                 ContentFileIdentity.Read(mapPath), ContentFileIdentity.Read(assetPath)))).ContinueWith(_ => Dispatcher.BeginInvoke(new Action(RefreshPolledAssetGuidance)), TaskScheduler.Default);
         // While a read task is outstanding this returns null. WithCreationSnapshotBatch reports
         // that as pending.
-        return _creationFileTask is null ? _creationFileState! : default!;
+        GuideFileState files = _creationFileTask is null ? _creationFileState! : default!;
+        // One refresh batch reads the file state once; the batch clears it when it ends.
+        if (_creationSnapshotBatchDepth > 0) { _creationBatchFilesCaptured = true; _creationBatchFiles = files; }
+        return files;
     }
 
     private async Task<bool> ForceCreationGuideFilesAsync()
