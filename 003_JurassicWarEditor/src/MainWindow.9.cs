@@ -134,9 +134,9 @@ public partial class MainWindow : Window
         var place = B("Pin on map", "Click the map tile for this note. Escape cancels."); var relabel = B("Change text", "Give the selected note the text above."); var delete = B("Delete", "Delete the selected note."); var go = B("Go to", "Show the selected note's tile.");
         var list = new ListBox { Margin = new(0, 6, 0, 0) }; panel.Children.Add(list);
         // List rows are built from the same MapNotesList166 order, so SelectedIndex is also the
-        // note's index in every handler. Clearing the key makes the next timer tick redraw. The
+        // note's index in every handler. The timer calls this too, so it leaves the key alone. The
         // old selection is kept, or moves to the last row if the list shrank.
-        void Refresh() { _notesKey166 = null; var selected = list.SelectedIndex; list.ItemsSource = MapNotesList166().Select((n, i) => $"{i + 1}. [{n.X},{n.Y}] {n.Text}").ToList(); list.SelectedIndex = Math.Clamp(selected, -1, list.Items.Count - 1); }
+        void Refresh() { var selected = list.SelectedIndex; list.ItemsSource = MapNotesList166().Select((n, i) => $"{i + 1}. [{n.X},{n.Y}] {n.Text}").ToList(); list.SelectedIndex = Math.Clamp(selected, -1, list.Items.Count - 1); }
         place.Click += (_, _) => BeginNotePick166(text.Text);
         // Length is checked before trimming, and the TextBox MaxLength also caps the input.
         relabel.Click += (_, _) => { var notes = MapNotesList166(); var i = list.SelectedIndex; if (i < 0 || string.IsNullOrWhiteSpace(text.Text) || text.Text.Length > MaxNoteLength166 || text.Text.Any(char.IsControl)) FeatureStatus166($"Select a note and write 1-{MaxNoteLength166} characters on one line."); else { notes[i] = notes[i] with { Text = text.Text.Trim() }; SetMapNotes166(notes, "Note edited"); } };
