@@ -803,6 +803,11 @@ namespace JurassicWar.Editor
 
         private void NotesList_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            // A re-sort while a category is typed sets the flag: its selection changes leave the
+            // boxes and the focus alone.
+            if (_suppressNoteTextChanged)
+                return;
+
             // Filling the boxes from the selected note raises their TextChanged handlers. The flag
             // stops those handlers from writing the text back and saving, and the finally clears
             // it even if SelectRange throws.
@@ -853,7 +858,17 @@ namespace JurassicWar.Editor
                 note.Category = CategoryTextBox.Text ?? string.Empty;
                 note.Preview = BuildNotePreview(note);
                 NotesList.Items.Refresh();
-                ApplyNoteSort();
+                // Sorting rebuilds _notes and drops the selection, so the note is selected again.
+                _suppressNoteTextChanged = true;
+                try
+                {
+                    ApplyNoteSort();
+                    NotesList.SelectedItem = note;
+                }
+                finally
+                {
+                    _suppressNoteTextChanged = false;
+                }
                 SaveNotes();
             }
         }
