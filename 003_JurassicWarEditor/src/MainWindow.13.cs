@@ -492,7 +492,7 @@ public partial class MainWindow
         text("Updates (no internet)", true);
         text(
             "World Studio never connects to the internet. To check a downloaded package, " +
-            "choose its zip, folder or JurassicWar.Editor.dll: the studio compares its " +
+            "choose its zip or the JurassicWar.Editor.dll in its folder: the studio compares its " +
             "version with this one.", false);
         button("Check a downloaded package…", () => CheckPackageVersion166(window));
         var exe = Path.Combine(AppContext.BaseDirectory, "JurassicWar.Editor.exe");
