@@ -234,9 +234,11 @@ internal sealed partial class CustomCampaignWindow : UserControl
             _objectiveDrafts[_campaign.Missions[pair.Key]] = WorldRules.Copy(pair.Value);
         for (int i = 0; i < _campaign.Missions.Count; i++)
         {
-            // Sources and RebasedMapHashes must have at least one entry per mission. A rebased
-            // hash also repoints Map to "Maps/<hash>.jwmap".
+            // Sources, Identities and RebasedMapHashes must have at least one entry per mission.
+            // The identities are those a renewing save gave the history (RenewHistoryIdentities).
+            // A rebased hash also repoints Map to "Maps/<hash>.jwmap".
             _campaign.Missions[i].SourcePath = state.Sources[i];
+            _campaign.Missions[i].Id = state.Identities[i];
             if (state.RebasedMapHashes[i] is { } rebased)
             { _campaign.Missions[i].MapSha256 = rebased; _campaign.Missions[i].Map = "Maps/" + rebased + ".jwmap"; }
         }
