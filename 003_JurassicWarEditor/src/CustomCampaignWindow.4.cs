@@ -85,7 +85,7 @@ var picture=await DependencyPictureAsync(loaded);if(!IsCurrentDependencyWork(mis
 // cached image still belongs to the file now at that path.
 _visibleDependency=loaded;if(Fix166Events.CampaignCheck&&Fix164.Formats164) RefreshFogNote();ApplyCampaignTribeNames(loaded.Map);BindCaptureChoicesFromMap(loaded.Map);BindMissionResourcesFromMap(loaded.Map);_thumbnail.Source=MissionPreview(loaded.Map,picture);_missionThumbs[loaded.Path]=(loaded.Identity,picture);RefreshMissionCardBindings();
 var map=loaded.Map.ToMap();CampaignObjectives.ValidateMap(mission,loaded.Map);var living=MapPlayability.LivingTribes(map).Contains(mission.PlayerTribe);var start=CampaignObjectives.StartProblem(mission,loaded.Map);
-_dependency.Text=$"{(packaged?"Packaged map · immutable version":CustomMapFile.IsPackagedCopy(source)?"Another campaign's packaged map · Edit working map makes your own copy":"Working map · packaged when the campaign is saved")}\n{loaded.Map.Info.Name} · {loaded.Map.Info.Width} × {loaded.Map.Info.Height}"+
+_dependency.Text=$"{(packaged?"Packaged map · immutable version":CustomMapFile.IsPackagedCopy(source)?"Another campaign's packaged map · Edit mission map makes your own copy":"Working map · packaged when the campaign is saved")}\n{loaded.Map.Info.Name} · {loaded.Map.Info.Width} × {loaded.Map.Info.Height}"+
 (living?"\nPlayer start present":"\nChoose a tribe with a living start, or edit this map.")+(start.Length>0?"\nObjective already met at the start: "+start:"");
 // Green only when the player tribe still has a living start and no objective is already met at the
 // start. Anything else shows orange as a warning.
