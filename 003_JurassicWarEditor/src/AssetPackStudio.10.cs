@@ -233,11 +233,16 @@ namespace JurassicWar.Editor
 			var generation=_guideVerificationGeneration;long expectedRevision=_guideContentChange;string path=_path;
 			string expected=_savedEncodedRevision==expectedRevision?_savedEncodedHash:"";
 			CustomAssetPack? pack=expected.Length==0?AssetPackDraft.Snapshot(_pack):null;
+			string polled=GuidePollingIdentity??_verifiedFileIdentity??"";
 			var task=Task.Run(()=>
 			{
-				var source=File.GetAttributes(path).HasFlag(FileAttributes.Directory)
+				byte[] source;
+				// A file gone or locked since the save is an answer too, so the running check is
+				// cleared and a later save or file change checks again.
+				try{source=File.GetAttributes(path).HasFlag(FileAttributes.Directory)
 					? AssetPackSource.CompleteFiles(path)
-					: File.ReadAllBytes(path);
+					: File.ReadAllBytes(path);}
+				catch(Exception e) when (e is IOException or UnauthorizedAccessException){return (false,"","The saved asset pack cannot be read: "+e.Message,polled);}
 				var identity=AssetPackSource.Identity(source);
 				var decoded=AssetPackSource.Decode(source);
 				var where=AssetPackSource.Validate(decoded);
