@@ -794,9 +794,9 @@ public sealed partial class AssetPackStudio
     /// steps judge, and whether the saved pack is current and attached.</summary>
     internal CreationState GuideSnapshot(CreationDefinition guide)
     {
-        // A saved, clean pack not yet checked against its file starts the background check; its
-        // answer arrives through GuideStateChanged and the next refresh.
-        if (_path is not null && !_dirty && !_guideSaved) BeginSavedVerification();
+        // In the guide's polled refresh, a saved, clean pack not yet checked against its file starts
+        // the background check; its answer arrives through GuideStateChanged and the next refresh.
+        if (GuidePollingIdentity is not null && _path is not null && !_dirty && !_guideSaved) BeginSavedVerification();
         string stamp = $"{_guideContentChange}/{Selected?.Id}/{_dirty}/{_path}/{_guideSaved}/{_guideSavedHash}";
         if (stamp != _guideCacheStamp) { _guideSnapshots.Clear(); _guideCacheStamp = stamp; }
         if (!_guideSnapshots.TryGetValue(guide.Id, out var state))
