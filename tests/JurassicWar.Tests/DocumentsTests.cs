@@ -251,6 +251,18 @@ public sealed class DocumentsTests : IDisposable
         Assert.Single(file.EventSaveProblems<object>(null));
     }
 
+    [Fact(Timeout = 5000)]
+    public async Task LintEndsWhenASwitchedOnEventWaitsForOneThatNeverFires()
+    {
+        CustomMapFile file = FromMap(Map(), "Lint");
+        CustomMapFile.TriggerBox never = new() { Name = "Never", Enabled = false },
+            waiter = new() { Name = "Waiter", Enabled = false, Activation = "EventFired", SourceEvent = never.Id };
+        file.Info.Triggers = [never, waiter,
+            new() { Name = "Waker", Activation = "GameStart", Events = [new() { Kind = "EventSwitch", TargetEvent = waiter.Id }] }];
+        List<string> warnings = await Task.Run(() => Fix166Events.Lint(file));
+        Assert.Contains(warnings, w => w.StartsWith("Scripted event 2 \"Waiter\"") && w.Contains("can never fire"));
+    }
+
     [Fact]
     public void PlaytestMissionIsWrittenForAMapWithALivingTribeUnit()
     {

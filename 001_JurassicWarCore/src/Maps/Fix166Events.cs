@@ -797,7 +797,10 @@ public static class Fix166Events
             continue;
           }
           int up = triggers.FindIndex(o => o?.Id == climb.TargetEvent);
-          if (up >= 0 && !canRun[up])
+          // A switched-on row that waits for a row that cannot run stays unable to run, as the
+          // pass below would mark it; raising it here anyway made the two passes take turns for ever.
+          int upSource = up < 0 || triggers[up].Activation != "EventFired" ? -1 : triggers.FindIndex(o => o?.Id == triggers[up].SourceEvent);
+          if (up >= 0 && !canRun[up] && (upSource < 0 || canRun[upSource]))
           {
             canRun[up] = true;
             changed = true;
