@@ -28,9 +28,9 @@ namespace JurassicWar.Editor
             /// </summary>
             public string Identity => $"{Key.Kind}:{Key.Id}:{Key.Tribe}:{Key.Variant}" + (Key.AssetId == Guid.Empty ? "" : ":" + Key.AssetId);
             /// <summary>
-            /// Tiles and buildings show their tribe label. Every other kind shows its category.
+            /// Units and buildings show their tribe label. Every other kind shows its category.
             /// </summary>
-            public string Detail => Key.Kind is AssetKind.Tile or AssetKind.Building ? GameNames.GetTribeLabel(Key.Tribe) : Category;
+            public string Detail => Key.Kind is AssetKind.Unit or AssetKind.Building ? GameNames.GetTribeLabel(Key.Tribe) : Category;
             public string Tooltip => Name + " · " + Detail + "\nClick to preview. Double-click or choose Place to put it on the map.";
         }
 
