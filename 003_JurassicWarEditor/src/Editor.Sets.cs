@@ -517,10 +517,11 @@ public sealed partial class AssetPackStudio
         // HD is cleared first, so ApplyTileArt sees a tile without HD and drops it when its pixels
         // equal the original.
         i.Hd = null;
-        CommitTile([.. i.Pixels],
-            CustomTile(TileSetIndex, i.Tile) == null
-                ? "HD artwork removed. The tile was the same as the original, so it uses the original artwork again."
-                : "HD artwork removed: the HD view shows this tile's pixels.");
+        CommitTile([.. i.Pixels], null);
+        // Asked after the commit, which is what drops the tile.
+        _status.Text = CustomTile(TileSetIndex, i.Tile) == null
+            ? "HD artwork removed. The tile was the same as the original, so it uses the original artwork again."
+            : "HD artwork removed: the HD view shows this tile's pixels.";
     }
 
     /// <summary>Saves the open tile's HD artwork as a 128x128 PNG image: the
