@@ -139,7 +139,7 @@ public sealed partial class AssetPackStudio : Window
             Redo = () => ApplyHistory(false),
             StrokeChanged = stroke => _tileStroke = stroke,
             Report = text => _status.Text = text,
-            TransformOverride = t => { TransformTile((x, y, n) => PixelPainter.Map(t, x, y, n, n)); return true; },
+            TransformOverride = t => { TransformTile((x, y, n) => PixelPainter.Map(t, x, y, n, n, n / 32)); return true; },
             MajorGrid = 8,
         };
         _tilePainter.BuildPalette();
