@@ -16,8 +16,8 @@ using CustomMapFile = JurassicWar.Core.Maps.CustomMapFile;
 
 public partial class MainWindow
 {
-  // Warnings about the edited map's scripted events: the file's own warnings,
-  // the lint, and portraits the game cannot find or split into frames.
+  // Warnings about the edited map's scripted events: the lint, and portraits
+  // the game cannot find or split into frames.
   internal List<string> EventWarningLines(int playerTribe = -1)
   {
     CustomMapFile events = EventCheckFile();
@@ -27,8 +27,8 @@ public partial class MainWindow
     }
     try
     {
-      List<string> lines = events.EventWarnings();
-      lines.AddRange(JurassicWar.Core.Maps.Fix166Events.Lint(events, playerTribe));
+      // EventWarnings is this same lint without the player's tribe, so it is not added again.
+      List<string> lines = JurassicWar.Core.Maps.Fix166Events.Lint(events, playerTribe);
       // A portrait the game cannot find is drawn as nothing; that has to say
       // so somewhere before the test run.
       if (JurassicWar.Core.Maps.Fix166Events.Formats166 && events.Info.Triggers is { } portraitTriggers)
