@@ -122,7 +122,8 @@ public partial class MainWindow
             }
             else
             {
-                // Only the list item holding this trigger's Id gets the applied copy and new text.
+                // Only the list item holding this trigger's Id gets the applied copy, new text and
+                // the repair colour TriggerCard gives it.
                 foreach (ListBoxItem item in boxes.Items.OfType<ListBoxItem>())
                 {
                     if (item.Tag is CustomMapFile.TriggerBox shown && shown.Id == applied.Id)
@@ -133,6 +134,7 @@ public partial class MainWindow
                             Text = CardText(applied),
                             TextWrapping = TextWrapping.Wrap
                         }, true);
+                        item.Foreground = needsRepair.Contains(applied.Id) ? System.Windows.Media.Brushes.Orange : boxes.Foreground;
                     }
                 }
             }
