@@ -261,6 +261,14 @@ public sealed class DocumentsTests : IDisposable
             new() { Name = "Waker", Activation = "GameStart", Events = [new() { Kind = "EventSwitch", TargetEvent = waiter.Id }] }];
         List<string> warnings = await Task.Run(() => Fix166Events.Lint(file));
         Assert.Contains(warnings, w => w.StartsWith("Scripted event 2 \"Waiter\"") && w.Contains("can never fire"));
+
+        // A chain that fires in the game, whatever order its switches are read in, has no such warning.
+        CustomMapFile.TriggerBox s = new() { Name = "S", Enabled = false },
+            b = new() { Name = "B", Enabled = false, Activation = "EventFired", SourceEvent = s.Id },
+            a = new() { Name = "A", Activation = "EventFired", SourceEvent = b.Id };
+        file.Info.Triggers = [new() { Name = "X", Activation = "GameStart", Events = [new() { Kind = "EventSwitch", TargetEvent = b.Id },
+            new() { Kind = "EventSwitch", TargetEvent = s.Id }] }, s, b, a, new() { Name = "C", Activation = "EventFired", SourceEvent = a.Id }];
+        Assert.DoesNotContain(Fix166Events.Lint(file), w => w.Contains("can never fire"));
     }
 
     [Fact]

@@ -773,16 +773,23 @@ public static class Fix166Events
     // 1. Who can still start. Game's start, a timer and switched-on events can; an event
     //    that waits for another can start only when the thing it waits for can.
     bool[] canRun = new bool[triggers.Count];
-    for (int i = 0; i < triggers.Count; i++)
-    {
-      canRun[i] = triggers[i]?.Enabled == true;
-    }
+    // A row that waits for another row waits until that row can run.
+    bool Waits(int row) => triggers[row].Activation == "EventFired"
+        && triggers.FindIndex(o => o?.Id == triggers[row].SourceEvent) is int source && source >= 0 && !canRun[source];
     bool changed = true;
     while (changed)
     {
-      // Fixed point: runnable rows spread runnability to the rows they switch on. A waiting row
-      // whose source cannot run is marked unable to run.
+      // Fixed point: rows switched on from the start, and rows that runnable rows switch on, can
+      // run once what they wait for can. Rows are only ever raised, so the loop ends.
       changed = false;
+      for (int i = 0; i < triggers.Count; i++)
+      {
+        if (triggers[i]?.Enabled == true && !canRun[i] && !Waits(i))
+        {
+          canRun[i] = true;
+          changed = true;
+        }
+      }
       for (int i = 0; i < triggers.Count; i++)
       {
         if (!canRun[i]
@@ -797,28 +804,11 @@ public static class Fix166Events
             continue;
           }
           int up = triggers.FindIndex(o => o?.Id == climb.TargetEvent);
-          // A switched-on row that waits for a row that cannot run stays unable to run, as the
-          // pass below would mark it; raising it here anyway made the two passes take turns for ever.
-          int upSource = up < 0 || triggers[up].Activation != "EventFired" ? -1 : triggers.FindIndex(o => o?.Id == triggers[up].SourceEvent);
-          if (up >= 0 && !canRun[up] && (upSource < 0 || canRun[upSource]))
+          if (up >= 0 && !canRun[up] && !Waits(up))
           {
             canRun[up] = true;
             changed = true;
           }
-        }
-      }
-      for (int i = 0; i < triggers.Count; i++)
-      {
-        CustomMapFile.TriggerBox trigger = triggers[i];
-        if (trigger == null || !canRun[i] || trigger.Activation != "EventFired")
-        {
-          continue;
-        }
-        int source = triggers.FindIndex(o => o?.Id == trigger.SourceEvent);
-        if (source >= 0 && !canRun[source])
-        {
-          canRun[i] = false;
-          changed = true;
         }
       }
     }
