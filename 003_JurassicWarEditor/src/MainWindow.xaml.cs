@@ -235,7 +235,8 @@ public partial class MainWindow : WpfWindow
     private HashSet<int>? _scopeCells167;
     internal const string PicturesMissingTitle = "Pictures missing";
     private bool _floodFillEnabled166;
-    private bool _floodContiguous166;
+    // The fill strip's "Contiguous" box starts ticked; its handlers only see later changes.
+    private bool _floodContiguous166 = true;
     private bool _floodGround166;
     private System.Windows.Controls.Primitives.ToggleButton? _floodToggle166;
     private (int, int, long, bool, bool)? _floodHover166;
