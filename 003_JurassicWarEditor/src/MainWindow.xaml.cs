@@ -117,7 +117,8 @@ public partial class MainWindow : WpfWindow
     private readonly Dictionary<int, int[]> _originalAssetStats = new();
     private bool _autoTileEnabled;
     private AutoTileGround _autoTileGround;
-    private int _autoTileSize;
+    // The brush starts at 1 × 1, the size whose button InitializeAutoTile084 ticks.
+    private int _autoTileSize = 1;
     private AutoTileStroke _autoTileStroke;
     private System.Windows.Controls.Primitives.ToggleButton? _autoTileToggle;
     private System.Windows.Controls.WrapPanel? _autoTileSwatches;
