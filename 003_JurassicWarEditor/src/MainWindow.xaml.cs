@@ -117,7 +117,8 @@ public partial class MainWindow : WpfWindow
     private readonly Dictionary<int, int[]> _originalAssetStats = new();
     private bool _autoTileEnabled;
     private AutoTileGround _autoTileGround;
-    private int _autoTileSize;
+    // The brush starts at 1 × 1, the size whose button InitializeAutoTile084 ticks.
+    private int _autoTileSize = 1;
     private AutoTileStroke _autoTileStroke;
     private System.Windows.Controls.Primitives.ToggleButton? _autoTileToggle;
     private System.Windows.Controls.WrapPanel? _autoTileSwatches;
@@ -235,7 +236,8 @@ public partial class MainWindow : WpfWindow
     private HashSet<int>? _scopeCells167;
     internal const string PicturesMissingTitle = "Pictures missing";
     private bool _floodFillEnabled166;
-    private bool _floodContiguous166;
+    // The fill strip's "Contiguous" box starts ticked; its handlers only see later changes.
+    private bool _floodContiguous166 = true;
     private bool _floodGround166;
     private System.Windows.Controls.Primitives.ToggleButton? _floodToggle166;
     private (int, int, long, bool, bool)? _floodHover166;
