@@ -122,8 +122,8 @@ public partial class MainWindow : Window
         var buttons = new WrapPanel();
         DockPanel.SetDock(buttons, Dock.Bottom); panel.Children.Add(buttons);
         var list = new ListBox { DisplayMemberPath = nameof(AssetPackReference.Name) }; panel.Children.Add(list);
-        // Holds the note without the selection suffix, so each Refresh rebuilds the text instead
-        // of appending to it again.
+        // Holds the note without the pack warnings, so each Refresh rebuilds the text instead
+        // of appending them again.
         var baseNote = note.Text;
         // Every button made here shows its action's exception as a warning and keeps the dialog
         // open. This is how the roster and identity errors reach the user.
@@ -145,7 +145,7 @@ public partial class MainWindow : Window
                 list.Items.Add(item);
                 if (item.Id == selected) list.SelectedItem = item;
             }
-            note.Text = baseNote;
+            note.Text = baseNote + string.Concat(MapPackWarnings().Select(w => "\n" + w));
         }
         Add("Add pack…", () => { if (new OpenFileDialog { Filter = "Custom asset pack|*.jwassets", Title = "Add an attached asset pack" }
             is { } d && d.ShowDialog(dialog) == true) { AttachAssetPack(d.FileName); Refresh(); } });
