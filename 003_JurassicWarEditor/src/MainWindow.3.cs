@@ -145,6 +145,8 @@ public partial class MainWindow : Window
         candidateFile.Info.Editor = JsonSerializer.SerializeToElement(_projectData);
         RestorePackSources(candidateFile.Info);
         CustomCampaignFile.RecordAuthoredAssetPack(candidateFile, source);
+        // Packs that a merge or new identities replace are recorded as removed, as Remove from map does.
+        if (replacePacks is not null) CustomCampaignFile.RecordCompatibilityPackReplacement(candidateFile, source.Id, replacePacks);
         var project = candidateFile.Info.Editor is { } editor ? JsonSerializer.Deserialize<ProjectData>(editor) : null;
         project ??= new();
         // Copies of the tables as they were before ApplyPackResources replaces them; they are the
