@@ -30,11 +30,13 @@ internal static class AsepriteReader
             var frames = Enumerable.Range(tag.From, tag.To - tag.From + 1).Select(i => sheet.Frames[i]).ToArray();
             if (frames.Any(f => f.Width > sizes[s].Width || f.Height > sizes[s].Height))
                 throw new InvalidDataException($"Tag {tag.Name} has frames over {sizes[s].Width} x {sizes[s].Height} pixels.");
-            named.Add((tag.Name, frames.Select(f => new CustomAssetPack.Frame
+            named.Add((tag.Name, frames.Select(f =>
             {
-                Slot = s, Width = f.Width, Height = f.Height, X = f.Width / 2, Y = f.Height,
-                Ticks = Math.Clamp((int)Math.Round(f.DurationMs / 55d), 1, 120),
-                Pixels = converter.ClassicPixels(Bgra(f.Rgba), f.Width, f.Height),
+                // Placed as every other image import places new art (IndexedSpriteConverter.MakeFrame).
+                var frame = IndexedSpriteConverter.MakeFrame(converter.ClassicPixels(Bgra(f.Rgba), f.Width, f.Height),
+                    f.Width, f.Height, s, SpellAnimationCatalog.IsTemplate(template));
+                frame.Ticks = Math.Clamp((int)Math.Round(f.DurationMs / 55d), 1, 120);
+                return frame;
             }).ToArray()));
         }
         return (named, Enumerable.Range(0, sheet.Frames.Count).Where(i => !tagged.Contains(i)).ToList());

@@ -197,15 +197,9 @@ public sealed partial class AssetPackStudio
                     // Once the slots run out, int.MaxValue marks a frame with no slot, and a loop
                     // whose first frame has none is dropped.
                     int index = next++;
-                    return new CustomAssetPack.Frame
-                    {
-                        Slot = index < slots.Length ? slots[index] : int.MaxValue,
-                        Width = sheet.Frames[i].Width,
-                        Height = sheet.Frames[i].Height,
-                        X = sheet.Frames[i].Width / 2,
-                        Y = sheet.Frames[i].Height,
-                        Pixels = converter.ClassicPixels(AsepriteReader.Bgra(sheet.Frames[i].Rgba), sheet.Frames[i].Width, sheet.Frames[i].Height),
-                    };
+                    return IndexedSpriteConverter.MakeFrame(
+                        converter.ClassicPixels(AsepriteReader.Bgra(sheet.Frames[i].Rgba), sheet.Frames[i].Width, sheet.Frames[i].Height),
+                        sheet.Frames[i].Width, sheet.Frames[i].Height, index < slots.Length ? slots[index] : int.MaxValue, spell);
                 }).ToArray())
                 .Where(frames => frames.Length > 0 && frames[0].Slot != int.MaxValue)
                 .Select(frames => (frames[0].Slot, frames));

@@ -233,7 +233,7 @@ sealed class IndexedSpriteConverter
     /// Builds the image-derived frame geometry and linked-mirror behaviour used by asset packs
     /// and the user-facing image import path.
     /// </summary>
-    static CustomAssetPack.Frame MakeFrame(byte[] pixels, int width, int height, int slot, bool spell)
+    internal static CustomAssetPack.Frame MakeFrame(byte[] pixels, int width, int height, int slot, bool spell)
     {
         var (x, y) = Fix166Assets.DefaultAnchor(width, height, spell, 1, 1, false);
         // Spells keep the same anchor X when mirrored; other frames get the linked flipped X.
