@@ -111,6 +111,8 @@ public sealed partial class AssetPackStudio : Window
         {
             if (CustomAssetPack.IsScenery(asset.Template)) continue;
             asset.Independent = true;
+            // Independent assets need pack version 2; a replacement may come from a version 1 pack.
+            pack.Version = Math.Max(pack.Version, 2);
             var resources = RetailSoundCatalog.ForTemplate(asset.Template, asset.Passive).Select(static sound => sound.Resource).ToHashSet();
             foreach (var shared in pack.Sounds.Where(s => s.Asset is null && resources.Contains(s.Resource)))
                 if (!closureSounds.Any(s => s.Asset == asset.Id && s.Resource == shared.Resource))
