@@ -242,18 +242,13 @@ public sealed partial class AssetPackStudio
             folder = dialog.SelectedPath;
         }
 
-        var poses = FolderImportPlan(folder);
+        // Files whose name names no pose (or that cannot be read) are left out of the plan and
+        // count as unmatched.
+        var poses = FolderImportPlan(folder, out var skipped);
         var work = new List<(CustomAssetPack.Frame, string)>();
-        int unmatched = 0;
+        int unmatched = skipped.Count;
         foreach (var pose in poses)
         {
-            // A negative slot means the file name named no pose; all of its files count as
-            // unmatched.
-            if (pose.Slot < 0)
-            {
-                unmatched += pose.Files.Length;
-                continue;
-            }
             // A clip takes its frames by position; a single frame answers otherwise.
             var clip = asset.Clips.FirstOrDefault(c => c.Slot == pose.Slot);
             var frame = asset.Frames.FirstOrDefault(f => f.Slot == pose.Slot);
