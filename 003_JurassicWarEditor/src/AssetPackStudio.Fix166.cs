@@ -197,15 +197,9 @@ public sealed partial class AssetPackStudio
                     // Once the slots run out, int.MaxValue marks a frame with no slot, and a loop
                     // whose first frame has none is dropped.
                     int index = next++;
-                    return new CustomAssetPack.Frame
-                    {
-                        Slot = index < slots.Length ? slots[index] : int.MaxValue,
-                        Width = sheet.Frames[i].Width,
-                        Height = sheet.Frames[i].Height,
-                        X = sheet.Frames[i].Width / 2,
-                        Y = sheet.Frames[i].Height,
-                        Pixels = converter.ClassicPixels(AsepriteReader.Bgra(sheet.Frames[i].Rgba), sheet.Frames[i].Width, sheet.Frames[i].Height),
-                    };
+                    return IndexedSpriteConverter.MakeFrame(
+                        converter.ClassicPixels(AsepriteReader.Bgra(sheet.Frames[i].Rgba), sheet.Frames[i].Width, sheet.Frames[i].Height),
+                        sheet.Frames[i].Width, sheet.Frames[i].Height, index < slots.Length ? slots[index] : int.MaxValue, spell);
                 }).ToArray())
                 .Where(frames => frames.Length > 0 && frames[0].Slot != int.MaxValue)
                 .Select(frames => (frames[0].Slot, frames));
@@ -248,18 +242,13 @@ public sealed partial class AssetPackStudio
             folder = dialog.SelectedPath;
         }
 
-        var poses = FolderImportPlan(folder);
+        // Files whose name names no pose (or that cannot be read) are left out of the plan and
+        // count as unmatched.
+        var poses = FolderImportPlan(folder, out var skipped);
         var work = new List<(CustomAssetPack.Frame, string)>();
-        int unmatched = 0;
+        int unmatched = skipped.Count;
         foreach (var pose in poses)
         {
-            // A negative slot means the file name named no pose; all of its files count as
-            // unmatched.
-            if (pose.Slot < 0)
-            {
-                unmatched += pose.Files.Length;
-                continue;
-            }
             // A clip takes its frames by position; a single frame answers otherwise.
             var clip = asset.Clips.FirstOrDefault(c => c.Slot == pose.Slot);
             var frame = asset.Frames.FirstOrDefault(f => f.Slot == pose.Slot);
