@@ -370,8 +370,11 @@ public partial class MainWindow
         int others = 0;
         try
         {
-            foreach (string file in Directory.EnumerateFiles(
-                Path.GetDirectoryName(installed)!, "*" + (campaign ? ".jwcampaign" : ".jwmap")))
+            // Each campaign is installed in a folder of its own under Campaigns, so its namesakes
+            // are in the sibling folders; maps share one folder.
+            foreach (string file in campaign
+                ? Directory.EnumerateFiles(Path.GetDirectoryName(Path.GetDirectoryName(installed))!, "*.jwcampaign", new EnumerationOptions { RecurseSubdirectories = true })
+                : Directory.EnumerateFiles(Path.GetDirectoryName(installed)!, "*.jwmap"))
             {
                 cancel?.ThrowIfCancellationRequested();
                 // Full paths are compared case-insensitively, so the installed item never counts
