@@ -376,7 +376,7 @@ public partial class MainWindow
         AddMenu(menu, "Cut", "Ctrl+X", selectedBeforeOpen, CutMap_Click);
         AddMenu(menu, "Duplicate…", "Ctrl+D", selectedBeforeOpen, DuplicateMap_Click);
         menu.Items.Add(new Separator());
-        AddMenu(menu, "Paste here", "", _singleObjectCopy is not null || _assetCopyBuffer.Count > 0, PasteMap_Click);
+        AddMenu(menu, "Paste here", "", _singleObjectCopy is not null || _assetCopyBuffer.Count > 0, (_, _) => PasteMapClipboardAt(x, y));
         StudioMenuGuard.Open(menu, MapImage, false);
         return true;
     }
