@@ -349,6 +349,12 @@ public partial class MainWindow
     // A pending paste waits for a click on the map; the notice offers the way out.
     private void SetClipboardPastePending(bool pending)
     {
+        // A paste that ends takes its ghost and its "click a destination" hint with it.
+        if (_clipboardPastePending && !pending)
+        {
+            HidePasteGhost166();
+            ToolContextHint.Text = "";
+        }
         _clipboardPastePending = pending;
         ClipboardPlacementNotice.Visibility = pending ? Visibility.Visible : Visibility.Collapsed;
         UpdateMapCursor();
