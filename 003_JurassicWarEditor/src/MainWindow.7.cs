@@ -267,16 +267,15 @@ namespace JurassicWar.Editor
             // can still attach them.
             if (_shapeAreaHooks166 || TerrainShapeToggle is null) return;
             _shapeAreaHooks166 = true;
+            // Leaving the selection tool or terrain editing disarms the shape tool.
+            TileSelectionToolToggle.Unchecked += (_, _) => { _terrainShapeArmed = false; TerrainShapeToggle.IsChecked = false; };
+            EditTilesToggle.Unchecked += (_, _) => { _terrainShapeArmed = false; TerrainShapeToggle.IsChecked = false; };
             if (!MapFix166.ShapeArea)
             {
                 TerrainShapeToggle.Visibility = Visibility.Collapsed;
                 TileSelectionToolToggle.Content = "Shape area";
                 TileSelectionToolToggle.ToolTip = "Drag a rectangle of terrain to shape, copy or generate it.";
-                return;
             }
-            // Leaving the selection tool or terrain editing disarms the shape tool.
-            TileSelectionToolToggle.Unchecked += (_, _) => { _terrainShapeArmed = false; TerrainShapeToggle.IsChecked = false; };
-            EditTilesToggle.Unchecked += (_, _) => { _terrainShapeArmed = false; TerrainShapeToggle.IsChecked = false; };
         }
 
         private void TerrainSelectArea_Click(object sender, RoutedEventArgs e)

@@ -1488,7 +1488,7 @@ internal sealed class WorldRulesWindow : Window
             : _assets.FirstOrDefault(a => a.Id == assetId && a.Template == casterTemplate);
         var detail = variant is not null
             ? " Creator asset: " + variant.Name + "."
-            : assetId == Guid.Empty ? "" : " Creator asset is not attached to this map; its family rules are shown without assigning its artwork.";
+            : assetId == Guid.Empty ? "" : " Creator asset is not an attached roster asset of this map; its family rules are shown without assigning its artwork.";
         _status.Text = $"Editing {_tribeName.Text}'s {caster} magic. Maximum MP unlocks an enabled effect; shared spell rules set its cost and supported power.{detail}";
         // The caster cards only exist once BindTribe has run from the selection change, so
         // scrolling is queued on the dispatcher. The slot check skips it if the tribe selection
