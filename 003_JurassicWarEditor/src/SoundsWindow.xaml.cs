@@ -2116,7 +2116,9 @@ namespace JurassicWar.Editor
                     var order = 0;
                     var row = 0;
 
-                    int maxTotalSamples = sampleRate * outChannels * maxSeconds;
+                    // total counts output frames (one left and one right sample each), so the
+                    // limit is in frames too.
+                    int maxTotalSamples = sampleRate * maxSeconds;
                     int total = 0;
 
                     int safetyOrders = 0;
