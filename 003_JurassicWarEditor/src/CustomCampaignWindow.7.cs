@@ -169,7 +169,7 @@ internal sealed partial class CustomCampaignWindow : UserControl
         Show(_itemFields,id=="CollectItem"); Show(_captureFields,CampaignObjectives.HasCapture(id)); Show(_secondFields,id=="CaptureTwoBuildings");
         _objectiveHint.Text=CampaignObjectives.All.FirstOrDefault(d=>d.Id==id)?.Description??"";
         if(CampaignObjectives.HasCapture(id)) _objectiveHint.Text+=" Map markers: A = first target, B = second target.";
-        if(CampaignObjectives.IsExtended(id)) _objectiveHint.Text+=" Native game 1.11E or later is required.";
+        if(CampaignObjectives.IsExtended(id)) _objectiveHint.Text+=id=="EventsDecide"?$" Native game {Fix166Events.Native166} or later is required.":" Native game 1.11E or later is required.";
         if(_selected!=null&&ObjectiveDraftProblem(_selected) is {Length:>0} draftProblem) _objectiveHint.Text+="\n"+draftProblem;
         _persistentObjective.Text=ObjectiveSummary();
     }
