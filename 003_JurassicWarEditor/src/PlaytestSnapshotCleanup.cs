@@ -49,8 +49,6 @@ internal static class PlaytestSnapshotCleanup
         string full = Path.GetFullPath(game), folder = Path.Combine(full, "Profiles"), live = Path.Combine(folder, "editor-" + id + ".jwstudio")
             , receipt = Path.Combine(folder, ProfileReceiptPrefix + id + ProfileReceiptSuffix);
         try { if (!Directory.Exists(folder) || (File.GetAttributes(folder) & FileAttributes.ReparsePoint) != 0) return false;
-            // An already retired profile counts as removed.
-            if (!File.Exists(live) && File.Exists(receipt) && IsProfileReceipt(receipt)) return true;
             // The exclusive open only tests for a lock: a profile held open elsewhere is left
             // alone and gets no receipt. The receipt is written before the delete so an
             // interrupted or failed removal stays marked (the loop below would remove the mark).

@@ -60,6 +60,18 @@ public class EditorTests
     }
 
     [Fact]
+    public async Task LeftoverProfileReceiptIsRemovedOnRetry()
+    {
+        // The profile went but its receipt stayed (its delete failed): the next start's retry removes the receipt.
+        var game = TempFolder();
+        var profiles = Directory.CreateDirectory(Path.Combine(game, "Profiles")).FullName;
+        File.WriteAllText(Path.Combine(profiles, ".retired-editor-" + Guid.NewGuid().ToString("N") + ".jwsnapshot"),
+            "JurassicWar.MapStudio.RetiredPlaytestProfile.v1");
+        await PlaytestSnapshotCleanup.RetryRetiredProfilesAsync(game);
+        Assert.Empty(Directory.GetFiles(profiles));
+    }
+
+    [Fact]
     public void VictoryConditionsAreReadFromTheLeDataObject()
     {
         // A minimal LE image: one object based at 0x36000 whose page starts at file offset 0x100,
