@@ -269,6 +269,17 @@ public sealed class AssetPackTests : IDisposable
     }
 
     [Fact]
+    public void SanctuaryConstructorAndBarracksOutputsAreCompatible()
+    {
+        // The studio offers (and keeps) a custom output only where CanProduce allows it.
+        Assert.True(CanProduce(26, 4));
+        Assert.True(CanProduce(4, 30));
+        Assert.True(CanProduce(27, 2));
+        Assert.True(CanProduce(33, 7));
+        Assert.False(CanProduce(27, 5));
+    }
+
+    [Fact]
     public void SceneryListsTheAmbienceSlot() =>
         Assert.Contains(JurassicWar.Editor.RetailSoundCatalog.ForTemplate(40, false), s => s.Resource == 0);
 

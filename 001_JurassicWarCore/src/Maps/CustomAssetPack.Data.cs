@@ -107,8 +107,16 @@ public sealed partial class CustomAssetPack
     /// <summary>Training levels a unit has a price for: the units trained by buildings 31–39.</summary>
     public static int TrainingLevels(int template) => template is >= 5 and <= 13 ? 3 : 0;
 
-    /// <summary>Buildings 31–39 train units 5–13.</summary>
-    public static bool CanProduce(int producer, int output) => producer is >= 31 and <= 39 && output == producer - 26;
+    /// <summary>The Sanctuary (26) makes Constructors (4), a Constructor builds buildings 26–39, the Barracks (27)
+    /// trains units 1–3 and buildings 31–39 train units 5–13.</summary>
+    public static bool CanProduce(int producer, int output) => producer switch
+    {
+        4 => output is >= 26 and <= 39,
+        26 => output == 4,
+        27 => output is >= 1 and <= 3,
+        >= 31 and <= 39 => output == producer - 26,
+        _ => false,
+    };
 
     /// <summary>
     /// Maximum base stats (HP, initial MP, max MP, attack, defence, vision). The game keeps each in
