@@ -615,10 +615,8 @@ public sealed partial class AssetPackStudio
             if (c.Assets.FirstOrDefault(a => a.Id == asset) is { } target) StoreFramesInto(c, target, slot, frames);
         });
 
-    /// <summary>How many training levels the catalog lists for a unit (at most the three boxes).</summary>
-    private int TierLevels(int unit) => Math.Min(_tierCosts.Length, _catalog.Rows("level_variants")
-        .Where(r => r.GetProperty("entity_id").GetInt32() == unit)
-        .Select(r => r.GetProperty("level").GetInt32()).DefaultIfEmpty(0).Max());
+    /// <summary>How many training levels a unit has a price for (CustomAssetPack.TrainingLevels; at most the three boxes).</summary>
+    private int TierLevels(int unit) => Math.Min(_tierCosts.Length, CustomAssetPack.TrainingLevels(unit));
 
     // Unit costs go with the unit templates whose food can be set; a trainer's with the unit it trains (template - 26).
     private int UnitTierLevels(CustomAssetPack.Definition? a) => a is not null && _cost.IsEnabled && a.Template < 26 ? TierLevels(a.Template) : 0;
