@@ -634,7 +634,7 @@ public sealed partial class AssetPackStudio
     /// <summary>The level costs typed for the template; throws with TierProblem for a bad box.</summary>
     private (int?[]?, int?[]?) ReadTierCosts(int template)
     {
-        var a = Selected;
+        var a = _editing;
         return (ProductionLevels(_tierCosts, UnitTierLevels(a)), ProductionLevels(_producedTierCosts, TrainerTierLevels(a)));
     }
 
