@@ -234,7 +234,16 @@ public sealed partial class AssetPackStudio : Window
             // when nothing is selected. Index 1 means replace.
             if (!_workflowReady || _workflowBinding || _binding || Selected is null) return;
             bool replace = _assetScope.SelectedIndex == 1;
-            try { WorkflowChange(() => _replace.IsChecked = replace); }
+            try
+            {
+                WorkflowChange(() =>
+                {
+                    // Refused before anything is committed, so a custom production link is never lost by replacing.
+                    if (replace && _produces.SelectedItem is ProductChoice { Id: { } })
+                        throw new InvalidDataException("This asset has a custom production output. Choose Original output first, or keep it independent; the production link was preserved.");
+                    CommitArtworkDraft(); _replace.IsChecked = replace; ApplyProperties(); Changed(); BindSelected();
+                });
+            }
             catch (Exception e) when (AssetStorageError(e)) { _workflowProblem.Text = e.Message; _status.Text = e.Message; UpdateWorkflowSummaries(); }
         };
         return panel;
