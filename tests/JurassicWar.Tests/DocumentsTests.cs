@@ -80,6 +80,11 @@ public sealed class DocumentsTests : IDisposable
         Assert.Equal(14, new CustomMapFile { Info = info }.SavedFormat());
         info.Triggers[0].Events.Add(new() { Kind = "Message", To = "Allies" });
         Assert.True(UsesFormat15(info));
+        // The audiences of a camera and a control lock, a speaker and a portrait are 1.12.166 too.
+        Assert.False(UsesFormat15(new Manifest { Triggers = [new() { Events = [new() { Kind = "Camera", To = "Owner" }, new() { Kind = "LockControl", Tribes = "All" }] }] }));
+        Assert.All(new TriggerEvent[] { new() { Kind = "Camera", To = "All" }, new() { Kind = "LockControl", Tribes = "Owner" },
+            new() { Kind = "Message", Speaker = "Chief" }, new() { Kind = "Message", Portrait = new string('a', 64) } },
+            e => Assert.True(UsesFormat15(new Manifest { Triggers = [new() { Events = [e] }] })));
         Assert.True(UsesFormat11(new Manifest { Alliances = [new(1, 3)] }));
         Assert.Equal("native-1.13A", RulesFor(4));
         Assert.Equal((4, 8), (ActionLimit(10), ActionLimit(11)));

@@ -67,7 +67,10 @@ public sealed partial class CustomMapFile
         info.Counters?.Count > 0
         || Rows(info).Any(t => Format15Conditions.Contains(t.Activation) || t.Activation == "Timer" && !t.Once)
         || Actions(info).Any(e => Format15Actions.Contains(e.Kind)
-            || e.Kind == "Message" && (e.Texts?.Count > 0 || e.To is { Length: > 0 } to && to != "All"));
+            || e.Kind == "Message" && (e.Texts?.Count > 0 || e.To is { Length: > 0 } to && to != "All"
+                || e.Speaker is { Length: > 0 } || e.Portrait is { Length: > 0 })
+            || e.Kind == "Camera" && e.To is { Length: > 0 } camera && camera != "Owner"
+            || e.Kind == "LockControl" && e.Tribes is { Length: > 0 } locked && locked != "All");
 
     /// <summary>Animated message portraits.</summary>
     public static bool UsesFormat16(Manifest info) => Actions(info).Any(AnimatedPortraits.IsAnimated);
