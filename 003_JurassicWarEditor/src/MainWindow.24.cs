@@ -62,7 +62,7 @@ public partial class MainWindow
                 // The most specific message wins: a missing map target, a missing source event,
                 // then a missing custom unit. After that comes the detailed DraftProblem text when
                 // EventChecks is on, otherwise the general hint.
-                feedback.Text = (condition == "BuildingDestroyed" || condition == "UnitKilled" || condition == "BuildingCaptured") && cgu(conditionTarget) <= 0 ? "Choose the target on the map before applying." : condition == "EventFired" && cgv(sourceEvent) == System.Guid.Empty ? "Choose the event to wait for before applying." : condition == "CustomUnitsDestroyed" && cgx(conditionAsset) == null ? "Choose the custom unit before applying." : JurassicWar.Core.Maps.Fix166Events.EventChecks ? DraftProblem() : "Check the rectangle, condition values, tribe, name, and 1–8 actions before applying.";
+                feedback.Text = (condition == "BuildingDestroyed" || condition == "UnitKilled" || condition == "BuildingCaptured" || condition == "UnitInRegion") && cgu(conditionTarget) <= 0 ? "Choose the target on the map before applying." : condition == "EventFired" && cgv(sourceEvent) == System.Guid.Empty ? "Choose the event to wait for before applying." : condition == "CustomUnitsDestroyed" && cgx(conditionAsset) == null ? "Choose the custom unit before applying." : JurassicWar.Core.Maps.Fix166Events.EventChecks ? DraftProblem() : "Check the rectangle, condition values, tribe, name, and 1–8 actions before applying.";
                 return false;
             }
             // The draft replaces the trigger with the same Id. If that trigger is no longer in the
