@@ -259,6 +259,8 @@ namespace JurassicWar.Editor
                 if (draft == null) { return; }
                 var current = host._customMapInfo?.Triggers?.FirstOrDefault((JurassicWar.Core.Maps.CustomMapFile.TriggerBox t) => t.Id == draft.Id);
                 if (current == null) { return; }
+                // The action history belongs to the discarded draft, as it does when another event is chosen.
+                ClearActionUndo(sender, null);
                 Load(current); feedback.Text = "Unapplied event changes discarded.";
             }
             internal void ActionSelectionChanged(object sender, SelectionChangedEventArgs e)
