@@ -272,7 +272,7 @@ public static class NativeFeatureGates
     public static readonly PackGate[] MapVersions =
     [
         .. Fix169Editor.AnimatedPortraits && Fix166Events.Formats166 ? new PackGate[] { new(16, AnimatedPortraits.Native170, $"Animated message portraits in scripted events (map format 16) require native game build {AnimatedPortraits.Native170} or newer.") } : [],
-        .. Fix166Events.Formats166 ? new PackGate[] { new(15, Fix166Events.Native166, $"Counters, repeating timers and message audiences or translations in scripted events (map format 15) require native game build {Fix166Events.Native166} or newer.") } : [],
+        .. Fix166Events.Formats166 ? new PackGate[] { new(15, Fix166Events.Native166, $"Counters, repeating timers, message audiences, translations, speakers and portraits, and camera and control-lock audiences in scripted events (map format 15) require native game build {Fix166Events.Native166} or newer.") } : [],
         .. Fix164.Formats164 ? new PackGate[] { new(14, Fix164.Native164, $"Message on-screen times in scripted events (map format 14) require native game build {Fix164.Native164} or newer.") } : [],
         new(13, DefeatItemEventsNative, $"Defeat and item pick-up events require native game build {DefeatItemEventsNative} or newer."),
         new(12, CustomUnitEventsNative, $"Custom units in scripted events require native game build {CustomUnitEventsNative} or newer."),
