@@ -11,7 +11,7 @@ public partial class MainWindow : Window
 {
     internal sealed partial record SymmetryOptions166
     {
-        public IReadOnlyList<IReadOnlyDictionary<int, int>> Owners { get; init; }
+        public IReadOnlyList<IReadOnlyDictionary<int, int>> Owners { get; init; } = Owners;
 
         /// <summary>
         /// Callers get the values in this out-parameter order, so reordering silently swaps what
