@@ -92,9 +92,10 @@ public partial class MainWindow : System.Windows.Window
             // empty.
             toBox.SelectedIndex = toBox.Items.Count > 0 ? 0 : -1;
         };
-        scopeBox.SelectionChanged += (_, _) =>
+        scopeBox.DropDownOpened += (_, _) =>
         {
-            // "the selected area" is only a choice when there is one.
+            // "the selected area" is only a choice when there is one; the dialog stays open while
+            // the map selection changes, so this is asked each time the list opens.
             GridRange? bounds = SelectionBounds166();
             ((ComboBoxItem)scopeBox.Items[1]).IsEnabled = bounds.HasValue;
         };
