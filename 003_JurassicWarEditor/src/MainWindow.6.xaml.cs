@@ -121,8 +121,15 @@ public partial class MainWindow : System.Windows.Window
                 FeatureStatus166("Choose what to replace and the replacement.");
                 return;
             }
-            // A null area covers the whole map. The selection is read again at click time.
-            GridRange? area = (scopeBox.SelectedItem as ComboBoxItem)?.Tag is true ? SelectionBounds166() : null;
+            // A null area covers the whole map. The selection is read again at click time, and a
+            // selected-area run with no selection left is refused rather than widened to the map.
+            bool inSelection = (scopeBox.SelectedItem as ComboBoxItem)?.Tag is true;
+            GridRange? area = inSelection ? SelectionBounds166() : null;
+            if (inSelection && area is null)
+            {
+                result.Text = "Nothing is selected: select an area on the map first.";
+                return;
+            }
             result.Text = RunReplace166(kind, from.Id, to.Id, area);
         };
         root.Children.Add(FormLine("Replace", what));
