@@ -494,15 +494,15 @@ public sealed partial class AssetPackStudio : Window
     /// <summary>Removes the HD artwork from the selected frame (its Classic pixels remain).</summary>
     private void RemoveHdArtwork()
     {
+        // The draft is committed first so that this removal is the only change recorded
+        // afterwards. The commit replaces the frame object, so the frame is read after it.
+        CommitArtworkDraft();
         CustomAssetPack.Frame? frame = OwnedShownFrame();
         // With nothing to remove, nothing is marked changed.
         if (frame == null || frame.Hd == null)
         {
             return;
         }
-        // The draft is committed first so that this removal is the only change recorded
-        // afterwards.
-        CommitArtworkDraft();
         frame.Hd = null;
         Changed();
         ShowFrame(true);
