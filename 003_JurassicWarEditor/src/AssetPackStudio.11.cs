@@ -111,6 +111,9 @@ public sealed partial class AssetPackStudio : Window
             return;
         }
 
+        // Runs before the frame is read, so the upscale goes to the frame the commit leaves in
+        // the pack, not to the one it replaces.
+        CommitArtworkDraft();
         CustomAssetPack.Frame? frame = OwnedShownFrame();
         if (frame == null)
         {
@@ -118,9 +121,6 @@ public sealed partial class AssetPackStudio : Window
             return;
         }
 
-        // Runs before the frame's pixels are read, so the upscale is made from the pixels after
-        // the draft is committed.
-        CommitArtworkDraft();
         frame.Hd = AutoHdArt.ForFrame(frame, _palette.Colors);
         _pack.Version = Math.Max(_pack.Version, 8);
         Changed();
