@@ -355,14 +355,14 @@ public sealed partial class AssetPackStudio : Window
         _soundPlaybackStatus.Text = $"Preparing {paths.Length} selection voices for {(_soundForAsset.IsChecked == true ? Selected?.Name ?? "this asset" : "this family")}…";
         try
         {
-            // Encoding runs on the thread pool. The token reaches only Task.Run and is not checked
-            // inside the encode loop.
+            // Encoding runs on the thread pool. The token also reaches each conversion, so Cancel
+            // import stops the batch and nothing is attached.
             var prepared = await Task.Run(() => paths.Select((p, i) =>
             {
                 var slot = slots[i];
                 // Nothing in the repo describes the game's LeeMcp container, so no encoder for it is
                 // written: the voices go through Core's converter (mono 22,050 Hz WAV or 8-bit PCM).
-                return AssetAudioImporter.ImportAsync(p, slot.Resource).GetAwaiter().GetResult();
+                return AssetAudioImporter.ImportAsync(p, slot.Resource, cancellation.Token).GetAwaiter().GetResult();
             }).ToArray(), cancellation.Token);
             // After the await, this continues on the UI thread, so the pack and controls can be
             // changed here.
