@@ -115,6 +115,11 @@ public partial class MainWindow : System.Windows.Window
         => _currentUnitEntries.Where(u => IsSpawnable(u) && u.Tribe < 8 && plan.InSource(u.Xpx / 32, u.Ypx / 32))
                               .Select(u => (int)u.Tribe).Distinct().OrderBy(t => t).ToList();
 
+    // Each copy's owners: the chosen ones over the defaults.
+    private List<IReadOnlyDictionary<int, int>> SymmetryOwners166(SymmetryPlan166 plan, IReadOnlyList<IReadOnlyDictionary<int, int>>? chosen) =>
+        DefaultSymmetryOwners166(plan).Select((map, i) => chosen is null || i >= chosen.Count ? map
+            : (IReadOnlyDictionary<int, int>)map.Concat(chosen[i]).GroupBy(p => p.Key).ToDictionary(g => g.Key, g => g.Last().Value)).ToList();
+
     /// <summary>
     /// The taken set is shared across copies, so no tribe is handed out twice until all eight are
     /// used. Example: sources {0,1} with three copies give 0→2, 1→3; then 0→4, 1→5; then 0→6, 1→7.
@@ -178,16 +183,16 @@ public partial class MainWindow : System.Windows.Window
 
             if (objectsOn)
             {
-                // With no custom owners, the defaults are computed from the units in the source
-                // part when this layer runs.
-                var owners = o.Owners ?? DefaultSymmetryOwners166(plan);
+                // The defaults are computed from the units in the source part when this layer runs;
+                // the dialog's owners lie over them (its rows are built when the mode is chosen).
+                var owners = SymmetryOwners166(plan, o.Owners);
                 MirrorObjects166(_currentMap, plan, owners, MirrorCells, out objects, out skipped);
             }
             else if (terrainOn) MirrorCells();
 
             if (eventsOn)
             {
-                var owners = o.Owners ?? DefaultSymmetryOwners166(plan);
+                var owners = SymmetryOwners166(plan, o.Owners);
                 (events, eventsSkipped) = MirrorEvents166(plan, owners);
             }
 
