@@ -66,8 +66,11 @@ public sealed partial class AssetPackStudio : Window
 	}
 	private void PaintFrames()
 	{
-		if (Selected is null || SelectedSlot < 0 || Frame() is not { } first) return;
+		if (Selected is null || SelectedSlot < 0) return;
+		// The draft is committed before the frame is read: the commit replaces the frame with a
+		// copy, so the painter gets the frame the pack keeps, with the offsets typed.
 		CommitArtworkDraft();
+		if (Frame() is not { } first) return;
 		_play.IsChecked = false;
 		var clip = Selected.Clips.FirstOrDefault(c => c.Slot == SelectedSlot);
 		var source = clip?.Frames.ToList() ?? [first];
