@@ -131,8 +131,11 @@ public sealed partial class AssetPackStudio : Window
     private void OpenShadowMaker()
     {
         var asset = Selected;
-        if (asset is null || SelectedSlot < 0 || Frame() is not { } baseFrame) return;
+        if (asset is null || SelectedSlot < 0) return;
+        // The draft is committed before the frame is read, since the commit replaces the pose's
+        // frames with copies and the dialog would otherwise open on the first frame.
         CommitArtworkDraft();
+        if (Frame() is not { } baseFrame) return;
         _play.IsChecked = false;
         var frames = PoseFrames082();
         // A base frame missing from the list gives IndexOf -1, so it is clamped to the first
