@@ -115,10 +115,25 @@ public partial class MainWindow : System.Windows.Window
         => _currentUnitEntries.Where(u => IsSpawnable(u) && u.Tribe < 8 && plan.InSource(u.Xpx / 32, u.Ypx / 32))
                               .Select(u => (int)u.Tribe).Distinct().OrderBy(t => t).ToList();
 
-    // Each copy's owners: the chosen ones over the defaults.
-    private List<IReadOnlyDictionary<int, int>> SymmetryOwners166(SymmetryPlan166 plan, IReadOnlyList<IReadOnlyDictionary<int, int>>? chosen) =>
-        DefaultSymmetryOwners166(plan).Select((map, i) => chosen is null || i >= chosen.Count ? map
-            : (IReadOnlyDictionary<int, int>)map.Concat(chosen[i]).GroupBy(p => p.Key).ToDictionary(g => g.Key, g => g.Last().Value)).ToList();
+    // Each copy's owners: the chosen ones, and for a source tribe placed after the dialog's rows
+    // were built, a tribe that no source, row or earlier copy uses (or itself when none is left).
+    private List<IReadOnlyDictionary<int, int>> SymmetryOwners166(SymmetryPlan166 plan, IReadOnlyList<IReadOnlyDictionary<int, int>>? chosen)
+    {
+        if (chosen is null) return DefaultSymmetryOwners166(plan);
+        var sources = SymmetrySourceTribes166(plan);
+        var taken = new HashSet<int>(sources.Concat(chosen.SelectMany(c => c.Values)));
+        return plan.Copies.Select((_, i) =>
+        {
+            var map = i < chosen.Count ? new Dictionary<int, int>(chosen[i]) : new Dictionary<int, int>();
+            foreach (var source in sources.Where(s => !map.ContainsKey(s)))
+            {
+                int free = Enumerable.Range(0, 8).FirstOrDefault(t => !taken.Contains(t), source);
+                taken.Add(free);
+                map[source] = free;
+            }
+            return (IReadOnlyDictionary<int, int>)map;
+        }).ToList();
+    }
 
     /// <summary>
     /// The taken set is shared across copies, so no tribe is handed out twice until all eight are
@@ -183,8 +198,8 @@ public partial class MainWindow : System.Windows.Window
 
             if (objectsOn)
             {
-                // The defaults are computed from the units in the source part when this layer runs;
-                // the dialog's owners lie over them (its rows are built when the mode is chosen).
+                // The dialog's owners, completed for tribes placed after its rows were built; with
+                // none, the defaults from the units in the source part when this layer runs.
                 var owners = SymmetryOwners166(plan, o.Owners);
                 MirrorObjects166(_currentMap, plan, owners, MirrorCells, out objects, out skipped);
             }
