@@ -395,11 +395,13 @@ namespace JurassicWar.Editor
         {
             // Tile selection wins over asset selection, which wins over workflow targets. With
             // nothing selected the result is null. Example: targets at (3,5) and (7,2) give
-            // (3,2,7,5).
+            // (3,2,7,5). A building target takes in its whole 3 by 2 footprint, so one at (7,2)
+            // reaches (9,3).
             if (_selectedTiles.Count > 0 && TryGetSelectedTileBounds(out var x1, out var y1, out var x2, out var y2)) return (x1, y1, x2, y2);
             if (_assetSelectionActive) return (_assetSelectionMinX, _assetSelectionMinY, _assetSelectionMaxX, _assetSelectionMaxY);
             var targets = WorkflowTargets();
-            return targets.Count == 0 ? null : (targets.Min(t => t.X), targets.Min(t => t.Y), targets.Max(t => t.X), targets.Max(t => t.Y));
+            return targets.Count == 0 ? null : (targets.Min(t => t.X), targets.Min(t => t.Y),
+                targets.Max(t => t.X + (t.Kind == AssetKind.Building ? 2 : 0)), targets.Max(t => t.Y + (t.Kind == AssetKind.Building ? 1 : 0)));
         }
     }
 }
