@@ -111,7 +111,7 @@ public sealed partial class AssetPackStudio : Window
         var pixels = CurrentTilePixels();
         _tilePainter!.SetImage(pixels is null ? 0 : 32, pixels is null ? 0 : 32);
         _tilePainter.DisplayOverride = _tileHdView.IsChecked == true && _tileStroke is null && pixels is not null
-            && TileHdRgba(TileSetIndex, _tileSelected, pixels) is { } hd ? Tiled3Hd(hd) : null;
+            && TileHdRgba(TileSetIndex, _tileSelected, pixels) is { } hd ? RgbaBitmap(hd, 128, 128) : null;
         _tilePainter.Refresh();
         if (pixels is null)
         {
