@@ -161,7 +161,7 @@ public sealed partial class AssetPackStudio : Window
         head.Children.Add(_tileCustomOnly);
         head.Children.Add(_tileHdView);
         left.Children.Add(head);
-        _tileList.DisplayMemberPath = nameof(TileChoice.Label);
+        _tileList.ItemTemplate = (DataTemplate)System.Windows.Markup.XamlReader.Parse("<DataTemplate xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\"><StackPanel Orientation=\"Horizontal\"><Image Source=\"{Binding Thumbnail}\" Width=\"32\" Height=\"32\" RenderOptions.BitmapScalingMode=\"NearestNeighbor\"/><TextBlock Text=\"{Binding Label}\" Margin=\"6,0,0,0\" VerticalAlignment=\"Center\"/></StackPanel></DataTemplate>");
         left.Children.Add(_tileList);
         DockPanel.SetDock(left, Dock.Left);
         root.Children.Add(left);
