@@ -81,8 +81,9 @@ public sealed partial class AssetPackStudio : Window
                 CustomAssetPack.InterfaceHd art = null;
                 if (writeHd)
                 {
-                    pal = converter.ClassicFromHd(pixels, w, h, icons, out bool[] teamPixels);
-                    // Pixels flagged as team colour become fully transparent in the HD RGBA, with
+                    // Not converted as an opaque texture, so see-through parts come out as index 0.
+                    pal = converter.ClassicFromHd(pixels, w, h, false, out bool[] teamPixels);
+                    // Pixels in the HD shadow mask become fully transparent in the HD RGBA, with
                     // all four bytes at p * 4 set to zero.
                     if (teamPixels is not null)
                         for (int p = 0; p < teamPixels.Length; p++)
