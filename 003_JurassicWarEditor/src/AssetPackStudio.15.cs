@@ -219,7 +219,8 @@ public sealed partial class AssetPackStudio : Window
         byte[] classic = current.ToArray();
         try
         {
-            bool texture = !UiIcons;
+            // Cursors and menu pictures are drawn over the game and keep their see-through parts, as icons do.
+            bool texture = !UiIcons && !UiCursors && !UiMenus;
             (CustomAssetPack.InterfaceHd art, bool fitted) = await Task.Run(() =>
             {
                 var source = AssetImageImporter.Read(path);
