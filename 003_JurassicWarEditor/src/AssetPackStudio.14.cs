@@ -334,8 +334,8 @@ public sealed partial class AssetPackStudio : Window
         var skin = new JurassicWar.Core.Maps.CustomAssetPack
         {
             Version = 10,
-            Name = _pack.Name + " (game skin)" is { Length: <= 120 } n ? n : "Game skin",
-            Author = _pack.Author,
+            Name = _packName.Text.Trim() + " (game skin)" is { Length: <= 120 } n ? n : "Game skin",
+            Author = _author.Text.Trim(),
             Assets = [],
 
             Cursors = _pack.Cursors?.Select(c => c.Copy()).ToList(),
