@@ -111,7 +111,7 @@ public sealed partial class AssetPackStudio : Window
         var pixels = CurrentTilePixels();
         _tilePainter!.SetImage(pixels is null ? 0 : 32, pixels is null ? 0 : 32);
         _tilePainter.DisplayOverride = _tileHdView.IsChecked == true && _tileStroke is null && pixels is not null
-            && TileHdRgba(TileSetIndex, _tileSelected, pixels) is { } hd ? Tiled3Hd(hd) : null;
+            && TileHdRgba(TileSetIndex, _tileSelected, pixels) is { } hd ? RgbaBitmap(hd, 128, 128) : null;
         _tilePainter.Refresh();
         if (pixels is null)
         {
@@ -161,7 +161,7 @@ public sealed partial class AssetPackStudio : Window
         head.Children.Add(_tileCustomOnly);
         head.Children.Add(_tileHdView);
         left.Children.Add(head);
-        _tileList.DisplayMemberPath = nameof(TileChoice.Label);
+        _tileList.ItemTemplate = (DataTemplate)System.Windows.Markup.XamlReader.Parse("<DataTemplate xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\"><StackPanel Orientation=\"Horizontal\"><Image Source=\"{Binding Thumbnail}\" Width=\"32\" Height=\"32\" RenderOptions.BitmapScalingMode=\"NearestNeighbor\"/><TextBlock Text=\"{Binding Label}\" Margin=\"6,0,0,0\" VerticalAlignment=\"Center\"/></StackPanel></DataTemplate>");
         left.Children.Add(_tileList);
         DockPanel.SetDock(left, Dock.Left);
         root.Children.Add(left);
