@@ -137,11 +137,12 @@ public partial class MainWindow
         var rendered = (effectiveCategory < 0 ? results : results.Where(a =>
             terrainSelectable || a.Key.Kind != AssetKind.Tile)).ToArray();
         // The flag makes the selection handler ignore this rebind, so the preview is not
-        // overwritten. The active placement asset is reselected only if it is still listed.
+        // overwritten. The previewed (else the active placement) asset is reselected only if it
+        // is still listed, so Place acts on the asset the preview shows.
         _bindingAssetSelection = true;
         AssetGallery.ItemsSource = rendered;
         AssetGallery.SelectedItem = rendered.FirstOrDefault(p =>
-            _activePlacementAsset is { } k && p.Key == k);
+            (_previewLibraryAsset ?? _activePlacementAsset) is { } k && p.Key == k);
         _bindingAssetSelection = false;
         AssetResultCount.Text = $"{rendered.Length} assets";
         AssetEmptyText.Visibility = rendered.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
