@@ -105,12 +105,13 @@ public partial class MainWindow
                         : $"Only show matching {label.ToLowerInvariant()}.",
                 };
                 // Scope and category are reset so that only the chip's kind narrows the search.
+                // The category goes first: its change restores that category's saved scope.
                 button.Click += (_, _) =>
                 {
                     // Leave AssetSearch.TextChanged hooked. Detaching and restoring it caused a
                     // destructive feedback loop whenever a chip was clicked.
-                    AssetScopeFilter.SelectedIndex = 0;
                     AssetCategoryFilter.SelectedIndex = 0;
+                    AssetScopeFilter.SelectedIndex = 0;
                     _assetSearchCategory = kind;
                     FilterAssets();
                 };
