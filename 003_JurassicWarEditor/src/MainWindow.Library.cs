@@ -55,7 +55,9 @@ public partial class MainWindow
             (effectiveCategory is < 0 or 5 || (int)a.Key.Kind == effectiveCategory) &&
             (effectiveCategory != 4 || a.Category == "Items") &&
             (search.Length == 0 || FuzzyContains(a.Identity + " " + a.Name + " " + a.Category + " " + a.Detail, search)));
-        if (effectiveCategory == 5)
+        // The family applies only while its dropdown is shown (category Terrain); the Terrain
+        // chip resets the category, so a hidden earlier family does not narrow its search.
+        if (effectiveCategory == 5 && category == 5)
         {
             var family = TerrainFamilyFilter.SelectedItem as string;
             if (family is not null && family != "All terrain")
