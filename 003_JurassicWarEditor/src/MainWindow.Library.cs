@@ -52,7 +52,7 @@ public partial class MainWindow
         // and all tiles always pass.
         var q = _catalog.Where(a =>
             (tribe <= 0 || a.Key.Tribe < 0 || a.Key.Tribe == tribe - 1 || a.Key.Kind == AssetKind.Tile) &&
-            (effectiveCategory is < 0 or 5 || (int)a.Key.Kind == effectiveCategory) &&
+            (effectiveCategory < 0 || (int)a.Key.Kind == effectiveCategory) &&
             (effectiveCategory != 4 || a.Category == "Items") &&
             (search.Length == 0 || FuzzyContains(a.Identity + " " + a.Name + " " + a.Category + " " + a.Detail, search)));
         // The family applies only while its dropdown is shown (category Terrain); the Terrain
