@@ -236,7 +236,7 @@ public partial class MainWindow
                         packDefinition.Template < 26 ? AssetKind.Critter : packDefinition.Template < 40 ? AssetKind.Building : AssetKind.Tree;
                     placeable = _catalog.FirstOrDefault(item => item.Key.Kind == kind &&
                         item.Key.Id == (kind == AssetKind.Tree ? packDefinition.Template - 39 : packDefinition.Template) &&
-                        (item.Key.Tribe < 0 || item.Key.Tribe == AssetTribeFilter.SelectedIndex - 1));
+                        (item.Key.Tribe < 0 || item.Key.Tribe == Math.Clamp(AssetTribeFilter.SelectedIndex - 1, 0, 7)));
                 }
             }
             if (placeable is null)
