@@ -288,7 +288,7 @@ internal sealed partial class CustomCampaignWindow : UserControl
         CancelDependencyWork();
         // Thumbnails with no image are dropped so they load again. Loaded ones are kept.
         foreach (string key in _missionThumbs.Where(static p => p.Value.Image is null).Select(static p => p.Key).ToArray()) { _missionThumbs.Remove(key); _cardChecks.Remove(key); }
-        _thumbnail.Source = null; _visibleDependency = null; BindCaptureChoicesFromMap(null);
+        _thumbnail.Source = null; _thumbnail.Visibility = Visibility.Collapsed; _visibleDependency = null; BindCaptureChoicesFromMap(null);
         // DependencyRefreshTask is always replaced, so callers never await work from an earlier
         // selection.
         if (_selected is null) { _dependency.Text = "Add a map to begin."; DependencyRefreshTask = Task.CompletedTask; return; }
