@@ -419,10 +419,11 @@ internal sealed partial class CustomCampaignWindow : UserControl
                 // An empty string clears any issue left over from an earlier check.
                 mission.DependencyError = issues.FirstOrDefault(i => i.Mission == mission)?.Message ?? "";
             }
-            // The checked revision is recorded only for a clean result with a non-empty revision.
+            // The checked revision is recorded only for a clean result with a non-empty revision not
+            // recorded already, so checking an unchanged campaign again is no edit.
             // Remember runs before the change so it can be undone. The change also marks the
             // document dirty.
-            if (issues.Count == 0 && state.Revision.Length > 0)
+            if (issues.Count == 0 && state.Revision.Length > 0 && _campaign.CreationGuide?.CheckedRevision != state.Revision)
             {
                 Remember();
                 var file = _campaign;
