@@ -192,7 +192,7 @@ internal sealed partial class CustomCampaignWindow : UserControl
         // the new document.
         CancelCampaignWork();
         ReleaseCampaignRecoverySources();
-        _campaign = new CustomCampaignFile(); _objectiveDrafts.Clear(); _path = null; _campaignFileBytes = null;
+        _campaign = Untitled(); _objectiveDrafts.Clear(); _path = null; _campaignFileBytes = null;
         _undo.Clear(); _redo.Clear(); _renewIdentities = false; _identityOwner = null; _savedState = null; Bind();
         return true;
     }
