@@ -641,6 +641,7 @@ internal sealed class FramePainterWindow : StudioToolWindow
                 _redo.Clear();
             }
             Render();
+            if (batch.Count > 0) _live.Committed();
             return true;
         }
         ChangeLayout(() =>
