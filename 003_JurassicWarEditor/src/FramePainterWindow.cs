@@ -148,7 +148,7 @@ internal sealed class FramePainterWindow : StudioToolWindow
         Button("Set", navigator, () => SetTiming(false));
         Button("Set for all frames", navigator, () => SetTiming(true));
         navigator.Children.Add(StudioUi.Divider());
-        var hd = new Button { Content = new StackPanel { Orientation = Orientation.Horizontal }, ToolTip = "Paints this frame's 4x HD artwork and its team colour; the Classic pixels change only with Update Classic from HD", Padding = new Thickness(8, 3, 8, 3), VerticalAlignment = VerticalAlignment.Center };
+        var hd = new Button { Content = new StackPanel { Orientation = Orientation.Horizontal }, ToolTip = "Paints this frame's 4x HD artwork and its team colour; the Classic pixels change only with 'Make the Classic pixels from this HD art'", Padding = new Thickness(8, 3, 8, 3), VerticalAlignment = VerticalAlignment.Center };
         ((StackPanel)hd.Content).Children.Add(StudioUi.Badge("HD"));
         ((StackPanel)hd.Content).Children.Add(new TextBlock { Text = "Paint HD…", Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center });
         hd.Click += (_, _) => PaintHd();
