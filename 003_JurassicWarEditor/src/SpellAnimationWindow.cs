@@ -69,7 +69,8 @@ internal sealed class SpellAnimationWindow : Window
                 frame.Y,
                 frame.FlippedX,
                 frame.FlippedY,
-                pixels = Convert.ToHexString(SHA256.HashData(frame.Pixels))
+                pixels = Convert.ToHexString(SHA256.HashData(frame.Pixels)),
+                hd = frame.Hd is null ? null : Convert.ToHexString(SHA256.HashData(frame.Hd.Data))
             }),
             draft
         });
