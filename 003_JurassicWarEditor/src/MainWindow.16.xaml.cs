@@ -59,7 +59,8 @@ public partial class MainWindow : System.Windows.Window
                 }
                 else
                 {
-                    var editor = new SpellAnimationWindow(SpellAnimationCatalog.Bits[entry.Template - 49], entry.Name,
+                    var bit = SpellAnimationCatalog.Bits[entry.Template - 49];
+                    var editor = new SpellAnimationWindow(bit, GameAbilities.All.FirstOrDefault(e => e.Bit == bit).Name ?? entry.Name,
                         _pal, _retailPackSprites ?? _unitTrs, entry, null) { Owner = this };
                     editor.OpenRecoveryPath(path);
                     editor.Show();
