@@ -99,7 +99,7 @@ public partial class MainWindow : Window
     internal void UpdateScope(){if(owner._refreshingStarts)return;owner._startScope.SelectedIndex=owner._startTarget.SelectedIndex==0&&owner._startMoveArmy.IsChecked==true?0:owner._startTarget.SelectedIndex+1;
     owner.RefreshStartPanel();owner.RenderAdvancedDiagnosticsOverlay();}internal void OnTargetChanged(object a,System.Windows.Controls.SelectionChangedEventArgs b)=>UpdateScope();
     internal void OnMoveArmyChecked(object a,System.Windows.RoutedEventArgs b)=>UpdateScope();internal void OnMoveArmyUnchecked(object a,System.Windows.RoutedEventArgs b)=>UpdateScope();
-    internal void OnStartTribeChanged(object a,System.Windows.Controls.SelectionChangedEventArgs b)=>owner.RefreshStartPanel();internal void OnStartScopeChanged(object a,System.Windows.Controls.SelectionChangedEventArgs b)=>owner.RefreshStartPanel();
+    internal void OnStartTribeChanged(object a,System.Windows.Controls.SelectionChangedEventArgs b){owner.RefreshStartPanel();owner.RenderAdvancedDiagnosticsOverlay();}internal void OnStartScopeChanged(object a,System.Windows.Controls.SelectionChangedEventArgs b)=>owner.RefreshStartPanel();
     /// <summary>
     /// Both coordinates must parse as whole numbers, or nothing is committed.
     /// </summary>
