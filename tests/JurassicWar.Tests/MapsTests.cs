@@ -140,6 +140,20 @@ public class MapsTests
     }
 
     [Fact]
+    public void AddedStartKeepsTheTemplatesFirstUnitAsItsPlayer()
+    {
+        var terrain = Catalog();
+        var template = Map(20, 20);
+        MapStartLocations.AddWildlife(template, terrain, new MapPoint(4, 5), Entity(MapStartLocations.Hut, 0));
+        MapStartLocations.AddWildlife(template, terrain, new MapPoint(6, 9), Entity(3, 0));
+        MapStartLocations.AddWildlife(template, terrain, new MapPoint(5, 9), Entity(3, 0));
+        var map = Map(40, 40);
+        MapStartLocations.Add(map, terrain, 1, new MapPoint(20, 10), new StartTemplates(template, template, null));
+        // The template's player start (its first unit) stands 4 rows below the point.
+        Assert.Equal(new MapPoint(20, 14), Assert.Single(MapStartLocations.Read(map)).Player);
+    }
+
+    [Fact]
     public void TilesetConversionMovesTilesByRoleAndKeepsUpperBits()
     {
         var terrain = Catalog();

@@ -102,7 +102,9 @@ public static class MapStartLocations
         foreach (var (o, at) in placed)
             if (Footprint(source.OB[o], at).Any(c => !terrain.Clear(map, c.X, c.Y)))
                 throw new InvalidDataException($"The start does not fit at {p.X}, {p.Y}: ground there is blocked or off the map.");
-        foreach (var (o, at) in placed)
+        // Allocate links each record first, so the records go in last to first and the map lists
+        // them in the template's order: its first unit stays the player start.
+        foreach (var (o, at) in Enumerable.Reverse(placed))
         {
             int node = Allocate(map);
             source.OB.AsSpan(o, Payload).CopyTo(map.OB.AsSpan(node));
