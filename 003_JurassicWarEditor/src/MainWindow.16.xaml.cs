@@ -116,11 +116,18 @@ public partial class MainWindow : System.Windows.Window
         => _currentUnitEntries.Where(u => IsSpawnable(u) && u.Tribe < 8 && plan.InSource(u.Xpx / 32, u.Ypx / 32))
                               .Select(u => (int)u.Tribe).Distinct().OrderBy(t => t).ToList();
 
-    // Each copy's owners: the chosen ones, and for a source tribe placed after the dialog's rows
-    // were built, a tribe that no source, row or earlier copy uses (or itself when none is left).
+    /// <summary>
+    /// The taken set is shared across copies, so no tribe is handed out twice until all eight are
+    /// used. Example: sources {0,1} with three copies give 0→2, 1→3; then 0→4, 1→5; then 0→6, 1→7.
+    /// </summary>
+    internal List<IReadOnlyDictionary<int, int>> DefaultSymmetryOwners166(SymmetryPlan166 plan) => SymmetryOwners166(plan, []);
+
+    // Each copy's owners: the chosen ones, and for every source tribe a copy's row lacks (all of
+    // them with no rows, or one placed after the dialog's rows were built), a tribe not used yet by
+    // a source, a row or an earlier copy; when none is left, the tribe keeps itself.
     private List<IReadOnlyDictionary<int, int>> SymmetryOwners166(SymmetryPlan166 plan, IReadOnlyList<IReadOnlyDictionary<int, int>>? chosen)
     {
-        if (chosen is null) return DefaultSymmetryOwners166(plan);
+        chosen ??= [];
         var sources = SymmetrySourceTribes166(plan);
         var taken = new HashSet<int>(sources.Concat(chosen.SelectMany(c => c.Values)));
         return plan.Copies.Select((_, i) =>
@@ -134,34 +141,6 @@ public partial class MainWindow : System.Windows.Window
             }
             return (IReadOnlyDictionary<int, int>)map;
         }).ToList();
-    }
-
-    /// <summary>
-    /// The taken set is shared across copies, so no tribe is handed out twice until all eight are
-    /// used. Example: sources {0,1} with three copies give 0→2, 1→3; then 0→4, 1→5; then 0→6, 1→7.
-    /// </summary>
-    internal List<IReadOnlyDictionary<int, int>> DefaultSymmetryOwners166(SymmetryPlan166 plan)
-    {
-        // Each copy gives every source tribe a tribe not used yet; when none
-        // is left, the tribe keeps itself.
-        var sources = SymmetrySourceTribes166(plan);
-        var taken = new HashSet<int>(sources);
-        var result = new List<IReadOnlyDictionary<int, int>>();
-        foreach (var _ in plan.Copies)
-        {
-            var map = new Dictionary<int, int>();
-            foreach (var source in sources)
-            {
-                var free = Enumerable.Range(0, 8).FirstOrDefault(t => !taken.Contains(t), -1);
-                // When no tribe is free, the source tribe is kept; adding it to taken again
-                // changes nothing.
-                if (free < 0) free = source;
-                taken.Add(free);
-                map[source] = free;
-            }
-            result.Add(map);
-        }
-        return result;
     }
 
     internal string? ApplySymmetry166(SymmetryOptions166 o)
