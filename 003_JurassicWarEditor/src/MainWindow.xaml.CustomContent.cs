@@ -648,9 +648,12 @@ public partial class MainWindow
 
     private static CustomAssetPack.Definition[] RosterChoices(
         IReadOnlyList<AssetPackReference> references)
+        => RosterChoices(AssetPackDependencies.ReadPacks(references)
+            .Select(p => p.Item2).ToArray());
+
+    // The independent assets of these packs, without identities that two packs share.
+    private static CustomAssetPack.Definition[] RosterChoices(CustomAssetPack[] packs)
     {
-        CustomAssetPack[] packs = AssetPackDependencies.ReadPacks(references)
-            .Select(p => p.Item2).ToArray();
         if (!Fix165.SharedIds)
         {
             return packs.SelectMany(p => p.Assets).Where(a => a.Independent).ToArray();
