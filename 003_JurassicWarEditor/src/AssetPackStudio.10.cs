@@ -127,8 +127,7 @@ namespace JurassicWar.Editor
 			CommitArtworkDraft();ApplyProperties();
 			// Validate a snapshot carrying the trimmed details first. If Validate throws, the live
 			// pack keeps its old name, author and description.
-			var check=AssetPackDraft.Snapshot(_pack);
-			check.Name=_packName.Text.Trim();check.Author=_author.Text.Trim();check.Description=_description.Text.Trim();
+			var check=TypedSnapshot();
 			check.Validate();
 			_pack.Name=check.Name;_pack.Author=check.Author;_pack.Description=check.Description;
 			// Bumping the revision stales the payload-hash fast path and any pending saved-file

@@ -282,10 +282,7 @@ public sealed partial class AssetPackStudio : Window
     {
         // apply runs after the name, author and description are set from the text boxes, so it can
         // override them.
-        CustomAssetPack candidate = AssetPackDraft.Snapshot(_pack);
-        candidate.Name = _packName.Text.Trim();
-        candidate.Author = _author.Text.Trim();
-        candidate.Description = _description.Text.Trim();
+        CustomAssetPack candidate = TypedSnapshot();
         apply?.Invoke(candidate);
         return candidate;
     }

@@ -48,10 +48,7 @@ public sealed partial class AssetPackStudio : Window
                 ApplyProperties();
                 // The candidate is validated before it replaces _pack. A failing draft throws,
                 // reaches the catch with the current pack untouched, and shows its message.
-                var candidate = AssetPackDraft.Snapshot(_pack);
-                candidate.Name = _packName.Text.Trim();
-                candidate.Author = _author.Text.Trim();
-                candidate.Description = _description.Text.Trim();
+                var candidate = TypedSnapshot();
                 candidate.ValidateEncoding();
                 var selected = Selected?.Id;
                 _pack = candidate;

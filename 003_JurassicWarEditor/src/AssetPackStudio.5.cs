@@ -299,14 +299,12 @@ public sealed partial class AssetPackStudio : Window
             if (_soundsOnly && (_pack.Assets.Count > 0 || _pack.Sounds.Exists(s => s.Asset is not null)))
                 throw new InvalidDataException("Choose a sound-only pack for campaign audio.");
             FlushAssetHistory();
-            var snapshot = AssetPackDraft.Snapshot(_pack);
+            var snapshot = TypedSnapshot();
             var replacesSource = _path is not null &&
                 string.Equals(Path.GetFullPath(_path), Path.GetFullPath(path),
                     StringComparison.OrdinalIgnoreCase);
             var expectedSource = _assetSourceHash;
             var expectedStamp = _assetSourceStamp;
-            snapshot.Name = _packName.Text.Trim(); snapshot.Author = _author.Text.Trim();
-            snapshot.Description = _description.Text.Trim();
             // Identity is renewed for an unsaved pack that came from a protected source, and for
             // Save As to a different path. Only the snapshot is renewed, so the open draft keeps
             // its ids.

@@ -163,9 +163,8 @@ public sealed partial class AssetPackStudio : Window
         {
             CommitArtworkDraft();
             ApplyProperties();
-            var result = AssetPackDraft.Snapshot(_pack);
             // The typed pack details go with the pack, since Bind below refills their boxes from it.
-            result.Name = _packName.Text.Trim(); result.Author = _author.Text.Trim(); result.Description = _description.Text.Trim();
+            var result = TypedSnapshot();
             // Every pasted asset gets a fresh id, so pasting into the source pack cannot collide.
             // Produces and sound owners are remapped through this map.
             var mapping = transfer.Pack.Assets.ToDictionary(a => a.Id, _ => Guid.NewGuid());

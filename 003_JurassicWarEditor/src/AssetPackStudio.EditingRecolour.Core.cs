@@ -16,9 +16,8 @@ public sealed partial class AssetPackStudio
 
         // Work on a snapshot. _pack is replaced only after validation succeeds, so any throw
         // leaves the open pack untouched.
-        CustomAssetPack draft = AssetPackDraft.Snapshot(_pack);
-        // The typed pack details go with the pack, since Bind below refills their boxes from it.
-        draft.Name = _packName.Text.Trim(); draft.Author = _author.Text.Trim(); draft.Description = _description.Text.Trim();
+        // The typed pack details go with it, since Bind below refills their boxes from the pack.
+        CustomAssetPack draft = TypedSnapshot();
         // The limit counts the copy about to be added.
         if (draft.Assets.Count >= 128) throw new InvalidDataException("A pack supports 128 assets.");
         CustomAssetPack.Definition? from = source.Asset is { } id

@@ -615,6 +615,15 @@ public sealed partial class AssetPackStudio
             if (c.Assets.FirstOrDefault(a => a.Id == asset) is { } target) StoreFramesInto(c, target, slot, frames);
         });
 
+    /// <summary>A snapshot of the pack carrying the name, author and description as typed (the boxes
+    /// reach the pack itself only at save or Keep draft).</summary>
+    private CustomAssetPack TypedSnapshot()
+    {
+        var pack = AssetPackDraft.Snapshot(_pack);
+        pack.Name = _packName.Text.Trim(); pack.Author = _author.Text.Trim(); pack.Description = _description.Text.Trim();
+        return pack;
+    }
+
     /// <summary>How many training levels a unit has a price for (CustomAssetPack.TrainingLevels; at most the three boxes).</summary>
     private int TierLevels(int unit) => Math.Min(_tierCosts.Length, CustomAssetPack.TrainingLevels(unit));
 
