@@ -213,9 +213,9 @@ public sealed class GraphicsTests
 
     private static byte[] Chunk(int type, byte[] payload) => Bytes(c => { c.Write(payload.Length + 6); c.Write((ushort)type); c.Write(payload); });
 
-    private static byte[] Layer(bool visible, int opacity = 255, int type = 0, int child = 0) => Chunk(0x2004, Bytes(c =>
+    private static byte[] Layer(bool visible, int opacity = 255, int type = 0, int child = 0, bool background = false) => Chunk(0x2004, Bytes(c =>
     {
-        c.Write((ushort)(visible ? 1 : 0)); c.Write((ushort)type); c.Write((ushort)child);
+        c.Write((ushort)((visible ? 1 : 0) | (background ? 8 : 0))); c.Write((ushort)type); c.Write((ushort)child);
         c.Write(new byte[6]); c.Write((byte)opacity); c.Write(new byte[5]);
     }));
 
@@ -285,6 +285,9 @@ public sealed class GraphicsTests
         Assert.Equal(Rgba(C(255, 0, 0), Clear), doc.Frames[0].Rgba);
         Assert.Equal(Rgba(Clear, C(255, 0, 0)), doc.Frames[1].Rgba);
         Assert.Equal("all", Assert.Single(doc.Tags).Name);
+        // On a background layer the transparent index is an opaque colour like any other.
+        var background = AsepriteFile.ReadBinary(Ase(8, [Layer(true, background: true), palette, Pixels(2, 1, 0)]));
+        Assert.Equal(Rgba(C(255, 0, 0), C(9, 9, 9)), background.Frames[0].Rgba);
     }
 
     [Fact]

@@ -81,7 +81,7 @@ public static class AsepriteFile
         // Bit 0 set means each layer stores its own opacity. Otherwise every layer counts as 255.
         bool hasOpacity = (flags & 1) != 0;
         uint[] palette = new uint[256];
-        var layerOpacity = new List<(bool Visible, int Type, int Child, int Opacity)>();
+        var layerOpacity = new List<(bool Visible, int Type, int Child, int Opacity, bool Background)>();
         var cels = new List<(int Layer, int X, int Y, int Opacity, int W, int H, byte[] Rgba, int Link)>[frames];
         var durations = new int[frames];
         var tags = new List<Tag>();
@@ -135,7 +135,8 @@ public static class AsepriteFile
                                 (BinaryPrimitives.ReadUInt16LittleEndian(payload) & 1) != 0,
                                 BinaryPrimitives.ReadUInt16LittleEndian(payload[2..]),
                                 BinaryPrimitives.ReadUInt16LittleEndian(payload[4..]),
-                                hasOpacity ? payload[12] : 255));
+                                hasOpacity ? payload[12] : 255,
+                                (BinaryPrimitives.ReadUInt16LittleEndian(payload) & 8) != 0));
                         }
 
                         break;
@@ -377,12 +378,12 @@ public static class AsepriteFile
                         int source = (py * cel.W + px) * bpp;
                         // At depth 16 the first byte is copied into R, G and B and the second is
                         // used as alpha. At depth 8 the palette is looked up, and the transparent
-                        // index gives 0 except on type 2 layers.
+                        // index gives 0 except on background layers.
                         uint colour = depth switch
                         {
                             16 => cel.Rgba[source] | (uint)cel.Rgba[source] << 8 | (uint)cel.Rgba[source] << 16 | (uint)cel.Rgba[source + 1] << 24,
                             32 => cel.Rgba[source] | (uint)cel.Rgba[source + 1] << 8 | (uint)cel.Rgba[source + 2] << 16 | (uint)cel.Rgba[source + 3] << 24,
-                            _ => cel.Rgba[source] == transparent && layerOpacity[cel.Layer].Type != 2 ? 0 : palette[cel.Rgba[source]],
+                            _ => cel.Rgba[source] == transparent && !layerOpacity[cel.Layer].Background ? 0 : palette[cel.Rgba[source]],
                         };
                         int alpha = (int)(colour >> 24) * layerB / 255;
                         // Skipping zero alpha also keeps outAlpha above zero for the division
