@@ -67,7 +67,15 @@ public class MapsTests
         var grass = Painted(TerrainFeature.Grass);
         Assert.All(cells, c => Assert.Contains(grass.GetBg(c.X, c.Y), TerrainCatalog.GrassVariants(2)));
         // The selection's rim is the landscape's grass layer: set 2's grass, not set 0's.
-        Assert.Equal(TerrainCatalog.GrassVariants(2)[0], Painted(TerrainFeature.Grassland).GetBg(5, 5));
+        var land = Painted(TerrainFeature.Grassland);
+        Assert.Equal(TerrainCatalog.GrassVariants(2)[0], land.GetBg(5, 5));
+        // Soil lies three steps in and stone five steps in, through to the centre (seven steps).
+        Assert.NotEqual(land.GetBg(8, 12), land.GetBg(10, 12));
+        Assert.Equal(land.GetBg(10, 12), land.GetBg(12, 12));
+        // A sea over the whole map opens shoals of shallow water (set 2's tile 324) in its deep middle.
+        var whole = Enumerable.Range(0, 30).SelectMany(y => Enumerable.Range(0, 40).Select(x => new MapPoint(x, y))).ToArray();
+        var sea = MapGenerator.GenerateSelection(map, terrain, whole, TerrainFeature.Sea, 1).Background;
+        Assert.Contains(whole, c => BinaryPrimitives.ReadUInt16LittleEndian(sea.AsSpan((c.Y * 256 + c.X) * 2)) == 324);
     }
 
     [Fact]

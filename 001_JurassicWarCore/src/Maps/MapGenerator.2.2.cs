@@ -87,9 +87,9 @@ public static partial class MapGenerator
         }
         // Layers go grass, soil, stone in order so each later layer overwrites the earlier one
         // where their cell sets overlap.
-        ApplyLayer(TerrainFeature.Grass, cells.Where(p => distance.GetValueOrDefault(p) <= 0), 0);
-        ApplyLayer(TerrainFeature.Soil, interior.Where(p => distance.GetValueOrDefault(p) <= 3), 3);
-        ApplyLayer(TerrainFeature.Stone, interior.Where(p => distance.GetValueOrDefault(p) <= 5), 5);
+        ApplyLayer(TerrainFeature.Grass, cells.Where(p => distance.GetValueOrDefault(p) >= 0), 0);
+        ApplyLayer(TerrainFeature.Soil, interior.Where(p => distance.GetValueOrDefault(p) >= 3), 3);
+        ApplyLayer(TerrainFeature.Stone, interior.Where(p => distance.GetValueOrDefault(p) >= 5), 5);
         if (feature == TerrainFeature.Mountains)
         {
             // Corner grid is one larger than the map in each direction and indexed as y * (Width +
@@ -168,7 +168,7 @@ public static partial class MapGenerator
                 for (int yy = 0; yy <= 1; yy++) for (int xx = 0; xx <= 1; xx++) if ((m & (1 << (yy * 2 + xx))) != 0) ocean[(y + yy) * cw + x + xx] = true;
             }
         foreach (var p in cells)
-            if (p.X >= 2 && p.Y >= 2 && p.X < w - 2 && p.Y < h - 2 && NaturalHeight(p.X, p.Y, 14, seed ^ 1753) > .59 && OpenShoal(p)) ocean[p.Y * cw + p.X] = true;
+            if (p.X >= 2 && p.Y >= 2 && p.X < w - 2 && p.Y < h - 2 && NaturalHeight(p.X, p.Y, 14, seed ^ 1753) > .59 && OpenShoal(p)) ocean[p.Y * cw + p.X] = false;
         // Corner resolution must run before masks are read back so the depth tiles stay
         // consistent.
         ResolveCorners(ocean, w, h, default);
