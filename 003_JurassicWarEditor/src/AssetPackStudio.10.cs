@@ -254,10 +254,11 @@ namespace JurassicWar.Editor
 		}
 		async Task PublishSavedVerificationAsync(Task<(bool,string,string,string)> task,long generation,long revision,string path)
 		{
-			var result=await task;
+			(bool,string,string,string) result;
+			try{result=await task;}
 			// Clear the running task only if it is still this one, so a newer check started
 			// meanwhile is not forgotten.
-			if (ReferenceEquals(_guideVerificationTask, task)) { _guideVerificationTask = null; _verificationPending = false; }
+			finally{if (ReferenceEquals(_guideVerificationTask, task)) { _guideVerificationTask = null; _verificationPending = false; }}
 			// Re-check the live state so an older verification cannot become the
 			// answer for the current save.
 			if (_assetClosed || generation != _guideVerificationGeneration || revision != _guideContentChange || path != _path || _dirty)
