@@ -408,7 +408,7 @@ public sealed partial class AssetPackStudio : Window
                     skipped++;
                     continue;
                 }
-                cursor.Hd = AutoHdArt.ForInterface(cursor.Record.AsSpan(8).ToArray(), HistoryLimit, HistoryLimit, palette, false, true);
+                cursor.Hd = AutoHdArt.ForInterface(cursor.Record.AsSpan(8).ToArray(), 32, 32, palette, false, true);
                 cursors++;
             }
         }
