@@ -25,8 +25,7 @@ public sealed partial class AssetPackStudio : Window
     {
         // This ignores programmatic text updates, and edits whose draft frame slot no longer has a
         // clip in the draft asset.
-        if (_binding || _artworkFieldsBinding || _artworkDraftFrame is null ||
-            _artworkDraftAsset?.Clips.Any(c => c.Slot == _artworkDraftFrame.Slot) != true) return;
+        if (_binding || _artworkFieldsBinding) return;
         // The first edit after a clean state takes a new draft from the current selection and
         // frame. Later edits keep building on that draft.
         if (!_artworkOffsetsDirty && !_artworkTimingDirty)
@@ -34,6 +33,8 @@ public sealed partial class AssetPackStudio : Window
             _artworkDraftAsset = Selected;
             _artworkDraftFrame = Frame();
         }
+        if (_artworkDraftFrame is null ||
+            _artworkDraftAsset?.Clips.Any(c => c.Slot == _artworkDraftFrame.Slot) != true) return;
         _artworkTimingDirty = true;
         Changed();
         _play.IsChecked = false;
