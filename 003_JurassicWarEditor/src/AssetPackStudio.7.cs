@@ -42,9 +42,9 @@ namespace JurassicWar.Editor
             var actions = new WrapPanel();
             heading.Children.Add(actions);
             // Two nulls mean both directions are all 100 or the asset keeps native matchups, so
-            // nothing is written. The pack version only rises to the matchup schema and is never
+            // any stored modifiers are cleared. The pack version only rises to the matchup schema and is never
             // lowered.
-            AddButton(actions, "Keep valid draft", () => { var values = ReadMatchups(); if (values.Dealt != null || values.Received != null) { _editing.DamageDealt = values.Dealt; _editing.DamageReceived = values.Received; _pack.Version = Math.Max(_pack.Version, CustomAssetPack.MatchupSchemaVersion); Changed(); BindCreator(); StatusText = "Family matchup draft kept."; } else StatusText = "The selected asset uses native family matchups."; });
+            AddButton(actions, "Keep valid draft", () => { var values = ReadMatchups(); if (values.Dealt != null || values.Received != null) { _editing.DamageDealt = values.Dealt; _editing.DamageReceived = values.Received; _pack.Version = Math.Max(_pack.Version, CustomAssetPack.MatchupSchemaVersion); Changed(); BindCreator(); StatusText = "Family matchup draft kept."; } else { if (_editing is { } e && (e.DamageDealt != null || e.DamageReceived != null)) { e.DamageDealt = null; e.DamageReceived = null; Changed(); BindCreator(); } StatusText = "The selected asset uses native family matchups."; } });
             AddButton(actions, "Reset selected", () => { foreach (var row in _matchupRows.Where(r => _matchups.SelectedItems.Contains(r))) { row.Dealt = "100"; row.Received = "100"; } Changed(); UpdateMatchupExample(); StatusText = "Selected family matchups reset."; });
             AddButton(actions, "Reset all", () => { foreach (var row in _matchupRows) { row.Dealt = "100"; row.Received = "100"; } Changed(); UpdateMatchupExample(); StatusText = "All family matchups reset."; });
             heading.Children.Add(_matchupExample);
