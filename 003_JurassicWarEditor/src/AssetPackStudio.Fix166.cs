@@ -122,6 +122,8 @@ public sealed partial class AssetPackStudio
     // Single frames go in as frames; a run of several frames becomes a clip of its own.
     private void CommitPoses(CustomAssetPack.Definition asset, (int, CustomAssetPack.Frame[])[] prepared)
     {
+        if (prepared.Length == 0)
+            return;
         // The form's edits are applied first, since RefreshFrames rebinds the form. The frames are
         // validated before any is stored, so a throw leaves the artwork as it was. Singles are
         // checked as one batch; each run is checked on its own as a clip.
