@@ -773,7 +773,7 @@ internal sealed class FramePainterWindow : StudioToolWindow
         for (var y = 0; y < prev.Height; y++)
             for (var x = 0; x < prev.Width; x++)
             {
-                var value = source[y * prev.Width + x];
+                var value = y * prev.Width + x < source.Length ? source[y * prev.Width + x] : (byte)0;
                 // Transparent pixels are skipped, so only coloured pixels count as clipped. The
                 // destination already starts at 0.
                 if (value == 0) continue;
