@@ -105,7 +105,7 @@ namespace JurassicWar.Editor.Graphics
                 sprite.Pixels = new byte[pixelCount];
                 Array.Copy(data, pixBase, sprite.Pixels, 0, pixelCount);
 
-                sprite.Bitmap = BuildBitmap(sprite, palette);
+                sprite.Bitmap = pixelCount > 0 ? BuildBitmap(sprite, palette) : null;
 
                 trs.Sprites.Add(sprite);
                 // Entries are 16 bytes. Bytes 12–15 are not read.
@@ -143,9 +143,9 @@ namespace JurassicWar.Editor.Graphics
                     else
                     {
                         var c = palette[colorIdx];
-                        pixels[dstIdx] = c.R;
+                        pixels[dstIdx] = c.B;
                         pixels[dstIdx + 1] = c.G;
-                        pixels[dstIdx + 2] = c.B;
+                        pixels[dstIdx + 2] = c.R;
                         pixels[dstIdx + 3] = 255;
                     }
 
