@@ -239,7 +239,7 @@ namespace JurassicWar.Editor
                 BinaryPrimitives.WriteUInt32LittleEndian(pool.AsSpan(i * stride + previous),
                     i == 1 ? 0u : (uint)((i - 1) * stride));
                 BinaryPrimitives.WriteUInt32LittleEndian(pool.AsSpan(i * stride + next),
-                    (i + 1) * stride >= pool.Length ? 0u : (uint)((i + 1) * stride));
+                    (i + 1) * stride >= pool.Length / stride * stride ? 0u : (uint)((i + 1) * stride));
             }
             // The active list starts empty and the free list starts at slot 1, whose offset equals
             // the stride.
