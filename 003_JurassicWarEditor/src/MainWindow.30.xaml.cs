@@ -184,7 +184,10 @@ public partial class MainWindow
             // events together.
             var before=CustomMapFile.ClonePayload(_currentMap!);
             // Returning false skips the refresh and does not push an undo step.
-            if(!ApplySymmetry())return;
+            bool changed;
+            try{changed=ApplySymmetry();}
+            catch{_currentUnitEntries=ExtractUnitEntries(_currentMap!);PushUndo(before);UpdateLayersToggleState();RefreshMapAndUnits();MainCanvas.SetTerrainDirty();MainCanvas.RefreshFast();throw;}
+            if(!changed)return;
             UpdateLayersToggleState();RefreshMapAndUnits();PushUndo(before);
             MainCanvas.SetTerrainDirty();MainCanvas.RefreshFast();StudioStatus.Text=keptTiles>0?$"Terrain stayed partial over standing props; {objects} item copies were added.":skipped>0?$"Added {objects} item copies; {skipped} were already occupied.":"Reflection complete. Undo returns the map in one step.";
         }
