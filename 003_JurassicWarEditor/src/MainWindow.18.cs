@@ -744,7 +744,7 @@ namespace JurassicWar.Editor
             if (JurassicWar.Core.Maps.MapFix166.TerrainClipboard)
                 return TryCutSelectedTiles166();
 
-            if (!TryCopySelectedTiles())
+            if (LockStopsEdit167(MapLayer166.Terrain) || !TryCopySelectedTiles())
                 return false;
 
             // Cut = copy + clear contents for supported tile selections

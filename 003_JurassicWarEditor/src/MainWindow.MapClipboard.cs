@@ -90,6 +90,13 @@ public partial class MainWindow
     /// undo entry for the fill.</summary>
     private bool TryCutSelectedTiles166()
     {
+        if (!_editTiles || _currentMap == null ||
+            _selectedTiles.Count == 0 || !CommitInspectorDraft() ||
+            LockStopsEdit167(MapLayer166.Terrain))
+        {
+            return false;
+        }
+
         // Copying first puts the original tiles in the buffer before the fill. A failed copy fills
         // nothing.
         if (!TryCopySelectedTiles166())
