@@ -2130,6 +2130,7 @@ namespace JurassicWar.Editor
                             break;
 
                         var pattern = _patterns[patternIndex];
+                        int nextOrder = -1, nextRow = 0;
 
                         for (int tick = 0; tick < ticksPerRow; tick++)
                         {
@@ -2198,21 +2199,20 @@ namespace JurassicWar.Editor
                                             // length ends the render. Jumps back to earlier orders
                                             // can repeat forever, so the render is bounded by the
                                             // output limit and the safety counter.
-                                            order = note.Param;
-                                            row = 0;
-                                            goto ContinueOrderLoop;
+                                            nextOrder = note.Param;
+                                            break;
                                         }
                                         case 0xD: // Dxx: pattern break
                                         {
-                                            order++;
+                                            if (nextOrder < 0) nextOrder = order + 1;
                                             // The break row is stored as two decimal digits, so
                                             // D32 means row 3 * 10 + 2 = 32. Anything past row 63
                                             // starts the next pattern at row 0.
                                             int brow = (note.Param & 0xF0) >> 4;
                                             brow = brow * 10 + (note.Param & 0x0F);
                                             if (brow > 63) brow = 0;
-                                            row = brow;
-                                            goto ContinueOrderLoop;
+                                            nextRow = brow;
+                                            break;
                                         }
                                     }
                                 }
@@ -2323,6 +2323,12 @@ namespace JurassicWar.Editor
                         }
 
                         // Move to next row & maybe next pattern
+                        if (nextOrder >= 0)
+                        {
+                            order = nextOrder;
+                            row = nextRow;
+                            goto ContinueOrderLoop;
+                        }
                         row++;
                         // Every pattern has 64 rows. Running off the end moves to the next order
                         // at row 0.
@@ -2332,7 +2338,7 @@ namespace JurassicWar.Editor
                             order++;
                         }
 
-                        // Every row visited is counted here, including rows cut short by B or D.
+                        // Every row visited is counted here, including rows that end in B or D.
                         // This is a second bound beside the output-length limit on the loop.
                         ContinueOrderLoop:
                         if (++safetyOrders > 200000) // safety cap
