@@ -31,7 +31,7 @@ public partial class MainWindow
 {
     private sealed record FullMapSnapshot(byte[] SI, byte[] GI, byte[] OB, byte[] OI, byte[] OM, byte[] BI, byte[] EV, byte[] BG, byte[] MO, string Metadata, string Project);
     private sealed partial record NamedCheckpoint(string Name, DateTime Created, FullMapSnapshot Snapshot);
-    private FoodRow ccm(int t) {
+    private FoodRow TribeFoodRow(int t) {
         // A unit counts only if both tribe fields equal t, its HP is positive, and it passes both
         // payload bit tests. Payload must hold at least 88 bytes, or the indexing throws.
         FoodRow row = new FoodRow { Tribe = t, AuthoredName = _customMapInfo?.TribeRules?.FirstOrDefault(rule => rule.Slot == t)?.Name,
