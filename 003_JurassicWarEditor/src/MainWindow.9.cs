@@ -63,7 +63,7 @@ public partial class MainWindow : Window
         // view and list refresh even when the edit is refused.
         var saved = RunMapEdit166(label, () => { _projectData.AdditionalMetadata ??= []; if (notes.Count == 0) _projectData.AdditionalMetadata.Remove(NotesKey166); else _projectData.AdditionalMetadata[NotesKey166] = JsonSerializer.SerializeToElement(notes.ToList()); if (_projectData.AdditionalMetadata.Count == 0) _projectData.AdditionalMetadata = null; return true; }); _notesKey166 = null; DrawNotes166(); _notesWindowRefresh166?.Invoke(); return saved;
     }
-    /// <summary>Fix 167 #9: shifts every note with a map resize. A note that would fall outside the new map
+    /// <summary>Shifts every note with a map resize. A note that would fall outside the new map
     /// is clamped to the nearest edge and reported.</summary>
     private (List<string> Lost, int Moved) ResizeNotes167(int offsetX, int offsetY, int newWidth, int newHeight, bool apply)
     {
