@@ -46,10 +46,10 @@ public partial class MainWindow
                 }
             }
             if (image is null && _tiles is not null && _pal is not null
-                && tile >= 0 && (tile + 1) * 1024 <= _tiles.Length)
+                && tile >= 0 && (tile + 1) * TileByteSize <= _tiles.Length)
             {
                 var bgra = new byte[32 * 32 * 4];
-                _pal.ToBgra(_tiles.AsSpan(tile * 1024, 1024), (Span<byte>)bgra);
+                _pal.ToBgra(_tiles.AsSpan(tile * TileByteSize, TileByteSize), (Span<byte>)bgra);
                 // Every pixel is made fully opaque, whatever the palette conversion left in the
                 // alpha bytes.
                 for (int alpha = 3; alpha < bgra.Length; alpha += 4) bgra[alpha] = 255;

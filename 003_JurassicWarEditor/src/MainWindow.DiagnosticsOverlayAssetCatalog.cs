@@ -139,7 +139,7 @@ namespace JurassicWar.Editor
         private void BuildAssetsPanel(JurassicWar.Core.Maps.PwarMap map)
         {
             // A 1024-byte tile slot counts as blank when at least 920 of its bytes are zero.
-            bool Blank(int slot) { var span = _tiles.AsSpan(slot * 1024, 1024); int z = 0; foreach (var b in span) if (b == 0) z++; return z >= 920; }
+            bool Blank(int slot) { var span = _tiles.AsSpan(slot * TileByteSize, TileByteSize); int z = 0; foreach (var b in span) if (b == 0) z++; return z >= 920; }
             // Adds one catalogue entry whose preview is drawn from the game image on first use.
             void AddAsset(AssetKind kind, int id, int tribe, string name, string category, Func<SKImage?> load) => _catalog.Add(new CatalogAsset { Key = new AssetKey(kind, id, tribe), Name = name, Category = category, LoadImage = () => { var image = load(); return image == null ? null : ImageSourceFromSkImage(image); } });
             if (AssetGallery == null || _pal == null) return;
@@ -175,7 +175,7 @@ namespace JurassicWar.Editor
             for (int i = 1; i <= 30; i++) { int id = i; AddAsset(AssetKind.Item, id, -1, GameNames.GetItemLabel(id), "Items", () => GetSpriteImage(2527 + id)); }
             // The slot count is capped by both the editor limit and the number of whole 1024-byte
             // tiles loaded. Only slots at or above ScreenTilesHigh can be grouped as blank.
-            for (int slot = 0; slot < Math.Min(ConservativeGameSafeTilesetLimit, (_tiles?.Length ?? 0) / 1024); slot++) { int id = slot; string group = id >= ScreenTilesHigh166 && Blank(id) ? "Reserved / blank" : MapGenerator.TerrainAssetGroup(map.TilesetId, id); AddAsset(AssetKind.Tile, id, -1, $"{group.Split('·')[0].Trim()} {id}", group, () => GetTileImage(id)); }
+            for (int slot = 0; slot < Math.Min(ConservativeGameSafeTilesetLimit, (_tiles?.Length ?? 0) / TileByteSize); slot++) { int id = slot; string group = id >= ScreenTilesHigh166 && Blank(id) ? "Reserved / blank" : MapGenerator.TerrainAssetGroup(map.TilesetId, id); AddAsset(AssetKind.Tile, id, -1, $"{group.Split('·')[0].Trim()} {id}", group, () => GetTileImage(id)); }
             FilterAssets();
         }
         private void RefreshAssetUsage(JurassicWar.Core.Maps.PwarMap map)
@@ -189,7 +189,7 @@ namespace JurassicWar.Editor
             // The low 11 bits of a ground word hold the tile and the bits above hold a tree. For
             // example, 0x180A counts tile 10 and tree 3, and a word with no high bits counts no
             // tree.
-            for (int y = 0; y < map.Height; y++) for (int x = 0; x < map.Width; x++) { int word = map.GetBg(x, y); Count(new AssetKey(AssetKind.Tile, word & 0x7FF)); if ((word >> 11) != 0) Count(new AssetKey(AssetKind.Tree, (word >> 11) & 31)); }
+            for (int y = 0; y < map.Height; y++) for (int x = 0; x < map.Width; x++) { int word = map.GetBg(x, y); Count(new AssetKey(AssetKind.Tile, word & BaseTileIdMask)); if ((word >> 11) != 0) Count(new AssetKey(AssetKind.Tree, (word >> 11) & 31)); }
         }
         private int AssetUseCount(AssetKey key) => _assetUsage.GetValueOrDefault(key);
         private void AssetFilter_Changed(object sender, RoutedEventArgs e)

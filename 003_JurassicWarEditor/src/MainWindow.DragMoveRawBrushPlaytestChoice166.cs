@@ -121,9 +121,9 @@ public partial class MainWindow : Window
 			{
 				return HdArtPack.Crc32(native);
 			}
-			if (_hdCrc166.Tiles != _tiles || _hdCrc166.Set != _tilesSet || _hdCrc166.Crc.Length * 1024 < _tiles.Length)
+			if (_hdCrc166.Tiles != _tiles || _hdCrc166.Set != _tilesSet || _hdCrc166.Crc.Length * TileByteSize < _tiles.Length)
 			{
-				_hdCrc166 = (_tiles, _tilesSet, new uint[_tiles.Length / 1024 + 1], new bool[_tiles.Length / 1024 + 1]);
+				_hdCrc166 = (_tiles, _tilesSet, new uint[_tiles.Length / TileByteSize + 1], new bool[_tiles.Length / TileByteSize + 1]);
 			}
 			// Known is kept apart from Crc so that a real CRC of 0 is not recomputed.
 			if (!_hdCrc166.Known[tile])

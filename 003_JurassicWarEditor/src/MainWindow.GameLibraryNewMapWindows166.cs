@@ -69,7 +69,7 @@ namespace JurassicWar.Editor
                         // replaced.
                         if (terrainSlot >= tiles.Entries.Count ||
                             tiles.ReadEntryBytes(tiles.Entries[terrainSlot]).Length == 0 ||
-                            tiles.Entries[terrainSlot].UnpackedSize % 1024 != 0)
+                            tiles.Entries[terrainSlot].UnpackedSize % TileByteSize != 0)
                             throw new InvalidDataException("The game library has an invalid terrain bank.");
                     }
                     return (pal,

@@ -266,7 +266,7 @@ public partial class MainWindow
         for (int my = Math.Max(0, (int)region.Top / 32); my < Math.Min(map.Height, (int)Math.Ceiling(region.Bottom / 32f)); my++)
             for (int mx = Math.Max(0, (int)region.Left / 32); mx < Math.Min(map.Width, (int)Math.Ceiling(region.Right / 32f)); mx++) {
                 // Only the low 11 bits select the tile, 0 to 2047.
-                var art = HdTile(map.GetBg(mx, my) & 0x7FF);
+                var art = HdTile(map.GetBg(mx, my) & BaseTileIdMask);
                 if (art is not null) {
                     canvas.DrawImage(art, new SKRect(mx * 32, my * 32, mx * 32 + 32, my * 32 + 32), HdPaint);
                     _hdTileDraws++;
@@ -284,14 +284,14 @@ public partial class MainWindow
         // Native tiles are 1024 bytes each (32x32 palette indices). A tile past the end of
         // `_tiles` has no native pixels to check against.
         if (pack is null || native is null || pal is null || tile is < 0 or >= ConservativeGameSafeTilesetLimit
-            || (tile + 1) * 1024 > native.Length) return null;
+            || (tile + 1) * TileByteSize > native.Length) return null;
         // Each tileset has a block of ConservativeGameSafeTilesetLimit pack entries starting at
         // 2855. Tileset 2, tile 5 is 2855 + 2 * limit + 5.
         int index = 2855 + _tilesSet * ConservativeGameSafeTilesetLimit + tile;
-        var nativeTile = native.AsSpan(tile * 1024, 1024);
+        var nativeTile = native.AsSpan(tile * TileByteSize, TileByteSize);
         // At density 4 a tile the studio holds its own 128-pixel art for draws from that art,
         // as long as the map's native pixels are still the ones the art was made for.
-        if (pack.Density == 4 && _packTileHd.TryGetValue((_tilesSet, tile), out var verified) && native.AsSpan(tile * 1024, 1024).SequenceEqual(verified.Native)) {
+        if (pack.Density == 4 && _packTileHd.TryGetValue((_tilesSet, tile), out var verified) && native.AsSpan(tile * TileByteSize, TileByteSize).SequenceEqual(verified.Native)) {
             // Kind 3 keys carry the CRC of the held art, so different art never reuses an older
             // image.
             var key = (3, index, HdArtPack.Crc32(verified.Art128), 0u);
@@ -366,14 +366,14 @@ public partial class MainWindow
         if (_hdBaseGrass is { } cached && cached.Tileset == _tilesSet) return cached.Grass;
         byte[]? grass = null;
         int basePack = _tilesSet == 0 ? 129 : 391, baseIndex = 2855 + _tilesSet * ConservativeGameSafeTilesetLimit + basePack;
-        if (_tiles is not null && (basePack + 1) * 1024 <= _tiles.Length
-            && pack.Admits(baseIndex, 32, 32, 0, 0, _tiles.AsSpan(basePack * 1024, 1024))
+        if (_tiles is not null && (basePack + 1) * TileByteSize <= _tiles.Length
+            && pack.Admits(baseIndex, 32, 32, 0, 0, _tiles.AsSpan(basePack * TileByteSize, TileByteSize))
             && pack.Read(baseIndex, true) is { } baseArt && baseArt.Width == 32 * pack.Density && baseArt.Height == baseArt.Width) {
             bool flat = true;
             // Every alpha byte must be 255.
             for (int i = 3; i < baseArt.Rgba.Length && flat; i += 4) flat = baseArt.Rgba[i] == 255;
             if (flat) {
-                GroundTone(baseArt, _tiles.AsSpan(basePack * 1024, 1024), palette, pack.Density);
+                GroundTone(baseArt, _tiles.AsSpan(basePack * TileByteSize, TileByteSize), palette, pack.Density);
                 grass = baseArt.Rgba;
             }
         }

@@ -168,8 +168,8 @@ public partial class MainWindow : Window
         {
             // Each slot is 1024 bytes, so slot 3 fills bytes 3072 to 4095; a slot that would run
             // past the end of the bank is skipped.
-            if (kv.Key.TileSet != set || (kv.Key.Slot + 1) * 1024 > combined.Length) continue;
-            kv.Value.CopyTo(combined, kv.Key.Slot * 1024);
+            if (kv.Key.TileSet != set || (kv.Key.Slot + 1) * TileByteSize > combined.Length) continue;
+            kv.Value.CopyTo(combined, kv.Key.Slot * TileByteSize);
         }
         if (_packTileBanks != null) _packTileBanks[set] = (bank, combined);
         return combined;
