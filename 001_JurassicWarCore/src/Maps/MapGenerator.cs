@@ -2,7 +2,7 @@ namespace JurassicWar.Core.Maps;
 
 public static partial class MapGenerator
 {
-    // AddLavaFeature stands once, in MapGenerator.4.cs next to its caller AddLavaFeatures.
+    // AddLavaFeature stands once, in MapGenerator.Features.cs next to its caller AddLavaFeatures.
 
     private static ushort[,]? BuildLavaRiver(TerrainCatalog terrain, int seed, int extra, CancellationToken cancellation)
     {
