@@ -4,7 +4,7 @@ namespace JurassicWar.Core.Maps;
 
 public static partial class MapGenerator
 {
-    private sealed partial class dg
+    private sealed partial class HuntingGroundPlacer
     {
         /// <summary>
         /// Places count animals for every tribe or nothing: grounds are only added after all tribes
@@ -25,7 +25,7 @@ public static partial class MapGenerator
                     for (var x = 3; x < w - 3; x++)
                     {
                         var d = distances[tribe][y * w + x];
-                        if (d >= min && d <= max && amb(x, y, taken)
+                        if (d >= min && d <= max && isFree(x, y, taken)
                             && !starts.Any(s => (x - s.X - 1) * (x - s.X - 1) + (y - s.Y - 2) * (y - s.Y - 2) < 81)
                             && !distances.Where((_, i) => i != tribe).Any(other => other[y * w + x] >= 0 && other[y * w + x] < d + (near ? 0 : -4)))
                         {
@@ -53,7 +53,7 @@ public static partial class MapGenerator
                         {
                             var x = center.X + dx;
                             var y = center.Y + dy;
-                            if ((double)(dx * dx) / (rx * rx) + (double)(dy * dy) / (ry * ry) > 1d || !amb(x, y, taken)) continue;
+                            if ((double)(dx * dx) / (rx * rx) + (double)(dy * dy) / (ry * ry) > 1d || !isFree(x, y, taken)) continue;
                             var d = distances[tribe][y * w + x];
                             // Ground cells stay within 6 steps of the center's depth and follow
                             // the same start and rival rules as the center.
@@ -148,7 +148,7 @@ public static partial class MapGenerator
         }
     }
 
-    private sealed partial class fm
+    private sealed partial class ObjectClearance
     {
         public PwarMap map;
         public TerrainCatalog terrain;
