@@ -232,7 +232,7 @@ public partial class MainWindow
         if (!_editTiles)
         {
             // Select exactly the objects this paste just created so they can be
-            // dragged, deleted or inspected straight away (issue #1122).
+            // dragged, deleted or inspected straight away.
             SelectPastedWorkflowTargets(beforeUnits, beforeContents, pastedSources, x, y);
         }
         UpdateToolContext();
@@ -348,7 +348,7 @@ public partial class MainWindow
         var targets = WorkflowTargets();
         var hitEntity = FindBestUnitEntryAtPoint(px, py, x, y);
         // A group selection survives context menus at any member, including a unit,
-        // so its right-click commands can run across the whole selection (issue #30).
+        // so its right-click commands can run across the whole selection.
         if (targets.Count > 1 && targets.Any(t => t.X == x && t.Y == y
             || (t.Kind is AssetKind.Unit or AssetKind.Critter or AssetKind.Building && hitEntity?.Offset == t.Offset)))
             return true;
@@ -512,7 +512,7 @@ public partial class MainWindow
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or ArgumentException or InvalidOperationException)
         {
             // A raced guide lookup or an unreadable guide store must not become an
-            // unobserved async-void exception (issue #374).
+            // unobserved async-void exception.
             MessageBox.Show(this, ex.Message, "Creation guides");
         }
     }
