@@ -16,7 +16,7 @@ using Image = System.Windows.Controls.Image;
 namespace JurassicWar.Editor;
 
 // The constructor: it creates the controls the other parts keep in readonly fields, lays out the
-// tabs their builders fill, and wires the handlers of AssetPackStudio.21.
+// tabs their builders fill, and wires the handlers of AssetPackStudio.ArtworkDragAndHandlers.cs.
 public sealed partial class AssetPackStudio : Window
 {
     private static readonly string[] StatLabels = ["HP", "Initial MP", "Max MP", "Attack", "Defence", "Vision"];
@@ -228,7 +228,7 @@ public sealed partial class AssetPackStudio : Window
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         Content = BuildStudioLayout();
 
-        // The handlers of AssetPackStudio.21.
+        // The handlers of AssetPackStudio.ArtworkDragAndHandlers.cs.
         _assets.SelectionChanged += AssetSelectionChanged;
         _frames.SelectionChanged += ArtworkPoseSelectionChanged;
         _template.SelectionChanged += TemplateSelectionChanged;
