@@ -6,7 +6,7 @@ namespace JurassicWar.Editor;
 
 public sealed partial class AssetPackStudio : System.Windows.Window
 {
-    private sealed class ig
+    private sealed class TileImport
     {
         public bool tileAspect;
 
@@ -14,12 +14,12 @@ public sealed partial class AssetPackStudio : System.Windows.Window
 
         public byte[] original;
 
-        public ie eat;
+        public ChosenTile chosen;
 
         // Fully decode, scale and convert before touching the live frame.
-        internal byte[] eau()
+        internal byte[] ConvertTile()
         {
-            var source = AssetImageImporter.Read(eat.path);
+            var source = AssetImageImporter.Read(chosen.path);
             // Ground is stretched to fill 32 × 32, so a non-square image would be distorted rather
             // than padded.
             if (tileAspect && ArtworkScaling.AspectDiffers(source.PixelWidth, source.PixelHeight, 32, 32))
@@ -36,9 +36,9 @@ public sealed partial class AssetPackStudio : System.Windows.Window
         }
     }
 
-    private sealed class il
+    private sealed class PoseFileExport
     {
-        public AssetPackStudio ebh;
+        public AssetPackStudio studio;
 
         public string classic;
 
@@ -50,9 +50,9 @@ public sealed partial class AssetPackStudio : System.Windows.Window
 
         public Maps.CustomAssetPack.Definition asset;
 
-        public System.Func<Maps.CustomAssetPack.Frame, bool> ebi;
+        public System.Func<Maps.CustomAssetPack.Frame, bool> hasNoClip;
 
-        internal void ebj(Maps.CustomAssetPack.Frame f, string name, int index)
+        internal void ExportFrame(Maps.CustomAssetPack.Frame f, string name, int index)
         {
             // The new array is all zero, so index 0 exports as fully transparent without being
             // written.
@@ -63,7 +63,7 @@ public sealed partial class AssetPackStudio : System.Windows.Window
                 // Index 1 exports as black at alpha 96, so it stays visible but is marked apart
                 // from opaque palette colours.
                 if (v == 1) { bytes[i*4+3]=96; continue; }
-                var rgba = ebh._palette.Colors[v];
+                var rgba = studio._palette.Colors[v];
                 bytes[i*4]=rgba.R; bytes[i*4+1]=rgba.G; bytes[i*4+2]=rgba.B; bytes[i*4+3]=255;
             }
             SaveRgbaPng(System.IO.Path.Combine(classic, name + ".png"), bytes, f.Width, f.Height);
@@ -80,14 +80,14 @@ public sealed partial class AssetPackStudio : System.Windows.Window
             count++;
         }
 
-        internal bool ebk(Maps.CustomAssetPack.Frame f)
+        internal bool HasNoClip(Maps.CustomAssetPack.Frame f)
         {
             // True when no clip of the asset refers to this frame's slot.
             return !asset.Clips.Any(c => c.Slot == f.Slot);
         }
     }
 
-    private sealed class io
+    private sealed class SheetCellsImport
     {
         public int start;
 
@@ -109,20 +109,20 @@ public sealed partial class AssetPackStudio : System.Windows.Window
 
         public int ticks;
 
-        public AssetPackStudio ebm;
+        public AssetPackStudio studio;
 
         public Maps.CustomAssetPack.Definition asset;
 
-        internal bool ebn(int s)
+        internal bool FromStart(int s)
         {
             return s >= start;
         }
 
         // Decoding, grid checking and conversion happen on one sheet copy. Nothing is assigned to the
         // live animations until every selected frame/row has converted successfully.
-        internal (int, Maps.CustomAssetPack.Frame[])[] ebo(IndexedSpriteConverter converter, System.Threading.CancellationToken token)
+        internal (int, Maps.CustomAssetPack.Frame[])[] ConvertSheet(IndexedSpriteConverter converter, System.Threading.CancellationToken token)
         {
-            var state = new ip { ebq = this, converter = converter, token = token };
+            var state = new SheetPixels { import = this, converter = converter, token = token };
             state.sheet = AssetImageImporter.Read(path, state.token);
             // Null means the cells, margin and spacing do not tile the sheet exactly.
             var cells = Maps.Fix166Assets.SheetCells(state.sheet.PixelWidth, state.sheet.PixelHeight, w, h, margin, spacing);
@@ -135,14 +135,14 @@ public sealed partial class AssetPackStudio : System.Windows.Window
             state.all = new byte[checked(state.stride*state.sheet.PixelHeight)];
             pixels.CopyPixels(state.all, state.stride, 0);
             // With skipping off, every cell is kept, including empty ones.
-            var visible = cells.Where(state.ebs).ToArray();
+            var visible = cells.Where(state.KeepsCell).ToArray();
             if (visible.Length == 0) throw new System.IO.InvalidDataException("Every cell of the sheet is empty.");
             if (!rows)
             {
                 // Each visible cell takes the next slot in order, so there must be no more cells
                 // than slots.
                 if (visible.Length > slots.Length) throw new System.IO.InvalidDataException("The sheet has more visible frames than the remaining animation slots. Choose an earlier starting pose or split the sheet; no frames were imported.");
-                return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(visible, state.ebu));
+                return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(visible, state.CellPose));
             }
             // Cells are (x, y). Grouping on y makes each sheet row one pose: rows run top to
             // bottom, frames left to right.
@@ -152,18 +152,18 @@ public sealed partial class AssetPackStudio : System.Windows.Window
             if (rowsOfSheet.Any(r=>r.Length>32)) throw new System.IO.InvalidDataException("A pose animation has at most 32 frames. Split the sheet; no frames were imported.");
             // The count checks all run before any cell is converted, so an oversized sheet fails
             // without conversion work.
-            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(rowsOfSheet, state.ebv));
+            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(rowsOfSheet, state.RowPose));
         }
 
-        internal void ebp((int, Maps.CustomAssetPack.Frame[])[] poses)
+        internal void CommitSheet((int, Maps.CustomAssetPack.Frame[])[] poses)
         {
-            ebm.CommitPoses(asset, poses);
-            ebm._status.Text = string.Format(System.Globalization.CultureInfo.InvariantCulture,
+            studio.CommitPoses(asset, poses);
+            studio._status.Text = string.Format(System.Globalization.CultureInfo.InvariantCulture,
                 "Imported {0} sheet cells and converted them to the game palette.", poses.Sum(p => p.Item2.Length));
         }
     }
 
-    private sealed class ip
+    private sealed class SheetPixels
     {
         public byte[] all;
 
@@ -175,62 +175,62 @@ public sealed partial class AssetPackStudio : System.Windows.Window
 
         public System.Threading.CancellationToken token;
 
-        public io ebq;
+        public SheetCellsImport import;
 
         // A cell counts as empty when none of its pixels reaches the alpha threshold.
-        internal bool ebr((int, int) c)
+        internal bool IsEmptyCell((int, int) c)
         {
-            for (int y = c.Item2; y < c.Item2 + ebq.h; y++)
-                for (int x = c.Item1; x < c.Item1 + ebq.w; x++)
+            for (int y = c.Item2; y < c.Item2 + import.h; y++)
+                for (int x = c.Item1; x < c.Item1 + import.w; x++)
                     if (all[y * stride + x * 4 + 3] >= 32) return false;
             return true;
         }
 
-        internal bool ebs((int, int) c)
+        internal bool KeepsCell((int, int) c)
         {
-            return !ebq.skip || !ebr(c);
+            return !import.skip || !IsEmptyCell(c);
         }
 
-        internal System.Windows.Media.Imaging.BitmapSource ebt((int, int) c)
+        internal System.Windows.Media.Imaging.BitmapSource CropCell((int, int) c)
         {
-            return new System.Windows.Media.Imaging.CroppedBitmap(sheet, new System.Windows.Int32Rect(c.Item1, c.Item2, ebq.w, ebq.h));
+            return new System.Windows.Media.Imaging.CroppedBitmap(sheet, new System.Windows.Int32Rect(c.Item1, c.Item2, import.w, import.h));
         }
 
-        internal (int, Maps.CustomAssetPack.Frame[]) ebu((int, int) c, int i)
+        internal (int, Maps.CustomAssetPack.Frame[]) CellPose((int, int) c, int i)
         {
             // The i-th visible cell goes to slots[i].
-            return (ebq.slots[i], new[] { converter.Convert(ebt(c), ebq.slots[i], false, 512, token) });
+            return (import.slots[i], new[] { converter.Convert(CropCell(c), import.slots[i], false, 512, token) });
         }
 
-        internal (int, Maps.CustomAssetPack.Frame[]) ebv((int, int)[] r, int i)
+        internal (int, Maps.CustomAssetPack.Frame[]) RowPose((int, int)[] r, int i)
         {
-            var row = new iq { ebw = this, i = i };
+            var row = new SheetRow { sheet = this, i = i };
             // Row i becomes the pose in slots[i]. All of its frames get the ticks chosen for the
             // sheet.
-            return (ebq.slots[row.i], System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(r, row.ebx)));
+            return (import.slots[row.i], System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(r, row.ConvertCell)));
         }
     }
 
-    private sealed class iq
+    private sealed class SheetRow
     {
         public int i;
 
-        public ip ebw;
-        internal Maps.CustomAssetPack.Frame ebx((int, int) c)
+        public SheetPixels sheet;
+        internal Maps.CustomAssetPack.Frame ConvertCell((int, int) c)
         {
-            var frame = ebw.converter.Convert(ebw.ebt(c), ebw.ebq.slots[i], false, 512, ebw.token);
-            frame.Ticks = ebw.ebq.ticks;
+            var frame = sheet.converter.Convert(sheet.CropCell(c), sheet.import.slots[i], false, 512, sheet.token);
+            frame.Ticks = sheet.import.ticks;
             return frame;
         }
     }
 
-    private sealed class iu
+    private sealed class AsepriteImport
     {
         public int start;
 
         public int template;
 
-        public AssetPackStudio eca;
+        public AssetPackStudio studio;
 
         public Maps.CustomAssetPack.Definition asset;
 
@@ -247,32 +247,32 @@ public sealed partial class AssetPackStudio : System.Windows.Window
         public System.Collections.Generic.Dictionary<int, (int, int)> sizes;
 
         public bool spell;
-        internal bool ecc(int s)
+        internal bool FromStart(int s)
         {
             return s >= start;
         }
 
-        internal string ecd(int s)
+        internal string PoseLabelFor(int s)
         {
             return PoseLabel(template, s);
         }
 
-        internal (int, int) ece(int s)
+        internal (int, int) SizeOf(int s)
         {
-            var frame = eca.FrameForSlot(asset, s, 0);
+            var frame = studio.FrameForSlot(asset, s, 0);
             return (frame.Width, frame.Height);
         }
 
         // Named tags that do not match a pose are counted and skipped rather than thrown: one unrecognised tag must not discard every valid one. The failure is still surfaced as the result when nothing matches at all.
-        internal (int, Maps.CustomAssetPack.Frame[])[] ecf(IndexedSpriteConverter converter, System.Threading.CancellationToken token)
+        internal (int, Maps.CustomAssetPack.Frame[])[] ConvertAseprite(IndexedSpriteConverter converter, System.Threading.CancellationToken token)
         {
-            var state=new iv{eci=this,token=token,converter=converter};
-            state.doc=AsepriteFile.Read(path,state.ecj);
+            var state=new AsepriteConversion{import=this,token=token,converter=converter};
+            state.doc=AsepriteFile.Read(path,state.ReadRgba);
             var dict=new System.Collections.Generic.List<(int,AsepriteFile.Frame[])>();
             if(state.doc.Tags.Count>0)foreach(var t in state.doc.Tags){
                 // ".png" is appended so tag names go through the same parser as file names. When
                 // two tags name one pose, the first wins and later ones count as unmatched.
-                var p=FolderPoseImport.Parse(t.Name+".png",template,all,ecg); if(p==null || dict.Any(x=>x.Item1==p.Value.Item1)){unmatched++;continue;}
+                var p=FolderPoseImport.Parse(t.Name+".png",template,all,LabelFor); if(p==null || dict.Any(x=>x.Item1==p.Value.Item1)){unmatched++;continue;}
                 // Aseprite tag ranges include both ends, so From 2 and To 4 take three frames.
                 dict.Add((p.Value.Item1,state.doc.Frames.Skip(t.From).Take(t.To-t.From+1).ToArray()));
             } else {
@@ -282,22 +282,22 @@ public sealed partial class AssetPackStudio : System.Windows.Window
             }
             if(dict.Count==0)throw new System.IO.InvalidDataException("No Aseprite tag names a pose of this family. Name the tags after the poses (\"Pose 05\", \"pose5\" or the pose number).");
             if(dict.Any(x=>x.Item2.Length>32))throw new System.IO.InvalidDataException("A pose animation has at most 32 frames. Split the tag; no frames were imported.");
-            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(dict, state.eck));
+            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(dict, state.ConvertPose));
         }
 
-        internal string ecg(int s)
+        internal string LabelFor(int s)
         {
             return labels[s];
         }
 
-        internal void ech((int, Maps.CustomAssetPack.Frame[])[] prepared)
+        internal void CommitAseprite((int, Maps.CustomAssetPack.Frame[])[] prepared)
         {
-            eca.CommitPoses(asset, prepared);
-            eca._status.Text=string.Format(System.Globalization.CultureInfo.InvariantCulture,
+            studio.CommitPoses(asset, prepared);
+            studio._status.Text=string.Format(System.Globalization.CultureInfo.InvariantCulture,
                 AsepriteDone, prepared.Sum(p=>p.Item2.Length), prepared.Length, prepared.Count(p=>p.Item2.Length>1), unmatched);
         }
     }
-    private sealed class iv
+    private sealed class AsepriteConversion
     {
         public System.Threading.CancellationToken token;
 
@@ -305,9 +305,9 @@ public sealed partial class AssetPackStudio : System.Windows.Window
 
         public IndexedSpriteConverter converter;
 
-        public iu eci;
+        public AsepriteImport import;
 
-        internal (byte[] pixels, int width, int height) ecj(string image)
+        internal (byte[] pixels, int width, int height) ReadRgba(string image)
         {
             var b=AssetImageImporter.Read(image,token);
             var px=new byte[b.PixelWidth*b.PixelHeight*4];
@@ -317,15 +317,15 @@ public sealed partial class AssetPackStudio : System.Windows.Window
             return (px,b.PixelWidth,b.PixelHeight);
         }
 
-        internal (int, Maps.CustomAssetPack.Frame[]) eck((int, AsepriteFile.Frame[]) p)
+        internal (int, Maps.CustomAssetPack.Frame[]) ConvertPose((int, AsepriteFile.Frame[]) p)
         {
             // Whether the pose is HD depends on the document size compared with the pose's current
             // frame size.
-            var (w,h)=eci.sizes[p.Item1]; var hd=FolderPoseImport.IsHd(doc.Width,doc.Height,w,h);
+            var (w,h)=import.sizes[p.Item1]; var hd=FolderPoseImport.IsHd(doc.Width,doc.Height,w,h);
             var imgs=System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(p.Item2,BitmapOf));
             // Frames of an animation share one canvas so they stay aligned to each other. A single
             // frame is used as it is.
-            var centred = imgs.Length > 1 ? IndexedSpriteConverter.SharedCanvas(imgs, eci.spell, hd) : imgs;
+            var centred = imgs.Length > 1 ? IndexedSpriteConverter.SharedCanvas(imgs, import.spell, hd) : imgs;
             return (p.Item1, System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(centred, (image, i) => {
                 var frame=hd? converter.ConvertHd(image,p.Item1,token):converter.Convert(image,p.Item1,false,512,token);
                 // Each frame keeps its own Aseprite duration as ticks.
@@ -334,97 +334,97 @@ public sealed partial class AssetPackStudio : System.Windows.Window
         }
     }
 
-    private sealed class iw
+    private sealed class TagPoseMatch
     {
         public (int, int) p;
 
-        internal bool ecl((int, AsepriteFile.Frame[]) x)
+        internal bool SamePose((int, AsepriteFile.Frame[]) x)
         {
             return x.Item1 == p.Item1;
         }
     }
 
-    private sealed class jb
+    private sealed class AssetFamily
     {
         public System.Func<int, string> family;
 
-        internal string ecu(Maps.CustomAssetPack.Definition a)
+        internal string FamilyOf(Maps.CustomAssetPack.Definition a)
         {
             return family.Invoke(a.Template);
         }
     }
 
-    private sealed class jl
+    private sealed class PackMenu
     {
-        public AssetPackStudio edp;
+        public AssetPackStudio studio;
 
         public System.Windows.Controls.MenuItem pack;
-        internal void edq(string label, System.Func<System.Threading.Tasks.Task> action)
+        internal void AddItem(string label, System.Func<System.Threading.Tasks.Task> action)
         {
             var item = new System.Windows.Controls.MenuItem { Header = label };
             // Only storage errors recognised by AssetStorageError are shown in the status bar. Any
             // other exception is not caught here.
-            item.Click+=async(_,_)=>{try{await action();}catch(System.Exception ex) when (AssetStorageError(ex)){edp._status.Text=ex.Message;}};
+            item.Click+=async(_,_)=>{try{await action();}catch(System.Exception ex) when (AssetStorageError(ex)){studio._status.Text=ex.Message;}};
             pack.Items.Add(item);
         }
 
-        internal System.Threading.Tasks.Task edr()
+        internal System.Threading.Tasks.Task SaveWorkflow()
         {
-            return edp.SaveWorkflowAsync(false);
+            return studio.SaveWorkflowAsync(false);
         }
 
-        internal async System.Threading.Tasks.Task eds()
+        internal async System.Threading.Tasks.Task SaveAs()
         {
             // Saving goes ahead only when KeepWorkflowDraft returns true.
-            if (!edp.KeepWorkflowDraft()) return;
-            await edp.SaveAsync(true);
+            if (!studio.KeepWorkflowDraft()) return;
+            await studio.SaveAsync(true);
         }
 
-        internal System.Threading.Tasks.Task edt()
+        internal System.Threading.Tasks.Task SaveAndPlace()
         {
-            return edp.SaveWorkflowAsync(edp._use != null || edp.UseAsync != null);
+            return studio.SaveWorkflowAsync(studio._use != null || studio.UseAsync != null);
         }
 
-        internal void edu()
+        internal void Undo()
         {
-            edp.UndoAssetDraft(false);
+            studio.UndoAssetDraft(false);
         }
 
-        internal void edv()
+        internal void Redo()
         {
-            edp.UndoAssetDraft(true);
+            studio.UndoAssetDraft(true);
         }
     }
 
-    private sealed class jn
+    private sealed class AssetScopeChange
     {
         public bool replace;
 
-        public AssetPackStudio edy;
+        public AssetPackStudio studio;
 
-        internal void edz()
+        internal void Apply()
         {
             // Throws before anything is committed, so a custom production link is never lost by
             // replacing.
-            if (replace && edy._produces.SelectedItem is ProductChoice{Id:{}})throw new System.IO.InvalidDataException("This asset has a custom production output. Choose Original output first, or keep it independent; the production link was preserved.");
+            if (replace && studio._produces.SelectedItem is ProductChoice{Id:{}})throw new System.IO.InvalidDataException("This asset has a custom production output. Choose Original output first, or keep it independent; the production link was preserved.");
             // The draft is committed before the checkbox and properties are applied, then the
             // change is flagged and the view rebound.
-            edy.CommitArtworkDraft();
-            edy._replace.IsChecked = replace;
-            edy.ApplyProperties();
-            edy.Changed();
-            edy.BindSelected();
+            studio.CommitArtworkDraft();
+            studio._replace.IsChecked = replace;
+            studio.ApplyProperties();
+            studio.Changed();
+            studio.BindSelected();
         }
     }
 
-    private sealed class jo
+    private sealed class FieldActions
     {
         public System.Windows.Controls.TextBox input;
 
         public System.Windows.Controls.WrapPanel actions;
 
         public System.Func<int?> original;
-        internal void eea(string name, System.Action action)
+        internal void AddAction(string name, System.Action action)
         {
             var button = new System.Windows.Controls.Button { Content=name, Margin=new System.Windows.Thickness(0,3,6,0) };
             // The button follows the input's enabled state, so it cannot act on a disabled field.
@@ -433,12 +433,12 @@ public sealed partial class AssetPackStudio : System.Windows.Window
             actions.Children.Add(button);
         }
 
-        internal void eeb()
+        internal void ClearInput()
         {
             input.Clear();
         }
 
-        internal void eec()
+        internal void FillOriginal()
         {
             // An empty field is filled with the original value, or 1 when there is none. Selecting
             // it lets typing replace it.
