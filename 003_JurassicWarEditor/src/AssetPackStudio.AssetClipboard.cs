@@ -82,8 +82,8 @@ public sealed partial class AssetPackStudio : Window
             var base0 = _retail.Sprites[sprite];
             asset.Frames.Add(new()
             {
-                Slot = 0, Width = (int)base0.Width, Height = (int)base0.Height, X = (int)base0.Ox, Y = (int)base0.Oy,
-                FlippedX = (int)base0.Oxf, FlippedY = (int)base0.Oyf, Pixels = _retail.GetIndexedPixels(sprite),
+                Slot = 0, Width = base0.Width, Height = base0.Height, X = base0.Ox, Y = base0.Oy,
+                FlippedX = base0.Oxf, FlippedY = base0.Oyf, Pixels = _retail.GetIndexedPixels(sprite),
             });
         }
         return EncodeAssetClipboardSelection(source, selected.Id);

@@ -543,25 +543,25 @@ public sealed partial class AssetPackStudio : Window
             // under the other setting line up with different fields.
             fields[$"text{i}"] = fieldSources[i].Text;
         }
-        fields["replace"] = ((ToggleButton)_replace).IsChecked == true ? "True" : "False";
-        fields["passive"] = ((ToggleButton)_passive).IsChecked == true ? "True" : "False";
+        fields["replace"] = _replace.IsChecked == true ? "True" : "False";
+        fields["passive"] = _passive.IsChecked == true ? "True" : "False";
         // An empty string means no product is chosen.
         fields["produces"] = (_produces.SelectedItem as ProductChoice)?.Id is Guid id ? id.ToString() : "";
         fields["offsets"] = _artworkOffsetsDirty.ToString();
         fields["timing"] = _artworkTimingDirty.ToString();
-        fields["alignLoop"] = ((ToggleButton)_alignLoop).IsChecked == true ? "True" : "False";
+        fields["alignLoop"] = _alignLoop.IsChecked == true ? "True" : "False";
         fields["previewTicks"] = _previewTicks.ToString();
         fields["poseGroup"] = _poseGroup.SelectedIndex.ToString();
         fields["soundResource"] = SoundAction?.Resource.ToString() ?? "";
         fields["soundAction"] = SoundAction?.Action ?? "";
-        fields["soundForAsset"] = ((ToggleButton)_soundForAsset).IsChecked == true ? "True" : "False";
+        fields["soundForAsset"] = _soundForAsset.IsChecked == true ? "True" : "False";
         // The key is left out when there is no hash, which stays distinct from an empty value.
         if (_assetSourceHash != null)
         {
             fields["sourceHash"] = _assetSourceHash;
         }
         fields["soundSearch"] = _soundSearch.Text;
-        fields["allSoundSlots"] = ((ToggleButton)_allSoundSlots).IsChecked == true ? "True" : "False";
+        fields["allSoundSlots"] = _allSoundSlots.IsChecked == true ? "True" : "False";
         fields["ambientPending"] = _ambienceDraftPending.ToString();
         fields["ambientAsset"] = _ambienceDraftSound?.Asset?.ToString() ?? "";
         fields["ambientResource"] = _ambienceDraftSound?.Resource.ToString() ?? "";

@@ -128,7 +128,7 @@ public sealed partial class AssetPackStudio
             }
 
             var s = bank.Sprites[key + 1];
-            return s.Width is > 0 and <= 640 && s.Height is > 0 and <= 480 ? ((int)s.Width, (int)s.Height) : null;
+            return s.Width is > 0 and <= 640 && s.Height is > 0 and <= 480 ? (s.Width, s.Height) : null;
         }
 
         if (UiIcons)
@@ -139,7 +139,7 @@ public sealed partial class AssetPackStudio
             }
 
             var s = _retail.Sprites[key + 1];
-            return s.Width is > 0 and <= 64 && s.Height is > 0 and <= 64 ? ((int)s.Width, (int)s.Height) : null;
+            return s.Width is > 0 and <= 64 && s.Height is > 0 and <= 64 ? (s.Width, s.Height) : null;
         }
 
         // Each tribe has 19 sidebar frames, and their fixed sizes come from the pack type.
@@ -435,7 +435,7 @@ public sealed partial class AssetPackStudio
         {
             // A disabled HD view reads no HD data; a pending stroke is Classic art, so it has no HD
             // picture either.
-            hdData = ((ToggleButton)_uiHdView).IsChecked == true && _uiStroke == null ? CustomInterfaceHd(_uiSelected) : null;
+            hdData = _uiHdView.IsChecked == true && _uiStroke == null ? CustomInterfaceHd(_uiSelected) : null;
             // HD data holds 16 texels per Classic pixel at 4 bytes each, so it needs w x h x 64
             // bytes. A 32 x 32 cursor needs 65,536 bytes.
             if (hdData is { Length: >= 64 } && hdData.Length >= w * h * 64)

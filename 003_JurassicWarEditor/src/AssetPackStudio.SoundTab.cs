@@ -234,7 +234,7 @@ public sealed partial class AssetPackStudio : Window
         if (SceneryAudio) return null;
         var bank = OriginalAudioBank();
         var entry = bank.Entries[action.Resource];
-        return TrwBank.WrapPcmToWav(bank.GetPcm(action.Resource), entry.Channels, entry.Rate, (ushort)entry.Bits);
+        return TrwBank.WrapPcmToWav(bank.GetPcm(action.Resource), entry.Channels, entry.Rate, entry.Bits);
     }
     private void DrawSoundWave()
     {
