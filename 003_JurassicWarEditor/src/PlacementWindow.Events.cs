@@ -100,7 +100,7 @@ public partial class MainWindow
       : reply + "\nOnly English letters, digits, spaces and punctuation are shown by the game.";
   }
 
-  // The same checks as an issue list are ScriptedEventIssues (MainWindow.36.xaml.cs); the older
+  // The same checks as an issue list are ScriptedEventIssues (MainWindow.RulesStudioImportAndPlaytest.cs); the older
   // copy here, for an issue record with a file and a source, was dropped.
 
   // The portraits the map sends the other players with it, as a note when the co-op download
