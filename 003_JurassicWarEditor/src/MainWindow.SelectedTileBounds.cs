@@ -2,7 +2,7 @@ using System.Windows;
 
 namespace JurassicWar.Editor;
 
-// Members the event editor's files call that no other part declared (group E).
+// Members the event editor's files call that no other part declared.
 public partial class MainWindow
 {
     /// <summary>

@@ -15,15 +15,9 @@ using SkiaSharp;
 
 namespace JurassicWar.Editor;
 
-// Members the MainWindow.cs and MainWindow.2-9 files call that no other part declared (group A).
+// Members MainWindow.cs and the other MainWindow parts call that no other part declared.
 public partial class MainWindow
 {
-    // (done below: HasRecoveryCycle DrawPassability IsOwnershipMarker _mapWideHdFrames IsPlaceholderTile GroundTone Over AutoTileRulesForMap
-    // DeleteObjectAtTile FocusProperties161 FocusMapUnit166 CenterMapOnTile InitializeToolHotkeys166 OpenUndoHistory166
-    // InitializeDockedMinimap166 SetDockedMinimapVisible166 DrawFairness166 NeedsPackAttachment FindEntryCovering
-    // ClearTargetFilters ReplaceChoice166 ReplaceChoices166 FindReplaceChoice166 SwitchToolClearFill166 GeneratedMapPreview
-    // PopulateSelectedAssetTiles GetAssetSelectionFilterLabel StudioDialogOwner)
-
     // Closing goes ahead only once no timed recovery write is in flight: one the timer started
     // during the close's awaits would still be writing after the editor has gone.
     private bool HasRecoveryCycle => !_mapRecoveryRunning && !_campaignRecoveryRunning;
