@@ -159,7 +159,7 @@ public partial class MainWindow : Window
         int cameraKX = 0, cameraKY = 0; TryGetCameraOriginTiles(out cameraKX, out cameraKY); var safeCamera = ClampCameraOriginTiles(cameraKX, cameraKY);
         // There are always eight rows, and a tribe without data shows "0". Invariant culture keeps
         // group separators out of the text that is parsed back later.
-        var food = Enumerable.Range(0, 8).Select(ccm).ToArray();
+        var food = Enumerable.Range(0, 8).Select(StartingFoodRow).ToArray();
         return new MapDetailsData(_customMapInfo?.Name ?? "Imported map", _customMapInfo?.Author ?? "", _customMapInfo?.Description ?? "", _currentMap.Width, _currentMap.Height, _currentMap.TilesetId, safeCamera.Item1, safeCamera.Item2, food);
     }
     private async void MapDetails_Click(object sender, RoutedEventArgs e)

@@ -37,13 +37,13 @@ public partial class MainWindow
         MapImage.MouseRightButtonUp += MapImage_MouseRightButtonUp;
         MapImage.MouseMove += MapImage_MouseMove;
         MapImage.MouseLeave += MapImage_MouseLeave;
-        MapScroll.ScrollChanged += cic;
-        MapScroll.SizeChanged += cid;
-        MapScroll.ScrollChanged += cij;
-        DpiChanged += cik;
+        MapScroll.ScrollChanged += RenderViewport_ScrollChanged;
+        MapScroll.SizeChanged += RenderViewport_SizeChanged;
+        MapScroll.ScrollChanged += TileSelection_ScrollChanged;
+        DpiChanged += TileSelection_DpiChanged;
         // Picking the object brush or the eraser ends the scatter brush.
-        AssetBrushToggle.Checked += cdx;
-        EraserToggle.Checked += cdy;
+        AssetBrushToggle.Checked += AssetBrushToggle_Checked;
+        EraserToggle.Checked += EraserToggle_Checked;
         // The raw tile details popup (Shift+right-click, the map menu's Raw tile details…) shows this text.
         _tileHexPopup.Child = _tileHexPopupText;
     }

@@ -31,13 +31,13 @@ public partial class MainWindow
             // Classes 14-25 must be owned by 8 and classes 1-13 by 0-7. Class 11 skips the terrain
             // Clear test. If the class has no spawn prototype, the chosen custom asset must supply
             // a variant prototype for it.
-            if (kind == "Spawn" && (!int.TryParse(cameraX.Text, out var spawnX) || !int.TryParse(cameraY.Text, out var spawnY) || spawnX<0||spawnY<0||spawnX>=host._currentMap!.Width||spawnY>=host._currentMap.Height || !int.TryParse(spawnClass.Text, out var cls) || cls is < 1 or > 25 || !int.TryParse(spawnOwner.Text, out var owner) || owner is < 0 or > 8 || (cls >= 14 != (owner == 8)) || (cls != 11 && !this.host.TerrainRules().Clear(host._currentMap!, spawnX, spawnY)) || (!host.HasTriggerSpawnPrototype(cls) && (cgx(actionAsset) is not { } chosen || !host.HasTriggerVariantPrototype(cls, chosen.Variant))))) return context.Fail(Fix166Events.EventChecks ? DescribeSpawnProblem() : "Choose a walkable target tile and valid class (flying units can cross impassable ground). Place one original unit of that class on this map before adding its spawn event; wildlife uses owner 8 and copies a wild creature (Tribe and Controller 8), never one given to a tribe.", "Invalid spawn event");
+            if (kind == "Spawn" && (!int.TryParse(cameraX.Text, out var spawnX) || !int.TryParse(cameraY.Text, out var spawnY) || spawnX<0||spawnY<0||spawnX>=host._currentMap!.Width||spawnY>=host._currentMap.Height || !int.TryParse(spawnClass.Text, out var cls) || cls is < 1 or > 25 || !int.TryParse(spawnOwner.Text, out var owner) || owner is < 0 or > 8 || (cls >= 14 != (owner == 8)) || (cls != 11 && !this.host.TerrainRules().Clear(host._currentMap!, spawnX, spawnY)) || (!host.HasTriggerSpawnPrototype(cls) && (SelectedCustomUnit(actionAsset) is not { } chosen || !host.HasTriggerVariantPrototype(cls, chosen.Variant))))) return context.Fail(Fix166Events.EventChecks ? DescribeSpawnProblem() : "Choose a walkable target tile and valid class (flying units can cross impassable ground). Place one original unit of that class on this map before adding its spawn event; wildlife uses owner 8 and copies a wild creature (Tribe and Controller 8), never one given to a tribe.", "Invalid spawn event");
             int counterValue = 0;
             // The slot must index an existing counter. A missing counter list counts as zero, so
             // every slot fails. A leading sign is allowed and the value is parsed
             // culture-independently, so "-25" gives -25.
             if (kind == CounterCaption && (actionCounter.SelectedItem is not EventEntityChoice targetCounter || targetCounter.Slot < 0 || targetCounter.Slot >= (host._customMapInfo?.Counters?.Count ?? 0) || !int.TryParse(actionCounterValue.Text.Trim(),System.Globalization.NumberStyles.AllowLeadingSign,System.Globalization.CultureInfo.InvariantCulture,out counterValue) || counterValue is < -1000000 or > 1000000)) return context.Fail(CounterActionProblem, CounterProblemTitle);
-            int actionUnitValue=cgu(actionUnit),countdownMinutes=MaxNotes166,countdownTime=0;
+            int actionUnitValue=SelectedEntitySlot(actionUnit),countdownMinutes=MaxNotes166,countdownTime=0;
             // The unit's record starts at OB[slot * 96], so slot 3 is read at OB[288]. GiveItem
             // also needs that first value to be 1-8.
             if ((kind == "GiveItem" || kind=="SetHealth" || kind == "KillUnit") && (host._currentMap is null || !CustomMapFile.IsLivingTarget(host._currentMap.GI, host._currentMap.OB, actionUnitValue, CustomMapFile.EntityTarget.Unit) || (kind=="GiveItem" && host._currentMap.OB[actionUnitValue * 96] is < 1 or > 8))) return context.Fail(kind == "GiveItem" ? GiveItemProblem : ActionUnitProblem, ActionUnitProblemTitle);
@@ -55,8 +55,8 @@ public partial class MainWindow
                 ? translationBoxes.Where(p=>p.Value.Text.Length>0).ToDictionary(p=>p.Key,p=>p.Value.Text) : new Dictionary<string,string>();
             if (translations.Values.Any(v=>v.Length>80||v.Any(char.IsControl))) return context.Fail(TranslationProblem,MessageSecondsProblemTitle);
             // No selection (-1) falls back to tribe 0.
-            int tribe = Math.Max(0, actionTribe.SelectedIndex), unitType = cgu(actionUnitType);
-            CustomUnitChoice? customChoice = kind == "Spawn" || kind == "RemoveUnits" || kind == "ConvertUnits" ? cgx(actionAsset) : null;
+            int tribe = Math.Max(0, actionTribe.SelectedIndex), unitType = SelectedEntitySlot(actionUnitType);
+            CustomUnitChoice? customChoice = kind == "Spawn" || kind == "RemoveUnits" || kind == "ConvertUnits" ? SelectedCustomUnit(actionAsset) : null;
             // Unit types below 14 must pair with a tribe index below 8. Creature types 14-25 must
             // pair with wildlife.
             if (kind == "ConvertUnits" && (customChoice is null || unitType is < 1 or > 25 || (unitType < 14) != (tribe < 8))) return context.Fail("Choose the custom unit, the unit type it turns into that custom unit, and its tribe (wildlife for creatures 14-25, a tribe for units 1-13).", "Invalid conversion");
@@ -67,13 +67,13 @@ public partial class MainWindow
             if (kind == "Food" && (tribe > 7 || !int.TryParse(amount.Text, out food) || food is < 1 or > 1000000)) return context.Fail("Choose a tribe (not wildlife) and 1-1000000 food.", "Invalid food action");
             if (kind == "Defeat" && tribe > 7) return context.Fail(DefeatTribeProblem, DefeatTribeProblemTitle);
             if (kind == "Order" && orderMode.SelectedIndex != 1 && (!int.TryParse(cameraX.Text, out targetX) || !int.TryParse(cameraY.Text, out targetY) || targetX < 0 || targetY < 0 || targetX >= host._currentMap!.Width || targetY >= host._currentMap.Height)) return context.Fail("Choose a destination tile inside this map.", "Invalid order");
-            if (kind == "Order" && orderMode.SelectedIndex == 1 && !CustomMapFile.IsLivingTarget(host._currentMap!.GI, host._currentMap.OB, cgu(attackTarget), CustomMapFile.EntityTarget.AttackTarget)) return context.Fail("Choose a living unit, creature or building of this map to attack.", "Invalid order");
+            if (kind == "Order" && orderMode.SelectedIndex == 1 && !CustomMapFile.IsLivingTarget(host._currentMap!.GI, host._currentMap.OB, SelectedEntitySlot(attackTarget), CustomMapFile.EntityTarget.AttackTarget)) return context.Fail("Choose a living unit, creature or building of this map to attack.", "Invalid order");
             // Type 4 is excluded. Only 1-3 and 5-13 are accepted.
             if (kind == "Roster" && (tribe > 7 || unitType is not ((>= 5 and <= 13) or (>= 1 and <= 3)))) return context.Fail("Choose a tribe (not wildlife) and a unit type it can train.", "Invalid training action");
             if (kind == "Diplomacy" && (tribe > 7 || otherTribe.SelectedIndex < 0 || tribe == otherTribe.SelectedIndex)) return context.Fail("Choose two different tribes (wildlife is never allied).", "Invalid diplomacy action");
             // The assignment stores the picked Guid in context before IsSwitched scans the triggers with
             // it. Guid.Empty or no matching trigger rejects the action.
-            if (kind == "EventSwitch" && ((context.switched = cgv(targetEvent)) == Guid.Empty || (host._customMapInfo?.Triggers?.Any(context.IsSwitched)!=true))) return context.Fail("Choose the event to switch.", "Invalid switch action");
+            if (kind == "EventSwitch" && ((context.switched = SelectedReferenceId(targetEvent)) == Guid.Empty || (host._customMapInfo?.Triggers?.Any(context.IsSwitched)!=true))) return context.Fail("Choose the event to switch.", "Invalid switch action");
             if (kind == "Ownership" && (tribe > 7 || fromTribe.SelectedIndex < 0 || tribe == fromTribe.SelectedIndex)) return context.Fail("Choose the tribe that loses the units and a different new owner (wildlife never changes owner).", "Invalid owner change");
             if (kind == "Camera" && this.cameraFollow.SelectedItem is EventEntityChoice follow && follow.Slot > 0 && !CustomMapFile.IsLivingTarget(host._currentMap!.GI, host._currentMap.OB, follow.Slot, CustomMapFile.EntityTarget.Unit)) return context.Fail("The camera can follow only a living unit or creature of this map.", "Invalid camera event");
             // These int.Parse calls only run for kinds whose fields passed TryParse above, so they
@@ -83,21 +83,21 @@ public partial class MainWindow
             {
                 // Clamping maps an unselected box (-1) to the first value instead of indexing out
                 // of range.
-                case "Camera": ev.Return = this.cameraStay.IsChecked != true; ev.FollowEntity = cgu(cameraFollow); if (Fix166Events.Formats166) ev.To=CameraToValues[Math.Clamp(cameraTo.SelectedIndex,0,2)]; break;
+                case "Camera": ev.Return = this.cameraStay.IsChecked != true; ev.FollowEntity = SelectedEntitySlot(cameraFollow); if (Fix166Events.Formats166) ev.To=CameraToValues[Math.Clamp(cameraTo.SelectedIndex,0,2)]; break;
                 case "Food": ev.Tribe = tribe; ev.Amount = food; ev.Remove = removeFood.IsChecked == true; break;
                 case "RemoveUnits": ev.Tribe = tribe; ev.UnitType = unitType; ev.InRegion = inRegion.IsChecked == true; break;
-                case "Order": ev.Tribe = tribe; ev.UnitType = unitType; ev.InRegion = inRegion.IsChecked == true; ev.Order = EventWorkflowModel.OrderModes[Math.Clamp(orderMode.SelectedIndex, 0, 1)]; ev.TargetEntity = ev.Order == "Attack" ? cgu(attackTarget) : 0; break;
+                case "Order": ev.Tribe = tribe; ev.UnitType = unitType; ev.InRegion = inRegion.IsChecked == true; ev.Order = EventWorkflowModel.OrderModes[Math.Clamp(orderMode.SelectedIndex, 0, 1)]; ev.TargetEntity = ev.Order == "Attack" ? SelectedEntitySlot(attackTarget) : 0; break;
                 case "Roster": ev.Tribe = tribe; ev.UnitType = unitType; ev.Enabled = actionEnabled.IsChecked == true; break;
                 case "Diplomacy": ev.Tribe = tribe; ev.OtherTribe = otherTribe.SelectedIndex; ev.Relation = EventWorkflowModel.Relations[Math.Clamp(relation.SelectedIndex, 0, 1)]; break;
-                case "EventSwitch": ev.TargetEvent = cgv(targetEvent); ev.Enabled = actionEnabled.IsChecked == true; break;
+                case "EventSwitch": ev.TargetEvent = SelectedReferenceId(targetEvent); ev.Enabled = actionEnabled.IsChecked == true; break;
                 case "Ownership": ev.Tribe = tribe; ev.FromTribe = fromTribe.SelectedIndex; ev.UnitType = unitType; ev.IncludeBuildings = includeBuildings.IsChecked == true; break;
                 case "LockControl": ev.Letterbox = letterbox.IsChecked==true; if (Fix166Events.Formats166) ev.Tribes=LockTribesValues[Math.Clamp(lockTribes.SelectedIndex,0,2)]; break;
                 case "ConvertUnits": ev.Tribe = tribe; ev.UnitType = unitType; break;
                 case "Defeat": ev.Tribe = tribe; break;
-                case CounterCaption: ev.CounterIndex=cgu(actionCounter); ev.CounterOp=Fix166Events.CounterOps[Math.Clamp(counterOp.SelectedIndex,0,1)]; ev.CounterValue=counterValue; break;
+                case CounterCaption: ev.CounterIndex=SelectedEntitySlot(actionCounter); ev.CounterOp=Fix166Events.CounterOps[Math.Clamp(counterOp.SelectedIndex,0,1)]; ev.CounterValue=counterValue; break;
                 // ToTribe only matters for the Tribe audience and is otherwise 0.
                 case "Message": if (Fix166Events.Formats166) { ev.To=Fix166Events.MessageAudiences[Math.Clamp(audience.SelectedIndex,0,3)]; ev.ToTribe=ev.To=="Tribe"?Math.Clamp(audienceTribe.SelectedIndex,0,7):0; ev.Texts=translations.Count>0?translations:null; ev.Speaker=speaker.Text.Length>0?speaker.Text:null;ev.Portrait=portraitHash;portraitAnim?.Store(ev); } break;
-                case "GiveItem": ev.TargetEntity=actionUnitValue;ev.ItemType=cgu(giveItem); break;
+                case "GiveItem": ev.TargetEntity=actionUnitValue;ev.ItemType=SelectedEntitySlot(giveItem); break;
                 case "SetHealth": ev.TargetEntity=actionUnitValue;ev.Percent=countdownMinutes; break;
                 case "KillUnit": ev.TargetEntity=actionUnitValue; break;
                 case "Music": ev.Track="Next"; break;
@@ -116,7 +116,7 @@ public partial class MainWindow
         }
         internal void AddAction_Click(object sender, RoutedEventArgs e)
         {
-            if (draft is null || draft.Events.Count >= chb()) { feedback.Text = "Choose an event; each supports up to eight actions."; return; }
+            if (draft is null || draft.Events.Count >= MaxEventActions()) { feedback.Text = "Choose an event; each supports up to eight actions."; return; }
             // Commit the edited action first. If it fails validation, nothing is added and the
             // form keeps its content.
             if (!CommitPendingAction()) return;
@@ -126,7 +126,7 @@ public partial class MainWindow
             if (created is null) return;
             draft.Events.Add(created);
             BindActions(); DraftChanged(); events.SelectedIndex = draft.Events.Count - 1;
-            string? limit = chd(draft.Events.Count, 4, "actions");
+            string? limit = NewerGameLimitNote(draft.Events.Count, 4, "actions");
             if (!string.IsNullOrEmpty(limit)) feedback.Text = limit;
         }
         internal void ApplyAction_Click(object sender, RoutedEventArgs e)
@@ -174,7 +174,7 @@ public partial class MainWindow
         internal void MoveActionDown_Click(object sender, RoutedEventArgs e) => MoveAction(1);
         internal void DuplicateAction_Click(object sender, RoutedEventArgs e)
         {
-            if (draft is null || events.SelectedIndex<0 || draft.Events.Count >= chb() || !CommitPendingAction()) return;
+            if (draft is null || events.SelectedIndex<0 || draft.Events.Count >= MaxEventActions() || !CommitPendingAction()) return;
             RememberActions();
             // The copy is appended at the end, not next to its source.
             draft.Events.Add(WorldRules.Copy(draft.Events[events.SelectedIndex]));

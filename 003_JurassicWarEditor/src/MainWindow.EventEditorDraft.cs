@@ -62,7 +62,7 @@ public partial class MainWindow
                 // The most specific message wins: a missing map target, a missing source event,
                 // then a missing custom unit. After that comes the detailed DraftProblem text when
                 // EventChecks is on, otherwise the general hint.
-                feedback.Text = (condition == "BuildingDestroyed" || condition == "UnitKilled" || condition == "BuildingCaptured" || condition == "UnitInRegion") && cgu(conditionTarget) <= 0 ? "Choose the target on the map before applying." : condition == "EventFired" && cgv(sourceEvent) == System.Guid.Empty ? "Choose the event to wait for before applying." : condition == "CustomUnitsDestroyed" && cgx(conditionAsset) == null ? "Choose the custom unit before applying." : JurassicWar.Core.Maps.Fix166Events.EventChecks ? DraftProblem() : "Check the rectangle, condition values, tribe, name, and 1–8 actions before applying.";
+                feedback.Text = (condition == "BuildingDestroyed" || condition == "UnitKilled" || condition == "BuildingCaptured" || condition == "UnitInRegion") && SelectedEntitySlot(conditionTarget) <= 0 ? "Choose the target on the map before applying." : condition == "EventFired" && SelectedReferenceId(sourceEvent) == System.Guid.Empty ? "Choose the event to wait for before applying." : condition == "CustomUnitsDestroyed" && SelectedCustomUnit(conditionAsset) == null ? "Choose the custom unit before applying." : JurassicWar.Core.Maps.Fix166Events.EventChecks ? DraftProblem() : "Check the rectangle, condition values, tribe, name, and 1–8 actions before applying.";
                 return false;
             }
             // The draft replaces the trigger with the same Id. If that trigger is no longer in the
@@ -153,11 +153,11 @@ public partial class MainWindow
             if (string.IsNullOrWhiteSpace(name.Text) || name.Text.Length > 64) {
                 return DraftNameProblem;
             }
-            // An event needs at least one action and no more than chb() actions.
-            if (draft == null || draft.Events.Count < 1 || draft.Events.Count > chb ()) {
+            // An event needs at least one action and no more than MaxEventActions() actions.
+            if (draft == null || draft.Events.Count < 1 || draft.Events.Count > MaxEventActions ()) {
                 return DraftActionsProblem;
             }
-            if (cha (condition, draft.Events.Select ((CustomMapFile.TriggerEvent ev) => ev.UsesRegion)) || UsesItemRegion (condition)) {
+            if (EventNeedsRegion (condition, draft.Events.Select ((CustomMapFile.TriggerEvent ev) => ev.UsesRegion)) || UsesItemRegion (condition)) {
                 int[] rect = coords.Text.Split (',').Select ((string p) => int.TryParse (p.Trim (), out int value) ? value : -1).ToArray ();
                 // The rectangle is x, y, width, height, and any piece that fails to parse becomes
                 // -1 so it fails the bounds test. The right and bottom edges are checked as x >

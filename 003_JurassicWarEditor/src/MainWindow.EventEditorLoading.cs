@@ -109,9 +109,9 @@ namespace JurassicWar.Editor
                 // lastActionUnits is cleared before the unit list is rebuilt and then set to the
                 // kind that list was built for.
                 lastActionUnits = "";
-                if (ev.Kind == "Roster") cgw(actionUnitType, 1, 13, ev.UnitType, null, true, false);
-                else if (ev.Kind == "ConvertUnits") cgw(actionUnitType, 1, 25, ev.UnitType, null, false, false);
-                else cgw(actionUnitType, 0, ev.Kind == "Ownership" ? (byte)39 : (byte)25, ev.UnitType,
+                if (ev.Kind == "Roster") FillUnitTypeChoices(actionUnitType, 1, 13, ev.UnitType, null, true, false);
+                else if (ev.Kind == "ConvertUnits") FillUnitTypeChoices(actionUnitType, 1, 25, ev.UnitType, null, false, false);
+                else FillUnitTypeChoices(actionUnitType, 0, ev.Kind == "Ownership" ? (byte)39 : (byte)25, ev.UnitType,
                     ev.Kind == "Ownership" ? (Fix166Events.EventTips ? OwnershipAllUnits166 : "All units and buildings") : "All units and creatures", false, Fix166Events.EventTips && ev.Kind == "Ownership");
                 lastActionUnits = ev.Kind is "RemoveUnits" or "Order" or "Roster" or "Ownership" or "ConvertUnits" ? ev.Kind : "";
                 CustomUnitChooser(actionAsset, ev.Kind != "ConvertUnits", ev.UsesCustomUnit ? ev.AssetPack : Guid.Empty, ev.UsesCustomUnit ? ev.AssetVariant : Guid.Empty, null);
@@ -224,7 +224,7 @@ namespace JurassicWar.Editor
                     draft.TargetEntity, null);
                 lastConditionTargets = draft.Activation is "UnitKilled" or "UnitInRegion" ? "unit"
                         : (draft.Activation is "BuildingDestroyed" or "BuildingCaptured" ? "building" : "");
-                cgw(conditionUnitType, draft.Activation is "UnitLevel" or "FewerUnits" ? 0 : 1, 13, draft.UnitType, "Any unit of the tribe", false, false);
+                FillUnitTypeChoices(conditionUnitType, draft.Activation is "UnitLevel" or "FewerUnits" ? 0 : 1, 13, draft.UnitType, "Any unit of the tribe", false, false);
                 lastUnitCondition = draft.Activation is "UnitCount" or "UnitLevel" or "FewerUnits" ? draft.Activation : "";
                 unitCount.Text = draft.Activation is "UnitCount" or "FewerUnits" ? draft.RequiredCount.ToString() : "5";
                 if (draft.Activation == "BuildingsInRegion") { buildingType.Text = draft.BuildingType.ToString(); requiredCount.Text = draft.RequiredCount.ToString(); }
@@ -233,7 +233,7 @@ namespace JurassicWar.Editor
                 EventReferenceChooser(sourceEvent, draft.Activation == "EventFired" ? draft.SourceEvent : Guid.Empty, false);
                 delaySeconds.Text = draft.Activation == "EventFired" ? draft.AfterSeconds.ToString() : "5";
                 enabledAtStart.IsChecked = draft.Enabled;
-                CustomUnitChooser(conditionAsset, draft.Activation != "CustomUnitsDestroyed", draft.UsesCustomUnit ? draft.AssetPack : Guid.Empty, draft.UsesCustomUnit ? draft.AssetVariant : Guid.Empty, cgy(draft.Activation));
+                CustomUnitChooser(conditionAsset, draft.Activation != "CustomUnitsDestroyed", draft.UsesCustomUnit ? draft.AssetPack : Guid.Empty, draft.UsesCustomUnit ? draft.AssetVariant : Guid.Empty, CustomUnitFilter(draft.Activation));
                 lastCustomCondition = draft.Activation is "UnitKilled" or "UnitCount" or "UnitLevel" or "CustomUnitsDestroyed" ? draft.Activation : "";
                 conditionTribe.SelectedIndex = Math.Clamp((int)draft.Tribe, 0, 8);
                 itemType.SelectedIndex = draft.Activation == "ItemPickedUp" ? Math.Clamp((int)draft.ItemType, 0, 29) : 0;

@@ -15,7 +15,7 @@ public partial class MainWindow
         private void AddEvent_Click(object sender, Wpf.RoutedEventArgs e)
         {
             // At the event cap the click does nothing and shows no message.
-            if ((host._customMapInfo?.Triggers?.Count ?? 0) >= chc())
+            if ((host._customMapInfo?.Triggers?.Count ?? 0) >= MaxEvents())
                 return;
             // Unsaved edits in the inspector must be confirmed away before the selection moves to the
             // new event. Declining changes nothing.
@@ -150,7 +150,7 @@ public partial class MainWindow
                     Wpf.MessageBoxButton.OK, Wpf.MessageBoxImage.None, Wpf.MessageBoxResult.None, Wpf.MessageBoxOptions.None);
                 return;
             }
-            if ((host._customMapInfo?.Triggers?.Count ?? 0) >= chc())
+            if ((host._customMapInfo?.Triggers?.Count ?? 0) >= MaxEvents())
                 return;
             // Start an unassigned event by default; use the map's tribe only when it has exactly one start.
             IReadOnlyList<TribeStart> belongsTo = MapStartLocations.Read(host._currentMap);

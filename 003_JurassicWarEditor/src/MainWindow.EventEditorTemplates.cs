@@ -18,7 +18,7 @@ public partial class MainWindow : Window
     {
         internal void DuplicateEvent(object a, RoutedEventArgs b)
         {
-            if (draft is null || (host._customMapInfo?.Triggers?.Count ?? 0) >= MainWindow.chc())
+            if (draft is null || (host._customMapInfo?.Triggers?.Count ?? 0) >= MainWindow.MaxEvents())
             {
                 return;
             }
@@ -40,7 +40,7 @@ public partial class MainWindow : Window
             host.RenderTriggerBoxes();
             host.UpdateDocumentStatus();
             // An empty note leaves the current feedback text as it is.
-            string note = MainWindow.chd(host._customMapInfo!.Triggers!.Count, 32, "events");
+            string note = MainWindow.NewerGameLimitNote(host._customMapInfo!.Triggers!.Count, 32, "events");
             if (!string.IsNullOrEmpty(note))
             {
                 feedback.Text = note;
@@ -96,7 +96,7 @@ public partial class MainWindow : Window
                 // events, and the others add one.
                 added = LibraryTemplateIndex() >= 0 ? library[LibraryTemplateIndex()].Events.Count : t - EventWorkflowModel.TemplateLabels.Length == 3 ? 3 : 1;
             }
-            if ((host._customMapInfo?.Triggers?.Count ?? 0) + added > MainWindow.chc())
+            if ((host._customMapInfo?.Triggers?.Count ?? 0) + added > MainWindow.MaxEvents())
             {
                 feedback.Text = "This map already has 64 events. Remove an event before adding another.";
                 return;

@@ -41,7 +41,7 @@ public partial class MainWindow
 
             // Parse while validating, then assign only after every rule passes. This avoids
             // half-updating the selected box during live form refreshes.
-            int[] bounds = cha(condition, target.Events.Select(e => e.UsesRegion)) || UsesItemRegion(condition)
+            int[] bounds = EventNeedsRegion(condition, target.Events.Select(e => e.UsesRegion)) || UsesItemRegion(condition)
                 ? coords.Text.Split(',').Select(p => int.TryParse(p.Trim(), out var n) ? n : -1).ToArray()
                 : [0, 0, 1, 1];
             // A part that is not a number becomes -1 and is refused. The edge checks are written as
@@ -61,13 +61,13 @@ public partial class MainWindow
                 return false;
             // The length is checked on the untrimmed text, but the name is stored trimmed.
             if (string.IsNullOrWhiteSpace(name.Text) || name.Text.Length > 64 ||
-                target.Events.Count < 1 || target.Events.Count > chb())
+                target.Events.Count < 1 || target.Events.Count > MaxEventActions())
                 return false;
             // Destruction, capture and entry conditions all name the building that is watched;
             // zero would silently watch nothing.
             if ((condition == "BuildingDestroyed" || condition == "UnitKilled" ||
                     condition == "BuildingCaptured" || condition == "UnitInRegion") &&
-                cgu(conditionTarget) <= 0)
+                SelectedEntitySlot(conditionTarget) <= 0)
                 return false;
             // Count and level conditions name the unit class that is watched. Zero would
             // silently watch nothing at all.
@@ -86,10 +86,10 @@ public partial class MainWindow
                 (!int.TryParse(requiredValue.Text, out level) || level < 1 || level > CustomMapFile.LevelStats[Math.Max(0, stat.SelectedIndex)].Item2))
                 return false;
             // Firing another event waits on a slot that is actually filled.
-            if (condition == "EventFired" && cgv(sourceEvent) == Guid.Empty)
+            if (condition == "EventFired" && SelectedReferenceId(sourceEvent) == Guid.Empty)
                 return false;
             // The asset drives the meaning of the unit level below, so it must remain saved with this event.
-            CustomUnitChoice? condAsset = cgx(conditionAsset);
+            CustomUnitChoice? condAsset = SelectedCustomUnit(conditionAsset);
             // Destroying custom units needs both the asset and the tribe that is watched.
             if (condition == "CustomUnitsDestroyed" && (condAsset is null || conditionTribe.SelectedIndex < 0))
                 return false;
@@ -123,14 +123,14 @@ public partial class MainWindow
             // Kinds that do not name a target store 0, so a slot from an earlier kind cannot linger.
             target.TargetEntity = condition == "BuildingDestroyed" || condition == "UnitKilled" ||
                     condition == "BuildingCaptured" || condition == "UnitInRegion"
-                ? cgu(conditionTarget) : 0;
+                ? SelectedEntitySlot(conditionTarget) : 0;
             target.UnitType = condition == "UnitCount" || condition == "UnitLevel" ||
                     condition == "FewerUnits"
-                ? cgu(conditionUnitType) : 0;
+                ? SelectedEntitySlot(conditionUnitType) : 0;
             target.Stat = condition == "UnitLevel"
                 ? EventWorkflowModel.StatLabels[Math.Max(0, stat.SelectedIndex)] : "Experience";
             target.RequiredValue = condition == "UnitLevel" ? level : 1;
-            target.SourceEvent = condition == "EventFired" ? cgv(sourceEvent) : Guid.Empty;
+            target.SourceEvent = condition == "EventFired" ? SelectedReferenceId(sourceEvent) : Guid.Empty;
             target.Enabled = enabledAtStart.IsChecked == true;
             // The asset the count and level conditions are measured against.
             bool countsAsset = condition == "UnitKilled" || condition == "UnitCount" || condition == "UnitLevel" || condition == "CustomUnitsDestroyed";
@@ -146,9 +146,9 @@ public partial class MainWindow
                 // happens only when a type was picked.
                 target.UnitType = condAsset.Template;
             }
-            target.ItemType = condition == "ItemPickedUp" ? cgu(itemType) : 0;
+            target.ItemType = condition == "ItemPickedUp" ? SelectedEntitySlot(itemType) : 0;
             target.InRegion = condition == "ItemPickedUp" && itemInRegion.IsChecked == true;
-            target.CounterIndex = condition == CounterCaption ? cgu(conditionCounter) : 0;
+            target.CounterIndex = condition == CounterCaption ? SelectedEntitySlot(conditionCounter) : 0;
             // The compare index was checked to be non-negative above for both Counter and Food, so the
             // lookup stays in range.
             target.Compare = condition == CounterCaption || condition == "Food" ? Fix166Events.CounterCompares[compare.SelectedIndex] : "AtLeast";

@@ -72,7 +72,7 @@ public partial class MainWindow
                 return;
             }
             // The whole batch must fit under the cap; nothing is pasted partly.
-            if ((host._customMapInfo?.Triggers?.Count ?? 0) + sources.Count > chc())
+            if ((host._customMapInfo?.Triggers?.Count ?? 0) + sources.Count > MaxEvents())
             {
                 feedback.Text = "This map already has 64 events. Remove an event before adding another.";
                 return;

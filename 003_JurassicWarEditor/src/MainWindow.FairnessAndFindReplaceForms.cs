@@ -533,7 +533,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed partial class agz
+    private sealed partial class ArchiveMapReader
     {
         public TrcArchive arc;
         public PwarMap[] originals;
