@@ -235,7 +235,7 @@ public partial class MainWindow
         /// An empty box shows no count. Otherwise HudBytesFormat receives the HudBytes count for
         /// this language, and 95.
         /// </summary>
-        internal void UpdateByteCount (object a, TextChangedEventArgs b) => bytes.Text = box.Text.Length == 0 ? "" : string.Format ((IFormatProvider) CultureInfo.InvariantCulture, HudBytesFormat, (object) JurassicWar.Core.Maps.Fix166Events.HudBytes (box.Text, language), 95);
+        internal void UpdateByteCount (object a, TextChangedEventArgs b) => bytes.Text = box.Text.Length == 0 ? "" : string.Format (CultureInfo.InvariantCulture, HudBytesFormat, JurassicWar.Core.Maps.Fix166Events.HudBytes (box.Text, language), 95);
     }
 
     private sealed class TriggerSelection

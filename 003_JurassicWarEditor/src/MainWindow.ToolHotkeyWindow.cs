@@ -50,13 +50,13 @@ public partial class MainWindow
         // first in dictionary order wins, case ignored.
         string? id = _hotkeys166.FirstOrDefault(p => p.Value != "" && string.Equals(p.Value, gesture, StringComparison.OrdinalIgnoreCase)).Key;
         if (id == null || !_hotkeyCommands166.TryGetValue(id, out var cmd)) return false;
-        // @167 map84333: a held key does not flood the tools any more.
+        // @167: a held key does not flood the tools any more.
         if (repeat && Fix167Map.HotkeyFix) return true;
         cmd();
         return true;
     }
 
-    // @167 map84333: the editor's own and the Windows system keys.
+    // @167: the editor's own and the Windows system keys.
     private static bool ReservedKey167(string gesture)
         => Hotkeys166.Reserved.Contains(gesture) || (Fix167Map.HotkeyFix && Fix167Map.ReservedKeys.Contains(gesture));
 
