@@ -40,13 +40,13 @@ public partial class MainWindow : Window
                 : null;
     }
 
-    internal static (List<System.Drawing.Bitmap> Frames, List<int> DelaysMs, bool Looping) DecodeGif169(byte[] bytes, bool subsample = false)
+    internal static (List<System.Drawing.Bitmap> Frames, List<int> Delays, bool Looping) DecodeGif169(byte[] bytes, bool subsample = false)
     {
         if (subsample) return DecodeGif172(bytes);
 
         // Per-frame composition: each frame is composited over the previously composited canvas in
         // frame order (only pixels with alpha above 127 are copied), the delay is the frame's own
-        // "/grctlext/Delay" and a missing metadata field is 0.
+        // "/grctlext/Delay" in hundredths of a second, and a missing metadata field is 0.
         var gif = new GifBitmapDecoder(new MemoryStream(bytes), BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
         // The canvas starts at the logical screen size and grows to hold every frame's offset plus
         // size, so a frame at left 90 and 20 wide widens a 100-wide screen to 110. A missing
