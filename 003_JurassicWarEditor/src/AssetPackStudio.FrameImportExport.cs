@@ -93,7 +93,7 @@ public sealed partial class AssetPackStudio : Window
             // rejects the whole sheet before anything is written.
             for (var y = 0; y < remainingHeight; y++)
                 for (var x = y < h ? firstColumn : 0; x < sheet.PixelWidth; x++)
-                    if (trailing[y * stride + x * 4 + 3] >= HistoryLimit)
+                    if (trailing[y * stride + x * 4 + 3] >= 32)
                         throw new InvalidDataException("The sheet has more visible frames than the remaining animation slots. Choose an earlier starting pose or split the sheet; no frames were imported.");
         }
         if (count == 0) throw new InvalidDataException("There are no remaining animation slots.");
@@ -125,7 +125,7 @@ public sealed partial class AssetPackStudio : Window
         if (asset is null) return;
         // A single file is allowed here because one animated image can hold many frames. The real
         // frame count is checked after decoding.
-        if (paths.Length < 1 || paths.Length > HistoryLimit || ticks is < 1 or > 120)
+        if (paths.Length < 1 || paths.Length > 32 || ticks is < 1 or > 120)
             throw new InvalidDataException("Choose 2–32 images, or one animated GIF/WebP; frame timing must be 1–120 ticks.");
         // Slots from 128 up hold death animations, and those need an independent asset.
         var slot = SelectedSlot; if (slot >= 128 && !asset.Independent) throw new InvalidDataException("Custom death animations require an independent asset.");
@@ -145,7 +145,7 @@ public sealed partial class AssetPackStudio : Window
             {
                 var frame = ConvertFrame(ReadPng(path), slot); frame.Ticks = ticks; return frame;
             }).ToList();
-        if (frames.Count < 2 || frames.Count > HistoryLimit)
+        if (frames.Count < 2 || frames.Count > 32)
             throw new InvalidDataException("A pose animation needs 2–32 frames. Use multiple images or an animated GIF/WebP.");
         ValidateArtworkProperties(frames);
         ValidatePreparedArtwork(frames, true);

@@ -77,7 +77,7 @@ public sealed partial class AssetPackStudio : Window
 		// IndexOf gives -1 when the frame is not in the clip, which is clamped to the first frame.
 		var current = clip is null ? 0 : Math.Max(0, clip.Frames.IndexOf(first));
 		var painter = new FramePainterWindow(_palette, source, current, PoseLabel(Selected.Template, SelectedSlot),
-			minFrames: clip is not null ? 2 : 1, maxFrames: HistoryLimit) { Owner = this };
+			minFrames: clip is not null ? 2 : 1, maxFrames: 32) { Owner = this };
 		LinkFramePainter(painter, Selected, SelectedSlot);
 		if (painter.ShowDialog() != true || painter.ResultFrames is not { } painted) return;
 		// A cancelled dialog or an unchanged result leaves the pack untouched.

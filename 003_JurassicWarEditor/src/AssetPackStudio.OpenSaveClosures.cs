@@ -224,7 +224,7 @@ namespace JurassicWar.Editor
                     count--;
                 }
                 // The limit is checked before conversion, so an oversized sheet changes nothing.
-                if (count > HistoryLimit)
+                if (count > 32)
                 {
                     throw new InvalidDataException("A pose animation has at most 32 frames. Split the sheet; no frames were imported.");
                 }
@@ -245,7 +245,7 @@ namespace JurassicWar.Editor
                     {
                         for (int x = left; x < left + width; x++)
                         {
-                            if (rgba[(y * sheet.PixelWidth + x) * 4 + 3] >= HistoryLimit)
+                            if (rgba[(y * sheet.PixelWidth + x) * 4 + 3] >= 32)
                             {
                                 return false;
                             }

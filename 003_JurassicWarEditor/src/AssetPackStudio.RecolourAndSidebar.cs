@@ -107,12 +107,12 @@ public sealed partial class AssetPackStudio : Window
             return null;
         HdArtPack.ApplyDiffuse(sprite, HdArtPack.Crc32(f.Pixels), art);
         // The crop keeps at most 128 HD pixels left of and above the origin, and at most (frame
-        // size + HistoryLimit)*4 to the right and below. For example, art at Left -200 is clipped
+        // size + 32)*4 to the right and below. For example, art at Left -200 is clipped
         // to start at -128.
         int x0 = Math.Max(art.Left, -128);
         int y0 = Math.Max(art.Top, -128);
-        int x1 = Math.Min(art.Left + art.Width, (f.Width + HistoryLimit) * 4);
-        int y1 = Math.Min(art.Top + art.Height, (f.Height + HistoryLimit) * 4);
+        int x1 = Math.Min(art.Left + art.Width, (f.Width + 32) * 4);
+        int y1 = Math.Min(art.Top + art.Height, (f.Height + 32) * 4);
         int w = x1 - x0, h = y1 - y0;
         if (w <= 0 || h <= 0) return null;
         int ticks = Math.Max(1, w * h);

@@ -102,9 +102,9 @@ public sealed partial class AssetPackStudio : Window
         {
             int count = frames.Count;
             // The count check runs first, so an empty or one-frame list is rejected before
-            // frames[0] is read. The upper bound is HistoryLimit while the message says 32, so the
+            // frames[0] is read. The upper bound is 32 and the message says 32, so the
             // two must stay equal.
-            if (count < 2 || count > HistoryLimit || frames.Any(f => f.Slot != frames[0].Slot))
+            if (count < 2 || count > 32 || frames.Any(f => f.Slot != frames[0].Slot))
                 throw new InvalidDataException("A pose loop needs 2–32 frames in one slot.");
             // The loop replaces any clip already in that slot, leaving one clip per slot in the
             // candidate.
