@@ -319,7 +319,7 @@ public sealed partial class AssetPackStudio : Window
         Draw(0, 0, 0);
         // Resources mode draws frame 3 in the space that frames 1 and 2 take otherwise.
         if (resources) Draw(3, 0, 128);
-        else { Draw(1, 0, 128); Draw(2, 0, AssetImageEntryLimit); }
+        else { Draw(1, 0, 128); Draw(2, 0, 256); }
         Draw(6, 0, 424);
         // Frames 6 to 14 share one row, 25 pixels apart.
         Draw(8, 25, 424); Draw(10, 50, 424); Draw(12, 75, 424);
