@@ -38,7 +38,7 @@ public static class PixelArtUpscaler
         int ow = w * 2;
         // Each source pixel yields a 2x2 block, four times the pixel count; checked arithmetic
         // throws rather than wrapping past int range.
-        var dst = new uint[checked((int)((long)src.Length * Factor))];
+        var dst = new uint[checked((int)((long)src.Length * 4))];
         for (int cy = 0; cy < h; cy++)
         {
             for (int cx = 0; cx < w; cx++)
