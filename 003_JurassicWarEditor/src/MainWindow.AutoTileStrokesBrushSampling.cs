@@ -389,13 +389,13 @@ public partial class MainWindow
         try
         {
             // Visited lets each cell be painted once per stroke. Only the real sample keeps its
-            // exact position, and cells filled in between get a point offset by OiEntrySize inside
+            // exact position, and cells filled in between get a point offset by 16 inside
             // the tile.
             foreach ((int X, int Y) cell in BrushLine(previous.X, previous.Y, tileX, tileY))
                 if (stroke.Visited.Add(cell))
                     paint(cell.X == tileX && cell.Y == tileY
                         ? position
-                        : new Point(cell.X * 32 + OiEntrySize, cell.Y * 32 + OiEntrySize));
+                        : new Point(cell.X * 32 + 16, cell.Y * 32 + 16));
         }
         finally { _brushMutation = outer; }
     }

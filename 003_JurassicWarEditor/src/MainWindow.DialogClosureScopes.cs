@@ -142,7 +142,7 @@ public partial class MainWindow : Window
     private sealed partial class PreferencesPageScope { public System.Windows.Controls.StackPanel panel;public System.Windows.Window window;public System.Windows.Controls.ComboBox languages;
     public System.Windows.Controls.TextBlock languageState;public MainWindow owner;public System.Windows.Controls.TextBlock folder;
     internal void AddText(string text,bool heading=false)=>panel.Children.Add(new TextBlock{Text=text,TextWrapping=TextWrapping.Wrap,
-    Margin=new Thickness(0,heading?OiEntrySize:7,0,4),FontSize=heading?19:14,FontFamily=new System.Windows.Media.FontFamily(heading?"Georgia":"Segoe UI"),
+    Margin=new Thickness(0,heading?16:7,0,4),FontSize=heading?19:14,FontFamily=new System.Windows.Media.FontFamily(heading?"Georgia":"Segoe UI"),
                 Foreground=heading?System.Windows.Media.Brushes.DarkKhaki:window.Foreground});
                 internal void AddButton(string label,Action action){var b=new System.Windows.Controls.Button{Content=label,HorizontalAlignment=System.Windows.HorizontalAlignment.Left,Padding=new Thickness(13,7,13,7),
     Margin=new Thickness(0,6,8,4)};                b.Click+=(_,_)=>action();panel.Children.Add(b);}internal void OnLanguageChanged(object a,SelectionChangedEventArgs b){if(languages.SelectedItem is string c){

@@ -353,15 +353,15 @@ public partial class MainWindow
         bool Inside(int x, int y) => x >= minX && x <= maxX && y >= minY && y <= maxY;
         foreach (var entry in _currentUnitEntries)
             if (TryGetAssetKindForUnit(entry, out var kind) && MatchesAssetSelectionFilter(kind) && Inside(entry.Xpx / 32, entry.Ypx / 32))
-                _selectedAssetTiles.Add(entry.Ypx / 32 << OiEntrySize | entry.Xpx / 32);
+                _selectedAssetTiles.Add(entry.Ypx / 32 << 16 | entry.Xpx / 32);
         if (_currentMap is not { } map) return;
         if (MatchesAssetSelectionFilter(AssetKind.Item))
             foreach (var item in ExtractItems(map))
-                if (Inside(item.X, item.Y)) _selectedAssetTiles.Add(item.Y << OiEntrySize | item.X);
+                if (Inside(item.X, item.Y)) _selectedAssetTiles.Add(item.Y << 16 | item.X);
         if (!MatchesAssetSelectionFilter(AssetKind.Tree)) return;
         for (int y = Math.Max(0, minY); y <= Math.Min(maxY, map.Height - 1); y++)
             for (int x = Math.Max(0, minX); x <= Math.Min(maxX, map.Width - 1); x++)
-                if ((map.GetBg(x, y) >> 11 & 31) != 0) _selectedAssetTiles.Add(y << OiEntrySize | x);
+                if ((map.GetBg(x, y) >> 11 & 31) != 0) _selectedAssetTiles.Add(y << 16 | x);
     }
 
     // What the selection filter takes, for the status line.

@@ -245,7 +245,7 @@ public partial class MainWindow : Window
 				{
 					for (int col = 0; col < _currentMapWidth; col++)
 					{
-						_selectedTiles.Add((row << OiEntrySize) | col);
+						_selectedTiles.Add((row << 16) | col);
 					}
 				}
 				UpdateTileSelectionVisuals();
@@ -681,9 +681,9 @@ public partial class MainWindow : Window
 			{
 				_selectedAssetShape166 = new Path
 				{
-					Stroke = new SolidColorBrush(Color.FromArgb(byte.MaxValue, (byte)OiEntrySize, 185, 129)),
+					Stroke = new SolidColorBrush(Color.FromArgb(byte.MaxValue, 16, 185, 129)),
 					StrokeThickness = 1.0,
-					Fill = new SolidColorBrush(Color.FromArgb(34, (byte)OiEntrySize, 185, 129)),
+					Fill = new SolidColorBrush(Color.FromArgb(34, 16, 185, 129)),
 					IsHitTestVisible = false
 				};
 				AssetSelectionCanvas.Children.Add(_selectedAssetShape166);
@@ -693,11 +693,11 @@ public partial class MainWindow : Window
 			{
 				foreach (int selectedAssetTile in _selectedAssetTiles)
 				{
-					// Tile keys hold x in the low 16 bits and y shifted by OiEntrySize. Corners
+					// Tile keys hold x in the low 16 bits and y shifted by 16. Corners
 					// are translated from image to canvas on every call, so zoom and scroll are
 					// followed.
 					int tileX = selectedAssetTile & 0xFFFF;
-					int tileY = (selectedAssetTile >> OiEntrySize) & 0xFFFF;
+					int tileY = (selectedAssetTile >> 16) & 0xFFFF;
 					if (tileX < _currentMapWidth && tileY < _currentMapHeight)
 					{
 						Point topLeft = MapImage.TranslatePoint(new Point((double)tileX * 32.0, (double)tileY * 32.0), AssetSelectionCanvas);

@@ -105,8 +105,8 @@ public partial class MainWindow
     internal static Func<CustomUnitChoice, bool>? CustomUnitFilter(string kind) => kind is "UnitCount" or "UnitLevel" ? c => c.Template <= 13 : null;
     internal static bool ActionUsesRegion(string actionKind, bool regional) => actionKind is "RevealFog" or "Ownership" or "ConvertUnits" || (actionKind is "RemoveUnits" or "Order" && regional);
     internal static bool EventNeedsRegion(string condition, IEnumerable<bool> actionRegions) => condition is "Area" or "Discovery" or "UnitInRegion" or "BuildingsInRegion" || actionRegions.Any(r => r);
-    internal static int MaxEventActions() => CustomMapFile.ActionLimit(OiEntrySize);
-    internal static int MaxEvents() => CustomMapFile.TriggerLimit(OiEntrySize);
+    internal static int MaxEventActions() => CustomMapFile.ActionLimit(16);
+    internal static int MaxEvents() => CustomMapFile.TriggerLimit(16);
     internal static string NewerGameLimitNote(int count, int classic, string what) => count <= classic ? "" : what == "actions" ? "More than 4 actions need game 1.12.140 or newer (map format 11)." : "More than 32 events need game 1.12.140 or newer (map format 11).";
     /// <summary>
     /// Counts the fixed-size records that differ between two equal-length buffers. It returns 0

@@ -215,8 +215,8 @@ public partial class MainWindow : Window
     internal static List<CustomMapFile.Counter>? ParseCounters(string text)
     {
         var lines = text.Replace("\r", "").Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).ToList();
-        // The cap on counters is OiEntrySize.
-        if (lines.Count > OiEntrySize) return null;
+        // The cap on counters is 16.
+        if (lines.Count > 16) return null;
         var counters = new List<CustomMapFile.Counter>();
         foreach (var line in lines)
         {

@@ -85,7 +85,7 @@ public partial class MainWindow
             // The version is raised to the newest format the events now need, with 5 as the floor, and
             // never lowered. The rules then follow that version.
             host._customMapInfo.Version = Math.Max(host._customMapInfo.Version,
-                CustomMapFile.UsesFormat16(host._customMapInfo) ? OiEntrySize
+                CustomMapFile.UsesFormat16(host._customMapInfo) ? 16
                 : CustomMapFile.UsesFormat15(host._customMapInfo) ? ScreenTilesHigh166
                 : CustomMapFile.UsesFormat14(host._customMapInfo) ? 14
                 : CustomMapFile.UsesFormat13(host._customMapInfo) ? 13

@@ -62,8 +62,8 @@ public partial class MainWindow
 
     internal void SetGridSpacing166(int every)
     {
-        // The spacing is kept between 1 and OiEntrySize.
-        _gridSpacing166 = Math.Clamp(every, 1, OiEntrySize);
+        // The spacing is kept between 1 and 16.
+        _gridSpacing166 = Math.Clamp(every, 1, 16);
         _gridLayer166?.InvalidateVisual();
         SaveViewChoice167();
     }

@@ -164,9 +164,9 @@ public partial class MainWindow : Window
         }
 
         /// <summary>
-        /// X comes from the low 16 bits. Y is masked to 16 bits after shifting by OiEntrySize.
+        /// X comes from the low 16 bits. Y is masked to 16 bits after shifting by 16.
         /// </summary>
-        internal MapPoint UnpackPoint(int p) => new(p & 65535, p >> OiEntrySize & 65535);
+        internal MapPoint UnpackPoint(int p) => new(p & 65535, p >> 16 & 65535);
 
         internal (int Id, string Name) AssetOption(int id) => (id, EventWorkflowModel.AssetName(id));
 

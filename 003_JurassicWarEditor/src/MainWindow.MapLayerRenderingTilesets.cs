@@ -363,8 +363,8 @@ public partial class MainWindow : Window
 
                     if (!drawnSprite)
                     {
-                        float centerX = gx * 32 + OiEntrySize;
-                        float centerY = gy * 32 + OiEntrySize;
+                        float centerX = gx * 32 + 16;
+                        float centerY = gy * 32 + 16;
                         // The fallback marker is an 18x18 square around the computed centre.
                         var markerRect = new SKRect(centerX - 9f, centerY - 9f, centerX + 9f, centerY + 9f);
                         if (MapFix166.SelectionLayer)

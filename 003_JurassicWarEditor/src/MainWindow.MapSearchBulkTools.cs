@@ -231,7 +231,7 @@ public partial class MainWindow : Window
         Dispatcher.BeginInvoke(new Action(() =>
         {
             MapScroll.UpdateLayout();
-            const double px = 32.0, pad = OiEntrySize;
+            const double px = 32.0, pad = 16.0;
             double xPx = x * px + pad;
             double yPx = y * px + pad;
             // Scroll offset = tile pixel × zoom − half the viewport, floored at 0 for tiles near

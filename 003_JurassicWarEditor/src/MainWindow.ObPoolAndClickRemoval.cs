@@ -83,8 +83,8 @@ namespace JurassicWar.Editor
         private void ApplyBaseStatsToObEntry(byte[] ob, int offset, int id)
         {
             if (!TryGetPlacementStats(id, out var s)) return;
-            // The entry is skipped unless a full OiEntrySize span fits before the end of OB.
-            if (offset + OiEntrySize >= ob.Length) return; // must be inside OB
+            // The entry is skipped unless a full 16-byte span fits before the end of OB.
+            if (offset + 16 >= ob.Length) return; // must be inside OB
 
             // Base food is a supply lane, not a separate OB field.  The first empty of
             // +29/+30/+31 takes it; type code 30 is food.

@@ -203,9 +203,9 @@ namespace JurassicWar.Editor
             else if (_editTiles)
             {
                 add("Paste here", "", _tileCopyBuffer is not null && terrainUnlocked, () => PasteMapClipboardAt(x, y));
-                // Shift binds tighter than |, so the key is (y << OiEntrySize) | x. It must match
+                // Shift binds tighter than |, so the key is (y << 16) | x. It must match
                 // how keys are put into _selectedTiles.
-                add("Delete (plain ground)", "Delete", _selectedTiles.Contains(y << OiEntrySize | x) && terrainUnlocked, () => DeleteSelectedTiles166());
+                add("Delete (plain ground)", "Delete", _selectedTiles.Contains(y << 16 | x) && terrainUnlocked, () => DeleteSelectedTiles166());
                 if (!terrainUnlocked) LockRefused166(MapLayer166.Terrain);
             }
             // Always enabled, since picking reads terrain and edits no layer.

@@ -7,7 +7,7 @@ public partial class MainWindow
 {
     /// <summary>
     /// The inclusive tile box around the tile selection; false when nothing is selected. Keys
-    /// are (y &lt;&lt; OiEntrySize) | x, as the selection tools store them.
+    /// are (y &lt;&lt; 16) | x, as the selection tools store them.
     /// </summary>
     private bool TryGetSelectedTileBounds(out int minX, out int minY, out int maxX, out int maxY)
     {
@@ -15,7 +15,7 @@ public partial class MainWindow
         maxX = maxY = int.MinValue;
         foreach (int key in _selectedTiles)
         {
-            int x = key & ((1 << OiEntrySize) - 1), y = key >> OiEntrySize;
+            int x = key & ((1 << 16) - 1), y = key >> 16;
             minX = Math.Min(minX, x); minY = Math.Min(minY, y);
             maxX = Math.Max(maxX, x); maxY = Math.Max(maxY, y);
         }

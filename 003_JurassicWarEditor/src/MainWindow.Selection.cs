@@ -432,7 +432,7 @@ public partial class MainWindow
         // single-selection overlay.
         if (targets.Count > 1)
             foreach (var t in targets)
-                _selectedAssetTiles.Add(t.Y << OiEntrySize | t.X);
+                _selectedAssetTiles.Add(t.Y << 16 | t.X);
         UpdateAssetSelectionVisuals();
     }
 

@@ -158,7 +158,7 @@ public partial class MainWindow : Window
             bool recolor = tribeRgb.HasValue || (tribe > 0 && tribe != 8 && tribe < _tribeColors.Length);
             // The tribe and bit 0x02000000 go into the key so that each tribe's recoloured image
             // is cached separately. An image without recolouring shares the plain sprite index.
-            int key = recolor ? (spriteIndexZeroBased | ((int)tribe << OiEntrySize) | 0x02000000) : spriteIndexZeroBased;
+            int key = recolor ? (spriteIndexZeroBased | ((int)tribe << 16) | 0x02000000) : spriteIndexZeroBased;
             if (explicitOriginal) key |= 0x01000000;
             if (TryGetCachedSprite((asset, key), out var cached)) return cached;
 
@@ -205,7 +205,7 @@ public partial class MainWindow : Window
                         // The manifest colour is shaded by the index's position in the four-entry
                         // ramp, from 0 to 3.
                         var shaded = WorldRules.Shade(colour, pi - 192);
-                        b = (byte)(shaded >> OiEntrySize); g = (byte)(shaded >> 8); r = (byte)shaded;
+                        b = (byte)(shaded >> 16); g = (byte)(shaded >> 8); r = (byte)shaded;
                     }
                     recolorTable[pi] = (b, g, r);
                     recolorHas[pi] = true;
@@ -290,7 +290,7 @@ public partial class MainWindow : Window
                 var inventory = TryDecodeInventory(payload);
                 var funds = BinaryPrimitives.ReadUInt32LittleEndian(payload.AsSpan(19, 4));
                 var stats = EffectiveUnitStats(payload, offset);
-                results.Add(new UnitEntry(payload, tribe, id, state, xpx, ypx, stats[8], stats[10], stats[11], stats[12], stats[9], stats[13], stats[14], funds, (ushort)(payload[ScreenTilesHigh166] | payload[OiEntrySize] << 8), inventory.Item1, inventory.Item2, inventory.Item3, inventory.Item4) { Offset = offset, AssetId = InstanceAsset(offset) });
+                results.Add(new UnitEntry(payload, tribe, id, state, xpx, ypx, stats[8], stats[10], stats[11], stats[12], stats[9], stats[13], stats[14], funds, (ushort)(payload[ScreenTilesHigh166] | payload[16] << 8), inventory.Item1, inventory.Item2, inventory.Item3, inventory.Item4) { Offset = offset, AssetId = InstanceAsset(offset) });
             }
         }
         catch

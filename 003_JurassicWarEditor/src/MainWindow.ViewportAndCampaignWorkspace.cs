@@ -342,7 +342,7 @@ public partial class MainWindow : Window
     {
         PwarMap stored = map.ToMap();
         using MapRenderer renderer = new(palette, null, terrain); using SKBitmap bitmap = new(560, 320, false);
-        using SKCanvas canvas = new(bitmap); canvas.Clear(new((byte)OiEntrySize, (byte)25, (byte)WmEndSession));
+        using SKCanvas canvas = new(bitmap); canvas.Clear(new(16, (byte)25, (byte)WmEndSession));
         // This fits the whole map into 560x320 and centres it. For example, a 64x64 map is 2048
         // pixels, the scale is 0.15625 and the horizontal offset is 120.
         float scale = Math.Min(560f / (stored.Width * 32), 320f / (stored.Height * 32));
@@ -353,7 +353,7 @@ public partial class MainWindow : Window
         var colours = WorldMinimap.TribeColours(palette, map.Info.TribeRules).Select(c => new SKColor(c)).ToArray();
         foreach (var start in JurassicWar.Core.Maps.MapStartLocations.Read(stored))
         {
-            float x = start.Player.X * 32 + OiEntrySize, y = start.Player.Y * 32 + OiEntrySize;
+            float x = start.Player.X * 32 + 16, y = start.Player.Y * 32 + 16;
             // Colours are indexed by tribe, and the drawn number is 1-based.
             fill.Color = colours[start.Tribe]; canvas.DrawCircle(x, y, 11 / scale, fill); canvas.DrawCircle(x, y, 11 / scale, ring);
             canvas.DrawText((start.Tribe + 1).ToString(), x, y + 4 / scale, text);

@@ -87,10 +87,10 @@ public partial class MainWindow
         // size used below matches the new zoom.
         SetZoom(Math.Max(0.70, _zoom), center: false, fromSlider: false);
         MapScroll.UpdateLayout();
-        // This centres the tile in the viewport. Tile 10 sits at 10*32 + OiEntrySize map pixels,
+        // This centres the tile in the viewport. Tile 10 sits at 10*32 + 16 map pixels,
         // scaled by zoom, minus half the viewport.
-        MapScroll.ScrollToHorizontalOffset((point.X * 32 + OiEntrySize) * _zoom - MapScroll.ViewportWidth / 2);
-        MapScroll.ScrollToVerticalOffset((point.Y * 32 + OiEntrySize) * _zoom - MapScroll.ViewportHeight / 2);
+        MapScroll.ScrollToHorizontalOffset((point.X * 32 + 16) * _zoom - MapScroll.ViewportWidth / 2);
+        MapScroll.ScrollToVerticalOffset((point.Y * 32 + 16) * _zoom - MapScroll.ViewportHeight / 2);
         QueueViewportRender();
     }
 
@@ -180,8 +180,8 @@ public partial class MainWindow
         {
             // A camera drag starts only within 240 map pixels of the centre on both axes.
             if (SelectedStartAnchor() is { } center &&
-                Math.Abs(point.X - (center.X * 32 + OiEntrySize)) <= 240 &&
-                Math.Abs(point.Y - (center.Y * 32 + OiEntrySize)) <= 240)
+                Math.Abs(point.X - (center.X * 32 + 16)) <= 240 &&
+                Math.Abs(point.Y - (center.Y * 32 + 16)) <= 240)
                 _startDragAnchor = center;
             return;
         }
@@ -193,8 +193,8 @@ public partial class MainWindow
             .Where(s => s.Scope != StartMoveScope.TribeBase || s.Start.BaseOffset != 0)
             .Select(s =>
             {
-                double x = s.Position.X * 32 + OiEntrySize;
-                double y = s.Position.Y * 32 + OiEntrySize;
+                double x = s.Position.X * 32 + 16;
+                double y = s.Position.Y * 32 + 16;
                 return (s.Start, s.Position, s.Scope, Distance: Math.Sqrt(Math.Pow(point.X - x, 2) + Math.Pow(point.Y - y, 2)));
             })
             .Where(s => s.Distance <= hit).OrderBy(s => s.Distance).ToArray();
