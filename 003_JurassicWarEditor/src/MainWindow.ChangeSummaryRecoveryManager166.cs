@@ -307,14 +307,14 @@ public partial class MainWindow
         {
             yield break;
         }
-        // With no file open, the list is capped at ScreenTilesWide166 entries; with a file open,
+        // With no file open, the list is capped at 20 entries; with a file open,
         // at five.
         var history = _customMapPath == null
-            ? StudioFileHistory.List(null).Take(ScreenTilesWide166).ToArray()
+            ? StudioFileHistory.List(null).Take(20).ToArray()
             : StudioFileHistory.List(_customMapPath).Take(5).ToArray();
         if (_customMapPath == null)
         {
-            history = StudioFileHistory.List(null).Take(ScreenTilesWide166).ToArray();
+            history = StudioFileHistory.List(null).Take(20).ToArray();
         }
         foreach (var version in history)
         {

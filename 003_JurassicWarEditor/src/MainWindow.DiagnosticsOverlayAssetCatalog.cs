@@ -174,8 +174,8 @@ namespace JurassicWar.Editor
             for (int i = 1; i <= 9; i++) { int id = i; AddAsset(AssetKind.Tree, id, -1, PackAssetName(id + 39, TreeLabels.Get(id)), "Trees & scenery", () => GetSpriteImage(CustomAssetPack.SpriteIndex(id + 39, 0))); }
             for (int i = 1; i <= 30; i++) { int id = i; AddAsset(AssetKind.Item, id, -1, GameNames.GetItemLabel(id), "Items", () => GetSpriteImage(2527 + id)); }
             // The slot count is capped by both the editor limit and the number of whole 1024-byte
-            // tiles loaded. Only slots at or above ScreenTilesHigh can be grouped as blank.
-            for (int slot = 0; slot < Math.Min(ConservativeGameSafeTilesetLimit, (_tiles?.Length ?? 0) / TileByteSize); slot++) { int id = slot; string group = id >= ScreenTilesHigh166 && Blank(id) ? "Reserved / blank" : MapGenerator.TerrainAssetGroup(map.TilesetId, id); AddAsset(AssetKind.Tile, id, -1, $"{group.Split('·')[0].Trim()} {id}", group, () => GetTileImage(id)); }
+            // tiles loaded. Only slots at or above 15 can be grouped as blank.
+            for (int slot = 0; slot < Math.Min(ConservativeGameSafeTilesetLimit, (_tiles?.Length ?? 0) / TileByteSize); slot++) { int id = slot; string group = id >= 15 && Blank(id) ? "Reserved / blank" : MapGenerator.TerrainAssetGroup(map.TilesetId, id); AddAsset(AssetKind.Tile, id, -1, $"{group.Split('·')[0].Trim()} {id}", group, () => GetTileImage(id)); }
             FilterAssets();
         }
         private void RefreshAssetUsage(JurassicWar.Core.Maps.PwarMap map)

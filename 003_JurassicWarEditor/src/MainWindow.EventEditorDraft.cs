@@ -79,7 +79,7 @@ public partial class MainWindow
             host._customMapInfo.Triggers[index] = applied;
             // The version never goes down. It takes the newest format the map uses. Without one,
             // it is 8 if any action is a RevealFog with RevealSeconds above zero, otherwise 5.
-            host._customMapInfo.Version = Math.Max(host._customMapInfo.Version, CustomMapFile.UsesFormat16(host._customMapInfo) ? 16 : CustomMapFile.UsesFormat15(host._customMapInfo) ? ScreenTilesHigh166 : CustomMapFile.UsesFormat14(host._customMapInfo) ? 14 : CustomMapFile.UsesFormat13(host._customMapInfo) ? 13 : CustomMapFile.UsesFormat12(host._customMapInfo) ? 12 : CustomMapFile.UsesFormat11(host._customMapInfo) ? 11 : draft.Events.Any((CustomMapFile.TriggerEvent e) => e.Kind == "RevealFog" && e.RevealSeconds > 0) ? 8 : 5);
+            host._customMapInfo.Version = Math.Max(host._customMapInfo.Version, CustomMapFile.UsesFormat16(host._customMapInfo) ? 16 : CustomMapFile.UsesFormat15(host._customMapInfo) ? 15 : CustomMapFile.UsesFormat14(host._customMapInfo) ? 14 : CustomMapFile.UsesFormat13(host._customMapInfo) ? 13 : CustomMapFile.UsesFormat12(host._customMapInfo) ? 12 : CustomMapFile.UsesFormat11(host._customMapInfo) ? 11 : draft.Events.Any((CustomMapFile.TriggerEvent e) => e.Kind == "RevealFog" && e.RevealSeconds > 0) ? 8 : 5);
             // Rules always follow the version just chosen, so this must stay after the version
             // update.
             host._customMapInfo.Rules = CustomMapFile.RulesFor(host._customMapInfo.Version);
@@ -170,11 +170,11 @@ public partial class MainWindow
             if (condition == "Area") {
                 int unitsInside = 0;
                 int buildingsInside = 0;
-                // Each count must parse and lie from 0 to ScreenTilesWide166, and at least one of
+                // Each count must parse and lie from 0 to 20, and at least one of
                 // the two must be above zero.
                 if (!int.TryParse (units.Text, out unitsInside) || !int.TryParse (buildings.Text, out buildingsInside)
-                    || unitsInside < 0 || unitsInside > ScreenTilesWide166
-                    || buildingsInside < 0 || buildingsInside > ScreenTilesWide166
+                    || unitsInside < 0 || unitsInside > 20
+                    || buildingsInside < 0 || buildingsInside > 20
                     || unitsInside + buildingsInside == 0) {
                     return DraftOccupantsProblem;
                 }
@@ -325,7 +325,7 @@ public partial class MainWindow
             }
             MainWindow.ApplyCounters (editorState.host._customMapInfo, counters);
             // Only formats 15 and 16 raise the version here. Otherwise it stays as it was.
-            editorState.host._customMapInfo.Version = Math.Max (editorState.host._customMapInfo.Version, CustomMapFile.UsesFormat16 (editorState.host._customMapInfo) ? 16 : CustomMapFile.UsesFormat15 (editorState.host._customMapInfo) ? ScreenTilesHigh166 : editorState.host._customMapInfo.Version);
+            editorState.host._customMapInfo.Version = Math.Max (editorState.host._customMapInfo.Version, CustomMapFile.UsesFormat16 (editorState.host._customMapInfo) ? 16 : CustomMapFile.UsesFormat15 (editorState.host._customMapInfo) ? 15 : editorState.host._customMapInfo.Version);
             editorState.host._customMapInfo.Rules = CustomMapFile.RulesFor (editorState.host._customMapInfo.Version);
             // Setting DialogResult closes the counter window as accepted.
             editor.DialogResult = true;

@@ -194,7 +194,7 @@ public partial class MainWindow : Window
                 }
                 // The version floor comes from the newest format the manifest now uses. Version is
                 // only raised, never lowered, and Rules is recomputed from it.
-                int floor = CustomMapFile.UsesFormat16(host._customMapInfo) ? 16 : CustomMapFile.UsesFormat15(host._customMapInfo) ? ScreenTilesHigh166 : CustomMapFile.UsesFormat14(host._customMapInfo) ? 14 : CustomMapFile.UsesFormat13(host._customMapInfo) ? 13 : CustomMapFile.UsesFormat12(host._customMapInfo) ? 12 : CustomMapFile.UsesFormat11(host._customMapInfo) ? 11 : 5;
+                int floor = CustomMapFile.UsesFormat16(host._customMapInfo) ? 16 : CustomMapFile.UsesFormat15(host._customMapInfo) ? 15 : CustomMapFile.UsesFormat14(host._customMapInfo) ? 14 : CustomMapFile.UsesFormat13(host._customMapInfo) ? 13 : CustomMapFile.UsesFormat12(host._customMapInfo) ? 12 : CustomMapFile.UsesFormat11(host._customMapInfo) ? 11 : 5;
                 host._customMapInfo.Version = Math.Max(host._customMapInfo.Version, floor);
                 host._customMapInfo.Rules = CustomMapFile.RulesFor(host._customMapInfo.Version);
                 search.Clear();
@@ -235,7 +235,7 @@ public partial class MainWindow : Window
                 // Chooses which betrayal message is shown below.
                 startsAllied = true;
             }
-            int floor2 = CustomMapFile.UsesFormat16(host._customMapInfo) ? 16 : CustomMapFile.UsesFormat15(host._customMapInfo) ? ScreenTilesHigh166 : CustomMapFile.UsesFormat14(host._customMapInfo) ? 14 : CustomMapFile.UsesFormat13(host._customMapInfo) ? 13 : CustomMapFile.UsesFormat12(host._customMapInfo) ? 12 : CustomMapFile.UsesFormat11(host._customMapInfo) ? 11 : 5;
+            int floor2 = CustomMapFile.UsesFormat16(host._customMapInfo) ? 16 : CustomMapFile.UsesFormat15(host._customMapInfo) ? 15 : CustomMapFile.UsesFormat14(host._customMapInfo) ? 14 : CustomMapFile.UsesFormat13(host._customMapInfo) ? 13 : CustomMapFile.UsesFormat12(host._customMapInfo) ? 12 : CustomMapFile.UsesFormat11(host._customMapInfo) ? 11 : 5;
             host._customMapInfo.Version = Math.Max(host._customMapInfo.Version, floor2);
             host._customMapInfo.Rules = CustomMapFile.RulesFor(host._customMapInfo.Version);
             CustomMapFile.TriggerBox first = made[0];
@@ -385,7 +385,7 @@ public partial class MainWindow : Window
                 MainWindow.ApplyCounters(host._customMapInfo, counters);
                 // Version rises only when the counters need format 16 or 15. Otherwise it stays as
                 // it was.
-                host._customMapInfo.Version = Math.Max(host._customMapInfo.Version, CustomMapFile.UsesFormat16(host._customMapInfo) ? 16 : CustomMapFile.UsesFormat15(host._customMapInfo) ? ScreenTilesHigh166 : host._customMapInfo.Version);
+                host._customMapInfo.Version = Math.Max(host._customMapInfo.Version, CustomMapFile.UsesFormat16(host._customMapInfo) ? 16 : CustomMapFile.UsesFormat15(host._customMapInfo) ? 15 : host._customMapInfo.Version);
                 host._customMapInfo.Rules = CustomMapFile.RulesFor(host._customMapInfo.Version);
                 // Setting DialogResult closes the dialog, and ShowDialog then returns true.
                 editor.DialogResult = true;

@@ -51,8 +51,8 @@ public partial class MainWindow
             if (bounds.Length != 4 || bounds[0] < 0 || bounds[1] < 0 || bounds[2] < 1 || bounds[3] < 1 ||
                 bounds[2] > host._currentMap.Width || bounds[3] > host._currentMap.Height ||
                 bounds[0] > host._currentMap.Width - bounds[2] || bounds[1] > host._currentMap.Height - bounds[3] ||
-                !int.TryParse(units, out int requiredUnits) || requiredUnits < 0 || requiredUnits > ScreenTilesWide166 ||
-                !int.TryParse(buildings, out int requiredBuildings) || requiredBuildings < 0 || requiredBuildings > ScreenTilesWide166 ||
+                !int.TryParse(units, out int requiredUnits) || requiredUnits < 0 || requiredUnits > 20 ||
+                !int.TryParse(buildings, out int requiredBuildings) || requiredBuildings < 0 || requiredBuildings > 20 ||
                 condition == "Area" && requiredUnits + requiredBuildings == 0 ||
                 owner.SelectedIndex < 0 || !int.TryParse(buildingType, out int building) || building is < 26 or > 39 ||
                 !int.TryParse(afterSeconds, out int delay) || delay is < 0 or > 86400 ||

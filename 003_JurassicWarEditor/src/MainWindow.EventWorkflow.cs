@@ -86,7 +86,7 @@ public partial class MainWindow
             // never lowered. The rules then follow that version.
             host._customMapInfo.Version = Math.Max(host._customMapInfo.Version,
                 CustomMapFile.UsesFormat16(host._customMapInfo) ? 16
-                : CustomMapFile.UsesFormat15(host._customMapInfo) ? ScreenTilesHigh166
+                : CustomMapFile.UsesFormat15(host._customMapInfo) ? 15
                 : CustomMapFile.UsesFormat14(host._customMapInfo) ? 14
                 : CustomMapFile.UsesFormat13(host._customMapInfo) ? 13
                 : CustomMapFile.UsesFormat12(host._customMapInfo) ? 12

@@ -290,7 +290,7 @@ public partial class MainWindow : Window
                 var inventory = TryDecodeInventory(payload);
                 var funds = BinaryPrimitives.ReadUInt32LittleEndian(payload.AsSpan(19, 4));
                 var stats = EffectiveUnitStats(payload, offset);
-                results.Add(new UnitEntry(payload, tribe, id, state, xpx, ypx, stats[8], stats[10], stats[11], stats[12], stats[9], stats[13], stats[14], funds, (ushort)(payload[ScreenTilesHigh166] | payload[16] << 8), inventory.Item1, inventory.Item2, inventory.Item3, inventory.Item4) { Offset = offset, AssetId = InstanceAsset(offset) });
+                results.Add(new UnitEntry(payload, tribe, id, state, xpx, ypx, stats[8], stats[10], stats[11], stats[12], stats[9], stats[13], stats[14], funds, (ushort)(payload[15] | payload[16] << 8), inventory.Item1, inventory.Item2, inventory.Item3, inventory.Item4) { Offset = offset, AssetId = InstanceAsset(offset) });
             }
         }
         catch

@@ -573,7 +573,7 @@ public partial class MainWindow
       {
         // The version is only ever raised here, never lowered, and the rules are rebuilt to match
         // the new version.
-        _customMapInfo.Version = Math.Max(_customMapInfo.Version, ScreenTilesHigh166);
+        _customMapInfo.Version = Math.Max(_customMapInfo.Version, 15);
         _customMapInfo.Rules = CustomMapFile.RulesFor(_customMapInfo.Version);
       }
       UpdateDocumentStatus();
