@@ -42,7 +42,7 @@ public partial class MainWindow
                 {
                     new Border
                     {
-                        Background = new LinearGradientBrush(ColorKey.FromArgb(0xEF,(byte)WmQueryEndSession,0x17,0x10),ColorKey.FromArgb(0x87,(byte)WmQueryEndSession,0x17,0x10),0),
+                        Background = new LinearGradientBrush(ColorKey.FromArgb(0xEF,0x11,0x17,0x10),ColorKey.FromArgb(0x87,0x11,0x17,0x10),0),
                         IsHitTestVisible=false,
                     },
                 },
