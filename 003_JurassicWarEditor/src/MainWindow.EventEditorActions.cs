@@ -44,10 +44,10 @@ public partial class MainWindow
             // For SetHealth, countdownMinutes holds the percent (1 to MaxNotes166) and is stored
             // as ev.Percent below. For other kinds it keeps its MaxNotes166 default unused.
             if (kind=="SetHealth" && (!int.TryParse(percent.Text.Trim(), out countdownMinutes) || countdownMinutes < 1 || countdownMinutes > MaxNotes166)) return context.Fail(PercentProblem, ActionUnitProblemTitle);
-            if (kind == "Countdown" && (!int.TryParse(countdownSeconds.Text.Trim(), out countdownTime) || countdownTime is < 0 or > 86400 || countdownLabel.Text.Length>SiScenarioNameMaxBytes || countdownLabel.Text.Any(c => c is < (char)32 or > (char)126))) return context.Fail(CountdownProblem, CountdownProblemTitle);
+            if (kind == "Countdown" && (!int.TryParse(countdownSeconds.Text.Trim(), out countdownTime) || countdownTime is < 0 or > 86400 || countdownLabel.Text.Length>24 || countdownLabel.Text.Any(c => c is < (char)32 or > (char)126))) return context.Fail(CountdownProblem, CountdownProblemTitle);
             if (kind=="Objective" && objectiveClear.IsChecked is not true && (string.IsNullOrWhiteSpace(text.Text) || text.Text.Length>80 || text.Text.Any(c => c is < (char)32 or > (char)126))) return context.Fail(ObjectiveProblem,ObjectiveProblemTitle);
             // && binds tighter than ||, which is why each half repeats the kind and format test.
-            if (kind == "Message" && Fix166Events.Formats166 && speaker.Text.Length > SiScenarioNameMaxBytes || (kind == "Message" && Fix166Events.Formats166 && speaker.Text.Any(char.IsControl))) return context.Fail(SpeakerProblem, MessageSecondsProblemTitle);
+            if (kind == "Message" && Fix166Events.Formats166 && speaker.Text.Length > 24 || (kind == "Message" && Fix166Events.Formats166 && speaker.Text.Any(char.IsControl))) return context.Fail(SpeakerProblem, MessageSecondsProblemTitle);
             // Translations are collected only in the 166 format, for a Message or for an Objective
             // that is not being cleared. Empty boxes are skipped, so an empty dictionary means
             // none.

@@ -41,7 +41,7 @@ public partial class MainWindow : Window
         }
 
         // signature = map + every field that affects position, size or label
-        var sb = new StringBuilder(triggers.Count * SiScenarioNameMaxBytes).Append(_currentMapKey).Append('|');
+        var sb = new StringBuilder(triggers.Count * 24).Append(_currentMapKey).Append('|');
 
         // Each zone ends with '\x1' so a name cannot run into the next zone's X. Otherwise a zone
         // named "a" followed by X=1 would produce the same text as a zone named "a1".
