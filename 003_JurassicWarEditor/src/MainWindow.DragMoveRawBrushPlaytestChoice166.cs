@@ -422,8 +422,8 @@ public partial class MainWindow : Window
 						dictionary = JsonSerializer.Deserialize<Dictionary<string, int[]>>(File.ReadAllText(PlaytestChoicesPath166)) ?? new Dictionary<string, int[]>();
 					}
 					dictionary[key] = new int[3] { window.ChosenPlayer, window.ChosenDifficulty, window.ChosenView };
-					// Caps the stored entries at MaxNoteLength166.
-					while (dictionary.Count > MaxNoteLength166)
+					// Caps the stored entries at 200.
+					while (dictionary.Count > 200)
 					{
 						dictionary.Remove(dictionary.Keys.First());
 					}

@@ -37,13 +37,13 @@ public partial class MainWindow
             // every slot fails. A leading sign is allowed and the value is parsed
             // culture-independently, so "-25" gives -25.
             if (kind == CounterCaption && (actionCounter.SelectedItem is not EventEntityChoice targetCounter || targetCounter.Slot < 0 || targetCounter.Slot >= (host._customMapInfo?.Counters?.Count ?? 0) || !int.TryParse(actionCounterValue.Text.Trim(),System.Globalization.NumberStyles.AllowLeadingSign,System.Globalization.CultureInfo.InvariantCulture,out counterValue) || counterValue is < -1000000 or > 1000000)) return context.Fail(CounterActionProblem, CounterProblemTitle);
-            int actionUnitValue=SelectedEntitySlot(actionUnit),countdownMinutes=MaxNotes166,countdownTime=0;
+            int actionUnitValue=SelectedEntitySlot(actionUnit),countdownMinutes=100,countdownTime=0;
             // The unit's record starts at OB[slot * 96], so slot 3 is read at OB[288]. GiveItem
             // also needs that first value to be 1-8.
             if ((kind == "GiveItem" || kind=="SetHealth" || kind == "KillUnit") && (host._currentMap is null || !CustomMapFile.IsLivingTarget(host._currentMap.GI, host._currentMap.OB, actionUnitValue, CustomMapFile.EntityTarget.Unit) || (kind=="GiveItem" && host._currentMap.OB[actionUnitValue * 96] is < 1 or > 8))) return context.Fail(kind == "GiveItem" ? GiveItemProblem : ActionUnitProblem, ActionUnitProblemTitle);
-            // For SetHealth, countdownMinutes holds the percent (1 to MaxNotes166) and is stored
-            // as ev.Percent below. For other kinds it keeps its MaxNotes166 default unused.
-            if (kind=="SetHealth" && (!int.TryParse(percent.Text.Trim(), out countdownMinutes) || countdownMinutes < 1 || countdownMinutes > MaxNotes166)) return context.Fail(PercentProblem, ActionUnitProblemTitle);
+            // For SetHealth, countdownMinutes holds the percent (1 to 100) and is stored
+            // as ev.Percent below. For other kinds it keeps its 100 default unused.
+            if (kind=="SetHealth" && (!int.TryParse(percent.Text.Trim(), out countdownMinutes) || countdownMinutes < 1 || countdownMinutes > 100)) return context.Fail(PercentProblem, ActionUnitProblemTitle);
             if (kind == "Countdown" && (!int.TryParse(countdownSeconds.Text.Trim(), out countdownTime) || countdownTime is < 0 or > 86400 || countdownLabel.Text.Length>24 || countdownLabel.Text.Any(c => c is < (char)32 or > (char)126))) return context.Fail(CountdownProblem, CountdownProblemTitle);
             if (kind=="Objective" && objectiveClear.IsChecked is not true && (string.IsNullOrWhiteSpace(text.Text) || text.Text.Length>80 || text.Text.Any(c => c is < (char)32 or > (char)126))) return context.Fail(ObjectiveProblem,ObjectiveProblemTitle);
             // && binds tighter than ||, which is why each half repeats the kind and format test.

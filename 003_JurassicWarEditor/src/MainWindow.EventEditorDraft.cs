@@ -190,10 +190,10 @@ public partial class MainWindow
             if (condition == "EventFired" && (!int.TryParse (delaySeconds.Text, out int delay) || delay < 0 || delay > 86400)) {
                 return DraftDelayProblem;
             }
-            if (condition == "BuildingCount" && (!int.TryParse (requiredCount.Text, out int required) || required < 1 || required > MaxNoteLength166)) {
+            if (condition == "BuildingCount" && (!int.TryParse (requiredCount.Text, out int required) || required < 1 || required > 200)) {
                 return DraftCountProblem;
             }
-            if (condition == "UnitCount" && (!int.TryParse (unitCount.Text, out int count) || count < 1 || count > MaxNoteLength166)) {
+            if (condition == "UnitCount" && (!int.TryParse (unitCount.Text, out int count) || count < 1 || count > 200)) {
                 return DraftCountProblem;
             }
             // For these conditions no value is checked here. Their message is always returned.

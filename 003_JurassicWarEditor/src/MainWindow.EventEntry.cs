@@ -57,7 +57,7 @@ public partial class MainWindow
                 owner.SelectedIndex < 0 || !int.TryParse(buildingType, out int building) || building is < 26 or > 39 ||
                 !int.TryParse(afterSeconds, out int delay) || delay is < 0 or > 86400 ||
                 condition != "EventFired" && delay < 1 ||
-                !int.TryParse(requiredCount, out int countNeeded) || countNeeded < 1 || countNeeded > MaxNoteLength166)
+                !int.TryParse(requiredCount, out int countNeeded) || countNeeded < 1 || countNeeded > 200)
                 return false;
             // The length is checked on the untrimmed text, but the name is stored trimmed.
             if (string.IsNullOrWhiteSpace(name.Text) || name.Text.Length > 64 ||

@@ -419,10 +419,10 @@ public partial class MainWindow
             }
             catch (Exception exc) when ((exc is IOException or UnauthorizedAccessException) && exc is not (FileNotFoundException or DirectoryNotFoundException))
             {
-                // The read is tried 11 times, sleeping MaxNotes166 milliseconds between tries. A
+                // The read is tried 11 times, sleeping 100 milliseconds between tries. A
                 // missing file or directory is not retried and propagates to the caller.
                 if (attempt >= 10) throw new StampLibraryUnavailableException(path, exc);
-                Thread.Sleep(MaxNotes166);
+                Thread.Sleep(100);
             }
         }
     }

@@ -187,7 +187,7 @@ public partial class MainWindow : Window
             (Fix166Robust.RecoveryHousekeeping
                 ? $"Copies from closed sessions expire after {RecoveryAssetStore.CrashedCopyLifetime.TotalDays:F0} days unless kept; Delete asks first."
                 : "Nothing is deleted by this view.") +
-            (notes.Count == MaxNotes166 ? " Showing the 100 newest disk drafts; Browse opens older copies." : ""), live);
+            (notes.Count == 100 ? " Showing the 100 newest disk drafts; Browse opens older copies." : ""), live);
     }
 
     internal static IReadOnlyList<FileInfo> SupportRecoveryFiles(string folder)
@@ -200,8 +200,8 @@ public partial class MainWindow : Window
         // junctions and symlinks are skipped, so enumeration cannot leave the recovery folder.
         IEnumerable<FileInfo> nested = directory.EnumerateDirectories().Where(d => (d.Attributes & FileAttributes.ReparsePoint) == 0 && (d.Name == "AssetDrafts" || d.Name == "SpellAnimations")).SelectMany(d => d.EnumerateFiles());
         // .jwassets files count only inside SpellAnimations, while the other three suffixes count
-        // at either level. Results are newest first by UTC write time and capped at MaxNotes166.
-        return [.. directory.EnumerateFiles().Concat(nested).Where(f => (f.Attributes & FileAttributes.ReparsePoint) == 0 && (f.Extension.Equals(".jwmap", StringComparison.OrdinalIgnoreCase) || f.Name.EndsWith(".jwcampaign-recovery", StringComparison.OrdinalIgnoreCase) || f.Extension.Equals(".jwdraft", StringComparison.OrdinalIgnoreCase) || f.Directory?.Name == "SpellAnimations" && f.Extension.Equals(".jwassets", StringComparison.OrdinalIgnoreCase))).OrderByDescending(f => f.LastWriteTimeUtc).Take(MaxNotes166)];
+        // at either level. Results are newest first by UTC write time and capped at 100.
+        return [.. directory.EnumerateFiles().Concat(nested).Where(f => (f.Attributes & FileAttributes.ReparsePoint) == 0 && (f.Extension.Equals(".jwmap", StringComparison.OrdinalIgnoreCase) || f.Name.EndsWith(".jwcampaign-recovery", StringComparison.OrdinalIgnoreCase) || f.Extension.Equals(".jwdraft", StringComparison.OrdinalIgnoreCase) || f.Directory?.Name == "SpellAnimations" && f.Extension.Equals(".jwassets", StringComparison.OrdinalIgnoreCase))).OrderByDescending(f => f.LastWriteTimeUtc).Take(100)];
     }
 
     private SupportPreview CheckpointSupportPreview(string? key, string name)
