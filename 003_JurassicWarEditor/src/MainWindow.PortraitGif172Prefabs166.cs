@@ -471,7 +471,7 @@ public partial class MainWindow : Window
         _prefabGhost166.Stroke = fits ? System.Windows.Media.Brushes.Goldenrod : System.Windows.Media.Brushes.IndianRed;
         _prefabGhost166.Fill = new System.Windows.Media.SolidColorBrush(
             fits ? System.Windows.Media.Color.FromArgb(40, 205, 180, 90)
-                : System.Windows.Media.Color.FromArgb(MaxUndoEdits, 205, 92, 92));
+                : System.Windows.Media.Color.FromArgb(50, 205, 92, 92));
         // Tiles are 32 units in MapImage space. Translating both corners to the overlay follows
         // zoom and scroll: tile (3, 2) with a 4 by 2 prefab spans (96, 64) to (224, 128).
         System.Windows.Point start = MapImage.TranslatePoint(new System.Windows.Point(tx * 32, ty * 32), _overlayCanvas166);
