@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using JurassicWar.Core.Maps;
 using JurassicWar.Core.Graphics;
 using JurassicWar.Editor.Combat;
-using MediaInterop = System.Windows.Interop;
 using WindowsPoint = System.Windows.Point;
 using WindowsSize = System.Windows.Size;
 using MediaPixelFormats = System.Windows.Media.PixelFormats;

@@ -18,7 +18,6 @@ using Microsoft.Win32;
 using JurassicWar.Core.Graphics;
 using JurassicWar.Core.Maps;
 using JurassicWar.Editor.Combat;
-using SkSurface = SkiaSharp.SKSurface;
 using JurassicWar.Render;
 using Forms = System.Windows.Forms;
 

@@ -12,7 +12,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
-using MediaPath = System.Windows.Shapes.Path;
 using MediaPoint = System.Windows.Point;
 using MediaBrushes = System.Windows.Media.Brushes;
 

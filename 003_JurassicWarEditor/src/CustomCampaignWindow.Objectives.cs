@@ -16,7 +16,6 @@ using Microsoft.Win32;
 using Point = System.Windows.Point;
 using JurassicWar.Core.Maps;
 using Drawing = System.Drawing;
-using SysMath = System.Math;
 
 namespace JurassicWar.Editor;
 

@@ -13,8 +13,6 @@ using JurassicWar.Render;
 using ContextMenu = System.Windows.Controls.ContextMenu;
 using MenuItem = System.Windows.Controls.MenuItem;
 using Path = System.IO.Path;
-using SplitButton = System.Windows.Controls.Primitives.ToggleButton;
-using ImgPoint = System.Windows.Point;
 
 namespace JurassicWar.Editor;
 

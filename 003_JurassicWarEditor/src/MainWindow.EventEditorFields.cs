@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using MediaPath = System.IO.Path;
 using JurassicWar.Core.Maps;
 using JurassicWar.Editor.Localization;
 using JurassicWar.Render;

@@ -17,7 +17,6 @@ using MouseEventArgs = System.Windows.Input.MouseEventArgs;
 using MouseWheelEventArgs = System.Windows.Input.MouseWheelEventArgs;
 using Path = System.IO.Path;
 using Point = System.Windows.Point;
-using Wpf = System.Windows.Controls.TextBox;
 
 namespace JurassicWar.Editor;
 

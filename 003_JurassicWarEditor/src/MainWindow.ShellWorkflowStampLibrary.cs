@@ -18,7 +18,7 @@ using System.Windows.Threading;
 using JurassicWar.Core.Formats;
 using JurassicWar.Core.Maps;
 using JurassicWar.Editor.Models;
-using ColorKey = System.Windows.Media.Color;
+using Color = System.Windows.Media.Color;
 using Cursors = System.Windows.Input.Cursors;
 using MessageBox = System.Windows.MessageBox;
 
@@ -42,7 +42,7 @@ public partial class MainWindow
                 {
                     new Border
                     {
-                        Background = new LinearGradientBrush(ColorKey.FromArgb(0xEF,0x11,0x17,0x10),ColorKey.FromArgb(0x87,0x11,0x17,0x10),0),
+                        Background = new LinearGradientBrush(Color.FromArgb(0xEF,0x11,0x17,0x10),Color.FromArgb(0x87,0x11,0x17,0x10),0),
                         IsHitTestVisible=false,
                     },
                 },
@@ -119,8 +119,8 @@ public partial class MainWindow
                 {
                     Padding = new Thickness(18),
                     Margin = new Thickness(0, 8, 0, 0),
-                    Background = new SolidColorBrush(ColorKey.FromRgb(0x22, 0x33, 0x24)),
-                    BorderBrush = new SolidColorBrush(ColorKey.FromRgb(0x5C, 0x70, 0x52)),
+                    Background = new SolidColorBrush(Color.FromRgb(0x22, 0x33, 0x24)),
+                    BorderBrush = new SolidColorBrush(Color.FromRgb(0x5C, 0x70, 0x52)),
                     BorderThickness = new Thickness(1),
                     CornerRadius = new CornerRadius(8),
                     Cursor = Cursors.Hand,
@@ -128,7 +128,7 @@ public partial class MainWindow
                     {
                         Children =
                         {
-                            new TextBlock { Text = title, FontSize = 18, FontWeight = FontWeights.SemiBold, Foreground = new SolidColorBrush(ColorKey.FromRgb(0xF1, 0xF6, 0xE8)) },
+                            new TextBlock { Text = title, FontSize = 18, FontWeight = FontWeights.SemiBold, Foreground = new SolidColorBrush(Color.FromRgb(0xF1, 0xF6, 0xE8)) },
                         },
                     },
                 };

@@ -37,7 +37,6 @@ using WpfMessageBoxButton = System.Windows.MessageBoxButton;
 using WpfMessageBoxImage = System.Windows.MessageBoxImage;
 using WpfMessageBoxResult = System.Windows.MessageBoxResult;
 using WpfCursors = System.Windows.Input.Cursors;
-using WpfKeyboardDevice = System.Windows.Input.Keyboard;
 using WpfKey = System.Windows.Input.Key;
 using WpfMouseEventArgs = System.Windows.Input.MouseEventArgs;
 using WpfMouseButton = System.Windows.Input.MouseButton;
