@@ -584,7 +584,7 @@ public sealed class HdArtPack : IDisposable
                 // Ramp entries hold red in bits 16–23, green in 8–15 and blue in 0–7, matching the
                 // RGBA order of c.
                 var sh = (2 - c) * 8;
-                var tgt = (int)(((long)((a >> sh) & 255) * (255 - frac) + (long)((b >> sh) & 255) * frac + 127) / 255);
+                var tgt = (int)((((a >> sh) & 255) * (255 - frac) + ((b >> sh) & 255) * frac + 127) / 255);
                 // Mask 255 gives the pure ramp colour, and lower masks blend toward the texel's
                 // grey luma.
                 art.Rgba[at + c] = (byte)((lu * (255 - mask) + tgt * mask + 127) / 255);

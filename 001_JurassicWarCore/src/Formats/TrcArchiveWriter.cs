@@ -47,7 +47,7 @@ public static class TrcArchiveWriter
             entriesWritten.Add((
                 e.Name,
                 original.ReadStoredBytes(e),
-                (uint)e.UnpackedSize,
+                e.UnpackedSize,
                 e.Checksum,
                 e.PackFlag));
         }
@@ -79,7 +79,7 @@ public static class TrcArchiveWriter
             w.Write(new byte[12 - nameBuf.Length]);
             // Each record is 32 bytes: name, offset, unpacked size, stored size, checksum, pack
             // flag and five zero bytes.
-            w.Write((uint)payloadOff);
+            w.Write(payloadOff);
             w.Write(e.UnpackedSize);
             w.Write((uint)e.Payload.Length);
             w.Write(e.Checksum);

@@ -82,7 +82,7 @@ public sealed class TrsSheet
         // unknown index throws from the list.
         var s = Sprites[index];
         int size = checked(s.Width * s.Height);
-        if ((long)s.Offset + size > _bytes.Length)
+        if (s.Offset + size > _bytes.Length)
             throw new ArgumentOutOfRangeException("Sprite data out of range");
         return _bytes.AsSpan((int)s.Offset, size);
     }
@@ -94,7 +94,7 @@ public sealed class TrsSheet
         // The buffer must be exactly Width × Height bytes; sprites are never resized.
         if (pixels.Length != size)
             throw new ArgumentException("Pixel buffer has wrong size.", nameof(pixels));
-        if ((long)s.Offset + size > _bytes.Length)
+        if (s.Offset + size > _bytes.Length)
             throw new ArgumentOutOfRangeException("Sprite data out of range");
         pixels.CopyTo(_bytes.AsSpan((int)s.Offset, size));
     }

@@ -41,7 +41,7 @@ public sealed class TrwBank
         var declaredBase = BinaryPrimitives.ReadUInt32LittleEndian(bytes.AsSpan(12));
         // Computed in long so that a count near uint.MaxValue cannot wrap; for example, a count of
         // 3 gives 32 + 3 * 16 = 80 (0x50).
-        var computedBase = 32L + (long)count * 16L;
+        var computedBase = 32L + count * 16L;
         // Checked before the list is sized, so (int)count below cannot overflow and every table
         // read stays inside the array.
         if (computedBase > _bytes.Length)
@@ -57,7 +57,7 @@ public sealed class TrwBank
         var cursor = 32;
         // The last entry ends at computedBase, which has already been checked against the length,
         // so cursor + 15 is always in range.
-        for (var i = 0; i < (long)count; i++)
+        for (var i = 0; i < count; i++)
         {
             var offRel = BinaryPrimitives.ReadUInt32LittleEndian(bytes.AsSpan(cursor));
             var size = BinaryPrimitives.ReadUInt32LittleEndian(bytes.AsSpan(cursor + 4));
@@ -67,7 +67,7 @@ public sealed class TrwBank
             // A long sum keeps a large relative offset from wrapping. Passing this check also
             // makes the (int) casts in GetPcm valid.
             var offAbs = (long)dataBase + offRel;
-            if (offAbs + (long)size > _bytes.Length)
+            if (offAbs + size > _bytes.Length)
             {
                 throw new InvalidDataException($"TRW entry {i} runs past end of file (offset 0x{offAbs:X}, size 0x{size:X}).");
             }

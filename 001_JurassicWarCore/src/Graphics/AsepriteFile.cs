@@ -242,7 +242,7 @@ public static class AsepriteFile
                                 {
                                     // Packed as R | G<<8 | B<<16 | A<<24, the same byte order the
                                     // compositor writes out.
-                                    palette[entry] = (uint)payload[cursorEntry + 2] | (uint)payload[cursorEntry + 3] << 8
+                                    palette[entry] = payload[cursorEntry + 2] | (uint)payload[cursorEntry + 3] << 8
                                         | (uint)payload[cursorEntry + 4] << 16 | (uint)payload[cursorEntry + 5] << 24;
                                 }
 
@@ -402,7 +402,7 @@ public static class AsepriteFile
                         int outAlpha = alpha + under * (255 - alpha) / 255;
                         for (int channel = 0; channel < 3; channel++)
                         {
-                            rgba[at + channel] = (byte)(((long)(colour >> (channel * 8) & 0xFF) * alpha
+                            rgba[at + channel] = (byte)(((colour >> (channel * 8) & 0xFF) * alpha
                                 + rgba[at + channel] * under * (255 - alpha) / 255) / outAlpha);
                         }
 

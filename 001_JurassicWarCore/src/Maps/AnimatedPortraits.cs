@@ -158,7 +158,7 @@ public static class AnimatedPortraits
         // box and the 4096-pixel strip width. Example: 10 frames of 640x480 give min(1, 0.8, 0.64)
         // = 0.64, which is 409x307 per frame and a strip 4090 wide.
         var scale = Math.Min(1d, Math.Min(512d / width, 512d / height));
-        scale = Math.Min(scale, (double)MaximumStripWidth / ((double)frames * width));
+        scale = Math.Min(scale, MaximumStripWidth / ((double)frames * width));
         var strip = frames * (double)width * height * 3 * scale * scale;
         // Pixel bytes grow with the square of the scale, so the square root brings them back under
         // the limit. The estimate counts only 3 bytes per pixel, so 4096 bytes are held back for

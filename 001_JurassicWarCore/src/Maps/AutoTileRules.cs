@@ -188,7 +188,7 @@ public sealed class AutoTileRules
 
                     foreach (var b in crossing)
                     {
-                        if (Pixels((int)f.Source.Table[b]) is not { } made) continue;
+                        if (Pixels(f.Source.Table[b]) is not { } made) continue;
                         for (var cell = 0; cell < 4; cell++)
                             if ((b >> cell & 1) != 0 == tileA)
                             {

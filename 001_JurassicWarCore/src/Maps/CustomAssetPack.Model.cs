@@ -136,7 +136,7 @@ public sealed partial class CustomAssetPack
         // differs from the declared length is not placed, and a zero length never is.
         if (offset < 0 || length <= 0 || size != length) { a.placed = false; return; }
         // The end is computed in long, so an offset near int.MaxValue plus its length cannot wrap.
-        a.spans.Add(((long)offset, (long)offset + length));
+        a.spans.Add((offset, (long)offset + length));
     }
 
     public sealed partial class Definition

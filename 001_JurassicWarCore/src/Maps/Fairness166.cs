@@ -48,7 +48,7 @@ public sealed class Fairness166
             // Walking steps from the base's footprint, or from the player where
             // there is no base.
             var from = MapGround166.WalkingSteps(terrain, map,
-                s.BaseOffset == 0 ? (IEnumerable<MapPoint>)new[] { s.Player }
+                s.BaseOffset == 0 ? (new[] { s.Player })
                 : MapStartLocations.Footprint(26, s.Base));
             // A cell no walk reaches gets one more than its nearest walking
             // neighbour, and stays -1 where no neighbour walks.
@@ -142,7 +142,7 @@ public sealed class Fairness166
             // Steps to the closest reachable cell of any other player's footprint. It is -1 with
             // one player or when none is reachable.
             int enemy = starts.Where((a, k) => k != r)
-                .Select(s => (s.BaseOffset == 0 ? (IEnumerable<MapPoint>)new[] { s.Player }
+                .Select(s => (s.BaseOffset == 0 ? (new[] { s.Player })
                               : MapStartLocations.Footprint(26, s.Base))
                     .Select(p => Idx(p) >= 0 ? reach2[r][Idx(p)] : -1)
                     .Where(v => v >= 0).DefaultIfEmpty(-1).Min())
