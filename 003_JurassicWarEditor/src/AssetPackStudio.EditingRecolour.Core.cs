@@ -86,7 +86,7 @@ public sealed partial class AssetPackStudio
         ClearAmbienceDraft();
         ClearArtworkDraft();
         Bind();
-        ((Selector)_assets).SelectedItem = _pack.Assets.Single(a => a.Id == copy.Id);
+        _assets.SelectedItem = _pack.Assets.Single(a => a.Id == copy.Id);
         Changed();
         int frameCount = copy.DataFrames.Count();
         int hdFrames = copy.DataFrames.Count(f => f.Hd is not null);

@@ -197,7 +197,7 @@ internal sealed partial class CustomCampaignWindow : UserControl
         // Order is player tribe, then active tribes, then the rest, each by index. Example: player
         // 3 with active tribes 1 and 5 gives 3, 1, 5, 0, 2, 4, 6, 7.
         foreach (var tribe in Enumerable.Range(0, 8)
-                                        .OrderBy(tribe => tribe == ((Selector)_tribe).SelectedIndex ? 0
+                                        .OrderBy(tribe => tribe == _tribe.SelectedIndex ? 0
                                                                : _resourceTribes.Contains(tribe) ? 1 : 2)
                                         .ThenBy(static tribe => tribe))
             // The player's tribe and active tribes always show; other tribes only

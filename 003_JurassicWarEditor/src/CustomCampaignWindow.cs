@@ -320,7 +320,7 @@ internal sealed partial class CustomCampaignWindow : UserControl
                 if (row.Resource >= bank.Entries.Count)
                     throw new InvalidDataException("This sound slot is unavailable in the selected game installation.");
                 var entry = bank.Entries[row.Resource];
-                return TrwBank.WrapPcmToWav(bank.GetPcm(row.Resource), entry.Channels, entry.Rate, (ushort)entry.Bits);
+                return TrwBank.WrapPcmToWav(bank.GetPcm(row.Resource), entry.Channels, entry.Rate, entry.Bits);
             });
             // Playback also requires the same row object to still be selected. Changing the
             // selection while the sound is being prepared cancels it.

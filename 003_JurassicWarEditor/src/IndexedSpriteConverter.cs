@@ -143,7 +143,7 @@ sealed class IndexedSpriteConverter
         // One factor for all images keeps their relative sizes: a 4096-pixel dominant side with hd
         // gives 0.5. Images are only ever shrunk, never enlarged.
         var scale = dominant > ceiling ? (double)ceiling / dominant : 1;
-        var scaled = images.Select(i => scale >= 1 ? i : (BitmapSource)new TransformedBitmap(i, new ScaleTransform(scale, scale))).ToArray();
+        var scaled = images.Select(i => scale >= 1 ? i : new TransformedBitmap(i, new ScaleTransform(scale, scale))).ToArray();
         int w = scaled.Max(i => i.PixelWidth), h = scaled.Max(i => i.PixelHeight);
         if (scaled.All(i => i.PixelWidth == w && i.PixelHeight == h))
             return scaled;

@@ -138,7 +138,7 @@ public partial class MainWindow : Window
                 .Concat(_independentAssets.Values.Where(a => a.Template == u.Id)
                     .Select(a => new AssetChoice(a.Id, a.Name))))
             .ToList();
-        Guid? current = existing?.Asset ?? (exposeOriginal ? null : (Guid?)Guid.Empty);
+        Guid? current = existing?.Asset ?? (exposeOriginal ? null : Guid.Empty);
         // The current value is always added to the list, so the First() below cannot throw when
         // its pack is detached.
         if (!choices.Any(c => c.Id == current))

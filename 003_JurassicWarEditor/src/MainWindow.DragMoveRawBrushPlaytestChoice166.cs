@@ -55,9 +55,9 @@ public partial class MainWindow : Window
 				{
 					// Units match on kind, id and offset together. Pixel positions become tiles by
 					// dividing by 32, so Xpx 100 gives tile 3.
-					if (IsSpawnable(currentUnitEntry) && TryGetAssetKindForUnit(currentUnitEntry, out var kind) && units.Contains((kind, (int)currentUnitEntry.Id, currentUnitEntry.Offset)))
+					if (IsSpawnable(currentUnitEntry) && TryGetAssetKindForUnit(currentUnitEntry, out var kind) && units.Contains((kind, currentUnitEntry.Id, currentUnitEntry.Offset)))
 					{
-						targets.Add(new WorkflowTarget(kind, (int)currentUnitEntry.Id, currentUnitEntry.Offset, currentUnitEntry.Xpx / 32, currentUnitEntry.Ypx / 32));
+						targets.Add(new WorkflowTarget(kind, currentUnitEntry.Id, currentUnitEntry.Offset, currentUnitEntry.Xpx / 32, currentUnitEntry.Ypx / 32));
 					}
 				}
 			}
@@ -65,9 +65,9 @@ public partial class MainWindow : Window
 			{
 				foreach (int offset in EnumerateOiPool(_currentMap.GI, _currentMap.OI, 206))
 				{
-					if (items.Contains(((int)_currentMap.OI[offset], offset)))
+					if (items.Contains((_currentMap.OI[offset], offset)))
 					{
-						targets.Add(new WorkflowTarget(AssetKind.Item, (int)_currentMap.OI[offset], offset, _currentMap.OI[offset + 1], _currentMap.OI[offset + 2]));
+						targets.Add(new WorkflowTarget(AssetKind.Item, _currentMap.OI[offset], offset, _currentMap.OI[offset + 1], _currentMap.OI[offset + 2]));
 					}
 				}
 			}
@@ -156,8 +156,8 @@ public partial class MainWindow : Window
 				yield return (X: x, Y: y);
 				yield break;
 			}
-			double radius = (double)size / 2.0;
-			double centre = (double)(size - 1) / 2.0;
+			double radius = size / 2.0;
+			double centre = (size - 1) / 2.0;
 			// Even sizes cannot centre on the cell, so the extra column and row fall right and
 			// down. Size 4 covers x-1..x+2.
 			int x0 = x - (size - 1) / 2;
@@ -166,8 +166,8 @@ public partial class MainWindow : Window
 			{
 				for (int dx = 0; dx < size; dx++)
 				{
-					double ox = (double)dx - centre;
-					double oy = (double)dy - centre;
+					double ox = dx - centre;
+					double oy = dy - centre;
 					// The round mask starts at size 3. Size 3 (radius² 2.25, corner 2) stays a
 					// full 3×3. Size 4 (corner 4.5 > 4) loses its corners, leaving 12 cells. Size
 					// 5 (corner 8 > 6.25) keeps 21 cells.
@@ -520,7 +520,7 @@ public partial class MainWindow : Window
 			_dragMoving166 = true;
 			(int, int) target = DragMoveTarget166(dragMoveEntity, point);
 			var (targetX, targetY) = target;
-			MapPoint[] footprint = MapStartLocations.Footprint((int)dragMoveEntity.Id, new MapPoint(targetX, targetY)).ToArray();
+			MapPoint[] footprint = MapStartLocations.Footprint(dragMoveEntity.Id, new MapPoint(targetX, targetY)).ToArray();
 			// Size is measured from the footprint's farthest point, so a footprint reaching
 			// targetX+2 gives width 3.
 			int width = footprint.Max((MapPoint p) => p.X) - targetX + 1;
@@ -700,8 +700,8 @@ public partial class MainWindow : Window
 					int tileY = (selectedAssetTile >> 16) & 0xFFFF;
 					if (tileX < _currentMapWidth && tileY < _currentMapHeight)
 					{
-						Point topLeft = MapImage.TranslatePoint(new Point((double)tileX * 32.0, (double)tileY * 32.0), AssetSelectionCanvas);
-						Point bottomRight = MapImage.TranslatePoint(new Point((double)(tileX + 1) * 32.0, (double)(tileY + 1) * 32.0), AssetSelectionCanvas);
+						Point topLeft = MapImage.TranslatePoint(new Point(tileX * 32.0, tileY * 32.0), AssetSelectionCanvas);
+						Point bottomRight = MapImage.TranslatePoint(new Point((tileX + 1) * 32.0, (tileY + 1) * 32.0), AssetSelectionCanvas);
 						streamGeometryContext.BeginFigure(topLeft, isFilled: true, isClosed: true);
 						streamGeometryContext.PolyLineTo(new Point[3]
 						{

@@ -586,7 +586,7 @@ public partial class MainWindow
             "_PWAR08.TRC" => _mapsArc08,
             "_PWAR10.TRC" => _mapsArc10,
             "_PWAR13.TRC" => _mapsArc13,
-            _ => (TrcArchive?)null
+            _ => null
         };
         if (trc is null)
         {

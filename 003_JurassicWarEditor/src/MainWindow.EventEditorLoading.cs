@@ -87,7 +87,7 @@ namespace JurassicWar.Editor
                 text.Text = ev.Text;
                 // Clamping keeps stored values inside the combo ranges, so a weather of 7 shows as
                 // index 3 instead of throwing.
-                weather.SelectedIndex = Math.Clamp((int)ev.Weather, 0, 3);
+                weather.SelectedIndex = Math.Clamp(ev.Weather, 0, 3);
                 messageSeconds.Text = ev.Kind == "Message" && ev.Seconds is int seconds ? seconds.ToString() : "";
                 cameraX.Text = ev.X.ToString();
                 cameraY.Text = ev.Y.ToString();
@@ -100,9 +100,9 @@ namespace JurassicWar.Editor
                 cameraStay.IsChecked = !ev.Return;
                 EventEntityChooser(cameraFollow, EntityTarget.UnitTarget, ev.Kind == "Camera" ? ev.FollowEntity : 0, "Do not follow");
                 EventEntityChooser(attackTarget, EntityTarget.AttackTarget, ev.Kind == "Order" && ev.Order == "Attack" ? ev.TargetEntity : 0, null);
-                actionTribe.SelectedIndex = Math.Clamp((int)ev.Tribe, 0, 8);
-                fromTribe.SelectedIndex = Math.Clamp((int)ev.FromTribe, 0, 7);
-                otherTribe.SelectedIndex = Math.Clamp((int)ev.OtherTribe, 0, 7);
+                actionTribe.SelectedIndex = Math.Clamp(ev.Tribe, 0, 8);
+                fromTribe.SelectedIndex = Math.Clamp(ev.FromTribe, 0, 7);
+                otherTribe.SelectedIndex = Math.Clamp(ev.OtherTribe, 0, 7);
                 relation.SelectedIndex = ev.Relation == "Enemy" ? 1 : 0;
                 amount.Text = ev.Kind == "Food" ? ev.Amount.ToString() : "500";
                 removeFood.IsChecked = ev.Remove;
@@ -129,7 +129,7 @@ namespace JurassicWar.Editor
                 actionCounterValue.Text = ev.Kind == CounterCaption ? ev.CounterValue.ToString(CultureInfo.InvariantCulture) : "1";
                 // An unknown audience maps to -1, which Math.Max turns into the first entry.
                 audience.SelectedIndex = ev.Kind == "Message" ? Math.Max(0, Array.IndexOf(Fix166Events.MessageAudiences, ev.To)) : 0;
-                audienceTribe.SelectedIndex = Math.Clamp((int)ev.ToTribe, 0, 7);
+                audienceTribe.SelectedIndex = Math.Clamp(ev.ToTribe, 0, 7);
                 foreach (var th in translationBoxes) th.Value.Text = (ev.Kind is "Message" or "Objective") && ev.Texts != null && ev.Texts.TryGetValue(th.Key, out var s) ? s : "";
                 speaker.Text = ev.Kind == "Message" ? ev.Speaker ?? "" : "";
                 portraitHash = ev.Kind == "Message" ? ev.Portrait : null;
@@ -235,8 +235,8 @@ namespace JurassicWar.Editor
                 enabledAtStart.IsChecked = draft.Enabled;
                 CustomUnitChooser(conditionAsset, draft.Activation != "CustomUnitsDestroyed", draft.UsesCustomUnit ? draft.AssetPack : Guid.Empty, draft.UsesCustomUnit ? draft.AssetVariant : Guid.Empty, CustomUnitFilter(draft.Activation));
                 lastCustomCondition = draft.Activation is "UnitKilled" or "UnitCount" or "UnitLevel" or "CustomUnitsDestroyed" ? draft.Activation : "";
-                conditionTribe.SelectedIndex = Math.Clamp((int)draft.Tribe, 0, 8);
-                itemType.SelectedIndex = draft.Activation == "ItemPickedUp" ? Math.Clamp((int)draft.ItemType, 0, 29) : 0;
+                conditionTribe.SelectedIndex = Math.Clamp(draft.Tribe, 0, 8);
+                itemType.SelectedIndex = draft.Activation == "ItemPickedUp" ? Math.Clamp(draft.ItemType, 0, 29) : 0;
                 itemInRegion.IsChecked = draft.Activation == "ItemPickedUp" && draft.InRegion;
                 EventEntityChooser(conditionCounter, draft.Activation == CounterCaption ? draft.CounterIndex : 0);
                 compare.SelectedIndex = draft.Activation == CounterCaption || draft.Activation == "Food" ? Math.Max(0, Array.IndexOf(Fix166Events.CounterCompares, draft.Compare)) : 0;

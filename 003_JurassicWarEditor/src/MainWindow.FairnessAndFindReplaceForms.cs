@@ -317,7 +317,7 @@ public partial class MainWindow : Window
                             var own = MapStartLocations.Footprint(from, position).ToHashSet();
                             // p itself is left out, so the group never blocks its own replacement.
                             var taken = MapFix166.OccupiedCells(map, new HashSet<int> { p });
-                            var itemCells = kind == AssetKind.Building ? MapGround166.ItemOffsets(map).Select(o => new MapPoint((int)map.OI[o + 1], (int)map.OI[o + 2])).ToHashSet() : null;
+                            var itemCells = kind == AssetKind.Building ? MapGround166.ItemOffsets(map).Select(o => new MapPoint(map.OI[o + 1], map.OI[o + 2])).ToHashSet() : null;
                             // A cell passes if it lies on the map and belongs to the group's old
                             // footprint, or the new type is 11, or it is walkable, held by no
                             // other group and, for buildings, free of items.

@@ -218,7 +218,7 @@ namespace JurassicWar.Editor
             for (int y = 0; y < height; y++)
                 for (int x = 0; x < width; x++)
                     BinaryPrimitives.WriteUInt16LittleEndian(sections[7].AsSpan((y * 256 + x) * 2),
-                        (ushort)grass[(x * 37 + y * 17 + (x * y * 3)) % grass.Length]);
+                        grass[(x * 37 + y * 17 + (x * y * 3)) % grass.Length]);
             for (int i = 0; i < 8; i++)
                 BinaryPrimitives.WriteUInt32LittleEndian(gi.AsSpan(378 + i * 4, sizeof(uint)), 0);
             return custom;

@@ -93,7 +93,7 @@ public partial class MainWindow : Window
         var textDrafts = fields.Where(field => !int.TryParse(field.Box.Text, out var parsed) || parsed != field.Value).Select(f => (f.Box, f.Box.Text)).ToArray();
         string? abilityDraft = TryParseAbilityMask(SelAbilityMask.Text, out var ability) && ability == entry.AbilityMask ? null : SelAbilityMask.Text;
         var comboFields = InventorySlots.Select((box, i) => (box, (int)entry.Payload[23 + i]))
-            .Concat([(SelEquippedWeapon, (int)entry.Payload[17]), (SelEquippedShield, (int)entry.Payload[18]), (BuilderJobChoice, (int)entry.Payload[85])]);
+            .Concat([(SelEquippedWeapon, entry.Payload[17]), (SelEquippedShield, entry.Payload[18]), (BuilderJobChoice, entry.Payload[85])]);
         var comboDrafts = comboFields.Where(f => f.Item1.SelectedValue is int id && id != f.Item2).Select(f => (box: f.Item1, f.Item1.SelectedValue)).ToArray();
         var asset = CurrentAssetChoice(entry);
         var assetDraft = SelectedAssetChoice.SelectedItem is AssetChoice choice && choice.Id != asset ? choice : null;
@@ -199,7 +199,7 @@ public partial class MainWindow : Window
         if (entry.Id is >= 1 and <= 8 && SelAbilityMask is not null && (!TryParseAbilityMask(SelAbilityMask.Text, out var ability) || ability != entry.AbilityMask)) yield return SelAbilityMask.Name;
         if (entry.Id is >= 1 and <= 8)
             foreach (var (box, value) in InventorySlots.Select((box, i) => (box, (int)entry.Payload[23 + i]))
-                .Concat([(SelEquippedWeapon, (int)entry.Payload[17]), (SelEquippedShield, (int)entry.Payload[18])]))
+                .Concat([(SelEquippedWeapon, entry.Payload[17]), (SelEquippedShield, entry.Payload[18])]))
                 if (box?.SelectedValue is int selected && selected != value) yield return box.Name;
         // The builder job is only a draft while the combo is editable, that is, when no product is
         // inherited.

@@ -176,7 +176,7 @@ public partial class MainWindow : Window
             bool inside = ox >= 0 && oy >= 0 && ox < req.NewWidth * 32 && oy < req.NewHeight * 32;
             // The origin is already known to be non-negative here, so the footprint is checked
             // only against the right and bottom edges.
-            if (!inside || MapStartLocations.Footprint((int)obBytes[slot], new MapPoint(ox / 32, oy / 32))
+            if (!inside || MapStartLocations.Footprint(obBytes[slot], new MapPoint(ox / 32, oy / 32))
                 .Any(p => p.X >= req.NewWidth || p.Y >= req.NewHeight))
                 return $"This resize would clip entity slot {slot / 96} or its building footprint. Move or remove it before resizing.";
         }

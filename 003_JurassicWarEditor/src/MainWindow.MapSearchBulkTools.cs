@@ -395,7 +395,7 @@ public partial class MainWindow : Window
                         request.AnchorY + (long)(index / perRow) * request.Spacing),
                     "Circle" => (request.AnchorX + (long)Math.Round(Math.Cos(index * 2.0 * Math.PI / Math.Max(1, count)) * circleRadius),
                         request.AnchorY + (long)Math.Round(Math.Sin(index * 2.0 * Math.PI / Math.Max(1, count)) * circleRadius)),
-                    _ => ((long)request.AnchorX, (long)request.AnchorY)
+                    _ => (request.AnchorX, request.AnchorY)
                 };
                 // Clamp each position onto the map.
                 positions[offsets[index]] = (

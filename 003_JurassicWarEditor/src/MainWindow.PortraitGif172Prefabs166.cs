@@ -312,9 +312,9 @@ public partial class MainWindow : Window
                 continue;
             MapPoint p = MapStartLocations.Position(map, offset);
             // A unit is taken only when every footprint cell lies inside the rectangle.
-            if (!MapStartLocations.Footprint((int)unit.Id, p).All(c => c.X >= x0 && c.X <= x1 && c.Y >= y0 && c.Y <= y1))
+            if (!MapStartLocations.Footprint(unit.Id, p).All(c => c.X >= x0 && c.X <= x1 && c.Y >= y0 && c.Y <= y1))
                 continue;
-            prefab.Items.Add(new MapStampItem(kind.ToString(), (int)unit.Id, (int)unit.Tribe,
+            prefab.Items.Add(new MapStampItem(kind.ToString(), unit.Id, unit.Tribe,
                 p.X - x0, p.Y - y0, CopyUnitPayload(unit), unit.AssetId)
             { ExplicitOriginal = IsExplicitOriginal(offset) });
         }

@@ -236,7 +236,7 @@ public partial class MainWindow
     {
         if (_currentMap == null) return null;
         if (_selectedEntry is { } entry && TryGetAssetKindForUnit(entry, out var kind))
-            return new(kind, (int)entry.Id, entry.Offset, entry.Xpx / 32, entry.Ypx / 32);
+            return new(kind, entry.Id, entry.Offset, entry.Xpx / 32, entry.Ypx / 32);
         // A ground selection counts only when it was made on the current map.
         if (!ReferenceEquals(_selectedGroundMap, _currentMap)) return null;
         if (_selectedGroundKind == AssetKind.Item)
@@ -256,7 +256,7 @@ public partial class MainWindow
         if (_currentMap == null) yield break;
         foreach (var entry in _currentUnitEntries.Where(IsSpawnable))
             if (TryGetAssetKindForUnit(entry, out var kind))
-                yield return new(kind, (int)entry.Id, entry.Offset, entry.Xpx / 32, entry.Ypx / 32);
+                yield return new(kind, entry.Id, entry.Offset, entry.Xpx / 32, entry.Ypx / 32);
         foreach (var offset in EnumerateOiPool(_currentMap.GI, _currentMap.OI, 206))
             yield return new(AssetKind.Item, _currentMap.OI[offset], offset, _currentMap.OI[offset + 1], _currentMap.OI[offset + 2]);
         for (int y = 0; y < _currentMapHeight; y++) for (int x = 0; x < _currentMapWidth; x++)
@@ -454,7 +454,7 @@ public partial class MainWindow
                 // Single throws unless exactly one entry has this offset, so unit offsets must be
                 // unique.
                 var entry = _currentUnitEntries.Single(u => u.Offset == target.Offset);
-                buffer.Add(new AssetSelectionItem(target.Kind, (int)entry.Id, (int)entry.Tribe,
+                buffer.Add(new AssetSelectionItem(target.Kind, entry.Id, entry.Tribe,
                     target.X - minX, target.Y - minY, CopyUnitPayload(entry), entry.AssetId)
                 { ExplicitOriginal = IsExplicitOriginal(entry.Offset) });
             }

@@ -70,7 +70,7 @@ public partial class MainWindow
         ? ((_tileCopyBuffer, _tileCopySourceTileset, _singleObjectCopy, _assetCopyBuffer.Count,
             _assetCopyBuffer.Count > 0 ? _assetCopyBuffer[0] : null, _assetCopyBuffer.Count > 0 ? _assetCopyBuffer[^1] : null,
             _assetCopyWidth, _assetCopyHeight), TileCopyMask167)
-        : (object)(_tileCopyBuffer, _tileCopySourceTileset, _singleObjectCopy, _assetCopyBuffer.Count,
+        : (_tileCopyBuffer, _tileCopySourceTileset, _singleObjectCopy, _assetCopyBuffer.Count,
             _assetCopyBuffer.Count > 0 ? _assetCopyBuffer[0] : null, _assetCopyBuffer.Count > 0 ? _assetCopyBuffer[^1] : null,
             _assetCopyWidth, _assetCopyHeight);
 

@@ -52,7 +52,7 @@ public partial class MainWindow : Window
                 rgba[o] = c.B; rgba[o + 1] = c.G; rgba[o + 2] = c.R; rgba[o + 3] = 255;
             }
 
-            var info = new SKImageInfo((int)s.Width, (int)s.Height, SKColorType.Bgra8888, SKAlphaType.Premul);
+            var info = new SKImageInfo(s.Width, s.Height, SKColorType.Bgra8888, SKAlphaType.Premul);
             using var data = SKData.CreateCopy(rgba);
             var img = SKImage.FromPixels(info, data);
             CacheSprite((asset, spriteKey), img);
@@ -158,7 +158,7 @@ public partial class MainWindow : Window
             bool recolor = tribeRgb.HasValue || (tribe > 0 && tribe != 8 && tribe < _tribeColors.Length);
             // The tribe and bit 0x02000000 go into the key so that each tribe's recoloured image
             // is cached separately. An image without recolouring shares the plain sprite index.
-            int key = recolor ? (spriteIndexZeroBased | ((int)tribe << 16) | 0x02000000) : spriteIndexZeroBased;
+            int key = recolor ? (spriteIndexZeroBased | (tribe << 16) | 0x02000000) : spriteIndexZeroBased;
             if (explicitOriginal) key |= 0x01000000;
             if (TryGetCachedSprite((asset, key), out var cached)) return cached;
 
@@ -238,7 +238,7 @@ public partial class MainWindow : Window
                 rgba[o + 3] = 255;
             }
 
-            var info = new SKImageInfo((int)s.Width, (int)s.Height, SKColorType.Bgra8888, SKAlphaType.Premul);
+            var info = new SKImageInfo(s.Width, s.Height, SKColorType.Bgra8888, SKAlphaType.Premul);
             using var data = SKData.CreateCopy(rgba);
             var img = SKImage.FromPixels(info, data);
             CacheSprite((asset, key), img);

@@ -219,10 +219,10 @@ public partial class MainWindow : System.Windows.Window
         // The slot needs 96 bytes before and after it, and its byte must still be this item's id,
         // or the area is left as it is.
         if (slot < 96 || slot + 96 > map.OB.Length || map.OB[slot] != item.Id) return;
-        var a = plan.Image(Math.Clamp((int)body[81], 0, plan.Width - 1),
-                           Math.Clamp((int)body[82], 0, plan.Height - 1), turn);
-        var b = plan.Image(Math.Clamp((int)body[83], 0, plan.Width - 1),
-                           Math.Clamp((int)body[84], 0, plan.Height - 1), turn);
+        var a = plan.Image(Math.Clamp(body[81], 0, plan.Width - 1),
+                           Math.Clamp(body[82], 0, plan.Height - 1), turn);
+        var b = plan.Image(Math.Clamp(body[83], 0, plan.Width - 1),
+                           Math.Clamp(body[84], 0, plan.Height - 1), turn);
         // The corners are stored as minimum then maximum, because a turn can reverse their order.
         map.OB[slot + 81] = (byte)Math.Min(a.X, b.X); map.OB[slot + 82] = (byte)Math.Min(a.Y, b.Y);
         map.OB[slot + 83] = (byte)Math.Max(a.X, b.X); map.OB[slot + 84] = (byte)Math.Max(a.Y, b.Y);

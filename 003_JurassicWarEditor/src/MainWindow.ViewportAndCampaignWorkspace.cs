@@ -342,7 +342,7 @@ public partial class MainWindow : Window
     {
         PwarMap stored = map.ToMap();
         using MapRenderer renderer = new(palette, null, terrain); using SKBitmap bitmap = new(560, 320, false);
-        using SKCanvas canvas = new(bitmap); canvas.Clear(new(16, (byte)25, 22));
+        using SKCanvas canvas = new(bitmap); canvas.Clear(new(16, 25, 22));
         // This fits the whole map into 560x320 and centres it. For example, a 64x64 map is 2048
         // pixels, the scale is 0.15625 and the horizontal offset is 120.
         float scale = Math.Min(560f / (stored.Width * 32), 320f / (stored.Height * 32));

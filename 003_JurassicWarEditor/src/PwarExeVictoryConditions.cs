@@ -269,16 +269,16 @@ internal static class PwarExeVictoryConditions
         if (exeBytes[leFileOffset] != (byte)'L' || exeBytes[leFileOffset + 1] != (byte)'E')
             throw new InvalidOperationException("PWAR.EXE is not an LE executable.");
 
-        uint pageSize = BitConverter.ToUInt32(exeBytes, (int)(leFileOffset + 0x28));
+        uint pageSize = BitConverter.ToUInt32(exeBytes, leFileOffset + 0x28);
         uint dataPagesOffset = BitConverter.ToUInt32(
             exeBytes,
-            (int)(leFileOffset + 0x80)
+            leFileOffset + 0x80
         );
         uint objectTableOffset = BitConverter.ToUInt32(
             exeBytes,
-            (int)(leFileOffset + 0x40)
+            leFileOffset + 0x40
         );
-        uint objectCount = BitConverter.ToUInt32(exeBytes, (int)(leFileOffset + 0x44));
+        uint objectCount = BitConverter.ToUInt32(exeBytes, leFileOffset + 0x44);
 
         if (pageSize == 0 || pageSize > 0x10000)
             throw new InvalidOperationException("PWAR.EXE has an invalid LE page size.");

@@ -301,7 +301,7 @@ internal sealed class SpellAnimationWindow : Window
         // Sprite indices in the sheet are shifted by one from native indices: native 0 reads
         // Sprites[1].
         var i = nativeIndex + 1; var s = sheet.Sprites[i];
-        return new CustomAssets.Frame { Ticks = 3, Width = (int)s.Width, Height = (int)s.Height, X = (int)s.Ox, Y = (int)s.Oy, FlippedX = (int)s.Oxf, FlippedY = (int)s.Oyf, Pixels = sheet.GetIndexedPixels(i) };
+        return new CustomAssets.Frame { Ticks = 3, Width = s.Width, Height = s.Height, X = s.Ox, Y = s.Oy, FlippedX = s.Oxf, FlippedY = s.Oyf, Pixels = sheet.GetIndexedPixels(i) };
     }
     internal static BitmapSource FrameImage(JurassicWar.Core.Graphics.PwarPalette palette, CustomAssets.Frame f)
     {

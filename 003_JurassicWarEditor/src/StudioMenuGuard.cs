@@ -160,13 +160,13 @@ internal static class StudioMenuGuard
         menu.SetCurrentValue(ContextMenu.IsOpenProperty, false);
         // Queued at Send priority to close the menu again if it reopened while its placement
         // target still cannot anchor.
-        menu.Dispatcher.BeginInvoke(DispatcherPriority.Send, (Action)(() =>
+        menu.Dispatcher.BeginInvoke(DispatcherPriority.Send, () =>
         {
             if (menu.IsOpen && !CanAnchor(menu.PlacementTarget))
             {
                 menu.SetCurrentValue(ContextMenu.IsOpenProperty, false);
             }
-        }));
+        });
     }
 
     /// <summary>

@@ -720,7 +720,7 @@ internal sealed class WorldRulesWindow : Window
         _power.Text = spell.Power.ToString();
         // The power box can be edited only for effects whose original power field is above zero.
         _power.IsEnabled = WorldRules.OriginalPower(effect.Bit) > 0;
-        _spellImage.Source = _image((int)effect.UnitId, 0, Guid.Empty);
+        _spellImage.Source = _image(effect.UnitId, 0, Guid.Empty);
         _spellHint.Text = $"{_catalog.Units.First(u => u.Id == effect.UnitId).Name} · {effect.Name} · original unlock {effect.UnlockMp}, cost {effect.Cost} MP\n"
             + EffectHelp(effect.Bit);
         foreach (var box in new[] { _spellName, _unlock, _cost, _power })
