@@ -1,7 +1,0 @@
-using System.Windows;
-
-namespace JurassicWar.Editor;
-
-public sealed partial class AssetPackStudio : Window
-{
-}
