@@ -281,7 +281,7 @@ public partial class MainWindow : System.Windows.Window
         ShowPassabilityMenu.IsCheckable = true;
         ShowEventZonesMenu.Header = "Show event zones";
         ShowEventZonesMenu.IsCheckable = true;
-        // Each job sits under the top menu it belongs to; the map features (7.xaml.cs) and the
+        // Each job sits under the top menu it belongs to; the map features (MainWindow.MapFeatureMenus166.cs) and the
         // localisation find these menus by their headers.
         foreach (var (header, items) in new (string, Control[])[]
         {
