@@ -316,7 +316,8 @@ internal sealed class FramePainterWindow : StudioToolWindow
         Place(_onionNext, show && frames > 2 ? (_index + 1) % frames : -1);
         void Place(System.Windows.Controls.Image image, int i)
         {
-            if (i < 0) { image.Source = null; return; }
+            // A neighbour whose pixels do not fill its frame is not drawn, as the canvas skips one.
+            if (i < 0 || _pixels[i].Length < _frames[i].Width * _frames[i].Height) { image.Source = null; return; }
             var neighbour = _frames[i];
             var current = Current;
             image.Source = _painter.ToBitmap(_pixels[i], neighbour.Width, neighbour.Height);
