@@ -201,7 +201,7 @@ public sealed partial class CustomMapFile
         if (Info.CameraStarts is { } cameras && (cameras.Any(c => c is null || c.Tribe is < 0 or > 7)
             || cameras.Select(c => c.Tribe).Distinct().Count() != cameras.Count))
             throw new InvalidDataException("Each tribe has at most one camera start.");
-        if (Info.AssetInstances?.Any(i => i is null || i.Offset < 0 || i.Offset % 96 != 0 || i.Offset + 96 > map.OB.Length) == true)
+        if (Info.AssetInstances?.Any(i => i is null || i.Offset < 0 || i.Offset % SlotBytes != 0 || i.Offset + SlotBytes > map.OB.Length) == true)
             throw new InvalidDataException("A custom asset names an entity slot outside the map.");
         if (Info.AssetPacks is { } packs && (packs.Any(p => p is null) || packs.Select(p => p.Id).Distinct().Count() != packs.Count))
             throw new InvalidDataException("An asset pack is attached twice.");
