@@ -403,7 +403,7 @@ public sealed partial class AssetPackStudio : Window
                 // compared. For example, cursor 3 compares bytes 3104 to 4127, and indices of 27
                 // or more are never skipped.
                 if (cursorRecords != null && cursor.Index < 27
-                    && cursorRecords.AsSpan(cursor.Index * 1032 + 8, 1024).SequenceEqual(cursor.Record.AsSpan(8)))
+                    && cursorRecords.AsSpan(cursor.Index * CustomAssetPack.SkinCursor.RecordBytes + 8, 1024).SequenceEqual(cursor.Record.AsSpan(8)))
                 {
                     skipped++;
                     continue;

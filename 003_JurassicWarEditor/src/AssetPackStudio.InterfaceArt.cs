@@ -47,7 +47,7 @@ public sealed partial class AssetPackStudio
 
             var file = File.ReadAllBytes(path);
             const int count = 27;
-            const int record = 1032;
+            const int record = CustomAssetPack.SkinCursor.RecordBytes;
             // A valid file is at least 160 bytes: the 32-byte header plus the section entry at
             // offset 128, whose fields are read up to offset 152.
             if (file.Length < 32 + 128 ||
@@ -157,7 +157,7 @@ public sealed partial class AssetPackStudio
             var records = CursorRecords();
             // Each 1,032-byte record is an 8-byte head followed by 32 x 32 = 1,024 pixels. For
             // example, key 2 reads from offset 2 x 1032 + 8 = 2072.
-            return records != null && key < 27 ? records.AsSpan(key * 1032 + 8, 1024).ToArray() : null;
+            return records != null && key < 27 ? records.AsSpan(key * CustomAssetPack.SkinCursor.RecordBytes + 8, 1024).ToArray() : null;
         }
 
         if (UiMenus)

@@ -57,13 +57,13 @@ public sealed partial class AssetPackStudio : Window
             byte[] records = CursorRecords()!;
             // A cursor record is 1032 bytes: hotspot X and Y as two Int32 in the first 8, then the
             // pixels from offset 8. Key 3 starts at 3 × 1032 = 3096.
-            byte[] source = owner?.Record ?? records.AsSpan(key * 1032, 1032).ToArray();
+            byte[] source = owner?.Record ?? records.AsSpan(key * CustomAssetPack.SkinCursor.RecordBytes, CustomAssetPack.SkinCursor.RecordBytes).ToArray();
             // Working on a copy leaves the pack's stored record untouched until it is assigned.
             // The hotspot already in that record carries over to the new pixels.
             byte[] record = source.ToArray();
             pixels.CopyTo(record, 8);
             // The game's own record and no HD picture — nothing to keep.
-            if (records.AsSpan(key * 1032, 1032).SequenceEqual(record) && hd is null)
+            if (records.AsSpan(key * CustomAssetPack.SkinCursor.RecordBytes, CustomAssetPack.SkinCursor.RecordBytes).SequenceEqual(record) && hd is null)
             {
                 if (owner is not null) pack.Cursors!.Remove(owner);
             }
@@ -149,7 +149,7 @@ public sealed partial class AssetPackStudio : Window
     {
         // The key < 27 bound applies only to the game's own records. A pack record is used for any
         // key.
-        byte[]? record = CustomCursor(key)?.Record ?? (CursorRecords() is { } r && key < 27 ? r.AsSpan(key * 1032, 1032).ToArray() : null);
+        byte[]? record = CustomCursor(key)?.Record ?? (CursorRecords() is { } r && key < 27 ? r.AsSpan(key * CustomAssetPack.SkinCursor.RecordBytes, CustomAssetPack.SkinCursor.RecordBytes).ToArray() : null);
         // A record shorter than the two Int32 fields gives no hotspot.
         return record is { Length: >= 8 } ? (BitConverter.ToInt32(record, 0), BitConverter.ToInt32(record, 4)) : null;
     }
@@ -165,10 +165,10 @@ public sealed partial class AssetPackStudio : Window
         int key = _uiSelected;
         var owner = CustomCursor(key);
         // The copy keeps the pack's record unchanged if the entry is then removed.
-        byte[] record = (owner?.Record ?? r.AsSpan(key * 1032, 1032).ToArray()).ToArray();
+        byte[] record = (owner?.Record ?? r.AsSpan(key * CustomAssetPack.SkinCursor.RecordBytes, CustomAssetPack.SkinCursor.RecordBytes).ToArray()).ToArray();
         BitConverter.GetBytes(x).CopyTo(record, 0);
         BitConverter.GetBytes(y).CopyTo(record, 4);
-        original = r.AsSpan(key * 1032, 1032).ToArray();
+        original = r.AsSpan(key * CustomAssetPack.SkinCursor.RecordBytes, CustomAssetPack.SkinCursor.RecordBytes).ToArray();
         // The game's own hotspot and no custom HD picture — nothing to keep, like the rest.
         if (original.SequenceEqual(record) && owner?.Hd is null)
         {
