@@ -402,7 +402,7 @@ public sealed partial class AssetPackStudio : Window
                 // A record is 1032 bytes: 8 header bytes, then 32 × 32 pixels. Only the pixels are
                 // compared. For example, cursor 3 compares bytes 3104 to 4127, and indices of 27
                 // or more are never skipped.
-                if (cursorRecords != null && cursor.Index < 27
+                if (cursorRecords != null && cursor.Index < CustomAssetPack.SkinCursor.Count
                     && cursorRecords.AsSpan(cursor.Index * CustomAssetPack.SkinCursor.RecordBytes + 8, 1024).SequenceEqual(cursor.Record.AsSpan(8)))
                 {
                     skipped++;

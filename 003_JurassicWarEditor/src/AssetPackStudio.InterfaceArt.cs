@@ -46,7 +46,7 @@ public sealed partial class AssetPackStudio
             }
 
             var file = File.ReadAllBytes(path);
-            const int count = 27;
+            const int count = CustomAssetPack.SkinCursor.Count;
             const int record = CustomAssetPack.SkinCursor.RecordBytes;
             // A valid file is at least 160 bytes: the 32-byte header plus the section entry at
             // offset 128, whose fields are read up to offset 152.
@@ -114,7 +114,7 @@ public sealed partial class AssetPackStudio
         if (UiCursors)
         {
             // Cursor keys are positions 0..26 in the record block.
-            return key < 27 ? (32, 32) : null;
+            return key < CustomAssetPack.SkinCursor.Count ? (32, 32) : null;
         }
 
         if (UiMenus)
@@ -157,7 +157,7 @@ public sealed partial class AssetPackStudio
             var records = CursorRecords();
             // Each 1,032-byte record is an 8-byte head followed by 32 x 32 = 1,024 pixels. For
             // example, key 2 reads from offset 2 x 1032 + 8 = 2072.
-            return records != null && key < 27 ? records.AsSpan(key * CustomAssetPack.SkinCursor.RecordBytes + 8, 1024).ToArray() : null;
+            return records != null && key < CustomAssetPack.SkinCursor.Count ? records.AsSpan(key * CustomAssetPack.SkinCursor.RecordBytes + 8, 1024).ToArray() : null;
         }
 
         if (UiMenus)
@@ -306,7 +306,7 @@ public sealed partial class AssetPackStudio
             return;
         }
 
-        var keys = UiCursors ? Enumerable.Range(0, 27)
+        var keys = UiCursors ? Enumerable.Range(0, CustomAssetPack.SkinCursor.Count)
             : UiMenus ? Enumerable.Range(0, MenuBank().Sprites.Count - 1) // record N is TRS sprite N + 1
             : UiIcons ? Enumerable.Range(2527, 102)
             : Enumerable.Range(0, 19);

@@ -149,7 +149,7 @@ public sealed partial class AssetPackStudio : Window
     {
         // The key < 27 bound applies only to the game's own records. A pack record is used for any
         // key.
-        byte[]? record = CustomCursor(key)?.Record ?? (CursorRecords() is { } r && key < 27 ? r.AsSpan(key * CustomAssetPack.SkinCursor.RecordBytes, CustomAssetPack.SkinCursor.RecordBytes).ToArray() : null);
+        byte[]? record = CustomCursor(key)?.Record ?? (CursorRecords() is { } r && key < CustomAssetPack.SkinCursor.Count ? r.AsSpan(key * CustomAssetPack.SkinCursor.RecordBytes, CustomAssetPack.SkinCursor.RecordBytes).ToArray() : null);
         // A record shorter than the two Int32 fields gives no hotspot.
         return record is { Length: >= 8 } ? (BitConverter.ToInt32(record, 0), BitConverter.ToInt32(record, 4)) : null;
     }
