@@ -366,7 +366,7 @@ public sealed partial class AssetPackStudio : Window
                 {
                     // Each tribe has 19 sheet entries, and sheet entries are offset by one. For
                     // example, tribe 2 frame 3 compares against sprite 2 × 19 + 3 + 1 = 42.
-                    int sprite = gfx.Tribe * 19 + gfx.Frame + 1;
+                    int sprite = gfx.Tribe * CustomAssetPack.InterfaceFrame.FramesPerTribe + gfx.Frame + 1;
                     if (hud != null && sprite < hud.Sprites.Count
                         && hud.GetIndexedPixels(sprite).AsSpan().SequenceEqual(gfx.Pixels))
                     {

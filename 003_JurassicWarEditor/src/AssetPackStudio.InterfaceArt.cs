@@ -143,7 +143,7 @@ public sealed partial class AssetPackStudio
         }
 
         // Each tribe has 19 sidebar frames, and their fixed sizes come from the pack type.
-        return key is >= 0 and < 19 ? CustomAssetPack.InterfaceFrame.Sizes[key] : null;
+        return key is >= 0 and < CustomAssetPack.InterfaceFrame.FramesPerTribe ? CustomAssetPack.InterfaceFrame.Sizes[key] : null;
     }
 
     /// <summary>
@@ -184,7 +184,7 @@ public sealed partial class AssetPackStudio
         var hud = HudBank();
         // Tribes have 19 frames each after the placeholder. For example, tribe 2, key 3 is sprite
         // 2 x 19 + 3 + 1 = 42.
-        var sprite = UiTribe * 19 + key + 1; // sprite 0 is the placeholder
+        var sprite = UiTribe * CustomAssetPack.InterfaceFrame.FramesPerTribe + key + 1; // sprite 0 is the placeholder
         return hud == null || sprite >= hud.Sprites.Count ? null : hud.GetIndexedPixels(sprite);
     }
 
@@ -309,7 +309,7 @@ public sealed partial class AssetPackStudio
         var keys = UiCursors ? Enumerable.Range(0, CustomAssetPack.SkinCursor.Count)
             : UiMenus ? Enumerable.Range(0, MenuBank().Sprites.Count - 1) // record N is TRS sprite N + 1
             : UiIcons ? Enumerable.Range(2527, 102)
-            : Enumerable.Range(0, 19);
+            : Enumerable.Range(0, CustomAssetPack.InterfaceFrame.FramesPerTribe);
         foreach (var key in keys)
         {
             var choice = InterfaceChoiceFor(key);

@@ -277,7 +277,7 @@ public sealed partial class AssetPackStudio : Window
         TrsSheet? sheet = HudBank();
         // Each tribe has 19 frames after sprite 0. For tribe 2, frame 4 this reads sprite 2*19+4+1
         // = 43.
-        int s = tribe * 19 + frame + 1;
+        int s = tribe * CustomAssetPack.InterfaceFrame.FramesPerTribe + frame + 1;
         return sheet is null || s >= sheet.Sprites.Count ? null : sheet.GetIndexedPixels(s);
     }
 
@@ -295,7 +295,7 @@ public sealed partial class AssetPackStudio : Window
         {
             // The frame's placement is the sidebar sheet's (_PWAR05.TRS), not the unit sheet's.
             if (SidebarPixels(tribe, frame) is not { } px || HudBank() is not { } hud) return;
-            TrsSheet.Sprite sp = hud.Sprites[tribe * 19 + frame + 1];
+            TrsSheet.Sprite sp = hud.Sprites[tribe * CustomAssetPack.InterfaceFrame.FramesPerTribe + frame + 1];
             RetailSheetRenderer.ForEachNativeRectMappedPixel(sp.Width, sp.Height, scale, (x, y) =>
             {
                 int nx = sp.Ox - sp.Oxf + x / scale, ny = sp.Oy - sp.Oyf + y / scale;
@@ -338,7 +338,7 @@ public sealed partial class AssetPackStudio : Window
         {
             // The frame's placement is the sidebar sheet's (_PWAR05.TRS), not the unit sheet's.
             if (SidebarPixels(tribe, frame) is not { } px || HudBank() is not { } hud) return;
-            TrsSheet.Sprite sp = hud.Sprites[tribe * 19 + frame + 1];
+            TrsSheet.Sprite sp = hud.Sprites[tribe * CustomAssetPack.InterfaceFrame.FramesPerTribe + frame + 1];
             RetailSheetRenderer.ForEachNativeRectMappedPixel(sp.Width, sp.Height, scale, (x, y) =>
             {
                 int nx = sp.Ox - sp.Oxf + x / scale, ny = sp.Oy - sp.Oyf + y / scale;
