@@ -139,7 +139,7 @@ public sealed partial class AssetPackStudio
             }
 
             var s = _retail.Sprites[key + 1];
-            return s.Width is > 0 and <= 64 && s.Height is > 0 and <= 64 ? (s.Width, s.Height) : null;
+            return s.Width is > 0 and <= CustomAssetPack.InterfaceIcon.MaximumSide && s.Height is > 0 and <= CustomAssetPack.InterfaceIcon.MaximumSide ? (s.Width, s.Height) : null;
         }
 
         // Each tribe has 19 sidebar frames, and their fixed sizes come from the pack type.
