@@ -308,7 +308,7 @@ public sealed partial class AssetPackStudio
 
         var keys = UiCursors ? Enumerable.Range(0, CustomAssetPack.SkinCursor.Count)
             : UiMenus ? Enumerable.Range(0, MenuBank().Sprites.Count - 1) // record N is TRS sprite N + 1
-            : UiIcons ? Enumerable.Range(2527, 102)
+            : UiIcons ? Enumerable.Range(CustomAssetPack.InterfaceIcon.FirstSprite, 102)
             : Enumerable.Range(0, CustomAssetPack.InterfaceFrame.FramesPerTribe);
         foreach (var key in keys)
         {
