@@ -96,7 +96,7 @@ public sealed partial class AssetPackStudio : Window
         int sprite = CustomAssetPack.NativeSpriteIndex(template, slot);
         // The sprite must be in 0..2838, and the offsets must fit a short so the casts passed to
         // Admits never truncate.
-        if (sprite is < 0 or >= 2839
+        if (sprite is < 0 or >= HdArtPack.NativeSprites
             || f.X is < short.MinValue or > short.MaxValue
             || f.Y is < short.MinValue or > short.MaxValue)
             return null;
