@@ -297,7 +297,7 @@ internal sealed partial class TransitionTilesWindow : StudioToolWindow
         byte[] a = current(tileA) ?? throw new InvalidDataException("The ground A tile could not be read.");
         byte[] b = current(tileB) ?? throw new InvalidDataException("The ground B tile could not be read.");
         // Ground tiles are 32 x 32 palette indices, one byte per pixel, so exactly 1024 bytes.
-        if (a.Length != 1024 || b.Length != 1024)
+        if (a.Length != TransitionTiles.Pixels || b.Length != TransitionTiles.Pixels)
             throw new InvalidDataException("The ground tiles must be 32 x 32.");
 
         // This first pass is used only for each original mask's Reliable flag and Confidence. The
@@ -400,7 +400,7 @@ internal sealed partial class TransitionTilesWindow : StudioToolWindow
         Generated tile = _generated[_list.SelectedIndex];
         _originalView.Source = _original(tile.Tile) is { } original ? TileBitmap(original, 4) : null;
         var mask = new byte[32 * 32 * 4];
-        for (int i = 0; i < 1024; i++)
+        for (int i = 0; i < TransitionTiles.Pixels; i++)
         {
             // 235 and 30 are light and dark greys, so the mask reads as white where the pixel is
             // ground B.
@@ -487,7 +487,7 @@ internal sealed partial class TransitionTilesWindow : StudioToolWindow
     private BitmapSource TileBitmap(byte[] pixels, int scale)
     {
         var data = new byte[32 * 32 * 4];
-        for (int i = 0; i < 1024; i++)
+        for (int i = 0; i < TransitionTiles.Pixels; i++)
         {
             // pixels holds palette indices into _colours and needs at least 1024 entries. The data
             // built here is RGBA, and Bgra swaps it.
