@@ -369,7 +369,7 @@ internal sealed partial class TransitionTilesWindow : StudioToolWindow
                     InterfaceHd.FromRgba(
                         TransitionTiles.ComposeHd(shape, hdA, hdB, mapTile ?? Array.Empty<byte>(), detail,
                             colours),
-                        32, 32),
+                        TransitionTiles.Size, TransitionTiles.Size),
                 HdMode.FromBases => AutoHdArt.ForTile(pixels, colours),
                 _ => null
             };
@@ -399,7 +399,7 @@ internal sealed partial class TransitionTilesWindow : StudioToolWindow
         if (_list.SelectedIndex < 0 || _list.SelectedIndex >= _generated.Count) return;
         Generated tile = _generated[_list.SelectedIndex];
         _originalView.Source = _original(tile.Tile) is { } original ? TileBitmap(original, 4) : null;
-        var mask = new byte[32 * 32 * 4];
+        var mask = new byte[TransitionTiles.Size * TransitionTiles.Size * 4];
         for (int i = 0; i < TransitionTiles.Pixels; i++)
         {
             // 235 and 30 are light and dark greys, so the mask reads as white where the pixel is
@@ -408,7 +408,7 @@ internal sealed partial class TransitionTilesWindow : StudioToolWindow
             mask[i * 4] = mask[i * 4 + 1] = mask[i * 4 + 2] = value;
             mask[i * 4 + 3] = 255;
         }
-        _maskView.Source = Bgra(mask, 32, 32, 4);
+        _maskView.Source = Bgra(mask, TransitionTiles.Size, TransitionTiles.Size, 4);
         _resultView.Source = TileBitmap(tile.Pixels, 4);
         int fi = _family.SelectedIndex;
         _binding = true;
@@ -425,7 +425,7 @@ internal sealed partial class TransitionTilesWindow : StudioToolWindow
         // For example, a SeamLayout of length 4 gives 3 x 3 tiles, which is 96 pixels a side,
         // shown at 192 after scale 2.
         int n = TransitionTiles.SeamLayout.Length - 1;
-        int size = n * 32;
+        int size = n * TransitionTiles.Size;
         const int scale = 2;
         byte[] a = _current(int.Parse(_a.Text));
         byte[] b = _current(int.Parse(_b.Text));
@@ -439,14 +439,14 @@ internal sealed partial class TransitionTilesWindow : StudioToolWindow
                 // have a generated tile with that mask.
                 byte[] tile = corners == 0 ? a : corners == 15 ? b
                     : _generated.First(g => g.Mask == corners).Pixels;
-                for (int y = 0; y < 32; y++)
-                    for (int x = 0; x < 32; x++)
+                for (int y = 0; y < TransitionTiles.Size; y++)
+                    for (int x = 0; x < TransitionTiles.Size; x++)
                     {
-                        int at = (ty * 32 + y) * size + tx * 32 + x;
-                        index[at] = tile[y * 32 + x];
+                        int at = (ty * TransitionTiles.Size + y) * size + tx * TransitionTiles.Size + x;
+                        index[at] = tile[y * TransitionTiles.Size + x];
                         // ground is true where the pixel shows ground B. The seam test compares
                         // this across tile sides.
-                        ground[at] = corners == 15 || corners != 0 && masks[corners].B[y * 32 + x];
+                        ground[at] = corners == 15 || corners != 0 && masks[corners].B[y * TransitionTiles.Size + x];
                     }
             }
         var data = new byte[size * size * 4];
@@ -466,15 +466,15 @@ internal sealed partial class TransitionTilesWindow : StudioToolWindow
                     // A pixel in a tile's last column or row is compared with its neighbour in the
                     // next tile, and that neighbour is compared back, so a mismatch turns both
                     // sides red.
-                    bool seam = x % 32 == 31 && x + 1 < size && ground[i] != ground[i + 1]
-                        || x % 32 == 0 && x > 0 && ground[i] != ground[i - 1]
-                        || y % 32 == 31 && y + 1 < size && ground[i] != ground[i + size]
-                        || y % 32 == 0 && y > 0 && ground[i] != ground[i - size];
+                    bool seam = x % TransitionTiles.Size == 31 && x + 1 < size && ground[i] != ground[i + 1]
+                        || x % TransitionTiles.Size == 0 && x > 0 && ground[i] != ground[i - 1]
+                        || y % TransitionTiles.Size == 31 && y + 1 < size && ground[i] != ground[i + size]
+                        || y % TransitionTiles.Size == 0 && y > 0 && ground[i] != ground[i - size];
                     if (seam)
                     {
                         data[i * 4] = 0; data[i * 4 + 1] = 0; data[i * 4 + 2] = 255;
                     }
-                    else if (x % 32 == 0 || y % 32 == 0)
+                    else if (x % TransitionTiles.Size == 0 || y % TransitionTiles.Size == 0)
                     {
                         data[i * 4] = (byte)(data[i * 4] * 3 / 4);
                         data[i * 4 + 1] = (byte)(data[i * 4 + 1] * 3 / 4);
@@ -486,7 +486,7 @@ internal sealed partial class TransitionTilesWindow : StudioToolWindow
 
     private BitmapSource TileBitmap(byte[] pixels, int scale)
     {
-        var data = new byte[32 * 32 * 4];
+        var data = new byte[TransitionTiles.Size * TransitionTiles.Size * 4];
         for (int i = 0; i < TransitionTiles.Pixels; i++)
         {
             // pixels holds palette indices into _colours and needs at least 1024 entries. The data
@@ -494,7 +494,7 @@ internal sealed partial class TransitionTilesWindow : StudioToolWindow
             Rgba32 c = _colours[pixels[i]];
             data[i * 4] = c.R; data[i * 4 + 1] = c.G; data[i * 4 + 2] = c.B; data[i * 4 + 3] = 255;
         }
-        return Bgra(data, 32, 32, scale);
+        return Bgra(data, TransitionTiles.Size, TransitionTiles.Size, scale);
     }
 
     private static BitmapSource Bgra(byte[] data, int w, int h, int scale, bool bgraInput = false)
