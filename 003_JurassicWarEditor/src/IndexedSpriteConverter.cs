@@ -104,7 +104,7 @@ sealed class IndexedSpriteConverter
     internal CustomAssetPack.Frame ConvertHd(BitmapSource source, int slot, bool spell, CancellationToken cancellation)
     {
         cancellation.ThrowIfCancellationRequested();
-        const int downsample = 4;
+        const int downsample = CustomAssetPack.HdArt.Density;
         // The ceiling is 4x the classic 512 limit, so the derived classic frame stays within 512.
         source = AssetImageImporter.Fit(source, 512 * downsample);
         var hdRgba = ArtworkScaling.Rgba(source);
@@ -178,7 +178,7 @@ sealed class IndexedSpriteConverter
     /// </summary>
     internal static CustomAssetPack.HdArt HdForFrame(BitmapSource source, CustomAssetPack.Frame frame, out bool padded, CancellationToken cancellation = default)
     {
-        const int s = 4;
+        const int s = CustomAssetPack.HdArt.Density;
         int tw = frame.Width * s, th = frame.Height * s;
         padded = false;
         var mode = ArtworkScaling.Shadow;
