@@ -344,8 +344,8 @@ internal sealed class ArtworkImportWorkflow : Window
         // 100 ms becomes 2 ticks, which is 110 ms. Frames with no timing (0 or less) use the typed
         // tick count, or 3 if the box is invalid.
         int embeddedGameMilliseconds = _sourceDurations.Sum(ms => ms > 0
-            ? Math.Clamp((int)Math.Round(ms / 55.0), 1, 120) * 55
-            : sourceTicks * 55);
+            ? Math.Clamp((int)Math.Round(ms / 55.0), 1, 120) * Fix166Events.TickMilliseconds
+            : sourceTicks * Fix166Events.TickMilliseconds);
         // Every path in _files must have a count. The counts are set together with _first, and
         // reordering only permutes paths.
         int animatedSources = _files.Count(path => _sourceFrameCounts[path] > 1);

@@ -217,7 +217,7 @@ public sealed partial class AssetPackStudio
         if (!Fix166Assets.GameTiming) return 1;
         // One game tick is 55 ms. With 170 ms since the last whole tick, target rises by 3 and
         // three steps run.
-        long target = _previewClock.ElapsedMilliseconds / 55;
+        long target = _previewClock.ElapsedMilliseconds / Fix166Events.TickMilliseconds;
         // Capped at 32 so a stalled dispatcher doesn't fast-forward the preview. The clamp at 0
         // also guards against a backwards difference.
         int steps = (int)Math.Clamp(target - _previewClockTicks, 0, 32);

@@ -227,7 +227,7 @@ public sealed partial class AssetPackStudio : Window {
             else _posePreviewTicks += steps;
             // Elapsed milliseconds become whole 55 ms ticks, the same unit as the ticks-per-frame
             // field.
-            _previewTicks = PhasedPreviewTicks((int)(_previewClock.ElapsedMilliseconds / 55), _posePreviewTicks);
+            _previewTicks = PhasedPreviewTicks((int)(_previewClock.ElapsedMilliseconds / Fix166Events.TickMilliseconds), _posePreviewTicks);
             ShowFrame(false);
             return;
         }

@@ -49,7 +49,7 @@ public sealed partial class AssetPackStudio : Window
         _assetAudio = new MediaPlayer();
         _audioTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(200) };
         // One preview tick is one game tick of 55 ms.
-        _timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(55) };
+        _timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(Fix166Events.TickMilliseconds) };
         _previewClock = Stopwatch.StartNew();
         _artworkZoom = 1;
 

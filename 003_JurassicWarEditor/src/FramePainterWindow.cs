@@ -47,7 +47,7 @@ internal sealed class FramePainterWindow : StudioToolWindow
     /// <summary>
     /// 55 ms is one game tick.
     /// </summary>
-    private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromMilliseconds(55) };
+    private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromMilliseconds(Fix166Events.TickMilliseconds) };
     private readonly Stopwatch _playClock = new();
     private long _playClockTicks;
     private readonly System.Windows.Controls.Image _hdPreview;
@@ -212,7 +212,7 @@ internal sealed class FramePainterWindow : StudioToolWindow
             var advance = 1;
             if (Fix166Assets.GameTiming)
             {
-                var current = _playClock.ElapsedMilliseconds / 55;
+                var current = _playClock.ElapsedMilliseconds / Fix166Events.TickMilliseconds;
                 advance = (int)Math.Min(32, current - _playClockTicks);
                 _playClockTicks = current;
             }

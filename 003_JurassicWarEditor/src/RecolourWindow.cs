@@ -143,7 +143,7 @@ internal sealed class RecolourWindow : StudioToolWindow
         _hdBefore = new Image(); _hdAfter = new Image();
         _hdNote = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 0) };
         _info = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
-        _timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(55) };
+        _timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(Fix166Events.TickMilliseconds) };
 
         void Labelled(Panel panel, string text, Slider slider, string unit, string tip)
         {

@@ -120,7 +120,7 @@ internal sealed class SpellAnimationWindow : Window
     /// <summary>
     /// One timer tick equals one frame tick, so preview timing matches the Ticks values.
     /// </summary>
-    private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromMilliseconds(55) };
+    private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromMilliseconds(JurassicWar.Core.Maps.Fix166Events.TickMilliseconds) };
     private int _tick;
     private bool _binding;
     private CustomAssets.Frame? _editingFrame;

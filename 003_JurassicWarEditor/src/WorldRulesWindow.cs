@@ -101,7 +101,7 @@ internal sealed class WorldRulesWindow : Window
     };
     private readonly System.Windows.Threading.DispatcherTimer _effectTimer = new()
     {
-        Interval = TimeSpan.FromMilliseconds(55),
+        Interval = TimeSpan.FromMilliseconds(Fix166Events.TickMilliseconds),
     };
     private PwarPalette? _effectPalette;
     private TrsSheet? _effectRetail;
