@@ -366,7 +366,7 @@ public sealed partial class AssetPackStudio : Window
                 {
                     // Each tribe has 19 sheet entries, and sheet entries are offset by one. For
                     // example, tribe 2 frame 3 compares against sprite 2 × 19 + 3 + 1 = 42.
-                    int sprite = gfx.Tribe * 19 + gfx.Frame + 1;
+                    int sprite = gfx.Tribe * CustomAssetPack.InterfaceFrame.FramesPerTribe + gfx.Frame + 1;
                     if (hud != null && sprite < hud.Sprites.Count
                         && hud.GetIndexedPixels(sprite).AsSpan().SequenceEqual(gfx.Pixels))
                     {
@@ -402,8 +402,8 @@ public sealed partial class AssetPackStudio : Window
                 // A record is 1032 bytes: 8 header bytes, then 32 × 32 pixels. Only the pixels are
                 // compared. For example, cursor 3 compares bytes 3104 to 4127, and indices of 27
                 // or more are never skipped.
-                if (cursorRecords != null && cursor.Index < 27
-                    && cursorRecords.AsSpan(cursor.Index * 1032 + 8, 1024).SequenceEqual(cursor.Record.AsSpan(8)))
+                if (cursorRecords != null && cursor.Index < CustomAssetPack.SkinCursor.Count
+                    && cursorRecords.AsSpan(cursor.Index * CustomAssetPack.SkinCursor.RecordBytes + 8, 1024).SequenceEqual(cursor.Record.AsSpan(8)))
                 {
                     skipped++;
                     continue;

@@ -46,8 +46,8 @@ public sealed partial class AssetPackStudio
             }
 
             var file = File.ReadAllBytes(path);
-            const int count = 27;
-            const int record = 1032;
+            const int count = CustomAssetPack.SkinCursor.Count;
+            const int record = CustomAssetPack.SkinCursor.RecordBytes;
             // A valid file is at least 160 bytes: the 32-byte header plus the section entry at
             // offset 128, whose fields are read up to offset 152.
             if (file.Length < 32 + 128 ||
@@ -114,7 +114,7 @@ public sealed partial class AssetPackStudio
         if (UiCursors)
         {
             // Cursor keys are positions 0..26 in the record block.
-            return key < 27 ? (32, 32) : null;
+            return key < CustomAssetPack.SkinCursor.Count ? (32, 32) : null;
         }
 
         if (UiMenus)
@@ -139,11 +139,11 @@ public sealed partial class AssetPackStudio
             }
 
             var s = _retail.Sprites[key + 1];
-            return s.Width is > 0 and <= 64 && s.Height is > 0 and <= 64 ? (s.Width, s.Height) : null;
+            return s.Width is > 0 and <= CustomAssetPack.InterfaceIcon.MaximumSide && s.Height is > 0 and <= CustomAssetPack.InterfaceIcon.MaximumSide ? (s.Width, s.Height) : null;
         }
 
         // Each tribe has 19 sidebar frames, and their fixed sizes come from the pack type.
-        return key is >= 0 and < 19 ? CustomAssetPack.InterfaceFrame.Sizes[key] : null;
+        return key is >= 0 and < CustomAssetPack.InterfaceFrame.FramesPerTribe ? CustomAssetPack.InterfaceFrame.Sizes[key] : null;
     }
 
     /// <summary>
@@ -157,7 +157,7 @@ public sealed partial class AssetPackStudio
             var records = CursorRecords();
             // Each 1,032-byte record is an 8-byte head followed by 32 x 32 = 1,024 pixels. For
             // example, key 2 reads from offset 2 x 1032 + 8 = 2072.
-            return records != null && key < 27 ? records.AsSpan(key * 1032 + 8, 1024).ToArray() : null;
+            return records != null && key < CustomAssetPack.SkinCursor.Count ? records.AsSpan(key * CustomAssetPack.SkinCursor.RecordBytes + 8, 1024).ToArray() : null;
         }
 
         if (UiMenus)
@@ -184,7 +184,7 @@ public sealed partial class AssetPackStudio
         var hud = HudBank();
         // Tribes have 19 frames each after the placeholder. For example, tribe 2, key 3 is sprite
         // 2 x 19 + 3 + 1 = 42.
-        var sprite = UiTribe * 19 + key + 1; // sprite 0 is the placeholder
+        var sprite = UiTribe * CustomAssetPack.InterfaceFrame.FramesPerTribe + key + 1; // sprite 0 is the placeholder
         return hud == null || sprite >= hud.Sprites.Count ? null : hud.GetIndexedPixels(sprite);
     }
 
@@ -306,10 +306,10 @@ public sealed partial class AssetPackStudio
             return;
         }
 
-        var keys = UiCursors ? Enumerable.Range(0, 27)
+        var keys = UiCursors ? Enumerable.Range(0, CustomAssetPack.SkinCursor.Count)
             : UiMenus ? Enumerable.Range(0, MenuBank().Sprites.Count - 1) // record N is TRS sprite N + 1
-            : UiIcons ? Enumerable.Range(2527, 102)
-            : Enumerable.Range(0, 19);
+            : UiIcons ? Enumerable.Range(CustomAssetPack.InterfaceIcon.FirstSprite, 102)
+            : Enumerable.Range(0, CustomAssetPack.InterfaceFrame.FramesPerTribe);
         foreach (var key in keys)
         {
             var choice = InterfaceChoiceFor(key);
