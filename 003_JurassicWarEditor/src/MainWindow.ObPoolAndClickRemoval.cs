@@ -332,7 +332,7 @@ namespace JurassicWar.Editor
                 int treeId = (w >> 11) & 0x1F;
                 if (treeId == 0) return false; // no tree/extra at this tile
 
-                ushort after = (ushort)(w & 0x07FF);
+                ushort after = (ushort)(w & BaseTileIdMask);
 
                 // The snapshot is taken before the BG write so Ctrl+Z restores the tree.
                 RecordUndoSnapshot(_currentMapKey);

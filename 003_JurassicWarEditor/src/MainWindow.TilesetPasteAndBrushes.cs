@@ -42,7 +42,7 @@ public partial class MainWindow : Window
         foreach (int sourceId in usedSourceIds)
         {
             if (sourceId < 0 || sourceId >= baseBySource.Length ||
-                baseBySource[sourceId] < 0 || baseBySource[sourceId] > 0x7FF)
+                baseBySource[sourceId] < 0 || baseBySource[sourceId] > BaseTileIdMask)
             {
                 missing++;
             }
@@ -83,7 +83,7 @@ public partial class MainWindow : Window
         // the order stable between runs when counts tie.
         List<int> missingIds = usedSourceIds
             .Where(id => id >= 0 && id < initialRemap.BaseBySource.Length &&
-                         (initialRemap.BaseBySource[id] < 0 || initialRemap.BaseBySource[id] > 0x7FF))
+                         (initialRemap.BaseBySource[id] < 0 || initialRemap.BaseBySource[id] > BaseTileIdMask))
             .OrderByDescending(id => usedSourceIdCounts is not null && usedSourceIdCounts.TryGetValue(id, out int count) && count > 0 ? count : 1)
             .ThenBy(id => id)
             .ToList();
@@ -234,7 +234,7 @@ public partial class MainWindow : Window
             // sees what is still unmapped after the archive change.
             unresolvedAfterAdd = usedSourceIds.Count(id => id < 0 || id >= rebuilt.BaseBySource.Length ||
                                                        rebuilt.BaseBySource[id] < 0 ||
-                                                       rebuilt.BaseBySource[id] > 0x7FF);
+                                                       rebuilt.BaseBySource[id] > BaseTileIdMask);
             error = limitMessage;
             return true;
         }
