@@ -903,7 +903,7 @@ public partial class MainWindow : Window
                     UpdateBaseTileVisual(x, y, newBg);
                     // A change in the 0xF800 bits, which lie above the 0x7FF id range, requires
                     // the overlay pass at stroke end.
-                    if ((oldBg & 0xF800) != (newBg & 0xF800))
+                    if ((oldBg & UpperNonFlipMask) != (newBg & UpperNonFlipMask))
                     {
                         _tileBrushTreesChanged166 = true;
                     }
