@@ -1000,8 +1000,8 @@ namespace JurassicWar.Editor
             // 0.
             for (int di = 0; di < loopDestinationCount; di++)
             {
-                int off = di * 1024;
-                var destinationTile = destinationBytes.AsSpan(off, 1024);
+                int off = di * TileByteSize;
+                var destinationTile = destinationBytes.AsSpan(off, TileByteSize);
                 AddTransformedDestinationCandidate(
                     destinationHashMap,
                     destinationTile,
@@ -1018,8 +1018,8 @@ namespace JurassicWar.Editor
 
             for (int si = 0; si < loopSourceCount; si++)
             {
-                int off = si * 1024;
-                var sourceTile = sourceBytes.AsSpan(off, 1024);
+                int off = si * TileByteSize;
+                var sourceTile = sourceBytes.AsSpan(off, TileByteSize);
                 var sourceHash = ComputeTileHash(sourceTile);
                 if (!destinationHashMap.TryGetValue(sourceHash, out var sameHashCandidates))
                 {
@@ -1030,15 +1030,15 @@ namespace JurassicWar.Editor
                 ushort bestFlipBits = 0;
                 foreach (var candidate in sameHashCandidates)
                 {
-                    int destOff = candidate.Index * 1024;
-                    var destTile = destinationBytes.AsSpan(destOff, 1024);
+                    int destOff = candidate.Index * TileByteSize;
+                    var destTile = destinationBytes.AsSpan(destOff, TileByteSize);
                     // Hash equality is only a filter; the byte comparison decides the match.
                     CopyFlippedTile(
                         destTile,
                         sourceFlipped,
                         flipH: (candidate.FlipBits & 16384) != 0,
                         flipV: (candidate.FlipBits & 32768) != 0);
-                    if (sourceTile.SequenceEqual(sourceFlipped.AsSpan(0, 1024)))
+                    if (sourceTile.SequenceEqual(sourceFlipped.AsSpan(0, TileByteSize)))
                     {
                         bestIndex = candidate.Index;
                         bestFlipBits = candidate.FlipBits;

@@ -100,17 +100,17 @@ public partial class MainWindow : Window
 
             // Each tile is 32×32 one-byte indices, which is 1024 bytes. A trailing partial tile is
             // ignored. For example, 5000 bytes gives 4 tiles, and tile 4 is rejected.
-            var count = _tiles.Length / 1024;
+            var count = _tiles.Length / TileByteSize;
             if (tileId < 0 || tileId >= count) return null;
 
             var key = (Guid.Empty, tileId | 0x04000000);
             if (TryGetCachedSprite(key, out var cached)) return cached;
 
-            var offset = tileId * 1024;
-            if (offset + 1024 > _tiles.Length) return null;
+            var offset = tileId * TileByteSize;
+            if (offset + TileByteSize > _tiles.Length) return null;
 
             var raw = new byte[32 * 32];
-            Array.Copy(_tiles, offset, raw, 0, 1024);
+            Array.Copy(_tiles, offset, raw, 0, TileByteSize);
 
             var rgba = new byte[32 * 32 * 4];
             _pal.ToBgra(raw.AsSpan(), rgba);

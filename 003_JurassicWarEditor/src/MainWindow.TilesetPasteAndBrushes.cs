@@ -138,8 +138,8 @@ public partial class MainWindow : Window
             {
                 continue;
             }
-            int absolute = id * 1024;
-            ReadOnlySpan<byte> sourceTile = sourceBytes.AsSpan(absolute, 1024);
+            int absolute = id * TileByteSize;
+            ReadOnlySpan<byte> sourceTile = sourceBytes.AsSpan(absolute, TileByteSize);
             string hash = ComputeTileHash(sourceTile);
             bool duplicate = false;
             // Equal SHA-1 strings are confirmed with a byte comparison before a tile counts as a
@@ -149,8 +149,8 @@ public partial class MainWindow : Window
             {
                 foreach (int knownId in knownIds)
                 {
-                    int knownAbsolute = knownId * 1024;
-                    ReadOnlySpan<byte> knownTile = sourceBytes.AsSpan(knownAbsolute, 1024);
+                    int knownAbsolute = knownId * TileByteSize;
+                    ReadOnlySpan<byte> knownTile = sourceBytes.AsSpan(knownAbsolute, TileByteSize);
                     if (sourceTile.SequenceEqual(knownTile))
                     {
                         duplicate = true;
@@ -195,12 +195,12 @@ public partial class MainWindow : Window
         // appended after them, so tile ids already placed in maps still point at the same pixels.
         // Example: 1000 existing tiles plus 3 added gives a 1003 * 1024 byte entry, with the new
         // tiles at ids 1000..1002.
-        var merged = new byte[(destinationCount + missingTiles.Count) * 1024];
-        Buffer.BlockCopy(dstBytes, 0, merged, 0, destinationCount * 1024);
+        var merged = new byte[(destinationCount + missingTiles.Count) * TileByteSize];
+        Buffer.BlockCopy(dstBytes, 0, merged, 0, destinationCount * TileByteSize);
         int dest = destinationCount;
         foreach (int id in missingTiles)
         {
-            Buffer.BlockCopy(sourceBytes, id * 1024, merged, dest * 1024, 1024);
+            Buffer.BlockCopy(sourceBytes, id * TileByteSize, merged, dest * TileByteSize, TileByteSize);
             dest++;
         }
 
@@ -366,7 +366,7 @@ public partial class MainWindow : Window
         // this destination id.
         CopyFlippedTile(destinationTile, workBuffer, flipH, flipV);
 
-        string hash = ComputeTileHash(workBuffer.AsSpan(0, 1024));
+        string hash = ComputeTileHash(workBuffer.AsSpan(0, TileByteSize));
         if (!index.TryGetValue(hash, out List<(int Id, ushort FlipXor)>? ids))
         {
             ids = new List<(int Id, ushort FlipXor)>();
@@ -379,7 +379,7 @@ public partial class MainWindow : Window
     {
         if (!flipH && !flipV)
         {
-            sourceTile.CopyTo(destination.AsSpan(0, 1024));
+            sourceTile.CopyTo(destination.AsSpan(0, TileByteSize));
             return;
         }
 
@@ -426,13 +426,13 @@ public partial class MainWindow : Window
         bytes = _tilesArc.ReadEntryBytes(_tilesArc.Entries[tileEntry]);
         // Each tile is exactly 1024 bytes. Example: 3072 bytes gives 3 tiles. An empty entry is
         // rejected, so callers can rely on tileCount >= 1.
-        if ((bytes.Length % 1024) != 0)
+        if ((bytes.Length % TileByteSize) != 0)
         {
             error = $"Tileset {tilesetId} has invalid size {bytes.Length} (not divisible by {1024}).";
             return false;
         }
 
-        tileCount = bytes.Length / 1024;
+        tileCount = bytes.Length / TileByteSize;
         if (tileCount <= 0)
         {
             error = $"Tileset {tilesetId} has no tiles.";
