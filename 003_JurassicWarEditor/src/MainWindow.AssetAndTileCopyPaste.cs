@@ -965,8 +965,8 @@ namespace JurassicWar.Editor
             if (sourceTileset == destinationTileset)
             {
                 // Same tileset: identity mapping
-                int[] id = Enumerable.Repeat(-1, 1024).ToArray();
-                ushort[] xor = new ushort[1024];
+                int[] id = Enumerable.Repeat(-1, MaxBaseTileCount).ToArray();
+                ushort[] xor = new ushort[MaxBaseTileCount];
                 for (int i = 0; i < id.Length; i++)
                 {
                     id[i] = i;
@@ -990,8 +990,8 @@ namespace JurassicWar.Editor
                 return false;
             }
 
-            int loopSourceCount = Math.Min(sourceCount, 1024);
-            int loopDestinationCount = Math.Min(destinationCount, 1024);
+            int loopSourceCount = Math.Min(sourceCount, MaxBaseTileCount);
+            int loopDestinationCount = Math.Min(destinationCount, MaxBaseTileCount);
             // Index destination tiles by hash, byte-compare only the candidates, and prefer
             // the same index when several destination tiles match.
             var destinationHashMap = new Dictionary<string, List<(int Index, ushort FlipBits)>>(StringComparer.Ordinal);
@@ -1012,8 +1012,8 @@ namespace JurassicWar.Editor
                     flippedScratch167);
             }
 
-            int[] baseBySource = Enumerable.Repeat(-1, 1024).ToArray();
-            ushort[] flipXorBySource = new ushort[1024];
+            int[] baseBySource = Enumerable.Repeat(-1, MaxBaseTileCount).ToArray();
+            ushort[] flipXorBySource = new ushort[MaxBaseTileCount];
             var sourceFlipped = new byte[1024];
 
             for (int si = 0; si < loopSourceCount; si++)
@@ -1076,7 +1076,7 @@ namespace JurassicWar.Editor
             for (int i = 0; i < expectedCount; i++)
             {
                 int baseId = _tileCopyBuffer[i] & BaseTileIdMask;
-                if (baseId < 0 || baseId >= 1024)
+                if (baseId < 0 || baseId >= MaxBaseTileCount)
                     continue;
 
                 used.TryGetValue(baseId, out int current);

@@ -101,9 +101,9 @@ public partial class MainWindow : Window
             return false;
         }
         // Source ids at or beyond sourceLimit are skipped below. Byte offsets are id * 1024.
-        int sourceLimit = Math.Min(sourceCount, 1024);
-        int destinationCount = Math.Min(dstCount, 1024);
-        int destLimit = Math.Min(1024, ConservativeGameSafeTilesetLimit);
+        int sourceLimit = Math.Min(sourceCount, MaxBaseTileCount);
+        int destinationCount = Math.Min(dstCount, MaxBaseTileCount);
+        int destLimit = Math.Min(MaxBaseTileCount, ConservativeGameSafeTilesetLimit);
         // dstCount is capped at 1024, so a tileset already over the game-safe limit stops here.
         // The merge below therefore only runs with destinationCount < destLimit <= 1024.
         if (destinationCount >= destLimit)
