@@ -75,7 +75,7 @@ public partial class MainWindow : Window
         {
             // A valid entry offset is a nonzero multiple of 16 with its whole 16 bytes inside OI;
             // the first bad link ends the walk.
-            if (current < 16 || current % 16 != 0 || current + 16 > oi.Length) yield break;
+            if (current < OiEntrySize || current % OiEntrySize != 0 || current + OiEntrySize > oi.Length) yield break;
             yield return (int)current;
             current = BinaryPrimitives.ReadUInt32LittleEndian(oi.AsSpan((int)current + 12, 4));
         }

@@ -248,7 +248,7 @@ public partial class MainWindow : Window
     static (int Records,int Items,int Tiles) GetChangeCounts(FullMapSnapshot? a, FullMapSnapshot? b)
     {
         if(a==null||b==null)return(0,0,0);
-        return(CountChangedRecords(a.OB,b.OB,96),CountChangedRecords(a.OI,b.OI,16),
+        return(CountChangedRecords(a.OB,b.OB,96),CountChangedRecords(a.OI,b.OI,OiEntrySize),
             CountByteDifferences(a.BI,b.BI)+CountChangedRecords(a.BG,b.BG,2)+
             CountByteDifferences(a.MO,b.MO));
     }
@@ -257,7 +257,7 @@ public partial class MainWindow : Window
         if(baseline==null||current==null)return "Comparison data is unavailable.";
         // These counts repeat GetChangeCounts and must stay in step with it.
         var records=CountChangedRecords(baseline.OB,current.OB,96);
-        var items=CountChangedRecords(baseline.OI,current.OI,16);
+        var items=CountChangedRecords(baseline.OI,current.OI,OiEntrySize);
         int tiles=CountByteDifferences(baseline.BI,current.BI)+CountChangedRecords(baseline.BG,current.BG,2)+
             CountByteDifferences(baseline.MO,current.MO);
         return "Baseline: "+baselineName+"\n\n"
