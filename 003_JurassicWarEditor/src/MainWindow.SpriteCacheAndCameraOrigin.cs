@@ -600,7 +600,7 @@ public partial class MainWindow : Window
         if (clickTileX < 0 || clickTileY < 0 || clickTileX >= _currentMapWidth || clickTileY >= _currentMapHeight) return false;
         // Puts the clicked tile 7 tiles in from the view origin, matching the centre marker.
         // Clicking tile 3 gives −4, which clamps to 0.
-        return SetCameraOriginTile(clickTileX - 7, clickTileY - 7, true);
+        return SetCameraOriginTile(clickTileX - CameraCenterOffsetTiles, clickTileY - CameraCenterOffsetTiles, true);
     }
 
     private void UpdateCameraOverlay()
