@@ -388,7 +388,7 @@ namespace JurassicWar.Editor
                     {
                         // Ctrl starts the box at once. Otherwise the pointer must move past the
                         // threshold in X or Y, so a plain click stays a click.
-                        if (_tileSelectCtrl || absDx >= DragThreshold166(6.0) || absDy >= DragThreshold166(6.0))
+                        if (_tileSelectCtrl || absDx >= DragThreshold166(TileSelectDragThresholdPx) || absDy >= DragThreshold166(TileSelectDragThresholdPx))
                         {
                             _tileSelectDragActive = true;
                             // Capture keeps move events coming while the pointer is dragged
