@@ -230,7 +230,7 @@ public partial class MainWindow
         // 1000x1000 region under a 4,000,000-pixel budget allows 2.
         double budget = Math.Sqrt(HdPreviewPixelBudget / Math.Max(1, regionWidth * regionHeight));
         // Never below 1 once zoomed in, so a region larger than the budget still draws at 1:1.
-        return Math.Max(1, Math.Min(Math.Min(zoom, 4), budget));
+        return Math.Max(1, Math.Min(Math.Min(zoom, HdPreviewMaxScale), budget));
     }
 
     // Draws the map's ground for `region`. With the HD preview on and the view zoomed in, the
