@@ -216,7 +216,7 @@ public partial class MainWindow : Window
     {
         var lines = text.Replace("\r", "").Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).ToList();
         // The cap on counters is 16.
-        if (lines.Count > 16) return null;
+        if (lines.Count > Fix166Events.MaximumCounters) return null;
         var counters = new List<CustomMapFile.Counter>();
         foreach (var line in lines)
         {
