@@ -230,7 +230,7 @@ public partial class MainWindow : Window
             if (show) value = value.Length > 4 ? value[..^4].Trim() : "0";
             // Invariant culture with only a leading sign allowed, so "1,000" and "+ 5" are
             // rejected.
-            if (name.Length < 1 || name.Length > 32 || name.Any(char.IsControl)
+            if (name.Length < 1 || name.Length > Fix166Events.MaximumCounterName || name.Any(char.IsControl)
                 || !int.TryParse(value, System.Globalization.NumberStyles.AllowLeadingSign, System.Globalization.CultureInfo.InvariantCulture, out var start)
                 || start < -1000000 || start > 1000000)
                 return null;
