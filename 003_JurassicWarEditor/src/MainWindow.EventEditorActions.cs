@@ -36,7 +36,7 @@ public partial class MainWindow
             // The slot must index an existing counter. A missing counter list counts as zero, so
             // every slot fails. A leading sign is allowed and the value is parsed
             // culture-independently, so "-25" gives -25.
-            if (kind == CounterCaption && (actionCounter.SelectedItem is not EventEntityChoice targetCounter || targetCounter.Slot < 0 || targetCounter.Slot >= (host._customMapInfo?.Counters?.Count ?? 0) || !int.TryParse(actionCounterValue.Text.Trim(),System.Globalization.NumberStyles.AllowLeadingSign,System.Globalization.CultureInfo.InvariantCulture,out counterValue) || counterValue is < -1000000 or > 1000000)) return context.Fail(CounterActionProblem, CounterProblemTitle);
+            if (kind == CounterCaption && (actionCounter.SelectedItem is not EventEntityChoice targetCounter || targetCounter.Slot < 0 || targetCounter.Slot >= (host._customMapInfo?.Counters?.Count ?? 0) || !int.TryParse(actionCounterValue.Text.Trim(),System.Globalization.NumberStyles.AllowLeadingSign,System.Globalization.CultureInfo.InvariantCulture,out counterValue) || counterValue is < -Fix166Events.CounterLimit or > Fix166Events.CounterLimit)) return context.Fail(CounterActionProblem, CounterProblemTitle);
             int actionUnitValue=SelectedEntitySlot(actionUnit),countdownMinutes=100,countdownTime=0;
             // The unit's record starts at OB[slot * 96], so slot 3 is read at OB[288]. GiveItem
             // also needs that first value to be 1-8.

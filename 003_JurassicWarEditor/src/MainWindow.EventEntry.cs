@@ -103,7 +103,7 @@ public partial class MainWindow
             if (condition == CounterCaption &&
                 (conditionCounter.SelectedItem is not EventEntityChoice slot || slot.Slot < 0 || slot.Slot >= (host._customMapInfo?.Counters?.Count ?? 0) || compare.SelectedIndex < 0 ||
                     !int.TryParse(conditionCounterValue.Text.Trim(), NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out counterValue) ||
-                    counterValue is < -1000000 or > 1000000))
+                    counterValue is < -Fix166Events.CounterLimit or > Fix166Events.CounterLimit))
                 return false;
 
             // Commit only after every field validates, so a failed Save cannot apply

@@ -232,7 +232,7 @@ public partial class MainWindow : Window
             // rejected.
             if (name.Length < 1 || name.Length > Fix166Events.MaximumCounterName || name.Any(char.IsControl)
                 || !int.TryParse(value, System.Globalization.NumberStyles.AllowLeadingSign, System.Globalization.CultureInfo.InvariantCulture, out var start)
-                || start < -1000000 || start > 1000000)
+                || start < -Fix166Events.CounterLimit || start > Fix166Events.CounterLimit)
                 return null;
             counters.Add(new CustomMapFile.Counter { Name = name, Start = start, Show = show });
         }
