@@ -287,7 +287,7 @@ public partial class MainWindow
             || (tile + 1) * TileByteSize > native.Length) return null;
         // Each tileset has a block of 591 pack entries starting at
         // 2855. Tileset 2, tile 5 is 2855 + 2 * 591 + 5.
-        int index = HdArtPack.TerrainBase + _tilesSet * 591 + tile;
+        int index = HdArtPack.TerrainBase + _tilesSet * HdArtPack.TerrainTiles + tile;
         var nativeTile = native.AsSpan(tile * TileByteSize, TileByteSize);
         // At density 4 a tile the studio holds its own 128-pixel art for draws from that art,
         // as long as the map's native pixels are still the ones the art was made for.
@@ -322,7 +322,7 @@ public partial class MainWindow
                 // tileset's plain grass.
                 byte[] pixels = art.Rgba;
                 // Overlay entries use the same per-tileset block layout, starting at 6992.
-                var overlay = pack.Read(6992 + _tilesSet * 591 + tile, true);
+                var overlay = pack.Read(6992 + _tilesSet * HdArtPack.TerrainTiles + tile, true);
                 if (overlay is not null && overlay.Width == art.Width && overlay.Height == art.Height) {
                     pixels = Over(art.Rgba, overlay.Rgba);
                 } else {
@@ -365,7 +365,7 @@ public partial class MainWindow
         // until the tileset changes.
         if (_hdBaseGrass is { } cached && cached.Tileset == _tilesSet) return cached.Grass;
         byte[]? grass = null;
-        int basePack = _tilesSet == 0 ? 129 : 391, baseIndex = HdArtPack.TerrainBase + _tilesSet * 591 + basePack;
+        int basePack = _tilesSet == 0 ? 129 : 391, baseIndex = HdArtPack.TerrainBase + _tilesSet * HdArtPack.TerrainTiles + basePack;
         if (_tiles is not null && (basePack + 1) * TileByteSize <= _tiles.Length
             && pack.Admits(baseIndex, 32, 32, 0, 0, _tiles.AsSpan(basePack * TileByteSize, TileByteSize))
             && pack.Read(baseIndex, true) is { } baseArt && baseArt.Width == 32 * pack.Density && baseArt.Height == baseArt.Width) {
