@@ -965,8 +965,8 @@ namespace JurassicWar.Editor
             if (sourceTileset == destinationTileset)
             {
                 // Same tileset: identity mapping
-                int[] id = Enumerable.Repeat(-1, 1024).ToArray();
-                ushort[] xor = new ushort[1024];
+                int[] id = Enumerable.Repeat(-1, MaxBaseTileCount).ToArray();
+                ushort[] xor = new ushort[MaxBaseTileCount];
                 for (int i = 0; i < id.Length; i++)
                 {
                     id[i] = i;
@@ -990,8 +990,8 @@ namespace JurassicWar.Editor
                 return false;
             }
 
-            int loopSourceCount = Math.Min(sourceCount, 1024);
-            int loopDestinationCount = Math.Min(destinationCount, 1024);
+            int loopSourceCount = Math.Min(sourceCount, MaxBaseTileCount);
+            int loopDestinationCount = Math.Min(destinationCount, MaxBaseTileCount);
             // Index destination tiles by hash, byte-compare only the candidates, and prefer
             // the same index when several destination tiles match.
             var destinationHashMap = new Dictionary<string, List<(int Index, ushort FlipBits)>>(StringComparer.Ordinal);
@@ -1000,8 +1000,8 @@ namespace JurassicWar.Editor
             // 0.
             for (int di = 0; di < loopDestinationCount; di++)
             {
-                int off = di * 1024;
-                var destinationTile = destinationBytes.AsSpan(off, 1024);
+                int off = di * TileByteSize;
+                var destinationTile = destinationBytes.AsSpan(off, TileByteSize);
                 AddTransformedDestinationCandidate(
                     destinationHashMap,
                     destinationTile,
@@ -1012,14 +1012,14 @@ namespace JurassicWar.Editor
                     flippedScratch167);
             }
 
-            int[] baseBySource = Enumerable.Repeat(-1, 1024).ToArray();
-            ushort[] flipXorBySource = new ushort[1024];
+            int[] baseBySource = Enumerable.Repeat(-1, MaxBaseTileCount).ToArray();
+            ushort[] flipXorBySource = new ushort[MaxBaseTileCount];
             var sourceFlipped = new byte[1024];
 
             for (int si = 0; si < loopSourceCount; si++)
             {
-                int off = si * 1024;
-                var sourceTile = sourceBytes.AsSpan(off, 1024);
+                int off = si * TileByteSize;
+                var sourceTile = sourceBytes.AsSpan(off, TileByteSize);
                 var sourceHash = ComputeTileHash(sourceTile);
                 if (!destinationHashMap.TryGetValue(sourceHash, out var sameHashCandidates))
                 {
@@ -1030,15 +1030,15 @@ namespace JurassicWar.Editor
                 ushort bestFlipBits = 0;
                 foreach (var candidate in sameHashCandidates)
                 {
-                    int destOff = candidate.Index * 1024;
-                    var destTile = destinationBytes.AsSpan(destOff, 1024);
+                    int destOff = candidate.Index * TileByteSize;
+                    var destTile = destinationBytes.AsSpan(destOff, TileByteSize);
                     // Hash equality is only a filter; the byte comparison decides the match.
                     CopyFlippedTile(
                         destTile,
                         sourceFlipped,
                         flipH: (candidate.FlipBits & 16384) != 0,
                         flipV: (candidate.FlipBits & 32768) != 0);
-                    if (sourceTile.SequenceEqual(sourceFlipped.AsSpan(0, 1024)))
+                    if (sourceTile.SequenceEqual(sourceFlipped.AsSpan(0, TileByteSize)))
                     {
                         bestIndex = candidate.Index;
                         bestFlipBits = candidate.FlipBits;
@@ -1076,7 +1076,7 @@ namespace JurassicWar.Editor
             for (int i = 0; i < expectedCount; i++)
             {
                 int baseId = _tileCopyBuffer[i] & BaseTileIdMask;
-                if (baseId < 0 || baseId >= 1024)
+                if (baseId < 0 || baseId >= MaxBaseTileCount)
                     continue;
 
                 used.TryGetValue(baseId, out int current);

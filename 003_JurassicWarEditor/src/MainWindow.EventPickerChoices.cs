@@ -216,7 +216,7 @@ public partial class MainWindow : Window
     {
         var lines = text.Replace("\r", "").Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).ToList();
         // The cap on counters is 16.
-        if (lines.Count > 16) return null;
+        if (lines.Count > Fix166Events.MaximumCounters) return null;
         var counters = new List<CustomMapFile.Counter>();
         foreach (var line in lines)
         {
@@ -230,9 +230,9 @@ public partial class MainWindow : Window
             if (show) value = value.Length > 4 ? value[..^4].Trim() : "0";
             // Invariant culture with only a leading sign allowed, so "1,000" and "+ 5" are
             // rejected.
-            if (name.Length < 1 || name.Length > 32 || name.Any(char.IsControl)
+            if (name.Length < 1 || name.Length > Fix166Events.MaximumCounterName || name.Any(char.IsControl)
                 || !int.TryParse(value, System.Globalization.NumberStyles.AllowLeadingSign, System.Globalization.CultureInfo.InvariantCulture, out var start)
-                || start < -1000000 || start > 1000000)
+                || start < -Fix166Events.CounterLimit || start > Fix166Events.CounterLimit)
                 return null;
             counters.Add(new CustomMapFile.Counter { Name = name, Start = start, Show = show });
         }

@@ -42,7 +42,7 @@ public partial class MainWindow : Window
         foreach (int sourceId in usedSourceIds)
         {
             if (sourceId < 0 || sourceId >= baseBySource.Length ||
-                baseBySource[sourceId] < 0 || baseBySource[sourceId] > 0x7FF)
+                baseBySource[sourceId] < 0 || baseBySource[sourceId] > BaseTileIdMask)
             {
                 missing++;
             }
@@ -83,7 +83,7 @@ public partial class MainWindow : Window
         // the order stable between runs when counts tie.
         List<int> missingIds = usedSourceIds
             .Where(id => id >= 0 && id < initialRemap.BaseBySource.Length &&
-                         (initialRemap.BaseBySource[id] < 0 || initialRemap.BaseBySource[id] > 0x7FF))
+                         (initialRemap.BaseBySource[id] < 0 || initialRemap.BaseBySource[id] > BaseTileIdMask))
             .OrderByDescending(id => usedSourceIdCounts is not null && usedSourceIdCounts.TryGetValue(id, out int count) && count > 0 ? count : 1)
             .ThenBy(id => id)
             .ToList();
@@ -101,9 +101,9 @@ public partial class MainWindow : Window
             return false;
         }
         // Source ids at or beyond sourceLimit are skipped below. Byte offsets are id * 1024.
-        int sourceLimit = Math.Min(sourceCount, 1024);
-        int destinationCount = Math.Min(dstCount, 1024);
-        int destLimit = Math.Min(1024, ConservativeGameSafeTilesetLimit);
+        int sourceLimit = Math.Min(sourceCount, MaxBaseTileCount);
+        int destinationCount = Math.Min(dstCount, MaxBaseTileCount);
+        int destLimit = Math.Min(MaxBaseTileCount, ConservativeGameSafeTilesetLimit);
         // dstCount is capped at 1024, so a tileset already over the game-safe limit stops here.
         // The merge below therefore only runs with destinationCount < destLimit <= 1024.
         if (destinationCount >= destLimit)
@@ -138,8 +138,8 @@ public partial class MainWindow : Window
             {
                 continue;
             }
-            int absolute = id * 1024;
-            ReadOnlySpan<byte> sourceTile = sourceBytes.AsSpan(absolute, 1024);
+            int absolute = id * TileByteSize;
+            ReadOnlySpan<byte> sourceTile = sourceBytes.AsSpan(absolute, TileByteSize);
             string hash = ComputeTileHash(sourceTile);
             bool duplicate = false;
             // Equal SHA-1 strings are confirmed with a byte comparison before a tile counts as a
@@ -149,8 +149,8 @@ public partial class MainWindow : Window
             {
                 foreach (int knownId in knownIds)
                 {
-                    int knownAbsolute = knownId * 1024;
-                    ReadOnlySpan<byte> knownTile = sourceBytes.AsSpan(knownAbsolute, 1024);
+                    int knownAbsolute = knownId * TileByteSize;
+                    ReadOnlySpan<byte> knownTile = sourceBytes.AsSpan(knownAbsolute, TileByteSize);
                     if (sourceTile.SequenceEqual(knownTile))
                     {
                         duplicate = true;
@@ -195,12 +195,12 @@ public partial class MainWindow : Window
         // appended after them, so tile ids already placed in maps still point at the same pixels.
         // Example: 1000 existing tiles plus 3 added gives a 1003 * 1024 byte entry, with the new
         // tiles at ids 1000..1002.
-        var merged = new byte[(destinationCount + missingTiles.Count) * 1024];
-        Buffer.BlockCopy(dstBytes, 0, merged, 0, destinationCount * 1024);
+        var merged = new byte[(destinationCount + missingTiles.Count) * TileByteSize];
+        Buffer.BlockCopy(dstBytes, 0, merged, 0, destinationCount * TileByteSize);
         int dest = destinationCount;
         foreach (int id in missingTiles)
         {
-            Buffer.BlockCopy(sourceBytes, id * 1024, merged, dest * 1024, 1024);
+            Buffer.BlockCopy(sourceBytes, id * TileByteSize, merged, dest * TileByteSize, TileByteSize);
             dest++;
         }
 
@@ -234,7 +234,7 @@ public partial class MainWindow : Window
             // sees what is still unmapped after the archive change.
             unresolvedAfterAdd = usedSourceIds.Count(id => id < 0 || id >= rebuilt.BaseBySource.Length ||
                                                        rebuilt.BaseBySource[id] < 0 ||
-                                                       rebuilt.BaseBySource[id] > 0x7FF);
+                                                       rebuilt.BaseBySource[id] > BaseTileIdMask);
             error = limitMessage;
             return true;
         }
@@ -366,7 +366,7 @@ public partial class MainWindow : Window
         // this destination id.
         CopyFlippedTile(destinationTile, workBuffer, flipH, flipV);
 
-        string hash = ComputeTileHash(workBuffer.AsSpan(0, 1024));
+        string hash = ComputeTileHash(workBuffer.AsSpan(0, TileByteSize));
         if (!index.TryGetValue(hash, out List<(int Id, ushort FlipXor)>? ids))
         {
             ids = new List<(int Id, ushort FlipXor)>();
@@ -379,7 +379,7 @@ public partial class MainWindow : Window
     {
         if (!flipH && !flipV)
         {
-            sourceTile.CopyTo(destination.AsSpan(0, 1024));
+            sourceTile.CopyTo(destination.AsSpan(0, TileByteSize));
             return;
         }
 
@@ -426,13 +426,13 @@ public partial class MainWindow : Window
         bytes = _tilesArc.ReadEntryBytes(_tilesArc.Entries[tileEntry]);
         // Each tile is exactly 1024 bytes. Example: 3072 bytes gives 3 tiles. An empty entry is
         // rejected, so callers can rely on tileCount >= 1.
-        if ((bytes.Length % 1024) != 0)
+        if ((bytes.Length % TileByteSize) != 0)
         {
             error = $"Tileset {tilesetId} has invalid size {bytes.Length} (not divisible by {1024}).";
             return false;
         }
 
-        tileCount = bytes.Length / 1024;
+        tileCount = bytes.Length / TileByteSize;
         if (tileCount <= 0)
         {
             error = $"Tileset {tilesetId} has no tiles.";
@@ -903,7 +903,7 @@ public partial class MainWindow : Window
                     UpdateBaseTileVisual(x, y, newBg);
                     // A change in the 0xF800 bits, which lie above the 0x7FF id range, requires
                     // the overlay pass at stroke end.
-                    if ((oldBg & 0xF800) != (newBg & 0xF800))
+                    if ((oldBg & UpperNonFlipMask) != (newBg & UpperNonFlipMask))
                     {
                         _tileBrushTreesChanged166 = true;
                     }
