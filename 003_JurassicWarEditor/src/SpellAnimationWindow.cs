@@ -238,8 +238,9 @@ internal sealed class SpellAnimationWindow : Window
         // Editor fields
         editorColumn.Children.Add(_play);
         editorColumn.Children.Add(_hdView);
-        _hdView.Checked += (_, _) => { if (Selected is { } f) _preview.Source = Shown(f); };
-        _hdView.Unchecked += (_, _) => { if (Selected is { } f) _preview.Source = Shown(f); };
+        RoutedEventHandler showView = (_, _) => { if (Selected is { } f) _preview.Source = Shown(f); };
+        _hdView.Checked += showView;
+        _hdView.Unchecked += showView;
         Field(editorColumn, "Frame duration · 55 ms ticks", _ticks);
         Field(editorColumn, "Left offset from target", _x);
         Field(editorColumn, "Top offset from target", _y);
