@@ -77,7 +77,7 @@ public sealed partial class AssetPackStudio
                 var high = ramp[band < 3 ? band + 1 : 3];
                 // Coverage 255 gives the pure ramp colour. Lower coverage mixes toward this grey
                 // luma, so shading survives partial tint.
-                var luma = (54 * output[i * 4 + 2] + 183 * output[i * 4 + 1] + 19 * output[i * 4] + 128) / 255;
+                var luma = (54 * output[i * 4 + 2] + 183 * output[i * 4 + 1] + 19 * output[i * 4] + 128) / 256;
                 for (int channel = 0; channel < 3; channel++)
                 {
                     // Ramp entries are packed as 0xRRGGBB. Channel 0 reads the red byte (shift 16)

@@ -300,7 +300,7 @@ public sealed partial class AssetPackStudio : Window
             _assetAudio.Play(); _audioPaused = false;
             _soundPlaybackStatus.Text = (original ? "Original" : "Assigned") + " preview · " + SoundAction!.Action;
         }
-        catch (Exception ex) when (ex is IOException or InvalidDataException or ArgumentException)
+        catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or ArgumentException)
         {
             _soundPlaybackStatus.Text = ex.Message;
         }

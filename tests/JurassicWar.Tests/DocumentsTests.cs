@@ -254,6 +254,9 @@ public sealed class DocumentsTests : IDisposable
             new() { Name = "Waker", Activation = "GameStart", Events = [new() { Kind = "EventSwitch", TargetEvent = Guid.NewGuid() }] }];
         Assert.Contains(Fix166Events.Lint(file), w => w.StartsWith("Scripted event 1 \"Sleeper\"") && w.Contains("never fires"));
         Assert.Single(file.EventSaveProblems<object>(null));
+        // A started event whose action list is missing still fires in the run of the events.
+        file.Info.Triggers[1].Events = null!;
+        Assert.Equal(1, Assert.Single(Fix166Events.Simulate(file.Info, 15).Firings).Event);
     }
 
     [Fact(Timeout = 5000)]

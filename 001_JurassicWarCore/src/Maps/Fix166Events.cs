@@ -1050,7 +1050,7 @@ public static class Fix166Events
     {
       CustomMapFile.TriggerBox trigger = triggers[i];
       double now = time;
-      for (int j = 0; j < trigger.Events.Count; j++)
+      for (int j = 0; j < (trigger.Events?.Count ?? 0); j++)
       {
         CustomMapFile.TriggerEvent? e = trigger.Events[j];
         if (e == null)
