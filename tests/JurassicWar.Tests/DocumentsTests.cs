@@ -257,6 +257,10 @@ public sealed class DocumentsTests : IDisposable
         // A started event whose action list is missing still fires in the run of the events.
         file.Info.Triggers[1].Events = null!;
         Assert.Equal(1, Assert.Single(Fix166Events.Simulate(file.Info, 15).Firings).Event);
+        // A timer switched on at 30 s fires a full delay later, once, not also at its own time from the start.
+        CustomMapFile.TriggerBox late = new() { Name = "Late", Enabled = false, Activation = "Timer", AfterSeconds = 60 };
+        file.Info.Triggers = [late, new() { Name = "Waker", Activation = "Timer", AfterSeconds = 30, Events = [new() { Kind = "EventSwitch", TargetEvent = late.Id }] }];
+        Assert.Equal([(1, 30d), (0, 90d)], Fix166Events.Simulate(file.Info, 15).Firings.Select(f => (f.Event, f.Seconds)));
     }
 
     [Fact(Timeout = 5000)]

@@ -1143,7 +1143,7 @@ public static class Fix166Events
     for (int i = 0; i < triggers.Count; i++)
     {
       CustomMapFile.TriggerBox? trigger = triggers[i];
-      if (trigger != null)
+      if (trigger != null && trigger.Enabled)
       {
         if (trigger.Activation == "GameStart")
         {
